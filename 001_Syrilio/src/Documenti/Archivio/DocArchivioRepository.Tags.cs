@@ -1,0 +1,7 @@
+using Dapper;
+
+namespace Syrilio.Documenti.Archivio;
+
+public sealed partial class DocArchivioRepository
+{
+}

@@ -1,0 +1,5 @@
+namespace Syrilio.Evento;
+
+public sealed partial class DisposizioniWriteRepository
+{
+}

@@ -1,0 +1,24 @@
+namespace Syrilio.Progetti;
+
+/// <summary>
+/// Order-review status bucket of a progetto: N no rows, A 0%, 1 ≤50%, 2 51–99%, C 100%.
+/// Computed from totalRows + answeredRows.
+/// The digit/letter is the stored COD_STATO_RIESAME scheme.
+/// </summary>
+public static class RiesameStatus
+{
+    public static char Derive(int totalRows, int answeredRows)
+    {
+        // Negative counts and answered rows above the total throw instead of being clamped.
+        if (totalRows < 0) throw new ArgumentOutOfRangeException(nameof(totalRows), totalRows, "negative row count");
+        if (answeredRows < 0 || answeredRows > totalRows) throw new ArgumentOutOfRangeException(nameof(answeredRows), answeredRows, "answered rows must be between 0 and totalRows");
+        if (totalRows == 0) return 'N';
+        // With ToEven rounding, 199/200 gives 99.5, which rounds to 100 and returns 'C'. Likewise
+        // 1/201 rounds to 0 and returns 'A', and 101/200 (50.5) rounds to 50 and returns '1'.
+        var pct = (int)Math.Round((double)answeredRows / totalRows * 100, MidpointRounding.ToEven);
+        if (pct == 0) return 'A';
+        if (pct <= 50) return '1';
+        if (pct < 100) return '2';
+        return 'C';
+    }
+}

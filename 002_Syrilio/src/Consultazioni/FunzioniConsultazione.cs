@@ -1,0 +1,209 @@
+using System.Collections.Generic;
+
+namespace Syrilio.Consultazioni;
+
+/// <summary>Consultazione delle funzioni. Id di filtro 6 (Funzione).</summary>
+public static class FunzioniConsultazione
+{
+    public const int Kord = 6;
+
+    private const string Generale = @"
+SELECT MF.ID_FUNZIONE, MF.COD_FUNZIONE, MF.DESCR_FUNZIONE, MF.ATTIVA,
+  MF.COLORE, MF.FORMA, MF.TEAM, MF.VISUALIZZA_MEMBRI, MF.TEMPLATE, MF.NOTE
+FROM MSQ_FUNZIONI MF";
+
+    /// <summary>
+    /// LEFT JOINs keep a function that has no assigned people as one row with null person columns.
+    /// A function with N people yields N rows, so a function appears once per person.
+    /// </summary>
+    private const string Nominativi = @"
+SELECT MF.ID_FUNZIONE, MF.COD_FUNZIONE, MF.DESCR_FUNZIONE, MF.ATTIVA,
+  MF.COLORE, MF.FORMA, MF.TEAM, MF.VISUALIZZA_MEMBRI,
+  PA.ID_DIPENDENTE, PA.NRO_MATRICOLA, PA.COGNOME, PA.NOME, PA.STATO,
+  PTA.DESCR_TIPO_ANAGR
+FROM MSQ_FUNZIONI MF
+LEFT JOIN MSQ_PERS_FUNZIONI MPF ON MPF.ID_FUNZIONE = MF.ID_FUNZIONE
+LEFT JOIN PER_ANAGRAFICA PA ON PA.ID_DIPENDENTE = MPF.ID_DIPENDENTE
+LEFT JOIN PER_TIPI_ANAGR PTA ON PTA.ID_TIPO_ANAGR = PA.ID_TIPO_ANAGR";
+
+    /// <summary>
+    /// The INNER JOIN keeps only functions that have at least one reminder, and DP.KORD_APP = 6
+    /// must match Kord. If the constant changes without this literal, reminders of another item
+    /// kind would join on the same ID_ITEM value.
+    /// </summary>
+    private const string Promemoria = @"
+SELECT MF.ID_FUNZIONE, MF.COD_FUNZIONE, MF.DESCR_FUNZIONE, MF.ATTIVA,
+  MF.COLORE, MF.FORMA, MF.TEAM, MF.VISUALIZZA_MEMBRI,
+  DP.ID_PROMEMORIA, DP.PROMEMORIA_GRUPPO, DP.DESCR_PROMEMORIA,
+  DTP.DESCR_TIPO_PROMEMORIA, DSP.DESCR_STATO_PROMEMORIA,
+  DP.DATA_INIZIO_PROMEMORIA, DP.ORARIO_INIZIO, DP.ORARIO_FINE,
+  DP.DATA_CHIUSURA, DP.NOTE_CHIUSURA, CASE DP.ESITO WHEN 'Y' THEN 'Positivo' WHEN 'N' THEN 'Negativo' ELSE NULL END AS ESITO,
+  VUD.DESCR_DIPENDENTE AS DESCR_ESECUTORE,
+  NU1.DESCR_UTENTE AS DESCR_UTENTE_INS, DP.DATA_INS,
+  NU2.DESCR_UTENTE AS DESCR_UTENTE_ULT_MOD, DP.DATA_ULTIMA_MOD,
+  NU3.DESCR_UTENTE AS DESCR_UTENTE_CHIUSURA
+FROM MSQ_FUNZIONI MF
+INNER JOIN DIS_PROMEMORIA DP ON DP.KORD_APP = 6 AND DP.ID_ITEM = MF.ID_FUNZIONE
+LEFT JOIN DIS_TIPI_PROMEMORIA DTP ON DTP.ID_TIPO_PROMEMORIA = DP.ID_TIPO_PROMEMORIA
+LEFT JOIN DIS_STATI_PROMEMORIA DSP ON DSP.ID_STATO_PROMEMORIA = DP.ID_STATO_PROMEMORIA
+LEFT JOIN V_UTENTI_DIPENDENTI VUD ON VUD.ID_DIPENDENTE = DP.ID_ESECUTORE
+LEFT JOIN NGT_UTENTI NU1 ON NU1.ID_UTENTE = DP.ID_UTENTE_INS
+LEFT JOIN NGT_UTENTI NU2 ON NU2.ID_UTENTE = DP.ID_UTENTE_ULT_MOD
+LEFT JOIN NGT_UTENTI NU3 ON NU3.ID_UTENTE = DP.ID_UTENTE_CHIUSURA";
+
+    /// <summary>
+    /// DAF.ID_ORIGINE = 6 repeats Kord as a literal and must change along with it. Because the join
+    /// is INNER, functions without communication documents drop out of this tab.
+    /// </summary>
+    private const string Documenti = @"
+SELECT MF.ID_FUNZIONE, MF.COD_FUNZIONE, MF.DESCR_FUNZIONE, MF.ATTIVA,
+  MF.COLORE, MF.FORMA, MF.TEAM, MF.VISUALIZZA_MEMBRI,
+  DAF.ID_FILE, DAF.ID_DOC_FILE, DAF.ESTENSIONE_FILE, DCG.DESCR_GRUPPO,
+  DAF.DESCRIZIONE, DAF.DATA_CREAZIONE, DAF.DATA_ULTIMA_MOD,
+  NU1.DESCR_UTENTE AS DESCR_CREATORE, NU2.DESCR_UTENTE AS DESCR_MODIFICATORE,
+  DF.IS_COMPRESSED, DF.FILE_SIZE
+FROM MSQ_FUNZIONI MF
+INNER JOIN DOC_ALTRI_FILE DAF ON DAF.ID_ORIGINE = 6 AND DAF.ID_FUNZIONE = MF.ID_FUNZIONE
+LEFT JOIN DOC_COMM_GROUPS DCG ON DCG.ID_DOC_COMM_GROUP = DAF.ID_DOC_COMM_GROUP
+LEFT JOIN NGT_UTENTI NU1 ON NU1.ID_UTENTE = DAF.ID_CREATORE
+LEFT JOIN NGT_UTENTI NU2 ON NU2.ID_UTENTE = DAF.ID_UTENTE_ULT_MOD
+LEFT JOIN DOC_FILES DF ON DF.ID_DOC_FILE = DAF.ID_DOC_FILE";
+
+    /// <summary>
+    /// Both joins are INNER. A linked document with no row in V_DOC_REVISIONI_VALIDE is left out,
+    /// and so is a function with no linked documents.
+    /// </summary>
+    private const string Collegati = @"
+SELECT MF.ID_FUNZIONE, MF.COD_FUNZIONE, MF.DESCR_FUNZIONE, MF.ATTIVA,
+  MF.COLORE, MF.FORMA, MF.TEAM, MF.VISUALIZZA_MEMBRI,
+  FD.ID_DOCUMENTO, FD.ID_REVISIONE, FD.NOTE,
+  V.COD_DOCUMENTO, V.DESCR_DOCUMENTO, V.DESCR_TIPO_DOCUMENTO,
+  V.NRO_REVISIONE, V.DATA_APPROVAZIONE, V.ESTENSIONE_FILE, V.DESCR_UBICAZIONE
+FROM MSQ_FUNZIONI MF
+INNER JOIN FUN_DOCUMENTI FD ON FD.ID_FUNZIONE = MF.ID_FUNZIONE
+INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = FD.ID_DOCUMENTO";
+
+    /// <summary>
+    /// The three options split reminders by executor and closure. "senza" has no executor,
+    /// "nonAttuati" has an executor but no closing date, and "attuati" has both. Together they
+    /// cover every row once, since "senza" ignores DATA_CHIUSURA.
+    /// </summary>
+    private static readonly CriterionDef Esecutore = CriterionDef.TriStateSet("esecutore", new[]
+    {
+        ("senza", "DP.ID_ESECUTORE IS NULL"),
+        ("nonAttuati", "DP.ID_ESECUTORE IS NOT NULL AND DP.DATA_CHIUSURA IS NULL"),
+        ("attuati", "DP.ID_ESECUTORE IS NOT NULL AND DP.DATA_CHIUSURA IS NOT NULL"),
+    });
+
+    /// <summary>
+    /// A new list is built on each call, so each tab gets its own criteria that With can extend
+    /// without touching the others.
+    /// </summary>
+    private static List<CriterionDef> Core() => new()
+    {
+        CriterionDef.PrefixLike("codice", "MF.COD_FUNZIONE"),
+        CriterionDef.PrefixLike("descrizione", "MF.DESCR_FUNZIONE"),
+        CriterionDef.Flag("soloAttive", "MF.ATTIVA = 'Y'", true).Captioned("Solo funzioni attive"),
+    };
+
+    /// <summary>
+    /// The core criteria always come before the tab-specific ones, so the shared filters keep the
+    /// same order on every tab.
+    /// </summary>
+    private static List<CriterionDef> With(params CriterionDef[] extra)
+    {
+        var list = Core();
+        list.AddRange(extra);
+        return list;
+    }
+
+    /// <summary>
+    /// Like Core, this returns a fresh list per call, so adding tab columns never leaks into other
+    /// tabs. The Id column has no width and dettaglio false.
+    /// </summary>
+    private static List<ColumnSpec> Base() => new()
+    {
+        new("ID_FUNZIONE", "Id", dettaglio: false),
+        new("COD_FUNZIONE", "Codice", width: 125, dettaglio: true),
+        new("DESCR_FUNZIONE", "Descrizione funzione", width: 280, dettaglio: true),
+        new("ATTIVA", "Attiva", width: 75, align: "center", dettaglio: true, format: "flagYN"),
+        new("COLORE", "Colore", width: 85, align: "center", dettaglio: true),
+        new("VISUALIZZA_MEMBRI", "Visualizza membri", width: 125, align: "center", dettaglio: true, format: "flagYN"),
+        new("FORMA", "Forma", width: 110, dettaglio: true),
+        new("TEAM", "Rapporto gerarchico", width: 145, dettaglio: true),
+    };
+
+    /// <summary>
+    /// The shared function columns come first and the tab's own columns follow them in the grid.
+    /// </summary>
+    private static List<ColumnSpec> Columns(params ColumnSpec[] extra)
+    {
+        var list = Base();
+        list.AddRange(extra);
+        return list;
+    }
+
+    /// <summary>
+    /// Each tab's query, filters and columns describe the same function row, so the key column is
+    /// always MF.ID_FUNZIONE. Only the first tab passes true for the two flags after the criteria,
+    /// which sets the general data tab apart from the others.
+    /// </summary>
+    public static readonly ConsultazioneDescriptor Descriptor = new(
+        Codice: "funzioni",
+        Kord: Kord,
+        Tabs: new List<ConsultazioneTab>
+        {
+            new("generale", "Generale", Generale, "MF.ID_FUNZIONE", Core(), true, true, null,
+                Columns(new ColumnSpec("NOTE", "Note", width: 240, dettaglio: true))),
+
+            new("nominativi", "Nominativi", Nominativi, "MF.ID_FUNZIONE",
+                With(CriterionDef.PrefixLike("cognome", "PA.COGNOME"), CriterionDef.PrefixLike("nome", "PA.NOME")),
+                false, false, null,
+                Columns(
+                    new ColumnSpec("ID_DIPENDENTE", "Id dipendente", dettaglio: false),
+                    new ColumnSpec("NRO_MATRICOLA", "Matricola", width: 105, dettaglio: true),
+                    new ColumnSpec("COGNOME", "Cognome", width: 170, dettaglio: true),
+                    new ColumnSpec("NOME", "Nome", width: 150, dettaglio: true),
+                    new ColumnSpec("DESCR_TIPO_ANAGR", "Tipo anagrafica", width: 170, dettaglio: true),
+                    new ColumnSpec("STATO", "Stato nominativo", width: 115, align: "center", dettaglio: true))),
+
+            new("promemoria", "Promemoria", Promemoria, "MF.ID_FUNZIONE",
+                With(CriterionDef.DateFrom("daDataInizio", "DP.DATA_INIZIO_PROMEMORIA"), CriterionDef.DateTo("aDataInizio", "DP.DATA_INIZIO_PROMEMORIA"),
+                     CriterionDef.DateFrom("daDataChiusura", "DP.DATA_CHIUSURA"), CriterionDef.DateTo("aDataChiusura", "DP.DATA_CHIUSURA"),
+                     CriterionDef.IdList("tipiPromemoria", "DP.ID_TIPO_PROMEMORIA"), CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
+                     Esecutore),
+                false, false,
+                "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
+                Columns(
+                    new ColumnSpec("ID_PROMEMORIA", "N. ro", width: 80, dettaglio: true),
+                    new ColumnSpec("DESCR_PROMEMORIA", "Descrizione", width: 250, dettaglio: true),
+                    new ColumnSpec("DESCR_TIPO_PROMEMORIA", "Tipo", width: 150, dettaglio: true),
+                    new ColumnSpec("DESCR_STATO_PROMEMORIA", "Stato promemoria", width: 150, dettaglio: true),
+                    new ColumnSpec("DATA_INIZIO_PROMEMORIA", "Data", width: 105, dettaglio: true),
+                    new ColumnSpec("DESCR_ESECUTORE", "Esecutore", width: 170, dettaglio: true))),
+
+            new("documenti", "Documenti comunicazioni", Documenti, "MF.ID_FUNZIONE",
+                With(CriterionDef.PrefixLike("gruppo", "DCG.DESCR_GRUPPO"), CriterionDef.PrefixLike("descrizioneDocumento", "DAF.DESCRIZIONE")),
+                false, false, null,
+                Columns(
+                    new ColumnSpec("ID_FILE", "Id file", dettaglio: false),
+                    new ColumnSpec("ESTENSIONE_FILE", "Tipo file", width: 90, align: "center", dettaglio: true, format: "fileIcon"),
+                    new ColumnSpec("DESCR_GRUPPO", "Gruppo", width: 140, dettaglio: true),
+                    new ColumnSpec("DESCRIZIONE", "Descrizione documento", width: 280, dettaglio: true),
+                    new ColumnSpec("DATA_CREAZIONE", "Creato il", width: 110, dettaglio: true),
+                    new ColumnSpec("DESCR_CREATORE", "Creato da", width: 160, dettaglio: true))),
+
+            new("docCollegati", "Documenti collegati", Collegati, "MF.ID_FUNZIONE",
+                With(CriterionDef.PrefixLike("descrizioneDocumento", "V.DESCR_DOCUMENTO")),
+                false, false, null,
+                Columns(
+                    new ColumnSpec("ID_DOCUMENTO", "Id documento", dettaglio: false),
+                    new ColumnSpec("COD_DOCUMENTO", "Codice documento", width: 140, dettaglio: true),
+                    new ColumnSpec("DESCR_DOCUMENTO", "Descrizione documento", width: 260, dettaglio: true),
+                    new ColumnSpec("DESCR_TIPO_DOCUMENTO", "Tipo documento", width: 180, dettaglio: true),
+                    new ColumnSpec("NRO_REVISIONE", "Rev.", width: 65, align: "right", dettaglio: true),
+                    new ColumnSpec("DATA_APPROVAZIONE", "Data approvazione", width: 120, dettaglio: true),
+                    new ColumnSpec("NOTE", "Note", width: 220, dettaglio: true))),
+        },
+        Tabella: "ANAARTICOLI", Titolo: "Funzioni", Chiave: "ID_FUNZIONE", "MF", true);
+}

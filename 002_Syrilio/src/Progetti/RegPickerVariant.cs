@@ -1,0 +1,11 @@
+namespace Syrilio.Progetti;
+
+/// <summary>
+/// Which register the picker lists.
+/// </summary>
+public enum RegPickerVariant
+{
+    Attivita,
+    Promemoria,
+    Costi,
+}
