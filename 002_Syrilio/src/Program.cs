@@ -67,6 +67,8 @@ using Syrilio.Preferiti;
 
 public class Program
 {
+    public static void Main(string[] args) => Dst(args);
+
     /// <summary>
     /// Builds configuration, registers services, then assembles the request pipeline. Pipeline
     /// order below is significant, because each middleware sees only what the ones before it have
