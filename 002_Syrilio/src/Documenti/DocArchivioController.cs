@@ -140,7 +140,7 @@ public sealed class DocArchivioController : ControllerBase
     }
 
     [HttpGet("cartelle")]
-    public List<DocFolder> Cartelle([FromQuery] DocArchiveSource source = DocArchiveSource.Standard, [FromQuery] string? template = null)
+    public List<DocFolder> Cartelle([FromQuery] DocArchiveSource source = DocArchiveSource.Company, [FromQuery] string? template = null)
     {
         // Module gate applied first in every action but one. The admin flag is read from
         // CurrentUser afresh for each call rather than stored, and it is passed to the repository
@@ -950,7 +950,7 @@ public sealed class DocArchivioController : ControllerBase
 
     [HttpGet("cerca")]
     public List<DocSearchItem> Cerca([FromQuery] string? q, [FromQuery] bool soloAttivi = false,
-        [FromQuery] DocArchiveSource source = DocArchiveSource.Standard, [FromQuery] string? template = null,
+        [FromQuery] DocArchiveSource source = DocArchiveSource.Company, [FromQuery] string? template = null,
         [FromQuery] bool soloModelli = false, [FromQuery] bool soloElettronici = false)
     {
         _current.RequireDocArchivio(Perm.Execute);

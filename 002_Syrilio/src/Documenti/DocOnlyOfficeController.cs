@@ -19,7 +19,6 @@ using Syrilio.Api.Documenti.OnlyOffice;
 using Syrilio.Auth;
 using Syrilio.Common;
 using Syrilio.Documenti.Archivio;
-using Syrilio.Documenti.Internal;
 using Syrilio.Documenti.OnlyOffice;
 using Syrilio.Messaggi;
 using Syrilio.User;

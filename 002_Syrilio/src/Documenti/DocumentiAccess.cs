@@ -7,12 +7,6 @@ using Microsoft.Extensions.Configuration;
 using Syrilio.Auth;
 using Syrilio.Common;
 using Syrilio.Documenti.Archivio;
-using Syrilio.Documenti.Companions;
-using Syrilio.Documenti.Internal;
-using Syrilio.Documenti.Internal.Modelli;
-using Syrilio.Firma;
-using Syrilio.Organigramma;
-using Syrilio.Protocollo;
 using Syrilio.User;
 
 namespace Syrilio.Documenti;

@@ -1,7 +1,6 @@
 /*
  * Immutable record carrying the report's inputs; Logo may be null.
  */
-using Syrilio.Domain.Entities;
 
 namespace Syrilio.Documenti;
 

@@ -1,4 +1,3 @@
-using Syrilio.Shared.Data;
 
 namespace Syrilio.Documenti.Archivio;
 

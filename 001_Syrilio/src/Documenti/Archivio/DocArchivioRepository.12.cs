@@ -1,7 +1,6 @@
 using System.Data;
 using Dapper;
 using Syrilio.Documenti.OnlyOffice;
-using Syrilio.Documenti.Pdf;
 
 namespace Syrilio.Documenti.Archivio;
 

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using Dapper;
-using DomainDocArchivio;
 
 namespace Syrilio.Documenti.Archivio;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Data;
 using Dapper;
 using Syrilio.Common;
-using Syrilio.Models;
 
 namespace Syrilio.Documenti.Archivio;
 

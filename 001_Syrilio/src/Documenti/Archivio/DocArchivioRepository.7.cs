@@ -3,11 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dapper;
-using Syrilio.Common.Excel;
-using Syrilio.Common.Mail;
-using Syrilio.Email.Email.Application;
-using Syrilio.Email.Email.Domain;
-using Syrilio.Infrastructure.Persistence;
 
 namespace Syrilio.Documenti.Archivio
 {

@@ -1,5 +1,4 @@
 using Dapper;
-using Syrilio.Auth.Domain;
 using Syrilio.Config;
 
 namespace Syrilio.Documenti.Archivio;

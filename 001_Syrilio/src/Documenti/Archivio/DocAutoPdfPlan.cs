@@ -1,4 +1,3 @@
-using DomainDocArchivio;
 
 namespace Syrilio.Documenti.Archivio;
 
