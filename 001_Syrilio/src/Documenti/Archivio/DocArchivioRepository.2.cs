@@ -9,11 +9,6 @@ using Dapper;
 /// </summary>
 public sealed partial class DocArchivioRepository
 {
-    public DocArchivioRepository(Config.IDbConnectionFactory db)
-    {
-        _db = db;
-    }
-
     public bool AllowRevisionsWithoutFile()
     {
         using IDbConnection conn = _db.Create();

@@ -8,17 +8,7 @@ namespace Syrilio.Documenti.Archivio
 {
     public sealed partial class DocArchivioRepository
     {
-        // Contesto minimo della revisione da cancellare, letto dentro la transazione.
-        private sealed class RevisionDeleteRow
-        {
-            public int IdDocumento { get; set; }
-            public int IdCartella { get; set; }
-            public int IdDocFile { get; set; }
-            public int IdUtenteEstr { get; set; }
-            public DateTime? DataApprovazione { get; set; }
-            public int Verifiche { get; set; }
-        }
-
+// RevisionDeleteRow (the revision context read inside the transaction) stands in DocArchivioRepository.17.cs.
         private RevisionDeleteRow LoadRevisionForDelete(
             System.Data.IDbConnection conn,
             System.Data.IDbTransaction tx,
