@@ -119,16 +119,16 @@ public sealed class AltriFileOnlyOfficeService
             : null;
 
         var fileInfo = new OnlyOfficeFileInfo(
-            IdDocFile: idDocFile,
+            FileId: idDocFile,
             Extension: ext,
-            Title: string.IsNullOrWhiteSpace(title) ? $"Documento {idDocFile}" : title,
-            AllowEdit: false,
-            Key: $"{idDocFile}:{size}");
+            Fonte: string.IsNullOrWhiteSpace(title) ? $"Documento {idDocFile}" : title,
+            Checkout: false,
+            CacheKey: $"{idDocFile}:{size}");
 
         var userName = user.DescrUtente ?? user.CodUtente ?? "utente";
         var editorConfig = OnlyOfficeConfigBuilder.BuildConfig(
-            file: fileInfo, downloadUrl: downloadUrl, callbackUrl: callbackUrl,
-            editable: effectiveEdit, userId: user.Id, userName: userName,
+            file: fileInfo, fileUrl: downloadUrl, callbackUrl: callbackUrl,
+            edit: effectiveEdit, userId: user.Id, userName: userName,
             embedded: embedded, downloadEnabled: true);
 
         // The editor config is signed only when JWT is enabled; otherwise Token is null.
