@@ -11,7 +11,6 @@
 using System.Globalization;
 using System.Net;
 using System.Text;
-using Syrilio.Domain;
 using Syrilio.Riferimenti;
 using SkiaSharp;
 
