@@ -18,10 +18,10 @@ public static class Cols
     private static object? Get(IDictionary<string, object?> row, string key)
         => row.TryGetValue(key, out var v) ? v : null;
 
-    public static string? Str(IDictionary<string, object?> row, string key)
+    public static string? Str(this IDictionary<string, object?> row, string key)
         => Get(row, key)?.ToString()?.Trim();
 
-    public static int? Integer(IDictionary<string, object?> row, string key)
+    public static int? Integer(this IDictionary<string, object?> row, string key)
     {
         var v = Get(row, key);
         return v switch
@@ -38,9 +38,9 @@ public static class Cols
         };
     }
 
-    public static int IntOr(IDictionary<string, object?> row, string key, int def) => Integer(row, key) ?? def;
+    public static int IntOr(this IDictionary<string, object?> row, string key, int def) => Integer(row, key) ?? def;
 
-    public static double? Dbl(IDictionary<string, object?> row, string key)
+    public static double? Dbl(this IDictionary<string, object?> row, string key)
     {
         var v = Get(row, key);
         return v switch
@@ -60,7 +60,7 @@ public static class Cols
     /// <summary>
     /// Unlike the other readers, null or unparsable values give 0m rather than null.
     /// </summary>
-    public static decimal Dec(IDictionary<string, object?> row, string key)
+    public static decimal Dec(this IDictionary<string, object?> row, string key)
     {
         var v = Get(row, key);
         return v switch
@@ -77,7 +77,7 @@ public static class Cols
         };
     }
 
-    public static DateTime? Dt(IDictionary<string, object?> row, string key)
+    public static DateTime? Dt(this IDictionary<string, object?> row, string key)
     {
         var v = Get(row, key);
         return v switch
@@ -92,7 +92,7 @@ public static class Cols
     /// Only "Y" in any case, after trimming, counts as true; null, "N" and anything else count as
     /// false.
     /// </summary>
-    public static bool IsY(IDictionary<string, object?> row, string key)
+    public static bool IsY(this IDictionary<string, object?> row, string key)
         => string.Equals(Str(row, key), "Y", StringComparison.OrdinalIgnoreCase);
 }
 

@@ -7,14 +7,3 @@ public interface IUtenteAttivo
 {
     bool IsAttivo(int idUtente);
 }
-
-/// <summary>
-/// Operation kinds a permission check can ask about.
-/// </summary>
-public enum Perm
-{
-    Execute,
-    Insert,
-    Update,
-    Delete,
-}
