@@ -1,5 +1,4 @@
 using Syrilio.Common;
-using Syrilio.DataAccess;
 
 namespace Syrilio.Evento;
 

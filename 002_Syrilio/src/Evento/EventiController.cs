@@ -12,11 +12,9 @@
 using Microsoft.AspNetCore.Mvc;
 using Syrilio.Common;
 using Syrilio.Auth;
-using Syrilio.Attivita;
 using Syrilio.Cdata;
 using Syrilio.Privilegi;
 using Syrilio.Company;
-using Syrilio.Domanda;
 using Syrilio.Evento.Creation;
 using Syrilio.Evento.Duplica;
 

@@ -1,8 +1,5 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using Syrilio.Infrastructure;
-using Syrilio.Infrastructure.DataAccess;
-using Syrilio.Infrastructure.Entities;
 
 namespace Syrilio.Evento;
 

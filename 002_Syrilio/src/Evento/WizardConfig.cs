@@ -1,4 +1,3 @@
-using Syrilio.Configurazioni;
 using Syrilio.Evento.Creation;
 
 namespace Syrilio.Evento;

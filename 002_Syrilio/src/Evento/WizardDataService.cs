@@ -1,5 +1,4 @@
 using Syrilio.Common;
-using Syrilio.Configurazioni;
 using Syrilio.Evento.Creation;
 
 namespace Syrilio.Evento;

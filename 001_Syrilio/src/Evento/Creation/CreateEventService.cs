@@ -1,8 +1,4 @@
-using Syrilio.Audit;
-using Syrilio.Data;
 using Syrilio.Evento.Workflow;
-using Syrilio.Framework;
-using Syrilio.Revisione;
 
 namespace Syrilio.Evento.Creation;
 

@@ -1,13 +1,7 @@
 using Syrilio;
 using Syrilio.Cdata;
-using Syrilio.ContactManager;
 using Syrilio.Riferimenti;
-using Syrilio.Security;
 using System.Collections.Generic;
-using Security = Syrilio.Domain.Security;
-using Syrilio.Evento.Rules;
-using Syrilio.Externals;
-using Syrilio.Entity;
 
 
 namespace Syrilio.Evento.Creation

@@ -1,4 +1,3 @@
-using Syrilio.Shared.Helpers;
 
 namespace Syrilio.Evento.Duplica;
 

@@ -1,4 +1,3 @@
-using Syrilio.DataAccess;
 
 namespace Syrilio.Evento.Workflow;
 
