@@ -55,9 +55,9 @@ public interface IPublicInfoRepository
 
 public interface IQbwUrlTokenRepository
 {
-    (string, string)? GetByModello(int modelloId);
+    (string Guid, string InfoContent)? GetByModello(int modelloId);
 
-    (int, string)? GetByGuid(string guid);
+    (int MainId, string InfoContent)? GetByGuid(string guid);
 
     /// <summary>
     /// Returns the id that owns the slug, or null when the slug is free.
