@@ -180,6 +180,10 @@ public static class NotificationDeliverabilityValidator
         return result.Where(r => r.DestinationId > 0).ToList();
     }
 
+    /// <summary>The references the event will hold once the staged changes are saved.</summary>
+    public static List<ProjectedReference> ProjectedReferences(IDbConnection conn, int idEvento, StagedReferences staged) =>
+        ProjectReferences(SavedReferences(conn, null, idEvento), staged, KordsOfTypes(conn, null, staged));
+
     private static List<SavedReference> SavedReferences(IDbConnection conn, IDbTransaction? tx, int idEvento)
         => conn.Query(@"
             SELECT r.ID_EVA_REFERENCES AS ID, r.ID_EVA_REFERENCE_TYPES AS TID, t.KORD_APP AS KORD, r.ID_FOR_ALL AS DEST, r.ID_CONTATTO AS CONT

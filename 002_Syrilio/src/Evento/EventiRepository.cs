@@ -796,6 +796,33 @@ public sealed class EventiRepository
         return new ChiudiEventoOptions(gravita, Cols.IntOr(head, "GDef", 0), EventoClosureValidator.Validate(conn, idEvento, null, sections));
     }
 
+    /// <summary>
+    /// Email addresses the automatic notification of a disposizione reaches: the responsabile (or
+    /// the members of the function), the personal references and the C/F references (the selected
+    /// contact's address first), over the references as they will be after the staged changes.
+    /// </summary>
+    public NotificaDestinatariResult NotificaDestinatari(int idEvento, StagedReferences? staged, int? idResp, bool isFunction)
+    {
+        using IDbConnection conn = _db.Create();
+        var refs = NotificationDeliverabilityValidator.ProjectedReferences(conn, idEvento, staged ?? StagedReferences.None);
+        List<string> resp = idResp is not > 0 ? new List<string>() : conn.Query<string>(isFunction
+            ? "SELECT pa.E_MAIL FROM MSQ_PERS_FUNZIONI pf JOIN PER_ANAGRAFICA pa ON pa.ID_DIPENDENTE = pf.ID_DIPENDENTE WHERE pf.ID_FUNZIONE = @id AND ISNULL(pa.E_MAIL,'') <> ''"
+            : "SELECT E_MAIL FROM PER_ANAGRAFICA WHERE ID_DIPENDENTE = @id AND ISNULL(E_MAIL,'') <> ''", new { id = idResp }).ToList();
+        var dip = refs.Where(r => r.Kord == 7).Select(r => r.DestinationId).Distinct().ToList();
+        List<string> pers = dip.Count == 0 ? new List<string>() : conn.Query<string>(
+            "SELECT E_MAIL FROM PER_ANAGRAFICA WHERE ID_DIPENDENTE IN @dip AND ISNULL(E_MAIL,'') <> ''", new { dip }).ToList();
+        var clifor = new List<string>();
+        foreach (var r in refs.Where(r => r.Kord == 5))
+        {
+            string? mail = r.ContactId is > 0
+                ? conn.ExecuteScalar<string?>("SELECT E_MAIL FROM GCF_CONTATTI WHERE ID_CONTATTO = @c AND ISNULL(E_MAIL,'') <> ''", new { c = r.ContactId })
+                : null;
+            mail ??= conn.ExecuteScalar<string?>("SELECT E_MAIL FROM GCF_ANAGRAFICA WHERE ID_CONTO = @c AND ISNULL(E_MAIL,'') <> ''", new { c = r.DestinationId });
+            if (mail is not null) clifor.Add(mail);
+        }
+        return new NotificaDestinatariResult(resp.Distinct().ToList(), pers.Distinct().ToList(), clifor.Distinct().ToList());
+    }
+
     public List<string> DeliverabilityErrors(int idEvento, IEnumerable<DisposizioneToValidate> rows, StagedReferences staged)
     {
         using IDbConnection conn = _db.Create();

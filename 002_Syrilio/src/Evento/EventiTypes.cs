@@ -24,3 +24,6 @@ public sealed record FirmaMultipleSeed(DateTime DataPrevista, double? StartTime,
 
 /// <summary>Body of the revert of a child event's esito on a checklist question.</summary>
 public sealed record RevertChildEsitoInput(int ExpectedEsito, int? PreviousEsito);
+
+/// <summary>Email addresses an automatic disposizione notification reaches, by recipient kind.</summary>
+public sealed record NotificaDestinatariResult(List<string> Responsabile, List<string> RifPersonale, List<string> RifClifor);
