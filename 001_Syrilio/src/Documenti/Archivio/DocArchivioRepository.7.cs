@@ -3,27 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dapper;
-using Syrilio.Common.Excel;
-using Syrilio.Common.Mail;
-using Syrilio.Email.Email.Application;
-using Syrilio.Email.Email.Domain;
-using Syrilio.Infrastructure.Persistence;
 
 namespace Syrilio.Documenti.Archivio
 {
     public sealed partial class DocArchivioRepository
     {
-        // Contesto minimo della revisione da cancellare, letto dentro la transazione.
-        private sealed class RevisionDeleteRow
-        {
-            public int IdDocumento { get; set; }
-            public int IdCartella { get; set; }
-            public int IdDocFile { get; set; }
-            public int IdUtenteEstr { get; set; }
-            public DateTime? DataApprovazione { get; set; }
-            public int Verifiche { get; set; }
-        }
-
+// RevisionDeleteRow (the revision context read inside the transaction) stands in DocArchivioRepository.17.cs.
         private RevisionDeleteRow LoadRevisionForDelete(
             System.Data.IDbConnection conn,
             System.Data.IDbTransaction tx,
