@@ -91,6 +91,26 @@ public sealed class ModelloTagDataLoader
         };
     }
 
+    /// <summary>True when the record exists in its module's table (same tables and keys as
+    /// <see cref="ModuleTipo"/>); false for an unsupported module.</summary>
+    public bool RecordExists(int kord, int recordId)
+    {
+        var sql = kord switch
+        {
+            Articoli => "SELECT COUNT(1) FROM ART_ANAGRAFICA WHERE ID_ARTICOLO=@id",
+            Clifor => "SELECT COUNT(1) FROM GCF_ANAGRAFICA WHERE ID_CONTO=@id",
+            Progetti => "SELECT COUNT(1) FROM PRG_PROGETTI WHERE ID_PROGETTO=@id",
+            AltreAnagrafiche => "SELECT COUNT(1) FROM CES_ANAGRAFICA WHERE ID_CESPITE=@id",
+            Eventi => "SELECT COUNT(1) FROM EVA_TESTATA_EVENTO WHERE ID_EVENTO=@id",
+            Funzioni => "SELECT COUNT(1) FROM MSQ_FUNZIONI WHERE ID_FUNZIONE=@id",
+            Personale => "SELECT COUNT(1) FROM PER_ANAGRAFICA WHERE ID_DIPENDENTE=@id",
+            _ => null,
+        };
+        if (sql is null) return false;
+        using var conn = _db.Create();
+        return conn.ExecuteScalar<int>(sql, new { id = recordId }) > 0;
+    }
+
     // ---- candidates ----
 
     /// <summary>The active references of a record for the module (for the Evento module only those
