@@ -40,6 +40,18 @@ public class DocAltriFileWriteRepository
     public virtual int NewFileInGroupOf(DocumentiModuleConfig m, int recordId, int groupFromIdFile, string descrizione, string ext, byte[] bytes, int userId)
         => Insert(m, recordId, descrizione, ext, bytes, userId, groupFromIdFile);
 
+    /// <summary>Create with the given group label (RAGGRUPPA); null leaves the file ungrouped.</summary>
+    public virtual int NewFileInGroup(DocumentiModuleConfig m, int recordId, string? gruppo, string descrizione, string ext, byte[] bytes, int userId)
+    {
+        int idFile = NewFile(m, recordId, descrizione, ext, bytes, userId);
+        if (gruppo != null)
+        {
+            using var con = _db.Create();
+            con.Execute("UPDATE DOC_ALTRI_FILE SET RAGGRUPPA = @gruppo WHERE ID_FILE = @idFile", new { gruppo, idFile });
+        }
+        return idFile;
+    }
+
     private int Insert(DocumentiModuleConfig m, int recordId, string descrizione, string ext, byte[] bytes, int userId, int? groupFromIdFile)
     {
         using var con = _db.Create();

@@ -1005,7 +1005,7 @@ public sealed class DocArchivioController : ControllerBase
         var isAdmin = _current.IsDocArchivioAdmin();
         if (!_repo.CanViewRevisioniByRevision(idRevisione, user.Id, isAdmin))
             throw ApiException.Forbidden(NoRoleMessage);
-        var blob = _repo.DownloadRevisioneFile(idRevisione, user.Id, isAdmin, inline || _current.CanSeeObsoleteDocs(), pubblico ? DocArchivioRepository.OnlyOfficeFileKind.Public : DocArchivioRepository.OnlyOfficeFileKind.Revision);
+        var blob = _repo.DownloadRevisioneFile(idRevisione, user.Id, isAdmin, inline || _current.CanSeeObsoleteDocs(), pubblico ? DocArchivioRepository.OnlyOfficeFileKind.Public : DocArchivioRepository.OnlyOfficeFileKind.Good);
         if (blob is null) return NotFound();
         if (inline) RequireObsoleteOpen(_repo.IsRevisioneDocumentoObsoleto(idRevisione));
         if ((!inline || !DocContentType.IsBrowserPreviewable(blob.FileName)) && !_current.CanExportDocuments()) throw ApiException.Forbidden(NoExportMessage);

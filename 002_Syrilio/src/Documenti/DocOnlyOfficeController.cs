@@ -179,12 +179,12 @@ public sealed class DocOnlyOfficeController : ControllerBase
         var effectiveEdit = wantEdit && _oo.EditEnabled;
         // Chooses the file source: an effective edit opens the checked-out file; otherwise
         // pubblico picks the public copy, else the revision file. With mode=edit, pubblico=false
-        // and EditEnabled off, the Revision kind is used.
+        // and EditEnabled off, the Good (revision) kind is used.
         var kind = effectiveEdit
-            ? DocArchivioRepository.OnlyOfficeFileKind.Checkout
+            ? DocArchivioRepository.OnlyOfficeFileKind.Main
             : pubblico
-                ? DocArchivioRepository.OnlyOfficeFileKind.Pubblico
-                : DocArchivioRepository.OnlyOfficeFileKind.Revision;
+                ? DocArchivioRepository.OnlyOfficeFileKind.Public
+                : DocArchivioRepository.OnlyOfficeFileKind.Good;
 
         var info = _repo.ResolveOnlyOfficeFileForRevision(
             idRevisione, user.Id, isAdmin, requireReadable: true, kind: kind);
@@ -253,8 +253,8 @@ public sealed class DocOnlyOfficeController : ControllerBase
 
         // Only view kinds apply here, since this endpoint never opens the checked-out file.
         var kind = pubblico
-            ? DocArchivioRepository.OnlyOfficeFileKind.Pubblico
-            : DocArchivioRepository.OnlyOfficeFileKind.Revision;
+            ? DocArchivioRepository.OnlyOfficeFileKind.Public
+            : DocArchivioRepository.OnlyOfficeFileKind.Good;
 
         if (_repo.ResolveOnlyOfficeFileForRevision(
                 idRevisione, user.Id, isAdmin, requireReadable: true, kind: kind) is null)
