@@ -129,7 +129,7 @@ public sealed class DocOnlyOfficeController : ControllerBase
         // With editing disabled in configuration the editor opens read-only; wantEdit still
         // reaches the client as editRequested and editDisabled.
         var effectiveEdit = wantEdit && _oo.EditEnabled;
-        var info = _repo.ResolveOnlyOfficeFile(idDocumento, user.Id, isAdmin, requireReadable: true, edit: effectiveEdit);
+        var info = _repo.ResolveOnlyOfficeFile(idDocumento, user.Id, isAdmin, canOpenObsolete: true, edit: effectiveEdit);
         if (info is null)
         {
             return NotFound();
@@ -187,7 +187,7 @@ public sealed class DocOnlyOfficeController : ControllerBase
                 : DocArchivioRepository.OnlyOfficeFileKind.Good;
 
         var info = _repo.ResolveOnlyOfficeFileForRevision(
-            idRevisione, user.Id, isAdmin, requireReadable: true, kind: kind);
+            idRevisione, user.Id, isAdmin, canOpenObsolete: true, kind: kind);
         if (info is null)
         {
             return NotFound();
@@ -231,7 +231,7 @@ public sealed class DocOnlyOfficeController : ControllerBase
         // Same readability check as Config but always as a view and without logging an opening; it
         // only returns the warning.
         if (_repo.ResolveOnlyOfficeFile(idDocumento, user.Id, _current.IsDocArchivioAdmin(),
-                requireReadable: true, edit: false) is null)
+                canOpenObsolete: true, edit: false) is null)
         {
             return NotFound();
         }
@@ -257,7 +257,7 @@ public sealed class DocOnlyOfficeController : ControllerBase
             : DocArchivioRepository.OnlyOfficeFileKind.Good;
 
         if (_repo.ResolveOnlyOfficeFileForRevision(
-                idRevisione, user.Id, isAdmin, requireReadable: true, kind: kind) is null)
+                idRevisione, user.Id, isAdmin, canOpenObsolete: true, kind: kind) is null)
         {
             return NotFound();
         }
