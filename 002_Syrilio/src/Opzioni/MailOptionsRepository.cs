@@ -45,11 +45,11 @@ public sealed class MailOptionsRepository
             return v is null or DBNull ? null : Convert.ToInt32(v);
         }
         return new MailOptions(
-            From: S("FromAddress"), ReplyTo: Q("REPLY_TO", row), UseSmtpOnly: B("USE_SMTP_ONLY", row), SmtpHost: Q("HOST", row), SmtpPort: I("PORT"),
-            SmtpAnonymous: B("IS_ANONYMOUS", row), SmtpUser: Q("SMTP_USER_NAME", row), HasSmtpPassword: !string.IsNullOrEmpty(Q("SMTP_PASSWORD", row)),
+            FromAddress: S("FromAddress"), ReplyTo: Q("REPLY_TO", row), UseSmtpOnly: B("USE_SMTP_ONLY", row), SmtpHost: Q("HOST", row), SmtpPort: I("PORT"),
+            SmtpAnonymous: B("IS_ANONYMOUS", row), SmtpUser: Q("SMTP_USER_NAME", row), SmtpPasswordConfigured: !string.IsNullOrEmpty(Q("SMTP_PASSWORD", row)),
             SmtpUseTls: Q("SMTP_USE_TLS", row), SmtpSslMethod: Q("SMTP_SSL_OPTIONS_METHOD", row), SmtpAuthType: Q("SMTP_AUTH_TYPE", row), ImapHost: Q("IMAP_HOST", row), ImapPort: I("IMAP_PORT"), ImapUser: Q("IMAP_USER_NAME", row),
-            HasImapPassword: !string.IsNullOrEmpty(Q("IMAP_PASSWORD", row)), ImapUseTls: Q("IMAP_USE_TLS", row), ImapSslMethod: Q("IMAP_SSL_OPTIONS_METHOD", row),
-            ImapAuthType: Q("IMAP_AUTH_TYPE", row), ImapSentFolder: Q("IMAP_SENT_FOLDER", row), UsingCompanyDefaults: userRow is null,
+            ImapPasswordConfigured: !string.IsNullOrEmpty(Q("IMAP_PASSWORD", row)), ImapUseTls: Q("IMAP_USE_TLS", row), ImapSslMethod: Q("IMAP_SSL_OPTIONS_METHOD", row),
+            ImapAuthType: Q("IMAP_AUTH_TYPE", row), ImapSentFolder: Q("IMAP_SENT_FOLDER", row), UsesCompanyDefaults: userRow is null,
             Version: Snapshot(row, new { identity = S("FromAddress"), defaults = userRow is null }));
     }
 
@@ -72,12 +72,12 @@ public sealed class MailOptionsRepository
         int? I(string key) { var v = r.TryGetValue(key, out var x) ? x : null; return v is null or DBNull ? null : Convert.ToInt32(v); }
         bool Y(string key) { var v = S(key); return v.Equals("Y", StringComparison.OrdinalIgnoreCase); }
         return new MailOptions(
-            From: S("SMTP_EMAIL_FROM"), ReplyTo: S("REPLY_TO"), UseSmtpOnly: Y("USE_SMTP_ONLY"), SmtpHost: S("HOST"), SmtpPort: I("PORT"),
-            SmtpAnonymous: Y("IS_ANONYMOUS"), SmtpUser: S("SMTP_USER_NAME"), HasSmtpPassword: !string.IsNullOrEmpty(S("SMTP_PASSWORD")),
+            FromAddress: S("SMTP_EMAIL_FROM"), ReplyTo: S("REPLY_TO"), UseSmtpOnly: Y("USE_SMTP_ONLY"), SmtpHost: S("HOST"), SmtpPort: I("PORT"),
+            SmtpAnonymous: Y("IS_ANONYMOUS"), SmtpUser: S("SMTP_USER_NAME"), SmtpPasswordConfigured: !string.IsNullOrEmpty(S("SMTP_PASSWORD")),
             SmtpUseTls: S("SMTP_USE_TLS"), SmtpSslMethod: S("SMTP_SSL_OPTIONS_METHOD"), SmtpAuthType: S("SMTP_AUTH_TYPE"), ImapHost: S("IMAP_HOST"),
-            ImapPort: I("IMAP_PORT"), ImapUser: S("IMAP_USER_NAME"), HasImapPassword: !string.IsNullOrEmpty(S("IMAP_PASSWORD")),
+            ImapPort: I("IMAP_PORT"), ImapUser: S("IMAP_USER_NAME"), ImapPasswordConfigured: !string.IsNullOrEmpty(S("IMAP_PASSWORD")),
             ImapUseTls: S("IMAP_USE_TLS"), ImapSslMethod: S("IMAP_SSL_OPTIONS_METHOD"), ImapAuthType: S("IMAP_AUTH_TYPE"),
-            ImapSentFolder: S("IMAP_SENT_FOLDER"), UsingCompanyDefaults: false, Version: Snapshot(r, null));
+            ImapSentFolder: S("IMAP_SENT_FOLDER"), UsesCompanyDefaults: false, Version: Snapshot(r, null));
     }
 
     //Port range check when a host is given, enforced by every write path.
