@@ -11,8 +11,6 @@ using Syrilio.Common.Visibility;
 
 namespace Syrilio.Consultazioni;
 
-/// <summary>The composed SQL text and its parameters.</summary>
-public sealed record BuiltQuery(string Sql, IReadOnlyDictionary<string, object?> Parameters);
 
 /// <summary>Composes a consultazioni search SQL statement from a descriptor and request.</summary>
 public static class ConsultazioneSqlBuilder
