@@ -55,10 +55,10 @@ public sealed class AuthController(SqlAuthService auth, UtenteRepository utenti,
         HttpContext.Session.Remove("utente");
         HttpContext.Session.Remove("mfa.pending");
         HttpContext.Session.Remove("pwchange.pending");
-        // The device cookie is handed to the MFA service together with the user. None means that
+        // The device cookie is handed to the MFA service together with the user. Complete means that
         // no MFA step is required.
         var step = mfa.Begin(user, Request.Cookies["qb_mfa_device"]);
-        if (step != MfaLoginStep.None)
+        if (step != MfaLoginStep.Complete)
         {
             // The pending step is stored with a UTC timestamp, and the session user is not set
             // until MFA is completed.

@@ -59,7 +59,7 @@ public class MfaService
                       && !string.IsNullOrEmpty(deviceToken)
                       && _repo.TouchTrustedDevice(u.Id, DeviceToken.Hash(deviceToken!), days);
         // mfaOn is fixed to true because the disabled case has already returned.
-        return MfaPolicy.Decide(mfaOn: true, enrolled, trusted);
+        return MfaPolicy.Decide(mfaEnabled: true, enrolled, trusted);
     }
 
     /// <summary>
