@@ -38,7 +38,7 @@ public static class Cols
         };
     }
 
-    public static int IntOr(this IDictionary<string, object?> row, string key, int def) => Integer(row, key) ?? def;
+    public static int IntOr(this IDictionary<string, object?> row, string key, int def = 0) => Integer(row, key) ?? def;
 
     public static double? Dbl(this IDictionary<string, object?> row, string key)
     {

@@ -22,7 +22,7 @@ public static class RecordDelete
     /// <summary>Locks a header row for the rest of the transaction; false when the id is gone already.</summary>
     public static bool LockTestata(IDbConnection conn, IDbTransaction tx, string table, string idColumn, int id) =>
         conn.ExecuteScalar<int>(
-            $"SELECT COUNT(*) FROM {table} WITH (UPDLOCK,HOLDLOCK) WHERE {idColumn}=@id", tx: tx, param: new { id }) > 0;
+            $"SELECT COUNT(*) FROM {table} WITH (UPDLOCK,HOLDLOCK) WHERE {idColumn}=@id", transaction: tx, param: new { id }) > 0;
 
     /// <summary>Throws a 400 naming the dependencies when the record is linked (same locked transaction).</summary>
     public static void ThrowIfLinked(IDbConnection conn, IDbTransaction tx, RecordLinkSpec spec, int id)
@@ -54,7 +54,7 @@ public static class RecordDelete
     {
         // The link query must return exactly one row of two flags; QuerySingle throws on zero or
         // several rows.
-        var (has, hasHidden) = conn.QuerySingle<(bool, bool)>(RecordLinks.Sql(spec), tx: tx, param: new { id });
+        var (has, hasHidden) = conn.QuerySingle<(bool, bool)>(RecordLinks.Sql(spec), transaction: tx, param: new { id });
         return new RecordLinkState(has, hasHidden);
     }
 

@@ -49,7 +49,7 @@ public sealed class VisibilityContextFactory
         var idDipendente = g.ReadFirstOrDefault<int?>();
         // Each dynamic row is copied into a plain dictionary, so Build works on ordinary rows and
         // needs no database.
-        var privilegeRows = g.Read().Select(r => (IDictionary<string, object>)(Dictionary<string, object>)AsDict((IDictionary<string, object>)r)).ToList();
+        var privilegeRows = g.Read().Select(r => (IDictionary<string, object>)(Dictionary<string, object>)((IDictionary<string, object?>)r).AsDict()).ToList();
 
         return VisibilityPrivileges.Build(idUtente, scopeFlag, idDipendente, privilegeRows);
     }

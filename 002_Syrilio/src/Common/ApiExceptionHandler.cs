@@ -79,8 +79,8 @@ public sealed class ApiExceptionHandler : IExceptionHandler
         // An empty Errors list is treated like null and emits no "errors" key.
         if (e.Errors is { Count: > 0 }) d["errors"] = e.Errors.Select(x => new Dictionary<string, string>
         {
-            ["field"] = x.field,
-            ["message"] = x.message
+            ["field"] = x.Field,
+            ["message"] = x.Msg
         }).ToList();
         return (e.Status, d);
     }

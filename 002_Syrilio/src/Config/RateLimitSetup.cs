@@ -76,7 +76,7 @@ public static class RateLimitSetup
                 // Header is set before the body is written, since headers cannot change after the
                 // response starts.
                 SetRetryAfter(ctx.HttpContext.Response);
-                await ctx.HttpContext.Response.WriteAsJsonAsync(ApiExceptionHandler.Map(Rejected()).body, ct);
+                await ctx.HttpContext.Response.WriteAsJsonAsync(ApiExceptionHandler.Map(Rejected()).payload, ct);
             };
             // Per-IP limit of 60 per minute for login; the per-user limit of 10 is applied
             // separately inside the handler.

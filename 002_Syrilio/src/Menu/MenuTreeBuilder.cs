@@ -52,8 +52,8 @@ public static class MenuTreeBuilder
                     WebIcon: first.FolderWebIcon, HasOwnIcon: false,
                     KordApp: null, SubKordApp: null, IdApplicazione: null, WebUrl: null,
                     BeginGroup: first.StartGroup,
-                    IsRootFolder: false,
-                    Children: children)));
+                    IsRoot: false,
+                    Items: children)));
         }
 
         // Folders use int.MinValue as their MenuSeq, so at equal FOLDER_SEQ a folder sorts ahead
@@ -80,8 +80,8 @@ public static class MenuTreeBuilder
         IdApplicazione: r.IdApplicazione,
         WebUrl: r.WebUrl,
         BeginGroup: beginGroup,
-        IsRootFolder: r.IsRootFolder,
-        Children: Array.Empty<MenuNode>());
+        IsRoot: r.IsRootFolder,
+        Items: Array.Empty<MenuNode>());
 
     /// <summary>
     /// A leaf without KORD_APP is identified by IdApplicazione; one with a

@@ -46,7 +46,7 @@ public sealed class TokenRepository(IDbConnectionFactory db) : INgtTokenAuthenti
     }
 
     private static LoginToken FromRow(IDictionary<string, object> r) => new(
-        Id: Cols.IntOr(r, "ID_TOKEN"),
+        IdToken: Cols.IntOr(r, "ID_TOKEN"),
         IdUtente: Cols.IntOr(r, "ID_UTENTE"),
         Value: Cols.Str(r, "VALUE") ?? "",
         TimeStamp: r.TryGetValue("TIME_STAMP", out var ts) && ts is DateTime t ? t : default,

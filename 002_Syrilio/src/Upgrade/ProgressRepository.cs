@@ -64,7 +64,7 @@ public sealed class ProgressRepository
         if (list.Length == 0) return false;
         using var cx = _db.Create();
         return cx.ExecuteScalar<int>(AnyInProgressSql,
-            new { labels = list, running = (int)UpgradeStatus.InProgress }) == 1;
+            new { labels = list, running = UpgradeProgressRow.StatusRunning }) == 1;
     }
 
     public void Upsert(string label, int done, int total, bool completed, string? info = null)
@@ -78,7 +78,7 @@ public sealed class ProgressRepository
             done,
             total,
             info,
-            status = completed ? (int)UpgradeStatus.Completed : (int)UpgradeStatus.InProgress,
+            status = completed ? UpgradeProgressRow.StatusCompleted : UpgradeProgressRow.StatusRunning,
             completedOn = completed ? DateTime.Now : (DateTime?)null,
         });
     }
@@ -89,7 +89,7 @@ public sealed class ProgressRepository
         using var cx = _db.Create();
         // Cut to the column size: a 1500-character message keeps its first 1000.
         var info = message.Length > MaxInfoLength ? message[..MaxInfoLength] : message;
-        cx.Execute(MarkFailedSql, new { label, info, failed = (int)UpgradeStatus.CompletedWithErrors });
+        cx.Execute(MarkFailedSql, new { label, info, failed = UpgradeProgressRow.StatusFailed });
     }
 
     public List<UpgradeProgressRow> ForLabels(IEnumerable<string> labels)

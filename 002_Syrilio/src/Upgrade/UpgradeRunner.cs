@@ -242,12 +242,12 @@ public sealed class UpgradeRunner
         _log.LogInformation("OneWayUpgrader: {Cat} — {Total} rows", catLabel, total);
         // total is counted once, before the loop starts. Rows added or converted elsewhere during
         // the run can make done differ from total.
-        _progress.Upsert(catLabel, done: 0, total: total, complete: false, info: null);
+        _progress.Upsert(catLabel, done: 0, total: total, completed: false, info: null);
         var result = ConvertInBatches(BatchSize, fetchAfter, write,
             onRowError: (pk, ex) => _log.LogError(ex, "OneWayUpgrader: {Cat} pk={Pk} failed; skipped", catLabel, pk),
             afterPage: doneSoFar =>
             {
-                _progress.Upsert(catLabel, doneSoFar, total, complete: false, info: null);
+                _progress.Upsert(catLabel, doneSoFar, total, completed: false, info: null);
                 ThrottleBetweenBatches();
             });
         if (result.Failed > 0)
@@ -257,7 +257,7 @@ public sealed class UpgradeRunner
         }
         // The category is marked complete even when rows were skipped. The skipped count goes only
         // into info.
-        _progress.Upsert(catLabel, result.Done, total, complete: true, info: UpgradeProblems.SkippedInfo(result.Failed));
+        _progress.Upsert(catLabel, result.Done, total, completed: true, info: UpgradeProblems.SkippedInfo(result.Failed));
         return result.Done;
     }
 }
