@@ -1,0 +1,50 @@
+using Xunit;
+using System.Text;
+using Syrilio.Auth;
+using Syrilio.Common;
+using Syrilio.Mfa;
+using Syrilio.User;
+
+namespace Syrilio.Tests.Auth;
+
+public class PasswordAndMfaTests
+{
+    [Theory]
+    [InlineData(false, 8, "short", "almeno 8")]
+    [InlineData(true, 4, "lettersonly", "lettere e numeri")]
+    [InlineData(true, 4, "abc123", null)]
+    [InlineData(false, 4, "abcd", null)]
+    public void Password_policy(bool complex, int min, string pwd, string? error)
+    {
+        var e = PasswordService.PolicyError(new PasswordPolicy(complex, min), pwd);
+        if (error is null) Assert.Null(e); else Assert.Contains(error, e);
+    }
+
+    private sealed class Allowed : PasswordService
+    {
+        public Allowed() : base(null!, null!) { }
+        public override bool CanChange(string? userCode) => true;
+        public override PasswordPolicy LoadPolicy() => new(true, 6);
+    }
+
+    [Theory]
+    [InlineData("abc123", "abc124", "confirmation")]
+    [InlineData("abcdef", "abcdef", "newPassword")]
+    public void Password_change_is_refused_before_anything_is_written(string pwd, string confirmation, string field)
+    {
+        var e = Assert.Throws<ApiException>(() => new Allowed().Change(new Utente(1, "u", "U", true, true, null), "old", pwd, confirmation));
+        Assert.Equal(field, e.Field);
+    }
+
+    [Fact]
+    public void Totp_matches_the_reference_value_and_refuses_a_replayed_step()
+    {
+        var secret = Encoding.ASCII.GetBytes("12345678901234567890");
+        var at = DateTimeOffset.FromUnixTimeSeconds(59);
+        Assert.Equal("287082", Totp.Compute(secret, Totp.StepAt(at)));
+        var step = Totp.Verify(secret, "287 082", at, null);
+        Assert.Equal(1, step);
+        Assert.Null(Totp.Verify(secret, "287082", at, step));
+        Assert.Null(Totp.Verify(secret, "28708", at, null));
+    }
+}
