@@ -48,3 +48,12 @@ public class PasswordAndMfaTests
         Assert.Null(Totp.Verify(secret, "28708", at, null));
     }
 }
+
+public class LoginAccessTests
+{
+    [Theory]
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public void A_user_who_may_not_log_in_is_refused_before_the_seats_are_read(bool attivo, bool canLogin) =>
+        Assert.Throws<ApiException>(() => new LoginAccessService(null!, null!).Resolve(new Utente(1, "u", "U", attivo, canLogin, null)));
+}
