@@ -5,10 +5,7 @@ using Syrilio.Common;
 using Syrilio.Privilegi;
 using Syrilio.Riferimenti;
 using Syrilio.User;
-using Syrilio.Api.Editor;
-using Syrilio.Eventi;
 using Syrilio.Articoli;
-using Syrilio.Prestazioni;
 using Syrilio.Progetti;
 
 namespace Syrilio.Consultazioni;

@@ -6,7 +6,6 @@ namespace Syrilio.Cruscotti;
 
 using System.Collections.Generic;
 using Syrilio.Common;
-using Syrilio.Domain;
 using Syrilio.QappCommands;
 
 /// <summary>Nodo dell'albero = un SITEMAP_ITEM dell'albero CRUSCOTTI.</summary>
@@ -44,10 +43,8 @@ public sealed record CruscottoDataResponse(
 /// <summary>
 /// NotFound also covers ids outside the user's tree.
 /// </summary>
-public enum DataOutcome { Ok, NotFound, NotQuery }
 public sealed record DataResult(DataOutcome Outcome, CruscottoDataResponse? Data);
 
-public enum QappOutcome { Ok, NotFound, NotQapp }
 /// <summary>
 /// Message and ErrorMessage are filled only on the Ok path from the opened tab.
 /// </summary>

@@ -1,5 +1,3 @@
-using Syrilio.Domain;
-
 namespace Syrilio.Cruscotti;
 
 /// <summary>Campi modificabili del cruscotto (condivisi create/update/compose).</summary>

@@ -1,5 +1,3 @@
-using Syrilio.Api.Infrastructure;
-
 namespace Syrilio.QappCommands;
 
 // ---------------------------------------------------------------------
