@@ -108,7 +108,7 @@ public class CruscottiWriteRepository
     }
 
     /// <summary>Reads CHART_VIEW under an update row lock, lets the planner decide the outcome and
-    /// writes the new bytes only when the outcome is Saved.</summary>
+    /// writes the new bytes only when the outcome is Ok.</summary>
     public virtual ChartDiagramOutcome SetChartDiagram(int id, string expected, string kind)
     {
         using var conn = _db.Create();
@@ -123,9 +123,9 @@ public class CruscottiWriteRepository
         // back as DBNull, not null, so it still reaches Plan, as a null byte array.
         if (current is null) return ChartDiagramOutcome.NotFound;
         var (outcome, bytes) = CruscottoChartDiagram.Plan(current as byte[], expected, kind);
-        // Any outcome other than Saved writes nothing, but the transaction is still committed to
+        // Any outcome other than Ok writes nothing, but the transaction is still committed to
         // release the lock.
-        if (outcome == ChartDiagramOutcome.Saved)
+        if (outcome == ChartDiagramOutcome.Ok)
             conn.Execute("UPDATE CRU_QUERY SET CHART_VIEW=@bytes WHERE ID_QUERY=@id", new { id, bytes }, tx);
         tx.Commit();
         return outcome;

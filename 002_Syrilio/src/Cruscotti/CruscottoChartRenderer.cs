@@ -209,7 +209,7 @@ public static class CruscottoChartRenderer
         var labels = cats.Select(Compact).ToArray();
         // Tick i sits at position i, matching bar Position and the line X values.
         var ticks = labels.Select((c, i) => new Tick(i, c)).ToArray();
-        var gen = new TickGenerators.NumericManual(ticks);
+        var gen = new ScottPlot.TickGenerators.NumericManual(ticks);
         if (horizontal)
         {
             plot.Axes.Left.TickGenerator = gen;

@@ -10,13 +10,13 @@ public sealed record CruscottoEditDto(
 {
     public static CruscottoEditDto FromRow(IDictionary<string, object?> r) => new(
         Cols.IntOr(r, "ID_QUERY", 0),
-        Cols.StrReq(r, "TITOLO_QUERY"),
+        Cols.Str(r, "TITOLO_QUERY") ?? "",
         Cols.Str(r, "DESCR_QUERY"),
-        Cols.StrOrDefault(r, "DESCR_GRUPPO", "<nessuno>"),
+        Cols.Str(r, "DESCR_GRUPPO") is { Length: > 0 } g ? g : "<nessuno>",
         Cols.IntOr(r, "TIPO_TYPE", 0) == 1 ? 'V' : (Cols.IntOr(r, "TIPO_TYPE", 0) == 2 ? 'C' : 'P'),   // 1→'V' 2→'C' altrimenti 'P'
         Cols.IsY(r, "IS_COMP_DASH_BOARD"),
         (Cols.Str(r, "CHART_VIEW") is { } c && c.StartsWith("data:image")),
-        Cols.Str(r, "CODICE_QUERY"), Cols.StrOrDefault(r, "DEC_SEP", "."),
+        Cols.Str(r, "CODICE_QUERY"), Cols.Str(r, "DEC_SEP") is { Length: > 0 } d ? d : ".",
         Cols.Integer(r, "ID_QAPP_COMMAND"),
         Cols.IsY(r, "HIDDEN"),
         null);

@@ -3,6 +3,12 @@ using System.Text;
 
 namespace Syrilio.Cruscotti;
 
+/// <summary>A dashboard as offered to a user: id, code, description and department.</summary>
+public sealed record CruscottoUserDto(int Id, string Cod, string Descr, string Reparto);
+
+/// <summary>Preview request payload: the code of the query to run.</summary>
+public sealed record CruscottoPreviewForm(string CodiceQuery);
+
 /// <summary>One pivot column's configuration extracted from the <c>TcxDBPivotGridField</c> DX section family.</summary>
 public sealed record PivotFieldLayout(string Column, string Area, int AreaIndex, string Summary, IReadOnlyList<string> FilterValues);
 
