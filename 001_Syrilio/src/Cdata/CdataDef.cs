@@ -16,7 +16,7 @@ public sealed record CdataDef(
     string? Name = null)
 {
     public static CdataDef FromRow(IDictionary<string, object> r) => new(
-        FieldId: Cols.IntOr(r, "ID_CDATA_FLD"),
+        FieldId: Cols.IntOr(r, "ID_CDATA_FLD", 0),
         TypeCode: Cols.IntOr(r, "CDATA_TYPE", 5),
         Mandatory: Cols.IsY(r, "OBBLIGATORIO"),
         ReadOnly: Cols.IsY(r, "SOLO_LETTURA"),

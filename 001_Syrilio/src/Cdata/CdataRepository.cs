@@ -211,7 +211,7 @@ public class CdataRepository
             .Select(r => DapperExtensions.AsDict((IDictionary<string, object>)r)).ToList();
         // No matching row gives null, which lets callers tell a missing record apart from a record
         // whose type column is empty.
-        return rows.Count == 0 ? null : Syrilio.Common.Cols.IntOr(rows[0], typeCol);
+        return rows.Count == 0 ? null : Syrilio.Common.Cols.IntOr(rows[0], typeCol, 0);
     }
 
     /// <summary>The sections of a module for a record type, with the record's current
@@ -284,7 +284,7 @@ public class CdataRepository
         var result = new List<CdataSection>();
         foreach (var sec in secRows)
         {
-            var secId = Syrilio.Common.Cols.IntOr(sec, "ID_CDATA_SEC");
+            var secId = Syrilio.Common.Cols.IntOr(sec, "ID_CDATA_SEC", 0);
             var isCommon = Syrilio.Common.Cols.IsY(sec, "IS_COMMON");
             // A section with no CDATA_MODULE_TYPE rows gets an empty set. Whether it is then shown
             // is decided by CdataSectionVisibility, together with IS_COMMON and the permissions.
@@ -333,7 +333,7 @@ public class CdataRepository
         var result = new List<CdataSection>();
         foreach (var sec in secs)
         {
-            var secId = Syrilio.Common.Cols.IntOr(sec, "ID_CDATA_SEC");
+            var secId = Syrilio.Common.Cols.IntOr(sec, "ID_CDATA_SEC", 0);
             // Without hasDatiP, a section needs an explicit CDATA_SECTIONS_PERMESSI row for this
             // user.
             if (!hasDatiP && !userPerms.Contains(secId)) continue;
@@ -361,7 +361,7 @@ public class CdataRepository
                 """, new { resultId })
                 .Select(r => DapperExtensions.AsDict((IDictionary<string, object>)r))
                 .ToDictionary(
-                    r => Syrilio.Common.Cols.IntOr(r, "ID_CDATA_FLD"),
+                    r => Syrilio.Common.Cols.IntOr(r, "ID_CDATA_FLD", 0),
                     r => ((Syrilio.Common.Cols.Str(r, "OBB") ?? "N") == "Y", (Syrilio.Common.Cols.Str(r, "RO") ?? "N") == "Y"));
         }
         // A result with no field rows yields no sections at all, and the event's sections are then
@@ -419,7 +419,7 @@ public class CdataRepository
         var result = new List<CdataSection>();
         foreach (var sec in secs)
         {
-            var secId = Syrilio.Common.Cols.IntOr(sec, "ID_CDATA_SEC");
+            var secId = Syrilio.Common.Cols.IntOr(sec, "ID_CDATA_SEC", 0);
             var fields = FieldsForSection(secId, (type, ids, dict) => LoadValues(type, ids, idEvento, dict));
             if (fields.Count > 0)
                 result.Add(new CdataSection(secId, Syrilio.Common.Cols.Str(sec, "CDATA_SECTION_NAME"), fields));
@@ -436,7 +436,7 @@ public class CdataRepository
         var rows = conn.Query(
             "SELECT ID_CLASSE, ISNULL(ID_TEMPLATE_EVENTO, 0) AS T FROM EVA_TESTATA_EVENTO WHERE ID_EVENTO = @idEvento",
             new { idEvento }).Select(r => DapperExtensions.AsDict((IDictionary<string, object>)r)).ToList();
-        return rows.Count == 0 ? (null, 0) : (Syrilio.Common.Cols.IntOr(rows[0], "ID_CLASSE"), Syrilio.Common.Cols.IntOr(rows[0], "T"));
+        return rows.Count == 0 ? (null, 0) : (Syrilio.Common.Cols.IntOr(rows[0], "ID_CLASSE", 0), Syrilio.Common.Cols.IntOr(rows[0], "T", 0));
     }
 
     // ── CDATA_MODULE_TYPE: (section, type) assignments of the module ───────────────────────────
@@ -450,8 +450,8 @@ public class CdataRepository
             "SELECT m.ID_CDATA_SEC, m.ID_TIPO FROM CDATA_MODULE_TYPE m JOIN CDATA_SECTIONS s ON s.ID_CDATA_SEC = m.ID_CDATA_SEC WHERE s.KORD_APP = @kordApp",
             new { kordApp }).Select(r => DapperExtensions.AsDict((IDictionary<string, object>)r)).ToList())
         {
-            var sec = Syrilio.Common.Cols.IntOr(r, "ID_CDATA_SEC");
-            var tip = Syrilio.Common.Cols.IntOr(r, "ID_TIPO");
+            var sec = Syrilio.Common.Cols.IntOr(r, "ID_CDATA_SEC", 0);
+            var tip = Syrilio.Common.Cols.IntOr(r, "ID_TIPO", 0);
             if (!dict.TryGetValue(sec, out var set)) dict[sec] = set = new HashSet<int>();
             set.Add(tip);
         }
@@ -465,7 +465,7 @@ public class CdataRepository
     {
         using var conn = _db.Create();
         return conn.Query("SELECT ID_CDATA_SEC FROM CDATA_SECTIONS_PERMESSI WHERE ID_UTENTE = @userId", new { userId })
-            .Select(r => Syrilio.Common.Cols.IntOr(DapperExtensions.AsDict((IDictionary<string, object>)r), "ID_CDATA_SEC")).ToHashSet();
+            .Select(r => Syrilio.Common.Cols.IntOr(DapperExtensions.AsDict((IDictionary<string, object>)r), "ID_CDATA_SEC", 0)).ToHashSet();
     }
 
     /// <summary>The active fields of a section, with values read through
@@ -496,7 +496,7 @@ public class CdataRepository
         var typeGroups = new Dictionary<CdataType, List<int>>();
         foreach (var cmb in fieldRows)
         {
-            var id = Syrilio.Common.Cols.IntOr(cmb, "ID_CDATA_FLD");
+            var id = Syrilio.Common.Cols.IntOr(cmb, "ID_CDATA_FLD", 0);
             var raw = Syrilio.Common.Cols.IntOr(cmb, "CDATA_TYPE", 5);
             types[id] = raw;
             var t = CdataTypeExtensions.FromCode(raw);
@@ -513,7 +513,7 @@ public class CdataRepository
         var result = new List<CdataField>(fieldRows.Count);
         foreach (var cmb in fieldRows)
         {
-            var fieldId = Syrilio.Common.Cols.IntOr(cmb, "ID_CDATA_FLD");
+            var fieldId = Syrilio.Common.Cols.IntOr(cmb, "ID_CDATA_FLD", 0);
             var raw = types[fieldId];
             var cdataType = CdataTypeExtensions.FromCode(raw);
             var cmbValue = Syrilio.Common.Cols.Str(cmb, "CMB_VALUE");
@@ -639,7 +639,7 @@ public class CdataRepository
         foreach (var row in conn.Query(sql, new { recordId, ids = fieldIds })
             .Select(r => DapperExtensions.AsDict((IDictionary<string, object>)r)).ToList())
         {
-            var fieldId = Syrilio.Common.Cols.IntOr(row, "ID_CDATA_FLD");
+            var fieldId = Syrilio.Common.Cols.IntOr(row, "ID_CDATA_FLD", 0);
             // If several rows exist for one field, the last row read wins.
             out_[fieldId] = FormatValue(type, row["VALUE"]);
         }
@@ -654,7 +654,7 @@ public class CdataRepository
         var sql = $"SELECT ID_CDATA_FLD, DATA FROM {CdataTypeExtensions.HistValueTable(type)} WHERE ID_CDATA_HIST_LIST = @histId AND ID_CDATA_FLD IN @ids";
         using var conn = _db.Create();
         foreach (var row in conn.Query(sql, new { histId, ids = fieldIds }).Select(r => DapperExtensions.AsDict((IDictionary<string, object>)r)).ToList())
-            out_[Syrilio.Common.Cols.IntOr(row, "ID_CDATA_FLD")] = FormatValue(type, row["DATA"]);
+            out_[Syrilio.Common.Cols.IntOr(row, "ID_CDATA_FLD", 0)] = FormatValue(type, row["DATA"]);
     }
 
     private static string? FormatValue(CdataType type, object? val)

@@ -14,7 +14,7 @@ public sealed record CdataHistoryResponse(bool Enabled, IReadOnlyList<CdataRevis
 
 /// <summary>Storico dei dati personalizzati (CData): un'intestazione CDATA_HIST_LIST per
 /// revisione e la copia del valore corrente (esclusi i modelli) per ogni tabella valori.</summary>
-public class CdataHistoryRepository
+public partial class CdataHistoryRepository
 {
     /// <summary>
     /// Revision ids come from this sequence, so they increase over time and ListRevisions can order
@@ -113,7 +113,7 @@ public class CdataHistoryRepository
             var d = ((IDictionary<string, object>)r).AsDict();
             // A DATA_REVISIONE that is not a DateTime becomes null rather than failing.
             return new CdataRevisionHeader(
-                Cols.IntOr(d, "ID_CDATA_HIST_LIST"),
+                Cols.IntOr(d, "ID_CDATA_HIST_LIST", 0),
                 d.TryGetValue("DATA_REVISIONE", out var dr) && dr is DateTime dt ? dt : (DateTime?)null,
                 Cols.Str(d, "DESCR_UTENTE"));
         }).ToList();

@@ -51,7 +51,7 @@ public sealed class CdataLookupRepository
         using var conn = _db.Create();
         // A null q is treated as empty and is trimmed: "  ab " becomes "%ab%".
         var rows = conn.Query(sql, ctx.ParametersWith(new { take, like = "%" + (q ?? "").Trim() + "%" }));
-        return rows.Select(r => { var x = ((IDictionary<string, object>)r).AsDict(); return new CdataLookupItem(Cols.IntOr(x, "ID"), Cols.Str(x, "DESCR")); }).ToList();
+        return rows.Select(r => { var x = ((IDictionary<string, object>)r).AsDict(); return new CdataLookupItem(Cols.IntOr(x, "ID", 0), Cols.Str(x, "DESCR")); }).ToList();
     }
 
     /// <summary>Pagina del catalogo ordinata per label (OFFSET/FETCH), col totale
@@ -82,7 +82,7 @@ public sealed class CdataLookupRepository
         // of wrapping.
         var total = checked((int)multi.ReadSingle<long>());
         // The second result set must be read after the count, in batch order.
-        var items = multi.Read().Select(r => { var x = ((IDictionary<string, object>)r).AsDict(); return new CdataLookupItem(Cols.IntOr(x, "ID"), Cols.Str(x, "DESCR")); }).ToList();
+        var items = multi.Read().Select(r => { var x = ((IDictionary<string, object>)r).AsDict(); return new CdataLookupItem(Cols.IntOr(x, "ID", 0), Cols.Str(x, "DESCR")); }).ToList();
         return new CdataLookupPage(items, total);
     }
 }

@@ -34,9 +34,9 @@ public static class ConsultazioneSqlBuilder
     {
         var baseTab = descriptor.FindTab(request.TabId)
             ?? throw ApiException.Validation("tabId", "Scheda non riconosciuta: " + request.TabId);
-        // A pick preset, when given, is applied to the resolved tab before ForRequest; without one
-        // the base tab is used.
-        var tab = (pick?.ApplyTo(baseTab) ?? baseTab).ForRequest(request);
+        // The pick preset (ConsultazionePickPreset) carries no tab shape of its own: its Where,
+        // RowScope and ScopeWhere are applied below.
+        var tab = baseTab.ForRequest(request);
 
         // Parameters are set through the indexer, so a name written twice keeps its last value and
         // never raises a duplicate-key error.

@@ -53,7 +53,7 @@ public static class RefColumnSql
             .Append(" WHEN ERT.KORD_APP = 6 THEN (SELECT DESCR_FUNZIONE FROM MSQ_FUNZIONI WHERE ID_FUNZIONE = ER.ID_FOR_ALL)")
             .Append(" WHEN ERT.KORD_APP = 38 THEN (SELECT COD_PROGETTO + ' - ' + DESCR_PROGETTO FROM PRG_PROGETTI WHERE ID_PROGETTO = ER.ID_FOR_ALL)")
             .Append(" WHEN ERT.KORD_APP = 14 THEN (SELECT ")
-            .Append(EventoLabels.MaskedEventoLabel("EVA_TESTATA_EVENTO",
+            .Append(Syrilio.Evento.Domain.HiddenClass.MaskedEventoLabel("EVA_TESTATA_EVENTO",
                 "CONVERT(VARCHAR(10), ID_EVENTO) + ' - ' + NRO_EVENTO + ' - ' + ISNULL(DESCR_TITOLO,'')"))
             .Append(" FROM EVA_TESTATA_EVENTO WHERE ID_EVENTO = ER.ID_FOR_ALL) END),")
             .Append(" CONTACT = (CASE WHEN ERT.KORD_APP = 5 THEN (SELECT ISNULL(COGNOME,'') + ' ' + ISNULL(NOME,'') FROM GCF_CONTATTI WHERE ID_CONTATTO = ER.ID_CONTATTO)")

@@ -14,7 +14,7 @@ public sealed record Funzione(
 {
     /// <summary>Factory standard a partire da una riga raw.</summary>
     public static Funzione FromRow(IDictionary<string, object?> r) => new(
-        Id:     Cols.IntOr(r, "ID_FUNZIONE"),
+        Id:     Cols.IntOr(r, "ID_FUNZIONE", 0),
         Cod:    Cols.Str(r, "COD_FUNZIONE"),
         Descr:  Cols.Str(r, "DESCR_FUNZIONE"),
         Attiva: Cols.IsY(r, "ATTIVA"));

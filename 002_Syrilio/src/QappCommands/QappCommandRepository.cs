@@ -107,13 +107,13 @@ public class QappCommandRepository(Syrilio.Config.IDbConnectionFactory db)
         // so renaming an alias there breaks the mapping here.
         var d = Syrilio.Config.DapperExtensions.AsDict((IDictionary<string, object>)row);
         return new QappCommandRow(
-            Cols.IntOr(d, "Id"),
-            Cols.IntOr(d, "IdApplicazione"),
+            Cols.IntOr(d, "Id", 0),
+            Cols.IntOr(d, "IdApplicazione", 0),
             Cols.Str(d, "QappName") ?? "QApp",
             Cols.Str(d, "WebUrl"),
             Cols.Str(d, "Caption") ?? "",
-            Cols.IntOr(d, "KordId"),
-            Cols.IntOr(d, "Sequence"),
+            Cols.IntOr(d, "KordId", 0),
+            Cols.IntOr(d, "Sequence", 0),
             RawFilter(d),
             Cols.IsY(d, "Active"),
             Cols.Str(d, "NeededPrivilege") ?? "",
