@@ -33,7 +33,7 @@ public sealed class GeneralOptionsLdapTestController : ControllerBase
     {
         var area = OpzioniCatalog.Areas
             .Single(a => a.Key == "generali");
-        var privilegi = _current.PrivsForBririnorApp(area.BririnorApp);
+        var privilegi = _current.PrivsForKordApp(area.KordApp);
         CurrentUser.Require(privilegi, Perm.Execute);
         CurrentUser.Require(privilegi, Perm.Update);
     }
