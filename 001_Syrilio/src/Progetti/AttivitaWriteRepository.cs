@@ -209,7 +209,7 @@ public class AttivitaWriteRepository
         // TOP 1 without ORDER BY: with several parameter rows, which one is read is not defined.
         // No row yields both caps as null.
         var row = conn.Query("SELECT TOP 1 ATTIVITA_MAX_ORE, MAX_ACT_HRS_EMPL_PER_DAY FROM PRG_PARAMETRI",
-                             tx: tx).FirstOrDefault();
+                             transaction: tx).FirstOrDefault();
         if (row is null) return (null, null);
         var d = ((IDictionary<string, object?>)row).AsDict();
         return (Cols.Integer(d, "ATTIVITA_MAX_ORE"), Cols.Integer(d, "MAX_ACT_HRS_EMPL_PER_DAY"));

@@ -77,7 +77,7 @@ public class CostiWriteService
         using var conn = _repo.OpenConnection();
         using var tx = conn.BeginTransaction();
         // Access is checked first, inside this transaction, before the row is read.
-        access?.Ensure(conn, tx, writable: true, currentIdProgetto, idCosto);
+        access?.Ensure(conn, tx, cost: true, currentIdProgetto, idCosto);
         var (notFoundLabel, refLabel) = Wording(idCosto);
         // Ownership is checked against the current project, not the target.
         var current = ProgettoRowVersion.EnsureOwned(expectedVersion,
@@ -122,7 +122,7 @@ public class CostiWriteService
     {
         using var conn = _repo.OpenConnection();
         using var tx = conn.BeginTransaction();
-        access?.Ensure(conn, tx, writable: true, idProgetto, idCosto);
+        access?.Ensure(conn, tx, cost: true, idProgetto, idCosto);
         // Without an expected version, no version check runs, and DeleteRow alone decides.
         if (expectedVersion is not null)
         {

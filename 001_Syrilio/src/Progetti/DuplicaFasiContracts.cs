@@ -18,7 +18,12 @@ public sealed record DupSourceFase(
     string? CodFase,
     int? Livello,
     string? Notifica,
-    string? AvanzamentoManuale);
+    string? AvanzamentoManuale,
+    DateTime? DataFine = null)
+{
+    /// <summary>"O" for an open phase (a typed phase with no DATA_FINE), "C" otherwise.</summary>
+    public string StatoFase => IdTipoFase is not null && DataFine is null ? "O" : "C";
+}
 
 /// <summary>
 /// A resource assigned to the phase with this IdFase.

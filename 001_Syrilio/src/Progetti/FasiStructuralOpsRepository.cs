@@ -207,15 +207,15 @@ public class FasiStructuralOpsRepository
             FROM PRG_FASI " + hint + @"
             WHERE ID_PROGETTO = @idProgetto
             ORDER BY SEQUENZA, DATA_INIZIO", new { idProgetto }, tx);
-        // The typeless root is part of the result and is marked with TipoNull, so callers can tell
+        // The typeless root is part of the result and is marked with IsDefault, so callers can tell
         // it apart from typed phases.
         return [.. rows.Select(r => DapperExtensions.AsDict((IDictionary<string, object?>)r)).Select(r => new FaseTreeRow(
-            Id: Cols.IntOr(r, "ID_FASE", 0),
-            Parent: Cols.Integer(r, "ID_FASE_PADRE"),
+            IdFase: Cols.IntOr(r, "ID_FASE", 0),
+            IdFasePadre: Cols.Integer(r, "ID_FASE_PADRE"),
             Sequenza: Cols.IntOr(r, "SEQUENZA", 0),
             Livello: Cols.IntOr(r, "LIVELLO", 0),
             CodFase: Cols.Str(r, "COD_FASE") ?? "",
-            TipoNull: !Cols.Integer(r, "ID_TIPO_FASE").HasValue))];
+            IsDefault: !Cols.Integer(r, "ID_TIPO_FASE").HasValue))];
     }
 
     /// <summary>Anagrafiche tipo fase delle fasi mappate + checklist; mappa id -> anagrafica.</summary>
@@ -230,7 +230,7 @@ public class FasiStructuralOpsRepository
             WHERE ID_TIPO_FASE IN @ids", new { ids }, tx);
         return rows.Select(r => DapperExtensions.AsDict((IDictionary<string, object?>)r)).Select(r => new TipoFaseRow(
             Id: Cols.IntOr(r, "ID_TIPO_FASE", 0),
-            DescrTipoFase: Cols.Str(r, "DESCR_TIPO_FASE"),
+            Descr: Cols.Str(r, "DESCR_TIPO_FASE"),
             Notifica: Cols.IsY(r, "NOTIFICA"),
             Attivo: Cols.IsY(r, "ATTIVO"),
             IdTipoCklist: Cols.IntOr(r, "ID_TIPO_CKLIST", 0))).ToDictionary(t => t.Id, t => t);
@@ -248,7 +248,7 @@ public class FasiStructuralOpsRepository
             WHERE VTC.TIPOLOGIA = 'P' AND VC.ID_TIPO_CKLIST = @idTipoCklist
             ORDER BY VC.SEQUENZA", new { idTipoCklist }, tx);
         return [.. rows.Select(r => DapperExtensions.AsDict((IDictionary<string, object?>)r)).Select(r => new ChecklistTemplateRow(
-            Norma: Cols.Str(r, "RIF_NORMA"), Descr: Cols.Str(r, "DESCR_DOMANDA")))];
+            RifNorma: Cols.Str(r, "RIF_NORMA"), DescrDomanda: Cols.Str(r, "DESCR_DOMANDA")))];
     }
 
     /// <summary>Insert di una fase mappata con i valori di default.</summary>
@@ -318,8 +318,8 @@ public class FasiStructuralOpsRepository
         IDictionary<string, object?> r = DapperExtensions.AsDict((IDictionary<string, object?>)list[0]);
         return new FaseDeleteRow(
             IdProgetto: Cols.IntOr(r, "ID_PROGETTO", 0),
-            TipoNull: !Cols.Integer(r, "ID_TIPO_FASE").HasValue,
-            Avanzamento: Cols.IntOr(r, "PERC_AVANZAMENTO", 0),
+            IsDefault: !Cols.Integer(r, "ID_TIPO_FASE").HasValue,
+            Perc: Cols.IntOr(r, "PERC_AVANZAMENTO", 0),
             DataFine: Cols.Dt(r, "DATA_FINE"));
     }
 

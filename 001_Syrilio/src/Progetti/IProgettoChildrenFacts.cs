@@ -59,8 +59,8 @@ public interface IProgettoChildrenFacts
     /// </summary>
     bool CostoTipoRequiresArticolo(int idTipoCosto);
     bool RicavoTipoRequiresArticolo(int idTipoRicavo);
-    (int?, int?) AttivitaParams();
-    (string, string) Dipendente(int idDipendente);
+    (int? MaxAttivita, int? MaxOre) AttivitaParams();
+    (string Attivo, string Display) Dipendente(int idDipendente);
     /// <summary>
     /// Sums the employee's hours on that date, leaving out the rows whose ids are in excludeIds; an
     /// empty collection excludes nothing.
@@ -75,7 +75,7 @@ public interface IProgettoFasiFacts
 {
     /// <summary>Date del progetto (<c>DATA_INIZIO</c>/<c>DATA_FINE</c>), se il
     /// progetto esiste.</summary>
-    (DateTime? Inizio, DateTime? Fine)? ProjectDates();
+    (DateTime? DataInizio, DateTime? DataFine)? ProjectDates();
 
     /// <summary>Dipendente del responsabile del progetto: <c>null</c> quando il
     /// responsabile non è un utente.</summary>
@@ -113,9 +113,9 @@ public interface IProgettoFasiFacts
     InterfTipoFlags InterfTipo(int idTipoInterf);
 
     /// <summary>
-    /// Pairs of employee and optional function; Funz is null when a row has no function.
+    /// Pairs of interfaccia id and its optional employee; IdDipendente is null when a row has none.
     /// </summary>
-    List<(int Dip, int? Funz)> Interfacce();
+    List<(int IdInterf, int? IdDipendente)> Interfacce();
 
     /// <summary>
     /// Candidates are returned only for the ids passed in.

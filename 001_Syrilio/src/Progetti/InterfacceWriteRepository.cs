@@ -39,10 +39,10 @@ public class InterfacceWriteRepository
       "SELECT DESCR_TIPO_INTERF, FUNZIONE, DIPENDENTE, CLIENTE, FORNITORE FROM PRG_TIPI_INTERF WHERE ID_TIPO_INTERF = @id",
       new { id = idTipoInterf }, tx).FirstOrDefault();
     if (r is null) return null;
-    var row = AsDict((IDictionary<string, object?>)r);
+    var row = Syrilio.Config.DapperExtensions.AsDict((IDictionary<string, object?>)r);
     return new InterfTipoFlags(
-      Str(row, "DESCR_TIPO_INTERF"), IsY(row, "FUNZIONE"), IsY(row, "DIPENDENTE"),
-      IsY(row, "CLIENTE"), IsY(row, "FORNITORE"));
+      Cols.Str(row, "DESCR_TIPO_INTERF"), Cols.IsY(row, "FUNZIONE"), Cols.IsY(row, "DIPENDENTE"),
+      Cols.IsY(row, "CLIENTE"), Cols.IsY(row, "FORNITORE"));
   }
 
   public virtual IDictionary<string, object?>? LoadEditable(int idInterf)
@@ -53,7 +53,7 @@ public class InterfacceWriteRepository
     var r = conn.Query("SELECT ID_PROGETTO, " + string.Join(", ", Editable)
       + " FROM PRG_INTERFACCE WHERE ID_INTERF = @id", new { id = idInterf }).ToList();
     // Returns null when no row has this id; the caller maps that to "not found".
-    return r.Count == 0 ? null : AsDict((IDictionary<string, object?>)r[0]);
+    return r.Count == 0 ? null : Syrilio.Config.DapperExtensions.AsDict((IDictionary<string, object?>)r[0]);
   }
 
   public virtual IDictionary<string, object?>? LoadEditable(IDbConnection conn, IDbTransaction tx, int idInterf)
@@ -64,15 +64,15 @@ public class InterfacceWriteRepository
     IDbConnection conn, IDbTransaction? tx, IReadOnlyCollection<int> ids)
     => conn.Query("SELECT ID_INTERF, ID_PROGETTO, " + string.Join(", ", Editable)
         + " FROM PRG_INTERFACCE WITH (UPDLOCK) WHERE ID_INTERF IN @ids", new { ids }, tx)
-      .Select(r => (IDictionary<string, object?>)AsDict((IDictionary<string, object?>)r!))
-      .ToDictionary(r => IntOr(r, "ID_INTERF"));
+      .Select(r => (IDictionary<string, object?>)Syrilio.Config.DapperExtensions.AsDict((IDictionary<string, object?>)r!))
+      .ToDictionary(r => Cols.IntOr(r, "ID_INTERF"));
 
   /// <summary>(ID_INTERF, ID_DIPENDENTE) for every interfaccia of the progetto.</summary>
   public virtual List<(int Id, int? Dipendente)> ProjectRows(IDbConnection conn, IDbTransaction? tx, int idProgetto)
     => conn.Query("SELECT ID_INTERF, ID_DIPENDENTE FROM PRG_INTERFACCE WHERE ID_PROGETTO = @idProgetto",
       new { idProgetto }, tx)
-      .Select(r => AsDict((IDictionary<string, object?>)r!))
-      .Select(r => (IntOr(r, "ID_INTERF"), Integer(r, "ID_DIPENDENTE")))
+      .Select(r => Syrilio.Config.DapperExtensions.AsDict((IDictionary<string, object?>)r!))
+      .Select(r => (Cols.IntOr(r, "ID_INTERF"), Cols.Integer(r, "ID_DIPENDENTE")))
       .ToList();
 
   /// <summary>Dipendenti of the other interfacce of the progetto, excluding one.</summary>
@@ -198,15 +198,15 @@ public class InterfacceWriteRepository
     // Rows of another progetto are filtered out by the WHERE clause, so they look the same as
     // unknown ids.
     var byId = conn.Query(SqlDeleteCandidates, new { idProgetto, ids }, tx)
-      .Select(r => AsDict((IDictionary<string, object?>)r!))
+      .Select(r => Syrilio.Config.DapperExtensions.AsDict((IDictionary<string, object?>)r!))
       .ToDictionary(
-        r => IntOr(r, "ID_INTERF"),
+        r => Cols.IntOr(r, "ID_INTERF"),
         r => new InterfDeleteCandidate(
-          IntOr(r, "ID_INTERF"),
+          Cols.IntOr(r, "ID_INTERF"),
           ProgettoInterfacceRules.ComposeDescr(
-            Str(r, "DESCR_FUNZIONE"), Str(r, "DESCR_DIPENDENTE"), Str(r, "CONTATTO"), Str(r, "RAGIONE_SOCIALE")),
-          IntOr(r, "USED_IN_FASI") == 1,
-          IntOr(r, "DIP_RESP_FASE") == 1));
+            Cols.Str(r, "DESCR_FUNZIONE"), Cols.Str(r, "DESCR_DIPENDENTE"), Cols.Str(r, "CONTATTO"), Cols.Str(r, "RAGIONE_SOCIALE")),
+          Cols.IntOr(r, "USED_IN_FASI") == 1,
+          Cols.IntOr(r, "DIP_RESP_FASE") == 1));
     // Gap-tolerant select: unknown ids are skipped here;
     // InterfacceWriteService.Delete's count check (expected = distinct requested ids) is what
     // turns that gap into the "not found" flow. Output follows the requested id order.

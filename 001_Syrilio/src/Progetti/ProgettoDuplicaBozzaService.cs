@@ -87,7 +87,7 @@ public class ProgettoDuplicaBozzaService
             raw.DataFine);
         _fasi.EnsureResponsabileInterfaccia(conn, tx, newId);
         if (cdata.Count > 0)
-            _cdataWrite.Save(38, newId, cdata, editable, userId, conn, tx, writeChild: false);
+            _cdataWrite.Save(38, newId, cdata, editable, userId, conn, tx, isModello: false);
         tx.Commit();
         return newId;
     }

@@ -30,7 +30,7 @@ public sealed record ProgettoDuplicationPlan(
         Func<string, int> nextId)
     {
         var h = src.Header;
-        // For example, Cod "A12" and Descr "Pompa" become "(A12)" and "(Copia di Pompa)". Data
+        // For example, Cod "A12" and Descr "Pompa" become "(A12)" and "(Copia di Pompa)". DataInizio
         // keeps only the date part of dataInizio.
         var header = new DupNewHeader(
             IdProgetto: nextId("PRGN_ID_PROGETTO"),
@@ -39,15 +39,15 @@ public sealed record ProgettoDuplicationPlan(
             IdTipoPriorita: h.IdTipoPriorita,
             IdConto: h.IdConto,
             IdArticolo: h.IdArticolo,
-            Code: "(" + h.Cod + ")",
-            Descrizione: "(" + CopiaDi + ' ' + h.Descr + ")",
+            Cod: "(" + h.Cod + ")",
+            Descr: "(" + CopiaDi + ' ' + h.Descr + ")",
             IdCartellaDoc: h.IdCartellaDoc,
             CartellaEsterna: h.CartellaEsterna,
-            NoteRtf: h.Note,
+            Note: h.Note,
             NoteTxt: h.NoteTxt,
             NoteHtml: h.NoteHtml,
             IdResponsabile: idResponsabile,
-            Data: dataInizio.Date);
+            DataInizio: dataInizio.Date);
 
         // nextId is called in this order: header, requirements, interfaces, phases, review rows.
         var requisiti = src.Requisiti
@@ -96,14 +96,6 @@ public sealed record ProgettoDuplicationPlan(
     }
 }
 
-public sealed record DupNewHeader(
-    int IdProgetto, int? IdProgettoPadre, int? IdTipoProgetto, int? IdTipoPriorita,
-    int? IdConto, int? IdArticolo, string Code, string Descrizione, int? IdCartellaDoc,
-    string CartellaEsterna, string NoteRtf, string NoteTxt, string NoteHtml,
-    int? IdResponsabile, DateTime Data);
-
-public sealed record DupNewRequisito(int IdRequisito, DupSourceRequisito Source);
-public sealed record DupNewInterfaccia(int IdInterf, DupSourceInterfaccia Source);
 public sealed record DupNewFase(int IdFase, int? IdFasePadre, int? IdResponsabile, string Riesame, DupSourceFase Source);
 public sealed record DupNewInterfFase(int IdFase, int IdInterf, int? Sequenza, string Note, decimal? OrePreviste);
 public sealed record DupNewRiesame(int IdRigaRiesame, int IdFase, int? NroRiga, string Riferimenti, string DescrDomanda);

@@ -107,7 +107,7 @@ public class ProgettoDuplicationRepository
         List<DupSourceFase> fasi = conn.Query(@"
             SELECT ID_FASE, ID_FASE_PADRE, ID_TIPO_FASE, ID_RESPONSABILE, VISUALIZZA_GANTT, SEQUENZA,
                    RIESAME, DESCR_FASE, ORE_LAVORO_PREV, COSTO_ORARIO, ALTRI_COSTI, COD_FASE, LIVELLO,
-                   NOTIFICA, AVANZAMENTO_MANUALE
+                   NOTIFICA, AVANZAMENTO_MANUALE, DATA_FINE
             FROM PRG_FASI WHERE ID_PROGETTO = @id ORDER BY SEQUENZA, DATA_INIZIO",
             new { id = idProgetto }, tx)
             .Select(row => ((IDictionary<string, object>)row).AsDict())
@@ -117,7 +117,7 @@ public class ProgettoDuplicationRepository
                 Cols.Integer(r, "SEQUENZA"), Cols.Str(r, "RIESAME")?.Trim(),
                 Cols.Str(r, "DESCR_FASE"), Dec(r, "ORE_LAVORO_PREV"), Dec(r, "COSTO_ORARIO"),
                 Dec(r, "ALTRI_COSTI"), Cols.Str(r, "COD_FASE"), Cols.Integer(r, "LIVELLO"),
-                Cols.Str(r, "NOTIFICA"), Cols.Str(r, "AVANZAMENTO_MANUALE")))
+                Cols.Str(r, "NOTIFICA"), Cols.Str(r, "AVANZAMENTO_MANUALE"), Cols.Dt(r, "DATA_FINE")))
             .ToList();
 
         // A NULL ID_FASE or ID_INTERF is read as 0, which matches no real id when the plan remaps

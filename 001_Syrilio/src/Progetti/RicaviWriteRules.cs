@@ -170,7 +170,7 @@ public class RicaviWriteService
         var requiresArticolo = RequiresArticolo(conn, tx, form);
         ProgettoRicaviRules.Validate(form, requiresArticolo, idRicavo);
         EnsureFaseInProject(conn, tx, idProgetto, form);
-        ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, label: guardarinetta, article: article);
+        ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, guardarinetta, article);
         // A 0 here means the row changed between the version check and the write, so it is
         // reported as a conflict.
         if (_repo.UpdateRow(conn, tx, idRicavo, idUtente, form, prior) == 0)
@@ -195,7 +195,7 @@ public class RicaviWriteService
         {
             var (guardarinetta, article) = Wording(idRicavo);
             var prior = ProgettoRowVersion.EnsureOwned(expectedVersion, _repo.LoadEditable(conn, tx, idRicavo), idProgetto, NotFound, article);
-            ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, label: guardarinetta, article: article);
+            ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, guardarinetta, article);
         }
         if (_repo.DeleteRow(conn, tx, idProgetto, idRicavo) == 0)
             throw ApiException.NotFound(NotFound);

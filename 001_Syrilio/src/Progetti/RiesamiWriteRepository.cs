@@ -154,7 +154,7 @@ public class RiesamiWriteRepository
             FROM PRG_RIESAMI WITH (UPDLOCK)
             WHERE ID_PROGETTO = @idProgetto AND ID_FASE = @idFase",
             new { idProgetto, idFase }, transaction: tx)
-            .Select(r => ((IDictionary<string, object?>)r).AsDict()).ToList();
+            .Select(r => (IDictionary<string, object?>)((IDictionary<string, object?>)r).AsDict()).ToList();
 
     public virtual void DeleteRiesame(IDbConnection conn, IDbTransaction tx, int idRigaRiesame) =>
         conn.Execute("DELETE FROM PRG_RIESAMI WHERE ID_RIGA_RIESAME = @idRigaRiesame", new { idRigaRiesame }, tx);

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Syrilio.Auth;
 using Syrilio.Common;
-using Syrilio.Fasi;
 using Syrilio.Privilegi;
 
 namespace Syrilio.Progetti;

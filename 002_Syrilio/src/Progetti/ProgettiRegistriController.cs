@@ -31,7 +31,7 @@ public sealed class ProgettiRegistriController : ControllerBase
         _gate.EnsureCanEdit(id);
         // A missing body is treated as an empty staging set, so the response still has an issues
         // list.
-        staged ??= new ProgettoChildrenStaged();
+        staged ??= new ProgettoChildrenStaged(new(), new(), new(), new(), new());
         if (staged.Ricavi is { Count: > 0 })
             _gate.EnsureRicaviVisible(id); // mai dirottare la 404 B0 del progetto invisibile su component
         var svc = new ProgettoChildrenValidationService(attivitaRepo, costiRepo, ricaviRepo);
@@ -47,7 +47,7 @@ public sealed class ProgettiRegistriController : ControllerBase
         [FromServices] InterfacceWriteRepository interfacceRepo)
     {
         _gate.EnsureCanEdit(id);
-        staged ??= new ProgettoFasiStaged();
+        staged ??= new ProgettoFasiStaged(null, new FasiBatchInput(new(), new(), null), null, null);
         // C3: il contesto delle fasi sul progetto aperto si legge sotto il gate, mai sono-lettura.
         var ctx = _gate.FaseContext(id);
         var svc = new ProgettoFasiValidationService(fasiRepo, structuralRepo, interfacceRepo);

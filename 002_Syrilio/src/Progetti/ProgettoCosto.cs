@@ -54,8 +54,8 @@ public sealed record ProgettoCosto(
         IdDipendente: Cols.IntOr(r, "ID_DIPENDENTE"),
         DescrDipendente: Cols.Str(r, "DESCR_DIPENDENTE"),
         IdFase: Cols.IntOr(r, "ID_FASE"),
-        // "legacy" deriva da ID_TIPO_FASE nullo
-        FaseLabel: Syrilio.Progetti.FaseLabel.Compose(Cols.Str(r, "COD_FASE"), Cols.Integer(r, "SEQUENZA"), Cols.Str(r, "DESCRIZIONE_TIPO_FASE"), Cols.Str(r, "DESCR_FASE"), legacy: !Cols.Integer(r, "ID_TIPO_FASE").HasValue),
+        // "isDefault" deriva da ID_TIPO_FASE nullo
+        FaseLabel: Syrilio.Progetti.FaseLabel.Compose(Cols.Str(r, "COD_FASE"), Cols.Integer(r, "SEQUENZA"), Cols.Str(r, "DESCRIZIONE_TIPO_FASE"), Cols.Str(r, "DESCR_FASE"), isDefault: !Cols.Integer(r, "ID_TIPO_FASE").HasValue),
         HasFoto: Cols.IntOr(r, "IMG_STATUS") == 1,
         InsertUtenteDate: Cols.Str(r, "INSERT_UTENTE_DATE"),
         ModificaUtenteDate: Cols.Str(r, "MODIFICA_UTENTE_DATE"));

@@ -26,9 +26,9 @@ public sealed class ProgettoCostoFotoController(
         access.EnsureCanOpen(id);
         int idUtente = current.RequireUser().Id;
         // A null result from the repository becomes an empty array, so "no photo" and "no such
-        // cost" both end as 404. The lettura flag passed to the repository comes from the gate's
+        // cost" both end as 404. The tutte flag passed to the repository comes from the gate's
         // CostiTutte check for this project.
-        var bytes = repo.LoadFoto(id, idCosto, idUtente, lettura: gate.CostiTutte(id)) ?? [];
+        var bytes = repo.LoadFoto(id, idCosto, idUtente, tutte: gate.CostiTutte(id)) ?? [];
         if (bytes.Length == 0)
             return NotFound();
         // no-store stops clients from serving a cached photo after it has been replaced or
