@@ -202,7 +202,7 @@ ORDER BY SEQUENZA, DESCR_STATO_PROMEMORIA")
         // them. Only the caller-supplied ATTIVO = 'Y' value counts as active.
         return cn.Query($"SELECT {idColumn}, {descrColumn}, ATTIVO FROM {table} ORDER BY SEQUENZA, {descrColumn}")
             .Select(r => ((IDictionary<string, object>)r).AsDict()).Select(r => new ConsultazioneLookup(
-                Id: Cols.IntOr(r, idColumn, 0), Label: Cols.Str(r, descrColumn) ?? "",
+                Id: Cols.IntOr(r, idColumn, 0), Descr: Cols.Str(r, descrColumn) ?? "",
                 Active: Cols.IsY(r, "ATTIVO"))).ToList();
     }
 
@@ -226,7 +226,7 @@ ORDER BY SEQUENZA, DESCR_STATO_PROMEMORIA")
         // may be null.
         return cn.Query($"SELECT {idColumn}, {descrColumn}, GRUPPO FROM {table} ORDER BY GRUPPO, {descrColumn}")
             .Select(r => ((IDictionary<string, object>)r).AsDict()).Select(r => new ConsultazioneLookup(
-                Id: Cols.IntOr(r, idColumn, 0), Label: Cols.Str(r, descrColumn) ?? "",
+                Id: Cols.IntOr(r, idColumn, 0), Descr: Cols.Str(r, descrColumn) ?? "",
                 Group: Cols.Str(r, "GRUPPO"))).ToList();
     }
 
@@ -237,7 +237,7 @@ ORDER BY SEQUENZA, DESCR_STATO_PROMEMORIA")
         // and every row is returned.
         return cn.Query($"SELECT {idColumn}, {descrColumn} FROM {table} ORDER BY {descrColumn}")
             .Select(r => ((IDictionary<string, object>)r).AsDict()).Select(r => new ConsultazioneLookup(
-                Id: Cols.IntOr(r, idColumn, 0), Label: Cols.Str(r, descrColumn) ?? "")).ToList();
+                Id: Cols.IntOr(r, idColumn, 0), Descr: Cols.Str(r, descrColumn) ?? "")).ToList();
     }
 
     /// <summary>
