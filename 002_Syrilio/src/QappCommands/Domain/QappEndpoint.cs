@@ -27,16 +27,11 @@ public static class QappEndpoint
     }
 
     /// <summary>
-    /// The command page with a fresh token (QappLaunchUrl.ComposeCommand). Embedded pages (popup,
-    /// tab) talk to the host window, so they need a WEBURL with an origin; the browser page is opened
-    /// as written.
+    /// The command page with a fresh token (QappLaunchUrl.ComposeCommand). The same page serves a
+    /// popup or tab (embedded) and a browser window.
     /// </summary>
     public static string LoginUrl(string? webUrl, string token, string urlCommand, string mainId, bool embedded)
-    {
-        if (embedded && Origin(webUrl) is null)
-            throw new ArgumentException("The QApp web address has no origin.", nameof(webUrl));
-        return QappLaunchUrl.ComposeCommand((webUrl ?? "").Trim(), token, urlCommand, mainId);
-    }
+        => QappLaunchUrl.ComposeCommand((webUrl ?? "").Trim(), token, urlCommand, mainId);
 
     /// <summary>The address, taken relative to the WEBURL, when it has the same origin; else null.</summary>
     public static Uri? SameOriginUrl(string? webUrl, string? url)
