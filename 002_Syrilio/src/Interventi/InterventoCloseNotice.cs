@@ -14,15 +14,15 @@ public static class InterventoCloseNotice {
     public static List<Notice> Plan(InterventoCloseDetails d, int closerUserId) {
         var notices = new List<Notice>();
         if (d.NotifyResponsible && d.ResponsabileUserId is > 0 and var resp && resp != closerUserId) {
-            notices.Add(new Notice.Message(resp, Responsabile));
+            notices.Add(new Message(resp, Responsabile));
         }
         if (d.NotifyExecutor) {
             // An executor with a user id gets an internal message even if an e-mail is also known;
             // the bare address is used only when no user id exists.
             if (d.ExecutorUserId is > 0 and var ex) {
-                if (ex != closerUserId) notices.Add(new Notice.Message(ex, Esecutore));
+                if (ex != closerUserId) notices.Add(new Message(ex, Esecutore));
             } else if (!string.IsNullOrWhiteSpace(d.ExecutorEmail)) {
-                notices.Add(new Notice.ExtraEmail(d.ExecutorEmail.Trim(), Esecutore));
+                notices.Add(new ExtraEmail(d.ExecutorEmail.Trim(), Esecutore));
             }
         }
         return notices;

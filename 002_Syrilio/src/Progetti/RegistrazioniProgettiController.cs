@@ -99,9 +99,10 @@ public sealed class RegistrazioniProgettiController : ControllerBase
             data.Value.Date,
             _current.RequireUser().Id,
             pers1,
+            profId: 0,
             variant: variant,
-            workIdProgetto: idProgetto,
-            workIdFase: idFase))
+            idProgetto: idProgetto,
+            idFase: idFase))
         {
             throw ApiException.Forbidden("Non si dispone dei diritti necessari per eseguire l'operazione richiesta");
         }
@@ -317,7 +318,7 @@ public sealed class RegistrazioniProgettiController : ControllerBase
         };
         // The argument is named pers1 but carries Pers2 or Pers3 for the promemoria and costi
         // variants.
-        return _repo.ProgettiPicker(ParseDay(data), _current.RequireUser().Id, pers1, variant: variant);
+        return _repo.ProgettiPicker(ParseDay(data), _current.RequireUser().Id, pers1, profId: 0, variant: variant);
     }
 
     [HttpGet("gestione-fasi")]
@@ -327,7 +328,7 @@ public sealed class RegistrazioniProgettiController : ControllerBase
         var u = _current.RequireUser();
         var mio = _repo.MioDipendente(u.Id);
         // 0 is passed when the user has no linked employee record.
-        return _repo.GestioneFasi(u.Id, mio?.Id ?? 0, variant: RegPickerVariant.Attivita);
+        return _repo.GestioneFasi(u.Id, mio?.Id ?? 0, profId: 0);
     }
 
     [HttpGet("gestione-fasi/{idProgetto:int}/{idFase:int}")]
@@ -387,7 +388,7 @@ public sealed class RegistrazioniProgettiController : ControllerBase
         // This is the same query as GestioneFasi, so a phase can be viewed, opened, saved or
         // closed only if it appears in that list. If the GestioneFasi arguments change, change
         // them here too.
-        var rows = _repo.GestioneFasi(u.Id, mio?.Id ?? 0, variant: RegPickerVariant.Attivita);
+        var rows = _repo.GestioneFasi(u.Id, mio?.Id ?? 0, profId: 0);
         if (!rows.Any(x => x.IdProgetto == idProgetto && x.IdFase == idFase))
             throw ApiException.Forbidden("Non si dispone dei diritti necessari per gestire la fase");
     }
