@@ -46,7 +46,7 @@ public class ProgettiWriteService
         var header = new ProgettoHeaderForm(null, input.DescrProgetto,
             input.IdTipoProgetto, input.IdTipoPriorita, input.IdResponsabile,
             input.IdConto, input.IdArticolo, null, null,
-            input.DataInizio.HasValue ? input.DataInizio.Value.Date : null, null, null, null);
+            input.DataInizio.HasValue ? input.DataInizio.Value.Date : null, null, null, null, false, null, null);
         // Flags are read only for a positive type id. Otherwise validation runs with null flags.
         var flags = header.IdTipoProgetto is > 0 ? _repo.TipoFlags(header.IdTipoProgetto.Value) : null;
         ProgettoHeaderRules.Validate(header, flags);
@@ -69,7 +69,7 @@ public class ProgettiWriteService
         if (input.IdTipoProgetto <= 0)
             throw ApiException.Validation("idTipoProgetto", "Il tipo di progetto non è stato indicato");
         var header = new ProgettoHeaderForm(null, "Nuovo progetto", input.IdTipoProgetto,
-            null, userId, null, null, null, null, DateTime.Today, null, null, null);
+            null, userId, null, null, null, null, DateTime.Today, null, null, null, false, null, null);
         using var conn = _repo.OpenConnection();
         using var tx = conn.BeginTransaction();
         var id = _repo.CreateProgetto(conn, tx, input.IdProgettoPadre, header);
@@ -116,7 +116,7 @@ public class ProgettiWriteService
             Cols.Dt(r, "DATA_INIZIO_PREV")?.Date, Cols.Dt(r, "DATA_FINE_PREV")?.Date,
             Cols.Dt(r, "DATA_INIZIO")?.Date, Cols.Dt(r, "DATA_FINE")?.Date,
             Cols.Str(r, "CARTELLA_ESTERNA"), Cols.Integer(r, "ID_CARTELLA_DOC"),
-            Cols.IsY(r, "PROGETTO_TIPO"), NoteHtml.UnwrapBody(Cols.Str(r, "NOTE_HTML"))));
+            Cols.IsY(r, "PROGETTO_TIPO"), NoteHtml.UnwrapBody(Cols.Str(r, "NOTE_HTML")), null));
 
     public virtual void Update(int id, ProgettoHeaderForm form, int userId)
     {

@@ -8,7 +8,7 @@ using Syrilio.Riferimenti;
 namespace Syrilio.Progetti;
 
 /// DEL2316V parity. Progetti(38). Links to a progetto from CDATA are module values with CDATA_TYPE=14.
-public class ProgettoDeleteRepository
+public partial class ProgettoDeleteRepository
 {
     /// <summary>
     /// Module code for progetti. The CDATA filters below also hard-code 38 and must change with it.
