@@ -12,7 +12,13 @@ namespace Syrilio.Interventi
         string CodArticolo, string Articolo, string TipoCosto, string CodUm,
         decimal Quantita, decimal Prezzo, decimal Importo,
         int? DipendenteId, string Dipendente, string Descrizione)
-        { public string Version { get; init; } }
+        {
+            public string Version { get; init; }
+            public string? InseritoDa { get; init; }
+            public DateTime? DataIns { get; init; }
+            public string? ModificatoDa { get; init; }
+            public DateTime? DataUltimaMod { get; init; }
+        }
     /// <summary>
     /// There is no Id or Importo here; the caller supplies only quantity and price.
     /// </summary>

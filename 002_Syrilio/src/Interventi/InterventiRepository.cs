@@ -1276,7 +1276,7 @@ public partial class InterventiRepository
         conn.Execute("SELECT 1 FROM MAN_TESTATA_OPERAZIONI WITH (UPDLOCK) WHERE ID_TESTATA_OP=@interventionId", new { interventionId }, tx);
         var stored = Checklist(conn, interventionId, tx).ToDictionary(r => r.Id);
         var storedVersions = stored.ToDictionary(kv => kv.Key,
-            kv => new VersionedRow(kv.Key, kv.Value.Version, Modified: true, ExpectedRows: 0));
+            kv => new VersionedRow(kv.Key, kv.Value.Version, IsOpen: true, NroRiga: kv.Value.NroRiga));
 
         // A row changed, or deleted and re-created, under the same id since the
         // client loaded it is a conflict even though the id still exists.

@@ -6,4 +6,14 @@ namespace Syrilio.Interventi;
 public sealed record InterventoChecklistRow(int Id, int NroRiga, string? Riferimenti, string? Descrizione,
     int? ResultTypeId, string? Note, int? CdataFieldId, string? CdataDescrizione, bool Mandatory,
     /// <summary>Token di concorrenza ottimistica (ROWVERSION → base64). Null se la riga non esiste ancora.</summary>
-    string? Version = null);
+    string? Version = null,
+    /// <summary>Tipo del campo personalizzato (CDATA_TYPE) della riga, null se la riga non ne ha.</summary>
+    int? CdataTipo = null)
+{
+    /// <summary>Valore del campo personalizzato della riga.</summary>
+    public string? CdataValore { get; init; }
+    /// <summary>Valore letto dal client all'apertura, per la verifica di lost-update.</summary>
+    public string? CdataValorePrior { get; init; }
+    /// <summary>Il client ha modificato il valore del campo personalizzato.</summary>
+    public bool CdataValoreChanged { get; init; }
+}
