@@ -58,7 +58,7 @@ public static class PostaRules
         // both.
         var motivo = gia is null ? Blocco(nome, bytes, limits) : null;
         var archiviabile = gia is null && motivo is null;
-        return new PostaPart(indice, tipo, nome, descrizione, bytes, IsPreview: archiviabile && tipo == TipoMail, IsArchiviabile: archiviabile, GiaArchiviataIn: gia?.Dove ?? (gia is null ? null : "Già archiviata in Syrilio"), BloccoMotivo: motivo);
+        return new PostaPart(indice, tipo, nome, descrizione, bytes, Selezionata: archiviabile && tipo == TipoMail, Selezionabile: archiviabile, ArchiviataIn: gia?.Dove ?? (gia is null ? null : "Già archiviata in Syrilio"), Blocco: motivo);
     }
 
     /// <summary>Null se archiviabile; estensioni ammesse vuote = nessun limite sul tipo di file.</summary>
