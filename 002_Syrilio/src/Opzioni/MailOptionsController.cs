@@ -31,13 +31,13 @@ public sealed class MailOptionsController : ControllerBase {
 
     [HttpGet("user/{userId:int}")]
     public MailOptions LoadUser(int userId) {
-        CurrentUser.Require(_current.PrivsForBririnorApp(1), Perm.Execute);
+        CurrentUser.Require(_current.PrivsForKordApp(1), Perm.Execute);
         return _repo.Load(userId);
     }
 
     [HttpPut("user/{userId:int}")]
     public IActionResult SaveUser(int userId, [FromBody] MailOptionsForm form) {
-        CurrentUser.Require(_current.PrivsForBririnorApp(1), Perm.Update);
+        CurrentUser.Require(_current.PrivsForKordApp(1), Perm.Update);
         _repo.Save(userId, form);
         return NoContent();
     }
@@ -46,7 +46,7 @@ public sealed class MailOptionsController : ControllerBase {
     public async Task<MailTestOutcome> TestUser(
         int userId, string kind, [FromBody] MailTestRequest request,
         CancellationToken cancellationToken) {
-        CurrentUser.Require(_current.PrivsForBririnorApp(1), Perm.Update);
+        CurrentUser.Require(_current.PrivsForKordApp(1), Perm.Update);
         var message = await _tester.Test(
             userId, kind, request?.Recipient, request?.Settings, cancellationToken);
         return Outcome(kind, message);
@@ -58,13 +58,13 @@ public sealed class MailOptionsController : ControllerBase {
 
     [HttpGet("company")]
     public MailOptions LoadCompany() {
-        CurrentUser.Require(_current.PrivsForBririnorApp(3), Perm.Execute);
+        CurrentUser.Require(_current.PrivsForKordApp(3), Perm.Execute);
         return _repo.LoadCompany();
     }
 
     [HttpPut("company")]
     public IActionResult SaveCompany([FromBody] MailOptionsForm form) {
-        CurrentUser.Require(_current.PrivsForBririnorApp(3), Perm.Update);
+        CurrentUser.Require(_current.PrivsForKordApp(3), Perm.Update);
         _repo.SaveCompany(form);
         return NoContent();
     }
@@ -72,7 +72,7 @@ public sealed class MailOptionsController : ControllerBase {
     [HttpPost("company/test/{kind}")]
     public async Task<MailTestOutcome> TestCompany(
         string kind, [FromBody] MailTestRequest request, CancellationToken cancellationToken) {
-        CurrentUser.Require(_current.PrivsForBririnorApp(3), Perm.Update);
+        CurrentUser.Require(_current.PrivsForKordApp(3), Perm.Update);
         var message = await _tester.Test(
             null, kind, request?.Recipient, request?.Settings, cancellationToken);
         return Outcome(kind, message);
