@@ -1,0 +1,188 @@
+using System.Data;
+using System.Globalization;
+using System.Text.Json;
+using Dapper;
+using Syrilio.Common;
+
+namespace Syrilio.Opzioni;
+
+/// <summary>
+/// Generic load and write of a catalog section: one table, its key columns, scope and filter.
+/// Column names come from the table's own schema; values always travel as parameters.
+/// </summary>
+public sealed partial class OpzioniRepository
+{
+    private sealed record SchemaColumn(string Name, string SqlType, bool Nullable, bool Identity, bool HasDefault, int? MaxLength, int? Precision, int? Scale);
+
+    private static List<SchemaColumn> Schema(IDbConnection c, string table, IDbTransaction? tx = null)
+        => c.Query<SchemaColumn>(sql: """
+            SELECT C.COLUMN_NAME Name, C.DATA_TYPE SqlType, CAST(CASE WHEN C.IS_NULLABLE='YES' THEN 1 ELSE 0 END AS bit) Nullable,
+            CAST(COLUMNPROPERTY(OBJECT_ID(C.TABLE_SCHEMA+'.'+C.TABLE_NAME),C.COLUMN_NAME,'IsIdentity') AS bit) [Identity],
+            CAST(CASE WHEN C.COLUMN_DEFAULT IS NULL THEN 0 ELSE 1 END AS bit) HasDefault,
+            C.CHARACTER_MAXIMUM_LENGTH MaxLength, CAST(C.NUMERIC_PRECISION AS int) Precision, C.NUMERIC_SCALE Scale
+            FROM INFORMATION_SCHEMA.COLUMNS C WHERE C.TABLE_NAME=@table ORDER BY C.ORDINAL_POSITION
+            """, param: new { table }, tx).ToList();
+
+    private static object? Clr(JsonElement e) => e.ValueKind switch
+    {
+        JsonValueKind.Null or JsonValueKind.Undefined => null,
+        JsonValueKind.True => true,
+        JsonValueKind.False => false,
+        JsonValueKind.Number => e.TryGetInt64(out var l) ? l : e.GetDecimal(),
+        JsonValueKind.String => e.GetString(),
+        _ => e.GetRawText()
+    };
+
+    private static Dictionary<string, object?> Clr(IReadOnlyDictionary<string, JsonElement>? values)
+        => values is null ? new(StringComparer.OrdinalIgnoreCase)
+            : values.ToDictionary(kv => kv.Key, kv => Clr(kv.Value), StringComparer.OrdinalIgnoreCase);
+
+    private static string Bracket(string name) => "[" + name.Replace("]", "]]") + "]";
+
+    /// <summary>Scope, null filter and filter of a section as a WHERE clause on alias T.</summary>
+    private static string Where(OpzioniCatalog.Section s, DynamicParameters p)
+    {
+        var parts = new List<string>();
+        if (s.ScopeColumn is not null && s.ScopeValue is not null)
+        {
+            p.Add("scopeValue", s.ScopeValue);
+            parts.Add(s.ScopeParentTable is null
+                ? $"T.{Bracket(s.ScopeColumn)}=@scopeValue"
+                : $"EXISTS(SELECT 1 FROM {Bracket(s.ScopeParentTable)} P WHERE P.{Bracket(s.ScopeParentKey!)}=T.{Bracket(s.ScopeForeignKey!)} AND P.{Bracket(s.ScopeColumn)}=@scopeValue)");
+        }
+        if (s.NullFilterColumn is not null) parts.Add($"T.{Bracket(s.NullFilterColumn)} IS NULL");
+        if (!string.IsNullOrWhiteSpace(s.FilterSql)) parts.Add("(" + s.FilterSql + ")");
+        return parts.Count == 0 ? "" : " WHERE " + string.Join(" AND ", parts);
+    }
+
+    private static string RowVersion(IDictionary<string, object?> row) => DataVersion.Of([row]);
+
+    public OpzioniData Load(OpzioniCatalog.Section section)
+    {
+        using var c = _db.Create();
+        var schema = Schema(c, section.Table);
+        var hidden = new HashSet<string>(section.HiddenColumns ?? [], StringComparer.OrdinalIgnoreCase);
+        var readOnly = new HashSet<string>(section.ReadOnlyColumns ?? [], StringComparer.OrdinalIgnoreCase);
+        var shown = schema.Where(x => !hidden.Contains(x.Name)
+            && (section.ProjectedColumns is null || section.ProjectedColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase)) || section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+        var columns = shown.Select(x => new OpzioniColumn(x.Name, x.Name, x.SqlType, x.Nullable,
+            section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase), x.Identity,
+            !x.Identity && !readOnly.Contains(x.Name), !x.Nullable && !x.HasDefault && !x.Identity, x.HasDefault,
+            x.MaxLength, x.Precision, x.Scale)).ToList();
+        var p = new DynamicParameters();
+        var order = section.OrderBy is { Length: > 0 } ob ? ob : section.KeyColumns;
+        var sql = $"SELECT {string.Join(",", shown.Select(x => "T." + Bracket(x.Name)))} FROM {Bracket(section.Table)} T{Where(section, p)}"
+            + $" ORDER BY {string.Join(",", order.Select(o => "T." + Bracket(o) + (section.OrderDescending ? " DESC" : "")))}";
+        var rows = c.Query(sql, p).Select(r =>
+        {
+            var row = ((IDictionary<string, object?>)r).ToDictionary(kv => kv.Key, kv => kv.Value);
+            return new OpzioniRow(row!, RowVersion(row));
+        }).ToList();
+        return new OpzioniData(columns, rows, OpzioniLegacyRules.InsertDefaults(section)!);
+    }
+
+    /// <summary>Inserts one row; the scope value is set, a reserved key is taken as sent, otherwise the sequence gives it.</summary>
+    public IReadOnlyDictionary<string, object?> Insert(OpzioniCatalog.Section section, IReadOnlyDictionary<string, JsonElement> values, bool reservedKey)
+    {
+        using var c = _db.Create();
+        c.Open();
+        using var tx = c.BeginTransaction();
+        var schema = Schema(c, section.Table, tx);
+        var row = Clr(values);
+        OpzioniLegacyRules.ApplyInsertDefaults(section, row);
+        if (section.ScopeColumn is not null && section.ScopeValue is not null && section.ScopeParentTable is null) row[section.ScopeColumn] = section.ScopeValue;
+        if (!reservedKey && section.Sequence is not null && section.KeyColumns.Length == 1)
+            row[section.KeyColumns[0]] = c.ExecuteScalar<long>($"SELECT NEXT VALUE FOR {Bracket(section.Sequence)}", null, tx);
+        if (OpzioniLegacyRules.ValidateRow(section, row) is { } issue) throw ApiException.Validation(issue.Field, issue.Message);
+        var cols = schema.Where(x => !x.Identity && row.ContainsKey(x.Name)).ToList();
+        var p = new DynamicParameters();
+        for (var i = 0; i < cols.Count; i++) p.Add("v" + i, row[cols[i].Name]);
+        var identity = schema.FirstOrDefault(x => x.Identity);
+        var id = c.ExecuteScalar<object?>($"INSERT INTO {Bracket(section.Table)}({string.Join(",", cols.Select(x => Bracket(x.Name)))}) VALUES({string.Join(",", cols.Select((_, i) => "@v" + i))}); SELECT SCOPE_IDENTITY()", p, tx);
+        if (identity is not null && id is not null and not DBNull) row[identity.Name] = id;
+        tx.Commit();
+        return row;
+    }
+
+    private static (string Sql, DynamicParameters P) KeyWhere(OpzioniCatalog.Section section, IReadOnlyDictionary<string, object?> key)
+    {
+        var p = new DynamicParameters();
+        var parts = new List<string>();
+        for (var i = 0; i < section.KeyColumns.Length; i++)
+        {
+            var col = section.KeyColumns[i];
+            if (!key.TryGetValue(col, out var v)) throw ApiException.Validation(col, "Chiave mancante");
+            p.Add("k" + i, v);
+            parts.Add($"{Bracket(col)}=@k{i}");
+        }
+        return (" WHERE " + string.Join(" AND ", parts), p);
+    }
+
+    /// <summary>Generic update of one row by key (a renamed login is not returned yet: null).</summary>
+    public AppManRenamedLogin? Update(OpzioniCatalog.Section section, OpzioniWrite write, string? currentUserCode)
+    {
+        using var c = _db.Create();
+        c.Open();
+        using var tx = c.BeginTransaction();
+        var schema = Schema(c, section.Table, tx);
+        var values = Clr(write.Values);
+        var key = write.Key is null ? values : Clr(write.Key);
+        var (where, p) = KeyWhere(section, key);
+        var stored = c.QuerySingleOrDefault($"SELECT * FROM {Bracket(section.Table)} WITH (UPDLOCK,HOLDLOCK){where}", p, tx) as IDictionary<string, object?>
+            ?? throw ApiException.NotFound("Riga non trovata");
+        if (write.Version is not null && DataVersion.IsStale(write.Version, RowVersion(stored.ToDictionary(kv => kv.Key, kv => kv.Value))))
+            throw ApiException.Conflict("La riga è stata modificata da un altro utente");
+        var merged = stored.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
+        foreach (var kv in values) merged[kv.Key] = kv.Value;
+        if (OpzioniLegacyRules.ValidateRow(section, merged) is { } issue) throw ApiException.Validation(issue.Field, issue.Message);
+        var readOnly = new HashSet<string>(section.ReadOnlyColumns ?? [], StringComparer.OrdinalIgnoreCase);
+        var cols = schema.Where(x => !x.Identity && values.ContainsKey(x.Name) && !readOnly.Contains(x.Name)
+            && !(write.Key is null && section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase))).ToList();
+        if (cols.Count > 0)
+        {
+            for (var i = 0; i < cols.Count; i++) p.Add("v" + i, values[cols[i].Name]);
+            c.Execute($"UPDATE {Bracket(section.Table)} SET {string.Join(",", cols.Select((x, i) => $"{Bracket(x.Name)}=@v{i}"))}{where}", p, tx);
+        }
+        tx.Commit();
+        return null;
+    }
+
+    public void Delete(OpzioniCatalog.Section section, OpzioniWrite write)
+    {
+        using var c = _db.Create();
+        var (where, p) = KeyWhere(section, Clr(write.Key ?? write.Values));
+        c.Execute($"DELETE FROM {Bracket(section.Table)}{where}", p);
+    }
+
+    /// <summary>Deletes every row of the section (its scope and filter).</summary>
+    public int DeleteAll(OpzioniCatalog.Section section)
+    {
+        using var c = _db.Create();
+        var p = new DynamicParameters();
+        return c.Execute($"DELETE T FROM {Bracket(section.Table)} T{Where(section, p)}", p);
+    }
+
+    /// <summary>Checks each row of the batch with the section's rules; the first issue is a validation error.</summary>
+    public void Validate(OpzioniCatalog.Section section, OpzioniValidationRequest request, string currentUserCode)
+    {
+        foreach (var op in request.Operations ?? [])
+        {
+            if (op.Kind.Equals("delete", StringComparison.OrdinalIgnoreCase)) continue;
+            var row = Clr(op.Values);
+            if (OpzioniLegacyRules.ValidateRow(section, row) is { } issue) throw ApiException.Validation(issue.Field, issue.Message);
+        }
+    }
+
+    public CustomDataDeleteImpact CustomDataDeleteImpact(OpzioniCatalog.Section section, OpzioniWrite write)
+    {
+        if (!CustomDataDeleteCascade.HasImpact(section.Table)) return new CustomDataDeleteImpact(0, 0);
+        using var c = _db.Create();
+        var id = Clr(write.Key ?? write.Values)[section.KeyColumns[0]];
+        return section.Table == "CDATA_SECTIONS"
+            ? c.QuerySingle<CustomDataDeleteImpact>(sql: """
+                SELECT (SELECT COUNT(*) FROM CDATA_FIELDS WHERE ID_CDATA_SEC=@id) Fields,
+                (SELECT COUNT(*) FROM CDATA_MODULE_VALUES V JOIN CDATA_FIELDS F ON F.ID_CDATA_FLD=V.ID_CDATA_FLD WHERE F.ID_CDATA_SEC=@id) [Values]
+                """, param: new { id })
+            : c.QuerySingle<CustomDataDeleteImpact>(sql: "SELECT 0 Fields,(SELECT COUNT(*) FROM CDATA_MODULE_VALUES WHERE ID_CDATA_FLD=@id) [Values]", param: new { id });
+    }
+}
