@@ -21,6 +21,8 @@ public sealed partial class OpzioniRepository
     public OpzioniData LoadAppManMenuItems(OpzioniCatalog.Section section) => Load(section);
     public OpzioniData LoadAppManUsers(OpzioniCatalog.Section section) => Load(section);
     public OpzioniData LoadAppManSharedExternal(OpzioniCatalog.Section section) => Load(section);
+    public OpzioniData LoadEventRoles(string sectionKey, bool activeOnly, bool activeClassesOnly, bool activeAmbitiOnly, int userId)
+        => Load(ActiveUsersOnly(Section("eventi", sectionKey), activeOnly));
     public OpzioniData LoadEventAssignmentMatrix(string sectionKey) => Load(Section("eventi", sectionKey));
     public OpzioniData LoadInfrastructureChecklistMatrix() => Load(Section("infrastrutture", "checklist-cespiti"));
     public OpzioniData LoadInfrastructureParameters() => Load(Section("infrastrutture", "parametri"));

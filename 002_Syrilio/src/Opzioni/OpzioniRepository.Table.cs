@@ -57,7 +57,9 @@ public sealed partial class OpzioniRepository
 
     private static string RowVersion(IDictionary<string, object?> row) => DataVersion.Of([row]);
 
-    public OpzioniData Load(OpzioniCatalog.Section section)
+    public OpzioniData Load(OpzioniCatalog.Section section) => Load(section, null);
+
+    private OpzioniData Load(OpzioniCatalog.Section section, object? filterParameters)
     {
         using var c = _db.Create();
         var schema = Schema(c, section.Table);
@@ -69,7 +71,7 @@ public sealed partial class OpzioniRepository
             section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase), x.Identity,
             !x.Identity && !readOnly.Contains(x.Name), !x.Nullable && !x.HasDefault && !x.Identity, x.HasDefault,
             x.MaxLength, x.Precision, x.Scale)).ToList();
-        var p = new DynamicParameters();
+        var p = new DynamicParameters(filterParameters);
         var order = section.OrderBy is { Length: > 0 } ob ? ob : section.KeyColumns;
         var sql = $"SELECT {string.Join(",", shown.Select(x => "T." + Bracket(x.Name)))} FROM {Bracket(section.Table)} T{Where(section, p)}"
             + $" ORDER BY {string.Join(",", order.Select(o => "T." + Bracket(o) + (section.OrderDescending ? " DESC" : "")))}";
