@@ -94,7 +94,7 @@ public sealed partial class OpzioniRepository
         OpzioniLegacyRules.ApplyInsertDefaults(section, row);
         if (section.ScopeColumn is not null && section.ScopeValue is not null && section.ScopeParentTable is null) row[section.ScopeColumn] = section.ScopeValue;
         if (!reservedKey && section.Sequence is not null && section.KeyColumns.Length == 1)
-            row[section.KeyColumns[0]] = c.ExecuteScalar<long>($"SELECT NEXT VALUE FOR {Bracket(section.Sequence)}", null, tx);
+            row[section.KeyColumns[0]] = Sequences.NextId(c, tx, section.Sequence);
         if (OpzioniLegacyRules.ValidateRow(section, row) is { } issue) throw ApiException.Validation(issue.Field, issue.Message);
         var cols = schema.Where(x => !x.Identity && row.ContainsKey(x.Name)).ToList();
         var p = new DynamicParameters();
