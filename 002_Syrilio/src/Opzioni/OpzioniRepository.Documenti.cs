@@ -87,7 +87,7 @@ public sealed partial class OpzioniRepository
         using var c = _db.Create();
         return c.Query(sql: """
             SELECT ID_DIPENDENTE AS Id, LTRIM(RTRIM(ISNULL(COGNOME,'') + ' ' + ISNULL(NOME,''))) AS Description, E_MAIL AS Email
-            FROM PER_ANAGRAFICA WHERE ISNULL(E_MAIL,'')<>'' AND DATA_FINE_RAPPORTO IS NULL ORDER BY COGNOME, NOME
+            FROM PER_ANAGRAFICA WHERE ISNULL(E_MAIL,'')<>'' AND DATA_CESSAZIONE IS NULL ORDER BY COGNOME, NOME
             """).ToList();
     }
 
@@ -104,7 +104,7 @@ public sealed partial class OpzioniRepository
 
     private const string ClosedDistributionEmployees = """
         FROM DOC_LISTE_DISTRIB_RIGHE R INNER JOIN PER_ANAGRAFICA P ON P.ID_DIPENDENTE=R.ID_DIPENDENTE
-        WHERE P.DATA_FINE_RAPPORTO IS NOT NULL AND P.DATA_FINE_RAPPORTO<GETDATE()
+        WHERE P.DATA_CESSAZIONE IS NOT NULL AND P.DATA_CESSAZIONE<GETDATE()
         """;
 
     /// <summary>Distribution list rows of employees whose employment has ended.</summary>
