@@ -74,7 +74,7 @@ public sealed partial class OpzioniRepository
         var p = new DynamicParameters(filterParameters);
         var order = section.OrderBy is { Length: > 0 } ob ? ob : section.KeyColumns;
         var sql = $"SELECT {string.Join(",", shown.Select(x => "T." + Bracket(x.Name)))} FROM {Bracket(section.Table)} T{Where(section, p)}"
-            + $" ORDER BY {string.Join(",", order.Select(o => "T." + Bracket(o) + (section.OrderDescending ? " DESC" : "")))}";
+            + (order.Length == 0 ? "" : $" ORDER BY {string.Join(",", order.Select(o => "T." + Bracket(o) + (section.OrderDescending ? " DESC" : "")))}");
         var rows = c.Query(sql, p).Select(r =>
         {
             var row = ((IDictionary<string, object?>)r).ToDictionary(kv => kv.Key, kv => kv.Value);
