@@ -51,7 +51,7 @@ public static class ProgramChecklistCdataRules
     {
         if (f.Def.ReadOnly) yield return "è in sola lettura";
         if (f.Def.Computed) yield return "è calcolato";
-        if (f.IsDependsOn) yield return "dipende da un altro dato (DEPENDSON)";
+        if (ComboSpec.Parse(f.CmbValue).DependsOn is not null) yield return "dipende da un altro dato (DEPENDSON)";
     }
 
     /// <summary>

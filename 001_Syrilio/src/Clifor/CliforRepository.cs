@@ -164,7 +164,7 @@ public sealed class CliforRepository
     /// dictionary and normalised by AsDict before Clifor.FromRow maps it.
     /// </summary>
     private static List<Clifor> Query(IDbConnection conn, VisibilityContext ctx, bool includeClosed) =>
-        conn.Query(ListSql(ctx), ctx.ListParameters(includeClosed)).Select(r => Clifor.FromRow(((IDictionary<string, object>)r).AsDict())).ToList();
+        conn.Query(ListSql(ctx), ctx.ParametersWith(new { includeClosed })).Select(r => Clifor.FromRow(((IDictionary<string, object>)r).AsDict())).ToList();
 
     /// <summary>
     /// Returns null when no account has this id.

@@ -47,6 +47,6 @@ public static class IndirizziVersions
     /// </summary>
     public static Dictionary<int, VersionedRow> ReadForUpdate(IDbConnection conn, IDbTransaction tx, int idConto) =>
         conn.Query(ForUpdateSql(), new { idConto }, tx).Select(r => ((IDictionary<string, object>)r).AsDict())
-            .Select(d => new VersionedRow(Cols.IntOr(d, "ID_INDIRIZZO"), Token(d), true))
+            .Select(d => new VersionedRow(Cols.IntOr(d, "ID_INDIRIZZO"), Token(d), true, 0))
             .ToDictionary(v => v.Id);
 }

@@ -34,7 +34,7 @@ public class CarrieraRepository
         var rows = conn.Query(SqlForDipendente, new { idDipendente });
         return rows.Select(r =>
         {
-            var row = r.AsDict();
+            var row = ((IDictionary<string, object>)r).AsDict();
             return Carriera.FromRow(row) with
             {
                 Version = RowVersion.Of(row, CarrieraWriteRepository.VersionColumns)

@@ -88,7 +88,7 @@ public sealed class PersonaleRepository
         using var cx = _db.Create();
         // NOTE_HTML exists only on some schemas — absent is valid data, so emulate the column rather than
         // erroring. The column expression is a fixed internal fragment, never caller input.
-        var noteHtmlCol = SchemaSql.OptionalSelect(SchemaColumns.Has(cx, "PER_ANAGRAFICA", "NOTE_HTML"), "p.NOTE_HTML", "NOTE_HTML");
+        var noteHtmlCol = SchemaSql.OptionalSelect(SchemaColumns.Has(cx, "PER_ANAGRAFICA", "NOTE_HTML"), "p.NOTE_HTML", "NOTE_HTML", "nvarchar(max)");
         // Returns null when no PER_ANAGRAFICA row has this id. The LEFT JOINs keep the record when
         // its type, contract, qualification, country, user or department is missing, leaving those
         // descriptions null; only the first row is used.

@@ -13,9 +13,9 @@ public sealed record TipoAnagr(
     /// Keys must match the row's column names exactly. MATRICOLA feeds MatricolaRichiesta.
     /// </summary>
     public static TipoAnagr FromRow(IDictionary<string, object?> r) => new(
-        IntOr(r, "ID_TIPO_ANAGR", 0),
-        Str(r, "DESCR_TIPO_ANAGR"),
-        IsY(r, "STATO_ATTIVO"),
-        IsY(r, "MATRICOLA"),
-        IsY(r, "SHOW_CUSTOMDATA"));
+        Cols.IntOr(r, "ID_TIPO_ANAGR", 0),
+        Cols.Str(r, "DESCR_TIPO_ANAGR"),
+        Cols.IsY(r, "STATO_ATTIVO"),
+        Cols.IsY(r, "MATRICOLA"),
+        Cols.IsY(r, "SHOW_CUSTOMDATA"));
 }

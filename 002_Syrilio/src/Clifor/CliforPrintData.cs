@@ -18,7 +18,7 @@ namespace Syrilio.Clifor
         IReadOnlyList<CliforContatto> Contacts,
         IReadOnlyList<CliforIndirizzo> Addresses,
         IReadOnlyList<Documento> Documents,
-        IReadOnlyList<Promemoria> Reminders,
+        IReadOnlyList<Promemoria.Promemoria> Reminders,
         string? CompanyName = null,
         byte[]? PrintLogo = null,
         IReadOnlyList<CdataSection>? CustomData = null,
