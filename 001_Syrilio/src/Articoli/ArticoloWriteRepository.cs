@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using Dapper;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using Syrilio.Common;
 using Syrilio.Config;
 

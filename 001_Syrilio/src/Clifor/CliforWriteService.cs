@@ -26,7 +26,7 @@ public sealed class CliforWriteService
         return _repo.CreateWithNewId(
             f,
             noteHtml: NoteHtml.Wrap(f.NoteBodyHtml),
-            plain: NoteHtml.ToPlainText(f.NoteBodyHtml));
+            noteTxt: NoteHtml.ToPlainText(f.NoteBodyHtml));
     }
 
     /// <summary>
@@ -70,9 +70,9 @@ public sealed class CliforWriteService
         // reported as a conflict.
         if (_repo.Update(id, f,
                 noteHtml: NoteHtml.Wrap(f.NoteBodyHtml),
-                plain: NoteHtml.ToPlainText(f.NoteBodyHtml),
-                current: current,
-                renamedProfId: renamedProfId) == 0)
+                noteTxt: NoteHtml.ToPlainText(f.NoteBodyHtml),
+                prior: current,
+                cascadeProfId: renamedProfId) == 0)
             throw ApiException.Conflict("Record modificato da un altro utente");
     }
 
@@ -89,14 +89,15 @@ public sealed class CliforWriteService
         Indirizzo: Cols.Str(r, "INDIRIZZO"),
         Cap: Cols.Str(r, "CAP"),
         Comune: Cols.Str(r, "COMUNE"),
-        CodProvincia: Cols.Str(r, "COD_PROVINCIA"),
+        Provincia: Cols.Str(r, "COD_PROVINCIA"),
         CodStato: Cols.Str(r, "COD_STATO"),
         Telefono: Cols.Str(r, "TELEFONO"),
         Cellulare: Cols.Str(r, "CELLULARE"),
         Fax: Cols.Str(r, "FAX"),
         Email: Cols.Str(r, "E_MAIL"),
         Internet: Cols.Str(r, "INTERNET"),
-        NoteBodyHtml: NoteHtml.UnwrapBody(Cols.Str(r, "NOTE_HTML")));
+        NoteBodyHtml: NoteHtml.UnwrapBody(Cols.Str(r, "NOTE_HTML")),
+        SnapshotHash: null);
 
     /// <summary>Motivo per cui la cancellazione è bloccata, dal repository.</summary>
     public string? DeleteBlockReason(int id) => _repo.DeleteBlockReason(id);

@@ -213,9 +213,9 @@ public class RiferimentiWriteRepository
     public virtual string CurrentVersion(int refId, IDictionary<string, object?> header,
         IDbConnection conn, IDbTransaction tx)
     {
-        // updLockRow also locks the value rows, so the computed version stays valid until commit.
+        // lockRows also locks the value rows, so the computed version stays valid until commit.
         Dictionary<int, List<(string Group, IDictionary<string, object?> Row)>> values =
-            RiferimentoVersion.ReadValueRows(conn, tx, new[] { refId }, updLockRow: true);
+            RiferimentoVersion.ReadValueRows(conn, tx, new[] { refId }, lockRows: true);
         return RiferimentoVersion.Of(header, refId, values);
     }
 
