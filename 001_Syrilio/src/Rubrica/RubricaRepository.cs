@@ -32,6 +32,14 @@ public sealed class RubricaRepository
 
     public List<RubricaClifor> Fornitori(int idUtente, bool cliforPers1) => Clifor(FornitoriSql, idUtente, cliforPers1);
 
+    /// <summary>
+    /// An account is visible when it stands in a list the user may open: the clienti list when
+    /// clienti is set, the fornitori list when fornitori is set.
+    /// </summary>
+    public bool IsCliforVisible(int idConto, int idUtente, bool cliforPers1, bool clienti, bool fornitori) =>
+        (clienti && Clienti(idUtente, cliforPers1).Any(c => c.IdConto == idConto))
+        || (fornitori && Fornitori(idUtente, cliforPers1).Any(c => c.IdConto == idConto));
+
     private List<RubricaClifor> Clifor(string sql, int idUtente, bool cliforPers1)
     {
         using var conn = _db.Create();
@@ -127,6 +135,10 @@ public sealed class RubricaRepository
         FROM GCF_ANAGRAFICA_INDIRIZZI GAI
           INNER JOIN GCF_TIPI_INDIRIZZO GTI ON GTI.ID_TIPO_INDIRIZZO = GAI.ID_TIPO_INDIRIZZO
         WHERE GAI.ID_CONTO = @idConto";
+
+    /// <summary>An employee is visible when the staff list of this user holds them.</summary>
+    public bool IsPersonaleVisible(int idDipendente, int idUtente, bool personalePers1) =>
+        Personale(idUtente, personalePers1).Any(p => p.IdDipendente == idDipendente);
 
     public List<RubricaPersonale> Personale(int idUtente, bool personalePers1)
     {
