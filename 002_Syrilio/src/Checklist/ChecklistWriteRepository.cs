@@ -122,7 +122,7 @@ public class ChecklistWriteRepository
         // is stored now.
         var liveVersions = conn.Query("SELECT ID_CKLIST, RIF_NORMA, DESCR_DOMANDA FROM VIS_CKLIST WHERE ID_TIPO_CKLIST=@id", new { id }, tx)
             .Select(r => DapperExtensions.AsDict((IDictionary<string, object?>)r))
-            .ToDictionary(r => Cols.IntOr(r, "ID_CKLIST", 0), r => new VersionedRow(Cols.IntOr(r, "ID_CKLIST", 0), DomandaToken(r)));
+            .ToDictionary(r => Cols.IntOr(r, "ID_CKLIST", 0), r => new VersionedRow(Cols.IntOr(r, "ID_CKLIST", 0), DomandaToken(r), true, 0));
 
         // The plan decides which stored rows to delete and which questions get a full update;
         // DomandaConflict supplies the messages used when a loaded row was removed or changed by

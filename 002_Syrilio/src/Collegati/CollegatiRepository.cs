@@ -63,7 +63,7 @@ public class CollegatiRepository
             WHERE v.ID_DOCUMENTO NOT IN (SELECT ID_DOCUMENTO FROM {m.LinkTable} WHERE {m.FkColumn} = @itemId)
               AND v.STATO_DOC <> 'O'   -- exclude obsolete documents from the add picker (STATO 'A'=active, 'O'=obsolete)
               AND (@q = '' OR v.COD_DOCUMENTO LIKE @like OR v.DESCR_DOCUMENTO LIKE @like)
-              {ModuleVisibility.AndWhere(ModuleId.Documenti, "v", ctx)}
+              {ModuleVisibility.AndWhere(ModuleVisibility.KordDocumenti, "v", ctx)}
             ORDER BY v.DESCR_DOCUMENTO";
 
         using var cn = _db.Create();
