@@ -308,7 +308,7 @@ public sealed class CollegamentiRepository
                                              AND GTR.ID_UTENTE = @userId AND GTR.VISUALIZZA = 'Y'))
                   THEN 1 ELSE 0 END", new { id = ownerId, userId }) != 0,
             OpenGate.CanOpenItem => ownerKord == EventiKord
-                ? conn.ExecuteScalar<int>(EventoOpenProbe.CanOpenSql, new { id = ownerId, idUtente = userId }) != 0
+                ? conn.ExecuteScalar<int>(EventoOpenProbe.CanOpenSql, new { id = ownerId, userId, kord = EventiKord }) != 0
                 : conn.ExecuteScalar<int>(RecordOpenRule.CanOpenItemSql, new { userId, id = ownerId, kord = ownerKord }) != 0,
             _ => true,
         };

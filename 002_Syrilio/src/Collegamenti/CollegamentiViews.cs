@@ -16,6 +16,7 @@ public sealed record CollegamentiGruppo(
 public sealed record CollegamentoColumn(string Field, string Caption, string DataType, bool Custom);
 
 /// <summary>
-/// Values is keyed by CollegamentoColumn.Field; a null value is an allowed cell value.
+/// Values is keyed by CollegamentoColumn.Field; a null value is an allowed cell value. Color is the
+/// row colour as hex, null for none.
 /// </summary>
-public sealed record CollegamentoRow(int RefId, int OwnerId, IReadOnlyDictionary<string, object?> Values);
+public sealed record CollegamentoRow(int RefId, int OwnerId, IReadOnlyDictionary<string, object?> Values, string? Color = null);

@@ -36,6 +36,6 @@ public sealed class FunzioneCollegamentiController : ControllerBase
         _current.RequireFunzioni(Perm.Execute);
         // Same permission as the links endpoint; only the custom data linked to the function is
         // returned.
-        return _repo.ForRecordCustomData(KindRecord.Funzione, id, _current.RequireUser().Id);
+        return _repo.ForRecordCustomData(Syrilio.Common.RecordLinks.Funzione.Kord, id, _current.RequireUser().Id);
     }
 }

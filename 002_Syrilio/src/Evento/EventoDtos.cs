@@ -76,10 +76,13 @@ public static class EventoOpenProbe
             // Results from all chunks are merged into one set, so the answer does not depend on
             // how the ids were split.
             found.UnionWith(conn.Query<int>(OpenableAmongSql,
-                new { ids = chunk, uid = userId, kord = KordEventi }));
+                new { ids = chunk, userId, kord = KordEventi }));
         }
         return found;
     }
+
+    /// <summary>SQL single: 1 se l'utente può aprire l'evento @id, 0 altrimenti; bind @id, @userId e @kord.</summary>
+    public static readonly string CanOpenSql = RecordOpenRule.CanOpenItemSql;
 
     /// <summary>SQL bulk: EVA_TESTATA_EVENTO.ID_EVENTO openable, con il predicato
     /// fornito da RecordOpenRule.CanOpenItemCondition.</summary>
