@@ -47,6 +47,6 @@ public sealed class InterventiCollegamentiController : ControllerBase
         // Same order as Get: permission, asset lookup, asset access, then the read.
         int assetId = _interventi.CespiteId(id) ?? throw ApiException.NotFound("Intervento non trovato");
         _assets.EnsureCanOpen(assetId);
-        return _repo.ForRecordCustomData(KindRecord.Intervento, id, _current.RequireUser().Id);
+        return _repo.ForRecordCustomData(Syrilio.Cdata.CdataRepository.InterventiKordApp, id, _current.RequireUser().Id);
     }
 }

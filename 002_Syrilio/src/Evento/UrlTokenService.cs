@@ -27,7 +27,7 @@ public sealed class UrlTokenService
             return new WebLinkResult(UrlTokenConfig.Defaults(), null, null,
                 UrlTokenLinks.PublicInfo(baseUrl, modelloId));
         var cfg = UrlTokenInfoContent.Parse(row.Value.InfoContent);
-        return Build(modelloId, cfg, row.Value.Token, baseUrl);
+        return Build(modelloId, cfg, row.Value.Guid, baseUrl);
     }
 
     /// <param name="force">
