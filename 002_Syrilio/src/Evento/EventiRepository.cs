@@ -369,7 +369,7 @@ public sealed class EventiRepository
                 isAdmin = isAdmin ? 1 : 0,
                 includeClosed = includeClosed ? 1 : 0,
             })
-            .Select((object r) => EventoSummary.FromRow(Dict(r))).ToList();
+            .Cast<object>().Select(r => EventoSummary.FromRow(Dict(r))).ToList();
     }
 
     public List<EventoSummary> FindAllEventi(int idUtente, bool isAdmin, bool includeClosed = false)
@@ -386,7 +386,7 @@ public sealed class EventiRepository
                 isAdmin = isAdmin ? 1 : 0,
                 includeClosed = includeClosed ? 1 : 0,
             })
-            .Select((object r) => EventoSummary.FromRow(Dict(r))).ToList();
+            .Cast<object>().Select(r => EventoSummary.FromRow(Dict(r))).ToList();
     }
 
     // ---------- Istanze Modello ----------
@@ -406,7 +406,7 @@ public sealed class EventiRepository
                 idDip = ResolveDip(conn, idUtente),
                 isAdmin = isAdmin ? 1 : 0,
             })
-            .Select((object r) => EventoSummary.FromRow(Dict(r))).ToList();
+            .Cast<object>().Select(r => EventoSummary.FromRow(Dict(r))).ToList();
     }
 
     /// <summary>
@@ -476,7 +476,7 @@ public sealed class EventiRepository
                     ORDER BY EPS.SEQUENZA, EPS.STATUS_DESCRIPTION
         """;
         using IDbConnection conn = _db.Create();
-        return conn.Query(Sql, new { idClasse }).Select((object r) => LookupItem.FromRow(Dict(r))).ToList();
+        return conn.Query(Sql, new { idClasse }).Cast<object>().Select(r => LookupItem.FromRow(Dict(r))).ToList();
     }
 
     /// <summary>The event's workflow graph: template nodes and edges plus the steps still open on the event.</summary>
@@ -502,9 +502,9 @@ public sealed class EventiRepository
             return new WorkflowGraph(label, new List<WkfNode>(), new List<WkfEdge>(), new List<string>(), new List<string>());
         }
         List<WkfNode> nodes = conn.Query(WorkflowNodesByTemplate, new { tpl, id })
-            .Select((object r) => WkfNode.FromRow(Dict(r))).ToList();
+            .Cast<object>().Select(r => WkfNode.FromRow(Dict(r))).ToList();
         List<WkfEdge> edges = conn.Query(WorkflowEdgesByTemplate, new { tpl })
-            .Select((object r) => WkfEdge.FromRow(Dict(r))).ToList();
+            .Cast<object>().Select(r => WkfEdge.FromRow(Dict(r))).ToList();
         var openSteps = new List<string>();
         var openMultiple = new List<string>();
         foreach (object r in conn.Query(OpenStepsByEvent, new { id }))
@@ -527,7 +527,7 @@ public sealed class EventiRepository
     {
         using IDbConnection conn = _db.Create();
         return conn.Query(DisposizioniByEvent, new { id })
-            .Select((object r) => Dict(r))
+            .Cast<object>().Select(r => Dict(r))
             .Select(d => EventoDisposizione.FromRow(d) with { Version = DisposizioniVersions.AttivitaTokenOfSelect(d) })
             .ToList();
     }
@@ -536,7 +536,7 @@ public sealed class EventiRepository
     {
         using IDbConnection conn = _db.Create();
         return conn.Query(CostiByEvent, new { id })
-            .Select((object r) =>
+            .Cast<object>().Select(r =>
             {
                 IDictionary<string, object?> d = Dict(r);
                 // The version is hashed from the raw projected columns. CostiByEvent must keep
@@ -549,13 +549,13 @@ public sealed class EventiRepository
     public List<EventoDocumento> FindDocumenti(int id)
     {
         using IDbConnection conn = _db.Create();
-        return conn.Query(DocumentiByEvent, new { id }).Select((object r) => EventoDocumento.FromRow(Dict(r))).ToList();
+        return conn.Query(DocumentiByEvent, new { id }).Cast<object>().Select(r => EventoDocumento.FromRow(Dict(r))).ToList();
     }
 
     private List<LookupItem> QueryLookup(string sql, object args)
     {
         using IDbConnection conn = _db.Create();
-        return conn.Query(sql, args).Select((object r) => LookupItem.FromRow(Dict(r))).ToList();
+        return conn.Query(sql, args).Cast<object>().Select(r => LookupItem.FromRow(Dict(r))).ToList();
     }
 
     private List<ModelloTipologiaItem> QueryTipologie(int idClasse)
@@ -570,13 +570,13 @@ public sealed class EventiRepository
                 ORDER BY T.SEQUENZA, T.DESCR_TIPOLOGIA
         """;
         using IDbConnection conn = _db.Create();
-        return conn.Query(Sql, new { idClasse }).Select((object r) => ModelloTipologiaItem.FromRow(Dict(r))).ToList();
+        return conn.Query(Sql, new { idClasse }).Cast<object>().Select(r => ModelloTipologiaItem.FromRow(Dict(r))).ToList();
     }
 
     private List<CostoTipoItem> QueryCostoTipi(string sql)
     {
         using IDbConnection conn = _db.Create();
-        return conn.Query(sql).Select((object r) => CostoTipoItem.FromRow(Dict(r))).ToList();
+        return conn.Query(sql).Cast<object>().Select(r => CostoTipoItem.FromRow(Dict(r))).ToList();
     }
 
     /// <summary>
@@ -596,7 +596,7 @@ public sealed class EventiRepository
         // ToDictionary throws on a duplicate key. A NULL ID_TIPO_COSTO maps to key 0. ARTICOLO
         // NULL counts as 'N'.
         return conn.Query("SELECT ID_TIPO_COSTO, RTRIM(ISNULL(ARTICOLO,'N')) AS ARTICOLO FROM EVA_TIPI_COSTO")
-            .Select((object r) => Dict(r))
+            .Cast<object>().Select(r => Dict(r))
             .ToDictionary(d => Cols.Integer(d, "ID_TIPO_COSTO").GetValueOrDefault(), d => Cols.IsY(d, "ARTICOLO"));
     }
 
@@ -613,7 +613,7 @@ public sealed class EventiRepository
     {
         using IDbConnection conn = _db.Create();
         return conn.Query(sql)
-            .Select((object r) =>
+            .Cast<object>().Select(r =>
             {
                 IDictionary<string, object?> d = Dict(r);
                 // A NULL id becomes 0.
@@ -628,11 +628,11 @@ public sealed class EventiRepository
     {
         using IDbConnection conn = _db.Create();
         List<ChecklistDomanda> domande = conn.Query(DomandeByAttivita, new { idAttivita })
-            .Select((object r) => Dict(r))
+            .Cast<object>().Select(r => Dict(r))
             .Select(d => ChecklistDomanda.FromRow(d) with { Version = DisposizioniVersions.DomandaTokenOfSelect(d) })
             .ToList();
         List<ResultTypeOption> esiti = conn.Query(ResultTypesByEvent, new { idEvento, idAttivita })
-            .Select((object r) => ResultTypeOption.FromRow(Dict(r))).ToList();
+            .Cast<object>().Select(r => ResultTypeOption.FromRow(Dict(r))).ToList();
         return new ChecklistView(domande, esiti);
     }
 
@@ -690,7 +690,7 @@ public sealed class EventiRepository
         // Only flows of the template itself are read (ID_EVENTO IS NULL). NextMultiple stays 'N'
         // when the next step belongs to another template or does not exist.
         List<FirmaWorkflowEsito> esiti = conn.Query(EsitiSql, new { idTemplate, step })
-            .Select((object r) => Dict(r))
+            .Cast<object>().Select(r => Dict(r))
             .Select(d =>
             {
                 bool isStop = (Cols.Str(d, "IsStop") ?? "N") == "Y";
@@ -703,7 +703,7 @@ public sealed class EventiRepository
             })
             .ToList();
         List<EventoGravita> gravita = conn.Query(GravitaSql, new { idClasse })
-            .Select((object r) => Dict(r))
+            .Cast<object>().Select(r => Dict(r))
             .Select(d => new EventoGravita(Cols.IntOr(d, "Id", 0), Cols.Str(d, "Descr")))
             .ToList();
         return new FirmaWorkflowOptions(esiti, gravita);
@@ -787,7 +787,7 @@ public sealed class EventiRepository
         // A missing tipologia yields default gravità 0. GDef reads 0 through ISNULL.
         int idClasse = Cols.IntOr(head, "IdClasse", 0);
         List<EventoGravita> gravita = conn.Query(GravitaSql, new { idClasse })
-            .Select((object r) => Dict(r))
+            .Cast<object>().Select(r => Dict(r))
             .Select(d => new EventoGravita(Cols.IntOr(d, "Id", 0), Cols.Str(d, "Descr")))
             .ToList();
         // The custom-data sections are loaded for this user, honouring hasDatiP, before
@@ -887,7 +887,7 @@ public sealed class EventiRepository
         DateTime baseDate = Cols.IntOr(flow, "DCT", 0) == 0 ? DateTime.Today : prevista;
         int flowDelay = Cols.IntOr(flow, "FLOW_DELAY", 0);
         List<IDictionary<string, object?>> templ = conn.Query(StepAttivitaSql, new { nextStep, idTemplate })
-            .Select((object r) => Dict(r)).ToList();
+            .Cast<object>().Select(r => Dict(r)).ToList();
         var seeds = new List<FirmaMultipleSeed>();
         DateTime previous = baseDate;
         for (int i = 0; i < templ.Count; i++)

@@ -12,7 +12,7 @@ public sealed class EventoWebStartService {
   public string UrlFor(int userId, bool admin, int modelloId, string baseUrl) {
     // Looking the model up inside the session's own lookup list means an out-of-scope id gets the
     // same not-found answer as a non-web-startable one.
-    var model = _lookups.Find(userId, admin)
+    var model = _lookups.Find(userId, admin, null)
                         .Modelli.FirstOrDefault(m => m.Id == modelloId);
     if (model is null || !model.AvviaDaWeb) throw ApiException.NotFound("Questo modello non si avvia da un link.");
     // A visible, web-startable model whose token has no wizard URL still answers not-found, with

@@ -16,7 +16,7 @@ public sealed class WizardCdataReader : IWizardCdataReader
     public IReadOnlyList<CdataSection> ForModello(int modelloId, WizardUserAccess access)
     {
         var sections = _cdata.ForModelloEvento(
-            modelloId, access.UserId, access.HasDatiP, eventoId: null);
+            modelloId, access.UserId, access.HasDatiP);
         // Fields tied to a module have no event to take their label and value from, so both are
         // cleared.
         return sections.Select(s => s with
