@@ -42,10 +42,10 @@ public sealed class WizardDocumentsService
         var token = string.IsNullOrEmpty(guid) ? null : _tokens.GetByGuid(guid);
         if (token == null) throw ApiException.NotFound("Link non valido o non più disponibile.");
 
-        var c = _modelli.Get(token.Value.ModelloId);
+        var c = _modelli.Get(token.Value.MainId);
         if (c == null || !c.StartFromQmobile) throw ApiException.NotFound("Link non valido o non più disponibile.");
 
-        var cfg = UrlTokenInfoContent.Parse(token.Value.ConfigJson);
+        var cfg = UrlTokenInfoContent.Parse(token.Value.InfoContent);
         if (!cfg.AllowDocumentsUpload)
             throw ApiException.Validation("documenti", "Il caricamento documenti non è abilitato per questo link.");
 
@@ -58,7 +58,7 @@ public sealed class WizardDocumentsService
                 new { idEvento });
             // Ties the event to the link's template, so a valid link cannot be used to attach
             // files to events of other templates.
-            if (idTpl != token.Value.ModelloId)
+            if (idTpl != token.Value.MainId)
                 throw ApiException.NotFound("Evento non valido per questo link.");
         }
 

@@ -42,19 +42,19 @@ public sealed class WizardService(
         var tok2 = tok with { RedirectUrl = redirectAssoluto, EventoClosureEsito = string.Empty, ChiusuraAutomatica = false };
 
         return new WizardConfig(
-            Id: id,
-            Token: tok2,
+            ModelloId: id,
+            Config: tok2,
             DescrClasse: m.DescrClasse,
-            TitoloFisso: (tok.HideTitolo || titoloObbligatorio) ? null : m.Titolo,
-            DescrizioneModello: m.Descr,
-            TitoloEditabile: !titoloObbligatorio,
-            TipologiaEditabile: m.IdTipologia.HasValue,
-            AmbitoEditabile: m.IdAmbito.HasValue,
-            DescrAmbitoFisso: tok.HideAmbito ? null : m.DescrAmbito,
-            DescrTipologiaFisso: tok.HideTipologia ? null : m.DescrTipologia,
+            DefaultTitolo: (tok.HideTitolo || titoloObbligatorio) ? null : m.Titolo,
+            DescrModello: m.Descr,
+            HasTitolo: !titoloObbligatorio,
+            HasTipologia: m.IdTipologia.HasValue,
+            HasAmbito: m.IdAmbito.HasValue,
+            DescrAmbito: tok.HideAmbito ? null : m.DescrAmbito,
+            DescrTipologia: tok.HideTipologia ? null : m.DescrTipologia,
             Responsabile: m.Responsabile,
-            MallDaPercorso: (m.WorkflowType ?? string.Empty).Trim() == "C",
-            InstructionsHtml: tok.VisualizzaIstruzioni ? m.InstructionsHtml : null);
+            IsWorkflow: (m.WorkflowType ?? string.Empty).Trim() == "C",
+            Instructions: tok.VisualizzaIstruzioni ? m.InstructionsHtml : null);
     }
 
     public IReadOnlyList<CdataSection> LoadCdata(string info)
@@ -77,12 +77,12 @@ public sealed class WizardService(
         if (row is null)
             throw ApiException.NotFound("Link non valido o non più disponibile.");
 
-        var m = modelli.Get(row.Value.IdRichiesta);
+        var m = modelli.Get(row.Value.MainId);
         if (m is null || !m.StartFromQmobile)
             throw ApiException.NotFound("Link non valido o non più disponibile.");
 
         var tok = UrlTokenInfoContent.Parse(row.Value.InfoContent);
-        return (row.Value.IdRichiesta, tok, m);
+        return (row.Value.MainId, tok, m);
     }
 }
 
