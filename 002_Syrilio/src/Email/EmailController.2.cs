@@ -39,7 +39,7 @@ public sealed class EmailController : ControllerBase
     public IReadOnlyList<EmailRecipientSuggestion> Recipients([FromQuery] int kordApp, [FromQuery] string? q)
     {
         _email.RequireEmail(kordApp);
-        return _repo.Search(q ?? "", _visibility.Create(), _current.PrivsForKordApp((int)KordApp.Anagrafica).Execute, _current.PrivsForKordApp((int)KordApp.Move).Execute, _current.PrivsForKordApp((int)KordApp.Il).Execute);
+        return _repo.Search(q ?? "", _visibility.Create(), _current.PrivsForKordApp((int)KordApp.Clifor).Execute, _current.PrivsForKordApp((int)KordApp.Personale).Execute, _current.PrivsForKordApp((int)KordApp.Privati).Execute);
     }
 
     [HttpGet("record-recipients")]

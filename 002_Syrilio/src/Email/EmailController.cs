@@ -3,14 +3,9 @@
  * as input and as returned.
  */
 using Microsoft.AspNetCore.Mvc;
-using Syrilio.App;
-using Syrilio.Attachments;
-using Syrilio.Audit;
 using Syrilio.Common;
 using Syrilio.Common.Visibility;
 using Syrilio.Config;
-using Syrilio.HumanResources;
-using Syrilio.WorkerPortal;
 using Dapper;
 
 namespace Syrilio.Email;

@@ -1,4 +1,5 @@
 using MimeKit;
+using Syrilio.Common;
 
 namespace Syrilio.Email;
 
@@ -20,7 +21,7 @@ public static class EmailMessageFactory
         // Images are pulled out before the bodies are built, so the plain-text version is derived
         // from the rewritten HTML.
         var (html, images) = EmailRules.ExtractInlineImages(draft.Html);
-        var builder = new BodyBuilder { HtmlBody = Document(html), TextBody = EmailRules.HtmlToText(html) };
+        var builder = new BodyBuilder { HtmlBody = Document(html), TextBody = NoteHtml.ToPlainText(html) };
         for (var i = 0; i < images.Count; i++)
         {
             var image = images[i];

@@ -9,14 +9,9 @@
  * instance shares them.
  */
 using Dapper;
-using Syrilio.App;
-using Syrilio.Attachments;
-using Syrilio.Audit;
 using Syrilio.Common;
 using Syrilio.Common.Visibility;
 using Syrilio.Config;
-using Syrilio.HumanResources;
-using Syrilio.WorkerPortal;
 using System.Collections.Concurrent;
 using System.Globalization;
 

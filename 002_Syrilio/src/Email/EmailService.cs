@@ -64,16 +64,16 @@ public sealed class EmailService(
         var settings = account.Settings;
         var reason = NotConfiguredReason(account);
         return new(
-            EmailEnabled: reason is null,
+            Configured: reason is null,
             FromAddress: settings.FromAddress,
-            UserName: identity.UserName,
+            FromName: identity.UserName,
             UsesCompanyDefaults: account.UsesCompanyDefaults,
             SignatureHtml: identity.SignatureHtml,
             Placeholders: identity.Placeholders,
             Notes: settings.Notes,
-            MaxAttachments: 25,
-            MaxTotalBytes: 26214400L,
-            ProblemaConfigurazione: reason);
+            MaxRecipients: 25,
+            MaxAttachmentBytes: 26214400L,
+            NotConfiguredReason: reason);
     }
 
     public IReadOnlyList<EmailRecipientSuggestion> RecordRecipients(int kordApp, string module, int recordId)

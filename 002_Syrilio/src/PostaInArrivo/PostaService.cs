@@ -289,13 +289,13 @@ public class PostaService {
 
     /// <summary>Messaggio di errore rivolto all'utente (null = ok).</summary>
     internal static string? CreateError(DocCreateResult r) => r.Status switch {
-        DocCreateStatus.Ok => null,
+        DocCreateStatus.Success => null,
         DocCreateStatus.Forbidden => "Non si possiede il ruolo per inserire documenti in questa cartella",
-        DocCreateStatus.CartellaNotFound => "Cartella non trovata",
+        DocCreateStatus.FolderNotFound => "Cartella non trovata",
         DocCreateStatus.TipoNotFound => "Tipo documento non valido",
-        DocCreateStatus.DuplicateCodice => $"Codice già presente nella cartella «{r.DuplicateFolder}»",
-        DocCreateStatus.CodiceRequired => "Il codice è obbligatorio per questo tipo di documento",
-        DocCreateStatus.TitoloRequired => "Il titolo è obbligatorio",
+        DocCreateStatus.DuplicateCode => $"Codice già presente nella cartella «{r.DuplicateFolder}»",
+        DocCreateStatus.CodeRequired => "Il codice è obbligatorio per questo tipo di documento",
+        DocCreateStatus.ValidationError => "Il titolo è obbligatorio",
         _ => "Documento non creato",
     };
 }
