@@ -15,7 +15,7 @@ public interface IImpegnoSource
     /// Returns entries in the from–to range, limited to the given visible users.
     /// </summary>
     IEnumerable<Impegno> Query(IDbConnection conn, DateTime from, DateTime to,
-        IReadOnlyCollection<int> visibleUsers, CalendarOptions options);
+        IReadOnlyCollection<int> visibleUsers, CalendarOptions options, bool grid = false);
 
     /// <summary>
     /// Returns overdue entries relative to today, limited to the same visible users.

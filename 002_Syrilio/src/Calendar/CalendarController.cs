@@ -320,21 +320,18 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
             kordApp => flags && ModuleUpdate(kordApp),
             privileges,
             flags && grants.Pers1,
-            checklists: flags ? ChecklistGrants(grants) : null,
-            cleanupChecklists: flags && grants.Pers2,
+            checklist: flags ? ChecklistGrants(grants) : null,
+            modifyAll: flags && grants.Pers2,
             // captionUsers stays the full visibility scope (a filtered user's
             // heading is still a valid reference point); only explicitness
             // lifts anything, and only the Project hierarchy is lifted (#725).
-            visibleUsers: WithCaller(AllowedUserIds(user.Id, grants.Pers1), user.Id),
-            // Unlimited: an explicit m_/t_/v_/h_id pin is a jump target
-            // that may sit months outside the window.
-            unboundedPins: !flags,
+            nameableUsers: WithCaller(AllowedUserIds(user.Id, grants.Pers1), user.Id),
             // MENU_PERS1 gives project/deliverable activities project
             // *visibility* only (#772, #777). It must not widen the user
             // filter that decides merge/doppioni: if it did, a supervisor
             // shift would flip every staff bar into the "undated" split and
             // edits would silently become project-only.
-            projectScope: flags && projectScope,
+            projectActivitiesAll: flags && projectScope,
             projectNavigation: ProjectNavigation(user.Id, projectScope)
         ));
     }
@@ -400,9 +397,9 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
     {
         var events = _current.EventiPers();
         return new CalendarChecklistGrants(
-            MarkDone: events.Pers1,
-            UnmarkDone: events.Pers2,
-            CleanupStructure: menu.Pers2);
+            EventiPers1: events.Pers1,
+            EventiPers2: events.Pers2,
+            CalendarPers2: menu.Pers2);
     }
 
     // Provenance gate (#639): a tagged activity may only be edited from its

@@ -93,26 +93,26 @@ public class CalendarGanttRepository {
         // gives an empty string, and that becomes null here.
         var responsabile = Cols.Str(r, "RESPONSABILE");
         var respProgetto = Cols.Str(r, "RESP_PROGETTO");
-        // Id and ProjectId fall back to 0 and Percent to 0 when the column is null; the start and
+        // IdFase and IdProgetto fall back to 0 and PercAvanzamento to 0 when the column is null; the start and
         // finish values go through IsoDateTime, and an absent key is passed as null.
         return new CalendarGanttFase(
-            Id: Cols.IntOr(r, "ID_FASE", 0),
-            LabelDescr: FaseLabel.Compose(
+            IdFase: Cols.IntOr(r, "ID_FASE", 0),
+            Fase: FaseLabel.Compose(
                 Cols.Str(r, "COD_FASE"),
                 Cols.Integer(r, "SEQUENZA"),
                 Cols.Str(r, "DESCRIZIONE_TIPO_FASE"),
                 Cols.Str(r, "DESCR_FASE"),
                 Cols.Integer(r, "ID_TIPO_FASE") is null),
-            ProjectId: Cols.IntOr(r, "ID_PROGETTO", 0),
-            ProjectDescr: (projectCode + " " + projectDescr).Trim(),
-            Start: IsoDateTime.FromDbValue(r.TryGetValue("DATA_INIZIO_PREV", out var i) ? i : null),
-            Finish: IsoDateTime.FromDbValue(r.TryGetValue("DATA_FINE_PREV", out var f) ? f : null),
-            Percent: Cols.IntOr(r, "PERC_AVANZAMENTO", 0),
+            IdProgetto: Cols.IntOr(r, "ID_PROGETTO", 0),
+            Progetto: (projectCode + " " + projectDescr).Trim(),
+            DataInizioPrev: IsoDateTime.FromDbValue(r.TryGetValue("DATA_INIZIO_PREV", out var i) ? i : null),
+            DataFinePrev: IsoDateTime.FromDbValue(r.TryGetValue("DATA_FINE_PREV", out var f) ? f : null),
+            PercAvanzamento: Cols.IntOr(r, "PERC_AVANZAMENTO", 0),
             Responsabile: string.IsNullOrWhiteSpace(responsabile) ? null : responsabile,
-            ProjectResponsabileId: Cols.Integer(r, "ID_RESP_PROGETTO"),
-            ProjectResponsabile: string.IsNullOrWhiteSpace(respProgetto) ? null : respProgetto,
-            ProjectStart: IsoDateTime.FromDbValue(r.TryGetValue("PRG_INIZIO_PREV", out var pi) ? pi : null),
-            ProjectFinish: IsoDateTime.FromDbValue(r.TryGetValue("PRG_FINE_PREV", out var pf) ? pf : null),
+            IdResponsabileProgetto: Cols.Integer(r, "ID_RESP_PROGETTO"),
+            ResponsabileProgetto: string.IsNullOrWhiteSpace(respProgetto) ? null : respProgetto,
+            ProgettoInizioPrev: IsoDateTime.FromDbValue(r.TryGetValue("PRG_INIZIO_PREV", out var pi) ? pi : null),
+            ProgettoFinePrev: IsoDateTime.FromDbValue(r.TryGetValue("PRG_FINE_PREV", out var pf) ? pf : null),
             Tipo: Cols.Str(r, "DESCRIZIONE_TIPO_FASE"),
             TipoProgetto: Cols.Str(r, "TIPO_PROGETTO"));
     }

@@ -3,7 +3,6 @@ using System.Net;
 using Dapper;
 using Syrilio.Common;
 using Syrilio.Config;
-using Syrilio.Dispatch;
 using Syrilio.Evento.Domain;
 
 namespace Syrilio.Calendar;
@@ -98,13 +97,13 @@ public sealed partial class CalendarMoveRepository {
         // A limit of zero or less, or a null one, is passed as null, so in that case no hour cap
         // is given to the rules.
         Apply(req, new MoveFacts(
-            Personal: false,
-            OwnTasks: false,
+            Closed: false,
+            Recurring: false,
             Programmata: string.Equals(Cols.Str(a, "PROGRAMMATA")?.Trim(), "Y",
                 StringComparison.OrdinalIgnoreCase),
-            FaseOpen: Cols.IntOr(a, "FASE_APERTA", 1) == 1,
-            RecEnd: null, RecPermanent: false,
-            MaxOrePerRisorsa: max > 0 ? max : null));
+            PhaseOpen: Cols.IntOr(a, "FASE_APERTA", 1) == 1,
+            NotBefore: null, LinearWorkflow: false,
+            MaxOre: max > 0 ? max : null));
         // Date and times are written as separate columns; start and end are stored as fractions of
         // a day, and ORE as the rounded span.
         conn.Execute("""

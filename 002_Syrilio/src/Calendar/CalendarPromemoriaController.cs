@@ -60,7 +60,7 @@ public sealed class CalendarPromemoriaController(
         // Converts the dynamic Dapper row to a dictionary so the typed helpers can read columns by
         // name.
         var d = ((IDictionary<string, object>)row).AsDict();
-        var kordApp = IntOr(d, "KORD_APP");
+        var kordApp = Cols.IntOr(d, "KORD_APP");
         if (!Modules.TryGetValue(kordApp, out var cfg))
             throw new ApiException(
                 HttpStatusCode.BadRequest,
@@ -69,7 +69,7 @@ public sealed class CalendarPromemoriaController(
 
         // This check runs before the privilege check. A closed reminder therefore returns a
         // validation error even to callers lacking module rights.
-        if (Dt(d, "DATA_CHIUSURA") is not null)
+        if (Cols.Dt(d, "DATA_CHIUSURA") is not null)
             throw ApiException.Validation("id", "Il promemoria è già chiuso");
         if (!current.PrivsForKordApp(kordApp).Update)
             throw new ApiException(
@@ -78,18 +78,19 @@ public sealed class CalendarPromemoriaController(
                 "Permessi insufficienti sul modulo.");
 
         // Without an executor, mayClose is false and the permission rules are never consulted.
-        var executor = Integer(d, "ID_UTENTE_ESECUTORE");
+        var executor = Cols.Integer(d, "ID_UTENTE_ESECUTORE");
         // The request is not refused here. The outcome goes to the write service as its last
         // argument, together with the caller's elevation flag.
         var mayClose = executor is not null && ImpegnoPermissionRules.MayClose(
             privileges.For(conn, me.Id),
             executor.Value,
             current.HasMenuPers1(),
-            Integer(d, "ID_UTENTE_INS"));
+            Cols.Integer(d, "ID_UTENTE_INS"));
 
-        // A missing body is replaced by an empty form.
-        write.Close(cfg, IntOr(d, "ID_ITEM"), id, form ?? new PromemoriaCloseForm(), me.Id,
-            me.IsElevated, null, mayClose);
+        // A missing body is replaced by an empty form; the close grant counts as the elevation
+        // the write service's owner check accepts.
+        write.Close(cfg, Cols.IntOr(d, "ID_ITEM"), id, form ?? new PromemoriaCloseForm(true, null), me.Id,
+            me.IsElevated || mayClose, null);
         return NoContent();
     }
 
@@ -102,6 +103,6 @@ public sealed class CalendarPromemoriaController(
                {PromemoriaRepository.ExecutorUserOf("DP")} AS ID_UTENTE_ESECUTORE
         FROM DIS_PROMEMORIA DP
         LEFT JOIN EVA_TESTATA_EVENTO ETE ON DP.KORD_APP = 14 AND ETE.ID_EVENTO = DP.ID_ITEM
-        WHERE DP.ID_PROMEMORIA = @id AND {EventoTestataOps.RowVisible("ETE")}
+        WHERE DP.ID_PROMEMORIA = @id AND {HiddenClass.RowVisible("ETE")}
         """;
 }

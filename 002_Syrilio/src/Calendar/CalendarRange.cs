@@ -5,7 +5,9 @@
  * therefore avoid repeated privilege lookups.
  */
 using System.Net;
+using Syrilio.Auth;
 using Syrilio.Common;
+using Syrilio.Config;
 
 namespace Syrilio.Calendar;
 

@@ -48,11 +48,8 @@ public sealed class CalendarWriteController : ControllerBase
         if (input.DurationMinutes <= 0) throw ApiException.Validation("durationMinutes", "Durata non valida.");
         var end = input.Start.AddMinutes(input.DurationMinutes);
         var request = new MoveRequest(kind, input.Start, end, input.ConfirmLinearWorkflow);
-        // The repository receives both the general and the memo permission delegate along with the
-        // etag; the last argument is true only when kind is "prg-attivita" and the user's
-        // RegProgettiPersFlags Pers1 is set.
-        _move.Move(kind, id, request, input.Etag, me, MayWrite(me), _access.ForMemo(me),
-            kind == "prg-attivita" && _current.RegProgettiPersFlags().Pers1);
+        // The repository receives the permission delegate along with the etag.
+        _move.Move(kind, id, request, input.Etag, me, MayWrite(me));
         return NoContent();
     }
 
@@ -177,7 +174,7 @@ public sealed class CalendarWriteController : ControllerBase
 
     private void RequireMemoModule()
     {
-        var modulo = _current.PrivsForBririnorApp(43); // 43 = memo
+        var modulo = _current.PrivsForKordApp(43); // 43 = memo
         // Without update rights the memo action fails with 403 before any memo is loaded.
         if (!modulo.Update) throw new ApiException(System.Net.HttpStatusCode.Forbidden, "FORBIDDEN", "Permessi insufficienti sui memo.");
     }

@@ -6,6 +6,7 @@
  * of those joins is gated on the flag, so at most one of them matches. The HiddenClass.RowVisible
  * condition on the event is appended to the WHERE, so an event it rejects returns no row at all.
  */
+using Dapper;
 using Syrilio.Common;
 using Syrilio.Config;
 using Syrilio.Evento.Domain;
@@ -29,6 +30,25 @@ public sealed record DisposizioneDettaglio(
 public sealed class DisposizioneDettaglioRepository(IDbConnectionFactory db)
 {
     private readonly IDbConnectionFactory _db = db;
+
+    /// <summary>The popup of one disposition; null when it does not exist or its event is hidden.</summary>
+    public DisposizioneDettaglio? Get(long id)
+    {
+        using var conn = _db.Create();
+        var row = conn.Query(Sql, new { id }).FirstOrDefault();
+        if (row is null) return null;
+        var r = ((IDictionary<string, object?>)row).AsDict();
+        return new DisposizioneDettaglio(
+            Cols.Integer(r, "ID_ATTIVITA"), Cols.Integer(r, "ID_EVENTO"), Cols.Str(r, "DESCR_ATTIVITA"),
+            Cols.Dt(r, "DATA_PREVISTA") ?? default, Cols.Dt(r, "DATA_EFFETTIVA"),
+            null, Cols.Str(r, "DESCR_TIPO_ATTIVITA"),
+            TimeUtil.FractionOfDayToLocalTime(Cols.Dbl(r, "ORA_PREVISTA"))?.ToString("HH:mm"),
+            TimeUtil.FractionOfDayToLocalTime(Cols.Dbl(r, "ORARIO_FINE"))?.ToString("HH:mm"),
+            Cols.Str(r, "DESCR_TITOLO"), long.TryParse(Cols.Str(r, "NRO_EVENTO"), out var nro) ? nro : null,
+            Cols.Str(r, "RIFERIMENTI"), Cols.Str(r, "DESCRIZIONE"), Cols.IntOr(r, "DESCRIZIONE_IS_HTML") == 1,
+            Cols.Str(r, "CLASSE_AMBITO"), Cols.Str(r, "DESCR_TIPOLOGIA"), Cols.Str(r, "RESPONSABILE"),
+            Cols.Str(r, "ESECUTORE"), Cols.Str(r, "STATO"));
+    }
 
     // The popup of a disposition. RowVisible-gated: a hidden event must not open.
     internal static readonly string Sql = """

@@ -1,5 +1,5 @@
 /*
- * Shapes returned by an event preview and by its contact list.
+ * Shape returned by an event preview; its contacts are the PreviewContact rows of EventoPreviewRepository.
  */
 namespace Syrilio.Calendar;
 
@@ -8,11 +8,3 @@ namespace Syrilio.Calendar;
 /// </summary>
 public sealed record EventoPreview(string? Titolo, string? Refs, int RefCount,
     IReadOnlyList<PreviewContact> Contacts, string? NroEvento, string? Classe);
-
-public sealed record PreviewContact(string Name, string? Kind, string? Role, string? Email)
-{
-    /// <summary>
-    /// Only a Kind of exactly "U" counts as an operator; null or any other value does not.
-    /// </summary>
-    public bool IsOperator => Kind == "U";
-}

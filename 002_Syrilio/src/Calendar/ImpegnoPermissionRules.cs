@@ -63,6 +63,17 @@ public static class ImpegnoPermissionRules {
     /// <summary>Whole-window guard: the matrix verdict, a view-all session, or the caller having inserted the row.</summary>
     public static bool MayClose(CalendarPrivileges matrix, int owner, bool viewAll, int? insUser) => matrix.CanClose(owner) || viewAll || insUser == matrix.Me;
 
+    /// <summary>
+    /// The intervento verbs of a card carrying one: open with the Interventi execute grant; close
+    /// from the calendar only on an open card whose operation type allows it, with insert for a
+    /// programmed occurrence (no intervento yet) or update for an existing intervento.
+    /// </summary>
+    public static ImpegnoActions WithInterventoActions(ImpegnoActions can, CalendarInterventoTarget target, bool closed, InterventoActionPrivileges privileges) => can with {
+        OpenIntervento = privileges.Execute,
+        CloseIntervento = privileges.Execute && !closed && target.ActionsEnabled
+            && (target.InterventoId is null ? privileges.Insert : privileges.Update),
+    };
+
     /// <summary>Memo write gate: modifyAll, or the matrix grants close over any of the recipients.</summary>
     public static bool MayWriteMemo(CalendarPrivileges matrix, bool modifyAll, System.Collections.Generic.IEnumerable<int> recipients) => modifyAll || recipients.Any(matrix.CanClose);
 }

@@ -112,14 +112,14 @@ public sealed class InterventiAdvSource : IImpegnoSource {
         var sql = Outer(users.Count > 0, grid) + " AND ADV.ADV_FUTURE_DATE >= @from AND ADV.ADV_FUTURE_DATE < @to" + UserFilter(users, options.Inter.CopiaResp);
         // Dapper expands @users into the IN list; each row is mapped as the sequence is
         // enumerated.
-        return conn.Query(sql, new { from, to, users }).Select(r => Map(AsDict((IDictionary<string, object?>)r)));
+        return conn.Query(sql, new { from, to, users }).Select(r => Map(((IDictionary<string, object?>)r).AsDict()));
     }
 
     public IEnumerable<Impegno> QueryScaduti(IDbConnection conn, DateTime today, IReadOnlyCollection<int> users, CalendarOptions options) {
         var sql = Outer(users.Count > 0, scaduti: true) + " AND ADV.ADV_FUTURE_DATE < @today" + UserFilter(users, options.Inter.CopiaResp);
         // today is cut to midnight, so a schedule due today is not overdue: at 14:00 @today is
         // 00:00 of the same day, and 00:00 < 00:00 fails.
-        return conn.Query(sql, new { today = today.Date, users }).Select(r => Map(AsDict((IDictionary<string, object?>)r)));
+        return conn.Query(sql, new { today = today.Date, users }).Select(r => Map(((IDictionary<string, object?>)r).AsDict()));
     }
 
     private Impegno Map(IDictionary<string, object?> r) {

@@ -88,7 +88,7 @@ public sealed class InterventiProgrammatiSource : IImpegnoSource
         // SelectMany emits one entry per resource returned by ExecutorResources.Resolve; a row for
         // which it returns nothing is dropped.
         var list = rows.Select(r => (Dictionary<string, object?>)((IDictionary<string, object?>)r).AsDict()).SelectMany(r =>
-            ExecutorResources.Resolve(Integer(r, "ID_UTENTE_ESECUTORE"), Integer(r, "ID_UTENTE_RESPONSABILE"), copiaResp, users).Select(resource => Map(r, resource)));
+            ExecutorResources.Resolve(Cols.Integer(r, "ID_UTENTE_ESECUTORE"), Cols.Integer(r, "ID_UTENTE_RESPONSABILE"), copiaResp, users).Select(resource => Map(r, resource)));
         // DistinctBy keeps the first entry for each key, so rows repeated by the member join that
         // map to the same key appear once.
         return list.DistinctBy(i => i.Key);
@@ -96,18 +96,18 @@ public sealed class InterventiProgrammatiSource : IImpegnoSource
 
     private Impegno Map(IDictionary<string, object?> r, int? resource)
     {
-        var id = IntOr(r, "ID_PROG_OPERAZIONE");
-        var from = Dt(r, "DATA_START");
-        var to = Dt(r, "DATA_END");
-        var title = CalendarText.JoinDash(Str(r, "COD_CESPITE"), Str(r, "DESCR_TITOLO_OPERAZIONE"), Str(r, "NOTE"));
-        var cespite = IntOr(r, "ID_CESPITE");
+        var id = Cols.IntOr(r, "ID_PROG_OPERAZIONE");
+        var from = Cols.Dt(r, "DATA_START");
+        var to = Cols.Dt(r, "DATA_END");
+        var title = CalendarText.JoinDash(Cols.Str(r, "COD_CESPITE"), Cols.Str(r, "DESCR_TITOLO_OPERAZIONE"), Cols.Str(r, "NOTE"));
+        var cespite = Cols.IntOr(r, "ID_CESPITE");
         var impegno = new Impegno(Impegno.KeyFor(9, id, resource), id, 9, 22, title, from, to, false, 10,
             _palette.ColorForKord(22), resource, title)
         {
             TargetKord = 22, TargetId = cespite,
             Intervento = new CalendarInterventoTarget(cespite, null, checked((int)id))   // prg: id = operazione
             {
-                ActionsEnabled = IsY(r, "INTERVENTO_AZIONI")
+                ActionsEnabled = Cols.IsY(r, "INTERVENTO_AZIONI")
             }
         };
         return Syrilio.Calendar.ScadutiColumns.WithScadutiColumns(impegno, r);

@@ -88,7 +88,7 @@ public sealed class QAppSource(CalendarPalette palette) : IImpegnoSource
             string.Equals(description, "Assenze", StringComparison.OrdinalIgnoreCase) ? extendedProps : null);
         // When the style colour yields no hex value, the palette colour for code 43 is used
         // instead.
-        var color = ColorUtil.QappStyleToHexOrNull(Cols.Integer(r, "COLOR")) ?? palette.ColorForKord(43);
+        var color = ColorUtil.PlainRgbToHexOrNull(Cols.Integer(r, "COLOR")) ?? palette.ColorForKord(43);
         var appId = Cols.Integer(r, "ID_APPLICAZIONE");
         // The icon link needs both an application id and a non-empty style. The style is
         // percent-escaped for the query string, so 'A B' is sent as 'A%20B'.

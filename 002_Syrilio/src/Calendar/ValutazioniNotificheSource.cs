@@ -7,6 +7,7 @@
  * text is built once when the type loads, and Map shapes each row into a 30-minute entry at 09:00.
  */
 using System.Data;
+using Syrilio.Common;
 using System.Linq;
 using Dapper;
 using Syrilio.Config;
