@@ -1,9 +1,6 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Syrilio.Auth.DTO;
-using Syrilio.Database;
-using Syrilio.Domain.Services;
 
 namespace Syrilio.Messaggi;
 

@@ -2,11 +2,7 @@ namespace Syrilio.Messaggi;
 
 public sealed record DiscussionePostRequest(string Testo);
 public sealed record AddParticipantsRequest(IReadOnlyList<int> IdUtenti);
-public sealed record SetReadRequest(bool Read);
-
-public sealed record ToolbarActions(bool New, bool Reply, bool ReplyAll, bool Forward, bool Refresh, bool Delete);
-
-public static class MessaggiPolicy
+public static partial class MessaggiPolicy
 {
     /// <summary>
     /// Only the two discussion boxes are gated by canCreateDiscussion; New is always enabled in

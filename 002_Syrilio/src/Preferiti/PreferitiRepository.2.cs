@@ -36,7 +36,7 @@ public class PreferitiRepository
         if (spec is null) return null;
         // The row exposes the description parts as columns P0..Pn, which are read back in order of
         // spec.Parts.
-        var row = conn.QueryFirstOrDefault(PreferitiRules.DescSql(spec), new { objId }, tx);
+        var row = conn.QueryFirstOrDefault(PreferitiRules.DescSql(spec), new { id = objId }, tx);
         if (row is null) return null; // removed record – nothing to keep, refuse
         var dict = DapperExtensions.AsDict((IDictionary<string, object?>)row);
         var raw = Enumerable.Range(0, spec.Parts.Count).Select(i => Cols.Str(dict, $"P{i}")).ToArray();
