@@ -1,0 +1,54 @@
+using Syrilio.Calendar;
+using Syrilio.Common;
+using Syrilio.Promemoria;
+using Xunit;
+
+namespace Syrilio.Tests.Calendar;
+
+public class MemoAndPromemoriaRulesTests
+{
+    [Theory]
+    [InlineData("FREQ=DAILY;INTERVAL=2", 2, true)]
+    [InlineData("FREQ=DAILY", 2, false)]
+    [InlineData("FREQ=WEEKLY;BYDAY=MO,TH", 3, true)]
+    [InlineData("FREQ=WEEKLY;BYDAY=MO,TU", 2, false)]
+    [InlineData("", 30, true)]
+    public void Memo_occurrence_must_fit_between_repetitions(string rrule, int days, bool ok)
+    {
+        var start = new DateTime(2026, 12, 7, 9, 0, 0);   // a Monday
+        Assert.Equal(ok ? null : MemoRecurrenceRule.OccurrenceTooLong, MemoRecurrenceRule.Check(start, start.AddDays(days), rrule));
+    }
+
+    [Fact]
+    public void Pasted_memo_keeps_its_duration_at_the_clicked_moment()
+        => Assert.Equal((new DateTime(2026, 12, 9, 15, 0, 0), new DateTime(2026, 12, 9, 16, 30, 0)),
+            MemoPasteDates.At(new DateTime(2026, 12, 1, 9, 0, 0), new DateTime(2026, 12, 1, 10, 30, 0), new DateTime(2026, 12, 9, 15, 0, 0)));
+
+    [Theory]
+    [InlineData(5, 0, null, 5, false, true)]    // author
+    [InlineData(5, 6, null, 6, false, true)]    // last modifier
+    [InlineData(5, 0, 7, 7, false, true)]       // executor
+    [InlineData(5, 0, 7, 8, false, false)]
+    [InlineData(5, 0, 7, 8, true, true)]        // elevated
+    [InlineData(0, 0, null, 0, false, false)]   // no user
+    public void Reminder_closes_for_author_modifier_executor_or_elevated(int author, int modifier, int? executor,
+        int me, bool elevated, bool close)
+        => Assert.Equal(close, PromemoriaRules.CanClose(author, modifier, executor, me, elevated));
+
+    [Theory]
+    [InlineData(14, true, true, false, false)]   // events: administrator only
+    [InlineData(14, true, false, true, true)]
+    [InlineData(5, true, true, false, true)]
+    [InlineData(5, false, true, true, false)]    // open reminders are not reopened
+    public void Reopen_needs_a_closed_reminder_and_the_module_rule(int kord, bool chiuso, bool canModify, bool admin, bool reopen)
+        => Assert.Equal(reopen, PromemoriaRules.CanReopen(kord, chiuso, canModify, admin));
+
+    [Fact]
+    public void Reminder_times_are_day_fractions_with_end_of_day_default()
+    {
+        var t = PromemoriaRules.Validate(new PromemoriaForm(1, null, "Richiamare", "2026-12-10", null, 0.375, null));
+        Assert.Equal(new PromemoriaTimes(new DateTime(2026, 12, 10, 9, 0, 0), 0.375, new DateTime(2026, 12, 10, 23, 59, 59), 0), t);
+        var ex = Assert.Throws<ApiException>(() => PromemoriaRules.Validate(new PromemoriaForm(1, null, " ", "2026-12-10", null)));
+        Assert.Equal("descrizione", ex.Field);
+    }
+}
