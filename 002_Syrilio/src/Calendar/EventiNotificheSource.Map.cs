@@ -12,9 +12,7 @@ public sealed partial class EventiNotificheSource
     {
         long id = Cols.IntOr(r, "ID_ATTIVITA");
         var user = Cols.Integer(r, "ID_UTENTE_INS");
-        var (start, end) = EventTime.Combine(r, "DATA_PREVISTA", "ORA_PREVISTA", "ORARIO_FINE");
-        var title = CalendarText.JoinDash(Cols.Str(r, "NRO_EVENTO"), Cols.Str(r, "DESCR_TIPO_ATTIVITA"),
-            Cols.Str(r, "DESCR_ATTIVITA"));
+        var (title, start, end) = EventiDisposizioniSource.ActivityTitleAndTimes(r);
         return new Impegno(Impegno.KeyFor(EventType, id, user), id, EventType, 14, title,
             start, end, false, Cols.IntOr(r, "ICONA", 17), EventColor.Resolve(r, _palette), user, title)
         {
