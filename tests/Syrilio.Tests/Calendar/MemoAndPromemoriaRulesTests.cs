@@ -24,6 +24,22 @@ public class MemoAndPromemoriaRulesTests
         => Assert.Equal((new DateTime(2026, 12, 9, 15, 0, 0), new DateTime(2026, 12, 9, 16, 30, 0)),
             MemoPasteDates.At(new DateTime(2026, 12, 1, 9, 0, 0), new DateTime(2026, 12, 1, 10, 30, 0), new DateTime(2026, 12, 9, 15, 0, 0)));
 
+    [Fact]
+    public void Memo_detail_reads_the_all_day_bit_and_the_schedule_etag()
+    {
+        var start = new DateTime(2026, 12, 10);
+        var memo = MemoWriteRepository.Map(new Dictionary<string, object?>
+        {
+            ["ID_PROMEMORIA"] = 40, ["DESCR_PROMEMORIA"] = "Riunione", ["DATA_INIZIO_PROMEMORIA"] = start,
+            ["DATA_FINE_PROMEMORIA"] = start.AddDays(1), ["OPTIONS_DISP"] = 3, ["ID_UTENTE_INS"] = 5,
+            ["DESCR_UTENTE_INS"] = null,
+        }, [5, 8]);
+        Assert.True(memo.TuttoIlGiorno);
+        Assert.Equal(ImpegnoEtags.Memo(start, start.AddDays(1), 3, null), memo.Etag);
+        Assert.Equal("", memo.UtenteIns);
+        Assert.Equal([5, 8], memo.Destinatari);
+    }
+
     [Theory]
     [InlineData(5, 0, null, 5, false, true)]    // author
     [InlineData(5, 6, null, 6, false, true)]    // last modifier
