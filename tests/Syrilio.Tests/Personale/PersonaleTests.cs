@@ -20,10 +20,7 @@ public class PersonaleTests
     public void Create_needs_insert_then_a_type(string grants, int? tipo, string outcome)
     {
         var c = Controller(grants);
-        Action call = () => c.Create(new PersonaleForm { IdTipoAnagr = tipo, Cognome = "Rossi" });
-        if (outcome == "sql") ReachesSql(call);
-        else if (outcome == "403") Forbidden(call);
-        else Assert.Equal(outcome, Fails(call).Field);
+        Outcome(outcome, () => c.Create(new PersonaleForm { IdTipoAnagr = tipo, Cognome = "Rossi" }));
     }
 
     [Fact]
@@ -81,9 +78,6 @@ public class PersonaleTests
     {
         var c = new PersonaleFotoController(new PersonaleWriteRepository(new NoDb(), null!), As(Kord, grants));
         var file = new FormFile(new MemoryStream(new byte[Math.Min(length, 10)]), 0, length, "file", "f.png");
-        Action call = () => c.Upload(3, file);
-        if (outcome == "sql") ReachesSql(call);
-        else if (outcome == "403") Forbidden(call);
-        else Assert.Equal(outcome, Fails(call).Field);
+        Outcome(outcome, () => c.Upload(3, file));
     }
 }

@@ -37,10 +37,12 @@ static class Signed
     public static CurrentUser As(int kord, string grants, Utente? user = null) =>
         As(new Dictionary<int, string> { [kord] = grants }, user);
 
-    public static CurrentUser As(Dictionary<int, string> grants, Utente? user = null)
+    public static CurrentUser Nobody() => As([], null, signedIn: false);
+
+    public static CurrentUser As(Dictionary<int, string> grants, Utente? user = null, bool signedIn = true)
     {
         var http = new DefaultHttpContext { Session = new MemorySession() };
-        http.Session.SetObject(CurrentUser.SessionKey, user ?? Rossi);
+        if (signedIn) http.Session.SetObject(CurrentUser.SessionKey, user ?? Rossi);
         return new CurrentUser(new HttpContextAccessor { HttpContext = http }, new Grants(grants));
     }
 
@@ -50,6 +52,18 @@ static class Signed
 
     public static void Forbidden(Action call) =>
         Assert.Equal(System.Net.HttpStatusCode.Forbidden, Fails(call).Status);
+
+    public static void Unauthorized(Action call) =>
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, Fails(call).Status);
+
+    // "sql": reached the database; "403"/"401": refused; otherwise the field of the validation error.
+    public static void Outcome(string outcome, Action call)
+    {
+        if (outcome == "sql") ReachesSql(call);
+        else if (outcome == "403") Forbidden(call);
+        else if (outcome == "401") Unauthorized(call);
+        else Assert.Equal(outcome, Fails(call).Field);
+    }
 
     // The call got past its checks and reached the database.
     public static void ReachesSql(Action call) => Assert.Throws<NoDatabase>(call);
