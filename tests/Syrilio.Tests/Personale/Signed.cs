@@ -46,6 +46,8 @@ static class Signed
         return new CurrentUser(new HttpContextAccessor { HttpContext = http }, new Grants(grants));
     }
 
+    public static PrivilegiRepository Privs(Dictionary<int, string> grants) => new Grants(grants);
+
     public static ControllerContext Context() => new() { HttpContext = new DefaultHttpContext() };
 
     public static ApiException Fails(Action call) => Assert.Throws<ApiException>(call);
