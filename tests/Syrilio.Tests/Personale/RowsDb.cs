@@ -35,7 +35,7 @@ sealed class RowsDb(params IReadOnlyList<IDictionary<string, object?>>[] results
         public override void ChangeDatabase(string databaseName) { }
         public override void Close() => _state = ConnectionState.Closed;
         public override void Open() => _state = ConnectionState.Open;
-        protected override DbTransaction BeginDbTransaction(IsolationLevel il) => throw new NotSupportedException();
+        protected override DbTransaction BeginDbTransaction(IsolationLevel il) => throw new Signed.NoDatabase(); // no writes here
         protected override DbCommand CreateDbCommand() => new Command(db) { Connection = this };
     }
 
