@@ -49,7 +49,7 @@ public class CarrieraRepository
         var rows = conn.Query("SELECT ID_FUNZIONE, DESCR_FUNZIONE FROM MSQ_FUNZIONI WHERE ATTIVA = 'Y' ORDER BY DESCR_FUNZIONE");
         return rows.Select(r =>
         {
-            var row = r.AsDict();
+            var row = ((IDictionary<string, object?>)r).AsDict();
             return new CarrieraLookup(Cols.IntOr(row, "ID_FUNZIONE"), Cols.Str(row, "DESCR_FUNZIONE"));
         }).ToList();
     }
@@ -64,7 +64,7 @@ public class CarrieraRepository
                   ORDER BY MF.DESCR_FUNZIONE", new { idDipendente });
         return rows.Select(r =>
         {
-            var row = r.AsDict();
+            var row = ((IDictionary<string, object?>)r).AsDict();
             return new FunzioneRicoperta(Cols.IntOr(row, "ID_FUNZIONE"), Cols.Str(row, "FUNZIONE"));
         }).ToList();
     }
@@ -75,7 +75,7 @@ public class CarrieraRepository
         var rows = conn.Query("SELECT ID_QUALIFICA, DESCR_QUALIFICA FROM PER_QUALIFICHE ORDER BY DESCR_QUALIFICA");
         return rows.Select(r =>
         {
-            var row = r.AsDict();
+            var row = ((IDictionary<string, object?>)r).AsDict();
             return new CarrieraLookup(Cols.IntOr(row, "ID_QUALIFICA"), Cols.Str(row, "DESCR_QUALIFICA"));
         }).ToList();
     }
@@ -197,7 +197,7 @@ public class CarrieraWriteRepository
         IDbConnection conn, IDbTransaction tx, int id)
     {
         var row = conn.QueryFirstOrDefault(LoadForWriteSql, new { id }, tx);
-        return row?.AsDict();
+        return row is null ? null : ((IDictionary<string, object?>)row).AsDict();
     }
 
     public virtual int Update(IDbConnection conn, IDbTransaction tx,

@@ -10,6 +10,8 @@ namespace Syrilio.Tests;
 sealed class RowsDb(params IReadOnlyList<IDictionary<string, object?>>[] results) : IDbConnectionFactory
 {
     int _next;
+    // With Writes a transaction opens (and commits as a no-op); without, opening one is NoDatabase.
+    public bool Writes { get; init; }
     public readonly List<(string Sql, Dictionary<string, object?> Args)> Sent = [];
 
     public IDbConnection Create() => new Connection(this);
@@ -35,8 +37,16 @@ sealed class RowsDb(params IReadOnlyList<IDictionary<string, object?>>[] results
         public override void ChangeDatabase(string databaseName) { }
         public override void Close() => _state = ConnectionState.Closed;
         public override void Open() => _state = ConnectionState.Open;
-        protected override DbTransaction BeginDbTransaction(IsolationLevel il) => throw new Signed.NoDatabase(); // no writes here
+        protected override DbTransaction BeginDbTransaction(IsolationLevel il) => db.Writes ? new Tx(this) : throw new Signed.NoDatabase();
         protected override DbCommand CreateDbCommand() => new Command(db) { Connection = this };
+    }
+
+    sealed class Tx(DbConnection c) : DbTransaction
+    {
+        public override IsolationLevel IsolationLevel => IsolationLevel.ReadCommitted;
+        protected override DbConnection DbConnection => c;
+        public override void Commit() { }
+        public override void Rollback() { }
     }
 
     sealed class Command(RowsDb db) : DbCommand
@@ -56,7 +66,7 @@ sealed class RowsDb(params IReadOnlyList<IDictionary<string, object?>>[] results
 
         DataTable Answer()
         {
-            db.Sent.Add((CommandText, _params.Parameters.Cast<SqlParameter>().ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value is DBNull ? null : p.Value)));
+            db.Sent.Add((CommandText, _params.Parameters.Cast<SqlParameter>().ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value is DBNull ? null : p.Value, StringComparer.OrdinalIgnoreCase)));
             return db.NextResult();
         }
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Answer().CreateDataReader();
