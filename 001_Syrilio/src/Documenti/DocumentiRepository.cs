@@ -31,9 +31,15 @@ public sealed class DocumentiRepository
     public List<string> AllowedUploadExtensions()
     {
         using var con = _db.Create();
+        return AllowedUploadExtensions(con, null);
+    }
+
+    /// <summary>The same allow-list read on a connection (and transaction) the caller holds.</summary>
+    public static List<string> AllowedUploadExtensions(System.Data.IDbConnection con, System.Data.IDbTransaction? tx)
+    {
         // Each entry is normalised, so " .PDF " becomes "pdf". Blank or dot-only entries are
         // dropped and duplicates collapsed.
-        return con.Query<string>("SELECT ESTENSIONE FROM DOC_TIPI_FILE WHERE ESTENSIONE IS NOT NULL")
+        return con.Query<string>("SELECT ESTENSIONE FROM DOC_TIPI_FILE WHERE ESTENSIONE IS NOT NULL", transaction: tx)
             .Select(e => e.Trim().TrimStart('.').ToLowerInvariant())
             .Where(e => e.Length > 0)
             .Distinct()

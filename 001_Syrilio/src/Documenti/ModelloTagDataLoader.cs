@@ -356,8 +356,8 @@ public sealed class ModelloTagDataLoader
         // ModelloRiferimentiText collapses each list into a single value. The result is always a
         // two-column dataset, even when either list is empty.
         return new ModelloTagDataset([
-            new("RIFERIMENTI", ModelloRiferimentiText.Riferimenti(riferimenti), isNText: false),
-            new("EVENTI_COLLEGATI", ModelloRiferimentiText.EventiCollegati(eventi), isNText: false),
+            new("RIFERIMENTI", ModelloRiferimentiText.Riferimenti(riferimenti), IsMemo: false),
+            new("EVENTI_COLLEGATI", ModelloRiferimentiText.EventiCollegati(eventi), IsMemo: false),
         ]);
     }
 

@@ -24,8 +24,8 @@ public sealed class AltreAnagraficheDocumentiController(
         // The module Execute permission comes first, then access to this specific record.
         current.RequireAltreAnagrafiche(Perm.Execute);
         access.EnsureCanOpen(id);
-        // showLatest is always on for this area.
-        return repo.ForModule(Module, id, current.RequireUser().Id, showLatest: true);
+        // Every row can be managed in this area (canManageAny on).
+        return repo.ForModule(Module, id, current.RequireUser().Id, canManageAny: true);
     }
 
     [HttpGet("{id:int}/documenti/{fileId:int}/download")]
@@ -156,8 +156,8 @@ public sealed class AltreAnagraficheDocumentiController(
     public IActionResult Checkout(int id, int fileId)
     {
         access.EnsureCanEdit(id);
-        // isAm is always true in this area, the same as for delete and rename.
-        write.Checkout(Module, id, fileId, current.RequireUser().Id, isAm: true);
+        // canManageAny is always true in this area, the same as for delete and rename.
+        write.Checkout(Module, id, fileId, current.RequireUser().Id, canManageAny: true);
         return NoContent();
     }
 
@@ -178,8 +178,8 @@ public sealed class AltreAnagraficheDocumentiController(
     {
         access.EnsureCanEdit(id);
         var u = current.RequireUser();
-        // The logical-archive flag is always on for undo in this area.
-        write.UndoCheckout(Module, id, fileId, u.Id, u.IsElevated, logicalArchive: true);
+        // canManageAny is always on for undo in this area.
+        write.UndoCheckout(Module, id, fileId, u.Id, u.IsElevated, canManageAny: true);
         return NoContent();
     }
 
@@ -197,8 +197,8 @@ public sealed class AltreAnagraficheDocumentiController(
     public IActionResult Delete(int id, int fileId)
     {
         access.EnsureCanEdit(id);
-        // No granted perms are passed; the admin flag carries the decision.
-        write.Delete(Module, id, fileId, grantedPerms: 0, isAm: true);
+        // No user id is passed; the canManageAny flag carries the decision.
+        write.Delete(Module, id, fileId, 0, canManageAny: true);
         return NoContent();
     }
 
@@ -206,7 +206,7 @@ public sealed class AltreAnagraficheDocumentiController(
     public IActionResult Rename(int id, int fileId, [FromBody] UpdateDescrizioneInput form)
     {
         access.EnsureCanEdit(id);
-        write.UpdateDescrizione(Module, id, fileId, form.Descrizione, form.Gruppo, current.RequireUser().Id, isAm: true);
+        write.UpdateDescrizione(Module, id, fileId, form.Descrizione, form.Gruppo, current.RequireUser().Id, canManageAny: true);
         return NoContent();
     }
 }

@@ -82,18 +82,18 @@ public sealed class ComunicazioneDaModelloService
         if (!_loader.RecordExists(module.Origine, recordId))
             throw ApiException.Validation("id", "Salva la scheda prima di creare un documento da modello.");
 
-        var src = _archivio.ResolveCopySource(req.IdDocumento, userId, isAdmin, canOpenObsolete, requireModello: true);
+        var src = _archivio.ResolveCopySource(req.IdDocumento, userId, isAdmin, canOpenObsolete, fromModello: true);
         // Only the failing statuses throw. Any other status falls through and is treated as a
         // usable source.
         switch (src.Status)
         {
-            case DocCopySourceStatus.ModelloSoloLettura:
+            case DocCopySourceStatus.FilePubblico:
                 throw ApiException.Validation("idDocumento", "Non è possibile effettuare questa operazione in quanto il modello che si sta utilizzando ha un file pubblico.");
             case DocCopySourceStatus.NonModello:
                 throw ApiException.Validation("idDocumento", "Il documento selezionato non è un modello.");
-            case DocCopySourceStatus.SenzaRevisioneInVigore:
+            case DocCopySourceStatus.NessunaRevisioneValida:
                 throw ApiException.Validation("idDocumento", "Il modello selezionato non ha una revisione approvata in vigore.");
-            case DocCopySourceStatus.SenzaFile:
+            case DocCopySourceStatus.NessunFile:
                 throw ApiException.Validation("idDocumento", "Il modello selezionato non ha un file da copiare.");
         }
 

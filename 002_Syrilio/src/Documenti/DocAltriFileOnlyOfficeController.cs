@@ -56,9 +56,8 @@ public sealed class DocAltriFileOnlyOfficeController : ControllerBase
         if (_oo.JwtEnabled)
         {
             var raw = body.TryGetProperty("token", out var tk) ? tk.GetString() : null;
-            System.Text.Json.JsonElement jwt = default;
             // The decoded payload is not used; only whether the decode succeeds matters.
-            if (!OnlyOfficeJwt.TryDecode(raw, _oo.Secret, ref jwt))
+            if (!OnlyOfficeJwt.TryDecode(raw, _oo.Secret, out _))
                 return Ok(new { error = 1 });
         }
 

@@ -17,6 +17,7 @@ using Syrilio.User;
 using Syrilio.Api.Documenti.OnlyOffice;
 using Syrilio.Documenti.OnlyOffice;
 using Syrilio.Messaggi;
+using Microsoft.Extensions.Caching.Memory;
 
 namespace Syrilio.Documenti;
 
@@ -216,7 +217,7 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocFolderMutationStatus.Success => NoContent(),
             DocFolderMutationStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo di amministrazione sulla cartella"),
-            DocFolderMutationStatus.Conflict => throw ApiException.Conflict("Uno o più documenti da eliminare risultano estratti in modifica"),
+            DocFolderMutationStatus.NotEmpty => throw ApiException.Conflict("Uno o più documenti da eliminare risultano estratti in modifica"),
             DocFolderMutationStatus.InvalidDestination => throw ApiException.Validation("destinationFolderId", "Selezionare una cartella di destinazione valida per i documenti collegati"),
             _ => NotFound()
         };
@@ -478,10 +479,10 @@ public sealed class DocArchivioController : ControllerBase
             form.ImportaCodice, form.InizioCodice, form.FineCodice, form.Approva);
         // The import runs as one synchronous call; per-item outcomes come back in result.Items,
         // and Gate tells whether the folder was usable at all.
-        var result = _import.ImportDocuments(idCartella, files, options, user.Id, _current.IsDocArchivioAdmin());
+        var result = _import.ImportDocuments(idCartella, files, options, user.Id, _current.IsDocArchivioAdmin(), ProfId);
         return result.Gate switch
         {
-            DocImportGate.Success => Ok(_current.CanEmailDocuments()
+            DocImportGate.Ok => Ok(_current.CanEmailDocuments()
                 ? result : result with { Items = result.Items.ConvertAll(i => i with { EmailDraft = null }) }),
             DocImportGate.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo di amministrazione sulla cartella"),
             _ => NotFound()
@@ -538,13 +539,13 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocCreateStatus.Success => Ok(new { result.IdDocumento, result.IdRevisione }),
             DocCreateStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per inserire documenti in questa cartella"),
-            DocCreateStatus.NotFound => NotFound(),
-            DocCreateStatus.InvalidSourceRevision => throw ApiException.Validation("idRevisioneSorgente", "Documento sorgente non trovato"),
-            DocCreateStatus.InvalidType => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
+            DocCreateStatus.FolderNotFound => NotFound(),
+            DocCreateStatus.SourceNotFound => throw ApiException.Validation("idRevisioneSorgente", "Documento sorgente non trovato"),
+            DocCreateStatus.TipoNotFound => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
             DocCreateStatus.DuplicateCode => throw ApiException.Validation("codice", "Codice già presente nella cartella «" + result.DuplicateFolder + "»"),
             DocCreateStatus.CodeRequired => throw ApiException.Validation("codice", "Il codice è obbligatorio per questo tipo di documento"),
-            DocCreateStatus.DescrizioneRequired => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
-            DocCreateStatus.NoFileRequired => throw ApiException.Validation("file", "Indicare un file o un documento sorgente"),
+            DocCreateStatus.ValidationError => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
+            DocCreateStatus.NoSource => throw ApiException.Validation("file", "Indicare un file o un documento sorgente"),
             _ => NotFound()
         };
     }
@@ -566,14 +567,14 @@ public sealed class DocArchivioController : ControllerBase
     {
         _current.RequireDocArchivio(Perm.Execute);
         var user = _current.RequireUser();
-        // The origin is matched after trimming and lower-casing, so " FILE " selects ManagedFile;
-        // null and unknown values fall to Normal.
+        // The origin is matched after trimming and lower-casing, so " FILE " selects DaFile;
+        // null and unknown values fall to Normale.
         var origine = (form.Origine ?? "").Trim().ToLowerInvariant() switch
         {
-            "file" => DocRevisionOrigine.ManagedFile,
-            "doc" => DocRevisionOrigine.SourceDocument,
-            "precedente" => DocRevisionOrigine.PreviousRevision,
-            _ => DocRevisionOrigine.Normal,
+            "file" => DocRevisionOrigine.DaFile,
+            "doc" => DocRevisionOrigine.DaDoc,
+            "precedente" => DocRevisionOrigine.DaPrecedente,
+            _ => DocRevisionOrigine.Normale,
         };
         // The optional file is checked before reading; this copy honours the request's
         // cancellation token, unlike CreaDocumento's.
@@ -587,7 +588,7 @@ public sealed class DocArchivioController : ControllerBase
         }
         var input = new DocCreateRevisioneInput(idDocumento, origine, src, form.IdDocumentoSorgente);
         // The repository decides whether the chosen origin needs a file or a source document and
-        // reports NoFileRequired otherwise.
+        // reports NoSource otherwise.
         var result = _repo.CreateRevision(input, user.Id, _current.IsDocArchivioAdmin());
         if (result.Status == DocCreateStatus.Success)
         {
@@ -622,18 +623,18 @@ public sealed class DocArchivioController : ControllerBase
 
     /// <summary>
     /// Shared mapping of revision-write statuses for creation and file insertion. The
-    /// DescrizioneRequired status is shown as an invalid-state message under "revisione", and
+    /// ValidationError status is shown as an invalid-state message under "revisione", and
     /// statuses not listed become 404.
     /// </summary>
     private IActionResult RevisioneCreateError(DocCreateResult result) => result.Status switch
     {
-        DocCreateStatus.DocumentoObsoleto => throw ApiException.Conflict(RevisioniObsoleto),
-        DocCreateStatus.UnmanagedExtension => throw ApiException.Validation("file", DocFileTypes.Message(result.UnmanagedExtension)),
+        DocCreateStatus.Obsolete => throw ApiException.Conflict(RevisioniObsoleto),
+        DocCreateStatus.TypeNotManaged => throw ApiException.Validation("file", DocFileTypes.Message(result.UnmanagedExtension)),
         DocCreateStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per creare revisioni in questa cartella"),
-        DocCreateStatus.InvalidSourceRevision => throw ApiException.Validation("idDocumento", "Documento o revisione sorgente non trovato"),
-        DocCreateStatus.InvalidType => throw ApiException.Validation("tipo", "Tipo documento non valido"),
-        DocCreateStatus.NoFileRequired => throw ApiException.Validation("file", "Indicare un file o un documento sorgente"),
-        DocCreateStatus.DescrizioneRequired => throw ApiException.Validation("revisione", "Operazione non ammessa sullo stato attuale della revisione"),
+        DocCreateStatus.SourceNotFound => throw ApiException.Validation("idDocumento", "Documento o revisione sorgente non trovato"),
+        DocCreateStatus.TipoNotFound => throw ApiException.Validation("tipo", "Tipo documento non valido"),
+        DocCreateStatus.NoSource => throw ApiException.Validation("file", "Indicare un file o un documento sorgente"),
+        DocCreateStatus.ValidationError => throw ApiException.Validation("revisione", "Operazione non ammessa sullo stato attuale della revisione"),
         _ => NotFound()
     };
 
@@ -652,7 +653,7 @@ public sealed class DocArchivioController : ControllerBase
     {
         _current.RequireDocArchivio(Perm.Execute);
         var user = _current.RequireUser();
-        // Removes only the revision's file; CannotRemoveLastFile and NoFileToDelete come back from
+        // Removes only the revision's file; RevisionWithoutFileNotAllowed and HasNoFile come back from
         // the repository when that is not allowed.
         return RevisioneDeleteResult(_repo.DeleteRevisionFile(idRevisione, user.Id, _current.IsDocArchivioAdmin()));
     }
@@ -689,15 +690,15 @@ public sealed class DocArchivioController : ControllerBase
     {
         DocRevisionDeleteStatus.Success => Ok(new { Ok = true }),
         DocRevisionDeleteStatus.NotFound => NotFound(),
-        DocRevisionDeleteStatus.DocumentoObsoleto => throw ApiException.Conflict(RevisioniObsoleto),
+        DocRevisionDeleteStatus.Obsolete => throw ApiException.Conflict(RevisioniObsoleto),
         DocRevisionDeleteStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per eliminare questa revisione"),
-        DocRevisionDeleteStatus.NotDraft => throw ApiException.Validation("revisione", "Solo una revisione in redazione può essere eliminata"),
-        DocRevisionDeleteStatus.InvalidState => throw ApiException.Validation("revisione", "Operazione non ammessa sullo stato attuale della revisione"),
-        DocRevisionDeleteStatus.CheckedOut => throw ApiException.Conflict("La revisione è estratta in modifica e non può essere eliminata"),
-        DocRevisionDeleteStatus.ReferencedByDocument => throw ApiException.Validation("revisione", "La revisione è collegata ad altri documenti e non può essere eliminata"),
-        DocRevisionDeleteStatus.ReferencedByChecklist => throw ApiException.Validation("revisione", "La revisione è presente in una checklist materiali e non può essere eliminata"),
-        DocRevisionDeleteStatus.NoFileToDelete => throw ApiException.Validation("file", "La revisione non ha un file da eliminare"),
-        DocRevisionDeleteStatus.CannotRemoveLastFile => throw ApiException.Validation("file", "Non è consentito lasciare una revisione senza file"),
+        DocRevisionDeleteStatus.NotInRedazione => throw ApiException.Validation("revisione", "Solo una revisione in redazione può essere eliminata"),
+        DocRevisionDeleteStatus.WrongState => throw ApiException.Validation("revisione", "Operazione non ammessa sullo stato attuale della revisione"),
+        DocRevisionDeleteStatus.Extracted => throw ApiException.Conflict("La revisione è estratta in modifica e non può essere eliminata"),
+        DocRevisionDeleteStatus.Linked => throw ApiException.Validation("revisione", "La revisione è collegata ad altri documenti e non può essere eliminata"),
+        DocRevisionDeleteStatus.InCheckList => throw ApiException.Validation("revisione", "La revisione è presente in una checklist materiali e non può essere eliminata"),
+        DocRevisionDeleteStatus.HasNoFile => throw ApiException.Validation("file", "La revisione non ha un file da eliminare"),
+        DocRevisionDeleteStatus.RevisionWithoutFileNotAllowed => throw ApiException.Validation("file", "Non è consentito lasciare una revisione senza file"),
         _ => NotFound()
     };
 
@@ -754,10 +755,10 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocRevisionRenumberStatus.Success => Ok(new { Ok = true }),
             DocRevisionRenumberStatus.NotFound => NotFound(),
-            DocRevisionRenumberStatus.DocumentoObsoleto => throw ApiException.Conflict(RevisioniObsoleto),
+            DocRevisionRenumberStatus.Obsolete => throw ApiException.Conflict(RevisioniObsoleto),
             DocRevisionRenumberStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per modificare il numero di revisione"),
-            DocRevisionRenumberStatus.NotDraft => throw ApiException.Validation("revisione", "Solo una revisione in redazione può essere rinumerata"),
-            DocRevisionRenumberStatus.CheckedOut => throw ApiException.Conflict("La revisione è estratta in modifica"),
+            DocRevisionRenumberStatus.NotInRedazione => throw ApiException.Validation("revisione", "Solo una revisione in redazione può essere rinumerata"),
+            DocRevisionRenumberStatus.Extracted => throw ApiException.Conflict("La revisione è estratta in modifica"),
             DocRevisionRenumberStatus.InvalidNumber => throw ApiException.Validation("numero", "Numero di revisione non valido: dev'essere maggiore delle revisioni precedenti"),
             _ => NotFound()
         };
@@ -817,13 +818,13 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocCreateStatus.Success => Ok(new { result.IdDocumento, result.IdRevisione }),
             DocCreateStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per inserire documenti in questa cartella"),
-            DocCreateStatus.NotFound => NotFound(),
-            DocCreateStatus.InvalidSourceRevision => throw ApiException.Validation("idDocumentoSorgente", "Documento sorgente non trovato"),
-            DocCreateStatus.InvalidType => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
+            DocCreateStatus.FolderNotFound => NotFound(),
+            DocCreateStatus.SourceNotFound => throw ApiException.Validation("idDocumentoSorgente", "Documento sorgente non trovato"),
+            DocCreateStatus.TipoNotFound => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
             DocCreateStatus.DuplicateCode => throw ApiException.Validation("codice", "Codice già presente nella cartella «" + result.DuplicateFolder + "»"),
             DocCreateStatus.CodeRequired => throw ApiException.Validation("codice", "Il codice è obbligatorio per questo tipo di documento"),
-            DocCreateStatus.DescrizioneRequired => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
-            DocCreateStatus.NoFileRequired => throw ApiException.Validation("file", "Indicare un file o un documento sorgente"),
+            DocCreateStatus.ValidationError => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
+            DocCreateStatus.NoSource => throw ApiException.Validation("file", "Indicare un file o un documento sorgente"),
             _ => NotFound()
         };
     }
@@ -869,8 +870,8 @@ public sealed class DocArchivioController : ControllerBase
         DocDeleteStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per eliminare questo documento"),
         DocDeleteStatus.Disabled => throw ApiException.Forbidden("L'eliminazione dei documenti è disabilitata"),
         DocDeleteStatus.HasRevisions => throw ApiException.Validation("documento", "Il documento ha delle revisioni e non può essere eliminato con «Elimina»"),
-        DocDeleteStatus.Originating => throw ApiException.Conflict("Il documento è collegato o referenziato da altri documenti/moduli e non può essere eliminato"),
-        DocDeleteStatus.HasCheckouts => throw ApiException.Conflict("Il documento è estratto in modifica e non può essere eliminato"),
+        DocDeleteStatus.Referenced => throw ApiException.Conflict("Il documento è collegato o referenziato da altri documenti/moduli e non può essere eliminato"),
+        DocDeleteStatus.Extracted => throw ApiException.Conflict("Il documento è estratto in modifica e non può essere eliminato"),
         _ => NotFound()
     };
 
@@ -884,8 +885,8 @@ public sealed class DocArchivioController : ControllerBase
         DocDeleteStatus.Disabled => "L'eliminazione dei documenti è disabilitata",
         DocDeleteStatus.Forbidden => "Non si possiede il ruolo per eliminare questo documento",
         DocDeleteStatus.NotFound => "Documento non trovato",
-        DocDeleteStatus.Originating => "Il documento è collegato o referenziato da altri documenti/moduli e non può essere eliminato",
-        DocDeleteStatus.HasCheckouts => "Il documento è estratto in modifica e non può essere eliminato",
+        DocDeleteStatus.Referenced => "Il documento è collegato o referenziato da altri documenti/moduli e non può essere eliminato",
+        DocDeleteStatus.Extracted => "Il documento è estratto in modifica e non può essere eliminato",
         _ => "Impossibile eliminare il documento",
     };
 
@@ -895,14 +896,14 @@ public sealed class DocArchivioController : ControllerBase
         _current.RequireDocArchivio(Perm.Execute);
         var user = _current.RequireUser();
         // A null body or non-positive document id is a validation error. NotFound and
-        // InvalidFolder from the move both become 404, so the client cannot tell which id failed.
+        // FolderNotFound from the move both become 404, so the client cannot tell which id failed.
         if (request == null || request.IdDocumento <= 0) throw ApiException.Validation("idDocumento", "Documento non valido");
         var result = _repo.MoveDocument(request.IdDocumento, idCartella, user.Id, _current.IsDocArchivioAdmin());
         return result.Status switch
         {
             DocMoveStatus.Success => NoContent(),
             DocMoveStatus.NotFound => NotFound(),
-            DocMoveStatus.InvalidFolder => NotFound(),
+            DocMoveStatus.FolderNotFound => NotFound(),
             DocMoveStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo di amministrazione sulla cartella di origine o di destinazione"),
             _ => NotFound()
         };
@@ -929,11 +930,11 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocCreateStatus.Success => Ok(new { result.IdDocumento }),
             DocCreateStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per inserire documenti in questa cartella"),
-            DocCreateStatus.NotFound => NotFound(),
-            DocCreateStatus.InvalidType => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
+            DocCreateStatus.FolderNotFound => NotFound(),
+            DocCreateStatus.TipoNotFound => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
             DocCreateStatus.DuplicateCode => throw ApiException.Validation("codice", "Codice già presente nella cartella «" + result.DuplicateFolder + "»"),
             DocCreateStatus.CodeRequired => throw ApiException.Validation("codice", "Il codice è obbligatorio per questo tipo di documento"),
-            DocCreateStatus.DescrizioneRequired => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
+            DocCreateStatus.ValidationError => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
             _ => NotFound()
         };
     }
@@ -1041,10 +1042,10 @@ public sealed class DocArchivioController : ControllerBase
         var result = _repo.CheckoutRevisionForDownload(idRevisione, user.Id, _current.IsDocArchivioAdmin(), "web");
         return result.Status switch
         {
-            DocCheckoutStatus.CheckedOut => throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente o client"),
+            DocCheckoutStatus.AlreadyCheckedOut => throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente o client"),
             DocCheckoutStatus.InvalidFile => throw ApiException.Validation("file", "Il file del documento non è valido"),
-            DocCheckoutStatus.ObsoleteDocument => throw ApiException.Conflict(RevisioniObsoleto),
-            DocCheckoutStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo per estrarre questa revisione"),
+            DocCheckoutStatus.Obsolete => throw ApiException.Conflict(RevisioniObsoleto),
+            DocCheckoutStatus.NotFoundOrForbidden => throw ApiException.Forbidden("Non si possiede il ruolo per estrarre questa revisione"),
 
             DocCheckoutStatus.Success => await ConvertedDownloadResultAsync(idRevisione, user.Id, ct),
             _ => throw ApiException.Forbidden("Non si possiede il ruolo per estrarre questa revisione"),
@@ -1109,10 +1110,10 @@ public sealed class DocArchivioController : ControllerBase
                 // returning an empty response.
                 if (result.File is not null) return FileResponse(result.File, inline: false);
                 break;
-            case DocCheckoutStatus.CheckedOut:
+            case DocCheckoutStatus.AlreadyCheckedOut:
                 throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente o client");
             case DocCheckoutStatus.InvalidFile: throw ApiException.Validation("file", "Il file del documento non è valido");
-            case DocCheckoutStatus.ObsoleteDocument: throw ApiException.Conflict(RevisioniObsoleto);
+            case DocCheckoutStatus.Obsolete: throw ApiException.Conflict(RevisioniObsoleto);
         }
         // Reached for Forbidden, for any status not listed, and for a success with no file.
         throw ApiException.Forbidden("Non è possibile estrarre questa revisione");
@@ -1144,7 +1145,7 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocCheckoutStatus.Success => NoContent(),
             DocCheckoutStatus.InvalidFile => throw ApiException.Validation("file", "Il file da archiviare deve mantenere la stessa estensione"),
-            DocCheckoutStatus.ForbiddenExtension => throw ApiException.Validation("file", DocFileTypes.Message(ext)),
+            DocCheckoutStatus.TypeNotManaged => throw ApiException.Validation("file", DocFileTypes.Message(ext)),
             _ => throw ApiException.Conflict("La revisione non risulta estratta da questo utente nel browser"),
         };
     }
@@ -1232,7 +1233,7 @@ public sealed class DocArchivioController : ControllerBase
         var pub = file.Bytes;
         var ext = file.Ext;
         // An uploaded public file keeps this default, so no automatic PDF is planned.
-        DocAutoPdfMoment moment = DocAutoPdfMoment.AfterApproval;
+        DocAutoPdfMoment moment = DocAutoPdfMoment.None;
         if (pub == null)
         {
             var src = _repo.GetAutoPdfSource(idRevisione, userId, _current.IsDocArchivioAdmin());
@@ -1251,7 +1252,7 @@ public sealed class DocArchivioController : ControllerBase
                 if (auto != null) { pub = auto; ext = ".pdf"; }
             }
         }
-        var deferred = moment == DocAutoPdfMoment.Deferred;
+        var deferred = moment == DocAutoPdfMoment.AfterSubstitution;
         // deferred tells the repository not to write the public PDF and automatic distribution
         // yet; CompleteDeferredApprovalAsync does that after the approval commits.
         var result = approve(pub, ext, deferred);
@@ -1361,7 +1362,7 @@ public sealed class DocArchivioController : ControllerBase
         return result switch
         {
             DocWorkflowStatus.Success => Ok(new AnnullaApprovazioneResult(false)),
-            DocWorkflowStatus.RevokeApprovalNeedsConfirm => Ok(new AnnullaApprovazioneResult(true)),
+            DocWorkflowStatus.DistributedNeedsConfirm => Ok(new AnnullaApprovazioneResult(true)),
             _ => throw MapWorkflowError(result),
         };
     }
@@ -1373,11 +1374,11 @@ public sealed class DocArchivioController : ControllerBase
     private static Exception MapWorkflowError(DocWorkflowStatus status) => status switch
     {
         DocWorkflowStatus.NotFound => ApiException.NotFound("Revisione non trovata"),
-        DocWorkflowStatus.DocumentoObsoleto => ApiException.Conflict(RevisioniObsoleto),
+        DocWorkflowStatus.Obsolete => ApiException.Conflict(RevisioniObsoleto),
         DocWorkflowStatus.Forbidden => ApiException.Forbidden("Non si possiede il ruolo per questa operazione"),
         DocWorkflowStatus.CheckedOut => ApiException.Conflict("La revisione è estratta in modifica"),
         DocWorkflowStatus.AlreadyVerified => ApiException.Conflict("Hai già verificato questa revisione"),
-        DocWorkflowStatus.ApprovedDistributed => ApiException.Conflict("Non è possibile annullare l'approvazione di una revisione distribuita"),
+        DocWorkflowStatus.DistributedBlocked => ApiException.Conflict("Non è possibile annullare l'approvazione di una revisione distribuita"),
         _ => ApiException.Conflict("Lo stato della revisione non consente questa operazione"),
     };
 
@@ -1523,7 +1524,7 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocAutoDistribStatus.Success => NoContent(),
             DocAutoDistribStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il ruolo di amministrazione sulla cartella"),
-            DocAutoDistribStatus.UserList => throw ApiException.Validation("idLista", "Selezionare una lista di distribuzione valida"),
+            DocAutoDistribStatus.InvalidLista => throw ApiException.Validation("idLista", "Selezionare una lista di distribuzione valida"),
             _ => NotFound(),
         };
     }
@@ -1612,7 +1613,7 @@ public sealed class DocArchivioController : ControllerBase
         _current.RequireDocArchivio(Perm.Execute);
         var user = _current.RequireUser();
         // A null body becomes empty properties with an empty description, which the repository
-        // will probably refuse as DescrizioneRequired; the sent version guards against concurrent
+        // will probably refuse as ValidationError; the sent version guards against concurrent
         // changes.
         var result = _repo.SaveProprieta(idDocumento, input ?? new DocProprietaUpdateInput(null, "", null, false, null, null, null, null), user.Id, _current.IsDocArchivioAdmin(), DataVersionHttp.SentVersion(this));
         if (result.Status == DocProprietaStatus.Success) DataVersionHttp.PublishVersion(this, result.Version);
@@ -1620,10 +1621,10 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocProprietaStatus.Success => NoContent(),
             DocProprietaStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il permesso di modifica su questo documento"),
-            DocProprietaStatus.CheckedOut => throw ApiException.Validation("documento", "Il documento è estratto in modifica e non può essere modificato"),
+            DocProprietaStatus.Extracted => throw ApiException.Validation("documento", "Il documento è estratto in modifica e non può essere modificato"),
             DocProprietaStatus.DuplicateCode => throw ApiException.Validation("codice", "Codice già usato da un documento della cartella «" + result.DuplicateFolder + "»"),
-            DocProprietaStatus.InvalidType => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
-            DocProprietaStatus.DescrizioneRequired => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
+            DocProprietaStatus.InvalidTipo => throw ApiException.Validation("idTipoDocumento", "Tipo documento non valido"),
+            DocProprietaStatus.ValidationError => throw ApiException.Validation("descrizione", "La descrizione è obbligatoria"),
             _ => NotFound()
         };
     }
@@ -1666,7 +1667,7 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocTagStatus.Success => NoContent(),
             DocTagStatus.Forbidden => throw ApiException.Forbidden("Non si possiede il permesso di modifica su questo documento"),
-            DocTagStatus.InvalidType => throw ApiException.Validation("idTipiTag", "Tag non valido"),
+            DocTagStatus.InvalidTag => throw ApiException.Validation("idTipiTag", "Tag non valido"),
             _ => NotFound()
         };
     }
@@ -1743,9 +1744,9 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocDistribuzioneWriteStatus.Success => Ok(new { result.IdDistribuzione }),
             DocDistribuzioneWriteStatus.NotFound => NotFound(),
-            DocDistribuzioneWriteStatus.NotDistributable => throw ApiException.Conflict("La revisione deve essere approvata e non archiviata"),
+            DocDistribuzioneWriteStatus.WrongState => throw ApiException.Conflict("La revisione deve essere approvata e non archiviata"),
             DocDistribuzioneWriteStatus.NoRecipients => throw ApiException.Validation("interni", "Selezionare almeno un destinatario"),
-            DocDistribuzioneWriteStatus.InvalidDestinatario => throw ApiException.Validation("interni", "Uno dei destinatari non è valido"),
+            DocDistribuzioneWriteStatus.InvalidRecipient => throw ApiException.Validation("interni", "Uno dei destinatari non è valido"),
             _ => NotFound(),
         };
     }
@@ -1784,7 +1785,7 @@ public sealed class DocArchivioController : ControllerBase
         return _repo.SendMessaggio(idRevisione, input, user.Id, _current.IsDocArchivioAdmin()) switch
         {
             DocMessaggioStatus.Success => NoContent(),
-            DocMessaggioStatus.NoRecipients => throw ApiException.Validation("idUtenti", "Selezionare almeno un destinatario valido"),
+            DocMessaggioStatus.InvalidRecipients => throw ApiException.Validation("idUtenti", "Selezionare almeno un destinatario valido"),
             _ => NotFound(),
         };
     }
@@ -1834,7 +1835,7 @@ public sealed class DocArchivioController : ControllerBase
         return _repo.SendMessaggio(idRevisione, new DocMessaggioSendInput(ids, oggetto, testo), user.Id, _current.IsDocArchivioAdmin(), files) switch
         {
             DocMessaggioStatus.Success => NoContent(),
-            DocMessaggioStatus.NoRecipients => throw ApiException.Validation("idUtenti", "Selezionare almeno un destinatario valido"),
+            DocMessaggioStatus.InvalidRecipients => throw ApiException.Validation("idUtenti", "Selezionare almeno un destinatario valido"),
             _ => NotFound(),
         };
     }
@@ -1852,7 +1853,7 @@ public sealed class DocArchivioController : ControllerBase
         {
             DocDistribuzioneWriteStatus.Success => Ok(result.Seed),
             DocDistribuzioneWriteStatus.NotFound => NotFound(),
-            DocDistribuzioneWriteStatus.NotDistributable => throw ApiException.Conflict("La revisione deve essere approvata e non archiviata"),
+            DocDistribuzioneWriteStatus.WrongState => throw ApiException.Conflict("La revisione deve essere approvata e non archiviata"),
             _ => NotFound(),
         };
     }
@@ -1869,7 +1870,7 @@ public sealed class DocArchivioController : ControllerBase
         return result.Status switch
         {
             DocDistribuzioneWriteStatus.Success => Ok(result.Seed),
-            DocDistribuzioneWriteStatus.DraftOnly => throw ApiException.Conflict("È possibile modificare soltanto una distribuzione non inviata"),
+            DocDistribuzioneWriteStatus.WrongState => throw ApiException.Conflict("È possibile modificare soltanto una distribuzione non inviata"),
             _ => NotFound(),
         };
     }
@@ -1888,9 +1889,9 @@ public sealed class DocArchivioController : ControllerBase
         return result.Status switch
         {
             DocDistribuzioneWriteStatus.Success => NoContent(),
-            DocDistribuzioneWriteStatus.DraftOnly => throw ApiException.Conflict("La distribuzione è già stata inviata oppure la revisione è archiviata"),
+            DocDistribuzioneWriteStatus.WrongState => throw ApiException.Conflict("La distribuzione è già stata inviata oppure la revisione è archiviata"),
             DocDistribuzioneWriteStatus.NoRecipients => throw ApiException.Validation("interni", "Selezionare almeno un destinatario"),
-            DocDistribuzioneWriteStatus.InvalidDestinatario => throw ApiException.Validation("interni", "Uno dei destinatari non è valido"),
+            DocDistribuzioneWriteStatus.InvalidRecipient => throw ApiException.Validation("interni", "Uno dei destinatari non è valido"),
             _ => NotFound(),
         };
     }
@@ -1933,20 +1934,19 @@ public sealed class DocArchivioController : ControllerBase
         if (status != DocDistribuzioneWriteStatus.Success) return DistribuzioneStateResult(status);
         // The send has already succeeded when the draft is fetched; its status is ignored and only
         // the draft is returned, and only to users who may email.
-        return Ok(_current.CanEmailDocuments() ? _repo.DistribuzioneEmailDraft(idDistribuzione, user.Id, isAdmin).Draft : null);
+        return Ok(_current.CanEmailDocuments() ? _repo.DistribuzioneEmailDraft(idDistribuzione, user.Id, isAdmin) : null);
     }
 
     [HttpGet("distribuzioni/{idDistribuzione:int}/email")]
     public IActionResult DistribuzioneEmail(int idDistribuzione)
     {
         _current.RequireDocArchivio(Perm.Execute);
-        // Email permission is checked before the repository call; refusals from the draft lookup
-        // are thrown, and a null draft gives 404.
+        // Email permission is checked before the repository call; a missing or unreadable
+        // distribution gives a null draft and 404.
         if (!_current.CanEmailDocuments()) throw ApiException.Forbidden("Permesso negato: EMAIL");
         var user = _current.RequireUser();
-        var result = _repo.DistribuzioneEmailDraft(idDistribuzione, user.Id, _current.IsDocArchivioAdmin());
-        ThrowDistribuzioneRefusal(result.Status);
-        return result.Draft is null ? NotFound() : Ok(result.Draft);
+        var draft = _repo.DistribuzioneEmailDraft(idDistribuzione, user.Id, _current.IsDocArchivioAdmin());
+        return draft is null ? NotFound() : Ok(draft);
     }
 
     [HttpPost("distribuzioni/{idDistribuzione:int}/annulla")]
@@ -1980,7 +1980,7 @@ public sealed class DocArchivioController : ControllerBase
     }
 
     /// <summary>
-    /// Maps state-change outcomes; DraftOnly here means the distribution changed or is not in the
+    /// Maps state-change outcomes; WrongState here means the distribution changed or is not in the
     /// state the operation needs.
     /// </summary>
     private IActionResult DistribuzioneStateResult(DocDistribuzioneWriteStatus status)
@@ -1989,7 +1989,7 @@ public sealed class DocArchivioController : ControllerBase
         return status switch
         {
             DocDistribuzioneWriteStatus.Success => NoContent(),
-            DocDistribuzioneWriteStatus.DraftOnly => throw ApiException.Conflict("La distribuzione è stata modificata oppure non è nello stato richiesto"),
+            DocDistribuzioneWriteStatus.WrongState => throw ApiException.Conflict("La distribuzione è stata modificata oppure non è nello stato richiesto"),
             _ => NotFound()
         };
     }

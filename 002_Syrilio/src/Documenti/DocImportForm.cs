@@ -19,6 +19,8 @@ public sealed class DocImportForm
     public bool ImportaCodice { get; set; }
     public int InizioCodice { get; set; } = 1;
     public int FineCodice { get; set; } = 1;
+    /// <summary>Approves every imported document (DocImportOptions.Approva).</summary>
+    public bool Approva { get; set; }
     /// <summary>
     /// Both lists start empty, so a request without files or paths binds to empty lists, not null.
     /// </summary>

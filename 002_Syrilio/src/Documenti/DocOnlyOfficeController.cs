@@ -211,9 +211,9 @@ public sealed class DocOnlyOfficeController : ControllerBase
         var avviso = ObsoleteWarning(obsoleto);
         if (_oo.IsEnabled)
         {
-            // soloVisione is the negation of the effective edit flag, so an edit requested but
+            // readOnly is the negation of the effective edit flag, so an edit requested but
             // disabled in configuration is logged as view-only.
-            _openLog.RecordOpen(file.FileId, user, soloVisione: !edit);
+            _openLog.RecordOpen(file.FileId, user, readOnly: !edit);
         }
 
         return avviso;
@@ -221,7 +221,7 @@ public sealed class DocOnlyOfficeController : ControllerBase
 
     /// <summary>Testo di avviso per l'apertura di un documento obsoleto.</summary>
     private string? ObsoleteWarning(bool obsoleto) =>
-        MessaggiPolicy.ObsoleteOpenWarning(obsoleto, () => _current.PersForBririnorApp(12).Pers2);
+        MessaggiPolicy.ObsoleteOpenWarning(obsoleto, () => _current.PersForKordApp(12).Pers2);
 
     [HttpGet("{idDocumento:int}/onlyoffice/avviso")]
     public IActionResult Avviso(int idDocumento)

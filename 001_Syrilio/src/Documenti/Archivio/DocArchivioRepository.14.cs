@@ -212,7 +212,7 @@ public sealed partial class DocArchivioRepository
                 : stato is 1 or 2
                   ? DocWorkflowStatus.Forbidden : DocWorkflowStatus.WrongState;
 
-    private static DocDistribuzioneEmailDraft? CreateAutomaticDistribution(
+    internal static DocDistribuzioneEmailDraft? CreateAutomaticDistribution(
         IDbConnection conn, IDbTransaction tx, int idRevisione, int userId)
     {
         var target = conn.QuerySingle<AutoDistributionTarget>("""

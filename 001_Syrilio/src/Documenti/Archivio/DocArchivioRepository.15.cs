@@ -32,7 +32,7 @@ public sealed partial class DocArchivioRepository
             tx.Rollback();
             // Precedence of failures: wrong state first, then missing rights, and only a permitted
             // user on a correct state is told the revision is checked out.
-            return stato is not RevisioneStato.DaVerificareClosed and not RevisioneStato.DaVerificareOpen
+            return stato is not RevisioneStato.InVerifica and not RevisioneStato.Verificato
                 ? DocWorkflowStatus.WrongState
                 : !canAdmin
                     ? DocWorkflowStatus.Forbidden
@@ -60,7 +60,7 @@ public sealed partial class DocArchivioRepository
             return DocWorkflowStatus.NotFound;
         }
         var stato = DeriveWorkflowState(workflow);
-        if (stato is not RevisioneStato.DaVerificareClosed and not RevisioneStato.DaVerificareOpen)
+        if (stato is not RevisioneStato.InVerifica and not RevisioneStato.Verificato)
         {
             tx.Rollback();
             return DocWorkflowStatus.WrongState;
@@ -183,7 +183,7 @@ public sealed partial class DocArchivioRepository
         if (!RevisioneStato.CanCancelApproval(stato, workflow.CanApprova))
         {
             tx.Rollback();
-            return stato == RevisioneStato.Approvata
+            return stato == RevisioneStato.Approvato
                 ? DocWorkflowStatus.Forbidden
                 : DocWorkflowStatus.WrongState;
         }
@@ -266,7 +266,7 @@ public sealed partial class DocArchivioRepository
     {
         using var conn = _db.Create();
         // Completing clears the checkout and marks the row 'web-saving'; the WHERE repeats the
-        // edit check so a lost or foreign checkout updates nothing and returns InvalidState.
+        // edit check so a lost or foreign checkout updates nothing and returns NotOwned.
         var rows = conn.Execute("""
             UPDATE DOC_REVISIONI
                SET ID_UTENTE_ESTR=NULL, DATA_ESTRAZIONE=NULL, COMPUTER_NAME='web-saving',
@@ -274,7 +274,7 @@ public sealed partial class DocArchivioRepository
              WHERE ID_REVISIONE=@idRevisione
                AND ID_UTENTE_ESTR=@userId AND COMPUTER_NAME='web'
             """, new { idRevisione, userId });
-        return rows == 1 ? DocCheckoutStatus.Success : DocCheckoutStatus.InvalidState;
+        return rows == 1 ? DocCheckoutStatus.Success : DocCheckoutStatus.NotOwned;
     }
 
     public bool CanEditDocumentFile(int idDocumento, int userId, bool isAdmin)

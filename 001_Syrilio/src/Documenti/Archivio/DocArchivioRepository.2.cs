@@ -61,7 +61,7 @@ public sealed partial class DocArchivioRepository
         {
             return null;
         }
-        List<FoglioDestinatario> recipients = Destinatari(idDistribuzione, userId, isAdmin);
+        DocDistribDestinatari recipients = Destinatari(idDistribuzione, userId, isAdmin);
         return new FoglioDistribuzione(header, recipients);
     }
 
@@ -112,11 +112,11 @@ public sealed partial class DocArchivioRepository
 
     /// <summary>The virtual top-level folder shown in company mode.</summary>
     public static DocFolder RootFolder(bool isAdmin) => new(
-        Id: -1, ParentId: null, DescrCartella: "<Livello principale>",
-        IsTemplate: false, IsDefaultVariable: false, HasPermission: !isAdmin,
-        CanInsert: isAdmin, CanRevise: isAdmin, CanDelete: isAdmin,
-        CanView: isAdmin, CanEdit: isAdmin, CanShare: isAdmin,
-        CanAdmin: isAdmin, CanNotify: isAdmin, CanSign: isAdmin);
+        Id: -1, IdPadre: null, Descr: "<Livello principale>",
+        AutoDistrib: false, AutoDistribConfigured: false, OnlyRead: !isAdmin,
+        CanDistribuzione: isAdmin, CanAdmin: isAdmin, CanEdit: isAdmin,
+        CanVerifica: isAdmin, CanVRaw: isAdmin, CanApprova: isAdmin,
+        CanRev: isAdmin, CanInsert: isAdmin, CanInsertNewDocument: isAdmin);
 
     /// <summary>
     /// This is idempotent. The root is added only when the list does not already start with id -1,

@@ -327,7 +327,7 @@ public sealed partial class DocArchivioRepository
         var target = ReadWorkflowTarget(conn, tx, idRevisione, userId, isAdmin);
         if (target == null) return DocWorkflowStatus.NotFound;
         if (!CanEditDocument(conn, tx, target.IdDocumento, userId, isAdmin)) return DocWorkflowStatus.Forbidden;
-        if (!RevisioneStato.CanEditValidity(DeriveWorkflowState(target), collisionPresent: true)) return DocWorkflowStatus.WrongState;
+        if (!RevisioneStato.CanEditValidity(DeriveWorkflowState(target), canEdit: true)) return DocWorkflowStatus.WrongState;
         // 1753-01-01 is the lower bound of the SQL Server datetime type. An earlier date is
         // rejected here as a validation error rather than failing in the database.
         if (dataValidita.HasValue && dataValidita.Value < new DateTime(1753, 1, 1))
@@ -365,7 +365,7 @@ public sealed partial class DocArchivioRepository
         if (target == null) return DocWorkflowStatus.NotFound;
         if (!CanEditDocument(conn, tx, target.IdDocumento, userId, isAdmin)) return DocWorkflowStatus.Forbidden;
         // The allowed state also depends on how the revision manages files.
-        if (!RevisioneStato.CanEditUbicazione(DeriveWorkflowState(target), collisionPresent: true, target.GestioneFile))
+        if (!RevisioneStato.CanEditUbicazione(DeriveWorkflowState(target), canEdit: true, target.GestioneFile))
             return DocWorkflowStatus.WrongState;
         // The location's existence is checked first, so a bad id is reported as a validation error
         // instead of as a concurrency conflict.

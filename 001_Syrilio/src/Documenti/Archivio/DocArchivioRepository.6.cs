@@ -14,7 +14,7 @@ public sealed partial class DocArchivioRepository
         Action<IDbConnection, IDbTransaction, DocCreatedIds>? inTransaction = null)
     {
         var descrizione = (input.Descrizione ?? "").Trim();
-        if (descrizione.Length == 0) return new DocCreateResult(DocCreateStatus.ValidationDescrizione);
+        if (descrizione.Length == 0) return new DocCreateResult(DocCreateStatus.ValidationError);
 
         var hasFile = input.File != null;
         var fromSource = input.IdDocumentoSorgente != null;
@@ -25,7 +25,7 @@ public sealed partial class DocArchivioRepository
         int idCartella = input.IdCartella;
         if (conn.ExecuteScalar<int>("SELECT COUNT(*) FROM DOC_CARTELLE WHERE ID_CARTELLA = @id",
                 new { id = idCartella }, tx) == 0)
-        { tx.Rollback(); return new DocCreateResult(DocCreateStatus.ValidationCartella); }
+        { tx.Rollback(); return new DocCreateResult(DocCreateStatus.FolderNotFound); }
 
         if (!isAdmin)
         {
@@ -72,13 +72,13 @@ public sealed partial class DocArchivioRepository
         int idTipoDocumento = input.IdTipoDocumento;
         if (idTipoDocumento <= 0)
         {
-            if (!hasFile) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.TipoNonValido); }
+            if (!hasFile) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.TipoNotFound); }
             var ext = (input.File!.Estensione ?? "").TrimStart('.').ToLowerInvariant();
             idTipoDocumento = conn.QueryFirstOrDefault<int?>(
                 "SELECT TOP 1 ID_TIPO_DOCUMENTO FROM DOC_TIPI_FILE WHERE LOWER(ESTENSIONE) = @fileExt AND ID_TIPO_DOCUMENTO > 0",
                 new { fileExt = ext }, tx)
                 ?? conn.ExecuteScalar<int?>("SELECT TOP 1 ID_TIPO_DOC_DEFAULT FROM DOC_PARAMETRI", transaction: tx) ?? 0;
-            if (idTipoDocumento <= 0) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.TipoNonValido); }
+            if (idTipoDocumento <= 0) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.TipoNotFound); }
         }
 
         var tipo = conn.QueryFirstOrDefault<CreateTipoRow>(@"
@@ -89,16 +89,16 @@ public sealed partial class DocArchivioRepository
             FROM DOC_TIPI_DOCUMENTO DTD
             LEFT JOIN DOC_TIPI_SUPPORTO DTS ON DTD.ID_TIPO_SUPPORTO = DTS.ID_TIPO_SUPPORTO
             WHERE DTD.ID_TIPO_DOCUMENTO = @t", new { t = idTipoDocumento }, tx);
-        if (tipo == null) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.TipoNonValido); }
+        if (tipo == null) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.TipoNotFound); }
 
         if (tipo.GestioneFile != "Y") { hasFile = false; fromSource = false; }
-        else if (hasFile && fromSource) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.FileEntrambi); }
+        else if (hasFile && fromSource) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.NoSource); }
 
         string? codice = string.IsNullOrWhiteSpace(input.Codice) ? null : input.Codice.Trim();
         if (input.IdTipoDocumento <= 0 && codice == null && !string.IsNullOrWhiteSpace(tipo.CodicePrefisso))
             codice = tipo.CodicePrefisso.Trim();
         if (tipo.CodiceObbligatorio == "Y" && string.IsNullOrWhiteSpace(codice))
-        { tx.Rollback(); return new DocCreateResult(DocCreateStatus.CodiceObbligatorio); }
+        { tx.Rollback(); return new DocCreateResult(DocCreateStatus.CodeRequired); }
 
         // Unicità codice documento
         if (codice != null && tipo.CodiceObbligatorio == "Y" && tipo.DuplicazioneCodice == "N")
@@ -107,7 +107,7 @@ public sealed partial class DocArchivioRepository
                 SELECT TOP 1 DC.DESCR_CARTELLA FROM DOC_DOCUMENTI DD INNER JOIN DOC_CARTELLE DC ON DC.ID_CARTELLA = DD.ID_CARTELLA
                 WHERE DD.COD_DOCUMENTO = @cod AND DD.STATO = 'A'", new { cod = codice }, tx);
             if (conflict != null)
-            { tx.Rollback(); return new DocCreateResult(DocCreateStatus.CodiceGiaPresente, CartellaEsistente: conflict); }
+            { tx.Rollback(); return new DocCreateResult(DocCreateStatus.DuplicateCode, DuplicateFolder: conflict); }
         }
 
         // File / revisione source (revisione valida, altrimenti la più alta).
@@ -129,7 +129,7 @@ public sealed partial class DocArchivioRepository
                            THEN 0 ELSE 1 END,
                       R.NRO_REVISIONE DESC",
                     new { idDoc = input.IdDocumentoSorgente!.Value }, tx);
-                if (src == null || src.Document == null) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.SorgenteNonValida); }
+                if (src == null || src.Document == null) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.SourceNotFound); }
                 rawBytes = src.IsCompressed == "Y" ? DocZip.Unzip(src.Document) : src.Document;
                 estSorg = src.Estensione ?? "";
             }
@@ -233,6 +233,6 @@ public sealed partial class DocArchivioRepository
         inTransaction?.Invoke(conn, tx, new DocCreatedIds(idDoc, idRev, idDocFile));
 
         tx.Commit();
-        return new DocCreateResult(DocCreateStatus.Success, idDoc, idRev, Distribuzione: distribuzione);
+        return new DocCreateResult(DocCreateStatus.Success, idDoc, idRev, EmailDraft: distribuzione);
     }
 }

@@ -49,7 +49,7 @@ public sealed partial class DocArchivioRepository
         if (tipo == null)
         {
             tx.Rollback();
-            return new DocCreateResult(DocCreateStatus.DocTypeNotFound);
+            return new DocCreateResult(DocCreateStatus.TipoNotFound);
         }
 
         var gestioneFile = tipo.GestioneFile == "Y";
@@ -79,13 +79,13 @@ public sealed partial class DocArchivioRepository
                 break;
             case DocRevisionOrigine.DaFile:
                 if (!gestioneFile || input.File == null)
-                { tx.Rollback(); return new DocCreateResult(DocCreateStatus.NoSourceFile); }
+                { tx.Rollback(); return new DocCreateResult(DocCreateStatus.NoSource); }
                 fileBytes = input.File.Bytes;
                 ext = input.File.Estensione ?? "";
                 break;
             case DocRevisionOrigine.DaDoc:
                 if (!gestioneFile || input.IdDocumentoSorgente == null)
-                { tx.Rollback(); return new DocCreateResult(DocCreateStatus.NoSourceFile); }
+                { tx.Rollback(); return new DocCreateResult(DocCreateStatus.NoSource); }
                 {
                     var src = cn.QueryFirstOrDefault<CreateSourceFileRow>(@"
                     SELECT TOP 1 R.ESTENSIONE_FILE AS Estensione, F.DOCUMENT AS Document, F.IS_COMPRESSED AS IsCompressed
@@ -206,7 +206,7 @@ public sealed partial class DocArchivioRepository
         if (row == null) { tx.Rollback(); return DocRevisionDeleteStatus.NotFound; }
 
         var gate = RevisionDeleteGate(cn, tx, idRevisione, row, userId, isAdmin,
-            requireNoFile: false, requireFileGestion: false);
+            needFile: false, needParam: false);
         if (gate != DocRevisionDeleteStatus.Success) { tx.Rollback(); return gate; }
 
         cn.Execute("DELETE FROM DOC_VERIFICHE WHERE ID_REVISIONE = @r", new { r = idRevisione }, tx);
@@ -230,7 +230,7 @@ public sealed partial class DocArchivioRepository
         if (row == null) { tx.Rollback(); return DocRevisionDeleteStatus.NotFound; }
 
         var gate = RevisionDeleteGate(cn, tx, idRevisione, row, userId, isAdmin,
-            requireNoFile: true, requireFileGestion: true);
+            needFile: true, needParam: true);
         if (gate != DocRevisionDeleteStatus.Success) { tx.Rollback(); return gate; }
 
         cn.Execute(@"UPDATE DOC_REVISIONI SET ID_DOC_FILE = NULL, ESTENSIONE_FILE = NULL,

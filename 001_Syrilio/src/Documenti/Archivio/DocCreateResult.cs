@@ -6,4 +6,5 @@ public sealed record DocCreateResult(
     int? IdDocumento = null,
     int? IdRevisione = null,
     string? DuplicateFolder = null,
-    DocDistribuzioneEmailDraft? EmailDraft = null);
+    DocDistribuzioneEmailDraft? EmailDraft = null,
+    string? UnmanagedExtension = null);

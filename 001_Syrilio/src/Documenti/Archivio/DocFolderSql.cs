@@ -41,4 +41,6 @@ public sealed record DocCapabilities(
     bool CanPrint = false,
     bool ScopeBasedVisibility = false,
     bool AllowRevisionsWithoutFile = false,
-    bool OnlyOfficeEnabled = false);
+    bool OnlyOfficeEnabled = false,
+    bool CanSeeAllDistribuiti = false,
+    bool ApproveRoleRequiredToImport = false);
