@@ -1,0 +1,58 @@
+using System.Data;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using Syrilio.Api.Documenti.OnlyOffice;
+using Syrilio.Config;
+using Syrilio.Documenti;
+using Syrilio.Documenti.OnlyOffice;
+using Syrilio.Stubs.OnlyOffice;
+using Xunit;
+
+namespace Syrilio.Tests.OnlyOffice;
+
+public class OnlyOfficeCallbackTests
+{
+    sealed class Clients : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new();
+    }
+
+    // No SQL Server here: the store is reached and fails at the connection.
+    sealed class NoDb : IDbConnectionFactory
+    {
+        public int Opened;
+        public IDbConnection Create() { Opened++; throw new InvalidOperationException("no database"); }
+    }
+
+    [Fact]
+    public async Task An_attachment_save_is_stored_only_for_a_signed_ready_callback()
+    {
+        using var server = new OnlyOfficeStub("segreto");
+        var cfg = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["OnlyOffice:DocumentServerUrl"] = server.Url, ["OnlyOffice:Secret"] = "segreto", ["OnlyOffice:EditEnabled"] = "true",
+        }).Build();
+        var db = new NoDb();
+        var controller = new DocAltriFileOnlyOfficeController(new DocumentiRepository(db), cfg, new Clients(),
+            NullLogger<DocAltriFileOnlyOfficeController>.Instance, new OnlyOfficeEditLease(TimeProvider.System));
+        var file = new OnlyOfficeFileToken(0, 0, 42, ".docx", 3, true, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds());
+        var t = OnlyOfficeJwt.Sign(file.ToPayload(), "segreto");
+        var url = server.Put("files/edited.docx", [1, 2, 3]);
+
+        async Task<int> Post(int status, string secret)
+        {
+            var body = new Dictionary<string, object> { ["key"] = "k42", ["status"] = status, ["url"] = url };
+            body["token"] = OnlyOfficeJwt.Sign(new Dictionary<string, object>(body), secret);
+            var result = (OkObjectResult)await controller.Callback(t, JsonSerializer.SerializeToElement(body), default);
+            return JsonSerializer.SerializeToElement(result.Value).GetProperty("error").GetInt32();
+        }
+
+        Assert.Equal(0, await Post(1, "segreto"));        // still editing: acknowledged, nothing stored
+        Assert.Equal(1, await Post(2, "altro"));          // body signed by someone else
+        Assert.Equal(0, db.Opened);
+        Assert.Equal(1, await Post(2, "segreto"));        // ready: downloaded and stored, the store fails here
+        Assert.Equal(1, db.Opened);
+    }
+}
