@@ -8,7 +8,8 @@ public sealed partial class DocArchivioRepository
     /// <summary>
     /// Revision grid of a document (RevisioniSql, newest first, readable under DocReadAcl). The state
     /// is derived as the workflow derives it: by role verifiers on multi-verifier types, otherwise by
-    /// count. The OnlyOffice flag marks a revision the user holds in a browser ("web") edit.
+    /// count. The OnlyOffice flag marks a revision the user holds in a browser ("web") edit of an
+    /// editable file (DocRevisionCheckout.IsOnlyOfficeEdit).
     /// </summary>
     public List<DocRevisione> Revisioni(int idDocumento, int userId, bool isAdmin, int? idDipendente)
     {
@@ -33,7 +34,7 @@ public sealed partial class DocArchivioRepository
                     r.DistribuitoAMe, r.IdUtenteEstr, r.Modificabile,
                     r.GestioneFile, r.IdListaDistrib,
                     r.UseRolesMultiVer, r.VerificatoDaMe, r.AutoSubstitute,
-                    r.IdUtenteEstr == userId && string.Equals(r.ComputerName?.Trim(), DocRevisionCheckout.Web, StringComparison.OrdinalIgnoreCase),
+                    r.IdUtenteEstr == userId && DocRevisionCheckout.IsOnlyOfficeEdit(r.ComputerName, r.Estensione),
                     r.FileInModificaDa, r.DataEstrazione);
             })
             .ToList();
