@@ -434,6 +434,7 @@ public class Program
         builder.Services.AddScoped<AltreAnagraficheMaintenanceRepository>();
         builder.Services.AddScoped<AltreAnagraficheAccess>();
         builder.Services.AddScoped<InterventiRepository>();
+        builder.Services.AddScoped<IInterventoChecklistCdataPermissions, InterventoChecklistCdataPermissions>();
         builder.Services.AddScoped<QappLaunchRepository>();
         builder.Services.AddScoped<QappLaunchService>();
         // The factory calls CreatePrimaryHandler again each time the pooled handler is rotated, by
@@ -467,6 +468,7 @@ public class Program
         builder.Services.AddScoped<RubricaRepository>();
         builder.Services.AddScoped<RubricaAccessService>();
         builder.Services.AddScoped<MessaggiRepository>();
+        builder.Services.AddScoped<MessageDocumentReadLog>();
 
         // CDATA browser data.
         builder.Services.AddScoped<CdataModuleLabel>();
