@@ -287,9 +287,10 @@ public sealed class MessaggiController(
         {
             return NotFound();
         }
-        string? warning = ObsoleteDocumentGate(info);
-        // Any obsolete warning is built into the viewer config so the editor can show it.
-        object config = oo.BuildViewConfigForFile(info.IdDocFile, info.Ext, info.Title, info.Size, user, embedded, warning);
+        // The gate refuses an obsolete document to a user without the privilege; its warning is
+        // what the avviso route returns.
+        ObsoleteDocumentGate(info);
+        object config = oo.BuildViewConfigForFile(info.IdDocFile, info.Ext, info.Title, info.Size, user, embedded);
         // Logged only after the gate and the config build, so a NotFound response records no read.
         readLog.Record(info.IdDocFile, info.IdOrigineDoc, user);
         return Ok(config);

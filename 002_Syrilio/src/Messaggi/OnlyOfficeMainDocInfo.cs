@@ -6,4 +6,6 @@ namespace Syrilio.Messaggi;
 /// <param name="Ext">Estensione</param>
 /// <param name="Title">Nome file</param>
 /// <param name="Size">Dimensione (Bytes)</param>
-public sealed record OnlyOfficeMainDocInfo(int IdDocFile, string? Ext, string? Title, long Size);
+/// <param name="Obsoleto">TRUE se il documento dell'archivio è obsoleto</param>
+/// <param name="IdOrigineDoc">Origine del file (0 = archivio documenti)</param>
+public sealed record OnlyOfficeMainDocInfo(int IdDocFile, string? Ext, string? Title, long Size, bool Obsoleto = false, int IdOrigineDoc = 0);

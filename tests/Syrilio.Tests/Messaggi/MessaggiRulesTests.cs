@@ -1,0 +1,35 @@
+using Syrilio.Common;
+using Syrilio.Messaggi;
+using Xunit;
+
+namespace Syrilio.Tests.Messaggi;
+
+public class MessaggiRulesTests
+{
+    private static MessaggioRow Row(int id) => new(id, 1, "Mittente", "Oggetto", DateTime.Today, "", false, false, 0, 0, false, false, 0);
+
+    [Theory]
+    [InlineData(true, 2, true, 2, 1)]
+    [InlineData(false, 2, true, 0, 1)]
+    [InlineData(true, 5, false, 3, 0)]
+    public void Notification_feed_follows_the_user_options(bool notifyMessages, int max, bool notifyDiscussions, int messages, int discussions)
+    {
+        var feed = MessaggiRules.Feed(notifyMessages, max, notifyDiscussions, 7, [Row(1), Row(2), Row(3)], [Row(4)]);
+        Assert.Equal((messages, discussions, 7), (feed.Messaggi.Count, feed.Discussioni.Count, feed.DisplaySeconds));
+    }
+
+    [Theory]
+    [InlineData("reply", new[] { 2 })]
+    [InlineData("replyAll", new[] { 2, 3 })]
+    [InlineData("forward", new int[0])]
+    public void Reply_seed_addresses_the_sender_or_everyone_but_the_user(string mode, int[] expected)
+        => Assert.Equal(expected, MessaggiRules.SeedRecipients(MessaggiRules.ParseSeedMode(mode), 1, 2, [1, 3, 2]));
+
+    [Fact]
+    public void Unknown_seed_mode_is_refused()
+        => Assert.Equal("mode", Assert.Throws<ApiException>(() => MessaggiRules.ParseSeedMode("print")).Field);
+
+    [Fact]
+    public void Attachment_with_bad_content_is_refused()
+        => Assert.Equal("allegati", Assert.Throws<ApiException>(() => MessaggiRules.Attachment(new("a.txt", "%%"))).Field);
+}
