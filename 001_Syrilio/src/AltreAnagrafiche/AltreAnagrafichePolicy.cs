@@ -25,6 +25,19 @@ public static class AltreAnagrafichePolicy
         => insertPrivilege && canAdmin && !lockedRoot && !template;
 
     /// <summary>
+    /// Roles are assigned by a user with admin rights on the record (pers1 or the A flag), and
+    /// never while the record is locked.
+    /// </summary>
+    public static bool CanAssegnaRuoli(bool canAdmin, bool locked)
+        => canAdmin && !locked;
+
+    /// <summary>
+    /// Copying the roles from the parent needs pers1 and a parent record (a positive id).
+    /// </summary>
+    public static bool CanCopiaRuoli(bool pers1, int? parentId)
+        => pers1 && parentId is > 0;
+
+    /// <summary>
     /// With a requested type, only an exact match counts. Without one, only types below 3 qualify.
     /// </summary>
     public static bool InTipoCespiteMode(int tipoCespite, int? requestedTipoCespite)

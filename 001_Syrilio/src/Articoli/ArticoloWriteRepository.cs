@@ -201,35 +201,7 @@ public sealed class ArticoloWriteRepository : IArticoloWriteRepository
         var sql = new StringBuilder("UPDATE ART_ANAGRAFICA SET ");
         sql.Append(string.Join(", ", cols));
         sql.Append(" WHERE ID_ARTICOLO = @id");
-        var dp = new DynamicParameters();
-        dp.Add("id", id);
-        dp.Add("codArticolo", f.CodArticolo?.Trim());
-        dp.Add("descr", f.Descr?.Trim());
-        dp.Add("stato", (f.Stato ?? "A").Trim());
-        dp.Add("extCode", f.ExtCode);
-        dp.Add("internalExternal", f.InternalExternal);
-        dp.Add("idMarche", f.IdMarche);
-        dp.Add("idTipoArticolo", f.IdTipoArticolo);
-        dp.Add("idCategoriaMerce", f.IdCategoriaMerce);
-        dp.Add("idFamiglie", f.IdFamiglie);
-        dp.Add("idProduttore", f.IdProduttore);
-        dp.Add("artAcquisto", f.ArtAcquisto ? "Y" : "N");
-        dp.Add("artVendita", f.ArtVendita ? "Y" : "N");
-        dp.Add("codUmGestione", (f.CodUmGestione ?? "").Trim());
-        dp.Add("codUmAcquisto", f.CodUmAcquisto);
-        dp.Add("codUmVendita", f.CodUmVendita);
-        // Null numeric fields are written as 0, the same as on create. A cleared weight or price
-        // therefore stores 0, not NULL.
-        dp.Add("pesoGestione", f.PesoGestione ?? 0);
-        dp.Add("pesoAcquisto", f.PesoAcquisto ?? 0);
-        dp.Add("pesoVendita", f.PesoVendita ?? 0);
-        dp.Add("lunghezzaGest", f.LunghezzaGest ?? 0);
-        dp.Add("altezzaGest", f.AltezzaGest ?? 0);
-        dp.Add("larghezzaGest", f.LarghezzaGest ?? 0);
-        dp.Add("pzzoAcquisto", f.PzzoAcquisto ?? 0);
-        dp.Add("pzzoVendita", f.PzzoVendita ?? 0);
-        dp.Add("noteHtml", noteHtml);
-        dp.Add("noteTxt", noteTxt);
+        var dp = FormParameters(id, f, noteHtml, noteTxt);
         int n = 0;
         // Nullable-aware gate on the prior values — a NULL prior matches with IS NULL.
         foreach (var col in HeaderMergeRow.PriorColumns(Editable, prior, "ID_PRODUTTORE", "NOTE_HTML"))
@@ -261,6 +233,55 @@ public sealed class ArticoloWriteRepository : IArticoloWriteRepository
         // Returns the number of rows changed. Zero means the row was changed or deleted after the
         // prior values were loaded, and the caller treats it as a stale edit.
         return conn.Execute(sql.ToString(), dp);
+    }
+
+    /// <summary>
+    /// Update used inside the caller's transaction (duplication): writes the form's update columns
+    /// on the row, without the prior-values gate. A null note request keeps the stored notes
+    /// (NOTE_TXT and NOTE_HTML stay as they are).
+    /// </summary>
+    public static int UpdateCore(IDbConnection conn, IDbTransaction tx, int id, ArticoloForm f, string? noteHtml, string? noteTxt)
+    {
+        var cols = UpdateCols.Where(c => noteTxt is not null || c.Col != "NOTE_TXT").Select(c => $"{c.Col} = @{c.Param}").ToList();
+        if (noteHtml is not null && SchemaColumns.Has(conn, "ART_ANAGRAFICA", "NOTE_HTML", tx))
+            cols.Add("NOTE_HTML = @noteHtml");
+        return conn.Execute($"UPDATE ART_ANAGRAFICA SET {string.Join(", ", cols)} WHERE ID_ARTICOLO = @id",
+            FormParameters(id, f, noteHtml, noteTxt), tx);
+    }
+
+    /// <summary>The SET parameters of the update columns, named as in UpdateCols.</summary>
+    private static DynamicParameters FormParameters(int id, ArticoloForm f, string? noteHtml, string? noteTxt)
+    {
+        var dp = new DynamicParameters();
+    dp.Add("id", id);
+    dp.Add("codArticolo", f.CodArticolo?.Trim());
+    dp.Add("descr", f.Descr?.Trim());
+    dp.Add("stato", (f.Stato ?? "A").Trim());
+    dp.Add("extCode", f.ExtCode);
+    dp.Add("internalExternal", f.InternalExternal);
+    dp.Add("idMarche", f.IdMarche);
+    dp.Add("idTipoArticolo", f.IdTipoArticolo);
+    dp.Add("idCategoriaMerce", f.IdCategoriaMerce);
+    dp.Add("idFamiglie", f.IdFamiglie);
+    dp.Add("idProduttore", f.IdProduttore);
+    dp.Add("artAcquisto", f.ArtAcquisto ? "Y" : "N");
+    dp.Add("artVendita", f.ArtVendita ? "Y" : "N");
+    dp.Add("codUmGestione", (f.CodUmGestione ?? "").Trim());
+    dp.Add("codUmAcquisto", f.CodUmAcquisto);
+    dp.Add("codUmVendita", f.CodUmVendita);
+    // Null numeric fields are written as 0, the same as on create. A cleared weight or price
+    // therefore stores 0, not NULL.
+    dp.Add("pesoGestione", f.PesoGestione ?? 0);
+    dp.Add("pesoAcquisto", f.PesoAcquisto ?? 0);
+    dp.Add("pesoVendita", f.PesoVendita ?? 0);
+    dp.Add("lunghezzaGest", f.LunghezzaGest ?? 0);
+    dp.Add("altezzaGest", f.AltezzaGest ?? 0);
+    dp.Add("larghezzaGest", f.LarghezzaGest ?? 0);
+    dp.Add("pzzoAcquisto", f.PzzoAcquisto ?? 0);
+    dp.Add("pzzoVendita", f.PzzoVendita ?? 0);
+    dp.Add("noteHtml", noteHtml);
+    dp.Add("noteTxt", noteTxt);
+        return dp;
     }
 
     // ── The two picture slots ──

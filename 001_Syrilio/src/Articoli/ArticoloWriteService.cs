@@ -30,4 +30,4 @@ public void Delete(int id)
 /// Both ids are read with .Value. A null id reaching here throws InvalidOperationException instead
 /// of a validation error.
 /// </summary>
-private void Validate(ArticoloForm f){ArticoloRules.Validate(f);if(!_repo.TipoExists(f.IdTipoArticolo!.Value))throw ApiException.Validation("idTipoArticolo","Tipo articolo inesistente");if(!_repo.CategoriaExists(f.IdCategoriaMerce!.Value))throw ApiException.Validation("idCategoriaMerce","Categoria merceologica inesistente");}}
+internal void Validate(ArticoloForm f){ArticoloRules.Validate(f);if(!_repo.TipoExists(f.IdTipoArticolo!.Value))throw ApiException.Validation("idTipoArticolo","Tipo articolo inesistente");if(!_repo.CategoriaExists(f.IdCategoriaMerce!.Value))throw ApiException.Validation("idCategoriaMerce","Categoria merceologica inesistente");}}

@@ -27,22 +27,21 @@ public static class CliforPdfRenderer
         using var document = SKDocument.CreatePdf(stream);
         var white = SKColors.White;
         // Tuple order: header background, accent, body text, muted text, heading band, panel fill,
-        // alternate row fill. The nested tuple holds border, header band and header text colour
-        // (Item8 to Item10).
+        // alternate row fill, then border, header band and header text colour (Item8 to Item10).
         var palette = options.Style switch
         {
             "midnight" => (new SKColor(7, 22, 44), new SKColor(39, 196, 232), new SKColor(23, 37, 56),
             new SKColor(83, 105, 128), new SKColor(225, 247, 251), new SKColor(244, 249, 251), new SKColor(235, 244, 248),
-            (new SKColor(190, 216, 225), new SKColor(7, 22, 44), white)),
+            new SKColor(190, 216, 225), new SKColor(7, 22, 44), white),
             "aurora" => (new SKColor(85, 35, 94), new SKColor(240, 90, 103), new SKColor(52, 38, 56),
             new SKColor(124, 96, 118), new SKColor(250, 233, 240), new SKColor(252, 247, 250), new SKColor(247, 237, 244),
-            (new SKColor(226, 204, 218), new SKColor(85, 35, 94), white)),
+            new SKColor(226, 204, 218), new SKColor(85, 35, 94), white),
             "candido" => (new SKColor(24, 49, 83), new SKColor(31, 111, 214), new SKColor(33, 41, 54),
             new SKColor(91, 103, 119), new SKColor(234, 243, 255), new SKColor(247, 249, 252), new SKColor(241, 246, 252),
-            (new SKColor(211, 220, 232), white, new SKColor(24, 49, 83))),
+            new SKColor(211, 220, 232), white, new SKColor(24, 49, 83)),
             _ => (new SKColor(24, 49, 83), new SKColor(31, 111, 214), new SKColor(33, 41, 54),
             new SKColor(91, 103, 119), new SKColor(234, 243, 255), new SKColor(247, 249, 252), new SKColor(241, 246, 252),
-            (new SKColor(211, 220, 232), new SKColor(24, 49, 83), white))
+            new SKColor(211, 220, 232), new SKColor(24, 49, 83), white)
         };
         // A white header band would not stand out from the white page, so Begin draws an accent
         // rule under it.
@@ -459,7 +458,7 @@ public static class CliforPdfRenderer
                 // current canvas through a callback, because Begin can replace the canvas while it
                 // draws.
                 y = ReferencePrint.Pdf(ReferencePrint.Build(category, options), () => canvas!, Begin, contentTop + 31,
-                    y, Margin, pageWidth - 2 * Margin, pageHeight - 42, palette.Item1, palette.Item6, referenceIndex++);
+                    y, Margin, pageWidth - 2 * Margin, pageHeight - 42, palette.Item1, palette.Item6, palette.Item5, palette.Item7, referenceIndex++);
             }
         }
         if (sections.Contains("promemoria") && data.Reminders.Count > 0)

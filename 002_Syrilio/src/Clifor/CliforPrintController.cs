@@ -19,7 +19,7 @@ public sealed class CliforPrintController(
         // Each action checks record execute rights and print rights for app 5 before touching any
         // data.
         current.RequireClifor(Perm.Execute);
-        current.RequirePrintForBririnorApp(5);
+        current.RequirePrintForKordApp(5);
         return service.Catalog(id, current.RequireUser().Id);
     }
 
@@ -27,7 +27,7 @@ public sealed class CliforPrintController(
     public IActionResult Standard(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireClifor(Perm.Execute);
-        current.RequirePrintForBririnorApp(5);
+        current.RequirePrintForKordApp(5);
         var user = current.RequireUser();
         // Elevated users and the DatiP privilege widen what reminders and custom data return.
         var print = service.StandardReport(id, options, user.Id, user.IsElevated,
@@ -40,7 +40,7 @@ public sealed class CliforPrintController(
         CancellationToken cancellationToken)
     {
         current.RequireClifor(Perm.Execute);
-        current.RequirePrintForBririnorApp(5);
+        current.RequirePrintForKordApp(5);
         var print = await service.QappReport(id, commandId, current.RequireUser().Id, cancellationToken);
         return File(print.Bytes, print.ContentType, print.FileName);
     }
@@ -50,7 +50,7 @@ public sealed class CliforPrintController(
         CancellationToken cancellationToken)
     {
         current.RequireClifor(Perm.Execute);
-        current.RequirePrintForBririnorApp(5);
+        current.RequirePrintForKordApp(5);
         // Verifica esistenza/accesso al record prima di aprire il browser del processo.
         service.Catalog(id, current.RequireUser().Id);
         var launch = await qapps.LaunchConfig(id, commandId, current.RequireUser().Id, 5, 0, cancellationToken);
@@ -62,7 +62,7 @@ public sealed class CliforPrintController(
         [FromBody] QappPrintCompletion input, CancellationToken cancellationToken)
     {
         current.RequireClifor(Perm.Execute);
-        current.RequirePrintForBririnorApp(5);
+        current.RequirePrintForKordApp(5);
         // The record is checked again before completing, because CompleteConfig receives no record
         // id.
         service.Catalog(id, current.RequireUser().Id);

@@ -16,6 +16,10 @@ public static class TimeUtil
         return new TimeOnly(minutes / 60, minutes % 60);
     }
 
+    /// <summary>The time part of a stored day value (its fraction after the whole days); null stays null.</summary>
+    public static double? TimePart(double? value) =>
+        value is null ? null : value.Value - Math.Floor(value.Value);
+
     public static double FractionOfDay(DateTime time) =>
         (time.Hour * 60 + time.Minute) / (double)MinutesPerDay;
 }

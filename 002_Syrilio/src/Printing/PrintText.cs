@@ -233,6 +233,10 @@ public static class PrintText
         return HexColor.IsMatch(keyword) && SKColor.TryParse(keyword, out SKColor hex) ? hex : null;
     }
 
+    /// <summary>Draws one line of plain text at the baseline y with the given alignment.</summary>
+    public static void Draw(SKCanvas canvas, string text, float x, float y, SKTextAlign align, SKFont font, SKPaint paint) =>
+        canvas.DrawText(text ?? string.Empty, x, y, align, font, paint);
+
     /// <summary>
     /// No leading '#'. For example, 255,128,0 gives "FF8000".
     /// </summary>

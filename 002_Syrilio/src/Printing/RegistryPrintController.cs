@@ -37,7 +37,7 @@ public sealed class RegistryPrintController(
     public IActionResult Personale(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequirePersonale(Perm.Execute);
-        current.RequirePrintForBririnorApp(7);
+        current.RequirePrintForKordApp(7);
         var user = current.RequireUser();
         // The caller's DatiP flag for this module is passed through, so what the printout includes
         // depends on the user's own module privileges and not only on the record.
@@ -50,7 +50,7 @@ public sealed class RegistryPrintController(
     public IActionResult PersonaleCatalog(int id)
     {
         current.RequirePersonale(Perm.Execute);
-        current.RequirePrintForBririnorApp(7);
+        current.RequirePrintForKordApp(7);
         // Modules without a class filter always ask the catalog for filter id 0.
         return QappCatalog(7);
     }
@@ -60,7 +60,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> PersonaleQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequirePersonale(Perm.Execute);
-        current.RequirePrintForBririnorApp(7);
+        current.RequirePrintForKordApp(7);
         return Qapp(id, commandId, 7, 0, ct);
     }
 
@@ -68,7 +68,7 @@ public sealed class RegistryPrintController(
     public IActionResult Articolo(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireArticoli(Perm.Execute);
-        current.RequirePrintForBririnorApp(4);
+        current.RequirePrintForKordApp(4);
         var user = current.RequireUser();
         var generated = service.Articolo(id, options, user.Id, user.IsElevated, current.ArticoliPrivs().DatiP);
         return File(generated.Bytes, generated.ContentType, generated.FileName);
@@ -78,7 +78,7 @@ public sealed class RegistryPrintController(
     public IActionResult ArticoloCatalog(int id)
     {
         current.RequireArticoli(Perm.Execute);
-        current.RequirePrintForBririnorApp(4);
+        current.RequirePrintForKordApp(4);
         return QappCatalog(4);
     }
 
@@ -86,7 +86,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> ArticoloQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequireArticoli(Perm.Execute);
-        current.RequirePrintForBririnorApp(4);
+        current.RequirePrintForKordApp(4);
         return Qapp(id, commandId, 4, 0, ct);
     }
 
@@ -94,7 +94,7 @@ public sealed class RegistryPrintController(
     public IActionResult Funzione(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireFunzioni(Perm.Execute);
-        current.RequirePrintForBririnorApp(6);
+        current.RequirePrintForKordApp(6);
         var user = current.RequireUser();
         var generated = service.Funzione(id, options, user.Id, user.IsElevated, current.FunzioniPrivs().DatiP);
         return File(generated.Bytes, generated.ContentType, generated.FileName);
@@ -104,7 +104,7 @@ public sealed class RegistryPrintController(
     public IActionResult FunzioneCatalog(int id)
     {
         current.RequireFunzioni(Perm.Execute);
-        current.RequirePrintForBririnorApp(6);
+        current.RequirePrintForKordApp(6);
         return QappCatalog(6);
     }
 
@@ -112,7 +112,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> FunzioneQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequireFunzioni(Perm.Execute);
-        current.RequirePrintForBririnorApp(6);
+        current.RequirePrintForKordApp(6);
         return Qapp(id, commandId, 6, 0, ct);
     }
 
@@ -120,7 +120,7 @@ public sealed class RegistryPrintController(
     public IActionResult Privato(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequirePrivati(Perm.Execute);
-        current.RequirePrintForBririnorApp(46);
+        current.RequirePrintForKordApp(46);
         var user = current.RequireUser();
         var generated = service.Privato(id, options, user.Id, user.IsElevated, current.PrivatiPrivs().DatiP);
         return File(generated.Bytes, generated.ContentType, generated.FileName);
@@ -130,7 +130,7 @@ public sealed class RegistryPrintController(
     public IActionResult PrivatoCatalog(int id)
     {
         current.RequirePrivati(Perm.Execute);
-        current.RequirePrintForBririnorApp(46);
+        current.RequirePrintForKordApp(46);
         return QappCatalog(46);
     }
 
@@ -138,7 +138,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> PrivatoQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequirePrivati(Perm.Execute);
-        current.RequirePrintForBririnorApp(46);
+        current.RequirePrintForKordApp(46);
         return Qapp(id, commandId, 46, 0, ct);
     }
 
@@ -146,7 +146,7 @@ public sealed class RegistryPrintController(
     public IActionResult AltraAnagrafica(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireAltreAnagrafiche(Perm.Execute);
-        current.RequirePrintForBririnorApp(22);
+        current.RequirePrintForKordApp(22);
         // Record access is checked before the user is resolved or anything is generated, so a
         // denied id never reaches the print service.
         altreAccess.EnsureCanOpen(id);
@@ -159,7 +159,7 @@ public sealed class RegistryPrintController(
     public IActionResult AltraAnagraficaCatalog(int id)
     {
         current.RequireAltreAnagrafiche(Perm.Execute);
-        current.RequirePrintForBririnorApp(22);
+        current.RequirePrintForKordApp(22);
         altreAccess.EnsureCanOpen(id);
         return QappCatalog(22);
     }
@@ -168,7 +168,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> AltraAnagraficaQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequireAltreAnagrafiche(Perm.Execute);
-        current.RequirePrintForBririnorApp(22);
+        current.RequirePrintForKordApp(22);
         altreAccess.EnsureCanOpen(id);
         return Qapp(id, commandId, 22, 0, ct);
     }
@@ -181,7 +181,7 @@ public sealed class RegistryPrintController(
     public IActionResult ProgrammaInterventi(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireAltreAnagrafiche(Perm.Execute);
-        current.RequirePrintForBririnorApp(22);
+        current.RequirePrintForKordApp(22);
         altreAccess.EnsureCanOpen(id);
         var generated = service.ProgrammaInterventi(id, options);
         return File(generated.Bytes, generated.ContentType, generated.FileName);
@@ -191,7 +191,7 @@ public sealed class RegistryPrintController(
     public IActionResult Progetto(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireProgetti(Perm.Execute);
-        current.RequirePrintForBririnorApp(38);
+        current.RequirePrintForKordApp(38);
         progettiAccess.EnsureCanOpen(id);
         var user = current.RequireUser();
         // Project printouts also depend on two per-project gates, cost visibility and the revenue
@@ -211,7 +211,7 @@ public sealed class RegistryPrintController(
     public IActionResult ProgettoCatalog(int id)
     {
         current.RequireProgetti(Perm.Execute);
-        current.RequirePrintForBririnorApp(38);
+        current.RequirePrintForKordApp(38);
         progettiAccess.EnsureCanOpen(id);
         return QappCatalog(38);
     }
@@ -220,7 +220,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> ProgettoQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequireProgetti(Perm.Execute);
-        current.RequirePrintForBririnorApp(38);
+        current.RequirePrintForKordApp(38);
         progettiAccess.EnsureCanOpen(id);
         return Qapp(id, commandId, 38, 0, ct);
     }
@@ -231,7 +231,7 @@ public sealed class RegistryPrintController(
     public IActionResult Evento(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireEventi(Perm.Execute);
-        current.RequirePrintForBririnorApp(14);
+        current.RequirePrintForKordApp(14);
         var user = current.RequireUser();
         var generated = service.Evento(id, options, user.Id, user.IsElevated, current.EventiPrivs().DatiP);
         return File(generated.Bytes, generated.ContentType, generated.FileName);
@@ -243,7 +243,7 @@ public sealed class RegistryPrintController(
     public IActionResult EventoCatalog(int id)
     {
         current.RequireEventi(Perm.Execute);
-        current.RequirePrintForBririnorApp(14);
+        current.RequirePrintForKordApp(14);
         // Events are the only module whose commands are filtered by class, so an unknown event id
         // becomes 404 here instead of falling back to filter 0.
         var classId = eventi.FindClasseId(id)
@@ -257,7 +257,7 @@ public sealed class RegistryPrintController(
     public async Task<IActionResult> EventoQapp(int id, int commandId, CancellationToken cancellationToken)
     {
         current.RequireEventi(Perm.Execute);
-        current.RequirePrintForBririnorApp(14);
+        current.RequirePrintForKordApp(14);
         var classId = eventi.FindClasseId(id)
             ?? throw ApiException.NotFound("Evento non trovato.");
         var generated = await qapps.Generate(
@@ -274,7 +274,7 @@ public sealed class RegistryPrintController(
     public IActionResult Intervento(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireInterventi(Perm.Execute);
-        current.RequirePrintForBririnorApp(23);
+        current.RequirePrintForKordApp(23);
         // An intervention has no access rule of its own; the user must be able to open the asset
         // it belongs to, checked through the other-registries access. A missing intervention or
         // asset link is reported as 404.
@@ -290,7 +290,7 @@ public sealed class RegistryPrintController(
     public IActionResult InterventoCatalog(int id)
     {
         current.RequireInterventi(Perm.Execute);
-        current.RequirePrintForBririnorApp(23);
+        current.RequirePrintForKordApp(23);
         EnsureIntervento(id);
         return QappCatalog(23);
     }
@@ -299,7 +299,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> InterventoQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequireInterventi(Perm.Execute);
-        current.RequirePrintForBririnorApp(23);
+        current.RequirePrintForKordApp(23);
         EnsureIntervento(id);
         return Qapp(id, commandId, 23, 0, ct);
     }
@@ -308,7 +308,7 @@ public sealed class RegistryPrintController(
     public IActionResult Organigramma(int id, [FromBody] RecordPrintOptions options)
     {
         current.RequireOrganigrammi(Perm.Execute);
-        current.RequirePrintForBririnorApp(8);
+        current.RequirePrintForKordApp(8);
         var user = current.RequireUser();
         // Org charts pass no DatiP flag, so the printout does not vary with module data
         // privileges.
@@ -320,7 +320,7 @@ public sealed class RegistryPrintController(
     public IActionResult OrganigrammaCatalog(int id)
     {
         current.RequireOrganigrammi(Perm.Execute);
-        current.RequirePrintForBririnorApp(8);
+        current.RequirePrintForKordApp(8);
         return QappCatalog(8);
     }
 
@@ -328,7 +328,7 @@ public sealed class RegistryPrintController(
     public Task<IActionResult> OrganigrammaQapp(int id, int commandId, CancellationToken ct)
     {
         current.RequireOrganigrammi(Perm.Execute);
-        current.RequirePrintForBririnorApp(8);
+        current.RequirePrintForKordApp(8);
         return Qapp(id, commandId, 8, 0, ct);
     }
 
@@ -406,33 +406,33 @@ public sealed class RegistryPrintController(
         {
             case "personale":
                 current.RequirePersonale(Perm.Execute);
-                current.RequirePrintForBririnorApp(7);
+                current.RequirePrintForKordApp(7);
                 return (7, 0);
             case "articoli":
                 current.RequireArticoli(Perm.Execute);
-                current.RequirePrintForBririnorApp(4);
+                current.RequirePrintForKordApp(4);
                 return (4, 0);
             case "funzioni":
                 current.RequireFunzioni(Perm.Execute);
-                current.RequirePrintForBririnorApp(6);
+                current.RequirePrintForKordApp(6);
                 return (6, 0);
             case "privati":
                 current.RequirePrivati(Perm.Execute);
-                current.RequirePrintForBririnorApp(46);
+                current.RequirePrintForKordApp(46);
                 return (46, 0);
             case "altre-anagrafiche":
                 current.RequireAltreAnagrafiche(Perm.Execute);
-                current.RequirePrintForBririnorApp(22);
+                current.RequirePrintForKordApp(22);
                 altreAccess.EnsureCanOpen(id);
                 return (22, 0);
             case "progetti":
                 current.RequireProgetti(Perm.Execute);
-                current.RequirePrintForBririnorApp(38);
+                current.RequirePrintForKordApp(38);
                 progettiAccess.EnsureCanOpen(id);
                 return (38, 0);
             case "eventi":
                 current.RequireEventi(Perm.Execute);
-                current.RequirePrintForBririnorApp(14);
+                current.RequirePrintForKordApp(14);
                 // The generic routes have no EventoVisibleFilter attribute, so event visibility is
                 // checked here explicitly, before the class lookup.
                 hidden.EnsureEventoVisible(id);
@@ -443,12 +443,12 @@ public sealed class RegistryPrintController(
                 return (14, classId);
             case "interventi":
                 current.RequireInterventi(Perm.Execute);
-                current.RequirePrintForBririnorApp(23);
+                current.RequirePrintForKordApp(23);
                 EnsureIntervento(id);
                 return (23, 0);
             case "organigrammi":
                 current.RequireOrganigrammi(Perm.Execute);
-                current.RequirePrintForBririnorApp(8);
+                current.RequirePrintForKordApp(8);
                 return (8, 0);
             default:
                 throw ApiException.NotFound("Modulo di stampa non disponibile.");
