@@ -20,7 +20,7 @@ public sealed partial class DisposizioniWriteRepository
         if (nextSteps.Count == 0)
         {
             return CreateNextWorkflowDisposition(conn, tx, idEvento, idTemplate, fromStep, resultId,
-                nextStepId, prevPrevista, userId, imageExecutor: null);
+                nextStepId, prevPrevista, userId, single: null);
         }
 
         // The step's description, type and notify flags are shared by every child. A missing step

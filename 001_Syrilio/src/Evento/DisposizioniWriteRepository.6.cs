@@ -205,11 +205,11 @@ public sealed partial class DisposizioniWriteRepository
         // The executor row carries the disposition's IsFunction flag; responsible and creator are
         // always stored as people.
         if (f.NotifyExecutor && f.IdRespAttivita is int o && o > 0)
-            InsertRecipient(conn, tx, idEvento, idAttivita, "E", o, f.IsFunction);
+            InsertRecipient(conn, tx, idEvento, idAttivita, "E", o, f.IsFunction, null, null);
         if (f.NotifyResponsible && idResp is int ir && ir > 0)
-            InsertRecipient(conn, tx, idEvento, idAttivita, "R", ir, false);
+            InsertRecipient(conn, tx, idEvento, idAttivita, "R", ir, false, null, null);
         if (f.NotifyInsUser && idIns is int ii && ii > 0)
-            InsertRecipient(conn, tx, idEvento, idAttivita, "I", ii, false);
+            InsertRecipient(conn, tx, idEvento, idAttivita, "I", ii, false, null, null);
 
         InsertStatuses(conn, tx, idAttivita, types);
     }
@@ -306,7 +306,7 @@ public sealed partial class DisposizioniWriteRepository
             if (string.IsNullOrWhiteSpace(r.Email))
                 throw ApiException.Validation("email", "Indicare l'indirizzo e-mail di ogni destinatario.");
 
-        if (!DisposizioniVersions.ReadAttivita(conn, tx, idEvento, planned: true)
+        if (!DisposizioniVersions.ReadAttivita(conn, tx, idEvento, forUpdate: true)
                 .TryGetValue(idAttivita, out var owner))
             throw ApiException.NotFound("Disposizione non trovata.");
         // The owner's version is taken before the change so the caller can tell what it replaced.
@@ -334,7 +334,7 @@ public sealed partial class DisposizioniWriteRepository
         InsertStatuses(conn, tx, idAttivita, EnabledTypesFromDb(conn, tx, idAttivita));
 
         // Owning row's version after the notify_others change...
-        string? ownerVersion = DisposizioniVersions.ReadAttivita(conn, tx, idEvento, planned: false)
+        string? ownerVersion = DisposizioniVersions.ReadAttivita(conn, tx, idEvento, forUpdate: false)
             .TryGetValue(idAttivita, out var refreshed) ? refreshed.Version : null;
 
         // ...and the new recipient-set version, to be echoed on the next save.
