@@ -122,24 +122,17 @@ public sealed class EventoChildSpawner
                 idResp = userId;
             }
 
-            // FromDomandaId ties the child to its answer. PendingSql only picks answers with
+            // ParentDomandaId ties the child to its answer. PendingSql only picks answers with
             // ID_EVENTO_CHILD = 0, so a repeat run skips answers already given a child, as long as
             // Create records the child on the answer.
             var input = new EventoCreationInput(
-                IdTemplate: tpl,
-                DataInsert: DateTime.Today,
+                ModelloId: tpl,
+                DataEvento: DateTime.Today,
                 IdAmbito: idAmb > 0 ? idAmb : null,
                 IdTipologia: idTip > 0 ? idTip : null,
                 IdUtenteResp: idResp,
-                Note: null,
-                idDipendente,
-                Multipla: false,
-                Referenze: null,
-                CdataValues: null,
-                FromDomandaId: did,
-                IdStati: null,
-                MobileMode: false,
-                DispExecutors: null,
+                Titolo: "",
+                ParentDomandaId: did,
                 FirstDisp: null
             );
             // Each child is created on its own, with no shared transaction, so a failure partway

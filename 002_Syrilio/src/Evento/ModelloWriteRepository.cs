@@ -38,11 +38,11 @@ SELECT CAST(CASE WHEN EXISTS (
     }
 
     /// <summary>
-    /// Builds a form from a loaded header. Id and IdClasse are always null, a null COSTO_FISSO
+    /// Builds a form from a loaded header. SnapshotHash and IdClasse are always null, a null COSTO_FISSO
     /// becomes 0, and the flags are true only when the column holds the value Cols.IsY accepts.
     /// </summary>
     public static ModelloForm FormOf(IDictionary<string, object?> r) => new(
-        Id: null,
+        SnapshotHash: null,
         IdAmbito: Cols.Integer(r, "ID_AMBITO"),
         IdTipologia: Cols.Integer(r, "ID_TIPOLOGIA"),
         Descr: Cols.Str(r, "DESCR_TEMPLATE"),

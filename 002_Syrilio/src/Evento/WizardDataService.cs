@@ -37,13 +37,13 @@ public sealed class WizardDataService
         var token = string.IsNullOrEmpty(guid) ? null : _tokens.GetByGuid(guid);
         if (token == null) throw ApiException.NotFound("Link non valido o non più disponibile.");
 
-        var c = _modelli.Get(token.Value.ModelloId);
+        var c = _modelli.Get(token.Value.MainId);
         if (c == null || !c.StartFromQmobile) throw ApiException.NotFound("Link non valido o non più disponibile.");
 
-        var cfg = UrlTokenInfoContent.Parse(token.Value.ConfigJson);
+        var cfg = UrlTokenInfoContent.Parse(token.Value.InfoContent);
         WizardUserAccess access = _users.Resolve(cfg.AnonymousLogin);
         int userId = access.UserId;
-        int modelloId = token.Value.ModelloId;
+        int modelloId = token.Value.MainId;
 
         // Ambito and tipologia lookups are loaded only when the template leaves them unset; a
         // template value always wins and the list stays empty.
@@ -53,7 +53,7 @@ public sealed class WizardDataService
         var tipologie = new List<LookupItem>();
         if (needAmbito || needTipologia)
         {
-            var lookups = _eventi.FindLookups(c.IdClasse, userId, isParentalUnit: false);
+            var lookups = _eventi.FindLookups(c.IdClasse, userId, tutti: false);
             if (needAmbito) ambiti = lookups.Ambiti;
             if (needTipologia)
                 tipologie = lookups.Tipologie.Select(t => new LookupItem(t.Id, t.Descr, false)).ToList();

@@ -37,11 +37,11 @@ public sealed class WizardEventoCreator : IWizardEventoCreator
         var token = string.IsNullOrEmpty(guid) ? null : _tokens.GetByGuid(guid);
         if (token == null) throw ApiException.NotFound("Link non valido o non più disponibile.");
 
-        int modelloId = token.Value.ModelloId;
+        int modelloId = token.Value.MainId;
         var c = _modelli.Get(modelloId);
         if (c == null || !c.StartFromQmobile) throw ApiException.NotFound("Link non valido o non più disponibile.");
 
-        var cfg = UrlTokenInfoContent.Parse(token.Value.ConfigJson);
+        var cfg = UrlTokenInfoContent.Parse(token.Value.InfoContent);
         WizardUserAccess access = _users.Resolve(cfg.AnonymousLogin);
         int userId = access.UserId;
 
@@ -60,19 +60,19 @@ public sealed class WizardEventoCreator : IWizardEventoCreator
         }
 
         var evInput = new EventoCreationInput(
-            IdModello: modelloId,
-            StartDate: input.StartDate ?? DateTime.Today,
+            ModelloId: modelloId,
+            DataEvento: input.StartDate ?? DateTime.Today,
             IdAmbito: input.IdAmbito,
             IdTipologia: input.IdTipologia,
-            IdResponsabile: resp,
+            IdUtenteResp: resp,
             Titolo: input.Titolo,
-            ExecFirstDispId: execFromJwt,
+            IdExecFirstDisp: execFromJwt,
             ExecFirstDispIsFunction: execIsFn,
             MandatoryRefs: MapRefs(input.MandatoryRefs),
-            CdataValues: input.CdataValues?
+            Cdata: input.CdataValues?
                 .Select(v => new CdataValueIn(v.FieldId, v.Value))
                 .ToList(),
-            AllowEditReadonlyFields: cfg.AllowEditReadonlyFields,
+            AllowReadonlyCdata: cfg.AllowEditReadonlyFields,
             FirstDisp: input.FirstDisp);
 
         // Custom data fields are checked against what this user may see on the template before

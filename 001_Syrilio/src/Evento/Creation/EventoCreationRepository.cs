@@ -206,8 +206,8 @@ public sealed class EventoCreationRepository
         // references have been copied, or the block will be incomplete.
         string refs = BuildReferencesString(conn, idEvento, e);
 
-        string body1 = $"Il {ToItalianDate(DateTime.Today)} è stato inserito dall’utente {creator} il seguente evento:\r\n";
-        string body2 = $"Evento n.ro {idEvento} del {ToItalianDate(dataEvento)}\r\nRif.: {nro}\r\n";
+        string body1 = $"Il {ItalianDate.ToItalianDate(DateTime.Today)} è stato inserito dall’utente {creator} il seguente evento:\r\n";
+        string body2 = $"Evento n.ro {idEvento} del {ItalianDate.ToItalianDate(dataEvento)}\r\nRif.: {nro}\r\n";
 
         // type 7 — notify the responsible, unless it is the creator
         if (string.Equals((e.TIP_MSG ?? "").Trim(), "Y", StringComparison.OrdinalIgnoreCase) && idUtenteResp != creatorUserId && idUtenteResp > 0)
@@ -363,7 +363,7 @@ public sealed class EventoCreationRepository
         // The back reference is added only when both the parent event and the reference type are
         // positive. ID_EVENTO_CHILD is set on the question either way.
         if (parentEventoId > 0 && refType > 0)
-            AttachSourceReference(conn, tx, childEventoId, new SourceRefIn(refType, parentEventoId));
+            AttachSourceReference(conn, tx, childEventoId, new SourceRefIn(refType, parentEventoId, null));
         conn.Execute("UPDATE EVA_DOMANDE_EVENTO SET ID_EVENTO_CHILD=@child WHERE ID_DOMANDA=@did",
             new { child = childEventoId, did = parentDomandaId }, tx);
     }
@@ -665,7 +665,7 @@ public sealed class EventoCreationRepository
         {
             // For text-like types, empty strings are skipped as well as NULLs. For other types
             // only NULL is skipped.
-            string nonEmpty = type is CdataType.Text or CdataType.Memo or CdataType.RichText
+            string nonEmpty = type is CdataType.Text or CdataType.Memo
                 ? " AND CAST(v.VALUE AS nvarchar(max)) <> ''"
                 : "";
             string table = type.ValueTable();

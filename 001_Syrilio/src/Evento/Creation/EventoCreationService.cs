@@ -64,7 +64,7 @@ public sealed class EventoCreationService
         // P2 prefill (online): modello refs of a mandatory type that have a destination.
         var mandatoryTypeIds = refs.Select(t => t.TypeId).ToHashSet();
         var prefill = mandatoryTypeIds.Count == 0 ? new List<MandatoryRefPrefill>() :
-            _riferimenti.ForOwner(RiferimentiOwner.Modello, m.Id).Categories
+            _riferimenti.ForOwner(RiferimentiRepository.TemplateKord, m.Id).Categories
                 .Where(c => mandatoryTypeIds.Contains(c.TypeId))
                 .SelectMany(c => c.Rows.Where(r => r.DestinationId is > 0)
                     .Select(r => new MandatoryRefPrefill(
@@ -100,7 +100,7 @@ public sealed class EventoCreationService
         {
             using var conn = _db.Create();
             conn.Open();
-            var defs = _cdataWrite.LoadDefs(14, conn);
+            var defs = _cdataWrite.LoadDefs(14, conn, null!);
             foreach (var v in input.Cdata)
             {
                 var raw = (v.Value ?? "").Trim();
@@ -310,7 +310,7 @@ public sealed class EventoCreationService
     {
         var mandatory = _riferimenti.MandatoryTypesForTemplate(modelloId);
         if (mandatory.Count == 0) return false;
-        var filledTypeIds = _riferimenti.ForOwner(RiferimentiOwner.Modello, modelloId).Categories
+        var filledTypeIds = _riferimenti.ForOwner(RiferimentiRepository.TemplateKord, modelloId).Categories
             .Where(c => c.Rows.Any(r => r.DestinationId > 0))
             .Select(c => c.TypeId).ToHashSet();
         return mandatory.Any(t => !filledTypeIds.Contains(t.TypeId));

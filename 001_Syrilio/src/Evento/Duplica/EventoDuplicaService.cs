@@ -285,7 +285,7 @@ public sealed class EventoDuplicaService
         if (edits.IdUtenteResp is { } er) overrides["ID_UTENTE_RESP"] = er;
 
         RowCopyEngine.CopyRows(conn, tx, "EVA_TESTATA_EVENTO", "EVAN_ID_EVENTO",
-            "ID_EVENTO = @id", new { id = sourceId }, overrides, NoFk);
+            "ID_EVENTO = @id", new { id = sourceId }, overrides, NoFk, []);
         return newId;
     }
 
@@ -394,7 +394,7 @@ public sealed class EventoDuplicaService
         // RemapEvento rewrites only ID_EVENTO values equal to sourceId to newId.
         RowCopyEngine.CopyRows(conn, tx, "EVA_RIGHE_EVENTO", "EVAN_ID_RIGA_EVENTO",
             "ID_EVENTO = @id", new { id = sourceId }, overrides,
-            RemapEvento(sourceId, newId));
+            RemapEvento(sourceId, newId), []);
     }
 
     /// <summary>COSTI della sorgente: clone fisico + remap ID_EVENTO
@@ -405,7 +405,7 @@ public sealed class EventoDuplicaService
         // passed.
         RowCopyEngine.CopyRows(conn, tx, "EVA_COSTI", "EVAN_ID_COSTO",
             "ID_EVENTO = @id", new { id = sourceId }, NoOverrides,
-            RemapEvento(sourceId, newId));
+            RemapEvento(sourceId, newId), []);
     }
 
     /// <returns>map old→new ID_ATTIVITA (ordine NRO_RIGA)</returns>
@@ -424,7 +424,7 @@ public sealed class EventoDuplicaService
         // The map holds every copied activity keyed by source id; checklist copy, edits and date
         // updates all look up new ids through it.
         var attMap = RowCopyEngine.CopyRows(conn, tx, "EVA_ATTIVITA", "EVAN_ID_ATTIVITA",
-            attFilter, new { id = sourceId }, overrides, RemapEvento(sourceId, newId));
+            attFilter, new { id = sourceId }, overrides, RemapEvento(sourceId, newId), []);
         // An empty map means no activities, so there are no dates or checklist states to set.
         if (attMap.Count == 0) return attMap;
 
@@ -472,7 +472,7 @@ public sealed class EventoDuplicaService
         };
         RowCopyEngine.CopyRows(conn, tx, "EVA_DOMANDE_EVENTO", "EVAN_ID_DOMANDA_EVENTO",
             "ID_EVENTO = @id AND ID_ATTIVITA IN @attIds",
-            new { id = sourceId, attIds = attMap.Keys.ToArray() }, overrides, fk);
+            new { id = sourceId, attIds = attMap.Keys.ToArray() }, overrides, fk, []);
     }
 
     // ---------------------------------------------------------- riferimenti/cdata
