@@ -368,8 +368,8 @@ public sealed class EventiController : ControllerBase
     public IActionResult RiapriDisposizione(int id, int aid)
     {
         _current.RequireEventi(Perm.Update);
-        // The user id and Pers1 flag let the write decide; zero rows gives 404.
-        var n = _dispWrite.ReopenDisposizione(id, aid, _current.RequireUser().Id, _current.HasEventiPers1());
+        // Zero rows gives 404.
+        var n = _dispWrite.ReopenDisposizione(id, aid, _current.RequireUser().Id);
         return n != 0 ? NoContent() : NotFound();
     }
 
@@ -438,10 +438,10 @@ public sealed class EventiController : ControllerBase
         var privs = _current.EventiPrivs();
         CurrentUser.Require(privs, Perm.Update);
         _closeGate.Require(aid, calendar);
-        // The write returns a result object rather than a row count: when Ok is false its Error
-        // text, or a generic message, becomes a 409; on success the whole result is returned.
+        // The write returns a result object rather than a row count: when Ok is false its
+        // Message, or a generic message, becomes a 409; on success the whole result is returned.
         var r = _dispWrite.FirmaWorkflow(id, aid, form, _current.RequireUser().Id, privs.DatiP);
-        if (!r.Ok) throw ApiException.Conflict(r.Error ?? "Firma non riuscita.");
+        if (!r.Ok) throw ApiException.Conflict(r.Message ?? "Firma non riuscita.");
         return Ok(r);
     }
 
@@ -507,11 +507,11 @@ public sealed class EventiController : ControllerBase
     private void RequireCanChiudi(int id)
     {
         // A missing grant gives 404; otherwise EnsureCanClose gets the Pers1 flag and the grant's
-        // Responsabile and Restricted values. Its call is used only for its effect, so a denial
+        // responsible and closing-role flags. Its call is used only for its effect, so a denial
         // must surface as an exception.
         var grant = _repo.FindCloseGrant(id, _current.RequireUser().Id)
             ?? throw ApiException.NotFound("Evento non trovato.");
-        EventoCloseOffer.EnsureCanClose(_current.HasEventiPers1(), grant.Responsabile, grant.Restricted);
+        EventoCloseOffer.EnsureCanClose(_current.HasEventiPers1(), grant.Item1, grant.Item2);
     }
 
     [HttpGet("{id:int}/elimina-precheck")]

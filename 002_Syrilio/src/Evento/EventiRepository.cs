@@ -709,6 +709,13 @@ public sealed class EventiRepository
         return new FirmaWorkflowOptions(esiti, gravita);
     }
 
+    /// <summary>Realigns the event's PREVIEW_ON_CALENDAR with its template's references (<see cref="ModelloPreviewSync"/>).</summary>
+    public int ResyncAnteprima(int idEvento)
+    {
+        using IDbConnection conn = _db.Create();
+        return ModelloPreviewSync.ApplyToEvento(conn, idEvento);
+    }
+
     /// <summary>(is responsible, has the class's closing role) for the user on the event; null when it does not exist.</summary>
     public (bool, bool)? FindCloseGrant(int idEvento, int userId)
     {
