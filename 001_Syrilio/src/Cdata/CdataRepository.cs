@@ -657,7 +657,7 @@ public class CdataRepository
             out_[Syrilio.Common.Cols.IntOr(row, "ID_CDATA_FLD", 0)] = FormatValue(type, row["DATA"]);
     }
 
-    private static string? FormatValue(CdataType type, object? val)
+    internal static string? FormatValue(CdataType type, object? val)
     {
         // A null or DBNull value stays null, so it is never formatted as an empty string or
         // "false".

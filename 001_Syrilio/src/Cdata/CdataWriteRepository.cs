@@ -65,6 +65,11 @@ WHERE s.KORD_APP = @kordApp AND f.ATTIVO = 'Y'", new { kordApp }, tx)
     /// </summary>
     public virtual void Upsert(int idClifor, int fieldId, string valueTable, object? value,
         IDbConnection conn, IDbTransaction tx, bool isModello = false)
+        => UpsertIn(idClifor, fieldId, valueTable, value, conn, tx, isModello);
+
+    /// <summary>The same upsert for callers without a repository instance (static, same SQL).</summary>
+    public static void UpsertIn(int idClifor, int fieldId, string valueTable, object? value,
+        IDbConnection conn, IDbTransaction? tx, bool isModello = false)
     {
         // HOLDLOCK keeps the key range locked until the transaction ends, so a concurrent upsert
         // of the same key waits here instead of also finding no row and inserting a duplicate.
@@ -81,6 +86,10 @@ WHERE s.KORD_APP = @kordApp AND f.ATTIVO = 'Y'", new { kordApp }, tx)
 
     /// <summary>Cancella la riga sparsa CDATA del campo per il record.</summary>
     public virtual void Delete(int idClifor, int fieldId, string valueTable, IDbConnection conn, IDbTransaction tx, bool isModello = false)
+        => DeleteIn(idClifor, fieldId, valueTable, conn, tx, isModello);
+
+    /// <summary>The same delete for callers without a repository instance (static, same SQL).</summary>
+    public static void DeleteIn(int idClifor, int fieldId, string valueTable, IDbConnection conn, IDbTransaction? tx, bool isModello = false)
         => conn.Execute(
             $"DELETE FROM {SafeTable(valueTable)} WHERE ID_CDATA_FLD = @fieldId AND ID_MODULE_REC_ID = @idClifor " +
             $"AND {IsModelloPred(isModello)}",
@@ -90,6 +99,12 @@ WHERE s.KORD_APP = @kordApp AND f.ATTIVO = 'Y'", new { kordApp }, tx)
     /// Una sola query per tipo.</summary>
     public virtual IReadOnlyDictionary<int, string?> ReadLiveCanonValues(int recordId, IReadOnlyList<(int fieldId, CdataType type)> fields,
         IDbConnection conn, IDbTransaction tx, bool isModello = false)
+        => ReadLiveCanonValuesIn(recordId, fields, conn, tx, forUpdate: true, isModello);
+
+    /// <summary>The same read for callers without a repository instance; <paramref name="forUpdate"/>
+    /// false reads the live values without the UPDLOCK/HOLDLOCK hint.</summary>
+    public static IReadOnlyDictionary<int, string?> ReadLiveCanonValuesIn(int recordId, IReadOnlyList<(int fieldId, CdataType type)> fields,
+        IDbConnection conn, IDbTransaction? tx, bool forUpdate, bool isModello = false)
     {
         var out_ = new Dictionary<int, string?>();
         // Returns early so no query is built with an empty IN list.
@@ -100,7 +115,7 @@ WHERE s.KORD_APP = @kordApp AND f.ATTIVO = 'Y'", new { kordApp }, tx)
             var ids = grp.Select(f => f.fieldId).ToList();
             var table = grp.Key.ValueTable();
             foreach (var r in conn.Query(
-                $"SELECT ID_CDATA_FLD, VALUE FROM {table} WITH (UPDLOCK, HOLDLOCK) " +
+                $"SELECT ID_CDATA_FLD, VALUE FROM {table}{(forUpdate ? " WITH (UPDLOCK, HOLDLOCK)" : "")} " +
                 $"WHERE ID_MODULE_REC_ID = @recordId AND {IsModelloPred(isModello)} AND ID_CDATA_FLD IN @ids",
                 new { recordId, ids }, tx)
                 .Select(r => DapperExtensions.AsDict((IDictionary<string, object?>)r))

@@ -68,6 +68,10 @@ public partial class CdataHistoryRepository
 
     /// <summary>Apre una revisione (intestazione): restituisce il nuovo id.</summary>
     public virtual int InsertHeader(int kordApp, int recordId, int userId, IDbConnection conn, IDbTransaction tx)
+        => NewRevision(kordApp, recordId, userId, conn, tx);
+
+    /// <summary>The same header insert for callers without a repository instance.</summary>
+    public static int NewRevision(int kordApp, int recordId, int userId, IDbConnection conn, IDbTransaction? tx)
     {
         // The id is drawn inside the caller's transaction, together with the save.
         var id = Common.Sequences.NextId(conn, tx, Seq);

@@ -206,8 +206,8 @@ public static class ChecklistCdataCalc
         if (!values.TryGetValue(f.Def.FieldId, out var raw) || raw is null or "") return null;
         switch (f.Def.Type)
         {
-            case CdataType.Number:
-            case CdataType.Progress:
+            case CdataType.Integer:
+            case CdataType.Float:
                 // A comma is read as the decimal point, so "3,5" becomes 3.5.
                 return double.TryParse(raw.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var n)
                     ? n : null;

@@ -1129,7 +1129,7 @@ public partial class InterventiRepository
     /// (same trick as <see cref="DraftMaterials"/>): on save they are inserted as
     /// new EVA_DOMANDE_EVENTO rows.
     /// </summary>
-    private static IReadOnlyList<InterventoChecklistRow> DraftChecklist(IDbConnection conn, int cespiteId, int programId) =>
+    private static IReadOnlyList<InterventoChecklistRow> DraftChecklist(IDbConnection conn, int cespiteId, int programId, IDbTransaction? tx = null) =>
         conn.Query<InterventoChecklistRow>(@"SELECT -ID_DOMANDA Id,NRO_RIGA NroRiga,RIFERIMENTI Riferimenti,
             DESCR_DOMANDA Descrizione,CAST(NULL AS int) ResultTypeId,CAST(NULL AS nvarchar(max)) Note,
             D.ID_CDATA_FLD CdataFieldId,F.CDATA_NAME CdataDescrizione,
@@ -1138,7 +1138,7 @@ public partial class InterventiRepository
             CAST(NULL AS nvarchar(max)) CdataValorePrior,F.CDATA_TYPE CdataTipo
             FROM EVA_TEMPL_DOMANDE_EVENTO D LEFT JOIN CDATA_FIELDS F ON F.ID_CDATA_FLD=D.ID_CDATA_FLD
             WHERE D.ID_CESPITE=@cespiteId AND D.ID_PROG_OPERAZIONE=@programId ORDER BY D.NRO_RIGA,D.ID_DOMANDA",
-            new { cespiteId, programId }).ToList();
+            new { cespiteId, programId }, tx).ToList();
 
     /// <summary>
     /// The ATTIVO condition on the left-joined link sits in WHERE, so only result types linked to

@@ -92,9 +92,9 @@ public static class InterventoChecklistCdata
 			CdataWriteRepository.DeleteIn(cespiteId, fieldId, tableValues, conn, tx, false);
 		else
 			CdataWriteRepository.UpsertIn(cespiteId, fieldId, tableValues, stored, conn, tx, false);
-		// History gets a row for every write except a cleared CheckYesNo, which removes the live
+		// History gets a row for every write except a cleared Boolean, which removes the live
 		// value and records no revision entry.
-		if (stored != null || type != CdataType.CheckYesNo)
+		if (stored != null || type != CdataType.Boolean)
 			conn.Execute(
 				$"INSERT INTO {tableHist} (ID_CDATA_HIST_LIST,ID_CDATA_FLD,DATA,ID_DOMANDE) " +
 				"VALUES (@histId,@fieldId,@stored,@questionId)",
@@ -131,10 +131,10 @@ public static class InterventoChecklistCdata
 			var current = CdataWriteRepository.ReadLiveCanonValuesIn(cespiteId,
 				[.. Fields.Where(f => scope.Reads.Contains(f.Def.FieldId))
 					.Select(f => (f.Def.FieldId, f.Def.Type))], conn, tx, false);
-			// Every recomputed value is written as a Number.
+			// Every recomputed value is written as a Float (computed fields share the float tables).
 			foreach (var (fieldId, stored) in ChecklistCdataCalc.Recompute(Fields, current, scope))
 				InterventoChecklistCdata.Write(conn, tx, cespiteId, histId,
-					fieldId, CdataType.Number, stored, questionId);
+					fieldId, CdataType.Float, stored, questionId);
 		}
 	}
 }
