@@ -1,0 +1,54 @@
+using System.Data;
+using System.Net;
+using Syrilio.Common;
+using Syrilio.Config;
+using Syrilio.Interventi;
+using Syrilio.Privilegi;
+using Xunit;
+
+namespace Syrilio.Tests.Interventi;
+
+public class InterventoRulesTests
+{
+    private sealed class NoDatabase : IDbConnectionFactory
+    {
+        public IDbConnection Create() => throw new InvalidOperationException("no database here");
+    }
+
+    [Theory]
+    [InlineData("C", false, true)]
+    [InlineData("C", true, false)]
+    [InlineData("A", false, false)]
+    [InlineData("c", false, false)]
+    [InlineData(null, false, false)]
+    public void Closed_orders_refuse_edits_without_the_privilege(string? stato, bool canEditClosed, bool refused)
+    {
+        var e = Record.Exception(() => InterventoClosedEdit.ThrowIfClosed(stato, canEditClosed));
+        Assert.Equal(refused, e is ApiException { Status: HttpStatusCode.Forbidden });
+        Assert.Equal(!refused, InterventoClosedEdit.Allowed(stato, new PersFlags(false, canEditClosed, false, false, false, false)));
+    }
+
+    [Fact]
+    public void CreateAndClose_needs_a_program_before_opening_the_database()
+    {
+        var repo = new InterventiRepository(new NoDatabase());
+        var e = Assert.Throws<ApiException>(() => repo.CreateAndClose(new InterventoForm { CespiteId = 1 }, new InterventoCloseInput(), 1));
+        Assert.Equal("programmaId", e.Field);
+    }
+
+    [Theory]
+    [InlineData(0, 3, 2, "2026-12-01", "2026-12-10", "2026-12-24")]   // from the execution day, +2 weeks
+    [InlineData(1, 3, 2, "2026-12-01", "2027-01-08", "2027-01-12")]   // from the due day, rolled past the execution
+    [InlineData(1, 2, 1, "2026-01-31", "2026-01-31", "2026-02-28")]   // a month after the 31st
+    public void ProgramNextExecution_counts_from_the_configured_base(int algorithm, int frequencyType, int frequency,
+        string due, string executed, string expected)
+    {
+        var program = new Dictionary<string, object?>
+        {
+            ["IS_ADVANCE"] = "N", ["RIPETIZIONE"] = "Y", ["FREQUENZA"] = frequency,
+            ["ID_TIPO_FREQUENZA"] = frequencyType, ["DEF_ALGORITHM_INDEX"] = algorithm,
+            ["DATA_SCADENZA"] = DateTime.Parse(due),
+        };
+        Assert.Equal(DateTime.Parse(expected), InterventiRepository.ProgramNextExecution(program, DateTime.Parse(executed)));
+    }
+}
