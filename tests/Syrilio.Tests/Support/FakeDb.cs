@@ -2,7 +2,12 @@ using System.Data;
 using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Data.SqlClient;
 using Syrilio.Auth;
 using Syrilio.Config;
@@ -139,4 +144,16 @@ public static class Http
 
     public static CurrentUser Current(HttpContext ctx, Privs? privs = null) =>
         new(new HttpContextAccessor { HttpContext = ctx }, privs ?? new Privs());
+}
+
+/// <summary>A tiny in-memory host: the given services and pipeline, reached through TestServer.</summary>
+public static class TestApp
+{
+    public static async Task<(IHost Host, HttpClient Client)> Start(Action<IServiceCollection> services, Action<IApplicationBuilder> app)
+    {
+        var host = await new HostBuilder()
+            .ConfigureWebHost(w => w.UseTestServer().ConfigureServices(s => { s.AddRouting(); services(s); }).Configure(app))
+            .StartAsync();
+        return (host, host.GetTestClient());
+    }
 }
