@@ -85,7 +85,7 @@ public sealed class RecordOpenGate
                   THEN 1 ELSE 0 END", new { id, userId });
                 break;
             case 14:
-                hits = c.ExecuteScalar<int>(RecordOpenRule.CanOpenItemSql, new { id, userId, app = 14 });
+                hits = c.ExecuteScalar<int>(RecordOpenRule.CanOpenItemSql, new { id, userId, kord = 14 });
                 break;
             // Every other module accepted by RecordOpenRule, including 7, uses the personale query
             // with the visibility context.

@@ -27,7 +27,8 @@ public sealed record VisibilityContext(int IdUtente, int IdDipendente,
 
     /// <summary>
     /// Column names match the procs' parameter names. The pers1 flags and vis_globale use 1/2 (e.g.
-    /// CliforPers1 true gives 1, false gives 2), while admin and cespiti flags use 1/0.
+    /// CliforPers1 true gives 1, false gives 2), while admin and cespiti flags use 1/0. The same
+    /// values are also bound under the names the ModuleVisibility rules read (@pers1Clifor, @idDip...).
     /// </summary>
     public object Parameters() => new
     {
@@ -42,6 +43,9 @@ public sealed record VisibilityContext(int IdUtente, int IdDipendente,
         cespiti_admin = CespitiAdmin ? 1 : 0,
         cespiti_pers1 = CespitiPers1 ? 1 : 0,
         cespiti_pers2 = CespitiPers2 ? 1 : 0,
+        idDip = IdDipendente, pers1Clifor = CliforPers1 ? 1 : 2, pers1Personale = PersonalePers1 ? 1 : 2,
+        ambitoVis = ScopeBased ? 2 : 1, tuttiPrg = ProgettiAdmin ? 1 : 0, docAdmin = DocumentiAdmin ? 1 : 0,
+        cesAdmin = CespitiAdmin ? 1 : 0,
     };
 
     /// <summary>
