@@ -432,6 +432,7 @@ public class Program
         builder.Services.AddScoped<AltreAnagraficheRepository>();
         builder.Services.AddScoped<AltraAnagraficaDuplicaService>();
         builder.Services.AddScoped<AltreAnagraficheMaintenanceRepository>();
+        builder.Services.AddScoped<CespiteRuoliRepository>();
         builder.Services.AddScoped<AltreAnagraficheAccess>();
         builder.Services.AddScoped<InterventiRepository>();
         builder.Services.AddScoped<IInterventoChecklistCdataPermissions, InterventoChecklistCdataPermissions>();
