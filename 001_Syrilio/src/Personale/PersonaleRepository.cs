@@ -108,7 +108,7 @@ public sealed class PersonaleRepository
             FROM PER_TIPI_ANAGR PTA
             WHERE {ModuleVisibility.PersonaleTipoGrant("PTA.ID_TIPO_ANAGR")}
               AND PTA.ID_TIPO_ANAGR <> 0
-            ORDER BY DESCR_TIPO_ANAGR", new { pers1 = pers1 ? 1 : 2, idUtente }).Select(r => ((IDictionary<string, object>)r).AsDict()).Select(TipoAnagr.FromRow).ToList();
+            ORDER BY DESCR_TIPO_ANAGR", new { pers1Personale = pers1 ? 1 : 2, idUtente }).Select(r => ((IDictionary<string, object>)r).AsDict()).Select(TipoAnagr.FromRow).ToList();
     }
 
     /// <summary>Lookup for create mode's ID_TIPO_RAPPORTO dropdown.</summary>

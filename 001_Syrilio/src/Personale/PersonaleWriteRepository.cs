@@ -66,7 +66,7 @@ public sealed class PersonaleWriteRepository : IPersonaleWriteRepository
 
     /// <summary>
     /// Returns null when the type does not exist. VISIBILE comes from the module grant for the
-    /// calling user, with pers passed as 1 or 2 from the Pers1 flag.
+    /// calling user, with @pers1Personale passed as 1 or 2 from the Pers1 flag.
     /// </summary>
     public TipoAnagrFlags? LoadTipoFlags(int idTipoAnagr, PersonaleTipoAccess access)
     {
@@ -75,7 +75,7 @@ public sealed class PersonaleWriteRepository : IPersonaleWriteRepository
             "\r\n            SELECT STATO_ATTIVO, MATRICOLA,\r\n                   CASE WHEN " +
             ModuleVisibility.PersonaleTipoGrant("PTA.ID_TIPO_ANAGR") +
             " THEN 'Y' ELSE 'N' END AS VISIBILE\r\n            FROM PER_TIPI_ANAGR PTA WHERE PTA.ID_TIPO_ANAGR = @idTipoAnagr",
-            new { idTipoAnagr, pers = access.Pers1 ? 1 : 2, idUtente = access.IdUtente }).FirstOrDefault();
+            new { idTipoAnagr, pers1Personale = access.Pers1 ? 1 : 2, idUtente = access.IdUtente }).FirstOrDefault();
         if (row == null) return null;
         var r = ((IDictionary<string, object?>)row).AsDict();
         return new TipoAnagrFlags(Cols.IsY(r, "STATO_ATTIVO"), Cols.IsY(r, "MATRICOLA"), Cols.IsY(r, "VISIBILE"));

@@ -1,6 +1,7 @@
 using System.Net;
 using Syrilio.AltreAnagrafiche;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.AltreAnagrafiche;
@@ -18,10 +19,10 @@ public class AltreAnagraficheTests
     [Fact]
     public void Access_state_reads_the_user_permissions_of_the_record()
     {
-        var db = new RowsDb([Row(o: "1", m: "1", locked: "Y")]);
+        var db = Db([Row(o: "1", m: "1", locked: "Y")]);
         var s = new AltreAnagraficheRepository(db).AccessState(8, 5, pers1: false);
         Assert.Equal(new CespiteAccessState(8, true, true, true, false), s);
-        Assert.Equal((8, 5), ((int)db.Sent[0].Args["id"]!, (int)db.Sent[0].Args["idUtente"]!));
+        Assert.Equal((8, 5), ((int)db.Log[0].Args["id"]!, (int)db.Log[0].Args["idUtente"]!));
     }
 
     [Theory]
@@ -47,7 +48,7 @@ public class AltreAnagraficheTests
             "referente, Pers1" => [Row(referente: 1)],
             _ => new[] { Row(o: "1", m: "1") },
         };
-        var access = new AltreAnagraficheAccess(new AltreAnagraficheRepository(new RowsDb(rows)), As(Kord, grants));
+        var access = new AltreAnagraficheAccess(new AltreAnagraficheRepository(Db(rows)), As(Kord, grants));
         if (expected == HttpStatusCode.OK) Assert.Equal(8, access.EnsureCanEdit(8).Id);
         else Assert.Equal(expected, Fails(() => access.EnsureCanEdit(8)).Status);
     }

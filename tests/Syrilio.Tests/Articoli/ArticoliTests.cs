@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Mvc;
 using Syrilio.Articoli;
 using Syrilio.Common;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Articoli;
@@ -15,14 +16,14 @@ public class ArticoliTests
         CodArticolo = "V10", Descr = "Vite", InternalExternal = 1, Stato = "A", IdTipoArticolo = 1, IdCategoriaMerce = 2, CodUmGestione = "PZ",
     };
 
-    static ArticoloWriteRepository Repo() => new(new NoDb(), null!);
+    static ArticoloWriteRepository Repo() => new(new FakeDb(), null!);
 
     [Theory]
     [InlineData("EUD", "V10", "403")]
     [InlineData("EI", "", "codArticolo")]
     [InlineData("EI", "V10", "sql")]   // type and category are checked in the database
     public void Create_needs_insert_then_a_valid_form(string grants, string cod, string outcome) =>
-        Outcome(outcome, () => new ArticoloController(new ArticoloRepository(new NoDb()), new ArticoloWriteService(Repo()), As(Kord, grants))
+        Outcome(outcome, () => new ArticoloController(new ArticoloRepository(new FakeDb()), new ArticoloWriteService(Repo()), As(Kord, grants))
             .Create(Vite with { CodArticolo = cod }));
 
     [Theory]
@@ -74,5 +75,5 @@ public class ArticoliTests
 
     [Fact]
     public void Notes_conversion_needs_update() =>
-        Forbidden(() => new ArticoloNoteHtmlController(null!, null!, As(Kord, "EID")).Convert());
+        Outcome("403", () => new ArticoloNoteHtmlController(null!, null!, As(Kord, "EID")).Convert());
 }

@@ -2,6 +2,7 @@ using System.Net;
 using Syrilio.Clifor;
 using Syrilio.Common;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Clifor;
@@ -33,7 +34,7 @@ public class CliforWriteTests
 
     [Fact]
     public void Create_needs_a_name_before_the_database() =>
-        Outcome("ragioneSociale", () => new CliforWriteService(new CliforWriteRepository(new NoDb(), null!)).Create(Acme with { RagioneSociale = " " }));
+        Outcome("ragioneSociale", () => new CliforWriteService(new CliforWriteRepository(new FakeDb(), null!)).Create(Acme with { RagioneSociale = " " }));
 
     [Fact]
     public void A_direct_update_with_a_stale_snapshot_is_a_conflict()

@@ -3,6 +3,7 @@ using Syrilio.Common;
 using Syrilio.Config;
 using Syrilio.Contatti;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Contatti;
@@ -22,11 +23,11 @@ public class ContattiTests
     [InlineData("EU", " ", "nome")]
     [InlineData("EU", "Anna", "sql")]
     public void Create_needs_update_and_a_name(string grants, string nome, string outcome) =>
-        Outcome(outcome, () => Controller(new NoDb(), grants).Create(10, Form(nome)));
+        Outcome(outcome, () => Controller(new FakeDb(), grants).Create(10, Form(nome)));
 
     [Fact]
     public void A_new_contact_reports_to_a_contact_of_the_same_account() =>
-        Outcome("idPadre", () => Controller(new RowsDb([Meta(11)])).Create(10, Form("Anna", padre: 4)));
+        Outcome("idPadre", () => Controller(Db([Meta(11)])).Create(10, Form("Anna", padre: 4)));
 
     [Theory]
     [InlineData(1, 3, "idPadre")]     // under its own grandchild
@@ -35,14 +36,14 @@ public class ContattiTests
     public void Moving_keeps_the_chart_a_tree(int id, int padre, string? field)
     {
         // 1 → 2 → 3
-        var db = new RowsDb([Meta(10)], [Meta(10)], [Node(1, null), Node(2, 1), Node(3, 2)], [Meta(10)]);
+        var db = Db([Meta(10)], [Meta(10)], [Node(1, null), Node(2, 1), Node(3, 2)]).Then(1);
         var call = () => Controller(db).Move(10, id, new ContattoParentForm(padre));
         if (field is null) call(); else Assert.Equal(field, Fails(() => call()).Field);
     }
 
     [Fact]
     public void A_contact_of_another_account_is_not_found() =>
-        Assert.Equal(HttpStatusCode.NotFound, Fails(() => Controller(new RowsDb([Meta(11)])).Delete(10, 4)).Status);
+        Assert.Equal(HttpStatusCode.NotFound, Fails(() => Controller(Db([Meta(11)])).Delete(10, 4)).Status);
 
     static ContattoNodeForm N(int key, int? parent) => new(key, parent, "N" + key, null, null, null, null, null, null, null, true, false, null);
 
@@ -58,6 +59,6 @@ public class ContattiTests
             "unknown parent" => [N(-1, -9)],
             _ => [N(-1, -2), N(-2, -1)],
         };
-        Assert.Equal("nodes", Fails(() => Controller(new RowsDb([])).SaveAll(10, new ContattiSaveForm(nodes))).Field);
+        Assert.Equal("nodes", Fails(() => Controller(Db(NoRows)).SaveAll(10, new ContattiSaveForm(nodes))).Field);
     }
 }

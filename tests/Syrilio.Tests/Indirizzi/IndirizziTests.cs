@@ -2,13 +2,14 @@ using System.Net;
 using Syrilio.Common;
 using Syrilio.Indirizzi;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Indirizzi;
 
 public class IndirizziTests
 {
-    sealed class Repo() : IndirizziWriteRepository(new NoDb())
+    sealed class Repo() : IndirizziWriteRepository(new FakeDb())
     {
         public IReadOnlyList<IndirizzoNodeForm>? Saved;
         public override IReadOnlyList<int> ExistingIds(int idConto) => [5];
@@ -20,7 +21,7 @@ public class IndirizziTests
 
     [Fact]
     public void Repeated_keys_are_refused_before_the_database() =>
-        Outcome("nodes", () => new IndirizziWriteService(new IndirizziWriteRepository(new NoDb())).SaveIndirizzi(10, new([Node(-1), Node(-1)])));
+        Outcome("nodes", () => new IndirizziWriteService(new IndirizziWriteRepository(new FakeDb())).SaveIndirizzi(10, new([Node(-1), Node(-1)])));
 
     [Theory]
     [InlineData("no type", "idTipoIndirizzo")]

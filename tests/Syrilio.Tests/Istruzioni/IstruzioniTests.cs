@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Syrilio.Istruzioni;
 using Syrilio.Upgrade;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Istruzioni;
@@ -12,7 +13,7 @@ public class IstruzioniTests
     [InlineData("IUD", "403")]
     [InlineData("E", "sql")]
     public void Instructions_need_the_events_execute_grant(string grants, string outcome) =>
-        Outcome(outcome, () => new IstruzioniController(new IstruzioniRepository(new NoDb(), null!), As(14, grants)).Get(9));
+        Outcome(outcome, () => new IstruzioniController(new IstruzioniRepository(new FakeDb(), null!), As(14, grants)).Get(9));
 
     [Theory]
     [InlineData("<p>Modello</p>", @"{\rtf1 Evento}", "<p>Modello</p>")]  // the template wins
@@ -20,14 +21,14 @@ public class IstruzioniTests
     [InlineData(null, " ", "")]
     public void Effective_instructions(string? template, string? rtf, string expected)
     {
-        var db = new RowsDb([new Dictionary<string, object?> { ["INSTRUCTIONS"] = rtf, ["TEMPLATE_HTML"] = template }]);
+        var db = Db([new Dictionary<string, object?> { ["INSTRUCTIONS"] = rtf, ["TEMPLATE_HTML"] = template }]);
         var ok = Assert.IsType<OkObjectResult>(new IstruzioniController(new IstruzioniRepository(db, new RtfHtmlConverter()), As(14, "E")).Get(9));
         var html = (string)ok.Value!.GetType().GetProperty("contenuto")!.GetValue(ok.Value)!;
         if (expected == "") Assert.Equal("", html); else Assert.Contains(expected, html);
-        Assert.Equal(9, db.Sent[0].Args["eventId"]);
+        Assert.Equal(9, db.Log[0].Args["eventId"]);
     }
 
     [Fact]
     public void An_unknown_event_is_not_found() =>
-        Assert.IsType<NotFoundResult>(new IstruzioniController(new IstruzioniRepository(new RowsDb([]), null!), As(14, "E")).Get(9));
+        Assert.IsType<NotFoundResult>(new IstruzioniController(new IstruzioniRepository(Db(NoRows), null!), As(14, "E")).Get(9));
 }

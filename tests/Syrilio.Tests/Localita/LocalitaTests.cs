@@ -1,5 +1,6 @@
 using Syrilio.Localita;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Localita;
@@ -9,7 +10,7 @@ public class LocalitaTests
     [Fact]
     public void Places_are_for_a_signed_in_user()
     {
-        Unauthorized(() => new LocalitaController(new LocalitaRepository(new NoDb()), Nobody()).Comuni("Mil", null, null));
-        ReachesSql(() => new LocalitaController(new LocalitaRepository(new NoDb()), As([])).Comuni("Mil", null, null));
+        Outcome("401", () => new LocalitaController(new LocalitaRepository(new FakeDb()), Nobody()).Comuni("Mil", null, null));
+        Outcome("sql", () => new LocalitaController(new LocalitaRepository(new FakeDb()), As([])).Comuni("Mil", null, null));
     }
 }

@@ -5,6 +5,7 @@ using Syrilio.Common;
 using Syrilio.Config;
 using Syrilio.Personale;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Personale;
@@ -28,7 +29,7 @@ public class CarrieraTests
     [InlineData("EU", 2, "2020-01-01", "2019-12-31", "aData")]
     [InlineData("EU", 2, "2020-01-01", "2020-01-01", "sql")]
     public void Create_needs_update_and_valid_dates(string grants, int funzione, string da, string? a, string outcome) =>
-        Outcome(outcome, () => Controller(new NoDb(), grants).Create(7, Form with { IdFunzione = funzione, DaData = da, AData = a }));
+        Outcome(outcome, () => Controller(new FakeDb(), grants).Create(7, Form with { IdFunzione = funzione, DaData = da, AData = a }));
 
     static Dictionary<string, object?> Row(int dip, string note = "x") => new()
     {
@@ -43,17 +44,17 @@ public class CarrieraTests
     {
         var version = sent == "fresh" ? RowVersion.Of(Row(7), CarrieraWriteRepository.VersionColumns)
             : sent is null ? null : RowVersion.Of(Row(7, "y"), CarrieraWriteRepository.VersionColumns);
-        var db = new RowsDb([Row(owner)], [Row(owner)], [Row(owner)]) { Writes = true };
+        var db = new FakeDb { Transactions = true }.Then(Table([Row(owner)]), 1, Table([Row(owner)]));
         var c = Controller(db, "EU", version);
         if (expected != HttpStatusCode.NoContent) { Assert.Equal(expected, Fails(() => c.Update(7, 4, Form)).Status); return; }
         Assert.IsType<NoContentResult>(c.Update(7, 4, Form));
-        Assert.Contains(db.Sent, s => s.Sql.Contains("UPDATE PER_CARRIERE") && (int)s.Args["idFunzione"]! == 2);
+        Assert.Contains(db.Log, s => s.Sql.Contains("UPDATE PER_CARRIERE") && (int)s.Args["idFunzione"]! == 2);
     }
 
     [Fact]
     public void Lookups_read_functions_and_contracts()
     {
-        var db = new RowsDb([new Dictionary<string, object?> { ["ID_FUNZIONE"] = 2, ["DESCR_FUNZIONE"] = "Capo" }],
+        var db = Db([new Dictionary<string, object?> { ["ID_FUNZIONE"] = 2, ["DESCR_FUNZIONE"] = "Capo" }],
             [new Dictionary<string, object?> { ["ID_QUALIFICA"] = 3, ["DESCR_QUALIFICA"] = "Quadro" }]);
         var l = Controller(db, "E").Lookups(7);
         Assert.Equal((2, "Capo", 3, "Quadro"), (l.Funzioni.Single().Id, l.Funzioni.Single().Descr, l.Qualifiche.Single().Id, l.Qualifiche.Single().Descr));

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http;
 using Syrilio.Common;
 using Syrilio.Personale;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Personale;
@@ -10,7 +11,7 @@ public class PersonaleTests
 {
     const int Kord = 7;
     static PersonaleController Controller(string grants) =>
-        new(new PersonaleRepository(new NoDb()), new PersonaleWriteService(new PersonaleWriteRepository(new NoDb(), null!)),
+        new(new PersonaleRepository(new FakeDb()), new PersonaleWriteService(new PersonaleWriteRepository(new FakeDb(), null!)),
             As(Kord, grants), null!);
 
     [Theory]
@@ -23,12 +24,32 @@ public class PersonaleTests
         Outcome(outcome, () => c.Create(new PersonaleForm { IdTipoAnagr = tipo, Cognome = "Rossi" }));
     }
 
+    [Theory]
+    [InlineData(false, "N", "Tipo anagrafica inesistente")]
+    [InlineData(true, "N", PersonaleWriteService.TipoNonVisibile)]
+    public void The_type_is_read_for_the_caller(bool exists, string visible, string message)
+    {
+        var db = Db(exists ? [new Dictionary<string, object?> { ["STATO_ATTIVO"] = "Y", ["MATRICOLA"] = "N", ["VISIBILE"] = visible }] : NoRows);
+        var c = new PersonaleController(null!, new PersonaleWriteService(new PersonaleWriteRepository(db, null!)), As(Kord, "EI2"), null!);
+        Assert.Equal(message, Fails(() => c.Create(Valid)).Message);
+        Assert.Equal((3, 2, 5), ((int)db.Log[0].Args["idTipoAnagr"]!, (int)db.Log[0].Args["pers1Personale"]!, (int)db.Log[0].Args["idUtente"]!));
+    }
+
     [Fact]
-    public void Delete_needs_the_delete_grant() => Forbidden(() => Controller("EIU").Delete(4));
+    public void Active_types_are_those_granted_to_the_user()
+    {
+        var db = Db([new Dictionary<string, object?> { ["ID_TIPO_ANAGR"] = 4, ["DESCR_TIPO_ANAGR"] = "Dipendente", ["STATO_ATTIVO"] = "Y" }]);
+        var t = new PersonaleController(new PersonaleRepository(db), null!, As(Kord, "E1"), null!).TipiAnagrAttivi();
+        Assert.Equal(4, t.Single().Id);
+        Assert.Equal(1, db.Log[0].Args["pers1Personale"]);   // Pers1 sees every type
+    }
+
+    [Fact]
+    public void Delete_needs_the_delete_grant() => Outcome("403", () => Controller("EIU").Delete(4));
 
     static readonly PersonaleForm Valid = new()
     {
-        IdTipoAnagr = 1, Cognome = "Rossi", Nome = "Mario", Stato = "1", NroMatricola = "7", DataAssunzione = "2020-05-01",
+        IdTipoAnagr = 3, Cognome = "Rossi", Nome = "Mario", Stato = "1", NroMatricola = "7", DataAssunzione = "2020-05-01",
         Indirizzo = "Via Roma 1", Cap = "20100", Comune = "Milano", CodProvincia = "MI", DataNascita = "1985-12-10",
         LuogoNascita = "Milano", StatoCivile = "C", IdTitoloDiStudio = 2,
     };
@@ -76,7 +97,7 @@ public class PersonaleTests
     [InlineData("EU", 10, "sql")]
     public void Photo_upload_checks_grant_and_size_before_storing(string grants, int length, string outcome)
     {
-        var c = new PersonaleFotoController(new PersonaleWriteRepository(new NoDb(), null!), As(Kord, grants));
+        var c = new PersonaleFotoController(new PersonaleWriteRepository(new FakeDb(), null!), As(Kord, grants));
         var file = new FormFile(new MemoryStream(new byte[Math.Min(length, 10)]), 0, length, "file", "f.png");
         Outcome(outcome, () => c.Upload(3, file));
     }

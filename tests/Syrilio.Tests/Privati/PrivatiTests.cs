@@ -3,6 +3,7 @@ using Syrilio.Collegamenti;
 using Syrilio.Common;
 using Syrilio.Privati;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Privati;
@@ -11,7 +12,7 @@ public class PrivatiTests
 {
     const int Kord = 46;
     static PrivatiController Controller(string grants) =>
-        new(new PrivatoRepository(new NoDb()), new PrivatoWriteService(new PrivatoWriteRepository(new NoDb())), As(Kord, grants));
+        new(new PrivatoRepository(new FakeDb()), new PrivatoWriteService(new PrivatoWriteRepository(new FakeDb())), As(Kord, grants));
 
     [Theory]
     [InlineData("EUD", 3, "403")]
@@ -64,13 +65,13 @@ public class PrivatiTests
     [InlineData("EU", 9 * 1024 * 1024, "file")]
     [InlineData("EU", 10, "sql")]
     public void Photo_upload_checks_grant_and_size(string grants, int length, string outcome) =>
-        Outcome(outcome, () => new PrivatoFotoController(new PrivatoWriteRepository(new NoDb()), As(Kord, grants))
+        Outcome(outcome, () => new PrivatoFotoController(new PrivatoWriteRepository(new FakeDb()), As(Kord, grants))
             .Put(3, new FormFile(new MemoryStream(new byte[10]), 0, length, "file", "f.jpg")));
 
     [Fact]
     public void Links_and_reminders_follow_the_privati_grants()
     {
-        Forbidden(() => new PrivatoCollegamentiController(new CollegamentiRepository(new NoDb()), As(Kord, "IUD")).Get(3));
-        Forbidden(() => new PrivatoPromemoriaController(null!, null!, As(Kord, "E")).Create(3, null!));
+        Outcome("403", () => new PrivatoCollegamentiController(new CollegamentiRepository(new FakeDb()), As(Kord, "IUD")).Get(3));
+        Outcome("403", () => new PrivatoPromemoriaController(null!, null!, As(Kord, "E")).Create(3, null!));
     }
 }

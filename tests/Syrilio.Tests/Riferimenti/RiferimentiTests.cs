@@ -2,6 +2,7 @@ using Syrilio.Common.Visibility;
 using Syrilio.Riferimenti;
 using Syrilio.Riferimenti.Domain;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Riferimenti;
@@ -13,7 +14,7 @@ public class RiferimentiTests
     [Fact]
     public void A_reference_needs_a_destination_before_the_database() =>
         Assert.Equal("Indicare la destinazione del riferimento",
-            Fails(() => new RiferimentiWriteService(new RiferimentiWriteRepository(new NoDb()), new NoDb()).Create(Eventi, new RefCreate(1, 2, 0, null, []), 5)).Message);
+            Fails(() => new RiferimentiWriteService(new RiferimentiWriteRepository(new FakeDb()), new FakeDb()).Create(Eventi, new RefCreate(1, 2, 0, null, []), 5)).Message);
 
     // Type 2 of module typeKord, with one integer field «Qta» (mandatory, at most 10).
     [Theory]
@@ -25,13 +26,13 @@ public class RiferimentiTests
     [InlineData("10", Eventi, null)]   // goes on to write
     public void Values_and_type_are_checked_before_anything_is_written(string value, int typeKord, string? error)
     {
-        var db = new RowsDb(
+        var db = Db(
             [new Dictionary<string, object?> { ["IS_COMMON"] = "N" }],
             [new Dictionary<string, object?> { ["ID_EVA_REF_CDATA"] = 9, ["EVA_REF_CDATA_TYPE"] = 1, ["EVA_REF_CDATA_NAME"] = "Qta", ["OBBLIGATORIO"] = "Y", ["MIN_VALUE"] = null, ["MAX_VALUE"] = 10.0 }],
             [new Dictionary<string, object?> { ["MODULE_KORD_ID"] = typeKord }]);
         RefValueIn[] values = error?.StartsWith("Lo stesso") == true ? [new(9, 1, value), new(9, 1, value)] : [new(9, 1, value)];
         var call = () => new RiferimentiWriteService(new RiferimentiWriteRepository(db), db).Create(Eventi, new RefCreate(1, 2, 3, null, values), 5);
-        if (error is null) ReachesSql(() => call());
+        if (error is null) Assert.Throws<NotSupportedException>(() => call());   // opens the write transaction
         else Assert.Equal(error, Fails(() => call()).Message);
     }
 
@@ -53,13 +54,13 @@ public class RiferimentiTests
     [InlineData("Y", false)]   // a common type takes destinations of any type
     public void Destinations_search_the_type_module(string common, bool typeScoped)
     {
-        var db = new RowsDb([new Dictionary<string, object?> { ["KORD_APP"] = 5, ["IS_COMMON"] = common }],
+        var db = Db([new Dictionary<string, object?> { ["KORD_APP"] = 5, ["IS_COMMON"] = common }],
             [new Dictionary<string, object?> { ["ID"] = 3, ["DESCR"] = "C01 ACME" }]);
         var ctx = new VisibilityContext(5, 12, true, true, false, false, false, false, false);
         var found = new RiferimentiLookupRepository(db).Destinations(2, " acme ", ctx);
         Assert.Equal((3, "C01 ACME"), (found.Single().Id, found.Single().Descr));
-        Assert.Equal("%acme%", db.Sent[1].Args["like"]);
-        Assert.Contains("GCF_ANAGRAFICA", db.Sent[1].Sql);
-        Assert.Equal(typeScoped, db.Sent[1].Sql.Contains("EVA_REF_MODULE_TYPE"));
+        Assert.Equal("%acme%", db.Log[1].Args["like"]);
+        Assert.Contains("GCF_ANAGRAFICA", db.Log[1].Sql);
+        Assert.Equal(typeScoped, db.Log[1].Sql.Contains("EVA_REF_MODULE_TYPE"));
     }
 }

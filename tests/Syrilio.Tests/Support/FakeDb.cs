@@ -27,6 +27,9 @@ public sealed class FakeDb : IDbConnectionFactory
     /// <summary>A database name of its own, so caches keyed by database (SchemaColumns) start empty.</summary>
     public readonly string Name = Guid.NewGuid().ToString("N");
 
+    /// <summary>With Transactions a transaction opens and commits as a no-op; without, opening one fails.</summary>
+    public bool Transactions { get; init; }
+
     public FakeDb Then(params object?[] results) { foreach (var r in results) Results.Enqueue(r); return this; }
     public IDbConnection Create() => new Conn(this);
 
@@ -62,8 +65,17 @@ public sealed class FakeDb : IDbConnectionFactory
         public override void ChangeDatabase(string databaseName) { }
         public override void Open() => _state = ConnectionState.Open;
         public override void Close() => _state = ConnectionState.Closed;
-        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => throw new NotSupportedException();
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => db.Transactions ? new Tx(this) : throw new NotSupportedException();
+
         protected override DbCommand CreateDbCommand() => new Cmd(db) { Connection = this };
+    }
+
+    private sealed class Tx(DbConnection c) : DbTransaction
+    {
+        public override IsolationLevel IsolationLevel => IsolationLevel.ReadCommitted;
+        protected override DbConnection DbConnection => c;
+        public override void Commit() { }
+        public override void Rollback() { }
     }
 
     private sealed class Cmd(FakeDb db) : DbCommand
