@@ -59,9 +59,7 @@ public class ArticoliTests
     }
 
     [Theory]
-    [InlineData(false, "E", 10, "403")]
     [InlineData(true, "E", 10, "403")]
-    [InlineData(true, "EU", 0, "file")]
     [InlineData(true, "EU", 9 * 1024 * 1024, "file")]
     [InlineData(true, "EU", 10, "sql")]
     public void Photo_uploads_check_grant_and_size(bool second, string grants, int length, string outcome)

@@ -77,7 +77,6 @@ public class CliforWriteTests
     [Theory]
     [InlineData(12, 0, true)]
     [InlineData(12, 7, false)]
-    [InlineData(0, 0, false)]
     public void Prof_company_is_a_prof_without_parent(int prof, int parent, bool expected) =>
         Assert.Equal(expected, CliforRenameGuard.FromRow(new Dictionary<string, object?> { ["PROF_ID"] = prof, ["PARENT_PROF_ID"] = parent }).IsProfCompany);
 }

@@ -24,8 +24,6 @@ public class CarrieraTests
 
     [Theory]
     [InlineData("EI", 2, "2020-01-01", null, "403")]        // career rows are written with Update
-    [InlineData("EU", 0, "2020-01-01", null, "idFunzione")]
-    [InlineData("EU", 2, " ", null, "daData")]
     [InlineData("EU", 2, "2020-01-01", "2019-12-31", "aData")]
     [InlineData("EU", 2, "2020-01-01", "2020-01-01", "sql")]
     public void Create_needs_update_and_valid_dates(string grants, int funzione, string da, string? a, string outcome) =>

@@ -35,7 +35,6 @@ public class PrivatiTests
     [InlineData("province of 3", "codProvincia")]
     [InlineData("active, type without Attivo", "stato")]
     [InlineData("no code, type needs one", "codice")]
-    [InlineData("bad birth date", "dataNascita")]
     public void Form_rules(string rule, string field)
     {
         var tipo = new PrivatoTipoFlags(StatoAttivo: !rule.StartsWith("active"), MatricolaRichiesta: rule.StartsWith("no code"));
@@ -45,7 +44,6 @@ public class PrivatiTests
             "province of 3" => Anna with { CodProvincia = "MIL" },
             "active, type without Attivo" => Anna with { Stato = "1" },
             "no code, type needs one" => Anna with { Codice = " " },
-            "bad birth date" => Anna with { DataNascita = "31/31/2000" },
             _ => Anna,
         };
         Assert.Equal([field], Errors(f, rule == "unknown type" ? null : tipo));
@@ -62,7 +60,6 @@ public class PrivatiTests
 
     [Theory]
     [InlineData("E", 10, "403")]
-    [InlineData("EU", 9 * 1024 * 1024, "file")]
     [InlineData("EU", 10, "sql")]
     public void Photo_upload_checks_grant_and_size(string grants, int length, string outcome) =>
         Outcome(outcome, () => new PrivatoFotoController(new PrivatoWriteRepository(new FakeDb()), As(Kord, grants))

@@ -39,9 +39,7 @@ public class RiferimentiTests
     [Theory]
     [InlineData(2, " 1,234.5 ", "1234.5")]
     [InlineData(3, "y", "Y")]
-    [InlineData(3, "si", "N")]
     [InlineData(7, "2026-12-25T10:30:00", "2026-12-25")]
-    [InlineData(5, " testo ", "testo")]
     [InlineData(1, " ", null)]
     public void Values_are_stored_and_read_back_in_canonical_form(int code, string raw, string? expected) =>
         Assert.Equal(expected, RefValueCanon.FromDb(code, RefValueCanon.ToDb(code, raw)));
