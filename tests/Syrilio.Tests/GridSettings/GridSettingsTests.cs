@@ -1,6 +1,7 @@
+using Microsoft.AspNetCore.Mvc;
 using Syrilio.GridSettings;
-using Xunit;
 using Syrilio.Tests.Support;
+using Xunit;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.GridSettings;
@@ -24,4 +25,18 @@ public class GridSettingsTests
     [Fact]
     public void Reset_checks_the_key_like_save() =>
         Outcome("grid", () => new GridSettingsController(new GridSettingsRepository(new FakeDb()), As([])).Reset(14, "f", new string('g', 51), null));
+
+    [Theory]
+    [InlineData(0, null)]               // no QW_GRIDSETTINGS table: the default layout
+    [InlineData(1, null)]
+    [InlineData(1, "{\"cols\":[]}")]
+    public void Get_reads_the_user_own_state(int tableColumns, string? saved)
+    {
+        var db = new FakeDb().Then(tableColumns, saved);
+        var r = new GridSettingsController(new GridSettingsRepository(db), As([])).Get(14, "frmEventi", "grid1", null);
+        if (saved is null) { Assert.IsType<NoContentResult>(r); return; }
+        Assert.Equal(saved, Assert.IsType<GridSettingsController.GridStateDto>(Assert.IsType<OkObjectResult>(r).Value).State);
+        Assert.Equal((5, 14, "frmEventi", "grid1", null), ((int)db.Log[1].Args["idUtente"]!, (int)db.Log[1].Args["kordApp"]!,
+            (string)db.Log[1].Args["formName"]!, (string)db.Log[1].Args["gridViewName"]!, db.Log[1].Args["idSubsetModule"]));
+    }
 }
