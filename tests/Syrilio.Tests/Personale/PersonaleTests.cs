@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Syrilio.Common;
 using Syrilio.Personale;
 using Xunit;
@@ -94,5 +95,18 @@ public class PersonaleTests
         var c = new PersonaleFotoController(new PersonaleWriteRepository(new FakeDb(), null!), As(Kord, grants));
         var file = new FormFile(new MemoryStream(new byte[Math.Min(length, 10)]), 0, length, "file", "f.png");
         Outcome(outcome, () => c.Upload(3, file));
+    }
+
+    [Theory]
+    [InlineData(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 }, "image/jpeg")]
+    [InlineData(new byte[0], null)]   // an empty stored photo is no photo
+    public void Photo_is_served_with_its_sniffed_type_and_never_cached(byte[] stored, string? mime)
+    {
+        var c = new PersonaleFotoController(new PersonaleWriteRepository(new FakeDb().Then(FakeDb.Rows("FOTO", [stored])), null!), As(Kord, "E"))
+            { ControllerContext = new() { HttpContext = new DefaultHttpContext() } };
+        var r = c.Get(3);
+        if (mime is null) { Assert.IsType<NotFoundResult>(r); return; }
+        Assert.Equal(mime, Assert.IsType<FileContentResult>(r).ContentType);
+        Assert.Equal("no-store", c.Response.Headers.CacheControl.ToString());
     }
 }
