@@ -1,0 +1,97 @@
+using System.IO.Compression;
+using System.Text;
+using Syrilio.Checklist;
+using Syrilio.Common;
+using Syrilio.Printing;
+using Syrilio.Riferimenti;
+using Xunit;
+
+namespace Syrilio.Tests.Printing;
+
+public class RegistryPrintRendererTests
+{
+    static RecordPrintOptions Options(string format = "pdf", string orientation = "portrait", params string[] sections) =>
+        new(format, orientation, "executive", true, true, true, true, sections.Length > 0 ? sections : ["checklist"],
+            "expanded", true, false, false);
+
+    static readonly ChecklistDetail Checklist = new(1, "Controllo impianto", "P",
+    [
+        new ChecklistDomanda(1, "Rif. 1", "Il quadro elettrico è chiuso?"),
+        new ChecklistDomanda(2, null, "<p>Le <b>protezioni</b> sono integre?</p>"),
+    ]);
+
+    static string DocumentXml(byte[] docx)
+    {
+        using var zip = new ZipArchive(new MemoryStream(docx));
+        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open(), Encoding.UTF8);
+        // Text is written with numeric character references; the checks read it decoded.
+        return System.Net.WebUtility.HtmlDecode(reader.ReadToEnd());
+    }
+
+    [Theory]
+    [InlineData(false, "portrait")]
+    [InlineData(true, "landscape")]
+    public void A_checklist_prints_as_a_real_pdf(bool fillable, string orientation)
+    {
+        var bytes = ChecklistPrintRenderer.Pdf(Options("pdf", orientation), Checklist, fillable, "Azienda Srl", null);
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(bytes, 0, 4));
+    }
+
+    [Fact]
+    public void The_fillable_word_checklist_holds_the_questions_and_blank_outcomes()
+    {
+        var xml = DocumentXml(ChecklistPrintRenderer.Docx(Options("docx"), Checklist, true, "Azienda Srl", null));
+        Assert.Contains("Controllo impianto", xml);
+        Assert.Contains("CHECK LIST COMPILABILE · P", xml);
+        Assert.Contains("Il quadro elettrico è chiuso?", xml);
+        // HTML questions keep their bold run.
+        Assert.Contains("<w:b/>", xml);
+        Assert.Contains("protezioni", xml);
+        Assert.Contains("Esito", xml);
+    }
+
+    [Fact]
+    public void Blank_fields_and_empty_sections_are_left_out_of_the_word_document()
+    {
+        var data = new RegistryPrintData("Scheda", null, null, null,
+        [
+            new RegistryPrintSection("a", "Anagrafica", [new RegistryPrintBlock("", [new("Codice", "C1"), new("Vuoto", "  ")])]),
+            new RegistryPrintSection("documenti", "Documenti", []),
+        ]);
+        var xml = DocumentXml(RegistryPrintRenderer.Docx(Options("docx", sections: "a"), data));
+        Assert.Contains("Codice", xml);
+        Assert.DoesNotContain("Vuoto", xml);
+        Assert.DoesNotContain("Documenti", xml);
+    }
+
+    [Fact]
+    public void Reference_categories_print_their_table_in_both_formats()
+    {
+        var category = new RefCategory(7, "Fornitori", DestinationKind.Contact, false, 1,
+            [new RefField(11, "Importo", 2, "float", false, false, null, null, "", 10, 1)],
+            [new RefRow(1, 3, "Rossi Spa", 4, "Mario Rossi", new Dictionary<int, string?> { [11] = "12.5" })]);
+        var data = new RegistryPrintData("Scheda", "Sub", "Azienda", null,
+            [ReferencePrint.Section(new RiferimentiView([category], [], []))]);
+        var options = Options("docx", sections: "riferimenti");
+        var xml = DocumentXml(RegistryPrintRenderer.Docx(options, data));
+        Assert.Contains("Rossi Spa - Mario Rossi", xml);
+        Assert.Contains("12,5", xml);
+        var pdf = RegistryPrintRenderer.Pdf(options with { Format = "pdf" }, data);
+        Assert.Equal("%PDF", Encoding.ASCII.GetString(pdf, 0, 4));
+    }
+
+    [Fact]
+    public void Word_rich_text_keeps_styles_and_line_breaks()
+    {
+        var runs = RegistryPrintRenderer.WordRichText("<span style=\"color:#ff0000\"><i>a</i></span><br>b &amp; c");
+        Assert.Contains("<w:i/>", runs);
+        Assert.Contains("<w:color w:val=\"FF0000\"/>", runs);
+        Assert.Contains("<w:br/>", runs);
+        Assert.Contains("b &amp; c", runs);
+    }
+
+    [Fact]
+    public void Invalid_options_are_refused_before_rendering() =>
+        Assert.Throws<ApiException>(() => RegistryPrintRenderer.Pdf(Options() with { Style = "neon" },
+            new RegistryPrintData("x", null, null, null, [])));
+}
