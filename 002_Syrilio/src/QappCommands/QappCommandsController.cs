@@ -38,7 +38,7 @@ public sealed class QappCommandsController : ControllerBase
         [FromQuery] int? hookSubId = null)
     {
         var ctx = new QappContext(kord, recordId,
-            HookName: hook, DisposizioneId: disposizioneId,
+            Hook: hook, DisposizioneId: disposizioneId,
             AttivitaIds: attivitaIds, HookSubId: hookSubId);
         _gate.EnsureCanOpen(ctx);
         // This runs after the gate, so a caller without module access is refused by the gate even
@@ -112,7 +112,7 @@ public sealed class QappCommandsController : ControllerBase
         // The hook name is set here, not taken from the request body.
         var ctx = new QappContext(body.Kord, body.RecordId,
             DisposizioneId: body.DisposizioneId,
-            HookName: "DisplayChiudiDisposizione");
+            Hook: "DisplayChiudiDisposizione");
         _gate.EnsureCanOpen(ctx);
         return _service.DisplayChiudiDisposizione(_current.RequireUser().Id, ctx, ct);
     }
@@ -126,7 +126,7 @@ public sealed class QappCommandsController : ControllerBase
             throw ApiException.Validation("kord", "Il controllo di chiusura riguarda le disposizioni di un evento.");
         var ctx = new QappContext(body.Kord, body.RecordId,
             DisposizioneId: body.DisposizioneId,
-            HookName: "DisplayChiudiDisposizione");
+            Hook: "DisplayChiudiDisposizione");
         _gate.EnsureCanOpen(ctx);
         return _service.CheckChiudiDisposizione(_current.RequireUser().Id, ctx, ct);
     }
