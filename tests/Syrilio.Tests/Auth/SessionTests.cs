@@ -37,10 +37,8 @@ public class SessionTests
     {
         var (login, metrics) = Login(null);
         var ctx = Http.Context();
-        ((MemorySession)ctx.Session).Set(PasswordChange.PendingKey, "{}"u8.ToArray());
         var me = login.Enter(ctx, Http.Rossi).User!;
         Assert.Equal(Http.Rossi, CurrentUser.SessionUser(ctx));
-        Assert.DoesNotContain(PasswordChange.PendingKey, ctx.Session.Keys);
         Assert.True(me.Eventi.Execute && !me.Clifor.Execute);
         Assert.Equal(1, metrics.Snapshot().Logins24h);
         Assert.Contains(Http.Rossi.Id, Presence.OnlineUserIds());

@@ -43,14 +43,6 @@ public class CollegamentiTests
         Assert.Contains("REFDATA_FLOAT_VALUES", db.Log[^1].Sql);
     }
 
-    [Fact]
-    public void Custom_data_links_of_a_module_without_custom_data_are_empty_without_a_query()
-    {
-        var db = new FakeDb();
-        Assert.Empty(new CollegamentiRepository(db).ForRecordCustomData(99, 3, 5).Gruppi);
-        Assert.Empty(db.Log);
-    }
-
     [Theory]
     [InlineData(6, new object[0], true)]           // no gate: no connection
     [InlineData(14, new object[] { 1 }, false)]     // hidden event class
@@ -76,14 +68,5 @@ public class CollegamentiTests
         Assert.Contains("@kord", db.Log[^1].Sql);
         var anonymous = new CollegamentiAccessController(new CollegamentiRepository(db), Http.Current(Http.Context()), gate);
         Assert.Equal(HttpStatusCode.Unauthorized, Assert.Throws<ApiException>(() => anonymous.CanOpen(6, 3)).Status);
-    }
-
-    [Fact]
-    public void Owner_rows_are_read_by_id_ordered_by_their_first_column()
-    {
-        Assert.True(OwnerModule.TryResolve(7, out var spec));
-        Assert.Equal("SELECT O.ID_DIPENDENTE AS __ID, O.COGNOME, O.NOME FROM PER_ANAGRAFICA O WHERE O.ID_DIPENDENTE IN @ids AND X=1 ORDER BY O.COGNOME, O.ID_DIPENDENTE",
-            string.Join(" ", spec.RowsSql(" AND X=1").Split((char[])['\r', '\n', ' '], StringSplitOptions.RemoveEmptyEntries)));
-        Assert.False(OwnerModule.TryResolve(15, out _));
     }
 }

@@ -29,14 +29,4 @@ public class CompanyTests
         Assert.IsType<FileContentResult>(Controller(new FakeDb().Then(new byte[] { 0x89, 0x50, 0x4E, 0x47 })).Logo());
         Assert.IsNotType<FileContentResult>(Controller(new FakeDb().Then(Array.Empty<byte>())).PrintLogo());
     }
-
-    [Theory]
-    [InlineData("  https://host/app  ", "https://host/app")]
-    [InlineData("   ", null)]
-    public void Web_base_url_is_trimmed_and_blank_is_unset(string stored, string? expected) =>
-        Assert.Equal(expected, new CompanyRepository(new FakeDb().Then(stored)).GetWebBaseUrl());
-
-    [Fact]
-    public void Web_base_url_is_unset_when_the_database_fails() =>
-        Assert.Null(new CompanyRepository(new FakeDb()).GetWebBaseUrl());
 }

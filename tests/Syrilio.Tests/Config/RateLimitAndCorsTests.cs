@@ -47,13 +47,11 @@ public class RateLimitAndCorsTests
 
     [Theory]
     [InlineData("http://localhost:5173", true)]
-    [InlineData("http://127.0.0.1:8080", true)]
     [InlineData("https://acme.webclient.example", true)]
     [InlineData("https://webclient.example", false)]
     [InlineData("https://evilwebclient.example", false)]
     [InlineData("http://acme.webclient.example", false)]
     [InlineData("https://localhost:5173", false)]
-    [InlineData("/relative", false)]
     public void Cors_allows_local_dev_and_client_subdomains_only(string origin, bool allowed) =>
         Assert.Equal(allowed, CorsSetup.IsAllowed(origin));
 

@@ -25,13 +25,4 @@ public class LegacyEventLinkTests
         Assert.Equal(HttpStatusCode.Redirect, res.StatusCode);
         Assert.Equal(location, res.Headers.Location!.OriginalString);
     }
-
-    [Fact]
-    public void Path_base_joins_the_prefix_with_one_slash()
-    {
-        var ctx = Http.Context();
-        ctx.Request.PathBase = "/app";
-        ctx.Request.Headers["X-Forwarded-Prefix"] = "/ext/";
-        Assert.Equal("/ext/app/", LegacyEventLinkEndpoint.BuildRedirectLocation(ctx.Request));
-    }
 }

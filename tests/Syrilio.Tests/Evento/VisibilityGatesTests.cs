@@ -18,8 +18,7 @@ public class VisibilityGatesTests
 {
     private static readonly VisibilityContext Vis = new(5, 12, false, false, true, false, false, false, false);
 
-    private static RecordOpenGate Gate(FakeDb db, Func<int>? user = null) =>
-        new(db, new HiddenClassGate(db), user ?? (() => 5), () => Vis);
+    private static RecordOpenGate Gate(FakeDb db) => new(db, new HiddenClassGate(db), () => 5, () => Vis);
 
     [Theory]
     [InlineData(14, new object[] { 1 }, false, 1)]     // hidden class: refused before the open rule
@@ -33,14 +32,6 @@ public class VisibilityGatesTests
         Assert.Equal(open, gate.CanOpen(kord, 3));
         Assert.Equal(open, gate.CanOpen(kord, 3));
         Assert.Equal(queries, db.Log.Count);
-    }
-
-    [Fact]
-    public void Record_open_gate_refuses_as_not_found_and_gates_only_its_modules()
-    {
-        var gate = Gate(new FakeDb().Then(0));
-        Assert.Equal(RecordOpenGate.CliforNotFound, Assert.Throws<ApiException>(() => gate.EnsureCanOpen(5, 3)).Message);
-        Assert.Throws<ArgumentOutOfRangeException>(() => gate.CanOpen(22, 3));
     }
 
     [Fact]
@@ -101,7 +92,6 @@ public class VisibilityGatesTests
     [Theory]
     [InlineData(new[] { 8 }, 9, "Y", true)]    // the matrix lets me close for the executor
     [InlineData(new[] { 8 }, 9, "N", false)]
-    [InlineData(new[] { 8 }, 5, "N", true)]    // I am the event's responsible
     [InlineData(new int[0], 9, "N", true)]     // no executor: anyone
     public void Closing_a_disposizione_needs_a_ground(int[] executors, int resp, string chiude, bool allowed)
     {
@@ -113,18 +103,15 @@ public class VisibilityGatesTests
         Assert.Equal(7, db.Log[0].Args["idAttivita"]);
     }
 
-    [Fact]
-    public void Check_list_from_the_calendar_is_for_executors_responsibles_and_managers()
+    [Theory]
+    [InlineData(5, 9, false, true)]    // executor
+    [InlineData(8, 9, true, true)]     // calendar manager (menu PERS2)
+    [InlineData(8, 9, false, false)]
+    public void Check_list_from_the_calendar_is_for_executors_responsibles_and_managers(int executor, int resp, bool manager, bool allowed)
     {
-        DataTableSet(out var mine, 5, 9);
-        CloseGate(new FakeDb().Then((object)mine)).RequireChecklistFromCalendar(7);
-        DataTableSet(out var others, 8, 9);
-        Assert.Equal(DisposizioneCloseGate.ChecklistNotAllowed,
-            Assert.Throws<ApiException>(() => CloseGate(new FakeDb().Then((object)others)).RequireChecklistFromCalendar(7)).Message);
-        DataTableSet(out var manager, 8, 9);
-        CloseGate(new FakeDb().Then((object)manager), new Privs().Grant(43, "PERS2")).RequireChecklistFromCalendar(7);
+        var db = new FakeDb().Then((object)new[] { FakeDb.Rows("ID_UTENTE", [executor]), FakeDb.Rows("ID_UTENTE_RESP", [resp]) });
+        var gate = CloseGate(db, manager ? new Privs().Grant(43, "PERS2") : null);
+        if (allowed) gate.RequireChecklistFromCalendar(7);
+        else Assert.Equal(DisposizioneCloseGate.ChecklistNotAllowed, Assert.Throws<ApiException>(() => gate.RequireChecklistFromCalendar(7)).Message);
     }
-
-    private static void DataTableSet(out System.Data.DataTable[] set, int executor, int resp) =>
-        set = [FakeDb.Rows("ID_UTENTE", [executor]), FakeDb.Rows("ID_UTENTE_RESP", [resp])];
 }

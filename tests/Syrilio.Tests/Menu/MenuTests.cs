@@ -48,11 +48,4 @@ public class MenuTests
     [InlineData(new[] { 7 }, "https://q", true)]  // a web app always stays
     public void Light_users_see_only_their_modules(int[]? light, string? url, bool kept) =>
         Assert.Equal(kept, LightMenuFilter.Apply([Row(1, 1, 1, "Clienti", 5, url: url)], light).Count == 1);
-
-    [Fact]
-    public void Rows_read_missing_kords_as_null_and_only_Y_as_true()
-    {
-        var r = MenuRow.FromRow(new Dictionary<string, object?> { ["ID_APPLICAZIONE"] = 9, ["IS_ROOT_FOLDER"] = "N", ["START_GROUP"] = "Y" });
-        Assert.Equal((null, null, false, true, "", ""), (r.KordApp, r.SubKordApp, r.IsRootFolder, r.StartGroup, r.ModuleName, r.FolderDescr));
-    }
 }

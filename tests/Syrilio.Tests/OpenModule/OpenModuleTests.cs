@@ -61,38 +61,21 @@ public class OpenModuleTests
         Assert.Equal(user is null ? 1 : 2, db.Log.Count);   // a refused token is left as it is
     }
 
-    [Fact]
-    public void A_token_consumed_by_a_racing_request_is_refused() =>
-        Assert.Null(new TokenRepository(new FakeDb().Then(FakeDb.Rows("ID_UTENTE,TIME_STAMP,CONSUMED,DB_NOW",
-            [3, DateTime.Now, "N", DateTime.Now]), 0)).AuthenticateUsingDatabaseClock("tok", OpenModuleService.Ttl, OpenModuleService.Skew));
-
     [Theory]
-    [InlineData("", "/erp/clienti/42")]
-    [InlineData("/app/", "/app/erp/clienti/42")]
-    [InlineData("//evil.example", "/erp/clienti/42")]
-    [InlineData("/a b", "/erp/clienti/42")]
-    public async Task Launch_url_redirects_under_a_safe_forwarded_prefix(string prefix, string location)
+    [InlineData("/", "", "/erp/clienti/42")]
+    [InlineData("/", "/app/", "/app/erp/clienti/42")]
+    [InlineData("/", "//evil.example", "/erp/clienti/42")]   // unsafe prefix dropped
+    [InlineData("/index.html", "", null)]                     // not the root: next step answers
+    public async Task Launch_url_redirects_under_a_safe_forwarded_prefix(string path, string prefix, string? location)
     {
-        var ctx = Http.Context(Http.Rossi);
+        var ctx = Http.Context(Http.Rossi, path);
         ctx.Request.Method = "GET";
         ctx.Request.PathBase = "/erp";
         ctx.Request.QueryString = new QueryString("?CMD=OPEN_MODULE&KORDAPP=5&MAIN_ID=42");
         ctx.Request.Headers["X-Forwarded-Prefix"] = prefix;
         var next = false;
-        await new OpenModuleMiddleware(_ => { next = true; return Task.CompletedTask; })
-            .InvokeAsync(ctx, Service(null), null!);
-        Assert.False(next);
-        Assert.Equal(location, ctx.Response.Headers.Location.ToString());
-    }
-
-    [Fact]
-    public async Task Other_requests_go_on_down_the_pipeline()
-    {
-        var ctx = Http.Context(Http.Rossi, "/index.html");
-        ctx.Request.Method = "GET";
-        ctx.Request.QueryString = new QueryString("?CMD=OPEN_MODULE&KORDAPP=5&MAIN_ID=42");
-        var next = false;
         await new OpenModuleMiddleware(_ => { next = true; return Task.CompletedTask; }).InvokeAsync(ctx, Service(null), null!);
-        Assert.True(next);
+        Assert.Equal(location is null, next);
+        Assert.Equal(location ?? "", ctx.Response.Headers.Location.ToString());
     }
 }

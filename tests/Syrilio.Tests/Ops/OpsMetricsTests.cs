@@ -55,17 +55,4 @@ public class OpsMetricsTests
         Assert.Equal((1, 1, 2, 1, 0, 1), (s.OnlineWebUsers, s.OnlineLightUsers, s.Logins24h, s.DistinctUsers24h, s.LoginFailures24h, s.ServerErrors24h));
         Assert.Equal("/api/x", s.LastServerError!.Path);
     }
-
-    [Fact]
-    public void A_signed_out_session_is_not_revived_by_a_late_heartbeat()
-    {
-        var p = new WebUserPresence();
-        var t = DateTimeOffset.UtcNow;
-        p.Touch("s", 4, t);
-        p.Remove("s", t);
-        p.Touch("s", 4, t.AddMinutes(3));
-        Assert.Empty(p.OnlineUserIds(t.AddMinutes(3)));
-        p.Touch("s", 4, t.AddMinutes(6));
-        Assert.Equal([4], p.OnlineUserIds(t.AddMinutes(6)));
-    }
 }

@@ -6,9 +6,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Data.SqlClient;
 using Syrilio.Auth;
 using Syrilio.Config;
 using Syrilio.User;
@@ -16,21 +16,20 @@ using Syrilio.User;
 namespace Syrilio.Tests.Support;
 
 /// <summary>
-/// Stand-in for SQL Server: each command takes the next scripted result (a DataTable or DataTable[]
-/// for a reader, any other value for a scalar or a row count) and is logged with its parameters.
-/// Like the server, a command naming an @parameter that was not bound fails.
+/// Stand-in for SQL Server: each command takes the next scripted result (DataTable or DataTable[] for a
+/// reader, any other value for a scalar or row count) and is logged. Like the server, a command naming
+/// an unbound @parameter fails; with nothing scripted it fails as an unreachable server.
 /// </summary>
 public sealed class FakeDb : IDbConnectionFactory
 {
     public readonly Queue<object?> Results = new();
     public readonly List<(string Sql, Dictionary<string, object?> Args)> Log = new();
-    /// <summary>A database name of its own, so caches keyed by database (SchemaColumns) start empty.</summary>
-    public readonly string Name = Guid.NewGuid().ToString("N");
+    public readonly string Name = Guid.NewGuid().ToString("N");   // own database: schema caches start empty
 
     public FakeDb Then(params object?[] results) { foreach (var r in results) Results.Enqueue(r); return this; }
     public IDbConnection Create() => new Conn(this);
 
-    /// <summary>A table: "A,B" names the columns, each row gives their values (null as DBNull).</summary>
+    /// <summary>A table: "A,B" names the columns, each row gives their values.</summary>
     public static DataTable Rows(string columns, params object?[][] rows)
     {
         var t = new DataTable();
@@ -46,17 +45,16 @@ public sealed class FakeDb : IDbConnectionFactory
         var args = cmd.Parameters.Cast<DbParameter>().ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value is DBNull ? null : p.Value, StringComparer.OrdinalIgnoreCase);
         Log.Add((cmd.CommandText, args));
         foreach (Match m in Regex.Matches(cmd.CommandText, @"(?<![@\w])@(\w+)"))
-            if (!args.ContainsKey(m.Groups[1].Value))
-                throw new InvalidOperationException($"Must declare the scalar variable \"@{m.Groups[1].Value}\".");
+            if (!args.ContainsKey(m.Groups[1].Value)) throw new InvalidOperationException($"Must declare the scalar variable \"@{m.Groups[1].Value}\".");
         return Results.Count > 0 ? Results.Dequeue() : throw new InvalidOperationException("No SQL Server here.");
     }
 
     private sealed class Conn(FakeDb db) : DbConnection
     {
         private ConnectionState _state;
-        [AllowNull] public override string ConnectionString { get; set; } = "fake";
+        [AllowNull] public override string ConnectionString { get; set; } = "";
         public override string Database => db.Name;
-        public override string DataSource => "fake";
+        public override string DataSource => "";
         public override string ServerVersion => "16.0";
         public override ConnectionState State => _state;
         public override void ChangeDatabase(string databaseName) { }
@@ -96,12 +94,11 @@ public sealed class FakeDb : IDbConnectionFactory
     }
 }
 
-/// <summary>Session kept in memory.</summary>
 public sealed class MemorySession : ISession
 {
     private readonly Dictionary<string, byte[]> _values = new();
     public bool IsAvailable => true;
-    public string Id { get; init; } = "test";
+    public string Id => "test";
     public IEnumerable<string> Keys => _values.Keys;
     public void Clear() => _values.Clear();
     public Task CommitAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
@@ -112,11 +109,10 @@ public sealed class MemorySession : ISession
 }
 
 /// <summary>NGT_PRIVILEGI rows per KORD_APP, e.g. Grant(14, "EXECUTE", "PERS1").</summary>
-public sealed class Privs : Syrilio.Privilegi.PrivilegiRepository
+public sealed class Privs() : Syrilio.Privilegi.PrivilegiRepository(new FakeDb())
 {
     private readonly Dictionary<int, List<IDictionary<string, object?>>> _rows = new();
     public readonly List<int> Loaded = new();
-    public Privs(IDbConnectionFactory? db = null) : base(db ?? new FakeDb()) { }
     public Privs Grant(int kord, params string[] flags)
     {
         if (!_rows.TryGetValue(kord, out var list)) _rows[kord] = list = new();
@@ -146,7 +142,7 @@ public static class Http
         new(new HttpContextAccessor { HttpContext = ctx }, privs ?? new Privs());
 }
 
-/// <summary>A tiny in-memory host: the given services and pipeline, reached through TestServer.</summary>
+/// <summary>A tiny in-memory host with the given services and pipeline.</summary>
 public static class TestApp
 {
     public static async Task<(IHost Host, HttpClient Client)> Start(Action<IServiceCollection> services, Action<IApplicationBuilder> app)
