@@ -112,4 +112,15 @@ public class WizardLinkTests
         Assert.Equal(HttpStatusCode.NotImplemented, Assert.Throws<ApiException>(() => Resolver(new FakeDb(), Http.Rossi).ResolveUserId(true)).Status);
         Assert.Equal(HttpStatusCode.Unauthorized, Assert.Throws<ApiException>(() => Resolver(new FakeDb(), null).ResolveUserId(false)).Status);
     }
+
+    [Fact]
+    public void Web_start_answers_the_link_of_a_visible_web_only_model()
+    {
+        var modelli = FakeDb.Rows("ID,ID_CLASSE,DESCR,LINK_ID,SUPPORT_PUBLIC_INFO", [7, 1, "Guasto", 3, "Y"], [8, 1, "Normale", null, "N"]);
+        EventoWebStartService Svc() => new(new EventoCreationLookupsRepository(new FakeDb().Then(new System.Data.DataTable(), modelli.Copy())),
+            new UrlTokenService(new Tokens().With(7, c => c)));
+        Assert.Equal("https://h/web/g7", Svc().UrlFor(5, false, 7, "https://h/"));
+        Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<ApiException>(() => Svc().UrlFor(5, false, 8, "https://h/")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<ApiException>(() => Svc().UrlFor(5, false, 9, "https://h/")).Status);
+    }
 }

@@ -1,4 +1,7 @@
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Syrilio.Auth;
 using Syrilio.OpenModule;
 using Syrilio.Tests.Support;
@@ -77,5 +80,17 @@ public class OpenModuleTests
         await new OpenModuleMiddleware(_ => { next = true; return Task.CompletedTask; }).InvokeAsync(ctx, Service(null), null!);
         Assert.Equal(location is null, next);
         Assert.Equal(location ?? "", ctx.Response.Headers.Location.ToString());
+    }
+
+    [Fact]
+    public async Task The_pipeline_sends_a_launch_without_user_to_the_login()
+    {
+        var (host, client) = await TestApp.Start(s => s.AddDistributedMemoryCache().AddSession()
+            .AddSingleton(Service(null)).AddSingleton(new WebAccessLog(new FakeDb(), NullLogger<WebAccessLog>.Instance)),
+            app => { app.UseSession(); app.UseOpenModule(); app.Run(c => c.Response.WriteAsync("spa")); });
+        using var _ = host;
+        var res = await client.GetAsync("/?CMD=OPEN_MODULE&KORDAPP=5&MAIN_ID=42");
+        Assert.Equal("/login", res.Headers.Location!.OriginalString);
+        Assert.Equal("spa", await client.GetStringAsync("/?CMD=OTHER"));
     }
 }

@@ -18,7 +18,7 @@ public class OpsMetricsTests
 
     [Theory]
     [InlineData("/ops/metrics", "GET", "127.0.0.1", 200, false)]
-    [InlineData("/OPS/METRICS", "GET", "::1", 200, false)]
+    [InlineData("/OPS/METRICS", "GET", "::ffff:127.0.0.1", 200, false)]
     [InlineData("/ops/metrics", "GET", "10.0.0.9", 404, false)]
     [InlineData("/ops/metrics", "POST", "127.0.0.1", 404, false)]
     [InlineData("/api/menu", "GET", "10.0.0.9", 200, true)]
