@@ -69,4 +69,15 @@ public class CollegamentiTests
         var anonymous = new CollegamentiAccessController(new CollegamentiRepository(db), Http.Current(Http.Context()), gate);
         Assert.Equal(HttpStatusCode.Unauthorized, Assert.Throws<ApiException>(() => anonymous.CanOpen(6, 3)).Status);
     }
+
+    [Fact]
+    public void Event_custom_data_links_group_the_visible_owners_by_module()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("OWNER_KORD,OWNER_ID", [7, 20], [7, 21], [99, 1]), FakeDb.Rows("__ID,COGNOME,NOME", [21, "Verdi", "Ada"]));
+        var c = new CollegamentiController(new CollegamentiRepository(db), Http.Current(Http.Context(Http.Rossi), new Privs().Grant(14, "EXECUTE")));
+        var g = Assert.Single(c.GetCustomData(3).Gruppi);
+        Assert.Equal((7, "Personale", 21, "Verdi"), (g.TypeId, g.RefTypeName, g.Rows[0].OwnerId, g.Rows[0].Values["COGNOME"]));
+        Assert.Equal((3, 5), ((int)db.Log[0].Args["destId"]!, (int)db.Log[1].Args["userId"]!));
+        Assert.Contains("sf_HasExecutePrivilege", db.Log[1].Sql);
+    }
 }
