@@ -44,7 +44,7 @@ public sealed record VisibilityContext(int IdUtente, int IdDipendente,
         cespiti_pers1 = CespitiPers1 ? 1 : 0,
         cespiti_pers2 = CespitiPers2 ? 1 : 0,
         idDip = IdDipendente, pers1Clifor = CliforPers1 ? 1 : 2, pers1Personale = PersonalePers1 ? 1 : 2,
-        ambitoVis = ScopeBased ? 2 : 1, tuttiPrg = ProgettiAdmin ? 1 : 0, docAdmin = DocumentiAdmin ? 1 : 0,
+        ambitoVis = ScopeBased ? 2 : 1, tutti = EventiAdmin ? 1 : 0, tuttiPrg = ProgettiAdmin ? 1 : 0, docAdmin = DocumentiAdmin ? 1 : 0,
         cesAdmin = CespitiAdmin ? 1 : 0,
     };
 
