@@ -123,4 +123,23 @@ public class WizardLinkTests
         Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<ApiException>(() => Svc().UrlFor(5, false, 8, "https://h/")).Status);
         Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<ApiException>(() => Svc().UrlFor(5, false, 9, "https://h/")).Status);
     }
+
+    private sealed class Cdata(Syrilio.Cdata.CdataSection[] sections) : IWizardCdataReader, IWizardUserResolver
+    {
+        public WizardUserAccess? Seen;
+        public IReadOnlyList<Syrilio.Cdata.CdataSection> ForModello(int id, WizardUserAccess a) { Seen = a; return sections; }
+        public WizardUserAccess Resolve(bool anonymousAllowed) => new(anonymousAllowed ? 9 : 5, false);
+        public int ResolveUserId(bool anonymousAllowed) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public void Wizard_custom_data_is_read_as_the_link_user_and_narrowed_to_mandatory_fields()
+    {
+        static Syrilio.Cdata.CdataField F(int id, bool mandatory) => new(id, "f", "T", null, null, null, false, mandatory, false, null, null, null, null);
+        var cdata = new Cdata([new(1, "A", [F(1, true), F(2, false)]), new(2, "B", [F(3, false)])]);
+        var tokens = new Tokens().With(7, c => c with { AnonymousLogin = true, CustomdataViewMode = "mandatoryOnly" });
+        var sections = new WizardService(tokens, new Models(Model()), cdata, cdata, null!).LoadCdata("g7");
+        Assert.Equal(9, cdata.Seen!.UserId);
+        Assert.Equal([1], sections.SelectMany(x => x.Fields).Select(f => f.Id));
+    }
 }
