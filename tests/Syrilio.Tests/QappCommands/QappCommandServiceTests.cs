@@ -33,6 +33,20 @@ public class QappCommandServiceTests
         Assert.Equal(expected, list.Select(c => c.Id));
     }
 
+    [Theory]
+    [InlineData("TS", null, "ok")]
+    [InlineData("XX", null, "destination")]
+    [InlineData("CH", " ", "hook")]
+    public void Controller_list_checks_the_destination_after_the_module_gate(string destination, string? hook, string outcome)
+    {
+        var user = Signed.As(4, "E");
+        var gate = new QappModuleGate(user, null!, null!, null!, null!, null!, null!, null!);
+        var controller = new QappCommandsController(Service, gate, new Commands(), user);
+
+        if (outcome == "ok") Assert.Equal([2, 1], controller.List(destination, 4, 5, hook).Select(c => c.Id));
+        else Assert.Equal(outcome, Signed.Fails(() => controller.List(destination, 4, 5, hook)).Field);
+    }
+
     [Fact]
     public void Hook_list_refuses_the_close_check_hooks()
     {
