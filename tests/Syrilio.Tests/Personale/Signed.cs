@@ -23,6 +23,12 @@ static class Signed
     public static CurrentUser As(Dictionary<int, string> grants) => Http.Current(Http.Context(Http.Rossi), Grants(grants));
     public static CurrentUser Nobody() => Http.Current(Http.Context());
 
+    // A database that is not there: the first query fails as an unreachable server.
+    public sealed class NoDb : Syrilio.Config.IDbConnectionFactory
+    {
+        public System.Data.IDbConnection Create() => new FakeDb().Create();
+    }
+
     public static readonly IDictionary<string, object?>[] NoRows = [];
 
     public static FakeDb Db(params IReadOnlyList<IDictionary<string, object?>>[] results) =>
