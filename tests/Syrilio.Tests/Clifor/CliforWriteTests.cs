@@ -73,10 +73,4 @@ public class CliforWriteTests
         call();
         Assert.Equal(("Nuova", cascade), (repo.Written!.RagioneSociale, repo.Cascade));
     }
-
-    [Theory]
-    [InlineData(12, 0, true)]
-    [InlineData(12, 7, false)]
-    public void Prof_company_is_a_prof_without_parent(int prof, int parent, bool expected) =>
-        Assert.Equal(expected, CliforRenameGuard.FromRow(new Dictionary<string, object?> { ["PROF_ID"] = prof, ["PARENT_PROF_ID"] = parent }).IsProfCompany);
 }

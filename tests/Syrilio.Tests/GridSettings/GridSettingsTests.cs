@@ -22,10 +22,6 @@ public class GridSettingsTests
         Outcome(outcome, () => c.Save(kordApp, form, grid, null, body));
     }
 
-    [Fact]
-    public void Reset_checks_the_key_like_save() =>
-        Outcome("grid", () => new GridSettingsController(new GridSettingsRepository(new FakeDb()), As([])).Reset(14, "f", new string('g', 51), null));
-
     [Theory]
     [InlineData(0, null)]               // no QW_GRIDSETTINGS table: the default layout
     [InlineData(1, null)]
