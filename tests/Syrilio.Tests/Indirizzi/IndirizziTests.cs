@@ -1,4 +1,5 @@
 using System.Net;
+using Syrilio.Clifor;
 using Syrilio.Common;
 using Syrilio.Indirizzi;
 using Xunit;
@@ -46,5 +47,22 @@ public class IndirizziTests
         else if (field is not null) Assert.Equal(field, Fails(call).Field);
         else { call(); Assert.Equal(nodes, repo.Saved); }
         if (field is not null) Assert.Null(repo.Saved);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]   // changed by someone else since it was read: nothing is written
+    public void The_reconcile_inserts_new_rows_and_rewrites_changed_ones_under_their_version(bool fresh)
+    {
+        var stored = new Dictionary<string, object?> { ["ID_INDIRIZZO"] = 5, ["ID_TIPO_INDIRIZZO"] = 1, ["RAGIONE_SOCIALE"] = "ACME" };
+        var db = new FakeDb { Transactions = true }.Then(Table([stored]), Table([stored]), 40, 1, 1);
+        var known = new KnownRow(5, fresh ? IndirizziVersions.Token(stored!) : "old", true);
+        var call = () => new IndirizziWriteService(new IndirizziWriteRepository(db))
+            .SaveIndirizzi(10, new([Node(-1), Node(5, ragione: "ACME 2") with { DescrIndirizzo = " Sede " }], [known]));
+        if (!fresh) { Assert.Equal(HttpStatusCode.Conflict, Fails(call).Status); Assert.DoesNotContain(db.Log, l => l.Sql.Contains("INSERT")); return; }
+        call();
+        Assert.Equal(40, db.Log.Single(l => l.Sql.Contains("INSERT INTO GCF_ANAGRAFICA_INDIRIZZI")).Args["id"]);
+        var update = db.Log.Single(l => l.Sql.Contains("UPDATE GCF_ANAGRAFICA_INDIRIZZI")).Args;
+        Assert.Equal((5, "ACME 2", "Sede"), ((int)update["id"]!, (string)update["ragioneSociale"]!, (string)update["descr"]!));
     }
 }
