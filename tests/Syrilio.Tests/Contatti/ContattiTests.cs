@@ -61,4 +61,13 @@ public class ContattiTests
         };
         Assert.Equal("nodes", Fails(() => Controller(Db(NoRows)).SaveAll(10, new ContattiSaveForm(nodes))).Field);
     }
+
+    [Fact]
+    public void A_new_parent_is_inserted_before_its_new_child_whatever_the_order_sent()
+    {
+        var db = new FakeDb { Transactions = true }.Then(Table(NoRows), Table(NoRows), 40, 41, 1, 1);
+        Controller(db).SaveAll(10, new ContattiSaveForm([N(-2, -1), N(-1, null)]));
+        var inserts = db.Log.Where(l => l.Sql.Contains("INSERT INTO GCF_CONTATTI")).Select(l => (l.Args["id"], l.Args["idPadre"])).ToList();
+        Assert.Equal([(41, (object?)null), (40, 41)], inserts);
+    }
 }
