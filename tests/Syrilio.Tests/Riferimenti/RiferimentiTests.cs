@@ -37,6 +37,18 @@ public class RiferimentiTests
     }
 
     [Theory]
+    [InlineData(8, "Riferimento inesistente")]   // a reference of another owner is not there for this one
+    [InlineData(7, "No SQL Server here.")]        // the owner's own goes on to its type's fields
+    public void Update_is_scoped_to_the_owner(int ownerId, string message)
+    {
+        var db = new FakeDb { Transactions = true }.Then(Table([new Dictionary<string, object?>
+            { ["ID_EVENTO"] = 7, ["ID_EVA_REFERENCE_TYPES"] = 2, ["ID_FOR_ALL"] = 3, ["ID_CONTATTO"] = null }]));
+        var e = Record.Exception(() => new RiferimentiWriteService(new RiferimentiWriteRepository(db), db)
+            .Update(1, Eventi, new RefUpdate(3, null, []), 5, ownerId, null));
+        Assert.Equal(message, e!.Message);
+    }
+
+    [Theory]
     [InlineData(2, " 1,234.5 ", "1234.5")]
     [InlineData(3, "y", "Y")]
     [InlineData(7, "2026-12-25T10:30:00", "2026-12-25")]
