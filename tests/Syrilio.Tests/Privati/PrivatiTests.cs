@@ -21,6 +21,16 @@ public class PrivatiTests
     public void Create_needs_insert_then_a_type(string grants, int? tipo, string outcome) =>
         Outcome(outcome, () => Controller(grants).Create(new PrivatoForm { IdTipoAnagr = tipo, Cognome = "Bianchi", Nome = "Anna" }));
 
+    [Fact]
+    public void A_valid_person_is_inserted_with_a_sequence_id_and_its_birth_date()
+    {
+        var db = new FakeDb { Transactions = true }.Then(Table([new Dictionary<string, object?> { ["STATO_ATTIVO"] = "Y", ["MATRICOLA"] = "N" }]), 40, 1, 1);
+        var c = new PrivatiController(null!, new PrivatoWriteService(new PrivatoWriteRepository(db)), As(Kord, "EI"));
+        Assert.IsType<Microsoft.AspNetCore.Mvc.OkObjectResult>(c.Create(Anna with { DataNascita = "1990-05-04", NoteBodyHtml = "<b>x</b>" }));
+        var insert = db.Log.Single(l => l.Sql.Contains("INSERT INTO CIT_ANAGRAFICA")).Args;
+        Assert.Equal((40, new DateTime(1990, 5, 4), "x"), ((int)insert["id"]!, (DateTime)insert["dataNascita"]!, (string)insert["noteTxt"]!));
+    }
+
     static string[] Errors(PrivatoForm f, PrivatoTipoFlags? tipo)
     {
         try { PrivatoRules.Validate(f, tipo); return []; }
