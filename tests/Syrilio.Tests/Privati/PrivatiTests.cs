@@ -31,6 +31,23 @@ public class PrivatiTests
         Assert.Equal((40, new DateTime(1990, 5, 4), "x"), ((int)insert["id"]!, (DateTime)insert["dataNascita"]!, (string)insert["noteTxt"]!));
     }
 
+    [Theory]
+    [InlineData(1, null)]
+    [InlineData(0, System.Net.HttpStatusCode.Conflict)]   // the row moved between the read and the write
+    public void Update_is_guarded_by_the_values_read(int updated, System.Net.HttpStatusCode? status)
+    {
+        var stored = new Dictionary<string, object?> { ["ID_TIPO_ANAGR"] = 2, ["CODICE"] = "P1", ["COGNOME"] = "Bianchi", ["NOME"] = "Anna", ["STATO"] = "3" };
+        var db = new FakeDb().Then(Table([new Dictionary<string, object?> { ["STATO_ATTIVO"] = "Y", ["MATRICOLA"] = "N" }]), Table([stored]), 0, updated);
+        var form = Anna with { Telefono = "0212345", SnapshotHash = PrivatoSnapshot.Hash(new Dictionary<string, object?>(stored)) };
+        var call = () => new PrivatiController(null!, new PrivatoWriteService(new PrivatoWriteRepository(db)), As(Kord, "EU")).Update(9, form);
+        if (status is { } st) { Assert.Equal(st, Fails(() => call()).Status); return; }
+        call();
+        var update = db.Log.Last();
+        Assert.Contains("COGNOME=@p", update.Sql);
+        Assert.Contains("INDIRIZZO IS NULL", update.Sql);
+        Assert.Equal("0212345", update.Args["telefono"]);
+    }
+
     static string[] Errors(PrivatoForm f, PrivatoTipoFlags? tipo)
     {
         try { PrivatoRules.Validate(f, tipo); return []; }
