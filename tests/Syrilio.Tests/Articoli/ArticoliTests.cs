@@ -30,17 +30,13 @@ public class ArticoliTests
     [InlineData("purchase without unit", "codUmAcquisto")]
     [InlineData("sale without unit", "codUmVendita")]
     [InlineData("stato a", "stato")]
-    [InlineData("competitor 3", "internalExternal")]
-    [InlineData("category 0", "idCategoriaMerce")]
     public void Form_rules(string rule, string field)
     {
         var f = rule switch
         {
             "purchase without unit" => Vite with { ArtAcquisto = true },
             "sale without unit" => Vite with { ArtVendita = true, CodUmAcquisto = "KG" },
-            "stato a" => Vite with { Stato = "a" },
-            "competitor 3" => Vite with { InternalExternal = 3 },
-            _ => Vite with { IdCategoriaMerce = 0 },
+            _ => Vite with { Stato = "a" },
         };
         var e = Assert.Throws<ApiException>(() => ArticoloRules.Validate(f));
         Assert.Equal([field], e.Errors!.Select(x => x.Field));

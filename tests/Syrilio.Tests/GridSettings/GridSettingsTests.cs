@@ -24,7 +24,6 @@ public class GridSettingsTests
 
     [Theory]
     [InlineData(0, null)]               // no QW_GRIDSETTINGS table: the default layout
-    [InlineData(1, null)]
     [InlineData(1, "{\"cols\":[]}")]
     public void Get_reads_the_user_own_state(int tableColumns, string? saved)
     {

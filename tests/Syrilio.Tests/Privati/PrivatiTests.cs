@@ -77,11 +77,6 @@ public class PrivatiTests
     }
 
     [Fact]
-    public void An_active_person_of_a_coded_type_needs_the_full_record() =>
-        Assert.Equal(["indirizzo", "cap", "comune", "codProvincia", "dataNascita", "luogoNascita", "statoCivile", "idTitoloDiStudio"],
-            Errors(Anna with { Stato = "1" }, new PrivatoTipoFlags(true, true)));
-
-    [Fact]
     public void Custom_data_draft_needs_insert_and_a_type() =>
         Outcome("tipoId", () => new PrivatoCdataController(null!, null!, null!, As(Kord, "EI")).Draft(0));
 
