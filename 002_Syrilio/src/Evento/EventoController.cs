@@ -328,9 +328,9 @@ public sealed class EventoController : ControllerBase
         var userId = _current.RequireUser().Id;
         var editable = _cdata.EditableFieldIdsForModello(id, userId, _current.EventiPrivs().DatiP);
         // 14 is the object-type code passed to the cdata writer for this entity. Values outside
-        // the editable set are filtered by the writer, not here, and requireExisting makes the
-        // write depend on the modello already existing.
-        _cdataWrite.Save(14, id, values, editable, userId, requireExisting: true);
+        // the editable set are filtered by the writer, not here, and isModello lets the modello
+        // keep values of read-only fields.
+        _cdataWrite.Save(14, id, values, editable, userId, isModello: true);
         return NoContent();
     }
 
