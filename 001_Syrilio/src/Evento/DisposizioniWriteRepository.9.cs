@@ -24,11 +24,13 @@ public sealed partial class DisposizioniWriteRepository
         using var conn = _db.Create();
         conn.Open();
         using var tx = conn.BeginTransaction();
-        var head = conn.QueryFirstOrDefault<(DateTime? DataEvento, int? Resp)?>(
+        var raw = conn.QueryFirstOrDefault(
             "SELECT DATA_EVENTO, ID_UTENTE_RESP FROM EVA_TESTATA_EVENTO WHERE ID_EVENTO = @idEvento",
             new { idEvento }, tx);
-        if (head is null) { tx.Rollback(); return 0; }
-        DisposizioneClosureDateRule.Ensure(isEventiAdmin, head.Value.Resp == userId, data, head.Value.DataEvento);
+        if (raw is null) { tx.Rollback(); return 0; }
+        var head = ((IDictionary<string, object?>)raw).AsDict();
+        DisposizioneClosureDateRule.Ensure(isEventiAdmin, Cols.Integer(head, "ID_UTENTE_RESP") == userId, data,
+            head.GetValueOrDefault("DATA_EVENTO") as DateTime?);
         int n = conn.Execute("""
             UPDATE EVA_ATTIVITA SET DATA_EFFETTIVA = @data, ID_UTENTE_ULT_MOD = @userId, DATA_ULTIMA_MOD = GETDATE()
              WHERE ID_ATTIVITA = @idAttivita AND ID_EVENTO = @idEvento AND DATA_EFFETTIVA = @precedente
@@ -97,16 +99,18 @@ public sealed partial class DisposizioniWriteRepository
         using var conn = _db.Create();
         conn.Open();
         using var tx = conn.BeginTransaction();
-        var sib = conn.QueryFirstOrDefault<(int Nro, int? Tipo)?>(
+        var raw = conn.QueryFirstOrDefault(
             "SELECT NRO_RIGA, ID_TIPO_ATTIVITA FROM EVA_ATTIVITA WHERE ID_ATTIVITA = @idAttivita AND ID_EVENTO = @idEvento AND ID_STEP IS NULL",
             new { idAttivita, idEvento }, tx);
-        if (sib is null) { tx.Rollback(); return 0; }
+        if (raw is null) { tx.Rollback(); return 0; }
+        var d = ((IDictionary<string, object?>)raw).AsDict();
+        int nro = Cols.IntOr(d, "NRO_RIGA", 0);
 
         conn.Execute("UPDATE EVA_ATTIVITA SET NRO_RIGA = NRO_RIGA + 1 WHERE ID_EVENTO = @idEvento AND NRO_RIGA > @curNro",
-            new { idEvento, curNro = sib.Value.Nro }, tx);
+            new { idEvento, curNro = nro }, tx);
         int newId = Sequences.NextId(conn, tx, SeqAttivita);
-        var p = new DynamicParameters(Args(new EventoDisposizioneForm(sib.Value.Tipo, "", null, 0, null), newId, idEvento, userId));
-        p.Add("nro", sib.Value.Nro + 1);
+        var p = new DynamicParameters(Args(new EventoDisposizioneForm(Cols.Integer(d, "ID_TIPO_ATTIVITA"), "", null, 0, null), newId, idEvento, userId));
+        p.Add("nro", nro + 1);
         p.Add("statoCkl", "N");
         conn.Execute(SaveInsertSql, p, tx);
         RecomputeStatus(conn, tx, idEvento);
@@ -260,11 +264,12 @@ public sealed partial class DisposizioniWriteRepository
     /// <summary>Locks the disposition; a vanished or closed one refuses the checklist write (409).</summary>
     private static void RequireOpenForChecklist(IDbConnection conn, IDbTransaction tx, int idAttivita)
     {
-        var row = conn.QueryFirstOrDefault<(int Id, DateTime? Chiusa)?>(
+        var row = conn.QueryFirstOrDefault(
             "SELECT ID_ATTIVITA, DATA_EFFETTIVA FROM EVA_ATTIVITA WITH (UPDLOCK) WHERE ID_ATTIVITA = @idAttivita",
             new { idAttivita }, tx);
         if (row is null) throw ApiException.Conflict(ChecklistDispositionGone);
-        if (row.Value.Chiusa is not null) throw ApiException.Conflict(ChecklistDispositionClosed);
+        if (((IDictionary<string, object?>)row).AsDict().GetValueOrDefault("DATA_EFFETTIVA") is not null)
+            throw ApiException.Conflict(ChecklistDispositionClosed);
     }
 
     /// <summary>STATO_CKL from the answered questions (<see cref="ChecklistStatus"/>).</summary>
