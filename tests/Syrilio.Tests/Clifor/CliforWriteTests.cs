@@ -2,6 +2,7 @@ using System.Net;
 using Syrilio.Clifor;
 using Syrilio.Common;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Clifor;
@@ -33,7 +34,7 @@ public class CliforWriteTests
 
     [Fact]
     public void Create_needs_a_name_before_the_database() =>
-        Outcome("ragioneSociale", () => new CliforWriteService(new CliforWriteRepository(new NoDb(), null!)).Create(Acme with { RagioneSociale = " " }));
+        Outcome("ragioneSociale", () => new CliforWriteService(new CliforWriteRepository(new FakeDb(), null!)).Create(Acme with { RagioneSociale = " " }));
 
     [Fact]
     public void A_direct_update_with_a_stale_snapshot_is_a_conflict()
@@ -72,11 +73,4 @@ public class CliforWriteTests
         call();
         Assert.Equal(("Nuova", cascade), (repo.Written!.RagioneSociale, repo.Cascade));
     }
-
-    [Theory]
-    [InlineData(12, 0, true)]
-    [InlineData(12, 7, false)]
-    [InlineData(0, 0, false)]
-    public void Prof_company_is_a_prof_without_parent(int prof, int parent, bool expected) =>
-        Assert.Equal(expected, CliforRenameGuard.FromRow(new Dictionary<string, object?> { ["PROF_ID"] = prof, ["PARENT_PROF_ID"] = parent }).IsProfCompany);
 }

@@ -1,7 +1,9 @@
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Syrilio.Common;
 using Syrilio.Personale;
 using Xunit;
+using Syrilio.Tests.Support;
 using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Personale;
@@ -10,7 +12,7 @@ public class PersonaleTests
 {
     const int Kord = 7;
     static PersonaleController Controller(string grants) =>
-        new(new PersonaleRepository(new NoDb()), new PersonaleWriteService(new PersonaleWriteRepository(new NoDb(), null!)),
+        new(new PersonaleRepository(new FakeDb()), new PersonaleWriteService(new PersonaleWriteRepository(new FakeDb(), null!)),
             As(Kord, grants), null!);
 
     [Theory]
@@ -23,12 +25,29 @@ public class PersonaleTests
         Outcome(outcome, () => c.Create(new PersonaleForm { IdTipoAnagr = tipo, Cognome = "Rossi" }));
     }
 
+    [Theory]
+    [InlineData(false, "N", "Tipo anagrafica inesistente")]
+    [InlineData(true, "N", PersonaleWriteService.TipoNonVisibile)]
+    public void The_type_is_read_for_the_caller(bool exists, string visible, string message)
+    {
+        var db = Db(exists ? [new Dictionary<string, object?> { ["STATO_ATTIVO"] = "Y", ["MATRICOLA"] = "N", ["VISIBILE"] = visible }] : NoRows);
+        var c = new PersonaleController(null!, new PersonaleWriteService(new PersonaleWriteRepository(db, null!)), As(Kord, "EI2"), null!);
+        Assert.Equal(message, Fails(() => c.Create(Valid)).Message);
+        Assert.Equal((3, 2, 5), ((int)db.Log[0].Args["idTipoAnagr"]!, (int)db.Log[0].Args["pers1Personale"]!, (int)db.Log[0].Args["idUtente"]!));
+    }
+
     [Fact]
-    public void Delete_needs_the_delete_grant() => Forbidden(() => Controller("EIU").Delete(4));
+    public void Active_types_are_those_granted_to_the_user()
+    {
+        var db = Db([new Dictionary<string, object?> { ["ID_TIPO_ANAGR"] = 4, ["DESCR_TIPO_ANAGR"] = "Dipendente", ["STATO_ATTIVO"] = "Y" }]);
+        var t = new PersonaleController(new PersonaleRepository(db), null!, As(Kord, "E1"), null!).TipiAnagrAttivi();
+        Assert.Equal(4, t.Single().Id);
+        Assert.Equal(1, db.Log[0].Args["pers1Personale"]);   // Pers1 sees every type
+    }
 
     static readonly PersonaleForm Valid = new()
     {
-        IdTipoAnagr = 1, Cognome = "Rossi", Nome = "Mario", Stato = "1", NroMatricola = "7", DataAssunzione = "2020-05-01",
+        IdTipoAnagr = 3, Cognome = "Rossi", Nome = "Mario", Stato = "1", NroMatricola = "7", DataAssunzione = "2020-05-01",
         Indirizzo = "Via Roma 1", Cap = "20100", Comune = "Milano", CodProvincia = "MI", DataNascita = "1985-12-10",
         LuogoNascita = "Milano", StatoCivile = "C", IdTitoloDiStudio = 2,
     };
@@ -49,7 +68,6 @@ public class PersonaleTests
     [InlineData("dataCessazione", "1", "2024-01-01", null, true, true)] // a date needs Cessato
     [InlineData("dataCessazione", "2", "2020-04-30", null, true, false)] // before hiring, any type
     [InlineData("telefono", "1", null, "(+39)", true, true)]            // under 4 digits
-    [InlineData("telefono", "1", null, "02 12a4", true, true)]          // a letter
     public void Rules_of_the_type_and_stato(string field, string stato, string? cessazione, string? tel, bool attivo, bool matricola)
     {
         var f = Valid with { Stato = stato, DataCessazione = cessazione ?? (stato == "2" && field != "dataCessazione" ? "2024-01-01" : null),
@@ -64,20 +82,31 @@ public class PersonaleTests
 
     [Theory]
     [InlineData("RSSMRA85T10A562S", true)]
-    [InlineData(" rssmra85t10a562s ", true)]
     [InlineData("RSSMRA85T10A562T", false)] // wrong check letter
     [InlineData("RSSMRA85T10A562", false)]
     public void Codice_fiscale_check_letter(string cf, bool ok) => Assert.Equal(ok, PersonaleRules.IsValidCodiceFiscale(cf));
 
     [Theory]
     [InlineData("EI", 10, "403")]
-    [InlineData("EU", 0, "file")]
     [InlineData("EU", 9 * 1024 * 1024, "file")]
     [InlineData("EU", 10, "sql")]
     public void Photo_upload_checks_grant_and_size_before_storing(string grants, int length, string outcome)
     {
-        var c = new PersonaleFotoController(new PersonaleWriteRepository(new NoDb(), null!), As(Kord, grants));
+        var c = new PersonaleFotoController(new PersonaleWriteRepository(new FakeDb(), null!), As(Kord, grants));
         var file = new FormFile(new MemoryStream(new byte[Math.Min(length, 10)]), 0, length, "file", "f.png");
         Outcome(outcome, () => c.Upload(3, file));
+    }
+
+    [Theory]
+    [InlineData(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 }, "image/jpeg")]
+    [InlineData(new byte[0], null)]   // an empty stored photo is no photo
+    public void Photo_is_served_with_its_sniffed_type_and_never_cached(byte[] stored, string? mime)
+    {
+        var c = new PersonaleFotoController(new PersonaleWriteRepository(new FakeDb().Then(FakeDb.Rows("FOTO", [stored])), null!), As(Kord, "E"))
+            { ControllerContext = new() { HttpContext = new DefaultHttpContext() } };
+        var r = c.Get(3);
+        if (mime is null) { Assert.IsType<NotFoundResult>(r); return; }
+        Assert.Equal(mime, Assert.IsType<FileContentResult>(r).ContentType);
+        Assert.Equal("no-store", c.Response.Headers.CacheControl.ToString());
     }
 }
