@@ -1,0 +1,37 @@
+using System.IO.Compression;
+using Microsoft.AspNetCore.Http;
+using Syrilio.Clifor;
+using Syrilio.Contatti;
+using Syrilio.Printing;
+using Syrilio.Tests.Support;
+using Xunit;
+using static Syrilio.Tests.Signed;
+
+namespace Syrilio.Tests.Clifor;
+
+public class CliforPrintTests
+{
+    [Fact]
+    public void The_word_sheet_holds_the_requested_sections_only()
+    {
+        var detail = CliforDetail.FromRow(new Dictionary<string, object?> { ["ID_CONTO"] = 10, ["RAGIONE_SOCIALE"] = "ACME Srl", ["TELEFONO"] = "021234" });
+        var contact = CliforContatto.FromRow(new Dictionary<string, object> { ["ID_CONTATTO"] = 4, ["COGNOME"] = "Verdi", ["NOME"] = "Anna" });
+        var address = CliforIndirizzo.FromRow(new Dictionary<string, object?> { ["ID_INDIRIZZO"] = 5, ["DESCR_INDIRIZZO"] = "Magazzino Nord" });
+        var options = new RecordPrintOptions("DOCX", "portrait", "", false, false, false, false, [" Anagrafica ", "contatti"], "compact", false, false, false);
+        var docx = CliforDocxRenderer.Render(options, new CliforPrintData(detail, [contact], [address], [], []));
+        using var zip = new ZipArchive(new MemoryStream(docx));
+        var xml = new StreamReader(zip.GetEntry("word/document.xml")!.Open()).ReadToEnd();
+        Assert.Contains("ACME Srl", xml);
+        Assert.Contains("Verdi - Anna", xml);
+        Assert.Contains("021234", xml);
+        Assert.DoesNotContain("Magazzino Nord", xml);   // addresses were not asked for
+    }
+
+    [Theory]
+    [InlineData("E", 10, "403")]
+    [InlineData("EU", 9 * 1024 * 1024, "file")]
+    [InlineData("EU", 10, "sql")]
+    public void Photo_upload_checks_grant_and_size(string grants, int length, string outcome) =>
+        Outcome(outcome, () => new CliforFotoController(new CliforWriteRepository(new FakeDb(), null!), As(5, grants))
+            .Upload(3, new FormFile(new MemoryStream(new byte[10]), 0, length, "file", "f.png")));
+}
