@@ -24,8 +24,10 @@ public class RegistryPrintRendererTests
     {
         using var zip = new ZipArchive(new MemoryStream(docx));
         using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open(), Encoding.UTF8);
+        var xml = reader.ReadToEnd();
+        System.Xml.Linq.XDocument.Parse(xml);   // well-formed
         // Text is written with numeric character references; the checks read it decoded.
-        return System.Net.WebUtility.HtmlDecode(reader.ReadToEnd());
+        return System.Net.WebUtility.HtmlDecode(xml);
     }
 
     [Theory]
@@ -88,6 +90,20 @@ public class RegistryPrintRendererTests
         Assert.Contains("<w:color w:val=\"FF0000\"/>", runs);
         Assert.Contains("<w:br/>", runs);
         Assert.Contains("b &amp; c", runs);
+    }
+
+    [Fact]
+    public void A_block_image_is_embedded_in_the_word_package()
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(40, 20);
+        using var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+        var data = new RegistryPrintData("Organigramma", null, null, null,
+            [new RegistryPrintSection("grafico", "Organigramma", [new RegistryPrintBlock("", [], png.ToArray(), true)])]);
+        var docx = RegistryPrintRenderer.Docx(Options("docx", sections: "grafico"), data);
+        Assert.Contains("r:embed=\"rIdImage1\"", DocumentXml(docx));
+        using var zip = new ZipArchive(new MemoryStream(docx));
+        Assert.NotNull(zip.GetEntry("word/media/image1.png"));
+        Assert.NotNull(zip.GetEntry("word/footer1.xml"));   // page numbers asked for
     }
 
     [Fact]
