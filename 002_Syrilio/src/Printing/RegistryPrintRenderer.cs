@@ -153,6 +153,25 @@ public static class RegistryPrintRenderer
             var values = fields.Select(f => ReferencePrint.Wrap(PrintText.Plain(f.Value), cellWidth - 8, bodyFont)).ToArray();
             var labels = fields.Select(f => ReferencePrint.Wrap(f.Label, cellWidth - 8, labelFont)).ToArray();
             float height = 6 + fields.Select((_, i) => labels[i].Count * 9 + values[i].Count * 10).Max() + 4;
+            // A row taller than an empty page flows line by line, without panels, one field after
+            // the other across the full width.
+            if (height + 3 > bottom - contentTop - 40)
+            {
+                foreach (var field in fields)
+                {
+                    Need(22);
+                    canvas!.DrawText(field.Label + ":", Margin + 4, y + 9, SKTextAlign.Left, labelFont, heading);
+                    y += 12;
+                    foreach (var line in ReferencePrint.Wrap(PrintText.Plain(field.Value), contentWidth - 8, bodyFont))
+                    {
+                        Need(10);
+                        canvas!.DrawText(line, Margin + 4, y + 8, SKTextAlign.Left, bodyFont, body);
+                        y += 10;
+                    }
+                    y += 4;
+                }
+                return;
+            }
             Need(height + 3);
             for (int i = 0; i < fields.Count; i++)
             {

@@ -83,6 +83,16 @@ public class RegistryPrintRendererTests
     }
 
     [Fact]
+    public void A_value_longer_than_a_page_flows_onto_more_pages()
+    {
+        var note = string.Join("\n", Enumerable.Range(1, 200).Select(i => $"Riga {i} della nota"));
+        var data = new RegistryPrintData("Scheda", null, null, null,
+            [new RegistryPrintSection("note", "Note", [new RegistryPrintBlock("", [new("Note", note, true)])])]);
+        var pdf = Encoding.Latin1.GetString(RegistryPrintRenderer.Pdf(Options(sections: "note"), data));
+        Assert.True(System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type\s*/Page\b").Count >= 3);
+    }
+
+    [Fact]
     public void Word_rich_text_keeps_styles_and_line_breaks()
     {
         var runs = RegistryPrintRenderer.WordRichText("<span style=\"color:#ff0000\"><i>a</i></span><br>b &amp; c");
