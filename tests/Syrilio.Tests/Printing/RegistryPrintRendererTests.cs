@@ -24,8 +24,10 @@ public class RegistryPrintRendererTests
     {
         using var zip = new ZipArchive(new MemoryStream(docx));
         using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open(), Encoding.UTF8);
+        var xml = reader.ReadToEnd();
+        System.Xml.Linq.XDocument.Parse(xml);   // well-formed
         // Text is written with numeric character references; the checks read it decoded.
-        return System.Net.WebUtility.HtmlDecode(reader.ReadToEnd());
+        return System.Net.WebUtility.HtmlDecode(xml);
     }
 
     [Theory]
@@ -81,6 +83,16 @@ public class RegistryPrintRendererTests
     }
 
     [Fact]
+    public void A_value_longer_than_a_page_flows_onto_more_pages()
+    {
+        var note = string.Join("\n", Enumerable.Range(1, 200).Select(i => $"Riga {i} della nota"));
+        var data = new RegistryPrintData("Scheda", null, null, null,
+            [new RegistryPrintSection("note", "Note", [new RegistryPrintBlock("", [new("Note", note, true)])])]);
+        var pdf = Encoding.Latin1.GetString(RegistryPrintRenderer.Pdf(Options(sections: "note"), data));
+        Assert.True(System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type\s*/Page\b").Count >= 3);
+    }
+
+    [Fact]
     public void Word_rich_text_keeps_styles_and_line_breaks()
     {
         var runs = RegistryPrintRenderer.WordRichText("<span style=\"color:#ff0000\"><i>a</i></span><br>b &amp; c");
@@ -88,6 +100,20 @@ public class RegistryPrintRendererTests
         Assert.Contains("<w:color w:val=\"FF0000\"/>", runs);
         Assert.Contains("<w:br/>", runs);
         Assert.Contains("b &amp; c", runs);
+    }
+
+    [Fact]
+    public void A_block_image_is_embedded_in_the_word_package()
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(40, 20);
+        using var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+        var data = new RegistryPrintData("Organigramma", null, null, null,
+            [new RegistryPrintSection("grafico", "Organigramma", [new RegistryPrintBlock("", [], png.ToArray(), true)])]);
+        var docx = RegistryPrintRenderer.Docx(Options("docx", sections: "grafico"), data);
+        Assert.Contains("r:embed=\"rIdImage1\"", DocumentXml(docx));
+        using var zip = new ZipArchive(new MemoryStream(docx));
+        Assert.NotNull(zip.GetEntry("word/media/image1.png"));
+        Assert.NotNull(zip.GetEntry("word/footer1.xml"));   // page numbers asked for
     }
 
     [Fact]
