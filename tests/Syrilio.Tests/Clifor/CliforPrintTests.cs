@@ -1,5 +1,5 @@
 using System.IO.Compression;
-<<<<<<< HEAD
+using System.Text;
 using Microsoft.AspNetCore.Http;
 using Syrilio.Clifor;
 using Syrilio.Contatti;
@@ -7,18 +7,11 @@ using Syrilio.Printing;
 using Syrilio.Tests.Support;
 using Xunit;
 using static Syrilio.Tests.Signed;
-=======
-using System.Text;
-using Syrilio.Clifor;
-using Syrilio.Printing;
-using Xunit;
->>>>>>> part-cp
 
 namespace Syrilio.Tests.Clifor;
 
 public class CliforPrintTests
 {
-<<<<<<< HEAD
     [Fact]
     public void The_word_sheet_holds_the_requested_sections_only()
     {
@@ -42,7 +35,7 @@ public class CliforPrintTests
     public void Photo_upload_checks_grant_and_size(string grants, int length, string outcome) =>
         Outcome(outcome, () => new CliforFotoController(new CliforWriteRepository(new FakeDb(), null!), As(5, grants))
             .Upload(3, new FormFile(new MemoryStream(new byte[10]), 0, length, "file", "f.png")));
-=======
+
     static CliforPrintData Data() => new(
         CliforDetail.FromRow(new Dictionary<string, object?>
         {
@@ -63,16 +56,4 @@ public class CliforPrintTests
         var bytes = CliforPdfRenderer.Render(Options("pdf", style), Data());
         Assert.Equal("%PDF", Encoding.ASCII.GetString(bytes, 0, 4));
     }
-
-    [Fact]
-    public void The_client_sheet_in_word_holds_the_master_data()
-    {
-        using var zip = new ZipArchive(new MemoryStream(CliforDocxRenderer.Render(Options("docx", "aurora"), Data())));
-        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
-        var xml = System.Net.WebUtility.HtmlDecode(reader.ReadToEnd());
-        Assert.Contains("Rossi Spa", xml);
-        Assert.Contains("01234567890", xml);
-        Assert.Contains("importante", xml);
-    }
->>>>>>> part-cp
 }
