@@ -121,7 +121,7 @@ public sealed partial class DocArchivioRepository
     public DocDistribDestinatari Destinatari(int idDistribuzione, int userId, bool isAdmin)
     {
         using var cn = _db.Create();
-        var p = new { idDistribuzione, idUtente = userId, isAdmin = isAdmin ? 1 : 0 };
+        var p = new { idDistribuzione, userId, isAdmin = isAdmin ? 1 : 0 };
         var dipendenti = cn.Query<DocDistribInterno>(ListeDistribInternoSql, p).ToList();
         var esterni = cn.Query<DocDistribEsterno>(ListeDistribEsternoSql, p).ToList();
         return new DocDistribDestinatari(dipendenti, esterni);
@@ -131,9 +131,9 @@ public sealed partial class DocArchivioRepository
     {
         using var cn = _db.Create();
         var flags = cn.QueryFirstOrDefault<DocMailFlags>(MailFlagsSql,
-            new { idDocumento, idUtente = userId, isAdmin = isAdmin ? 1 : 0 });
+            new { idDocumento, userId, isAdmin = isAdmin ? 1 : 0 });
         var recipients = cn.Query<DocMailRecipient>(MailRecipientsSql,
-            new { idDocumento, idUtente = userId, isAdmin = isAdmin ? 1 : 0 }).ToList();
+            new { idDocumento, userId, isAdmin = isAdmin ? 1 : 0 }).ToList();
         return new DocMail(flags, recipients);
     }
 
@@ -145,9 +145,9 @@ public sealed partial class DocArchivioRepository
         var row = cn.QueryFirstOrDefault<RevisioneFileRow>(RevisionFileSql(kind),
             new
             {
-                edit = kind == OnlyOfficeFileKind.Good ? 1 : 0,
+                preferPublic = kind == OnlyOfficeFileKind.Public ? 1 : 0,
                 idRevisione,
-                idUtente = userId,
+                userId,
                 isAdmin = isAdmin ? 1 : 0,
                 canOpenObsolete = canOpenObsolete ? 1 : 0
             });
@@ -265,8 +265,7 @@ public sealed partial class DocArchivioRepository
                 if (rigth.IdFileAlt is > 0)
                     return new DocCopySource(DocCopySourceStatus.FilePubblico, null);
                 idRevisione = rigth.IdRevisione;
-                // Public selects the alternate-file query in RevisionFileSql, and edit is then
-                // sent as 0.
+                // Public selects the alternate-file query in RevisionFileSql.
                 kind = OnlyOfficeFileKind.Public;
             }
         } // the first connection is closed before the file is read
@@ -280,9 +279,9 @@ public sealed partial class DocArchivioRepository
         var row = cn2.QueryFirstOrDefault<RevisioneFileRow>(RevisionFileSql(kind),
             new
             {
-                edit = kind == OnlyOfficeFileKind.Good ? 1 : 0,
+                preferPublic = kind == OnlyOfficeFileKind.Public ? 1 : 0,
                 idRevisione,
-                idUtente = userId,
+                userId,
                 isAdmin = isAdmin ? 1 : 0,
                 canOpenObsolete = canOpenObsolete ? 1 : 0
             });
@@ -409,9 +408,9 @@ public sealed partial class DocArchivioRepository
             var row = cn.QueryFirstOrDefault<RevisioneFileRow>(RevisionFileSql(kind),
                 new
                 {
-                    edit = kind == OnlyOfficeFileKind.Good ? 1 : 0,
+                    preferPublic = kind == OnlyOfficeFileKind.Public ? 1 : 0,
                     idRevisione,
-                    idUtente = userId,
+                    userId,
                     isAdmin = isAdmin ? 1 : 0,
                     canOpenObsolete = canOpenObsolete ? 1 : 0
                 });

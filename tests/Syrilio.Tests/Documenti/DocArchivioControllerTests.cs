@@ -1,0 +1,65 @@
+using System.Net;
+using Microsoft.AspNetCore.Mvc;
+using Syrilio.Common;
+using Syrilio.Documenti;
+using Syrilio.Documenti.Archivio;
+using Syrilio.Tests.Support;
+using Xunit;
+
+namespace Syrilio.Tests.Documenti;
+
+/// <summary>The document archive controller: folder and revision jobs after their queries.</summary>
+public class DocArchivioControllerTests
+{
+    private static DocArchivioController Controller(FakeDb db, params string[] flags) => new(new DocArchivioRepository(db), null!,
+        Http.Current(Http.Context(Http.Rossi), new Privs().Grant(12, ["EXECUTE", .. flags])), null!, null!, null!, null!, null!,
+        new DocumentiRepository(db), null!, null!);
+
+    [Theory]
+    [InlineData(new object[] { 0 }, typeof(NotFoundResult), null)]
+    [InlineData(new object[] { 1, 0 }, null, HttpStatusCode.Forbidden)]
+    [InlineData(new object[] { 1, 1, 2 }, null, HttpStatusCode.Conflict)]
+    [InlineData(new object[] { 1, 1, 0, 1, 1 }, typeof(NoContentResult), null)]
+    public void An_empty_folder_is_deleted_by_whoever_manages_it(object[] answers, Type? result, HttpStatusCode? refused)
+    {
+        var db = new FakeDb { Transactions = true }.Then(answers);
+        var c = Controller(db);
+        if (refused is { } status) Assert.Equal(status, Assert.Throws<ApiException>(() => c.DeleteCartella(3)).Status);
+        else Assert.IsType(result!, c.DeleteCartella(3));
+        Assert.Equal(answers.Length, db.Log.Count);
+        Assert.Equal((3, 0), ((int)db.Log[0].Args["idCartella"]!, (int)db.Log[0].Args["profId"]!));
+    }
+
+    [Fact]
+    public void A_revision_file_is_downloaded_with_a_viewing_role_and_the_export_right()
+    {
+        object[] Answers() => [1, FakeDb.Rows("IdFile,Estensione,DescrDocumento,CodDocumento", [70, "pdf", "Procedura", "P-1"]),
+            FakeDb.Rows("DOCUMENT,IsCompressed", [new byte[] { 9 }, "N"])];
+        Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<ApiException>(() => Controller(new FakeDb().Then(0)).DownloadRevisioneFile(4)).Status);
+        var noExport = new FakeDb().Then(Answers());
+        Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<ApiException>(() => Controller(noExport).DownloadRevisioneFile(4)).Status);
+        Assert.Equal(3, noExport.Log.Count);
+        var db = new FakeDb().Then(Answers());
+        var file = Assert.IsType<FileContentResult>(Controller(db, "EXPORT").DownloadRevisioneFile(4));
+        Assert.Equal(("Procedura.pdf", "application/pdf"), (file.FileDownloadName, file.ContentType));
+        Assert.Equal((4, 0, 70), ((int)db.Log[1].Args["idRevisione"]!, (int)db.Log[1].Args["preferPublic"]!, (int)db.Log[2].Args["idFile"]!));
+    }
+
+    [Fact]
+    public void Revisions_are_listed_only_with_a_viewing_role_on_the_document()
+    {
+        var db = new FakeDb().Then(0);
+        Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<ApiException>(() => Controller(db).Revisioni(8)).Status);
+        Assert.Equal((8, 5, 0), ((int)db.Log[0].Args["idDocumento"]!, (int)db.Log[0].Args["userId"]!, (int)db.Log[0].Args["isAdmin"]!));
+    }
+
+    [Fact]
+    public void Mail_data_and_distribution_recipients_are_read_under_the_callers_folder_rights()
+    {
+        var db = new FakeDb().Then(null, null, 1, null, null);
+        var c = Controller(db);
+        Assert.Empty(c.Mail(8).Recipients);
+        Assert.Empty(c.Destinatari(6).Interni);
+        Assert.All(db.Log, l => Assert.Equal(5, l.Args["userId"]));
+    }
+}
