@@ -12,7 +12,7 @@ public class EventoControllerTests
 {
     private static EventoController Controller(FakeDb db, params string[] flags) => new(new EventoRepository(db),
         Http.Current(Http.Context(Http.Rossi), new Privs().Grant(15, flags)), null!, null!, new ModelloWriteService(new ModelloWriteRepository(db)),
-        null!, null!, null!, null!, null!, null!, null!, null!, null!, null!);
+        new WorkflowWriteService(new WorkflowWriteRepository(db)), null!, null!, null!, null!, null!, null!, null!, null!, null!);
 
     private static DisposizioneForm Disp(int? tipo = 1, string descr = "Sopralluogo", int gg = 0, int? resp = 3, double? da = null, double? a = null) =>
         new(0, tipo, descr, gg, resp, false, da, a, 0);
@@ -77,5 +77,29 @@ public class EventoControllerTests
         var db = new FakeDb().Then(FakeDb.Rows("ID_TEMPLATE_EVENTO,START_FROM_QMOBILE", [4, "N"]), FakeDb.Rows("DESCR_TEMPLATE", ["M"]));
         Assert.Equal("startFromQmobile", Assert.Throws<ApiException>(() => Controller(db, "UPDATE").SaveWebLink(4, UrlTokenConfig.Defaults())).Field);
         Assert.IsType<NotFoundResult>(Controller(new FakeDb().Then(FakeDb.Rows("ID_TEMPLATE_EVENTO")), "UPDATE").SaveWebLink(4, UrlTokenConfig.Defaults()));
+    }
+
+    private static WfNodeForm Node(string key, string type, List<WfResultForm>? results = null, List<WfDomandaForm>? checklist = null) =>
+        new(key, null, type, type == "A" ? "Verifica" : "", 0, 0, 10, 10, false, null, null, false, type == "A" ? 3 : null, null, null, results ?? [], null, checklist ?? [], []);
+
+    [Fact]
+    public void A_workflow_graph_is_checked_then_saved_against_the_loaded_version_with_new_ids()
+    {
+        var empty = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData([]));
+        WfEdgeForm Edge(string from, string to, string? result = null) => new(from + to, null, from, to, result!, "", null, null);
+        var graph = new WorkflowGraphForm(empty, [Node("s", "S"), Node("a", "A", [new("r", null, "Fatto")], [new("Chiuso?", null, true, null)]), Node("e", "E")],
+            [Edge("s", "a"), Edge("a", "e", "r")]);
+        var invalid = Assert.Throws<ApiException>(() => Controller(new FakeDb(), "UPDATE").SaveWorkflow(4, graph with { Nodes = graph.Nodes[..2] }));
+        Assert.Contains("Manca il nodo di Stop", invalid.Message);
+        Assert.Equal(HttpStatusCode.NotFound, Assert.Throws<ApiException>(() => Controller(new FakeDb { Transactions = true }.Then(0), "UPDATE").SaveWorkflow(4, graph)).Status);
+        Assert.Equal(HttpStatusCode.Conflict, Assert.Throws<ApiException>(() => Controller(new FakeDb { Transactions = true }.Then(1, null, null, null), "UPDATE")
+            .SaveWorkflow(4, graph with { GraphVersion = "old" })).Status);
+        var db = new FakeDb { Transactions = true }.Then(1, null, null, null, 10, 11, 12, 0, 0, 0, 0, 0, 1, 1, 20, 1, 30, 1, 1, 40, 1, 41, 1, null, null, null);
+        Assert.IsType<OkObjectResult>(Controller(db, "UPDATE").SaveWorkflow(4, graph));
+        var flow = db.Log.Where(l => l.Sql.Contains("INSERT INTO WKF_FLOW")).Select(l => l.Args).ToList();
+        Assert.Equal((11, 12, 20), ((int)flow[1]["from"]!, (int)flow[1]["next"]!, (int)flow[1]["result"]!));
+        var q = db.Log.Single(l => l.Sql.Contains("INSERT INTO EVA_TEMPL_DOMANDE_EVENTO")).Args;
+        Assert.Equal((30, 11, 1, "Y"), ((int)q["qid"]!, (int)q["id"]!, (int)q["nro"]!, (string)q["mand"]!));
+        Assert.Empty(db.Results);
     }
 }
