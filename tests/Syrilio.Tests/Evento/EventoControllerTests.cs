@@ -102,4 +102,25 @@ public class EventoControllerTests
         Assert.Equal((30, 11, 1, "Y"), ((int)q["qid"]!, (int)q["id"]!, (int)q["nro"]!, (string)q["mand"]!));
         Assert.Empty(db.Results);
     }
+
+    [Fact]
+    public void The_qr_sheet_lists_models_with_a_named_link_and_prints_only_those()
+    {
+        var slug = UrlTokenInfoContent.Serialize(UrlTokenConfig.Defaults() with { CustomSlug = "guasti" }, 4);
+        object Rows() => FakeDb.Rows("ID_TEMPLATE_EVENTO,DESCR_TEMPLATE,ID_CLASSE,DESCR_CLASSE,INFO_CONTENT", [4, "Guasto", 2, "Manutenzione", slug],
+            [5, "Reclamo", 2, "Manutenzione", UrlTokenInfoContent.Serialize(UrlTokenConfig.Defaults(), 5)]);
+        var db = new FakeDb().Then(null, Rows(), null, null, Rows());
+        var ctx = Http.Context(Http.Rossi);
+        ctx.Request.Scheme = "https";
+        ctx.Request.Host = new Microsoft.AspNetCore.Http.HostString("syr.local");
+        var c = new EventoController(new EventoRepository(db), Http.Current(ctx, new Privs().Grant(15, "EXECUTE")), null!, null!, null!, null!, null!, null!,
+            new ModelloQrPrintService(new EventoRepository(db), new Syrilio.Company.CompanyRepository(db)), new Syrilio.Company.CompanyRepository(db), null!, null!, null!, null!, null!)
+        { ControllerContext = new() { HttpContext = ctx } };
+        var item = Assert.Single(c.QrPrintList(null));
+        Assert.Equal((4, "https://syr.local/web/guasti"), (item.Id, item.Link));
+        Assert.Equal("format", Assert.Throws<ApiException>(() => c.QrPrintDocument(new("xls", [new(4, null)]))).Field);
+        Assert.Contains("Nessun modello valido", Assert.Throws<ApiException>(() => c.QrPrintDocument(new(null, [new(5, null), new(9, null)]))).Message);
+        Assert.Equal((5, 1), ((int)db.Log[^1].Args["userId"]!, (int)db.Log[^1].Args["includeNonAttivi"]!));
+        Assert.Empty(db.Results);
+    }
 }
