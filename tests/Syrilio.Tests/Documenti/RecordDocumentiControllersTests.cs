@@ -57,16 +57,16 @@ public class RecordDocumentiControllersTests
     }
 
     [Fact]
-    public void A_copy_is_made_only_of_an_editable_attachment_of_an_existing_record()
+    public async Task A_copy_is_made_only_of_an_editable_attachment_of_an_existing_record()
     {
         var current = Http.Current(Http.Context(Http.Rossi), new Privs().Grant(4, "UPDATE"));
         ArticoloDocumentiController C(FakeDb db) => new(new DocumentiRepository(db), null!, current, null!, null!);
         ComunicazioneDuplicaService S(FakeDb db) => new(new DocumentiRepository(db), new DocAltriFileWriteRepository(db), null!);
         var none = new FakeDb();
-        Assert.Equal(HttpStatusCode.NotFound, Assert.ThrowsAsync<ApiException>(() => C(none).Duplica(0, 3, S(none), default)).Result.Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await Assert.ThrowsAsync<ApiException>(() => C(none).Duplica(0, 3, S(none), default))).Status);
         Assert.Empty(none.Log);
         var pdf = new FakeDb().Then(FakeDb.Rows("DOCUMENT,IS_COMPRESSED,ESTENSIONE_FILE,DESCRIZIONE", [new byte[] { 1 }, "N", ".pdf", "Verbale"]));
-        Assert.Equal("fileId", Assert.ThrowsAsync<ApiException>(() => C(pdf).Duplica(8, 3, S(pdf), default)).Result.Field);
+        Assert.Equal("fileId", (await Assert.ThrowsAsync<ApiException>(() => C(pdf).Duplica(8, 3, S(pdf), default))).Field);
         Assert.Equal((3, 4, 8), ((int)pdf.Log[0].Args["idFile"]!, (int)pdf.Log[0].Args["origine"]!, (int)pdf.Log[0].Args["recordId"]!));
     }
 
