@@ -1,0 +1,191 @@
+using System.Net;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Syrilio.Auth;
+using Syrilio.Organigrammi;
+using Syrilio.Progetti;
+using Syrilio.Tests.Support;
+using Xunit;
+using static Syrilio.Tests.Signed;
+
+namespace Syrilio.Tests.Progetti;
+
+// Part E controllers as Program.cs wires them: access and edit gates over ProgettiRepository,
+// the SQL answered by FakeDb.
+public class PartEControllerTests
+{
+    static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 1, 2];
+
+    // The caller (user 5) may open the project and is its responsabile.
+    static readonly object[] Opens = [FakeDb.Rows("CAN_OPEN", [1])];
+    static object Responsabile(int id) => FakeDb.Rows("ID_RESPONSABILE", [id]);
+    static readonly object NoInterface = FakeDb.Rows("INTERFACCIA,INTERFACE_ADMIN", [0, 0]);
+
+    static (ProgettiRepository Repo, ProgettiAccess Access, ProgettiEditGate Gate) Gates(FakeDb db, CurrentUser current)
+    {
+        var repo = new ProgettiRepository(db, null!);
+        var access = new ProgettiAccess(repo, current);
+        return (repo, access, new ProgettiEditGate(repo, access, current));
+    }
+
+    static ProgettoCostoFotoController Foto(FakeDb db, string grants)
+    {
+        var current = As(38, grants);
+        var (_, access, gate) = Gates(db, current);
+        return new(new CostiWriteRepository(db), access, gate, current) { ControllerContext = new() { HttpContext = Http.Context(Http.Rossi) } };
+    }
+
+    [Fact]
+    public void A_cost_photo_is_read_for_the_responsabile_with_its_sniffed_type()
+    {
+        var db = new FakeDb().Then([.. Opens, Responsabile(5), FakeDb.Rows("FOTO", [Png])]);
+        var file = Assert.IsType<FileContentResult>(Foto(db, "E").Get(3, 11));
+        Assert.Equal("image/png", file.ContentType);
+        Assert.Equal((3, 11, 5, 1), (db.Log[2].Args["idProgetto"], db.Log[2].Args["idCosto"], db.Log[2].Args["idUtente"], db.Log[2].Args["tutte"]));
+    }
+
+    static IFormFile File(int length) => new FormFile(new MemoryStream(new byte[length]), 0, length, "file", "foto.png");
+
+    [Theory]
+    [InlineData("E", 10, 1, "403")]                  // no Update
+    [InlineData("EU", 0, 1, "file")]                 // an empty file
+    [InlineData("EU", 8 * 1024 * 1024 + 1, 1, "file")]
+    [InlineData("EU", 10, 0, "404")]                 // no such cost in the project
+    [InlineData("EU", 10, 1, "204")]
+    public void A_cost_photo_upload_needs_the_edit_right_and_a_file_within_8_mb(string grants, int length, int updated, string outcome)
+    {
+        var db = new FakeDb().Then([.. Opens, Responsabile(5), NoInterface, updated]);
+        Action upload = () => Foto(db, grants).Upload(3, 11, File(length));
+        if (outcome == "204") { upload(); Assert.Equal(length, ((byte[])db.Log[3].Args["data"]!).Length); }
+        else if (outcome == "404") Assert.Equal(HttpStatusCode.NotFound, Fails(upload).Status);
+        else Outcome(outcome, upload);
+    }
+
+    // ---- Project registers: costs of a project, and the day's registrations ----
+
+    [Theory]
+    [InlineData(5, "", 1)]     // the responsabile sees every cost
+    [InlineData(9, "", 0)]     // others only their own...
+    [InlineData(9, "3", 1)]    // ...unless they hold Registro progetti Pers3
+    public void Project_costs_are_all_shown_to_the_responsabile_or_with_pers3(int responsabile, string regGrants, int tutte)
+    {
+        var current = Http.Current(Http.Context(Http.Rossi), Grants(new() { [38] = "E", [40] = regGrants }));
+        var db = new FakeDb().Then([.. Opens, Responsabile(responsabile),
+            FakeDb.Rows("ID_COSTO,DESCR_COSTO,QTA,PREZZO,IMG_STATUS", [11, "Viaggio", 2m, 30m, 1])]);
+        var (repo, access, gate) = Gates(db, current);
+        var costo = Assert.Single(new ProgettiRegistriController(repo, access, gate, current, null!, null!, null!).Costi(3));
+        Assert.Equal((11, "Viaggio", 60m, true), (costo.IdCosto, costo.DescrCosto, costo.Importo, costo.HasFoto));
+        Assert.Equal(tutte, db.Log[2].Args["tutte"]);
+    }
+
+    static RegistrazioniProgettiController Registrazioni(FakeDb db, string grants)
+    {
+        var current = As(40, grants);
+        var (repo, access, _) = Gates(db, current);
+        return new(new RegistrazioniProgettiRepository(db), repo, access, current, null!, null!, null!, null!, null!);
+    }
+
+    [Fact]
+    public void The_day_activities_are_read_for_the_day_and_all_users_with_pers1()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_ATTIVITA,ID_PROGETTO,COD_PROGETTO,ORE,COSTO_ORARIO", [7, 3, "P03", 7.5m, 40m]));
+        var a = Assert.Single(Registrazioni(db, "E1").Attivita("2026-12-10"));
+        Assert.Equal((3, "P03", 300m), (a.IdProgetto, a.CodProgetto, a.Attivita.Importo));
+        Assert.Equal((new DateTime(2026, 12, 10), 5, 1), (db.Log[0].Args["data"], db.Log[0].Args["idUtente"], db.Log[0].Args["tutte"]));
+    }
+
+    [Theory]
+    [InlineData("", "list", "403")]
+    [InlineData("E", "list", "data")]            // only yyyy-MM-dd
+    [InlineData("EU", "modify", "403")]          // mass changes are for Pers1
+    [InlineData("EU1", "modify", "idAttivita")]  // at least two activities
+    [InlineData("EI1", "duplicate", "idAttivita")]
+    public void Registrations_check_the_right_the_day_and_the_selection(string grants, string call, string outcome)
+    {
+        var c = Registrazioni(new FakeDb(), grants);
+        Action act = call switch
+        {
+            "list" => () => c.Attivita("10/12/2026"),
+            "modify" => () => c.ModificaMassiva(new RegAttivitaMassModify([7], new AttivitaMassTemplate())),
+            _ => () => c.DuplicaMassiva(new RegAttivitaMassDuplicate([], "2026-12-10", "2026-12-11", false, false)),
+        };
+        Outcome(outcome, act);
+    }
+
+    // ---- Project detail ----
+
+    [Fact]
+    public void Project_detail_fills_the_caller_flags()
+    {
+        var db = new FakeDb().Then([.. Opens, FakeDb.Rows("ID_PROGETTO,COD_PROGETTO,DESCR_PROGETTO,ID_RESPONSABILE", [3, "P03", "Sede", 5]),
+            NoInterface, Responsabile(5)]);
+        var current = As(38, "EUD");
+        var (repo, access, gate) = Gates(db, current);
+        var c = new ProgettiController(repo, null!, null!, null!, access, current, gate, null!, null!, null!, null!, null!, null!, null!);
+        var d = c.Detail(3).Value!;
+        Assert.Equal(("P03", true, false, false), (d.Cod, d.CanEdit, d.CanDelete, d.CanViewRicavi));
+    }
+
+    [Theory]
+    [InlineData(null, "404")]
+    [InlineData(0, "403")]
+    public void A_project_that_is_missing_or_closed_to_the_caller_is_refused(int? canOpen, string outcome)
+    {
+        var db = new FakeDb().Then(canOpen is null ? FakeDb.Rows("CAN_OPEN") : FakeDb.Rows("CAN_OPEN", [canOpen]));
+        var current = As(38, "E");
+        var (repo, access, gate) = Gates(db, current);
+        var e = Fails(() => new ProgettiController(repo, null!, null!, null!, access, current, gate, null!, null!, null!, null!, null!, null!, null!).Detail(3));
+        Assert.Equal(outcome, ((int)e.Status).ToString());
+        Assert.Equal((3, 5), (db.Log[0].Args["id"], db.Log[0].Args["idUtente"]));
+    }
+
+    // ---- Organisation charts ----
+
+    static OrganigrammaGraficoController Grafico(FakeDb db, string grants) =>
+        new(new OrganigrammaRepository(db), new OrganigrammaWriteService(new OrganigrammaWriteRepository(db), new OrganigrammaRepository(db)), As(8, grants));
+
+    static readonly object Pairs = FakeDb.Rows("Id,IdPadre", [20, null], [21, 20], [22, 21]);
+
+    [Fact]
+    public void A_node_moves_under_another_node_of_its_chart()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("IdOrganigramma,IdPadre,HasChildren", [1, 20, 0]),
+            FakeDb.Rows("IdOrganigramma,IdPadre,HasChildren", [1, null, 1]), Pairs, 1);
+        Assert.IsType<NoContentResult>(Grafico(db, "EU").MoveNodo(1, 22, new OrganigrammaParentForm(20)));
+        Assert.Equal((22, 20), (db.Log[3].Args["id"], db.Log[3].Args["idPadre"]));
+    }
+
+    [Theory]
+    [InlineData("E", 2, 21, "403")]
+    [InlineData("EU", 2, 21, "404")]          // a node of another chart
+    [InlineData("EU", 1, 22, "VALIDATION")]   // under its own descendant
+    public void Moving_a_node_needs_update_a_node_of_the_chart_and_no_cycle(string grants, int chart, int parent, string outcome)
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("IdOrganigramma,IdPadre,HasChildren", [chart, null, 1]),
+            FakeDb.Rows("IdOrganigramma,IdPadre,HasChildren", [1, 21, 0]), Pairs);
+        var e = Fails(() => Grafico(db, grants).MoveNodo(1, 20, new OrganigrammaParentForm(parent)));
+        Assert.Equal(outcome, outcome == "VALIDATION" ? e.Code : ((int)e.Status).ToString());
+    }
+
+    [Theory]
+    [InlineData("add", "idFunzione")]         // a function that is not addable
+    [InlineData("props", "isAssistant")]      // a root node cannot be an assistant
+    public void Node_changes_are_validated_against_the_chart(string call, string field)
+    {
+        var db = new FakeDb().Then(call == "add" ? 1 : FakeDb.Rows("IdOrganigramma,IdPadre,HasChildren", [1, null, 0]), 0);
+        var c = Grafico(db, "EU");
+        Outcome(field, call == "add" ? () => c.AddNodo(1, new AddNodoForm(30, null)) : () => c.UpdateNodo(1, 20, new NodoPropsForm(null, true)));
+    }
+
+    [Theory]
+    [InlineData("E", "Vendite", null, "403")]
+    [InlineData("EI", " ", null, "descr")]
+    [InlineData("EI", "Vendite", 4, "idPadre")]   // a parent chart that does not exist
+    public void A_new_chart_needs_insert_a_description_and_an_existing_parent(string grants, string descr, int? padre, string outcome)
+    {
+        var db = new FakeDb().Then(0);
+        var c = new OrganigrammaController(new OrganigrammaRepository(db),
+            new OrganigrammaWriteService(new OrganigrammaWriteRepository(db), new OrganigrammaRepository(db)), As(8, grants));
+        Outcome(outcome, () => c.Create(new OrganigrammaCreateForm(descr, padre)));
+    }
+}
