@@ -169,4 +169,29 @@ public class PartDControllerTests
         Assert.Equal(writes, db.Log.Count);
         if (writes == 1) Assert.Equal((5, 4, 6), (db.Log[0].Args["userId"], db.Log[0].Args["ids1"], db.Log[0].Args["ids2"]));
     }
+
+    // ---- Commitments gathered from a source ----
+
+    [Fact]
+    public void Commitments_come_from_the_sources_decorated_and_ordered_by_start()
+    {
+        const string memo = "ID_PROMEMORIA,DESCR_PROMEMORIA,DATA_INIZIO_PROMEMORIA,DATA_FINE_PROMEMORIA,ID_UTENTE_INS,ID_UTENTE_ESECUTORE";
+        var db = new FakeDb().Then(
+            FakeDb.Rows("ID_ALTRO_UTENTE,VISUALIZZA,CHIUDE", [7, "Y", "Y"]),
+            FakeDb.Rows("KORD_APP,DESCR_APPLICAZIONE", [43, "Memo"]),
+            FakeDb.Rows(memo, [40, "Riunione", new DateTime(2026, 12, 10, 9, 0, 0), new DateTime(2026, 12, 10, 10, 0, 0), 5, 7],
+                              [41, "Visita", new DateTime(2026, 12, 9, 9, 0, 0), new DateTime(2026, 12, 9, 10, 0, 0), 5, 7]),
+            FakeDb.Rows("ID_PROMEMORIA,ID_UTENTE,DESCR_UTENTE", [40, 7, "Verdi "], [40, 8, "Bianchi"], [41, 7, "Verdi"]));
+        var service = new ImpegniService([new MemosSource(CalendarPalette.FromRow(new Dictionary<string, object?>()))], db,
+            new CalendarPrivilegesRepository(), new ModuleNameRepository(), new EventoPreviewRepository());
+
+        var items = service.Impegni(new DateTime(2026, 12, 1), new DateTime(2027, 1, 1), [7], CalendarOptions.DefaultFor(5), 5,
+            _ => true, nameableUsers: new HashSet<int> { 7 });
+
+        Assert.Equal(["Visita", "Riunione"], items.Select(i => i.Title));
+        var riunione = items[1];
+        Assert.Equal(("memo", "Memo", 7, true), (riunione.SourceKind, riunione.Origin, riunione.ResourceId, riunione.Can.Move));
+        Assert.Equal(["Verdi"], riunione.MemoRecipientNames);
+        Assert.Equal((5, 7), (db.Log[0].Args["me"], db.Log[2].Args["users1"]));
+    }
 }
