@@ -188,4 +188,42 @@ public class PartEControllerTests
             new OrganigrammaWriteService(new OrganigrammaWriteRepository(db), new OrganigrammaRepository(db)), As(8, grants));
         Outcome(outcome, () => c.Create(new OrganigrammaCreateForm(descr, padre)));
     }
+
+    static ProgettiController Progetti(FakeDb db, string grants)
+    {
+        var current = As(38, grants);
+        var (repo, access, gate) = Gates(db, current);
+        return new(repo, null!, null!, null!, access, current, gate,
+            new ProgettiWriteService(db, null!, new ProgettoDeleteRepository(db)), null!, null!, null!, null!, null!, null!);
+    }
+
+    [Theory]
+    [InlineData(0, 1, false, "Non è possibile eliminare un progetto con figli!")]
+    [InlineData(0, 0, true, null)]
+    public void The_delete_precheck_runs_for_the_pers3_responsabile_and_names_the_block(int links, int children, bool ok, string? error)
+    {
+        var db = new FakeDb().Then([.. Opens, Responsabile(5), 1, links, children]);
+        var result = Assert.IsType<OkObjectResult>(Progetti(db, "ED3").EliminaPrecheck(3)).Value!;
+        Assert.Equal($"{{ ok = {ok}, error = {error} }}", result.ToString());
+        Assert.Equal(3, db.Log[3].Args["id"]);
+    }
+
+    [Theory]
+    [InlineData("create", "EI", "403")]        // Insert without the Progetti administration
+    [InlineData("duplicate", "EI3", "403")]    // not the responsabile
+    [InlineData("duplicate", "EI3", "form")]   // the responsabile, but no copy form
+    [InlineData("delete", "ED", "403")]        // the responsabile without Pers3
+    public void Project_writes_check_insert_admin_responsabile_and_pers(string call, string grants, string outcome)
+    {
+        var responsabile = outcome == "form" || call == "delete" ? 5 : 9;
+        var db = new FakeDb().Then(call == "delete" ? [.. Opens, Responsabile(5)] : [Responsabile(responsabile)]);
+        var c = Progetti(db, grants);
+        Action act = call switch
+        {
+            "create" => () => c.Create(null!),
+            "duplicate" => () => c.Duplica(3, new ProgettoDuplicaBozzaInput(null!, null)),
+            _ => () => c.Delete(3),
+        };
+        Outcome(outcome, act);
+    }
 }
