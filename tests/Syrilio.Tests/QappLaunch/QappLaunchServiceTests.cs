@@ -34,4 +34,18 @@ public class QappLaunchServiceTests
         Assert.Equal(outcome, new QappLaunchService(rows).LaunchUrl(1, 9).Outcome);
         Assert.Equal(0, rows.Minted);
     }
+
+    [Theory]
+    [InlineData(null, 404, "NOT_FOUND")]
+    [InlineData("3", 403, "FORBIDDEN")]
+    [InlineData(" ", 400, "NO_WEBURL")]
+    [InlineData("N", 200, null)]
+    public void Launch_controller_answers_each_refusal_with_its_own_status_and_code(string? see, int status, string? code)
+    {
+        var rows = new Rows(see is null ? null : Row(see == " " ? " " : "https://q.test/app", see == " " ? "N" : see));
+        var result = (Microsoft.AspNetCore.Mvc.ObjectResult)new QappLaunchController(new QappLaunchService(rows), Signed.As(1, "E")).LaunchUrl(9);
+        Assert.Equal(status, result.StatusCode);
+        var body = result.Value!;
+        Assert.Equal(code ?? "https://q.test/app?CMD=LOGIN&TKN=tk", body.GetType().GetProperty(code is null ? "url" : "code")!.GetValue(body));
+    }
 }
