@@ -47,4 +47,29 @@ public class LdapTestServiceTests
     [Fact]
     public async Task Blank_credentials_are_refused_before_any_bind()
         => await Assert.ThrowsAsync<ApiException>(() => Service(389).TestSavedAsync(" ", "p", CancellationToken.None));
+
+    [Theory]
+    [InlineData("E", "403")]
+    [InlineData("U", "403")]
+    [InlineData("EU", "SUCCESS")]
+    public async Task General_options_test_needs_execute_and_update_on_the_general_area(string grants, string outcome)
+    {
+        using var directory = new LdapBindStub("cn=admin", "secret");
+        var controller = new GeneralOptionsLdapTestController(Signed.As(3, grants), Service(directory.Port));
+        if (outcome == "403")
+            Assert.Equal(HttpStatusCode.Forbidden, (await Assert.ThrowsAsync<ApiException>(() => controller.Test(new("cn=admin", "secret"), CancellationToken.None))).Status);
+        else
+            Assert.Equal(outcome, ((LdapTestResult)((Microsoft.AspNetCore.Mvc.OkObjectResult)(await controller.Test(new("cn=admin", "secret"), CancellationToken.None)).Result!).Value!).Code);
+    }
+
+    [Fact]
+    public async Task Public_test_takes_the_legacy_token_and_binds_to_the_saved_server()
+    {
+        using var directory = new LdapBindStub("cn=admin", "secret");
+        var controller = new LdapTestController(Service(directory.Port));
+        var config = (LdapTestConfiguration)((Microsoft.AspNetCore.Mvc.OkObjectResult)controller.Configuration(LdapTestService.LegacyToken).Result!).Value!;
+        Assert.Equal(new LdapTestConfiguration("127.0.0.1", directory.Port), config);
+        var result = (LdapTestResult)((Microsoft.AspNetCore.Mvc.OkObjectResult)(await controller.Test(new(LdapTestService.LegacyToken, "cn=admin", "bad"), CancellationToken.None)).Result!).Value!;
+        Assert.Equal("INVALID_CREDENTIALS", result.Code);
+    }
 }
