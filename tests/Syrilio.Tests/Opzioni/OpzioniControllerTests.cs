@@ -1,0 +1,32 @@
+using System.Net;
+using Syrilio.Opzioni;
+using Syrilio.Tests.Support;
+using Xunit;
+
+namespace Syrilio.Tests.Opzioni;
+
+public class OpzioniControllerTests
+{
+    static OpzioniController Controller(int tipoUtente, Dictionary<int, string> grants) =>
+        new(Http.Current(Http.Context(Http.Rossi with { TipoUtente = tipoUtente }), Signed.Grants(grants)), new OpzioniRepository(new FakeDb()), null!, null!, null!);
+
+    [Theory]
+    [InlineData(0, false)]
+    [InlineData(2, true)]
+    public void Catalog_shows_areas_the_user_may_open_and_project_parameters_to_the_administrator_only(int tipoUtente, bool parametri)
+    {
+        var areas = Controller(tipoUtente, new() { [39] = "EU", [64] = "I" }).Catalog();
+        var progetti = Assert.Single(areas);   // execute opens an area
+        Assert.Equal("progetti", progetti.Key);
+        Assert.Equal(parametri, progetti.Sections.Any(s => s.Key == "parametri"));
+        var tipi = progetti.Sections.Single(s => s.Key == "tipi-progetto");
+        Assert.Equal((false, true, false), (tipi.CanInsert, tipi.CanUpdate, tipi.CanDelete));
+    }
+
+    [Theory]
+    [InlineData("nessuna", "tipi", 0, "E", HttpStatusCode.NotFound)]
+    [InlineData("progetti", "tipi-progetto", 0, "U", HttpStatusCode.Forbidden)]
+    [InlineData("progetti", "parametri", 0, "E", HttpStatusCode.Forbidden)]   // a direct call is refused too
+    public void Load_refuses_unknown_sections_missing_execute_and_reserved_parameters(string area, string section, int tipoUtente, string grants, HttpStatusCode status) =>
+        Assert.Equal(status, Signed.Fails(() => Controller(tipoUtente, new() { [39] = grants }).Load(area, section)).Status);
+}
