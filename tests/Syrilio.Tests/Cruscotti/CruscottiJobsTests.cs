@@ -45,11 +45,15 @@ public class CruscottiJobsTests
     }
 
     [Fact]
-    public void A_chart_of_a_dashboard_outside_the_user_tree_is_not_found()
+    public void A_dashboard_outside_the_user_tree_is_not_found_and_only_a_query_dashboard_has_data()
     {
-        var db = new FakeDb().Then(0, FakeDb.Rows("ID_QUERY,TITOLO_QUERY,DESCR_GRUPPO,TIPO_TYPE,IS_SHOW_CHART", [2, "Altro", "G", 1, "Y"]));
+        var tree = FakeDb.Rows("ID_QUERY,TITOLO_QUERY,DESCR_GRUPPO,TIPO_TYPE,IS_SHOW_CHART", [2, "Altro", "G", 2, "Y"]);
+        var db = new FakeDb().Then(0, tree);
         Assert.IsType<NotFoundResult>(Controller(db, "E").ChartPng(3));
         Assert.Equal(2, db.Log.Count);
+
+        var qapp = new FakeDb().Then(0, tree, FakeDb.Rows("ID_QUERY,TITOLO_QUERY,TIPO_TYPE,ID_QAPP_COMMAND", [2, "Altro", 2, 4]));
+        Assert.IsType<BadRequestObjectResult>(Controller(qapp, "E").Data(2));
     }
 
     static CruscottoDataResponse Data(string summary, params (string Zona, string Anno, object? Qta)[] rows) =>

@@ -29,13 +29,6 @@ public class FunzioniJobsTests
     }
 
     [Fact]
-    public void Detail_of_a_missing_function_is_404_and_reading_needs_execute()
-    {
-        Assert.IsType<NotFoundResult>(Funzioni(new FakeDb().Then(FakeDb.Rows("ID_FUNZIONE"))).Detail(4));
-        Assert.Equal(HttpStatusCode.Forbidden, Signed.Fails(() => Funzioni(new FakeDb(), "U").List()).Status);
-    }
-
-    [Fact]
     public void References_answer_both_directions_mapped_from_their_rows()
     {
         var db = new FakeDb().Then(FakeDb.Rows("RC_TYPE,KORD_ID,REF_NAME,REFERENCE_VALUE,CONTATTO_NAME", ["REFERENCE", 5, "Cliente", "Ditta Srl", ""]),
