@@ -52,3 +52,33 @@ public class LicenceSeatsGateTests
         Assert.Empty(loads);
     }
 }
+
+public class LicenceSeatsControllerTests
+{
+    static readonly LicenceSeats Over = new(10, false, 12, 5, 5, 0), Within = new(10, false, 10, 5, 5, 0);
+
+    [Theory]
+    [InlineData(0, true, "403")]
+    [InlineData(2, false, "409")]   // reread: no longer over the licences
+    [InlineData(2, true, "fixed")]
+    public void Only_the_administrator_removes_logins_and_only_while_the_seats_are_exceeded(int tipoUtente, bool over, string outcome)
+    {
+        var loads = new Queue<LicenceSeats>([over ? Over : Within, Within]);
+        var db = new FakeDb { Transactions = true }.Then(2, 1);
+        var controller = new LicenceSeatsController(new LicenceSeatsGuard(loads.Dequeue, TimeProvider.System, NullLogger.Instance), db,
+            Http.Current(Http.Context(Http.Rossi with { TipoUtente = tipoUtente })));
+        var fix = new LicenceSeatsFix([3, 4], [8]);
+        if (outcome == "fixed")
+        {
+            var view = controller.Fix(fix);
+            Assert.Equal((false, null, 10), (view.Blocked, view.Users, view.LoginUsers));
+            Assert.Equal((3, 4, 5), ((int)db.Log[0].Args["ids1"]!, (int)db.Log[0].Args["ids2"]!, (int)db.Log[0].Args["byUserId"]!));
+            Assert.Contains("LIGHT_LOGIN = 'Y'", db.Log[1].Sql);
+        }
+        else
+        {
+            Assert.Equal(outcome, ((int)Assert.Throws<ApiException>(() => controller.Fix(fix)).Status).ToString());
+            Assert.Empty(db.Log);
+        }
+    }
+}
