@@ -165,7 +165,7 @@ public sealed partial class DisposizioniWriteRepository
 
         // Other open participants = the not-yet-completed siblings of this same step.
         int open = conn.ExecuteScalar<int>(OtherOpenSiblingsSql,
-            new { idEvento, idStep, idAttivita }, tx);
+            new { idEvento, step = idStep, idAttivita }, tx);
         if (open == 0) { tx.Rollback(); return 0; }
 
         // DATA_EFFETTIVA IS NULL is checked again in the update so a participant signed
@@ -221,7 +221,7 @@ public sealed partial class DisposizioniWriteRepository
         // The rows are materialised with AsList before inserting, so the reader is closed before
         // further commands run on the same connection.
         foreach (dynamic r in conn.Query(TemplAltriRowsSql,
-            new { idTemplate, tid = templateDetailId }, tx).AsList())
+            new { m = idTemplate, d = templateDetailId }, tx).AsList())
         {
             Dictionary<string, object?> d = DapperExtensions.AsDict((IDictionary<string, object?>)r);
             InsertRecipient(conn, tx, idEvento, idAttivita,
@@ -349,9 +349,9 @@ public sealed partial class DisposizioniWriteRepository
 
     /// <summary>§44: version of a template step's other recipients.</summary>
     public string StepAltriRecipientsVersion(int templateId, int idStep)
-        => Syrilio.Common.DataVersion.Read(_db, StepAltriVersionSql, new { tid = templateId, s = idStep });
+        => Syrilio.Common.DataVersion.Read(_db, StepAltriVersionSql, new { m = templateId, d = idStep });
 
     /// <summary>§44: version of a template disposition's other recipients.</summary>
     public string DispAltriRecipientsVersion(int templateId, int idTemplAttivita)
-        => Syrilio.Common.DataVersion.Read(_db, DispAltriVersionSql, new { tid = templateId, ta = idTemplAttivita });
+        => Syrilio.Common.DataVersion.Read(_db, DispAltriVersionSql, new { m = templateId, d = idTemplAttivita });
 }

@@ -84,4 +84,18 @@ public class RecordDocumentiControllersTests
         var anonymous = new ComunicazioniConfigController(new DocumentiRepository(db), Http.Current(Http.Context()));
         Assert.Equal(HttpStatusCode.Unauthorized, Assert.Throws<ApiException>(() => anonymous.GetUploadConfig()).Status);
     }
+
+    [Fact]
+    public async Task A_document_is_copied_from_the_archive_only_onto_a_saved_record_and_only_when_it_has_a_file()
+    {
+        var current = Http.Current(Http.Context(Http.Rossi), new Privs().Grant(4, "UPDATE"));
+        ArticoloDocumentiController C(FakeDb db) => new(new DocumentiRepository(db), null!, current, null!,
+            new ComunicazioneFromDocumentService(new Syrilio.Documenti.Archivio.DocArchivioRepository(db), new DocAltriFileWriteRepository(db), null!));
+        var none = new FakeDb();
+        Assert.Equal("id", (await Assert.ThrowsAsync<ApiException>(() => C(none).CreaDaDocumento(0, new(7), default))).Field);
+        Assert.Empty(none.Log);
+        var db = new FakeDb().Then(new object?[] { null });
+        Assert.Equal("idDocumento", (await Assert.ThrowsAsync<ApiException>(() => C(db).CreaDaDocumento(8, new(7), default))).Field);
+        Assert.Equal(7, db.Log.Single().Args["idDocumento"]);
+    }
 }

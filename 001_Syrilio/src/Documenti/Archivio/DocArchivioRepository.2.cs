@@ -100,7 +100,7 @@ public sealed partial class DocArchivioRepository
             profId,
             source = (int)source,
             template,
-            templating = source != DocArchiveSource.Company ? 1 : 0
+            sourceRead = source != DocArchiveSource.Company ? 1 : 0
         }).ToList();
         // In company mode, admins get the virtual root at the head of the list.
         if (source == DocArchiveSource.Company & isAdmin)

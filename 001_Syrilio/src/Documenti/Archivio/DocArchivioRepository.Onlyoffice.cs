@@ -18,7 +18,7 @@ public sealed partial class DocArchivioRepository
         // No transaction is used here: the metadata read and the update run as separate
         // statements.
         var meta = conn.QueryFirstOrDefault<OnlyOfficeMetaRow>(OnlyOfficeFileMetaSql,
-            new { fileId });
+            new { idFile = fileId });
         if (meta == null) return 0;
 
         // The existing row's storage format is kept. Uncompressed rows receive the raw bytes, and
@@ -49,7 +49,7 @@ public sealed partial class DocArchivioRepository
         using var tx = conn.BeginTransaction();
 
         var meta = conn.QueryFirstOrDefault<OnlyOfficeMetaRow>(OnlyOfficeFileMetaSql,
-            new { fileId }, tx);
+            new { idFile = fileId }, tx);
         if (meta == null) { tx.Rollback(); return 0; }
 
         var compressed = meta.IsCompressed?.Trim() is "Y" or "y";

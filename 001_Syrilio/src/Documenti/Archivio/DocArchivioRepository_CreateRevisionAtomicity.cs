@@ -251,7 +251,7 @@ public sealed partial class DocArchivioRepository
         cn.Open();
         using var tx = cn.BeginTransaction(IsolationLevel.ReadCommitted);
 
-        var row = cn.QueryFirstOrDefault<PublicFileRow>(PublicFileRowSql, new { idRevisione, userId }, tx);
+        var row = cn.QueryFirstOrDefault<PublicFileRow>(PublicFileRowSql, new { idRev = idRevisione, userId }, tx);
         if (row == null) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.SourceNotFound); }
         if (!isAdmin && !row.CanApprova) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.Forbidden); }
 
@@ -283,7 +283,7 @@ public sealed partial class DocArchivioRepository
         cn.Open();
         using var tx = cn.BeginTransaction(IsolationLevel.ReadCommitted);
 
-        var row = cn.QueryFirstOrDefault<PublicFileRow>(PublicFileRowSql, new { idRevisione, userId }, tx);
+        var row = cn.QueryFirstOrDefault<PublicFileRow>(PublicFileRowSql, new { idRev = idRevisione, userId }, tx);
         if (row == null) { tx.Rollback(); return DocRevisionDeleteStatus.NotFound; }
         if (!isAdmin && !row.CanApprova) { tx.Rollback(); return DocRevisionDeleteStatus.Forbidden; }
 
