@@ -82,7 +82,26 @@ public class PartEControllerTests
     {
         var current = As(40, grants);
         var (repo, access, _) = Gates(db, current);
-        return new(new RegistrazioniProgettiRepository(db), repo, access, current, null!, null!, null!, null!, null!);
+        return new(new RegistrazioniProgettiRepository(db), repo, access, current, null!, null!,
+            new CostiWriteService(new CostiWriteRepository(db)), null!, null!);
+    }
+
+    static readonly ProgettoCostoForm Viaggio = new(2, new DateTime(2026, 12, 10, 15, 0, 0), "Viaggio", "KM", 120m, 0.4m, 0, 0, 6);
+
+    [Theory]
+    [InlineData(0, 1, 0, null)]
+    [InlineData(1, 1, 0, "idArticolo")]    // the cost type asks for an article
+    [InlineData(0, 0, 0, "idFase")]        // a phase of another project
+    [InlineData(0, 1, 7, null)]          // a zero article is stored as NULL, another as given
+    public void A_registered_cost_is_checked_against_its_type_and_phase_then_stored(int needsArticolo, int faseOk, int articolo, string? field)
+    {
+        var db = new FakeDb { Transactions = true }.Then([.. Opens, 31, needsArticolo, faseOk, 1]);
+        var call = () => Registrazioni(db, "EI").CreateCosto(new RegCostoCreate(3, Viaggio with { IdArticolo = articolo }));
+        if (field is not null) { Outcome(field, () => call()); return; }
+        Assert.Equal("{ id = 31 }", Assert.IsType<OkObjectResult>(call()).Value!.ToString());
+        var insert = db.Log[^1].Args;
+        Assert.Equal((31, 3, new DateTime(2026, 12, 10), "KM", articolo == 0 ? null : articolo, null, 6, 5),
+            (insert["id"], insert["idProgetto"], insert["data"], insert["codUm"], insert["idArticolo"], insert["idDip"], insert["idFase"], insert["idUtente"]));
     }
 
     [Fact]
