@@ -253,6 +253,13 @@ public static class ConsultazioneSqlBuilder
             result.Append(!string.IsNullOrWhiteSpace(tab.VisibilityWhere)
                 ? " AND (" + tab.VisibilityWhere + ")"
                 : ModuleVisibility.AndWhere(descriptor.Kord, descriptor.VisibilityAlias, visibility));
+            // A tab that includes the user visibility keeps the module visibility next to its own.
+            if (tab.IncludeUserVisibility && !string.IsNullOrWhiteSpace(tab.VisibilityWhere)
+                && !string.IsNullOrWhiteSpace(descriptor.VisibilityAlias))
+            {
+                result.Append(ModuleVisibility.AndWhere(descriptor.Kord, descriptor.VisibilityAlias, visibility));
+            }
+
             AddVisibilityParameters(parameters, visibility);
         }
 

@@ -23,8 +23,8 @@ public sealed record ConsultazioneTab(
     string BaseSelect,
     string RecordIdExpression,
     IReadOnlyList<CriterionDef> Criteria,
-    bool SupportsCdata,
-    bool SupportsRefCdata,
+    bool SupportsCdata = false,
+    bool SupportsRefCdata = false,
     // Extra condition applied inside the search WHERE.
     string? InnerWhere = null,
     // Extra SELECT columns of the BaseSelect.
@@ -42,7 +42,14 @@ public sealed record ConsultazioneTab(
     IReadOnlyList<ConsultazioneTabVariant>? Variants = null,
     // Columns appended to the select list on demand only.
     IReadOnlyList<ConsultazioneOptionalColumn>? OptionalColumns = null,
-    bool DistinctOnlyWithRiferimenti = false)
+    bool DistinctOnlyWithRiferimenti = false,
+    // Column of the head record (e.g. "ETE.ID_EVENTO"), sent to the client with the tab metadata.
+    string? HeadKeyCol = null,
+    // With a tab VisibilityWhere, also apply the module visibility of the user (built from the
+    // descriptor's VisibilityAlias) instead of letting the tab condition replace it.
+    bool IncludeUserVisibility = false,
+    // The client runs the search only when the user presses it (no search on opening).
+    bool DeferUntilPressed = false)
 {
     /// <summary>
     /// Names are matched case-insensitively, the first match wins if names repeat, and null means

@@ -83,7 +83,9 @@ public sealed record ConsultazioneCdataSource(string Key, string Label, int Kord
 /// <summary>
 /// Una colonna/campo da aggiungere a <c>SELECT_TXT</c> (multi tabella / report flat) o a
 /// <c>COLUMN_TXT</c> (un blocco CDATA): nome, intestazione e, facoltativi, larghezza,
-/// allineamento, visibilita' e cella.
+/// allineamento, visibilita' e cella; poi i dati di sola presentazione che vanno al client con i
+/// metadati della colonna: formato del valore, stile e allineamento della cella, colonna chiave
+/// del record (<see cref="Key"/>) e colonna di dettaglio (<see cref="Dettaglio"/>).
 /// </summary>
 public sealed record ColumnSpec(
     string Name,
@@ -91,4 +93,9 @@ public sealed record ColumnSpec(
     int? Width = null,
     string? Alignment = null,
     bool Visible = true,
-    string? Cell = null);
+    string? Cell = null,
+    string? Format = null,
+    string? Style = null,
+    string? CellAlign = null,
+    bool? Key = null,
+    bool? Dettaglio = null);

@@ -45,4 +45,24 @@ public enum CriterionDefaultValue
     CurrentYearStart,
     /// <summary>Fine dell'anno corrente.</summary>
     CurrentYearEnd,
+    /// <summary>Primo giorno del mese corrente.</summary>
+    RelativeMonthFirstDay,
+    /// <summary>Il minimo: il campo si apre senza data, cioe' senza limite.</summary>
+    Min,
+}
+
+/// <summary>Il calcolo dei valori predefiniti dei criteri.</summary>
+public static class CriterionDefaultValues
+{
+    /// <summary>
+    /// La data del default rispetto a <paramref name="today"/>; null per None e Min (nessuna data:
+    /// una data minima in un "a data" escluderebbe ogni riga).
+    /// </summary>
+    public static DateTime? Resolve(this CriterionDefaultValue value, DateTime today) => value switch
+    {
+        CriterionDefaultValue.CurrentYearStart => new DateTime(today.Year, 1, 1),
+        CriterionDefaultValue.CurrentYearEnd => new DateTime(today.Year, 12, 31),
+        CriterionDefaultValue.RelativeMonthFirstDay => new DateTime(today.Year, today.Month, 1),
+        _ => null,
+    };
 }

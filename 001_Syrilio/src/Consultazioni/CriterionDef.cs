@@ -195,6 +195,10 @@ public sealed class CriterionDef
             defaultOptions: options.Select(o => o.Key).ToList());
     }
 
+    /// <summary>The tri-state option set with its options listed one by one.</summary>
+    public static CriterionDef TriStateSet(string name, params (string Key, string Sql)[] options) =>
+        TriStateSet(name, (IReadOnlyList<(string Key, string Sql)>)options);
+
     /// <summary>
     /// An option set whose selection matches any of the chosen options; no value or an empty
     /// selection applies <paramref name="emptyPredicate"/>, or nothing when there is none.
@@ -202,6 +206,16 @@ public sealed class CriterionDef
     public static CriterionDef OptionSetAny(string name, IReadOnlyList<(string Key, string Sql)> options,
         string? emptyPredicate = null) =>
         new(name, CriterionKind.OptionSetAny, emptyPredicate ?? "", options: options);
+
+    /// <summary>The option set with its options listed one by one and no empty predicate.</summary>
+    public static CriterionDef OptionSetAny(string name, params (string Key, string Sql)[] options) =>
+        OptionSetAny(name, (IReadOnlyList<(string Key, string Sql)>)options);
+
+    /// <summary>
+    /// A projection switch: a flag that only selects an optional column of the tab (see
+    /// <see cref="ConsultazioneOptionalColumn"/>) and adds no condition.
+    /// </summary>
+    public static CriterionDef Projection(string name) => new(name, CriterionKind.Projection, "");
 
     /// <summary>
     /// A yes/no pair: selecting exactly one side applies its predicate, selecting none or both
@@ -314,6 +328,7 @@ public sealed class CriterionDef
             // their own.
             case CriterionKind.ResultMode:
             case CriterionKind.Operator:
+            case CriterionKind.Projection:
                 return "";
             default:
                 // Defensive: a CriterionKind added without a matching case here would otherwise be

@@ -591,7 +591,7 @@ public static class AltreAnagraficheConsultazione
     /// missing from that array gets index -1 and sorts before all listed tabs.
     /// </summary>
     public static readonly ConsultazioneDescriptor Descriptor = new(
-        Name: "altre-anagrafiche",
+        Module: "altre-anagrafiche",
         Kord: Kord,
         Tabs: [.. new ConsultazioneTab[]
         {
@@ -601,9 +601,9 @@ public static class AltreAnagraficheConsultazione
                     CriterionDef.PrefixLike("matricolaCostruttore", "CA.MATRICOLA_COSTRUTTORE"),
                     CriterionDef.PrefixLike("modello", "CA.MODELLO"),
                     CriterionDef.PrefixLike("costruttore", "CA.COSTRUTTORE")),
-                IncludeUserVisibility: true, VisibilityProtected: true,
-                VisibilityFilter: AssetVisibilityPers1,
-                ExtraColumns: Columns(new ColumnSpec("NOTE_TXT", "Note", 230))),
+                IncludeUserVisibility: true,
+                VisibilityWhere: AssetVisibilityPers1,
+                Columns: Columns(new ColumnSpec("NOTE_TXT", "Note", 230))),
             new("interventi", "Lista interventi",
                 Interventi, "CA.ID_CESPITE",
                 Beni(WithBasic(
@@ -615,44 +615,44 @@ public static class AltreAnagraficheConsultazione
                     CriterionDef.ResultMode(
                         "opzioniAvanzate",
                         ModeNessunFiltro, ModeDettagliChecklist, ModeDettagliRiferimenti))),
-                IncludeUserVisibility: true, VisibilityProtected: false,
-                VisibilityFilter: AssetVisibilityPers2,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: true,
+                VisibilityWhere: AssetVisibilityPers2,
+                Columns: Columns(
                     new ColumnSpec("ID_TESTATA_OP", "N. ro", 80),
                     new ColumnSpec("DESCR_TIPO_OPERAZIONE", "Tipo intervento", 170),
                     new ColumnSpec("DESCR_OPERAZIONE_TXT", "Descrizione intervento", 270),
                     new ColumnSpec("DATA", "Data", 105),
                     new ColumnSpec("ESECUTORE_INTERVENTO", "Esecutore", 170),
                     new ColumnSpec("STATO", "Stato intervento", 120),
-                    new ColumnSpec("COSTO_TOTALE", "Costo totale", 110, Align: "right")),
-                CdataSources: [new("interventi", "Interventi", 23, "MTO.ID_TESTATA_OP")],
+                    new ColumnSpec("COSTO_TOTALE", "Costo totale", 110, Alignment: "right")),
+                AdditionalCdataSources: [new("interventi", "Interventi", 23, "MTO.ID_TESTATA_OP")],
                 Variants: InterventiVariants),
             new("programmi", "Programma interventi",
                 Programmi, "CA.ID_CESPITE",
                 Beni(WithBasic(
                     CriterionDef.DateFrom("dataScadenzaDa", "MPO.DATA_SCADENZA", CriterionDefaultValue.RelativeMonthFirstDay),
-                    CriterionDef.DateTo("dataScadenzaA", "MPO.DATA_SCADENZA", CriterionDefaultValue.RelativeYearLastDay),
+                    CriterionDef.DateTo("dataScadenzaA", "MPO.DATA_SCADENZA", CriterionDefaultValue.CurrentYearEnd),
                     CriterionDef.FlagOff("mostraSospesi", "MPO.SOSPESO = 'N'"),
                     CriterionDef.Flag("programmaCompleto", "1 = 1"),
                     CriterionDef.Flag("soloAnnoCorrente", "MPO.DATA_SCADENZA >= DATEFROMPARTS(YEAR(GETDATE()), 1, 1) AND MPO.DATA_SCADENZA < DATEFROMPARTS(YEAR(GETDATE()) + 1, 1, 1)", true))),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                VisibilityFilter: AssetVisibilityPers2,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                VisibilityWhere: AssetVisibilityPers2,
+                Columns: Columns(
                     new ColumnSpec("ID_PROG_OPERAZIONE", "Id programma", null, null, false),
                     new ColumnSpec("DESCR_TIPO_OPERAZIONE", "Tipo intervento", 180),
                     new ColumnSpec("DATA_SCADENZA", "Scadenza", 105),
                     new ColumnSpec("DATA_ULTIMA", "Ultima registrazione", 125),
                     new ColumnSpec("FREQUENZA", "Frequenza", 100),
-                    new ColumnSpec("SOSPESO", "Sospeso", 85, Align: "center", Format: "flagYN")),
+                    new ColumnSpec("SOSPESO", "Sospeso", 85, Alignment: "center", Format: "flagYN")),
                 PostProcess: ExpandProgrammaCompleto),
             new("utilizzatori", "Utilizzatori",
                 Utilizzatori, "CA.ID_CESPITE",
                 WithBasic(
                     CriterionDef.DateFrom("utilizzoDa", "CU.DA_DATA", CriterionDefaultValue.RelativeMonthFirstDay),
-                    CriterionDef.DateTo("utilizzoA", "CU.A_DATA", CriterionDefaultValue.RelativeYearLastDay),
+                    CriterionDef.DateTo("utilizzoA", "CU.A_DATA", CriterionDefaultValue.CurrentYearEnd),
                     CriterionDef.Flag("soloAnnoCorrente", "CU.DA_DATA >= DATEFROMPARTS(YEAR(GETDATE()), 1, 1) AND CU.A_DATA < DATEFROMPARTS(YEAR(GETDATE()) + 1, 1, 1)", true)),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                Columns: Columns(
                     new ColumnSpec("ID_UTILIZZATORE", "Id utilizzatore", null, null, false),
                     new ColumnSpec("UTILIZZATORE", "Utilizzatore", 210),
                     new ColumnSpec("DA_DATA", "Da data", 105),
@@ -664,14 +664,14 @@ public static class AltreAnagraficheConsultazione
                     CriterionDef.PrefixLike("codiceArticolo", "AA.COD_ARTICOLO"),
                     CriterionDef.PrefixLike("descrizioneArticolo", "AA.DESCR_ARTICOLO"),
                     CriterionDef.Flag("soloArticoliAttivi", "AA.STATO = 'A'").Captioned("Articolo attivi")),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                Columns: Columns(
                     new ColumnSpec("ID_ARTICOLO", "Id articolo", null, null, false),
                     new ColumnSpec("COD_ARTICOLO", "Codice articolo", 140),
                     new ColumnSpec("DESCR_ARTICOLO", "Descrizione articolo", 260),
                     new ColumnSpec("DATA", "Data", 105),
-                    new ColumnSpec("QTA", "Quantità", 90, Align: "right"),
-                    new ColumnSpec("ART_ATTIVA", "Articolo attivo", 105, Align: "center", Format: "flagYN"),
+                    new ColumnSpec("QTA", "Quantità", 90, Alignment: "right"),
+                    new ColumnSpec("ART_ATTIVA", "Articolo attivo", 105, Alignment: "center", Format: "flagYN"),
                     new ColumnSpec("NOTE", "Note", 220))),
             new("costi", "Costi interventi",
                 Costi, "CA.ID_CESPITE",
@@ -683,18 +683,18 @@ public static class AltreAnagraficheConsultazione
                     CriterionDef.PrefixLike("esecutoreCosto", "VUDC.DESCR_DIPENDENTE").Captioned("Costi esecutore"),
                     CriterionDef.Flag("soloAnnoCorrente", "MTO.DATA >= DATEFROMPARTS(YEAR(GETDATE()), 1, 1) AND MTO.DATA < DATEFROMPARTS(YEAR(GETDATE()) + 1, 1, 1)"),
                     CriterionDef.Flag("soloInterventiAperti", "MTO.STATO IN ('A', 'R')", true))),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                VisibilityFilter: AssetVisibilityPers2,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                VisibilityWhere: AssetVisibilityPers2,
+                Columns: Columns(
                     new ColumnSpec("ID_TESTATA_OP", "N. ro intervento", 110),
                     new ColumnSpec("ID_MAN_COSTO", "Id costo", null, null, false),
                     new ColumnSpec("DATA_COSTO", "Data costo", 105),
                     new ColumnSpec("DESCR_TIPO_COSTO", "Tipo costo", 160),
                     new ColumnSpec("DESCR_COSTO", "Descrizione costo", 240),
                     new ColumnSpec("ESECUTORE_COSTO", "Esecutore", 170),
-                    new ColumnSpec("QTA", "Quantità", 90, Align: "right"),
-                    new ColumnSpec("PREZZO", "Prezzo", 100, Align: "right"),
-                    new ColumnSpec("IMPORTO", "Importo", 110, Align: "right"))),
+                    new ColumnSpec("QTA", "Quantità", 90, Alignment: "right"),
+                    new ColumnSpec("PREZZO", "Prezzo", 100, Alignment: "right"),
+                    new ColumnSpec("IMPORTO", "Importo", 110, Alignment: "right"))),
             new("promemoria", "Promemoria",
                 Promemoria, "CA.ID_CESPITE",
                 With(
@@ -705,9 +705,9 @@ public static class AltreAnagraficheConsultazione
                     CriterionDef.IdList("tipiPromemoria", "DP.ID_TIPO_PROMEMORIA"),
                     CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
                     Esecutore),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                VisibilityFilter: PromemoriaVisibility,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                VisibilityWhere: PromemoriaVisibility,
+                Columns: Columns(
                     new ColumnSpec("ID_PROMEMORIA", "N. ro", 80),
                     new ColumnSpec("DESCR_PROMEMORIA", "Descrizione", 250),
                     new ColumnSpec("DESCR_TIPO_PROMEMORIA", "Tipo", 150),
@@ -719,66 +719,64 @@ public static class AltreAnagraficheConsultazione
                 With(
                     CriterionDef.PrefixLike("gruppo", "DCG.DESCR_GRUPPO"),
                     CriterionDef.PrefixLike("descrizioneDocumento", "DAF.DESCRIZIONE")),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                VisibilityFilter: AssetVisibilityPers1,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                VisibilityWhere: AssetVisibilityPers1,
+                Columns: Columns(
                     new ColumnSpec("ID_FILE", "Id file", null, null, false),
-                    new ColumnSpec("ESTENSIONE_FILE", "Tipo file", 90, Align: "center", Format: "fileIcon"),
+                    new ColumnSpec("ESTENSIONE_FILE", "Tipo file", 90, Alignment: "center", Format: "fileIcon"),
                     new ColumnSpec("DESCR_GRUPPO", "Gruppo", 140),
                     new ColumnSpec("DESCRIZIONE", "Descrizione documento", 280),
                     new ColumnSpec("DATA_CREAZIONE", "Creato il", 110))),
             new("docCollegati", "Doc. collegati Anagrafica",
                 CollegatiAnagrafica, "CA.ID_CESPITE",
                 With(CriterionDef.PrefixLike("descrizioneDocumento", "VD.DESCR_DOCUMENTO")),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                VisibilityFilter: AssetVisibilityPers1,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                VisibilityWhere: AssetVisibilityPers1,
+                Columns: Columns(
                     new ColumnSpec("ID_DOCUMENTO", "Id documento", null, null, false),
                     new ColumnSpec("COD_DOCUMENTO", "Codice documento", 140),
                     new ColumnSpec("DESCR_DOCUMENTO", "Descrizione documento", 260),
-                    new ColumnSpec("NRO_REVISIONE", "Rev.", 65, Align: "right"),
+                    new ColumnSpec("NRO_REVISIONE", "Rev.", 65, Alignment: "right"),
                     new ColumnSpec("NOTE", "Note", 220))),
             new("documentiInterventi", "Doc. comunicazioni Interventi",
                 DocumentiInterventi, "CA.ID_CESPITE",
                 Beni(WithBasic(
                     CriterionDef.DateFrom("dataInterventoDa", "MTO.DATA", CriterionDefaultValue.RelativeMonthFirstDay),
-                    CriterionDef.DateTo("dataInterventoA", "MTO.DATA", CriterionDefaultValue.RelativeYearLastDay),
+                    CriterionDef.DateTo("dataInterventoA", "MTO.DATA", CriterionDefaultValue.CurrentYearEnd),
                     CriterionDef.Flag("soloAnnoCorrente", "MTO.DATA >= DATEFROMPARTS(YEAR(GETDATE()), 1, 1) AND MTO.DATA < DATEFROMPARTS(YEAR(GETDATE()) + 1, 1, 1)", true),
                     CriterionDef.PrefixLike("gruppo", "DCG.DESCR_GRUPPO"),
                     CriterionDef.PrefixLike("descrizioneDocumento", "DAF.DESCRIZIONE"))),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                VisibilityFilter: AssetVisibilityPers2,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                VisibilityWhere: AssetVisibilityPers2,
+                Columns: Columns(
                     new ColumnSpec("ID_TESTATA_OP", "N. ro intervento", 110),
                     new ColumnSpec("DESCR_OPERAZIONE_TXT", "Intervento", 230),
                     new ColumnSpec("ID_FILE", "Id file", null, null, false),
-                    new ColumnSpec("ESTENSIONE_FILE", "Tipo file", 90, Align: "center", Format: "fileIcon"),
+                    new ColumnSpec("ESTENSIONE_FILE", "Tipo file", 90, Alignment: "center", Format: "fileIcon"),
                     new ColumnSpec("DESCR_GRUPPO", "Gruppo", 140),
                     new ColumnSpec("DESCRIZIONE", "Descrizione documento", 270))),
             new("docCollegatiInterventi", "Doc. collegati Interventi",
                 CollegatiInterventi, "CA.ID_CESPITE",
                 Beni(WithBasic(
                     CriterionDef.DateFrom("dataInterventoDa", "MTO.DATA", CriterionDefaultValue.RelativeMonthFirstDay),
-                    CriterionDef.DateTo("dataInterventoA", "MTO.DATA", CriterionDefaultValue.RelativeYearLastDay),
+                    CriterionDef.DateTo("dataInterventoA", "MTO.DATA", CriterionDefaultValue.CurrentYearEnd),
                     CriterionDef.Flag("soloAnnoCorrente", "MTO.DATA >= DATEFROMPARTS(YEAR(GETDATE()), 1, 1) AND MTO.DATA < DATEFROMPARTS(YEAR(GETDATE()) + 1, 1, 1)", true),
                     CriterionDef.PrefixLike("descrizioneDocumento", "VD.DESCR_DOCUMENTO"))),
-                IncludeUserVisibility: false, VisibilityProtected: false,
-                VisibilityFilter: AssetVisibilityPers2,
-                ExtraColumns: Columns(
+                IncludeUserVisibility: false,
+                VisibilityWhere: AssetVisibilityPers2,
+                Columns: Columns(
                     new ColumnSpec("ID_TESTATA_OP", "N. ro intervento", 110),
                     new ColumnSpec("DESCR_OPERAZIONE_TXT", "Intervento", 230),
                     new ColumnSpec("ID_DOCUMENTO", "Id documento", null, null, false),
                     new ColumnSpec("COD_DOCUMENTO", "Codice documento", 140),
                     new ColumnSpec("DESCR_DOCUMENTO", "Descrizione documento", 260),
-                    new ColumnSpec("NRO_REVISIONE", "Rev.", 65, Align: "right"),
+                    new ColumnSpec("NRO_REVISIONE", "Rev.", 65, Alignment: "right"),
                     new ColumnSpec("NOTE", "Note", 220)))
         }.OrderBy(tab => Array.IndexOf(DelphiTabOrder, tab.Id)).ToList()],
-        ModuleKey: "ANAIS",
-        ModuleCaption: "Altre anagrafiche",
-        IdColumn: "ID_CESPITE",
-        BaseAlias: "CA",
-        HasProtected: true,
-        TipoVisibilityFilter: "CA.PROF_ID = 0 AND CA.ID_TEMPLATE IS NULL AND ((@subModuleId IS NULL AND CTC.ID_TIPO_CESPITE < 3) OR CTC.ID_TIPO_CESPITE = @subModuleId)");
+        Title: "Altre anagrafiche",
+        RecordIdColumn: "ID_CESPITE",
+        VisibilityAlias: "CA",
+        ScopeWhere: "CA.PROF_ID = 0 AND CA.ID_TEMPLATE IS NULL AND ((@subModuleId IS NULL AND CTC.ID_TIPO_CESPITE < 3) OR CTC.ID_TIPO_CESPITE = @subModuleId)");
 
     /// <summary>
     /// Post-processing for the "programmi" tab. When programmaCompleto is set, each repeating

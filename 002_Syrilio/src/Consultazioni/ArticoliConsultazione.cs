@@ -295,7 +295,7 @@ FROM
         new("STATO_DOC", "Stato documento", 124, "center"),
         new("NOTE_REV", "Note di revisione", 192),
         new("IS_COMPRESSED", "Compresso", 74),
-        new("FILE_SIZE", "Dimensione", Align: "right"),
+        new("FILE_SIZE", "Dimensione", Alignment: "right"),
         new("ID_FILE", "Id file", Visible: false),
     };
 
@@ -315,9 +315,9 @@ FROM
         new("DESCR_TIPO_PROMEMORIA", "Tipo", 138),
         new("DESCR_STATO_PROMEMORIA", "Stato", 138),
         new("DATA_INIZIO_PROMEMORIA", "Data", 138),
-        new("ORARIO_INIZIO", "Ora di inizio", Align: "center", Format: "orario"),
-        new("ORARIO_FINE", "Ora di fine", Align: "center", Format: "orario"),
-        new("DURATION", "Durata", Align: "right"),
+        new("ORARIO_INIZIO", "Ora di inizio", Alignment: "center", Format: "orario"),
+        new("ORARIO_FINE", "Ora di fine", Alignment: "center", Format: "orario"),
+        new("DURATION", "Durata", Alignment: "right"),
         new("DESCR_ESECUTORE", "Esecutore", 138),
         new("DATA_INS", "Inserito il", 138),
         new("DESCR_UTENTE_INS", "Inserito da", 138),
@@ -367,7 +367,7 @@ FROM
     /// tabs. Column names listed in each ColumnSpec must match the aliases in that tab's SELECT.
     /// </summary>
     public static readonly ConsultazioneDescriptor Descriptor = new(
-        Menu: "articoli",
+        Module: "articoli",
         Kord: Kord,
         Tabs: new List<ConsultazioneTab>
         {
@@ -398,9 +398,7 @@ FROM
                     CriterionDef.PrefixLike("clifor", "VGA.RAGIONE_SOCIALE")),
                 Columns: CorrelazioniColumns()),
         },
-        DataCheckReportName: "ANAARTICOLI",
         Title: "Articoli",
-        KeyColumn: "ID_ARTICOLO",
-        EntityColumnPrefix: "AA",
-        AziendaConcorrenzaFilter: true);
+        RecordIdColumn: "ID_ARTICOLO",
+        VisibilityAlias: "AA");
 }

@@ -41,7 +41,7 @@ public static class CliforConsultazione
     /// the opposite default of SoloPotenziali.
     /// </summary>
     private static readonly CriterionDef MostraPotenziali =
-        CriterionDef.FlagOff("mostraPotenziali", "GA.STATO_CONTO <> 'P'", defaultEnabled: true)
+        CriterionDef.FlagOff("mostraPotenziali", "GA.STATO_CONTO <> 'P'", defaultOn: true)
                     .Captioned("Mostra potenziali");
     /// <summary>
     /// This lives outside Core, so the client tabs add it through Anagrafica and the contacts tab
@@ -127,7 +127,7 @@ public static class CliforConsultazione
         ContiChiusi.Captioned("Mostra conti chiusi"),
         MostraPotenziali,
         // Esclude i contatti con ATTIVO='N'; il valore nullo vale come attivo.
-        CriterionDef.Flag("soloContattiAttivi", "ISNULL(GC.ATTIVO, 'Y') <> 'N'", defaultEnabled: true),
+        CriterionDef.Flag("soloContattiAttivi", "ISNULL(GC.ATTIVO, 'Y') <> 'N'", defaultOn: true),
     };
 
     // Filtri sulle caratterizzazioni del cliente (GCF_CARATTERIZZAZIONI). Niente di selezionato = nessun filtro.
@@ -195,21 +195,19 @@ public static class CliforConsultazione
         [
             new(
                 Id: "generale",
-                Titolo: "Dati anagrafici",
-                BaseSql: Generale,
-                IdColumn: "GA.ID_CONTO",
-                Filters: Anagrafica()
+                Label: "Dati anagrafici",
+                BaseSelect: Generale,
+                RecordIdExpression: "GA.ID_CONTO",
+                Criteria: Anagrafica()
                 ,
-                CanExport: true,
-                CanChart: true,
-                PreferredSortColumn: "RAGIONE_SOCIALE",
+                OrderBy: "RAGIONE_SOCIALE",
                 Columns: AnagraficaColumns()),
             new(
                 Id: "contatti",
-                Titolo: "Contatti",
-                BaseSql: Contatti,
-                IdColumn: "GA.ID_CONTO",
-                Filters: Contatto()
+                Label: "Contatti",
+                BaseSelect: Contatti,
+                RecordIdExpression: "GA.ID_CONTO",
+                Criteria: Contatto()
                 ,
                 Columns: ChildColumns(
                     new ColumnSpec("ID_CONTATTO", "Id contatto", null, null, false),
@@ -221,10 +219,10 @@ public static class CliforConsultazione
                     new ColumnSpec("E_MAIL", "E-mail", 220))),
             new(
                 Id: "promemoria",
-                Titolo: "Promemoria",
-                BaseSql: Promemoria,
-                IdColumn: "GA.ID_CONTO",
-                Filters:
+                Label: "Promemoria",
+                BaseSelect: Promemoria,
+                RecordIdExpression: "GA.ID_CONTO",
+                Criteria:
                 [
                     .. Anagrafica(
                         CriterionDef.DateFrom("daDataInizio", "DP.DATA_INIZIO_PROMEMORIA", CriterionDefaultValue.Min),
@@ -235,7 +233,7 @@ public static class CliforConsultazione
                         CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
                         Esecutore),
                 ],
-                RowSecuritySql: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR " +
+                VisibilityWhere: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR " +
                     "DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
                 Columns: ChildColumns(
                     new ColumnSpec("ID_PROMEMORIA", "N. ro", 80),
@@ -246,10 +244,10 @@ public static class CliforConsultazione
                     new ColumnSpec("DESCR_ESECUTORE", "Esecutore", 170))),
             new(
                 Id: "documenti",
-                Titolo: "Documenti comunicazioni",
-                BaseSql: Documenti,
-                IdColumn: "GA.ID_CONTO",
-                Filters: DocumentCriteria(
+                Label: "Documenti comunicazioni",
+                BaseSelect: Documenti,
+                RecordIdExpression: "GA.ID_CONTO",
+                Criteria: DocumentCriteria(
                     CriterionDef.PrefixLike("gruppo", "DCG.DESCR_GRUPPO"),
                     CriterionDef.PrefixLike("descrizioneDocumento", "DAF.DESCRIZIONE"))
                 ,
@@ -262,10 +260,10 @@ public static class CliforConsultazione
                     new ColumnSpec("DESCR_CREATORE", "Creato da", 160))),
             new(
                 Id: "docCollegati",
-                Titolo: "Documenti collegati",
-                BaseSql: Collegati,
-                IdColumn: "GA.ID_CONTO",
-                Filters: DocumentCriteria(
+                Label: "Documenti collegati",
+                BaseSelect: Collegati,
+                RecordIdExpression: "GA.ID_CONTO",
+                Criteria: DocumentCriteria(
                     // Nei collegati "descrizioneDocumento" è la descrizione del documento collegato (vista).
                     CriterionDef.PrefixLike("descrizioneDocumento", "V.DESCR_DOCUMENTO"))
                 ,

@@ -18,4 +18,6 @@ public sealed record TabInfo(
     IReadOnlyList<string> DefaultsOn,
     IReadOnlyList<OptionSetInfo> OptionSets,
     IReadOnlyList<CriterionInfo> CriterionDefs,
-    IReadOnlyList<string> CdataSourceKeys);
+    IReadOnlyList<string> CdataSourceKeys,
+    string? HeadKeyCol = null,
+    bool DeferUntilPressed = false);

@@ -106,7 +106,8 @@ public class ConsultazioneQueryService
             columns.Add(new ConsultazioneColumn(colSpec.Name, tipo,
                 ConsultazioneColumnOrder.Caption(descriptor.Module, tab.Id, colSpec.Name, colSpec.Caption),
                 colSpec.Width, colSpec.Alignment, colSpec.Visible, colSpec.Cell
-                ?? ConsultazioneEsito.DefaultCell(tab.Id, colSpec.Name)));
+                ?? ConsultazioneEsito.DefaultCell(tab.Id, colSpec.Name),
+                colSpec.Format, colSpec.Style, colSpec.CellAlign, colSpec.Key, colSpec.Dettaglio));
             added.Add(colSpec.Name);
         }
         // Colonne per-campo dei campi C-data scelti, dopo quelle della scheda (un blocco per campo).

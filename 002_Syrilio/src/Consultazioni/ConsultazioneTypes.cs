@@ -12,7 +12,12 @@ public sealed record ConsultazioneColumn(
     int? Width = null,
     string? Alignment = null,
     bool Visible = true,
-    string? Cell = null);
+    string? Cell = null,
+    string? Format = null,
+    string? Style = null,
+    string? CellAlign = null,
+    bool? Key = null,
+    bool? Dettaglio = null);
 
 /// <summary>
 /// Each row maps column names to values, which may be null.

@@ -178,23 +178,25 @@ public sealed class ConsultazioniController(
                 t.SupportsRefCdata,
                 t.Criteria.Where(c => c.DefaultOn).Select(c => c.Name).ToList(),
                 t.Criteria
-                    .Where(c => c.Kind == CriterionKind.Selection)
-                    .Select(c => new OptionSetInfo(c.Name, c.Options.Select(o => o.Value).ToList()))
+                    .Where(c => c.Kind is CriterionKind.TriStateSet or CriterionKind.OptionSetAny or CriterionKind.PairFlag)
+                    .Select(c => new OptionSetInfo(c.Name, c.Options.Select(o => o.Key).ToList()))
                     .ToList(),
                 t.Criteria.Select(c => new CriterionInfo(
                     c.Name,
                     c.Kind.ToString(),
                     c.DefaultOn,
-                    c.Options.Select(o => o.Value).ToList(),
-                    c.Kind == CriterionKind.Enumerated && c.Options.Count > 0
-                        ? c.Options[0].Value
+                    c.Options.Select(o => o.Key).ToList(),
+                    c.Kind == CriterionKind.ResultMode && c.Options.Count > 0
+                        ? c.Options[0].Key
                         : ResolveDefaultValue(c.DefaultValue),
                     c.LookupKey,
-                    label: c.Label,
+                    Label: c.Label,
                     c.DefaultOptions)).ToList(),
                 (t.SupportsCdata ? new[] { "module" } : Array.Empty<string>())
                 .Concat(t.AdditionalCdataSources?.Select(source => source.Key) ?? Array.Empty<string>())
-                .ToList())).ToList(),
+                .ToList(),
+                t.HeadKeyCol,
+                t.DeferUntilPressed)).ToList(),
             fields,
             cdataSources,
             meta.TipiRiferimento(descriptor.Kord),
@@ -210,12 +212,7 @@ public sealed class ConsultazioniController(
         // Resolved on each request from the server's local date, so a default such as YearEnd
         // turns into, for example, the 31st of December of the current year.
         var today = DateTime.Today;
-        return value switch
-        {
-            CriterionDefaultValue.YearStart => new DateTime(today.Year, 1, 1).ToString("yyyy-MM-dd"),
-            CriterionDefaultValue.YearEnd => new DateTime(today.Year, 12, 31).ToString("yyyy-MM-dd"),
-            _ => null,
-        };
+        return value.Resolve(today)?.ToString("yyyy-MM-dd");
     }
 
     /// <summary>Campi custom riferibili per Tipo Riferimento.</summary>
@@ -328,11 +325,14 @@ public sealed class ConsultazioniController(
         var preset = ConsultazionePickPresets.Require(module, key);
         var privs = GateFor(module, preset, ownerKord, typeId);
         var user = current.RequireUser();
-        // The record is copied with the scoped sub-module; RefTypeId is then set on that copy and
-        // must stay after the copy so the incoming request is not the one changed.
-        var scopedRequest = request with { SubModuleId = ScopeFor(module, preset, request.SubModuleId) };
+        // The record is copied with the scoped sub-module and reference type, so the incoming
+        // request is not the one changed.
         // RefTypeId is only forwarded in reference context; any other preset clears it.
-        scopedRequest.RefTypeId = preset.ReferenceContext ? typeId : null;
+        var scopedRequest = request with
+        {
+            SubModuleId = ScopeFor(module, preset, request.SubModuleId),
+            RefTypeId = preset.ReferenceContext ? typeId : null,
+        };
         // The preset is applied last so its locked criteria override whatever the client sent.
         return query.Run(DescriptorFor(module), preset.Apply(scopedRequest), user.Id, privs.DatiP, user.IsElevated, preset);
     }

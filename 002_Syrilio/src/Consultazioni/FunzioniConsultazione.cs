@@ -123,14 +123,14 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = FD.ID_DOCUMENTO";
     /// </summary>
     private static List<ColumnSpec> Base() => new()
     {
-        new("ID_FUNZIONE", "Id", dettaglio: false),
-        new("COD_FUNZIONE", "Codice", width: 125, dettaglio: true),
-        new("DESCR_FUNZIONE", "Descrizione funzione", width: 280, dettaglio: true),
-        new("ATTIVA", "Attiva", width: 75, align: "center", dettaglio: true, format: "flagYN"),
-        new("COLORE", "Colore", width: 85, align: "center", dettaglio: true),
-        new("VISUALIZZA_MEMBRI", "Visualizza membri", width: 125, align: "center", dettaglio: true, format: "flagYN"),
-        new("FORMA", "Forma", width: 110, dettaglio: true),
-        new("TEAM", "Rapporto gerarchico", width: 145, dettaglio: true),
+        new("ID_FUNZIONE", "Id", Dettaglio: false),
+        new("COD_FUNZIONE", "Codice", Width: 125, Dettaglio: true),
+        new("DESCR_FUNZIONE", "Descrizione funzione", Width: 280, Dettaglio: true),
+        new("ATTIVA", "Attiva", Width: 75, Alignment: "center", Dettaglio: true, Format: "flagYN"),
+        new("COLORE", "Colore", Width: 85, Alignment: "center", Dettaglio: true),
+        new("VISUALIZZA_MEMBRI", "Visualizza membri", Width: 125, Alignment: "center", Dettaglio: true, Format: "flagYN"),
+        new("FORMA", "Forma", Width: 110, Dettaglio: true),
+        new("TEAM", "Rapporto gerarchico", Width: 145, Dettaglio: true),
     };
 
     /// <summary>
@@ -149,23 +149,23 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = FD.ID_DOCUMENTO";
     /// which sets the general data tab apart from the others.
     /// </summary>
     public static readonly ConsultazioneDescriptor Descriptor = new(
-        Codice: "funzioni",
+        Module: "funzioni",
         Kord: Kord,
         Tabs: new List<ConsultazioneTab>
         {
             new("generale", "Generale", Generale, "MF.ID_FUNZIONE", Core(), true, true, null,
-                Columns(new ColumnSpec("NOTE", "Note", width: 240, dettaglio: true))),
+                Columns(new ColumnSpec("NOTE", "Note", Width: 240, Dettaglio: true))),
 
             new("nominativi", "Nominativi", Nominativi, "MF.ID_FUNZIONE",
                 With(CriterionDef.PrefixLike("cognome", "PA.COGNOME"), CriterionDef.PrefixLike("nome", "PA.NOME")),
                 false, false, null,
                 Columns(
-                    new ColumnSpec("ID_DIPENDENTE", "Id dipendente", dettaglio: false),
-                    new ColumnSpec("NRO_MATRICOLA", "Matricola", width: 105, dettaglio: true),
-                    new ColumnSpec("COGNOME", "Cognome", width: 170, dettaglio: true),
-                    new ColumnSpec("NOME", "Nome", width: 150, dettaglio: true),
-                    new ColumnSpec("DESCR_TIPO_ANAGR", "Tipo anagrafica", width: 170, dettaglio: true),
-                    new ColumnSpec("STATO", "Stato nominativo", width: 115, align: "center", dettaglio: true))),
+                    new ColumnSpec("ID_DIPENDENTE", "Id dipendente", Dettaglio: false),
+                    new ColumnSpec("NRO_MATRICOLA", "Matricola", Width: 105, Dettaglio: true),
+                    new ColumnSpec("COGNOME", "Cognome", Width: 170, Dettaglio: true),
+                    new ColumnSpec("NOME", "Nome", Width: 150, Dettaglio: true),
+                    new ColumnSpec("DESCR_TIPO_ANAGR", "Tipo anagrafica", Width: 170, Dettaglio: true),
+                    new ColumnSpec("STATO", "Stato nominativo", Width: 115, Alignment: "center", Dettaglio: true))),
 
             new("promemoria", "Promemoria", Promemoria, "MF.ID_FUNZIONE",
                 With(CriterionDef.DateFrom("daDataInizio", "DP.DATA_INIZIO_PROMEMORIA"), CriterionDef.DateTo("aDataInizio", "DP.DATA_INIZIO_PROMEMORIA"),
@@ -175,35 +175,35 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = FD.ID_DOCUMENTO";
                 false, false,
                 "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
                 Columns(
-                    new ColumnSpec("ID_PROMEMORIA", "N. ro", width: 80, dettaglio: true),
-                    new ColumnSpec("DESCR_PROMEMORIA", "Descrizione", width: 250, dettaglio: true),
-                    new ColumnSpec("DESCR_TIPO_PROMEMORIA", "Tipo", width: 150, dettaglio: true),
-                    new ColumnSpec("DESCR_STATO_PROMEMORIA", "Stato promemoria", width: 150, dettaglio: true),
-                    new ColumnSpec("DATA_INIZIO_PROMEMORIA", "Data", width: 105, dettaglio: true),
-                    new ColumnSpec("DESCR_ESECUTORE", "Esecutore", width: 170, dettaglio: true))),
+                    new ColumnSpec("ID_PROMEMORIA", "N. ro", Width: 80, Dettaglio: true),
+                    new ColumnSpec("DESCR_PROMEMORIA", "Descrizione", Width: 250, Dettaglio: true),
+                    new ColumnSpec("DESCR_TIPO_PROMEMORIA", "Tipo", Width: 150, Dettaglio: true),
+                    new ColumnSpec("DESCR_STATO_PROMEMORIA", "Stato promemoria", Width: 150, Dettaglio: true),
+                    new ColumnSpec("DATA_INIZIO_PROMEMORIA", "Data", Width: 105, Dettaglio: true),
+                    new ColumnSpec("DESCR_ESECUTORE", "Esecutore", Width: 170, Dettaglio: true))),
 
             new("documenti", "Documenti comunicazioni", Documenti, "MF.ID_FUNZIONE",
                 With(CriterionDef.PrefixLike("gruppo", "DCG.DESCR_GRUPPO"), CriterionDef.PrefixLike("descrizioneDocumento", "DAF.DESCRIZIONE")),
                 false, false, null,
                 Columns(
-                    new ColumnSpec("ID_FILE", "Id file", dettaglio: false),
-                    new ColumnSpec("ESTENSIONE_FILE", "Tipo file", width: 90, align: "center", dettaglio: true, format: "fileIcon"),
-                    new ColumnSpec("DESCR_GRUPPO", "Gruppo", width: 140, dettaglio: true),
-                    new ColumnSpec("DESCRIZIONE", "Descrizione documento", width: 280, dettaglio: true),
-                    new ColumnSpec("DATA_CREAZIONE", "Creato il", width: 110, dettaglio: true),
-                    new ColumnSpec("DESCR_CREATORE", "Creato da", width: 160, dettaglio: true))),
+                    new ColumnSpec("ID_FILE", "Id file", Dettaglio: false),
+                    new ColumnSpec("ESTENSIONE_FILE", "Tipo file", Width: 90, Alignment: "center", Dettaglio: true, Format: "fileIcon"),
+                    new ColumnSpec("DESCR_GRUPPO", "Gruppo", Width: 140, Dettaglio: true),
+                    new ColumnSpec("DESCRIZIONE", "Descrizione documento", Width: 280, Dettaglio: true),
+                    new ColumnSpec("DATA_CREAZIONE", "Creato il", Width: 110, Dettaglio: true),
+                    new ColumnSpec("DESCR_CREATORE", "Creato da", Width: 160, Dettaglio: true))),
 
             new("docCollegati", "Documenti collegati", Collegati, "MF.ID_FUNZIONE",
                 With(CriterionDef.PrefixLike("descrizioneDocumento", "V.DESCR_DOCUMENTO")),
                 false, false, null,
                 Columns(
-                    new ColumnSpec("ID_DOCUMENTO", "Id documento", dettaglio: false),
-                    new ColumnSpec("COD_DOCUMENTO", "Codice documento", width: 140, dettaglio: true),
-                    new ColumnSpec("DESCR_DOCUMENTO", "Descrizione documento", width: 260, dettaglio: true),
-                    new ColumnSpec("DESCR_TIPO_DOCUMENTO", "Tipo documento", width: 180, dettaglio: true),
-                    new ColumnSpec("NRO_REVISIONE", "Rev.", width: 65, align: "right", dettaglio: true),
-                    new ColumnSpec("DATA_APPROVAZIONE", "Data approvazione", width: 120, dettaglio: true),
-                    new ColumnSpec("NOTE", "Note", width: 220, dettaglio: true))),
+                    new ColumnSpec("ID_DOCUMENTO", "Id documento", Dettaglio: false),
+                    new ColumnSpec("COD_DOCUMENTO", "Codice documento", Width: 140, Dettaglio: true),
+                    new ColumnSpec("DESCR_DOCUMENTO", "Descrizione documento", Width: 260, Dettaglio: true),
+                    new ColumnSpec("DESCR_TIPO_DOCUMENTO", "Tipo documento", Width: 180, Dettaglio: true),
+                    new ColumnSpec("NRO_REVISIONE", "Rev.", Width: 65, Alignment: "right", Dettaglio: true),
+                    new ColumnSpec("DATA_APPROVAZIONE", "Data approvazione", Width: 120, Dettaglio: true),
+                    new ColumnSpec("NOTE", "Note", Width: 220, Dettaglio: true))),
         },
-        Tabella: "ANAARTICOLI", Titolo: "Funzioni", Chiave: "ID_FUNZIONE", "MF", true);
+        Title: "Funzioni", RecordIdColumn: "ID_FUNZIONE", VisibilityAlias: "MF", SupportsReferences: true);
 }

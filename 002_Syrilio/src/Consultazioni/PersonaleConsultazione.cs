@@ -268,14 +268,14 @@ INNER JOIN PER_DOCUMENTI PD ON PD.ID_DIPENDENTE = PA.ID_DIPENDENTE
 INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
 
     public static readonly ConsultazioneDescriptor Descriptor = new(
-        ModuleKey: "personale",
+        Module: "personale",
         Kord: Kord,
         Tabs: new List<ConsultazioneTab>
         {
             new(
-                Key: "generale",
+                Id: "generale",
                 Label: "Dati anagrafici",
-                BaseSql: Generale,
+                BaseSelect: Generale,
                 "PA.ID_DIPENDENTE",
                 Criteria: Anagrafica(),
                 true,
@@ -295,9 +295,9 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
                     new("NOTE_TXT", "Note", 220)),
                 Variants: new List<ConsultazioneTabVariant> { FunzioniVariant }),
             new(
-                Key: "carriera",
+                Id: "carriera",
                 Label: "Carriera",
-                BaseSql: Carriera,
+                BaseSelect: Carriera,
                 "PA.ID_DIPENDENTE",
                 Criteria: Anagrafica(),
                 Columns: Columns(
@@ -310,9 +310,9 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
                     new("DESCR_TIPO_RAPPORTO", "Tipo rapporto", 170),
                     new("NOTE", "Note", 220))),
             new(
-                Key: "promemoria",
+                Id: "promemoria",
                 Label: "Promemoria",
-                BaseSql: Promemoria,
+                BaseSelect: Promemoria,
                 "PA.ID_DIPENDENTE",
                 Criteria: Anagrafica(
                     CriterionDef.DateFrom("daDataInizio", "DP.DATA_INIZIO_PROMEMORIA"),
@@ -322,7 +322,7 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
                     CriterionDef.IdList("tipiPromemoria", "DP.ID_TIPO_PROMEMORIA"),
                     CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
                     Esecutore),
-                Scope: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
+                VisibilityWhere: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
                 Columns: Columns(
                     new("ID_PROMEMORIA", "N. ro", 80),
                     new("DESCR_PROMEMORIA", "Descrizione", 250),
@@ -333,9 +333,9 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
                     new("ORARIO_FINE", "Ora di fine", 100, "center"),
                     new("DESCR_ESECUTORE", "Esecutore", 170))),
             new(
-                Key: "documenti",
+                Id: "documenti",
                 Label: "Documenti comunicazioni",
-                BaseSql: Documenti,
+                BaseSelect: Documenti,
                 "PA.ID_DIPENDENTE",
                 Criteria: DocumentCriteria(
                     CriterionDef.PrefixLike("gruppo", "DCG.DESCR_GRUPPO"),
@@ -348,9 +348,9 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
                     new("DATA_CREAZIONE", "Creato il", 110),
                     new("DESCR_CREATORE", "Creato da", 160))),
             new(
-                Key: "docCollegati",
+                Id: "docCollegati",
                 Label: "Documenti collegati",
-                BaseSql: Collegati,
+                BaseSelect: Collegati,
                 "PA.ID_DIPENDENTE",
                 Criteria: DocumentCriteria(
                     CriterionDef.PrefixLike("descrizioneDocumento", "V.DESCR_DOCUMENTO")),
@@ -363,9 +363,9 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
                     new("DATA_APPROVAZIONE", "Data approvazione", 120),
                     new("NOTE", "Note", 220))),
             new(
-                Key: "funzioni",
+                Id: "funzioni",
                 Label: "Funzioni",
-                BaseSql: Funzioni,
+                BaseSelect: Funzioni,
                 "PA.ID_DIPENDENTE",
                 Criteria: Anagrafica(CriterionDef.Flag("soloFunzioniAttive", "MF.ATTIVA = 'Y'", true)),
                 Columns: Columns(

@@ -119,10 +119,10 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = CD.ID_DOCUMENTO";
     {
         CriterionDef.IdList("tipiCaratterizzazione",
             "CA.ID_CITTADINI IN (SELECT ID_CITTADINI FROM CIT_CARATTERIZZAZIONI WHERE ID_TIPO_CARATT IN ({0}))",
-            storageKey: "tipiCaratterizzazionePrivati"),
+            lookupKey: "tipiCaratterizzazionePrivati"),
         CriterionDef.IdList("tipiCaratterizzazioneTutte",
             "(SELECT COUNT(DISTINCT CCX.ID_TIPO_CARATT) FROM CIT_CARATTERIZZAZIONI CCX WHERE CCX.ID_CITTADINI = CA.ID_CITTADINI AND CCX.ID_TIPO_CARATT IN ({0})) = {1}",
-            storageKey: "tipiCaratterizzazionePrivati")
+            lookupKey: "tipiCaratterizzazionePrivati")
     };
 
     /// <summary>
@@ -154,7 +154,7 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = CD.ID_DOCUMENTO";
     /// </summary>
     private static List<ColumnSpec> Base() => new()
     {
-        new ColumnSpec("ID_CITTADINI", "Id", IsVisible: false),
+        new ColumnSpec("ID_CITTADINI", "Id", Visible: false),
         new ColumnSpec("STATO", "Stato", 70, "center", Style: "stato"),
         new ColumnSpec("CODICE", "Codice", 115),
         new ColumnSpec("COGNOME", "Cognome", 175),
@@ -173,7 +173,7 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = CD.ID_DOCUMENTO";
 
     /// <summary>Scheda Privati con quattro tab.</summary>
     public static readonly ConsultazioneDescriptor Descriptor = new(
-        Name: "privati",
+        Module: "privati",
         Kord: Kord,
         Tabs:
         [
@@ -201,7 +201,7 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = CD.ID_DOCUMENTO";
                     CriterionDef.IdList("tipiPromemoria", "DP.ID_TIPO_PROMEMORIA"),
                     CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
                     Esecutore),
-                SecuritySql: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
+                InnerWhere: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
                 Columns: Columns(
                     new ColumnSpec("ID_PROMEMORIA", "N. ro", 80),
                     new ColumnSpec("DESCR_PROMEMORIA", "Descrizione", 250),
@@ -213,7 +213,7 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = CD.ID_DOCUMENTO";
                 With(CriterionDef.PrefixLike("gruppo", "DCG.DESCR_GRUPPO"),
                     CriterionDef.PrefixLike("descrizioneDocumento", "DAF.DESCRIZIONE")),
                 Columns: Columns(
-                    new ColumnSpec("ID_FILE", "Id file", IsVisible: false),
+                    new ColumnSpec("ID_FILE", "Id file", Visible: false),
                     new ColumnSpec("ESTENSIONE_FILE", "Tipo file", 90, "center", Style: "fileIcon"),
                     new ColumnSpec("DESCR_GRUPPO", "Gruppo", 140),
                     new ColumnSpec("DESCRIZIONE", "Descrizione documento", 280),
@@ -222,7 +222,7 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = CD.ID_DOCUMENTO";
             new ConsultazioneTab("docCollegati", "Documenti collegati", Collegati, "CA.ID_CITTADINI",
                 With(CriterionDef.PrefixLike("descrizioneDocumento", "V.DESCR_DOCUMENTO")),
                 Columns: Columns(
-                    new ColumnSpec("ID_DOCUMENTO", "Id documento", IsVisible: false),
+                    new ColumnSpec("ID_DOCUMENTO", "Id documento", Visible: false),
                     new ColumnSpec("COD_DOCUMENTO", "Codice documento", 140),
                     new ColumnSpec("DESCR_DOCUMENTO", "Descrizione documento", 260),
                     new ColumnSpec("DESCR_TIPO_DOCUMENTO", "Tipo documento", 180),

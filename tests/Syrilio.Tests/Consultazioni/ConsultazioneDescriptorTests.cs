@@ -1,0 +1,51 @@
+using System.Text.Json;
+using Syrilio.Common.Visibility;
+using Syrilio.Consultazioni;
+using Xunit;
+
+namespace Syrilio.Tests.Consultazioni;
+
+public class ConsultazioneDescriptorTests
+{
+    static readonly VisibilityContext Vis = new(7, 70, false, false, false, false, false, false, false);
+
+    static ConsultazioneRequest Request(string tab, string json)
+        => new(tab, JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json)!, [], null!);
+
+    [Fact]
+    public void The_documents_descriptor_builds_through_the_sql_builder()
+    {
+        var built = ConsultazioneSqlBuilder.Build(DocumentiConsultazione.Descriptor,
+            Request("generale", """{"docCollegati":true}"""), [], [], visibility: Vis);
+
+        // The projection switch picks the optional column and adds no condition of its own.
+        Assert.Contains("STUFF((SELECT", built.Sql);
+        Assert.Contains("DD.ID_TEMPLATE IS NULL", built.Sql);
+        Assert.Equal(7, built.Parameters["idUtente"]);
+        Assert.EndsWith("ORDER BY DESCR_DOCUMENTO", built.Sql);
+    }
+
+    [Theory]
+    [InlineData(CriterionDefaultValue.CurrentYearStart, "2026-01-01")]
+    [InlineData(CriterionDefaultValue.CurrentYearEnd, "2026-12-31")]
+    [InlineData(CriterionDefaultValue.RelativeMonthFirstDay, "2026-05-01")]
+    [InlineData(CriterionDefaultValue.Min, null)]
+    [InlineData(CriterionDefaultValue.None, null)]
+    public void Relative_date_defaults_follow_today(CriterionDefaultValue value, string? expected)
+        => Assert.Equal(expected, value.Resolve(new DateTime(2026, 5, 17))?.ToString("yyyy-MM-dd"));
+
+    [Theory]
+    [InlineData(true, true)]
+    [InlineData(false, false)]
+    public void A_tab_including_the_user_visibility_keeps_the_module_visibility(bool include, bool expected)
+    {
+        var tab = new ConsultazioneTab("t", "T", "SELECT CA.ID_CESPITE FROM CES_CESPITI CA", "CA.ID_CESPITE", [],
+            false, false, VisibilityWhere: "1 = @cesPers1", IncludeUserVisibility: include);
+        var descriptor = new ConsultazioneDescriptor("altre", 22, [tab], VisibilityAlias: "CA");
+
+        var built = ConsultazioneSqlBuilder.Build(descriptor, Request("t", "{}"), [], [], visibility: Vis);
+
+        Assert.Contains("AND (1 = @cesPers1)", built.Sql);
+        Assert.Equal(expected, built.Sql.Contains("CP.ID_CESPITE = CA.ID_CESPITE"));
+    }
+}
