@@ -7,6 +7,7 @@ using Syrilio.Auth;
 using Syrilio.Calendar;
 using Syrilio.Common;
 using Syrilio.User;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.Calendar;
@@ -46,19 +47,5 @@ public class CalendarEndpointsTests
         var ex = Assert.Throws<ApiException>(() =>
             c.Move("memo", 1, new MoveInput(new DateTime(2026, 12, 10, 9, 0, 0), 0, "etag")));
         Assert.Equal("durationMinutes", ex.Field);
-    }
-
-    private sealed class MemorySession : ISession
-    {
-        private readonly Dictionary<string, byte[]> _values = new();
-        public bool IsAvailable => true;
-        public string Id => "test";
-        public IEnumerable<string> Keys => _values.Keys;
-        public void Clear() => _values.Clear();
-        public Task CommitAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task LoadAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public void Remove(string key) => _values.Remove(key);
-        public void Set(string key, byte[] value) => _values[key] = value;
-        public bool TryGetValue(string key, [NotNullWhen(true)] out byte[]? value) => _values.TryGetValue(key, out value);
     }
 }
