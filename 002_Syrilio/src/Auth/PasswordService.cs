@@ -2,6 +2,7 @@ using Dapper;
 using Syrilio.Common;
 using Syrilio.Config;
 using Syrilio.User;
+using Syrilio.UserOptions;
 
 namespace Syrilio.Auth;
 
@@ -44,26 +45,19 @@ public class PasswordService
         UPDATE NGT_UTENTI SET FORCE_CHANGE_PASSWORD='N', PASSWORD_CHANGE_DATETIME=GETDATE() WHERE ID_UTENTE=@id";
 
     /// <summary>
-    /// Checks, in order: the user may change it here, the confirmation matches, the policy holds,
-    /// the current password signs in. Each failure is an ApiException; nothing is written before.
+    /// Checks, in order: the user may change it here, UserOptionsRules.ValidatePassword holds with
+    /// the loaded policy, the current password signs in. Each failure is an ApiException; nothing
+    /// is written before.
     /// </summary>
     public virtual void Change(Utente user, string? oldPassword, string? newPassword, string? confirmation)
     {
         if (!CanChange(user.CodUtente)) throw ApiException.Forbidden("Cambio password non consentito per questo utente");
-        if (string.IsNullOrEmpty(newPassword)) throw ApiException.Validation("newPassword", "Nuova password obbligatoria");
-        if (newPassword != confirmation) throw ApiException.Validation("confirmation", "Le password non coincidono");
-        var error = PolicyError(LoadPolicy(), newPassword);
-        if (error != null) throw ApiException.Validation("newPassword", error);
+        var policy = LoadPolicy();
+        UserOptionsRules.ValidatePassword(user.CodUtente!, oldPassword ?? "", newPassword ?? "", confirmation ?? "", policy.Complex, policy.Minimum);
         if (!_auth.Authenticate(user.CodUtente!, oldPassword ?? "")) throw ApiException.Validation("oldPassword", "Password attuale errata");
         using var c = _db.Create();
         c.Execute(ChangeSql, new { code = user.CodUtente, pwd = newPassword, id = user.Id });
     }
-
-    /// <summary>Null when the password meets the policy; Complex asks for letters and digits.</summary>
-    public static string? PolicyError(PasswordPolicy policy, string password) =>
-        password.Length < policy.Minimum ? $"La password deve avere almeno {policy.Minimum} caratteri"
-        : policy.Complex && !(password.Any(char.IsLetter) && password.Any(char.IsDigit)) ? "La password deve contenere lettere e numeri"
-        : null;
 
     public virtual bool CanChange(string? userCode)
     {

@@ -9,17 +9,6 @@ namespace Syrilio.Tests.Auth;
 
 public class PasswordAndMfaTests
 {
-    [Theory]
-    [InlineData(false, 8, "short", "almeno 8")]
-    [InlineData(true, 4, "lettersonly", "lettere e numeri")]
-    [InlineData(true, 4, "abc123", null)]
-    [InlineData(false, 4, "abcd", null)]
-    public void Password_policy(bool complex, int min, string pwd, string? error)
-    {
-        var e = PasswordService.PolicyError(new PasswordPolicy(complex, min), pwd);
-        if (error is null) Assert.Null(e); else Assert.Contains(error, e);
-    }
-
     private sealed class Allowed : PasswordService
     {
         public Allowed() : base(null!, null!) { }
@@ -29,7 +18,7 @@ public class PasswordAndMfaTests
 
     [Theory]
     [InlineData("abc123", "abc124", "confirmation")]
-    [InlineData("abcdef", "abcdef", "newPassword")]
+    [InlineData("abcdef1", "abcdef1", "newPassword")]   // complex: an upper case letter is missing
     public void Password_change_is_refused_before_anything_is_written(string pwd, string confirmation, string field)
     {
         var e = Assert.Throws<ApiException>(() => new Allowed().Change(new Utente(1, "u", "U", true, true, null), "old", pwd, confirmation));
