@@ -5,7 +5,8 @@ using Syrilio.Common;
 namespace Syrilio.Auth;
 
 // Applies RecordOpenGate to every route addressing one record by id (RecordOpenScope maps the
-// template to its module). Stands down for routes of other shapes and for anonymous callers.
+// template to its module; a {module} segment is read from the route values). Stands down for
+// routes of other shapes and for anonymous callers.
 public sealed class RecordOpenFilter : IActionFilter
 {
     private readonly RecordOpenGate _gate;
@@ -14,7 +15,8 @@ public sealed class RecordOpenFilter : IActionFilter
 
     public void OnActionExecuting(ActionExecutingContext context)
     {
-        var kord = RecordOpenScope.KordFor(context.ActionDescriptor.AttributeRouteInfo?.Template);
+        var kord = RecordOpenScope.KordFor(context.ActionDescriptor.AttributeRouteInfo?.Template?.Replace("{module}",
+            Convert.ToString(context.RouteData.Values.GetValueOrDefault("module"), CultureInfo.InvariantCulture)));
         if (kord is null) return;
         if (CurrentUser.SessionUser(context.HttpContext) is null) return;
         if (!context.RouteData.Values.TryGetValue("id", out var raw) || raw is null) return;

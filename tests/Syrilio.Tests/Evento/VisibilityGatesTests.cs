@@ -1,14 +1,17 @@
 using System.Net;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Mvc.Routing;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using Syrilio.Auth;
 using Syrilio.Calendar;
 using Syrilio.Common;
 using Syrilio.Common.Visibility;
 using Syrilio.Evento;
+using Syrilio.Printing;
 using Syrilio.Tests.Support;
 using Xunit;
 
@@ -84,6 +87,21 @@ public class VisibilityGatesTests
             Assert.Throws<ApiException>(() => new RecordOpenFilter(Gate(db)).OnActionExecuting(Action("api/clifor/{id:int}/note", 4))).Status);
         new RecordOpenFilter(Gate(db)).OnActionExecuting(Action("api/articoli/{id}", 4));
         Assert.Single(db.Log);
+    }
+
+    [Fact]
+    public async Task Record_open_filter_gates_the_generic_qapp_print_route_by_its_module()
+    {
+        var db = new FakeDb().Then(0);
+        var (host, client) = await TestApp.Start(s => s.AddScoped(_ => Gate(db)).AddScoped<RecordOpenFilter>()
+                .AddScoped(_ => new RegistryPrintController(null!, null!, null!, null!, null!, null!, null!, null!, null!))
+                .AddControllers().AddApplicationPart(typeof(RecordOpenFilter).Assembly).AddControllersAsServices(),
+            app => app.Use((c, next) => { c.Session = Http.Context(Http.Rossi).Session; return next(c); })
+                .UseRouting().UseEndpoints(e => e.MapControllers()));
+        using var _ = host;
+        var e = await Assert.ThrowsAsync<ApiException>(() => client.GetAsync("/api/personale/3/stampe/qapp/2/config"));
+        Assert.Equal(RecordOpenGate.PersonaleNotFound, e.Message);
+        Assert.Equal(3, db.Log.Single().Args["id"]);
     }
 
     private static DisposizioneCloseGate CloseGate(FakeDb db, Privs? privs = null) =>
