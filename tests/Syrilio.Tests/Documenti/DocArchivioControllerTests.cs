@@ -46,6 +46,24 @@ public class DocArchivioControllerTests
     }
 
     [Fact]
+    public void The_register_print_reads_the_selected_folders()
+    {
+        var db = new FakeDb().Then(new object?[] { null });
+        Assert.Empty(Assert.IsType<List<RegistroRow>>(Assert.IsType<OkObjectResult>(Controller(db, "PRINT").StampaRegistro(null, [5, 5, 0])).Value));
+        Assert.Equal((1, 5), ((int)db.Log[0].Args["useCartelle"]!, (int)db.Log[0].Args["idCartelle1"]!));
+    }
+
+    [Fact]
+    public void A_new_document_from_a_template_copies_the_templates_own_file()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("IdRevisione,Modello,IdFileAlt", [9, "Y", null]),
+            FakeDb.Rows("IdFile,Estensione,DescrDocumento,CodDocumento", [70, "docx", "Lettera", "M-1"]), FakeDb.Rows("DOCUMENT,IsCompressed", [new byte[] { 4 }, "N"]));
+        var src = new DocArchivioRepository(db).ResolveCopySource(8, 5, false, false, fromModello: true);
+        Assert.Equal((DocCopySourceStatus.Ok, ".docx", 9), (src.Status, src.ExtWithDot, (int)db.Log[1].Args["idRevisione"]!));
+        Assert.Contains("DR.ID_DOC_FILE AS IdFile", db.Log[1].Sql);
+    }
+
+    [Fact]
     public void Revisions_are_listed_only_with_a_viewing_role_on_the_document()
     {
         var db = new FakeDb().Then(0);

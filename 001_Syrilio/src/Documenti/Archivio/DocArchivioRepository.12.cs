@@ -228,7 +228,7 @@ public sealed partial class DocArchivioRepository
     /// <summary>Source file for copying a document. Without <paramref name="fromModello"/> the current
     /// (or latest) revision's file is used; with it the valid revision must be a "modello", a revision
     /// that already has an alternate file yields <see cref="DocCopySourceStatus.FilePubblico"/>,
-    /// otherwise the public file of the revision is read.</summary>
+    /// otherwise the revision's own file is read.</summary>
     public DocCopySource ResolveCopySource(int idDocumento, int userId, bool isAdmin,
         bool canOpenObsolete, bool fromModello)
     {
@@ -265,8 +265,8 @@ public sealed partial class DocArchivioRepository
                 if (rigth.IdFileAlt is > 0)
                     return new DocCopySource(DocCopySourceStatus.FilePubblico, null);
                 idRevisione = rigth.IdRevisione;
-                // Public selects the alternate-file query in RevisionFileSql.
-                kind = OnlyOfficeFileKind.Public;
+                // Main reads the template's own file (OnlyOfficeEditFileSql in RevisionFileSql).
+                kind = OnlyOfficeFileKind.Main;
             }
         } // the first connection is closed before the file is read
 

@@ -42,8 +42,8 @@ public sealed partial class DocArchivioRepository
             userId,
             isAdmin = isAdmin ? 1 : 0,
             profId,
-            filterByFolder = en.Length != 0 ? 1 : 0,
-            folderIds = en.Length != 0 ? en : new[] { 0 },
+            useCartelle = en.Length != 0 ? 1 : 0,
+            idCartelle = en.Length != 0 ? en : new[] { 0 },
             tutteRevisioni = tutteRevisioni ? 1 : 0,
             soloAttivi = soloAttivi ? 1 : 0
         }).ToList();
