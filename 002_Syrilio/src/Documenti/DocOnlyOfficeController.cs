@@ -626,8 +626,11 @@ public sealed class DocOnlyOfficeController : ControllerBase
             using var http = _httpFactory.CreateClient();
             var bytes = await http.GetByteArrayAsync(urlOut, ct);
             // Revision, file, extension and user all come from the token; zero affected rows is
-            // only logged and still answered with error 0.
-            var affected = _repo.SaveCheckedOutOnlyOfficeFile(tok.IdRevisione, tok.FileId, tok.Extension, bytes, tok.UserId);
+            // only logged and still answered with error 0. A document-level token (revision 0)
+            // saves its file as is, a revision's only while this user has it checked out.
+            var affected = tok.IdRevisione == 0
+                ? _repo.SaveOnlyOfficeFile(tok.FileId, tok.Extension, bytes)
+                : _repo.SaveCheckedOutOnlyOfficeFile(tok.IdRevisione, tok.FileId, tok.Extension, bytes, tok.UserId);
             if (affected == 0)
             {
                 _log.LogWarning("OnlyOffice save affected 0 rows for file {FileId}", tok.FileId);

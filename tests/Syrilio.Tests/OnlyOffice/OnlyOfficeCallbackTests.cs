@@ -6,8 +6,10 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Syrilio.Api.Documenti.OnlyOffice;
 using Syrilio.Config;
 using Syrilio.Documenti;
+using Syrilio.Documenti.Archivio;
 using Syrilio.Documenti.OnlyOffice;
 using Syrilio.Stubs.OnlyOffice;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.OnlyOffice;
@@ -54,5 +56,25 @@ public class OnlyOfficeCallbackTests
         Assert.Equal(0, db.Opened);
         Assert.Equal(1, await Post(2, "segreto"));        // ready: downloaded and stored, the store fails here
         Assert.Equal(1, db.Opened);
+    }
+
+    [Fact]
+    public async Task An_edit_opened_from_a_document_saves_the_edited_file()
+    {
+        using var server = new OnlyOfficeStub("segreto");
+        var cfg = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["OnlyOffice:DocumentServerUrl"] = server.Url, ["OnlyOffice:Secret"] = "segreto", ["OnlyOffice:EditEnabled"] = "true",
+        }).Build();
+        var db = new FakeDb().Then(FakeDb.Rows("FileSize,IsCompressed", [3, "N"]), 1);
+        var controller = new DocOnlyOfficeController(new DocArchivioRepository(db), Http.Current(Http.Context()), cfg, new Clients(), null!, null!,
+            NullLogger<DocOnlyOfficeController>.Instance, new OnlyOfficeEditLease(TimeProvider.System), null!);
+        var t = OnlyOfficeJwt.Sign(new OnlyOfficeFileToken(8, 0, 56, "docx", 5, true, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds()).ToPayload(), "segreto");
+        var body = new Dictionary<string, object> { ["key"] = "k56", ["status"] = 2, ["url"] = server.Put("files/edited.docx", [1, 2, 3]) };
+        body["token"] = OnlyOfficeJwt.Sign(new Dictionary<string, object>(body), "segreto");
+        var result = (OkObjectResult)await controller.Callback(t, JsonSerializer.SerializeToElement(body), default);
+        Assert.Equal(0, JsonSerializer.SerializeToElement(result.Value).GetProperty("error").GetInt32());
+        Assert.Equal(56, db.Log[1].Args["idFile"]);
+        Assert.Equal([1, 2, 3], (byte[])db.Log[1].Args["doc"]!);
     }
 }
