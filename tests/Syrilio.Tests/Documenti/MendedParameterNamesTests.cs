@@ -30,6 +30,15 @@ public class MendedParameterNamesTests
     }
 
     [Fact]
+    public void Folder_roles_auto_distribution_and_document_tags_versions_read_their_key()
+    {
+        var db = new FakeDb().Then(new[] { FakeDb.Rows("P", [1]), FakeDb.Rows("X") }, new[] { FakeDb.Rows("P", [1]), FakeDb.Rows("X") }, new[] { FakeDb.Rows("P", [1]), FakeDb.Rows("X") });
+        var repo = new DocArchivioRepository(db);
+        Assert.All([repo.RuoliVersion(3), repo.AutoDistribuzioneVersion(3), repo.TagVersion(8)], Assert.NotNull);
+        Assert.Equal([3, 3, 8], db.Log.Select(l => (int)l.Args["id"]!));
+    }
+
+    [Fact]
     public void A_template_steps_other_recipients_version_reads_the_template_and_the_step()
     {
         var db = new FakeDb().Then(new[] { FakeDb.Rows("P", [1]), FakeDb.Rows("MAIN_ID") }, new[] { FakeDb.Rows("P", [1]), FakeDb.Rows("MAIN_ID") });

@@ -281,7 +281,7 @@ public sealed partial class DocArchivioRepository
         // The version is checked after the folder lock and the input validation, but before any
         // write. If another user changed the rules since expectedVersion was read, nothing is
         // modified and the message tells the user to reload.
-        DataVersion.Check(conn, tx, AutoDistribuzioneVersionSql, new { idCartella }, expectedVersion,
+        DataVersion.Check(conn, tx, AutoDistribuzioneVersionSql, new { id = idCartella }, expectedVersion,
             "La distribuzione automatica della cartella è stata modificata da un altro utente: ricarica la scheda.");
         var distinctIds = desired.Select(d => d.IdLista).Distinct().ToList();
         // SQL Server rejects an empty IN list. When no lists are wanted, the placeholder id 0
@@ -309,12 +309,12 @@ public sealed partial class DocArchivioRepository
         }
         // The new version is read inside the transaction, after all writes, so the caller receives
         // exactly the version that this commit produces.
-        string newVersion = DataVersion.Read(conn, tx, AutoDistribuzioneVersionSql, new { idCartella });
+        string newVersion = DataVersion.Read(conn, tx, AutoDistribuzioneVersionSql, new { id = idCartella });
         tx.Commit(); return new(DocAutoDistribStatus.Success) { Version = newVersion };
     }
 
     public string? AutoDistribuzioneVersion(int idCartella)
-        => DataVersion.Read(_db, AutoDistribuzioneVersionSql, new { idCartella });
+        => DataVersion.Read(_db, AutoDistribuzioneVersionSql, new { id = idCartella });
 
     public List<DocDistribRapidaUser> DistribRapidaUtenti()
     {

@@ -233,7 +233,7 @@ public sealed partial class DocArchivioRepository
             return new DocRuoliUpdateResult(DocRuoliUpdateStatus.Forbidden, false);
         }
         // Controllo di concorrenza ottimistica sulla versione dei ruoli.
-        DataVersion.Check(conn, tx, RuoliVersionSql, new { idCartella },
+        DataVersion.Check(conn, tx, RuoliVersionSql, new { id = idCartella },
             expectedVersion, "I ruoli della cartella sono stati modificati da un altro utente: ricarica la scheda.");
 
         // This becomes true if at least one row reports no change. It is not true only when every
@@ -260,7 +260,7 @@ public sealed partial class DocArchivioRepository
         }
         // The version is read inside the transaction after the writes, so the value returned
         // matches what this commit saves.
-        var version = DataVersion.Read(conn, tx, RuoliVersionSql, new { idCartella });
+        var version = DataVersion.Read(conn, tx, RuoliVersionSql, new { id = idCartella });
         tx.Commit();
         return new DocRuoliUpdateResult(DocRuoliUpdateStatus.Success, nochange) { Version = version };
     }
@@ -269,7 +269,7 @@ public sealed partial class DocArchivioRepository
     {
         // This is a read outside any transaction, used to obtain the version that is later passed
         // as expectedVersion.
-        return DataVersion.Read(_db, RuoliVersionSql, new { idCartella });
+        return DataVersion.Read(_db, RuoliVersionSql, new { id = idCartella });
     }
 
     static string YN(bool b) => b ? "Y" : "N";

@@ -435,7 +435,7 @@ namespace Syrilio.Documenti.Archivio
 
                     // The version is checked before the DELETE/INSERT pair, while the document row
                     // is locked.
-                    Syrilio.Common.DataVersion.Check(conn, tx, TagVersionSql, new { idDocumento }, expectedVersion, "I tag del documento sono stati modificati da un altro utente: ricarica la scheda.");
+                    Syrilio.Common.DataVersion.Check(conn, tx, TagVersionSql, new { id = idDocumento }, expectedVersion, "I tag del documento sono stati modificati da un altro utente: ricarica la scheda.");
                     // Dapper expands @keep into an IN list, and an empty list would produce
                     // invalid SQL. When no tags are kept, the list { 0 } is passed instead. Line
                     // 366 drops every id that is not positive, so 0 matches no kept tag, and every
@@ -452,7 +452,7 @@ namespace Syrilio.Documenti.Archivio
                         tipi.Select(t => new { idDocumento, t }), tx);
                     // The version is read after the changes but before commit, so it already
                     // reflects the saved tag set that the page will send back next time.
-                    string? newVersion = Syrilio.Common.DataVersion.Read(conn, tx, TagVersionSql, new { idDocumento });
+                    string? newVersion = Syrilio.Common.DataVersion.Read(conn, tx, TagVersionSql, new { id = idDocumento });
                     tx.Commit();
                     return new DocTagResult(DocTagStatus.Success) { Version = newVersion };
                 }
@@ -462,7 +462,7 @@ namespace Syrilio.Documenti.Archivio
         // Versione ottimistica del contenuto dei tag (vedi DataVersion.cs):
         // inviata dalla pagina e ricontrollata al salvataggio.
         public string? TagVersion(int idDocumento)
-            => Syrilio.Common.DataVersion.Read(_db, TagVersionSql, new { idDocumento });
+            => Syrilio.Common.DataVersion.Read(_db, TagVersionSql, new { id = idDocumento });
 
         // Gate di lettura delle pagine del dettaglio documento.
         public bool CanRead(int idDocumento, int userId, bool isAdmin)
