@@ -45,6 +45,16 @@ public class PersonaleTests
         Assert.Equal(1, db.Log[0].Args["pers1Personale"]);   // Pers1 sees every type
     }
 
+    [Fact]
+    public void The_detail_reads_the_e_mails_as_the_write_side_stores_them()
+    {
+        var row = new Dictionary<string, object?> { ["ID_DIPENDENTE"] = 3, ["E_MAIL"] = "lavoro@x.it", ["EMAIL_SECONDARIA"] = "casa@x.it" };
+        var c = new PersonaleController(new PersonaleRepository(new FakeDb().Then(0, Table([row]))), null!, As(Kord, "E"), null!);
+        var d = Assert.IsType<PersonaleDetail>(Assert.IsType<OkObjectResult>(c.Detail(3)).Value);
+        var stored = PersonaleWriteRepository.FormOf(row);
+        Assert.Equal((stored.Email, stored.EmailSecondaria), (d.Email, d.EmailSecondaria));
+    }
+
     static readonly PersonaleForm Valid = new()
     {
         IdTipoAnagr = 3, Cognome = "Rossi", Nome = "Mario", Stato = "1", NroMatricola = "7", DataAssunzione = "2020-05-01",
