@@ -28,7 +28,7 @@ public sealed class CliforRepository
     private readonly IDbConnectionFactory _db;
 
     internal static string ListSql(VisibilityContext ctx) => $"""
-        SELECT g.ID_CONTO, g.COD_CONTO, g.RAGIONE_SOCIALE,
+        SELECT g.ID_CONTO, g.COD_CONTO, g.RAGIONE_SOCIALE, g.ID_TIPO_CONTO,
                t.DESCR_TIPO_CONTO, g.COMUNE, g.COD_PROVINCIA, g.STATO_CONTO
         FROM GCF_ANAGRAFICA g
         LEFT JOIN GCF_TIPI_CONTO t ON t.ID_TIPI_CLIFOR = g.ID_TIPO_CONTO
