@@ -50,12 +50,15 @@ public sealed partial class CalendarMoveRepository {
     /// </summary>
     private MoveOutcome MovePromemoria(IDbConnection conn, IDbTransaction tx, long id,
                                        MoveRequest req, string? etag, int userId,
-                                       Func<int?, int, bool> mayWrite, bool memo)
+                                       Func<int?, int, bool> mayWrite,
+                                       Func<IReadOnlyCollection<int>, bool> mayWriteMemo, bool memo)
     {
         var p = Row(conn, tx, PromemoriaRowSql, id);
         var owner = Cols.Integer(p, "OWNER");
         var kord = Cols.IntOr(p, "KORD_APP", 0);
-        Authorise(owner, kord, mayWrite);
+        // A memo is gated on all its recipients (MEM_RESOURCES), as its card is.
+        Authorise(owner, kord, memo ? (_, _) => mayWriteMemo(conn.Query<int>(
+            "SELECT ID_UTENTE FROM MEM_RESOURCES WHERE ID_PROMEMORIA = @id", new { id }, tx).ToList()) : mayWrite);
         var blob = p.TryGetValue("RECCURENCE_INFO", out var b) ? b as byte[] : null;
         RequireEtag(etag, memo
             ? ImpegnoEtags.Memo(Cols.Dt(p, "DATA_INIZIO_PROMEMORIA"), Cols.Dt(p, "DATA_FINE_PROMEMORIA"),

@@ -42,7 +42,8 @@ public sealed partial class CalendarMoveRepository {
     /// </summary>
     public MoveOutcome Move(string kind, long id, MoveRequest req,
                             string? etag, int userId,
-                            Func<int?, int, bool> mayWrite)
+                            Func<int?, int, bool> mayWrite,
+                            Func<IReadOnlyCollection<int>, bool> mayWriteMemo, bool allProjectActivities)
     {
         // The connection is opened by hand before BeginTransaction, because Dapper opens it only
         // per call and a transaction needs an open connection.
@@ -54,9 +55,9 @@ public sealed partial class CalendarMoveRepository {
         var outcome = kind switch
         {
             "eventi-disp" => MoveDisposizione(conn, tx, id, req, etag, userId, mayWrite),
-            "promemoria"  => MovePromemoria(conn, tx, id, req, etag, userId, mayWrite, memo: false),
-            "memo"        => MovePromemoria(conn, tx, id, req, etag, userId, mayWrite, memo: true),
-            "prg-attivita" => MoveAttivita(conn, tx, id, req, etag, userId, mayWrite),
+            "promemoria"  => MovePromemoria(conn, tx, id, req, etag, userId, mayWrite, mayWriteMemo, memo: false),
+            "memo"        => MovePromemoria(conn, tx, id, req, etag, userId, mayWrite, mayWriteMemo, memo: true),
+            "prg-attivita" => MoveAttivita(conn, tx, id, req, etag, userId, mayWrite, allProjectActivities),
             _ => throw ApiException.Validation("kind",
                 "Questo tipo di impegno non si sposta dal calendario."),
         };
@@ -71,7 +72,7 @@ public sealed partial class CalendarMoveRepository {
     /// </summary>
     private MoveOutcome MoveAttivita(IDbConnection conn, IDbTransaction tx, long id,
                                      MoveRequest req, string? etag, int userId,
-                                     Func<int?, int, bool> mayWrite)
+                                     Func<int?, int, bool> mayWrite, bool all)
     {
         // Passing the transaction here makes the read of owner, times and limits part of the same
         // transaction as the later UPDATE.
@@ -88,8 +89,8 @@ public sealed partial class CalendarMoveRepository {
             """, id);
         var owner = Cols.Integer(a, "OWNER");
         // The order is permission, then ETag, then rules: a forbidden caller gets 403 even when
-        // its snapshot is stale.
-        Authorise(owner, 38, mayWrite);
+        // its snapshot is stale. The right on all project activities passes any of them.
+        if (!all) Authorise(owner, 38, mayWrite);
         RequireEtag(etag, ImpegnoEtags.PrgAttivita(
             Cols.Dt(a, "DATA_ATTIVITA"), Cols.Dbl(a, "ORA_INIZIO"),
             Cols.Dbl(a, "ORA_FINE"), Cols.Str(a, "PROGRAMMATA")));

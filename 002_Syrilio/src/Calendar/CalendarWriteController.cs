@@ -48,8 +48,11 @@ public sealed class CalendarWriteController : ControllerBase
         if (input.DurationMinutes <= 0) throw ApiException.Validation("durationMinutes", "Durata non valida.");
         var end = input.Start.AddMinutes(input.DurationMinutes);
         var request = new MoveRequest(kind, input.Start, end, input.ConfirmLinearWorkflow);
-        // The repository receives the permission delegate along with the etag.
-        _move.Move(kind, id, request, input.Etag, me, MayWrite(me));
+        // The repository receives both the general and the memo permission delegate along with the
+        // etag; the last argument is true only when kind is "prg-attivita" and the user's
+        // RegProgettiPersFlags Pers1 is set.
+        _move.Move(kind, id, request, input.Etag, me, MayWrite(me), _access.ForMemo(me),
+            kind == "prg-attivita" && _current.RegProgettiPersFlags().Pers1);
         return NoContent();
     }
 

@@ -138,6 +138,28 @@ public class PartDControllerTests
         Assert.Equal("<p>x</p>", Assert.IsType<CalendarNote>(Assert.IsType<OkObjectResult>(c.Get()).Value).Html);
     }
 
+    // ---- Calendar moves ----
+
+    [Theory]
+    [InlineData("memo")]            // first recipient 7 not grantable, recipient 8 is
+    [InlineData("prg-attivita")]    // another's activity, with the right on all project activities
+    public void Move_passes_the_gate_its_card_offers(string kind)
+    {
+        var day = new DateTime(2026, 12, 10);
+        var db = kind == "memo"
+            ? new FakeDb { Transactions = true }.Then(
+                FakeDb.Rows("KORD_APP,DATA_INIZIO_PROMEMORIA,DATA_FINE_PROMEMORIA,OWNER", [43, day, day, 7]),
+                FakeDb.Rows("ID_UTENTE", [7], [8]), FakeDb.Rows("ID_ALTRO_UTENTE,VISUALIZZA,CHIUDE", [8, "Y", "Y"]), 1)
+            : new FakeDb { Transactions = true }.Then(
+                FakeDb.Rows("ID_PROGETTO,DATA_ATTIVITA,PROGRAMMATA,OWNER", [3, day, "Y", 7]), 1);
+        var current = As(new Dictionary<int, string> { [43] = "U", [40] = "1" });
+        var c = new CalendarWriteController(new CalendarMoveRepository(db), null!,
+            new CalendarWriteAccess(new CalendarPrivilegesRepository(), db, current), current) { ControllerContext = Ctx() };
+        var etag = kind == "memo" ? ImpegnoEtags.Memo(day, day, null, null) : ImpegnoEtags.PrgAttivita(day, null, null, "Y");
+        Assert.IsType<NoContentResult>(c.Move(kind, 40, new MoveInput(day.AddHours(9), 60, etag)));
+        Assert.StartsWith("UPDATE", db.Log[^1].Sql.Trim());
+    }
+
     // ---- Message notifications ----
 
     static MessaggiRepository Messages(FakeDb db) => new(db, null!, null!, null!, null!, null!, null!);
