@@ -16,6 +16,7 @@ public sealed partial class EventiDisposizioniSource
         {
             Closed = Cols.Dt(r, "DATA_EFFETTIVA") is not null,
             HasChecklist = Cols.IntOr(r, "HAS_CHECKLIST") == 1,
+            InsUserId = Cols.Integer(r, "ID_UTENTE_RESP"),
             TargetKord = 14,
             TargetId = Cols.Integer(r, "ID_EVENTO"),
             Etag = ImpegnoEtags.EventiDisp(Cols.Dt(r, "DATA_PREVISTA"), Cols.Dbl(r, "ORA_PREVISTA"),

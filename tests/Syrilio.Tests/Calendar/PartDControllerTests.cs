@@ -216,4 +216,16 @@ public class PartDControllerTests
         Assert.Equal(["Verdi"], riunione.MemoRecipientNames);
         Assert.Equal((5, 7), (db.Log[0].Args["me"], db.Log[2].Args["users1"]));
     }
+
+    [Fact]
+    public void The_events_responsible_may_close_a_disposition_of_another()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_ALTRO_UTENTE"), FakeDb.Rows("KORD_APP,DESCR_APPLICAZIONE", [14, "Eventi"]),
+            FakeDb.Rows("ID_ATTIVITA,ID_EVENTO,DATA_PREVISTA,ID_UTENTE_ESECUTORE,ID_UTENTE_RESP", [40, 3, new DateTime(2026, 12, 10), 7, 5]),
+            null, null, null);
+        var service = new ImpegniService([new EventiDisposizioniSource(CalendarPalette.FromRow(new Dictionary<string, object?>()))], db,
+            new CalendarPrivilegesRepository(), new ModuleNameRepository(), new EventoPreviewRepository());
+        var item = Assert.Single(service.Impegni(new DateTime(2026, 12, 1), new DateTime(2027, 1, 1), [7], CalendarOptions.DefaultFor(5), 5, _ => true));
+        Assert.Equal((7, true, false), (item.ResourceId, item.Can.Close, item.Can.Move));
+    }
 }
