@@ -13,11 +13,11 @@ public static partial class MessaggiPolicy
     public const string ObsoleteRefused = "Il documento è OBSOLETO, non hai il privilegio per aprirlo.";
     public const string ObsoleteWarning = "Il documento che si sta aprendo è OBSOLETO.";
     /// <summary>
-    /// A document that is not obsolete gives Open whatever the flag; an obsolete one gives Refuse
-    /// when documentiPers2 is true, otherwise Warn.
+    /// A document that is not obsolete gives Open whatever the flag; an obsolete one gives Warn
+    /// when documentiPers2 is true, otherwise Refuse.
     /// </summary>
     public static ObsoleteDocumentOpen ObsoleteDocument(bool obsoleto, bool documentiPers2)
-        => obsoleto ? documentiPers2 ? ObsoleteDocumentOpen.Refuse : ObsoleteDocumentOpen.Warn : ObsoleteDocumentOpen.Open;
+        => obsoleto ? documentiPers2 ? ObsoleteDocumentOpen.Warn : ObsoleteDocumentOpen.Refuse : ObsoleteDocumentOpen.Open;
     /// <summary>
     /// The &amp;&amp; invokes the callback only for obsolete documents; Refuse becomes a Forbidden
     /// exception, so callers get either the warning text or null.

@@ -8,8 +8,8 @@ public class MessaggiPolicyTests
 {
     [Theory]
     [InlineData(false, true, null)]
-    [InlineData(true, false, MessaggiPolicy.ObsoleteWarning)]
-    public void Obsolete_main_document_opens_with_a_warning_unless_pers2_refuses_it(bool obsoleto, bool pers2, string? warning)
+    [InlineData(true, true, MessaggiPolicy.ObsoleteWarning)]
+    public void Obsolete_main_document_opens_with_a_warning_with_pers2(bool obsoleto, bool pers2, string? warning)
     {
         var asked = false;
         Assert.Equal(warning, MessaggiPolicy.ObsoleteOpenWarning(obsoleto, () => (asked = true) && pers2));
@@ -17,9 +17,9 @@ public class MessaggiPolicyTests
     }
 
     [Fact]
-    public void Obsolete_main_document_is_refused_with_pers2()
+    public void Obsolete_main_document_is_refused_without_pers2()
     {
-        var e = Assert.Throws<ApiException>(() => MessaggiPolicy.ObsoleteOpenWarning(true, () => true));
+        var e = Assert.Throws<ApiException>(() => MessaggiPolicy.ObsoleteOpenWarning(true, () => false));
         Assert.Equal(MessaggiPolicy.ObsoleteRefused, e.Message);
     }
 
