@@ -82,6 +82,16 @@ public class PartDControllerTests
         Assert.Equal((4, 9), (db.Log[0].Args["kordApp"], db.Log[0].Args["idItem"]));
     }
 
+    [Fact]
+    public void Project_reminders_of_a_day_are_read_for_the_projects_module()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows(ReminderCols + ",ID_PROGETTO,COD_PROGETTO", [.. Reminder, 3, "P03"]));
+        var c = new Syrilio.Progetti.RegistrazioniProgettiController(new(db), null!, null!, As(40, "E"), null!, null!, null!, null!, null!);
+        var p = Assert.Single(c.Promemoria("2026-12-10"));
+        Assert.Equal((3, "P03", 40), (p.IdProgetto, p.CodProgetto, p.Promemoria.Numero));
+        Assert.Equal((38, new DateTime(2026, 12, 10)), (db.Log[0].Args["kordApp"], db.Log[0].Args["data"]));
+    }
+
     sealed class Locked() : AltreAnagraficheAccess(null!, null!)
     {
         public override CespiteAccessState EnsureCanOpen(int id) => throw ApiException.NotFound("x");
@@ -136,6 +146,28 @@ public class PartDControllerTests
         Assert.StartsWith("INSERT", db.Log[1].Sql.Trim());
         Assert.Equal((5, "<p>x</p>"), (db.Log[1].Args["id"], db.Log[1].Args["html"]));
         Assert.Equal("<p>x</p>", Assert.IsType<CalendarNote>(Assert.IsType<OkObjectResult>(c.Get()).Value).Html);
+    }
+
+    // ---- Calendar moves ----
+
+    [Theory]
+    [InlineData("memo")]            // first recipient 7 not grantable, recipient 8 is
+    [InlineData("prg-attivita")]    // another's activity, with the right on all project activities
+    public void Move_passes_the_gate_its_card_offers(string kind)
+    {
+        var day = new DateTime(2026, 12, 10);
+        var db = kind == "memo"
+            ? new FakeDb { Transactions = true }.Then(
+                FakeDb.Rows("KORD_APP,DATA_INIZIO_PROMEMORIA,DATA_FINE_PROMEMORIA,OWNER", [43, day, day, 7]),
+                FakeDb.Rows("ID_UTENTE", [7], [8]), FakeDb.Rows("ID_ALTRO_UTENTE,VISUALIZZA,CHIUDE", [8, "Y", "Y"]), 1)
+            : new FakeDb { Transactions = true }.Then(
+                FakeDb.Rows("ID_PROGETTO,DATA_ATTIVITA,PROGRAMMATA,OWNER", [3, day, "Y", 7]), 1);
+        var current = As(new Dictionary<int, string> { [43] = "U", [40] = "1" });
+        var c = new CalendarWriteController(new CalendarMoveRepository(db), null!,
+            new CalendarWriteAccess(new CalendarPrivilegesRepository(), db, current), current) { ControllerContext = Ctx() };
+        var etag = kind == "memo" ? ImpegnoEtags.Memo(day, day, null, null) : ImpegnoEtags.PrgAttivita(day, null, null, "Y");
+        Assert.IsType<NoContentResult>(c.Move(kind, 40, new MoveInput(day.AddHours(9), 60, etag)));
+        Assert.StartsWith("UPDATE", db.Log[^1].Sql.Trim());
     }
 
     // ---- Message notifications ----
@@ -193,5 +225,17 @@ public class PartDControllerTests
         Assert.Equal(("memo", "Memo", 7, true), (riunione.SourceKind, riunione.Origin, riunione.ResourceId, riunione.Can.Move));
         Assert.Equal(["Verdi"], riunione.MemoRecipientNames);
         Assert.Equal((5, 7), (db.Log[0].Args["me"], db.Log[2].Args["users1"]));
+    }
+
+    [Fact]
+    public void The_events_responsible_may_close_a_disposition_of_another()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_ALTRO_UTENTE"), FakeDb.Rows("KORD_APP,DESCR_APPLICAZIONE", [14, "Eventi"]),
+            FakeDb.Rows("ID_ATTIVITA,ID_EVENTO,DATA_PREVISTA,ID_UTENTE_ESECUTORE,ID_UTENTE_RESP", [40, 3, new DateTime(2026, 12, 10), 7, 5]),
+            null, null, null);
+        var service = new ImpegniService([new EventiDisposizioniSource(CalendarPalette.FromRow(new Dictionary<string, object?>()))], db,
+            new CalendarPrivilegesRepository(), new ModuleNameRepository(), new EventoPreviewRepository());
+        var item = Assert.Single(service.Impegni(new DateTime(2026, 12, 1), new DateTime(2027, 1, 1), [7], CalendarOptions.DefaultFor(5), 5, _ => true));
+        Assert.Equal((7, true, false), (item.ResourceId, item.Can.Close, item.Can.Move));
     }
 }
