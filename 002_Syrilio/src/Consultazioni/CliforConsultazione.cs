@@ -233,7 +233,7 @@ public static class CliforConsultazione
                         CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
                         Esecutore),
                 ],
-                VisibilityWhere: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR " +
+                InnerWhere: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR " +
                     "DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
                 Columns: ChildColumns(
                     new ColumnSpec("ID_PROMEMORIA", "N. ro", 80),

@@ -180,7 +180,7 @@ public static class EventiConsultazione
                     CriterionDef.IdList("tipiPromemoria", "DP.ID_TIPO_PROMEMORIA"),
                     CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
                     Esecutore),
-                VisibilityWhere: "(VUDP.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
+                InnerWhere: "(VUDP.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
                 Columns: Columns(EventColumns(),
                     new ColumnSpec("ID_PROMEMORIA", "N. ro", Width: 80, CellAlign: "right", Key: false),
                     new ColumnSpec("DESCR_PROMEMORIA", "Descrizione", Width: 250),

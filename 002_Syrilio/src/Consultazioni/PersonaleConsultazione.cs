@@ -322,7 +322,7 @@ INNER JOIN V_DOC_REVISIONI_VALIDE V ON V.ID_DOCUMENTO = PD.ID_DOCUMENTO";
                     CriterionDef.IdList("tipiPromemoria", "DP.ID_TIPO_PROMEMORIA"),
                     CriterionDef.IdList("statiPromemoria", "DP.ID_STATO_PROMEMORIA"),
                     Esecutore),
-                VisibilityWhere: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
+                InnerWhere: "(VUD.ID_UTENTE = @userId OR DP.ID_UTENTE_INS = @userId OR DP.ID_UTENTE_ULT_MOD = @userId OR 1 = @tutte)",
                 Columns: Columns(
                     new("ID_PROMEMORIA", "N. ro", 80),
                     new("DESCR_PROMEMORIA", "Descrizione", 250),

@@ -48,4 +48,19 @@ public class ConsultazioneDescriptorTests
         Assert.Contains("AND (1 = @cesPers1)", built.Sql);
         Assert.Equal(expected, built.Sql.Contains("CP.ID_CESPITE = CA.ID_CESPITE"));
     }
+
+    [Theory]
+    [InlineData("clienti")]
+    [InlineData("personale")]
+    [InlineData("eventi")]
+    public void The_promemoria_tab_binds_every_parameter_it_names(string module)
+    {
+        var descriptor = new[] { CliforConsultazione.Descriptor, PersonaleConsultazione.Descriptor, EventiConsultazione.Descriptor }
+            .Single(d => d.Module == module);
+        var built = ConsultazioneSqlBuilder.Build(descriptor, Request("promemoria", "{}"), [], [], 7, visibility: Vis);
+
+        var named = System.Text.RegularExpressions.Regex.Matches(built.Sql, @"(?<![@\w])@(\w+)").Select(m => m.Groups[1].Value);
+        Assert.All(named, n => Assert.True(built.Parameters.ContainsKey(n), "@" + n));
+        Assert.Equal(7, built.Parameters["userId"]);
+    }
 }
