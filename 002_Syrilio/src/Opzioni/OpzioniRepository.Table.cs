@@ -57,6 +57,21 @@ public sealed partial class OpzioniRepository
 
     private static string RowVersion(IDictionary<string, object?> row) => DataVersion.Of([row]);
 
+    /// <summary>The computed columns a grid adds (the catalog's ProjectedColumns), by table and name, on alias T.</summary>
+    private static readonly Dictionary<(string Table, string Column), string> Projections = new()
+    {
+        [("NGT_UTENTI", "DESCR_REPARTO")] = "(SELECT R.DESCR_REPARTO FROM NGT_REPARTI R WHERE R.ID_REPARTO=T.ID_REPARTO)",
+        [("DOC_LISTE_DISTRIB_TESTATA", "NRO_INTERNI")] = "(SELECT COUNT(*) FROM DOC_LISTE_DISTRIB_RIGHE R WHERE R.ID_LISTA_DISTRIB=T.ID_LISTA_DISTRIB AND R.ID_DIPENDENTE IS NOT NULL)",
+        [("DOC_LISTE_DISTRIB_TESTATA", "NRO_ESTERNI")] = "(SELECT COUNT(*) FROM DOC_LISTE_DISTRIB_RIGHE R WHERE R.ID_LISTA_DISTRIB=T.ID_LISTA_DISTRIB AND R.ID_CONTO IS NOT NULL)",
+        [("DOC_LISTE_DISTRIB_RIGHE", "DESTINATARIO")] = "CASE WHEN T.ID_DIPENDENTE IS NOT NULL THEN (SELECT LTRIM(RTRIM(ISNULL(PA.COGNOME,'')+' '+ISNULL(PA.NOME,''))) FROM PER_ANAGRAFICA PA WHERE PA.ID_DIPENDENTE=T.ID_DIPENDENTE)"
+            + " ELSE (SELECT GA.RAGIONE_SOCIALE FROM GCF_ANAGRAFICA GA WHERE GA.ID_CONTO=T.ID_CONTO) END",
+        [("DOC_LISTE_DISTRIB_RIGHE", "E_MAIL")] = "CASE WHEN T.ID_DIPENDENTE IS NOT NULL THEN (SELECT PA.E_MAIL FROM PER_ANAGRAFICA PA WHERE PA.ID_DIPENDENTE=T.ID_DIPENDENTE)"
+            + " ELSE (SELECT COALESCE(NULLIF(LTRIM(RTRIM(GC.E_MAIL)),''),GA.E_MAIL) FROM GCF_ANAGRAFICA GA LEFT JOIN GCF_CONTATTI GC ON GC.ID_CONTATTO=T.ID_CONTATTO WHERE GA.ID_CONTO=T.ID_CONTO) END",
+        [("DOC_LISTE_DISTRIB_RIGHE", "STATO")] = "(SELECT PA.STATO FROM PER_ANAGRAFICA PA WHERE PA.ID_DIPENDENTE=T.ID_DIPENDENTE)",
+        [("DOC_LISTE_DISTRIB_RIGHE", "CONTATTO")] = "(SELECT LTRIM(RTRIM(ISNULL(GC.COGNOME,'')+' '+ISNULL(GC.NOME,''))) FROM GCF_CONTATTI GC WHERE GC.ID_CONTATTO=T.ID_CONTATTO)",
+        [("DOC_LISTE_DISTRIB_RIGHE", "TIPO_CONTO")] = "(SELECT GTC.DESCR_TIPO_CONTO FROM GCF_ANAGRAFICA GA JOIN GCF_TIPI_CONTO GTC ON GTC.ID_TIPI_CLIFOR=GA.ID_TIPO_CONTO WHERE GA.ID_CONTO=T.ID_CONTO)",
+    };
+
     public OpzioniData Load(OpzioniCatalog.Section section) => Load(section, null);
 
     private OpzioniData Load(OpzioniCatalog.Section section, object? filterParameters)
@@ -65,20 +80,22 @@ public sealed partial class OpzioniRepository
         var schema = Schema(c, section.Table);
         var hidden = new HashSet<string>(section.HiddenColumns ?? [], StringComparer.OrdinalIgnoreCase);
         var readOnly = new HashSet<string>(section.ReadOnlyColumns ?? [], StringComparer.OrdinalIgnoreCase);
-        var shown = schema.Where(x => !hidden.Contains(x.Name)
-            && (section.ProjectedColumns is null || section.ProjectedColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase)) || section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+        var shown = schema.Where(x => !hidden.Contains(x.Name) || section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+        var projected = section.ProjectedColumns ?? [];
         var columns = shown.Select(x => new OpzioniColumn(x.Name, x.Name, x.SqlType, x.Nullable,
             section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase), x.Identity,
             !x.Identity && !readOnly.Contains(x.Name), !x.Nullable && !x.HasDefault && !x.Identity, x.HasDefault,
-            x.MaxLength, x.Precision, x.Scale)).ToList();
+            x.MaxLength, x.Precision, x.Scale))
+            .Concat(projected.Select(n => new OpzioniColumn(n, n, n.StartsWith("NRO_", StringComparison.Ordinal) ? "int" : "nvarchar",
+                true, false, false, false, false, false, null, null, null))).ToList();
         var p = new DynamicParameters(filterParameters);
         var order = section.OrderBy is { Length: > 0 } ob ? ob : section.KeyColumns;
-        var sql = $"SELECT {string.Join(",", shown.Select(x => "T." + Bracket(x.Name)))} FROM {Bracket(section.Table)} T{Where(section, p)}"
+        var sql = $"SELECT {string.Join(",", shown.Select(x => "T." + Bracket(x.Name)).Concat(projected.Select(n => Projections[(section.Table, n)] + " " + Bracket(n))))} FROM {Bracket(section.Table)} T{Where(section, p)}"
             + (order.Length == 0 ? "" : $" ORDER BY {string.Join(",", order.Select(o => "T." + Bracket(o) + (section.OrderDescending ? " DESC" : "")))}");
         var rows = c.Query(sql, p).Select(r =>
         {
             var row = ((IDictionary<string, object?>)r).ToDictionary(kv => kv.Key, kv => kv.Value);
-            return new OpzioniRow(row!, RowVersion(row));
+            return new OpzioniRow(row!, RowVersion(row.Where(kv => !projected.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value)));
         }).ToList();
         return new OpzioniData(columns, rows, OpzioniLegacyRules.InsertDefaults(section)!);
     }

@@ -1,0 +1,27 @@
+using System.Data;
+using Syrilio.Opzioni;
+using Syrilio.Tests.Support;
+using Xunit;
+
+namespace Syrilio.Tests.Opzioni;
+
+public class OpzioniRepositoryTests
+{
+    static OpzioniCatalog.Section Section(string area, string key) => OpzioniCatalog.ResolveSection(OpzioniCatalog.ResolveArea(area), key);
+
+    static DataTable Schema(params string[] names) => FakeDb.Rows("Name,SqlType,Nullable,Identity,HasDefault,MaxLength,Precision,Scale",
+        names.Select(n => new object?[] { n, "nvarchar", true, false, false, 50, 0, 0 }).ToArray());
+
+    [Fact]
+    public void The_users_grid_reads_the_table_columns_and_adds_the_department()
+    {
+        var db = new FakeDb().Then(Schema("ID_UTENTE", "COD_UTENTE", "PASSWORD"),
+            FakeDb.Rows("ID_UTENTE,COD_UTENTE,DESCR_REPARTO", [1, "rossi", "Vendite"]));
+
+        var data = new OpzioniRepository(db).Load(Section("appman", "utenti"));
+
+        Assert.Equal(["ID_UTENTE", "COD_UTENTE", "DESCR_REPARTO"], data.Columns.Select(c => c.Name));
+        Assert.Contains("T.[COD_UTENTE]", db.Log[1].Sql);
+        Assert.Contains("NGT_REPARTI R WHERE R.ID_REPARTO=T.ID_REPARTO", db.Log[1].Sql);
+    }
+}
