@@ -205,12 +205,36 @@ public sealed partial class OpzioniRepository
     private static string SuggestedLogin(string prefix, string surname, string name)
         => prefix + new string((name.Trim().Take(1).Concat(surname.Trim())).Where(char.IsAsciiLetterOrDigit).ToArray()).ToLowerInvariant();
 
-    private int InsertUser(IDbConnection c, IDbTransaction tx, string code, string description, int departmentId, int? employeeId)
+    /// <summary>The checks a user's new code passes: the code rules and no other user (than <paramref name="id"/>) with it.</summary>
+    private static void CheckNewCode(IDbConnection c, IDbTransaction tx, string oldCode, string code, int id)
     {
         var (admin, prefix) = AdminAndPrefix(c, tx);
-        if (AppManUserRename.Problem("", code, admin, prefix, false) is { } problem) throw ApiException.Validation("COD_UTENTE", problem);
-        if (c.ExecuteScalar<int>(sql: "SELECT COUNT(*) FROM NGT_UTENTI WHERE COD_UTENTE=@code", param: new { code }, tx) > 0)
+        if (AppManUserRename.Problem(oldCode, code, admin, prefix, false) is { } problem) throw ApiException.Validation("COD_UTENTE", problem);
+        if (c.ExecuteScalar<int>(sql: "SELECT COUNT(*) FROM NGT_UTENTI WHERE COD_UTENTE=@code AND ID_UTENTE<>@id", param: new { code, id }, tx) > 0)
             throw ApiException.Validation("COD_UTENTE", AppManUserRename.DuplicateMessage);
+    }
+
+    /// <summary>
+    /// A users-section write that changes COD_UTENTE: the new code passes the creation checks, the old
+    /// database user is dropped as deletion drops it, and the login is created under the new code with a new password.
+    /// </summary>
+    private static AppManRenamedLogin? RenameLogin(IDbConnection c, IDbTransaction tx, IDictionary<string, object?> stored, IReadOnlyDictionary<string, object?> values)
+    {
+        var oldCode = AppManUserRename.StoredCode(stored);
+        if (AppManUserRename.NewCode(oldCode, values) is not { } code) return null;
+        CheckNewCode(c, tx, oldCode, code, Convert.ToInt32(stored["ID_UTENTE"], System.Globalization.CultureInfo.InvariantCulture));
+        c.Execute(sql: """
+            IF DATABASE_PRINCIPAL_ID(@oldCode) IS NOT NULL
+            BEGIN DECLARE @sql nvarchar(max) = N'DROP USER ' + QUOTENAME(@oldCode); EXEC (@sql); END
+            """, param: new { oldCode }, tx);
+        var password = NewPassword();
+        CreateLogin(c, tx, code, password);
+        return new AppManRenamedLogin(code, password);
+    }
+
+    private int InsertUser(IDbConnection c, IDbTransaction tx, string code, string description, int departmentId, int? employeeId)
+    {
+        CheckNewCode(c, tx, "", code, 0);
         var id = Sequences.NextId(c, tx, "NGTN_UTENTI");
         c.Execute(sql: """
             INSERT INTO NGT_UTENTI (ID_UTENTE, COD_UTENTE, DESCR_UTENTE, ID_REPARTO, ATTIVO, CAN_LOGIN, FORCE_CHANGE_PASSWORD)

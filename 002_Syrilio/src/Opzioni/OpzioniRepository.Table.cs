@@ -137,7 +137,7 @@ public sealed partial class OpzioniRepository
         return (" WHERE " + string.Join(" AND ", parts), p);
     }
 
-    /// <summary>Generic update of one row by key (a renamed login is not returned yet: null).</summary>
+    /// <summary>Generic update of one row by key; a users-section write that renames a code moves its login and returns it, else null.</summary>
     public AppManRenamedLogin? Update(OpzioniCatalog.Section section, OpzioniWrite write, string? currentUserCode)
     {
         using var c = _db.Create();
@@ -157,13 +157,14 @@ public sealed partial class OpzioniRepository
         var readOnly = new HashSet<string>(section.ReadOnlyColumns ?? [], StringComparer.OrdinalIgnoreCase);
         var cols = schema.Where(x => !x.Identity && values.ContainsKey(x.Name) && !readOnly.Contains(x.Name)
             && !(write.Key is null && section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase))).ToList();
+        var renamed = section.Table == "NGT_UTENTI" ? RenameLogin(c, tx, stored, values) : null;
         if (cols.Count > 0)
         {
             for (var i = 0; i < cols.Count; i++) p.Add("v" + i, values[cols[i].Name]);
             c.Execute($"UPDATE {Bracket(section.Table)} SET {string.Join(",", cols.Select((x, i) => $"{Bracket(x.Name)}=@v{i}"))}{where}", p, tx);
         }
         tx.Commit();
-        return null;
+        return renamed;
     }
 
     public void Delete(OpzioniCatalog.Section section, OpzioniWrite write)

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc;
 using Syrilio.Opzioni;
 using Syrilio.Tests.Support;
 using Xunit;
@@ -29,4 +31,21 @@ public class OpzioniControllerTests
     [InlineData("progetti", "parametri", 0, "E", HttpStatusCode.Forbidden)]   // a direct call is refused too
     public void Load_refuses_unknown_sections_missing_execute_and_reserved_parameters(string area, string section, int tipoUtente, string grants, HttpStatusCode status) =>
         Assert.Equal(status, Signed.Fails(() => Controller(tipoUtente, new() { [39] = grants }).Load(area, section)).Status);
+
+    [Fact]
+    public void Renaming_a_user_code_moves_the_login_and_answers_it()
+    {
+        var db = new FakeDb { Transactions = true }.Then(
+            FakeDb.Rows("Name,SqlType,Nullable,Identity,HasDefault,MaxLength,Precision,Scale", ["ID_UTENTE", "int", false, false, false, 0, 10, 0], ["COD_UTENTE", "nvarchar", true, false, false, 50, 0, 0]),
+            FakeDb.Rows("ID_UTENTE,COD_UTENTE", [4, "syr_rossi"]), FakeDb.Rows("AdminUserName,Prefix", ["sa", "syr"]), 0, -1, -1, 1);
+        var controller = new OpzioniController(Http.Current(Http.Context(Http.Rossi), Signed.Grants(new() { [1] = "EU" })), new OpzioniRepository(db), null!, null!, null!);
+
+        var result = controller.Update("appman", "utenti", new OpzioniWrite(new Dictionary<string, JsonElement>
+            { ["ID_UTENTE"] = JsonSerializer.SerializeToElement(4), ["COD_UTENTE"] = JsonSerializer.SerializeToElement("syr_bianchi") }));
+
+        var login = Assert.IsType<AppManRenamedLogin>(Assert.IsType<OkObjectResult>(result).Value);
+        Assert.Equal("syr_bianchi", login.UserCode);
+        Assert.Contains(db.Log, l => l.Sql.Contains("DROP USER") && Equals(l.Args["oldCode"], "syr_rossi"));
+        Assert.Contains(db.Log, l => l.Sql.Contains("CREATE LOGIN") && Equals(l.Args["code"], "syr_bianchi") && Equals(l.Args["pwd"], login.Password));
+    }
 }

@@ -18,7 +18,7 @@ namespace Syrilio.Tests.Support;
 /// <summary>
 /// Stand-in for SQL Server: each command takes the next scripted result (DataTable or DataTable[] for a
 /// reader, any other value for a scalar or row count) and is logged. Like the server, a command naming
-/// an unbound @parameter fails; with nothing scripted it fails as an unreachable server.
+/// an unbound @parameter (not a DECLAREd variable) fails; with nothing scripted it fails as an unreachable server.
 /// </summary>
 public sealed class FakeDb : IDbConnectionFactory
 {
@@ -47,8 +47,9 @@ public sealed class FakeDb : IDbConnectionFactory
     {
         var args = cmd.Parameters.Cast<DbParameter>().ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value is DBNull ? null : p.Value, StringComparer.OrdinalIgnoreCase);
         Log.Add((cmd.CommandText, args));
+        var declared = Regex.Matches(cmd.CommandText, @"(?i)\bDECLARE\s+@(\w+)").Select(m => m.Groups[1].Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (Match m in Regex.Matches(cmd.CommandText, @"(?<![@\w])@(\w+)"))
-            if (!args.ContainsKey(m.Groups[1].Value)) throw new InvalidOperationException($"Must declare the scalar variable \"@{m.Groups[1].Value}\".");
+            if (!args.ContainsKey(m.Groups[1].Value) && !declared.Contains(m.Groups[1].Value)) throw new InvalidOperationException($"Must declare the scalar variable \"@{m.Groups[1].Value}\".");
         return Results.Count > 0 ? Results.Dequeue() : throw new InvalidOperationException("No SQL Server here.");
     }
 
