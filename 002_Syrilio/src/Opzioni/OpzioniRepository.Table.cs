@@ -51,7 +51,8 @@ public sealed partial class OpzioniRepository
                 : $"EXISTS(SELECT 1 FROM {Bracket(s.ScopeParentTable)} P WHERE P.{Bracket(s.ScopeParentKey!)}=T.{Bracket(s.ScopeForeignKey!)} AND P.{Bracket(s.ScopeColumn)}=@scopeValue)");
         }
         if (s.NullFilterColumn is not null) parts.Add($"T.{Bracket(s.NullFilterColumn)} IS NULL");
-        if (!string.IsNullOrWhiteSpace(s.FilterSql)) parts.Add("(" + s.FilterSql + ")");
+        // The catalog's filters may name the table itself (EVA_CLASSI_EVENTO.HIDDEN); here it is aliased T.
+        if (!string.IsNullOrWhiteSpace(s.FilterSql)) parts.Add("(" + System.Text.RegularExpressions.Regex.Replace(s.FilterSql, $@"\b{s.Table}\.", "T.") + ")");
         return parts.Count == 0 ? "" : " WHERE " + string.Join(" AND ", parts);
     }
 

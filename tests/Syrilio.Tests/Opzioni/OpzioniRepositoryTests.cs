@@ -24,4 +24,15 @@ public class OpzioniRepositoryTests
         Assert.Contains("T.[COD_UTENTE]", db.Log[1].Sql);
         Assert.Contains("NGT_REPARTI R WHERE R.ID_REPARTO=T.ID_REPARTO", db.Log[1].Sql);
     }
+
+    [Fact]
+    public void A_catalog_filter_naming_its_table_reads_the_aliased_row()
+    {
+        var db = new FakeDb().Then(Schema("ID_CLASSE", "HIDDEN"), FakeDb.Rows("ID_CLASSE,HIDDEN", [1, "N"]));
+
+        new OpzioniRepository(db).Load(Section("eventi", "classi"));
+
+        Assert.Contains("T.HIDDEN = 'N'", db.Log[1].Sql);
+        Assert.DoesNotContain("EVA_CLASSI_EVENTO.", db.Log[1].Sql);
+    }
 }
