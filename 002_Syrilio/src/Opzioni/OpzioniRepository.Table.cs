@@ -58,6 +58,10 @@ public sealed partial class OpzioniRepository
 
     private static string RowVersion(IDictionary<string, object?> row) => DataVersion.Of([row]);
 
+    /// <summary>The table columns a section's grid reads (and its row version covers): all but the hidden ones, keys always.</summary>
+    private static bool Shown(OpzioniCatalog.Section section, string column)
+        => !(section.HiddenColumns ?? []).Contains(column, StringComparer.OrdinalIgnoreCase) || section.KeyColumns.Contains(column, StringComparer.OrdinalIgnoreCase);
+
     /// <summary>The computed columns a grid adds (the catalog's ProjectedColumns), by table and name, on alias T.</summary>
     private static readonly Dictionary<(string Table, string Column), string> Projections = new()
     {
@@ -79,9 +83,8 @@ public sealed partial class OpzioniRepository
     {
         using var c = _db.Create();
         var schema = Schema(c, section.Table);
-        var hidden = new HashSet<string>(section.HiddenColumns ?? [], StringComparer.OrdinalIgnoreCase);
         var readOnly = new HashSet<string>(section.ReadOnlyColumns ?? [], StringComparer.OrdinalIgnoreCase);
-        var shown = schema.Where(x => !hidden.Contains(x.Name) || section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+        var shown = schema.Where(x => Shown(section, x.Name)).ToList();
         var projected = section.ProjectedColumns ?? [];
         var columns = shown.Select(x => new OpzioniColumn(x.Name, x.Name, x.SqlType, x.Nullable,
             section.KeyColumns.Contains(x.Name, StringComparer.OrdinalIgnoreCase), x.Identity,
@@ -150,7 +153,7 @@ public sealed partial class OpzioniRepository
         var (where, p) = KeyWhere(section, key);
         var stored = c.QuerySingleOrDefault($"SELECT * FROM {Bracket(section.Table)} WITH (UPDLOCK,HOLDLOCK){where}", p, tx) as IDictionary<string, object?>
             ?? throw ApiException.NotFound("Riga non trovata");
-        if (write.Version is not null && DataVersion.IsStale(write.Version, RowVersion(stored.ToDictionary(kv => kv.Key, kv => kv.Value))))
+        if (write.Version is not null && DataVersion.IsStale(write.Version, RowVersion(stored.Where(kv => Shown(section, kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value))))
             throw ApiException.Conflict("La riga è stata modificata da un altro utente");
         var merged = stored.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
         foreach (var kv in values) merged[kv.Key] = kv.Value;

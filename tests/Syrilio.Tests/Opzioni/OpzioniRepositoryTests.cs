@@ -1,4 +1,5 @@
 using System.Data;
+using System.Text.Json;
 using Syrilio.Opzioni;
 using Syrilio.Tests.Support;
 using Xunit;
@@ -34,5 +35,21 @@ public class OpzioniRepositoryTests
 
         Assert.Contains("T.HIDDEN = 'N'", db.Log[1].Sql);
         Assert.DoesNotContain("EVA_CLASSI_EVENTO.", db.Log[1].Sql);
+    }
+
+    [Fact]
+    public void A_row_saved_with_the_version_it_was_loaded_with_is_not_refused()
+    {
+        var section = Section("appman", "utenti");   // PASSWORD is hidden from the grid
+        var db = new FakeDb { Transactions = true }.Then(Schema("ID_UTENTE", "DESCR_UTENTE", "PASSWORD"),
+            FakeDb.Rows("ID_UTENTE,DESCR_UTENTE,DESCR_REPARTO", [4, "Rossi", "Vendite"]),
+            Schema("ID_UTENTE", "DESCR_UTENTE", "PASSWORD"), FakeDb.Rows("ID_UTENTE,DESCR_UTENTE,PASSWORD", [4, "Rossi", "x"]), 1);
+        var repo = new OpzioniRepository(db);
+        var version = repo.Load(section).Rows[0].Version;
+
+        repo.Update(section, new OpzioniWrite(new Dictionary<string, JsonElement>
+            { ["ID_UTENTE"] = JsonSerializer.SerializeToElement(4), ["DESCR_UTENTE"] = JsonSerializer.SerializeToElement("Rossi Mario") }, Version: version), "admin");
+
+        Assert.Contains("UPDATE [NGT_UTENTI] SET [DESCR_UTENTE]=@v0", db.Log[^1].Sql);
     }
 }
