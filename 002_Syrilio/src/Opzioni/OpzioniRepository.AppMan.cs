@@ -294,10 +294,10 @@ public sealed partial class OpzioniRepository
         static string Y(bool b) => b ? "Y" : "N";
         c.Execute(sql: """
             UPDATE NGT_UTENTI SET TIPO_UTENTE=@UserType, ATTIVO=@active, PROF_ID=@CompanyId, CAN_LOGIN=@canLogin, LIGHT_LOGIN=@light, IS_NES_UTENTE=@nes,
-            TEMPLATES=@templates, EMAIL_NOTIFICATIONS=@emailNotifications
+            TEMPLATES=@templates, EMAIL_NOTIFICATIONS=@emailNotifications, IS_PROF_ADMIN=@companyAdmin
             WHERE ID_UTENTE=@id
             """, param: new { id, write.UserType, active = Y(write.Active), write.CompanyId, canLogin = Y(write.CanLogin), light = Y(write.LightLogin), nes = Y(write.NesUser),
-                templates = Y(write.Templates), emailNotifications = Y(write.EmailNotifications) }, tx);
+                templates = Y(write.Templates), emailNotifications = Y(write.EmailNotifications), companyAdmin = Y(write.CompanyAdmin) }, tx);
         CreateLogin(c, tx, write.Code.Trim(), string.IsNullOrEmpty(write.TemporaryPassword) ? NewPassword() : write.TemporaryPassword);
         tx.Commit();
         return id;

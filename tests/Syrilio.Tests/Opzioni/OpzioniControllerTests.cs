@@ -50,17 +50,18 @@ public class OpzioniControllerTests
     }
 
     [Fact]
-    public void A_new_user_keeps_the_templates_and_mail_notification_options()
+    public void A_new_user_keeps_the_templates_mail_notification_and_company_admin_options()
     {
         var db = new FakeDb { Transactions = true }.Then(FakeDb.Rows("AdminUserName,Prefix", ["sa", "syr"]), 0, 12, 1, 1, -1);
         var controller = new OpzioniController(Http.Current(Http.Context(Http.Rossi), Signed.Grants(new() { [1] = "EI" })), new OpzioniRepository(db), null!, null!, null!);
 
-        controller.CreateAppManUser(new AppManUserCreate("syr_verdi", "Verdi", 1, 0, true, false, false, 0, false, true,
+        controller.CreateAppManUser(new AppManUserCreate("syr_verdi", "Verdi", 1, 0, true, false, false, 0, CompanyAdmin: true, true,
             false, EmailNotifications: false, Templates: true, false, false, "Tmp12345"));
 
         var (sql, args) = db.Log.Single(l => l.Sql.Contains("UPDATE NGT_UTENTI SET TIPO_UTENTE"));
         Assert.Contains("TEMPLATES=@templates", sql);
         Assert.Contains("EMAIL_NOTIFICATIONS=@emailNotifications", sql);
-        Assert.Equal(("Y", "N"), (args["templates"], args["emailNotifications"]));
+        Assert.Contains("IS_PROF_ADMIN=@companyAdmin", sql);
+        Assert.Equal(("Y", "N", "Y"), (args["templates"], args["emailNotifications"], args["companyAdmin"]));
     }
 }
