@@ -366,7 +366,7 @@ public sealed class EventiRepository
                 idClasse,
                 idUtente,
                 idDip = ResolveDip(conn, idUtente),
-                isAdmin = isAdmin ? 1 : 0,
+                tutti = isAdmin ? 1 : 0,
                 includeClosed = includeClosed ? 1 : 0,
             })
             .Cast<object>().Select(r => EventoSummary.FromRow(Dict(r))).ToList();
@@ -383,7 +383,7 @@ public sealed class EventiRepository
             {
                 idUtente,
                 idDip = ResolveDip(conn, idUtente),
-                isAdmin = isAdmin ? 1 : 0,
+                tutti = isAdmin ? 1 : 0,
                 includeClosed = includeClosed ? 1 : 0,
             })
             .Cast<object>().Select(r => EventoSummary.FromRow(Dict(r))).ToList();
@@ -404,7 +404,7 @@ public sealed class EventiRepository
                 idTemplate,
                 idUtente,
                 idDip = ResolveDip(conn, idUtente),
-                isAdmin = isAdmin ? 1 : 0,
+                tutti = isAdmin ? 1 : 0,
             })
             .Cast<object>().Select(r => EventoSummary.FromRow(Dict(r))).ToList();
     }

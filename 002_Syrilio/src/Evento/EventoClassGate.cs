@@ -75,7 +75,7 @@ public sealed class EventoClassGate
         var no =
             conn.ExecuteScalar<int>(
                 sql,
-                new { cls = idClasse, uid = idUtente }
+                new { idClasse, idUtente }
             ) == 1;
         _cache[(rule, idClasse)] = no;
         return no;

@@ -51,7 +51,7 @@ public sealed class ModelloClassVisibleFilter : IActionFilter
         var show =
             conn.ExecuteScalar<int>(
                 Evento.Domain.EventoClassVisibility.ModelloByIdClasseVisibilitySql,
-                new { id = idModello, uid = user.Id }
+                new { id = idModello, idUtente = user.Id }
             );
         // Only a result of 0 denies. Any other value lets the action run.
         if (show == 0)

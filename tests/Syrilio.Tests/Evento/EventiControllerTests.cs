@@ -13,7 +13,23 @@ public class EventiControllerTests
 {
     private static EventiController Controller(FakeDb db, Privs privs) => new(new EventiRepository(db),
         Http.Current(Http.Context(Http.Rossi), privs), null!, null!, null!, null!, null!, null!, null!, null!, null!,
-        null!, null!, null!, null!, null!, null!, null!, null!, NullLogger<EventiController>.Instance);
+        null!, null!, null!, null!, null!, null!, null!, new EventoClassGate(db), NullLogger<EventiController>.Instance);
+
+    [Fact]
+    public void The_event_register_binds_the_see_all_flag_its_visibility_reads()
+    {
+        var db = new FakeDb().Then(7, FakeDb.Rows("ID_EVENTO"));
+        Assert.Empty(Controller(db, new Privs().Grant(14, "EXECUTE", "PERS1")).List(null));
+        Assert.Equal((1, 7), ((int)db.Log[1].Args["tutti"]!, (int)db.Log[1].Args["idDip"]!));
+    }
+
+    [Fact]
+    public void A_class_register_probes_the_class_under_the_names_its_rule_reads()
+    {
+        var db = new FakeDb().Then(1, 7, FakeDb.Rows("ID_EVENTO"));
+        Assert.Empty(Controller(db, new Privs().Grant(14, "EXECUTE")).List(2));
+        Assert.Equal((2, 5), ((int)db.Log[0].Args["idClasse"]!, (int)db.Log[0].Args["idUtente"]!));
+    }
 
     [Fact]
     public void Closure_date_change_needs_update_right_and_both_dates()

@@ -75,6 +75,15 @@ public class VisibilityGatesTests
     }
 
     [Fact]
+    public void A_model_of_a_class_without_a_role_is_forbidden()
+    {
+        var db = new FakeDb().Then(0);
+        Assert.Equal(HttpStatusCode.Forbidden,
+            Assert.Throws<ApiException>(() => new ModelloClassVisibleFilter(db).OnActionExecuting(Action("api/modelli/{id:int}", "3"))).Status);
+        Assert.Equal((3, 5), ((int)db.Log[0].Args["id"]!, (int)db.Log[0].Args["idUtente"]!));
+    }
+
+    [Fact]
     public void Record_open_filter_gates_id_routes_of_its_modules()
     {
         var db = new FakeDb().Then(0);
