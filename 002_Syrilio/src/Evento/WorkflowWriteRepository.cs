@@ -97,17 +97,20 @@ VALUES (@did, @t, @id, @seq, @descr, @exec, @isf, @st, @et, @delay)",
                     new { did = Sequences.NextId(conn, tx, "EVAN_ID_MULTI_STEPS"), t = templateId, id, seq = ++seq, descr = d.Description, exec = d.ExecutorId, isf = YN(d.ExecutorIsFunction), st = d.StartTime, et = d.EndTime, delay = d.DelayDays }, tx);
         }
 
+        var byKey = new Dictionary<string, WorkflowRules.Node>();
+        foreach (var n in form.Nodes) byKey[n.Key] = new(n.Key, (n.BlockType ?? "").Trim().ToUpperInvariant(), n.Multiple);
         foreach (var e in form.Edges)
         {
             if (!nodeIds.TryGetValue(e.FromKey, out var from)) continue;
             int? next = nodeIds.TryGetValue(e.ToKey, out var to) ? to : null;
             int? result = e.ResultKey != null && resultIds.TryGetValue(e.ResultKey, out var rid) ? rid : null;
             conn.Execute(@"INSERT INTO WKF_FLOW (ID_FLOW, ID_TEMPLATE_EVENTO, ID_STEP, ID_NEXT_STEP, ID_RESULT, DATE_CALCULATION_TYPE, CLOSURE_RESULT_TYPE, ID_GRAVITA,
-    PUBLIC_STATUS_SELECTION_TYPE, ID_EVA_PUBLIC_STATUS, DELAY_DAYS, IS_DATE_EDITABLE, FROM_POINT_INDEX, TO_POINT_INDEX, POINTS)
-VALUES (@fid, @t, @from, @next, @result, @dct, @crt, @grav, @psst, @ps, @delay, @ede, @fpi, @tpi, @pts)",
+    PUBLIC_STATUS_SELECTION_TYPE, ID_EVA_PUBLIC_STATUS, DELAY_DAYS, IS_DATE_EDITABLE, FROM_POINT_INDEX, TO_POINT_INDEX, POINTS, IS_START, IS_STOP)
+VALUES (@fid, @t, @from, @next, @result, @dct, @crt, @grav, @psst, @ps, @delay, @ede, @fpi, @tpi, @pts, @isStart, @isStop)",
                 new { fid = Sequences.NextId(conn, tx, "WKFN_ID_FLOW"), t = templateId, from, next, result, dct = e.DateCalculationType, crt = e.ClosureResultType,
                       grav = e.IdGravita, psst = e.PublicStatusSelectionType, ps = e.IdEvaPublicStatus, delay = e.DelayDays, ede = YN(e.IsDateEditable),
-                      fpi = e.FromPointIndex, tpi = e.ToPointIndex, pts = e.Points }, tx);
+                      fpi = e.FromPointIndex, tpi = e.ToPointIndex, pts = e.Points,
+                      isStart = YN(WorkflowRules.IsStart(new(e.FromKey, e.ToKey), byKey)), isStop = YN(WorkflowRules.IsStop(new(e.FromKey, e.ToKey), byKey)) }, tx);
         }
 
         return new WorkflowSaveResult(WorkflowVersion.Compute(conn, tx, templateId, false), nodeIds, resultIds);

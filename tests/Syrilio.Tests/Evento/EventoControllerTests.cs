@@ -2,6 +2,7 @@ using System.Net;
 using Microsoft.AspNetCore.Mvc;
 using Syrilio.Common;
 using Syrilio.Evento;
+using Syrilio.Evento.Workflow;
 using Syrilio.Tests.Support;
 using Xunit;
 
@@ -101,6 +102,20 @@ public class EventoControllerTests
         var q = db.Log.Single(l => l.Sql.Contains("INSERT INTO EVA_TEMPL_DOMANDE_EVENTO")).Args;
         Assert.Equal((30, 11, 1, "Y"), ((int)q["qid"]!, (int)q["id"]!, (int)q["nro"]!, (string)q["mand"]!));
         Assert.Empty(db.Results);
+    }
+
+    [Fact]
+    public void A_saved_workflow_starts_at_the_start_link_and_closes_on_the_stop_link()
+    {
+        var empty = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData([]));
+        WfEdgeForm Edge(string from, string to, string? result = null) => new(from + to, null, from, to, result!, "", null, null);
+        var db = new FakeDb { Transactions = true }.Then(1, null, null, null, 10, 11, 12, 0, 0, 0, 0, 0, 1, 1, 20, 1, 1, 40, 1, 41, 1, null, null, null);
+        Controller(db, "UPDATE").SaveWorkflow(4, new(empty, [Node("s", "S"), Node("a", "A", [new("r", null, "Fatto")]), Node("e", "E")], [Edge("s", "a"), Edge("a", "e", "r")]));
+        var flows = FakeDb.Rows("ID_STEP,ID_RESULT,ID_NEXT_STEP,IS_START,IS_STOP", db.Log.Where(l => l.Sql.Contains("INSERT INTO WKF_FLOW"))
+            .Select(l => new[] { l.Args["from"], l.Args["result"], l.Args["next"], l.Args.GetValueOrDefault("isStart"), l.Args.GetValueOrDefault("isStop") }).ToArray());
+        var wf = WfDefinitionLoader.Load(new FakeDb().Then(FakeDb.Rows("ID_STEP"), flows, null).Create(), null, 4);
+        Assert.Equal(11, wf.StartFlow()?.IdNextStep);
+        Assert.True(WorkflowAdvancer.Decide(wf, 11, 20).Stop);
     }
 
     [Fact]
