@@ -28,14 +28,16 @@ public class OnlyOfficeCallbackTests
         public IDbConnection Create() { Opened++; throw new InvalidOperationException("no database"); }
     }
 
+    static IConfiguration Settings(OnlyOfficeStub server) => new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+    {
+        ["OnlyOffice:DocumentServerUrl"] = server.Url, ["OnlyOffice:Secret"] = "segreto", ["OnlyOffice:EditEnabled"] = "true",
+    }).Build();
+
     [Fact]
     public async Task An_attachment_save_is_stored_only_for_a_signed_ready_callback()
     {
         using var server = new OnlyOfficeStub("segreto");
-        var cfg = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["OnlyOffice:DocumentServerUrl"] = server.Url, ["OnlyOffice:Secret"] = "segreto", ["OnlyOffice:EditEnabled"] = "true",
-        }).Build();
+        var cfg = Settings(server);
         var db = new NoDb();
         var controller = new DocAltriFileOnlyOfficeController(new DocumentiRepository(db), cfg, new Clients(),
             NullLogger<DocAltriFileOnlyOfficeController>.Instance, new OnlyOfficeEditLease(TimeProvider.System));
@@ -62,10 +64,7 @@ public class OnlyOfficeCallbackTests
     public async Task An_edit_opened_from_a_document_saves_the_edited_file()
     {
         using var server = new OnlyOfficeStub("segreto");
-        var cfg = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["OnlyOffice:DocumentServerUrl"] = server.Url, ["OnlyOffice:Secret"] = "segreto", ["OnlyOffice:EditEnabled"] = "true",
-        }).Build();
+        var cfg = Settings(server);
         var db = new FakeDb().Then(FakeDb.Rows("FileSize,IsCompressed", [3, "N"]), 1);
         var controller = new DocOnlyOfficeController(new DocArchivioRepository(db), Http.Current(Http.Context()), cfg, new Clients(), null!, null!,
             NullLogger<DocOnlyOfficeController>.Instance, new OnlyOfficeEditLease(TimeProvider.System), null!);
