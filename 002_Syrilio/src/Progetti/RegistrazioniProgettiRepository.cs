@@ -224,7 +224,7 @@ public class RegistrazioniProgettiRepository
         using var conn = _db.Create();
         return conn.Query(
                 PromemoriaRepository.ProgettiDaySql(),
-                new { modulo = PromemoriaModules.Progetti.KordApp, data = data.Date, idUtente, tutte = tutte ? 1 : 0 })
+                new { kordApp = PromemoriaModules.Progetti.KordApp, data = data.Date, idUtente, tutte = tutte ? 1 : 0 })
             .Select(r => RegProgettoPromemoria.FromRow(((IDictionary<string, object?>)r).AsDict(), idUtente, elevated))
             .ToList();
     }

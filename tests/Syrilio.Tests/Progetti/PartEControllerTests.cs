@@ -113,6 +113,15 @@ public class PartEControllerTests
         Assert.Equal((new DateTime(2026, 12, 10), 5, 1), (db.Log[0].Args["data"], db.Log[0].Args["idUtente"], db.Log[0].Args["tutte"]));
     }
 
+    [Fact]
+    public void The_day_reminders_are_read_for_the_progetti_module_and_the_day()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_PROMEMORIA,ID_PROGETTO,COD_PROGETTO", [4, 3, "P03"]));
+        var p = Assert.Single(Registrazioni(db, "E2").Promemoria("2026-12-10"));
+        Assert.Equal((3, "P03", 4), (p.IdProgetto, p.CodProgetto, p.Promemoria.Numero));
+        Assert.Equal((38, new DateTime(2026, 12, 10), 1), (db.Log[0].Args["kordApp"], db.Log[0].Args["data"], db.Log[0].Args["tutte"]));
+    }
+
     [Theory]
     [InlineData("", "list", "403")]
     [InlineData("E", "list", "data")]            // only yyyy-MM-dd
