@@ -58,7 +58,7 @@ public class ProgettiRepository
         SELECT PI.ID_INTERF, PI.ID_TIPO_INTERF, PI.ID_FUNZIONE, PI.ID_DIPENDENTE, PI.ID_CONTO, PI.ID_CONTATTO,
           PI.DESCR_INTERF, PI.COSTO_PREVISTO, PI.RECEIVE_DOC_NOTIFICATION, PI.INTERFACE_ADMIN,
           PTI.DESCR_TIPO_INTERF, MF.DESCR_FUNZIONE, VUD.DESCR_DIPENDENTE, VUD.STATO,
-          GC.CONTATTO, GC.ATTIVO, GCF.RAGIONE_SOCIALE
+          LTRIM(ISNULL(GC.COGNOME,'') + ' ' + ISNULL(GC.NOME,'')) AS CONTATTO, GC.ATTIVO, GCF.RAGIONE_SOCIALE
         FROM PRG_INTERFACCE PI
           LEFT OUTER JOIN PRG_TIPI_INTERF PTI ON PTI.ID_TIPO_INTERF = PI.ID_TIPO_INTERF
           LEFT OUTER JOIN MSQ_FUNZIONI MF ON MF.ID_FUNZIONE = PI.ID_FUNZIONE
@@ -280,7 +280,7 @@ public class ProgettiRepository
 
     /// <summary>Active contact persons of a conto.</summary>
     public virtual List<ContattoInterfLookup> ContattiDelConto(int idConto) =>
-        Rows(@"SELECT ID_CONTATTO, CONTATTO FROM GCF_CONTATTI
+        Rows(@"SELECT ID_CONTATTO, LTRIM(ISNULL(COGNOME,'') + ' ' + ISNULL(NOME,'')) AS CONTATTO FROM GCF_CONTATTI
                WHERE ID_CONTO = @idConto AND ATTIVO = 'Y' ORDER BY CONTATTO", new { idConto })
             .Select(ContattoInterfLookup.FromRow).ToList();
 

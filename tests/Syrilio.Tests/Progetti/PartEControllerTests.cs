@@ -226,6 +226,19 @@ public class PartEControllerTests
     }
 
     [Theory]
+    [InlineData("interfacce")]
+    [InlineData("contatti")]
+    public void Interface_contacts_are_named_from_cognome_and_nome(string call)
+    {
+        var row = FakeDb.Rows("ID_INTERF,ID_CONTATTO,CONTATTO", [1, 7, "Bianchi Anna"]);
+        var db = new FakeDb().Then(call == "interfacce" ? [.. Opens, row] : [row]);
+        var c = Progetti(db, "E");
+        Assert.Equal("Bianchi Anna", call == "interfacce" ? c.Interfacce(3).Single().Contatto : c.Contatti(9).Single().Descr);
+        Assert.Contains("COGNOME,'') + ' ' + ISNULL(", db.Log[^1].Sql);
+        Assert.Contains("NOME,'')) AS CONTATTO", db.Log[^1].Sql);
+    }
+
+    [Theory]
     [InlineData(0, 1, false, "Non è possibile eliminare un progetto con figli!")]
     [InlineData(0, 0, true, null)]
     public void The_delete_precheck_runs_for_the_pers3_responsabile_and_names_the_block(int links, int children, bool ok, string? error)
