@@ -238,6 +238,15 @@ public class PartEControllerTests
         Assert.Contains("NOME,'')) AS CONTATTO", db.Log[^1].Sql);
     }
 
+    [Fact]
+    public void The_responsabili_lookup_reads_department_and_company()
+    {
+        var db = new FakeDb().Then(null, null, FakeDb.Rows("ID_UTENTE,DESCR_UTENTE,DESCR_REPARTO,DESCRIPTION", [5, "Rossi", "Tecnico", "Sede"]),
+            null, null, null, null, null, null, null, null, null);
+        Assert.Equal(new ResponsabileLookup(5, "Rossi", "Tecnico", "Sede"), Assert.Single(Progetti(db, "E").Lookups().Responsabili));
+        Assert.Contains("NR.DESCR_REPARTO, PC.DESCRIPTION", db.Log[2].Sql);
+    }
+
     [Theory]
     [InlineData(0, 1, false, "Non è possibile eliminare un progetto con figli!")]
     [InlineData(0, 0, true, null)]
