@@ -15,13 +15,12 @@ public static class NoteHtml
     public static string? Wrap(string? bodyHtml) =>
         string.IsNullOrWhiteSpace(bodyHtml) ? null : $"<html><body>{bodyHtml}</body></html>";
 
-    /// <summary>The inner body of a stored document (the whole text when it has no body tag); null when empty.</summary>
-    public static string? UnwrapBody(string? html)
+    /// <summary>The inner body of a stored document (the whole text when it has no body tag); empty when there is none.</summary>
+    public static string UnwrapBody(string? html)
     {
-        if (string.IsNullOrWhiteSpace(html)) return null;
+        if (string.IsNullOrWhiteSpace(html)) return "";
         var m = Body.Match(html);
-        var body = (m.Success ? m.Groups[1].Value : html).Trim();
-        return body.Length == 0 ? null : body;
+        return (m.Success ? m.Groups[1].Value : html).Trim();
     }
 
     /// <summary>Plain text of an HTML fragment: breaks and block ends become new lines, tags are dropped, entities decoded; null when empty.</summary>

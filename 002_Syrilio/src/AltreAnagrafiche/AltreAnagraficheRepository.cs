@@ -184,7 +184,7 @@ public class AltreAnagraficheRepository
             MarcaturaCe = Cols.IsY(r, "MARCATURA_CE"),
             NoteTxt = Cols.Str(r, "NOTE_TXT"),
             // Without an HTML note the plain text stands as the body.
-            NoteBodyHtml = NoteHtml.UnwrapBody(Cols.Str(r, "NOTE_HTML")) ?? Cols.Str(r, "NOTE_TXT"),
+            NoteBodyHtml = NoteHtml.UnwrapBody(Cols.Str(r, "NOTE_HTML")) is { Length: > 0 } body ? body : Cols.Str(r, "NOTE_TXT"),
             HasFoto = hasFoto,
             // As in the access state, a lock flag counts only on a record without a parent.
             Locked = Cols.IsY(r, "ISLOCKED") && parentId is null,

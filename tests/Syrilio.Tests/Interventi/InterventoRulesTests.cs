@@ -36,6 +36,14 @@ public class InterventoRulesTests
         Assert.Equal("programmaId", e.Field);
     }
 
+    [Fact]
+    public void A_row_without_an_html_description_shows_its_plain_text_encoded()
+    {
+        var form = InterventiRepository.EditableFormOf(new Dictionary<string, object?>
+            { ["DESCR_OPERAZIONE_HTML"] = null, ["DESCR_OPERAZIONE_TXT"] = "Olio < 2 l" }, null);
+        Assert.Equal("Olio &lt; 2 l", form.DescrizioneHtml);
+    }
+
     [Theory]
     [InlineData(0, 3, 2, "2026-12-01", "2026-12-10", "2026-12-24")]   // from the execution day, +2 weeks
     [InlineData(1, 3, 2, "2026-12-01", "2027-01-08", "2027-01-12")]   // from the due day, rolled past the execution
