@@ -44,6 +44,17 @@ public class InterventoRulesTests
         Assert.Equal("Olio &lt; 2 l", form.DescrizioneHtml);
     }
 
+    [Fact]
+    public void A_program_draft_starts_from_the_program_checklist_template()
+    {
+        var template = Support.FakeDb.Rows("Id,NroRiga,Riferimenti,Descrizione,ResultTypeId,Note,CdataFieldId,CdataDescrizione,Mandatory,"
+            + "Version,CdataValore,CdataValoreChanged,CdataValorePrior,CdataTipo", [-3, 1, "r", "Olio", 0, "", 7, "Livello", true, "", "", false, "", 2]);
+        var db = new Support.FakeDb().Then([Support.FakeDb.Rows("ID_CESPITE", [9]), Support.FakeDb.Rows("ID_PROG_OPERAZIONE", [4]), null, template,
+            .. Enumerable.Repeat<object?>(null, 10)]);
+        var draft = new InterventiRepository(db).Draft(9, 4, 5, new InterventoCapabilities(true, false, false, false, false))!;
+        Assert.Equal((-3, "Olio", 2), (draft.Checklist.Single().Id, draft.Checklist.Single().Descrizione, draft.Checklist.Single().CdataTipo));
+    }
+
     [Theory]
     [InlineData(0, 3, 2, "2026-12-01", "2026-12-10", "2026-12-24")]   // from the execution day, +2 weeks
     [InlineData(1, 3, 2, "2026-12-01", "2027-01-08", "2027-01-12")]   // from the due day, rolled past the execution
