@@ -42,8 +42,9 @@ public class FasiWriteRepository
     public virtual IDictionary<string, object?>? LoadEditable(IDbConnection conn, IDbTransaction tx, int idFase)
     {
         var cols = string.Join(", ", Editable.Select(c => "PF." + c));
-        var rows = conn.Query("SELECT PF.ID_PROGETTO, PF.COD_FASE, PF.RIESAME, PTF.DESCR_TIPO_FASE, " + cols +
-            " FROM PRG_FASI PF LEFT OUTER JOIN PRG_TIPI_FASE PTF ON PTF.ID_TIPO_FASE = PF.ID_TIPO_FASE WHERE PF.ID_FASE = @idFase",
+        var rows = conn.Query("SELECT PF.ID_PROGETTO, PF.COD_FASE, PF.RIESAME, PTF.DESCR_TIPO_FASE, VUD.DESCR_DIPENDENTE, " + cols +
+            " FROM PRG_FASI PF LEFT OUTER JOIN PRG_TIPI_FASE PTF ON PTF.ID_TIPO_FASE = PF.ID_TIPO_FASE" +
+            " LEFT OUTER JOIN V_UTENTI_DIPENDENTI VUD ON VUD.ID_DIPENDENTE = PF.ID_RESPONSABILE WHERE PF.ID_FASE = @idFase",
             new { idFase }, tx).ToList();
         // Null means the phase does not exist.
         return rows.Count > 0 ? (IDictionary<string, object?>?)((IDictionary<string, object?>)rows[0]).AsDict() : null;

@@ -91,4 +91,14 @@ public class ProgettiWriteRulesTests
         Assert.EndsWith("(dettagli: A, C)", Assert.Throws<ApiException>(() => ProgettoInterfacceRules.CheckDelete(
             [new(1, "A", true, false), new(2, "B", false, false), new(3, "C", false, true)])).Message);
     }
+
+    [Fact]
+    public void A_phase_loads_for_edit_with_its_responsabile_name_for_the_history_note()
+    {
+        var db = new Support.FakeDb().Then(Support.FakeDb.Rows("ID_PROGETTO,ID_RESPONSABILE", [3, 8]));
+        using var conn = db.Create();
+        Assert.NotNull(new FasiWriteRepository(db).LoadEditable(conn, null!, 6));
+        Assert.Contains("VUD.DESCR_DIPENDENTE", db.Log[0].Sql);
+        Assert.Contains("V_UTENTI_DIPENDENTI VUD ON VUD.ID_DIPENDENTE = PF.ID_RESPONSABILE", db.Log[0].Sql);
+    }
 }
