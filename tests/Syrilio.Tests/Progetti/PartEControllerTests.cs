@@ -113,6 +113,15 @@ public class PartEControllerTests
         Assert.Equal((new DateTime(2026, 12, 10), 5, 1), (db.Log[0].Args["data"], db.Log[0].Args["idUtente"], db.Log[0].Args["tutte"]));
     }
 
+    [Fact]
+    public void The_day_reminders_are_read_for_the_progetti_module_and_the_day()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_PROMEMORIA,ID_PROGETTO,COD_PROGETTO", [4, 3, "P03"]));
+        var p = Assert.Single(Registrazioni(db, "E2").Promemoria("2026-12-10"));
+        Assert.Equal((3, "P03", 4), (p.IdProgetto, p.CodProgetto, p.Promemoria.Numero));
+        Assert.Equal((38, new DateTime(2026, 12, 10), 1), (db.Log[0].Args["kordApp"], db.Log[0].Args["data"], db.Log[0].Args["tutte"]));
+    }
+
     [Theory]
     [InlineData("", "list", "403")]
     [InlineData("E", "list", "data")]            // only yyyy-MM-dd
@@ -214,6 +223,28 @@ public class PartEControllerTests
         var (repo, access, gate) = Gates(db, current);
         return new(repo, null!, null!, null!, access, current, gate,
             new ProgettiWriteService(db, null!, new ProgettoDeleteRepository(db)), null!, null!, null!, null!, null!, null!);
+    }
+
+    [Theory]
+    [InlineData("interfacce")]
+    [InlineData("contatti")]
+    public void Interface_contacts_are_named_from_cognome_and_nome(string call)
+    {
+        var row = FakeDb.Rows("ID_INTERF,ID_CONTATTO,CONTATTO", [1, 7, "Bianchi Anna"]);
+        var db = new FakeDb().Then(call == "interfacce" ? [.. Opens, row] : [row]);
+        var c = Progetti(db, "E");
+        Assert.Equal("Bianchi Anna", call == "interfacce" ? c.Interfacce(3).Single().Contatto : c.Contatti(9).Single().Descr);
+        Assert.Contains("COGNOME,'') + ' ' + ISNULL(", db.Log[^1].Sql);
+        Assert.Contains("NOME,'')) AS CONTATTO", db.Log[^1].Sql);
+    }
+
+    [Fact]
+    public void The_responsabili_lookup_reads_department_and_company()
+    {
+        var db = new FakeDb().Then(null, null, FakeDb.Rows("ID_UTENTE,DESCR_UTENTE,DESCR_REPARTO,DESCRIPTION", [5, "Rossi", "Tecnico", "Sede"]),
+            null, null, null, null, null, null, null, null, null);
+        Assert.Equal(new ResponsabileLookup(5, "Rossi", "Tecnico", "Sede"), Assert.Single(Progetti(db, "E").Lookups().Responsabili));
+        Assert.Contains("NR.DESCR_REPARTO, PC.DESCRIPTION", db.Log[2].Sql);
     }
 
     [Theory]
