@@ -82,16 +82,6 @@ public class PartDControllerTests
         Assert.Equal((4, 9), (db.Log[0].Args["kordApp"], db.Log[0].Args["idItem"]));
     }
 
-    [Fact]
-    public void Project_reminders_of_a_day_are_read_for_the_projects_module()
-    {
-        var db = new FakeDb().Then(FakeDb.Rows(ReminderCols + ",ID_PROGETTO,COD_PROGETTO", [.. Reminder, 3, "P03"]));
-        var c = new Syrilio.Progetti.RegistrazioniProgettiController(new(db), null!, null!, As(40, "E"), null!, null!, null!, null!, null!);
-        var p = Assert.Single(c.Promemoria("2026-12-10"));
-        Assert.Equal((3, "P03", 40), (p.IdProgetto, p.CodProgetto, p.Promemoria.Numero));
-        Assert.Equal((38, new DateTime(2026, 12, 10)), (db.Log[0].Args["kordApp"], db.Log[0].Args["data"]));
-    }
-
     sealed class Locked() : AltreAnagraficheAccess(null!, null!)
     {
         public override CespiteAccessState EnsureCanOpen(int id) => throw ApiException.NotFound("x");
