@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Syrilio.Common;
-using Syrilio.Domain;
 
 namespace Syrilio.Cruscotti;
 

@@ -546,7 +546,7 @@ public class MessaggiRepository
                 WHERE DF.ID_DOC_FILE = @idFile
                 """, new { idFile = h.ID_FILE_DOC, id })
             : conn.QueryFirstOrDefault<FileData>("""
-                SELECT DF.DOCUMENT, DF.IS_COMPRESSED, F.DESCRIZIONE + ISNULL(F.ESTENSIONE_FILE, '') AS NOME
+                SELECT DF.DOCUMENT, DF.IS_COMPRESSED, F.DESCRIZIONE AS NOME, F.ESTENSIONE_FILE AS EXT
                 FROM DOC_ALTRI_FILE F JOIN DOC_FILES DF ON DF.ID_DOC_FILE = F.ID_DOC_FILE
                 WHERE F.ID_FILE = @idFile AND F.ID_ORIGINE = @origine
                 """, new { idFile = h.ID_FILE_DOC, origine = h.ID_ORIGINE_DOC });
@@ -757,13 +757,14 @@ public class MessaggiRepository
         public byte[]? DOCUMENT { get; set; }
         public string? IS_COMPRESSED { get; set; }
         public string? NOME { get; set; }
+        public string? EXT { get; set; }
 
         public MessaggioAllegatoFile? ToFile(string fallback)
         {
             if (DOCUMENT is null) return null;
             var content = string.Equals(IS_COMPRESSED?.Trim(), "Y", StringComparison.OrdinalIgnoreCase)
                 ? Syrilio.Documenti.DocZip.Unzip(DOCUMENT) : DOCUMENT;
-            return new MessaggioAllegatoFile(content, string.IsNullOrWhiteSpace(NOME) ? fallback : NOME.Trim());
+            return new MessaggioAllegatoFile(content, Syrilio.Documenti.DocFileNaming.EnsureExtension(string.IsNullOrWhiteSpace(NOME) ? fallback : NOME.Trim(), EXT?.Trim()));
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using Syrilio.Cruscotti;
 using Syrilio.Tests.Support;
@@ -42,6 +43,16 @@ public class CruscottiJobsTests
         Assert.Single(same.Log);
 
         Assert.Equal("diagram", Signed.Fails(() => Controller(new FakeDb(), "1").SetChartDiagram(3, new("Torta"))).Field);
+    }
+
+    [Fact]
+    public void A_dashboard_loaded_for_edit_gives_back_what_the_save_reads()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_QUERY,TITOLO_QUERY,DESCR_GRUPPO,TIPO_TYPE,CODICE_QUERY,CHART_VIEW", [3, "Vendite", "Commerciale", 2, "Q1", null]));
+        var edit = Assert.IsType<OkObjectResult>(Controller(db, "E2").Edit(3)).Value;
+        var form = JsonSerializer.Deserialize<CruscottoWriteForm>(JsonSerializer.Serialize(edit, JsonSerializerOptions.Web), JsonSerializerOptions.Web)!;
+        Assert.Equal((2, "Commerciale", "Q1"), (form.Tipo, form.Gruppo, form.CodiceQuery));
+        Assert.NotNull(form.SnapshotHash);
     }
 
     [Fact]

@@ -21,14 +21,4 @@ public class CruscottoLayoutTests
         Assert.Equal(level, chart!.ActiveDataLevel);
         Assert.Equal("bar", chart.Type);
     }
-
-    [Fact]
-    public void Edit_dto_fills_group_and_decimal_separator_defaults()
-    {
-        var dto = CruscottoEditDto.FromRow(new Dictionary<string, object?>
-        {
-            ["ID_QUERY"] = 7, ["TITOLO_QUERY"] = "T", ["DESCR_GRUPPO"] = "  ", ["TIPO_TYPE"] = 2,
-        });
-        Assert.Equal(("<nessuno>", ".", 'C'), (dto.Grouping, dto.DecimalSep, dto.TypeLetter));
-    }
 }

@@ -32,6 +32,22 @@ public class MessaggiControllerTests
         Assert.All(db.Log.Skip(1), l => Assert.Contains("D.NOTIFICATO = 'N'", l.Sql));
     }
 
+    [Theory]
+    [InlineData("Offerta.pdf")]   // the web upload keeps the whole file name in the description
+    [InlineData("Offerta")]
+    public void A_forwarded_record_document_downloads_with_its_extension_once(string descrizione)
+    {
+        var head = Rows("ID_MESSAGGIO,ID_UTENTE,ID_FILE_DOC,ID_ORIGINE_DOC", [5, 2, 40, 9]);
+        var db = new FakeDb().Then(head, null, head,
+            Rows("DOCUMENT,IS_COMPRESSED,NOME,EXT", [new byte[] { 1 }, "N", descrizione, ".pdf"]));
+        var current = User();
+        var controller = new MessaggiController(current, new MessaggiRepository(db, current, null!, null!, null!, null!, null!), null!, null!, null!, null!);
+
+        var file = Assert.IsType<Microsoft.AspNetCore.Mvc.FileContentResult>(controller.DownloadDocument(5));
+
+        Assert.Equal("Offerta.pdf", file.FileDownloadName);
+    }
+
     private sealed class Repo(bool allowAttachments, bool visible) : MessaggiRepository(null!, null!, null!, null!, null!, null!, null!)
     {
         public override bool AllowAttachmentsInMessages() => allowAttachments;
