@@ -98,9 +98,10 @@ VALUES (@did, @t, @id, @seq, @descr, @exec, @isf, @st, @et, @delay)",
         }
 
         var byKey = new Dictionary<string, WorkflowRules.Node>();
-        foreach (var n in form.Nodes) byKey[n.Key] = new(n.Key, (n.BlockType ?? "").Trim().ToUpperInvariant(), n.Multiple);
+        foreach (var n in form.Nodes) byKey[n.Key] = RuleNode(n);
         foreach (var e in form.Edges)
         {
+            var edge = new WorkflowRules.Edge(e.FromKey, e.ToKey);
             if (!nodeIds.TryGetValue(e.FromKey, out var from)) continue;
             int? next = nodeIds.TryGetValue(e.ToKey, out var to) ? to : null;
             int? result = e.ResultKey != null && resultIds.TryGetValue(e.ResultKey, out var rid) ? rid : null;
@@ -110,7 +111,7 @@ VALUES (@fid, @t, @from, @next, @result, @dct, @crt, @grav, @psst, @ps, @delay, 
                 new { fid = Sequences.NextId(conn, tx, "WKFN_ID_FLOW"), t = templateId, from, next, result, dct = e.DateCalculationType, crt = e.ClosureResultType,
                       grav = e.IdGravita, psst = e.PublicStatusSelectionType, ps = e.IdEvaPublicStatus, delay = e.DelayDays, ede = YN(e.IsDateEditable),
                       fpi = e.FromPointIndex, tpi = e.ToPointIndex, pts = e.Points,
-                      isStart = YN(WorkflowRules.IsStart(new(e.FromKey, e.ToKey), byKey)), isStop = YN(WorkflowRules.IsStop(new(e.FromKey, e.ToKey), byKey)) }, tx);
+                      isStart = YN(WorkflowRules.IsStart(edge, byKey)), isStop = YN(WorkflowRules.IsStop(edge, byKey)) }, tx);
         }
 
         return new WorkflowSaveResult(WorkflowVersion.Compute(conn, tx, templateId, false), nodeIds, resultIds);
@@ -128,6 +129,10 @@ VALUES (@fid, @t, @from, @next, @result, @dct, @crt, @grav, @psst, @ps, @delay, 
     }
 
     private static string YN(bool b) => b ? "Y" : "N";
+
+    /// <summary>An editor node as the workflow rules read it: the block type trimmed and upper-cased.</summary>
+    internal static WorkflowRules.Node RuleNode(WfNodeForm n)
+        => new(n.Key, (n.BlockType ?? "").Trim().ToUpperInvariant(), n.Multiple, n.Description);
 }
 
 /// <summary>
@@ -142,8 +147,7 @@ public sealed class WorkflowWriteService
 
     public WorkflowSaveResult SaveGraph(int templateId, WorkflowGraphForm form)
     {
-        var nodes = form.Nodes.Select(n => new WorkflowRules.Node(
-            n.Key, (n.BlockType ?? "").Trim().ToUpperInvariant(), n.Multiple, n.Description)).ToList();
+        var nodes = form.Nodes.Select(WorkflowWriteRepository.RuleNode).ToList();
         var edges = form.Edges.Select(e => new WorkflowRules.Edge(e.FromKey, e.ToKey)).ToList();
         var errors = WorkflowRules.Validate(nodes, edges).Concat(WorkflowFieldRules.Validate(form.Nodes, form.Edges)).ToList();
         if (errors.Count > 0) throw ApiException.Validation("workflow", string.Join("; ", errors));

@@ -58,6 +58,10 @@ public sealed partial class OpzioniRepository
 
     private static string RowVersion(IDictionary<string, object?> row) => DataVersion.Of([row]);
 
+    /// <summary>A grid row's version: its shown table columns only, so Load and Update compare the same values.</summary>
+    private static string RowVersion(OpzioniCatalog.Section section, IDictionary<string, object?> row)
+        => RowVersion(row.Where(kv => Shown(section, kv.Key) && !(section.ProjectedColumns ?? []).Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value));
+
     /// <summary>The table columns a section's grid reads (and its row version covers): all but the hidden ones, keys always.</summary>
     private static bool Shown(OpzioniCatalog.Section section, string column)
         => !(section.HiddenColumns ?? []).Contains(column, StringComparer.OrdinalIgnoreCase) || section.KeyColumns.Contains(column, StringComparer.OrdinalIgnoreCase);
@@ -99,7 +103,7 @@ public sealed partial class OpzioniRepository
         var rows = c.Query(sql, p).Select(r =>
         {
             var row = ((IDictionary<string, object?>)r).ToDictionary(kv => kv.Key, kv => kv.Value);
-            return new OpzioniRow(row!, RowVersion(row.Where(kv => !projected.Contains(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value)));
+            return new OpzioniRow(row!, RowVersion(section, row));
         }).ToList();
         return new OpzioniData(columns, rows, OpzioniLegacyRules.InsertDefaults(section)!);
     }
@@ -153,7 +157,7 @@ public sealed partial class OpzioniRepository
         var (where, p) = KeyWhere(section, key);
         var stored = c.QuerySingleOrDefault($"SELECT * FROM {Bracket(section.Table)} WITH (UPDLOCK,HOLDLOCK){where}", p, tx) as IDictionary<string, object?>
             ?? throw ApiException.NotFound("Riga non trovata");
-        if (write.Version is not null && DataVersion.IsStale(write.Version, RowVersion(stored.Where(kv => Shown(section, kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value))))
+        if (write.Version is not null && DataVersion.IsStale(write.Version, RowVersion(section, stored)))
             throw ApiException.Conflict("La riga è stata modificata da un altro utente");
         var merged = stored.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
         foreach (var kv in values) merged[kv.Key] = kv.Value;
