@@ -21,8 +21,16 @@ public class CdataWriteRepository
     public virtual (IDbConnection conn, IDbTransaction tx) OpenTransaction()
     {
         var conn = _db.Create();
-        conn.Open();
-        return (conn, conn.BeginTransaction());
+        try
+        {
+            conn.Open();
+            return (conn, conn.BeginTransaction());
+        }
+        catch
+        {
+            conn.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Definizioni dei campi attivi dell'app (chiave = FieldId).</summary>

@@ -42,10 +42,18 @@ public class RiferimentiWriteRepository
     public virtual (IDbConnection Conn, IDbTransaction Tx) OpenTransaction()
     {
         IDbConnection conn = _db.Create();
-        conn.Open();
-        // The caller owns both the connection and the transaction and must commit or roll back and
-        // dispose them.
-        return (conn, conn.BeginTransaction());
+        try
+        {
+            conn.Open();
+            // The caller owns both the connection and the transaction and must commit or roll back and
+            // dispose them.
+            return (conn, conn.BeginTransaction());
+        }
+        catch
+        {
+            conn.Dispose();
+            throw;
+        }
     }
 
     /// <summary>
