@@ -90,8 +90,8 @@ public sealed record ComboSpec(string Control, int Columns, IReadOnlyList<ComboO
         {
             label = body[..splitAt];
             string v = body[(splitAt + 1)..].Trim();
-            if (double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out double d)
-                || double.TryParse(v.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out d))
+            if (double.TryParse(v.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out double d)
+                || double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
                 value = d;
         }
 

@@ -26,6 +26,7 @@ public class ChecklistCdataCalcTests
     [Theory]
     [InlineData(7, null, "1900-01-01", "2")]                       // date: days from 1899-12-30
     [InlineData(4, "[dropdown] (Alto,3);(Basso,1)", "Alto", "3")]   // combo: the option's value
+    [InlineData(4, "[dropdown] (Alto,1,5);(Basso,1)", "Alto", "1.5")] // combo: a decimal comma
     [InlineData(5, null, "testo", "0")]                             // text: no operand, null as zero
     [InlineData(1, null, "1", "0.3333")]                            // rounded to 4 decimals
     [InlineData(1, null, "3000000000000000000", null)]              // beyond the stored limit
