@@ -111,7 +111,7 @@ public sealed class CriterionDef
 
     /// <summary>This criterion with <paramref name="label"/> as its caption.</summary>
     public CriterionDef Captioned(string? label) => new(Name, Kind, Target, DefaultOn, Options, DefaultValue, LookupKey, DefaultOptions,
-        label, null, null);
+        label, OperatorLeft, OperatorRight);
 
     /// <summary>
     /// For an <see cref="CriterionKind.Operator"/>: the fields on its left side. Empty for every
