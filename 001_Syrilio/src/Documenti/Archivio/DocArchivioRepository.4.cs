@@ -236,7 +236,7 @@ public sealed partial class DocArchivioRepository
         DataVersion.Check(conn, tx, RuoliVersionSql, new { id = idCartella },
             expectedVersion, "I ruoli della cartella sono stati modificati da un altro utente: ricarica la scheda.");
 
-        // This becomes true if at least one row reports no change. It is not true only when every
+        // This becomes true if at least one row reports no change. It stays false only when no
         // row reported no change.
         bool nochange = false;
         // Each row is a separate stored procedure call in the same transaction. If any call
