@@ -54,6 +54,15 @@ public class DocArchivioControllerTests
     }
 
     [Fact]
+    public void An_obsolete_document_keeps_a_code_that_an_active_document_also_uses()
+    {
+        var db = new FakeDb { Transactions = true }.Then(FakeDb.Rows("IdCartella,Stato", [3, "O"]), 0, 1);
+        var result = new DocArchivioRepository(db).SaveProprieta(8, new("P-1", "Procedura", null, false, "O", null), 5, true);
+        Assert.Equal(DocProprietaStatus.Success, result.Status);
+        Assert.StartsWith("UPDATE DOC_DOCUMENTI", db.Log[^1].Sql);
+    }
+
+    [Fact]
     public void A_new_document_from_a_template_copies_the_templates_own_file()
     {
         var db = new FakeDb().Then(FakeDb.Rows("IdRevisione,Modello,IdFileAlt", [9, "Y", null]),

@@ -163,14 +163,18 @@ public sealed partial class DocArchivioRepository {
         // in the duplicate check.
         string? nuovoCodice = string.IsNullOrWhiteSpace(input.Codice) ? null : input.Codice.Trim();
 
-        // Unlike ValidateDocument, this duplicate check ignores the type's CODICE_OBBLIGATORIO and
-        // DUPLICAZIONE_CODICE flags: any other active document with the same code blocks the save.
-        if (nuovoCodice != null) {
+        // Like ValidateDocument, this duplicate check honours the type's CODICE_OBBLIGATORIO and
+        // DUPLICAZIONE_CODICE flags and skips obsolete documents (RF=3), using the resulting type and state.
+        string? statoPrevisto = canAdmin && (input.Stato == "A" || input.Stato == "O") ? input.Stato : attuale.Stato?.Trim();
+        if (nuovoCodice != null && statoPrevisto != "O") {
             string? altro = conn.QueryFirstOrDefault<string>("""
                 SELECT TOP 1 DC.DESCR_CARTELLA FROM DOC_DOCUMENTI DD INNER JOIN DOC_CARTELLE DC ON DC.ID_CARTELLA = DD.ID_CARTELLA
                 WHERE DD.ID_DOCUMENTO <> @idDocumento AND DD.COD_DOCUMENTO = @cod AND DD.STATO = 'A'
+                  AND EXISTS (SELECT 1 FROM DOC_TIPI_DOCUMENTO T
+                    WHERE T.ID_TIPO_DOCUMENTO = COALESCE(@tipo, (SELECT X.ID_TIPO_DOCUMENTO FROM DOC_DOCUMENTI X WHERE X.ID_DOCUMENTO = @idDocumento))
+                      AND T.CODICE_OBBLIGATORIO = 'Y' AND T.DUPLICAZIONE_CODICE = 'N')
                 """,
-                new { idDocumento, cod = nuovoCodice }, tx);
+                new { idDocumento, cod = nuovoCodice, tipo = canAdmin ? input.IdTipoDocumento : null }, tx);
             if (altro != null) {
                 tx.Rollback(); return new DocProprietaResult(DocProprietaStatus.DuplicateCode, altro);
             }
