@@ -80,6 +80,19 @@ public class DocArchivioControllerTests
         Assert.Equal((8, 5, 0), ((int)db.Log[0].Args["idDocumento"]!, (int)db.Log[0].Args["userId"]!, (int)db.Log[0].Args["isAdmin"]!));
     }
 
+    [Theory]
+    [InlineData(true, new object[] { 1 }, "M")]
+    [InlineData(false, new object[] { 1, 1 }, "E")]
+    public void A_draft_recipient_sent_without_a_mode_is_saved_with_the_default_mode(bool interno, object[] checks, string tipo)
+    {
+        var db = new FakeDb { Transactions = true }.Then([FakeDb.Rows("Distribuita,Conservata,CanSend", ["N", null, true]), .. checks,
+            1, 1, 10, 1, new[] { FakeDb.Rows("NOTE", ["Bozza"]) }]);
+        var input = new DocDistribuzioneCreateInput(null, interno ? [new(7, null!, 1, null)] : [], interno ? [] : [new(9, null, null!, 1, null)]);
+        var result = new DocArchivioRepository(db).UpdateDistribuzioneDraft(6, input, 5, true, new(5, 7, false, false, false, false, false, true, false));
+        Assert.Equal(DocDistribuzioneWriteStatus.Success, result.Status);
+        Assert.Equal(tipo, db.Log[^2].Args["tipo"]);
+    }
+
     [Fact]
     public void Mail_data_and_distribution_recipients_are_read_under_the_callers_folder_rights()
     {

@@ -21,7 +21,7 @@ public sealed partial class DocArchivioRepository
             INSERT INTO DOC_LISTE_DISTRIBUZIONE
             (ID_LISTA,ID_DISTRIBUZIONE,ID_DIPENDENTE,TIPO_DISTRIBUZIONE,NRO_COPIE,NOTE)
             VALUES(@idLista,@idDistribuzione,@IdDipendente,@tipo,@NroCopie,@Note)
-            """, new { idLista = id, idDistribuzione, r.IdDipendente, tipo = r.TipoDistribuzione.Trim().ToUpperInvariant(), r.NroCopie, Note = (r.Note ?? "").Trim() }, tx);
+            """, new { idLista = id, idDistribuzione, r.IdDipendente, tipo = (r.TipoDistribuzione ?? "M").Trim().ToUpperInvariant(), r.NroCopie, Note = (r.Note ?? "").Trim() }, tx);
     }
 
     private static void InsertDistributionRecipient(IDbConnection conn, IDbTransaction tx, int idDistribuzione, DocDistribuzioneEsternoInput r)
@@ -31,7 +31,7 @@ public sealed partial class DocArchivioRepository
             INSERT INTO DOC_LISTE_DISTRIBUZIONE
             (ID_LISTA,ID_DISTRIBUZIONE,ID_CONTO,ID_CONTATTO,TIPO_DISTRIBUZIONE,NRO_COPIE,NOTE)
             VALUES(@idLista,@idDistribuzione,@IdConto,@IdContatto,@tipo,@NroCopie,@Note)
-            """, new { idLista = id, idDistribuzione, r.IdConto, r.IdContatto, tipo = r.TipoDistribuzione.Trim().ToUpperInvariant(), r.NroCopie, Note = (r.Note ?? "").Trim() }, tx);
+            """, new { idLista = id, idDistribuzione, r.IdConto, r.IdContatto, tipo = (r.TipoDistribuzione ?? "E").Trim().ToUpperInvariant(), r.NroCopie, Note = (r.Note ?? "").Trim() }, tx);
     }
 
     private static string InternalRecipientWhere(VisibilityContext visibility)

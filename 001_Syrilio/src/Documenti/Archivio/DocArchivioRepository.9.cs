@@ -170,7 +170,7 @@ namespace Syrilio.Documenti.Archivio {
                 WHERE ID_DIPENDENTE=@id AND ISNULL(LTRIM(RTRIM(E_MAIL)),'')<>''", new { id = r.IdDipendente }, tx) == 1;
             // The given mode must already be in normalised form; a value the normaliser would
             // change is rejected instead of being silently rewritten.
-            if (source != r.TipoDistribuzione.Trim().ToUpperInvariant() || r.NroCopie < 1 || r.NroCopie > 999 || !hasMail || (!existing && !CanSelectInternalRecipient(conn, tx, r.IdDipendente, visibility))) { tx.Rollback(); return new DocDistribuzioneWriteResult(DocDistribuzioneWriteStatus.InvalidRecipient, 0); }
+            if (source != (r.TipoDistribuzione ?? "M").Trim().ToUpperInvariant() || r.NroCopie < 1 || r.NroCopie > 999 || !hasMail || (!existing && !CanSelectInternalRecipient(conn, tx, r.IdDipendente, visibility))) { tx.Rollback(); return new DocDistribuzioneWriteResult(DocDistribuzioneWriteStatus.InvalidRecipient, 0); }
           }
           foreach (var r in esterni) {
             var tipo = NormalizeDistributionMode(r.TipoDistribuzione, false);
@@ -180,7 +180,7 @@ namespace Syrilio.Documenti.Archivio {
                 SELECT COUNT(*) FROM GCF_ANAGRAFICA GA LEFT JOIN GCF_CONTATTI GC ON GC.ID_CONTATTO=@contact
                 WHERE GA.ID_CONTO=@account
                   AND ISNULL(LTRIM(RTRIM(COALESCE(NULLIF(LTRIM(RTRIM(GC.E_MAIL)),''),GA.E_MAIL))),'')<>''", new { contact = r.IdContatto, account = r.IdConto }, tx) == 1;
-            if (tipo != r.TipoDistribuzione.Trim().ToUpperInvariant() || r.NroCopie < 1 || r.NroCopie > 999 || !account || !contact || !hasMail) { tx.Rollback(); return new DocDistribuzioneWriteResult(DocDistribuzioneWriteStatus.InvalidRecipient, 0); }
+            if (tipo != (r.TipoDistribuzione ?? "E").Trim().ToUpperInvariant() || r.NroCopie < 1 || r.NroCopie > 999 || !account || !contact || !hasMail) { tx.Rollback(); return new DocDistribuzioneWriteResult(DocDistribuzioneWriteStatus.InvalidRecipient, 0); }
           }
           // The version check runs after validation and before any write, so a stale caller
           // changes nothing; when expectedVersion is null the behaviour depends on
