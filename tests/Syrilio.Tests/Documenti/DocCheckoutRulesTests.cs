@@ -1,5 +1,6 @@
 using Syrilio.Documenti;
 using Syrilio.Documenti.Archivio;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.Documenti;
@@ -13,6 +14,16 @@ public class DocCheckoutRulesTests
     [InlineData("PC-UFFICIO", "docx", false)]
     public void Only_a_browser_checkout_of_an_editable_file_is_an_OnlyOffice_edit(string computer, string ext, bool expected) =>
         Assert.Equal(expected, DocRevisionCheckout.IsOnlyOfficeEdit(computer, ext));
+
+    [Fact]
+    public void The_web_checkout_downgrade_and_check_in_queries_close_every_parenthesis()
+    {
+        var db = new FakeDb { Transactions = true }.Then(null, null);
+        var repo = new DocArchivioRepository(db);
+        Assert.Equal(DocCheckoutStatus.NotOwned, repo.DowngradeCheckoutToDownload(4, 5, false).Status);
+        Assert.Equal(DocCheckoutStatus.NotOwned, repo.CheckinRevision(4, 5, false, "docx", [1]));
+        Assert.All(db.Log, l => Assert.Equal(l.Sql.Count(c => c == '('), l.Sql.Count(c => c == ')')));
+    }
 
     [Theory]
     [InlineData(true, false, false, true, false, true, DocAutoPdfMoment.BeforeApproval)]

@@ -101,7 +101,7 @@ public sealed partial class DocArchivioRepository
                                     WHERE R2.ID_DOCUMENTO = DR.ID_DOCUMENTO)
              AND (@isAdmin = 1 OR EXISTS (
                SELECT 1 FROM DOC_PERMESSI DP WHERE DP.ID_CARTELLA = DD.ID_CARTELLA
-                 AND DP.ID_UTENTE = @userId AND (DP.R = 'Y' OR DP.M = 'Y')))))
+                 AND DP.ID_UTENTE = @userId AND (DP.R = 'Y' OR DP.M = 'Y'))))
           ) AND DR.ID_UTENTE_ESTR = @userId AND DR.COMPUTER_NAME = @web",
             new { idRevisione, userId, isAdmin = isAdmin ? 1 : 0, web = "web" }, tx);
         if (row == null) { tx.Rollback(); return new DocCheckoutResult(DocCheckoutStatus.NotOwned, null); }
@@ -197,7 +197,7 @@ public sealed partial class DocArchivioRepository
                                     WHERE R2.ID_DOCUMENTO = DR.ID_DOCUMENTO)
              AND (@isAdmin = 1 OR EXISTS (
                SELECT 1 FROM DOC_PERMESSI DP WHERE DP.ID_CARTELLA = DD.ID_CARTELLA
-                 AND DP.ID_UTENTE = @userId AND (DP.R = 'Y' OR DP.M = 'Y')))))
+                 AND DP.ID_UTENTE = @userId AND (DP.R = 'Y' OR DP.M = 'Y'))))
           ) AND DR.ID_UTENTE_ESTR = @userId AND DR.COMPUTER_NAME IN ('web','web-dl')",
             new { idRevisione, userId, isAdmin = isAdmin ? 1 : 0 }, tx);
         if (row == null) { tx.Rollback(); return DocCheckoutStatus.NotOwned; }
