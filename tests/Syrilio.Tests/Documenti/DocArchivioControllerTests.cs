@@ -73,6 +73,16 @@ public class DocArchivioControllerTests
     }
 
     [Fact]
+    public void A_plain_revision_of_a_document_whose_type_keeps_no_file_is_created_without_one()
+    {
+        var db = new FakeDb { Transactions = true }.Then(FakeDb.Rows("IdCartella,IdTipo", [3, 2]), 1, null,
+            FakeDb.Rows("IdUbicazione,GestioneFile", [1, "N"]), null, null, 50, 1);
+        var result = new DocArchivioRepository(db).CreateRevision(new(8, DocRevisionOrigine.Normale, null!, null), 5, true);
+        Assert.Equal((DocCreateStatus.Success, (int?)50), (result.Status, result.IdRevisione));
+        Assert.Null(db.Log[^1].Args["idFile"]);
+    }
+
+    [Fact]
     public void Revisions_are_listed_only_with_a_viewing_role_on_the_document()
     {
         var db = new FakeDb().Then(0);

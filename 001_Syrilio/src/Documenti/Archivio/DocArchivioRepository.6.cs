@@ -120,6 +120,7 @@ public sealed partial class DocArchivioRepository
             if (hasFile) { rawBytes = input.File!.Bytes; estSorg = input.File.Estensione ?? ""; }
             else
             {
+                if (!CanReadDocument(conn, tx, input.IdDocumentoSorgente!.Value, userId, isAdmin)) { tx.Rollback(); return new DocCreateResult(DocCreateStatus.SourceNotFound); }
                 var src = conn.QueryFirstOrDefault<CreateSourceFileRow>(@"
                     SELECT TOP 1 R.ESTENSIONE_FILE AS Estensione, F.DOCUMENT AS Document, F.IS_COMPRESSED AS IsCompressed
                     FROM DOC_REVISIONI R INNER JOIN DOC_FILES F ON F.ID_DOC_FILE = R.ID_DOC_FILE

@@ -73,7 +73,7 @@ public sealed partial class DocArchivioRepository
         switch (input.Origine)
         {
             case DocRevisionOrigine.Normale:
-                if (cn.ExecuteScalar<string>(
+                if (gestioneFile && cn.ExecuteScalar<string>(
                         "SELECT TOP 1 ALLOW_REVISIONS_WITHOUT_FILE FROM DOC_PARAMETRI", null, tx) != "Y")
                 { tx.Rollback(); return new DocCreateResult(DocCreateStatus.ValidationError); }
                 break;
@@ -86,6 +86,8 @@ public sealed partial class DocArchivioRepository
             case DocRevisionOrigine.DaDoc:
                 if (!gestioneFile || input.IdDocumentoSorgente == null)
                 { tx.Rollback(); return new DocCreateResult(DocCreateStatus.NoSource); }
+                if (!CanReadDocument(cn, tx, input.IdDocumentoSorgente.Value, userId, isAdmin))
+                { tx.Rollback(); return new DocCreateResult(DocCreateStatus.SourceNotFound); }
                 {
                     var src = cn.QueryFirstOrDefault<CreateSourceFileRow>(@"
                     SELECT TOP 1 R.ESTENSIONE_FILE AS Estensione, F.DOCUMENT AS Document, F.IS_COMPRESSED AS IsCompressed
