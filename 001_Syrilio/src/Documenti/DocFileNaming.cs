@@ -16,7 +16,7 @@ public static class DocFileNaming
     {
         "doc","docx","docm","dot","dotx","odt","ott","rtf","txt","html","htm",
         "xls","xlsx","xlsm","xlsb","xlt","xltx","ods","csv",
-        "ppt","pptx","pptm","pps","ppsx","odp","pdf",
+        "ppt","pptx","pptm","pps","ppsx","odp",
     };
 
     public static string EnsureExtension(string name, string? ext)
