@@ -44,7 +44,7 @@ public static class DocSubstitutionScript
             sb.Append("  var list = [oDocument];\n");
             sb.Append("  try {\n");
             sb.Append("    var sec = oDocument.GetFinalSection();\n");
-            sb.Append("    if (sec) { var kinds = [\"default\", \"even\", \"first\"];\n");
+            sb.Append("    if (sec) { var kinds = [\"default\", \"even\", \"title\"];\n");
             sb.Append("      for (var k = 0; k < kinds.length; k++) {\n");
             sb.Append("        var hh = sec.GetHeader(kinds[k], false); if (hh) list.push(hh);\n");
             sb.Append("        var ff = sec.GetFooter(kinds[k], false); if (ff) list.push(ff);\n");
