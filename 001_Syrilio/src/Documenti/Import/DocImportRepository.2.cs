@@ -107,6 +107,7 @@ public class DocImportRepository
             {
                 int current = rootId;
                 string running = "";
+                var pending = new Dictionary<string, int>();
                 foreach (var segment in segments)
                 {
                     running = running.Length == 0 ? segment : running + "/" + segment;
@@ -118,9 +119,10 @@ public class DocImportRepository
                         continue;
                     }
                     current = EnsureChildFolder(conn, tx, current, segment, userId, profId);
-                    cache[running] = current;
+                    pending[running] = current;
                 }
                 tx.Commit();
+                foreach (var p in pending) cache[p.Key] = p.Value;
                 return current;
             }
         }
