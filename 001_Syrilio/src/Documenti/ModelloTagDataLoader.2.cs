@@ -464,15 +464,16 @@ public sealed class ModelloTagDataLoader
               SELECT ETE.ID_EVENTO, ETE.NRO_EVENTO, NRO_EVENTO + ' - ' + ISNULL(DESCR_TITOLO, '') AS EVENTI_COLLEGATI
               FROM EVA_TESTATA_EVENTO ETE INNER JOIN EVA_REFERENCES ER ON ER.ID_EVENTO = ETE.ID_EVENTO
                 INNER JOIN EVA_REFERENCE_TYPES ERT ON ERT.ID_EVA_REFERENCE_TYPES = ER.ID_EVA_REFERENCE_TYPES
-              WHERE ER.IS_MODELLO = 'N' AND ER.ID_FOR_ALL = @recordId AND ERT.MODULE_KORD_ID = 14 AND {HiddenClass.RowVisible("ETE")}
+              WHERE ER.IS_MODELLO = 'N' AND ER.ID_FOR_ALL = @recordId AND ERT.MODULE_KORD_ID = 14 AND ERT.KORD_APP = @kord AND {HiddenClass.RowVisible("ETE")}
               UNION
               SELECT ETE.ID_EVENTO, ETE.NRO_EVENTO, NRO_EVENTO + ' - ' + ISNULL(DESCR_TITOLO, '') AS EVENTI_COLLEGATI
               FROM EVA_TESTATA_EVENTO ETE INNER JOIN CDATA_MODULE_VALUES CMV ON CMV.ID_MODULE_REC_ID = ETE.ID_EVENTO
                 INNER JOIN CDATA_FIELDS CF ON CMV.ID_CDATA_FLD = CF.ID_CDATA_FLD
                 INNER JOIN CDATA_SECTIONS CS ON CF.ID_CDATA_SEC = CS.ID_CDATA_SEC
               WHERE CS.ATTIVO = 'Y' AND CF.ATTIVO = 'Y' AND CS.KORD_APP = 14 AND CMV.VALUE = @recordId
+                AND CF.CDATA_TYPE = CASE @kord WHEN 4 THEN 8 WHEN 5 THEN 9 WHEN 14 THEN 11 WHEN 22 THEN 12 WHEN 7 THEN 13 WHEN 38 THEN 14 WHEN 6 THEN 15 END
                 AND {HiddenClass.RowVisible("ETE")}) AS T
-            ORDER BY NRO_EVENTO", new { recordId });
+            ORDER BY NRO_EVENTO", new { recordId, kord });
 
         // The dataset always has these two columns, even when both lists are empty.
         return new ModelloTagDataset(new[]
