@@ -139,7 +139,7 @@ namespace Syrilio.Evento
         public virtual int UpdateRow(IDbConnection conn, IDbTransaction? tx, int idEvento, int idCosto, EventoCostoForm f)
             => conn.Execute(@"UPDATE EVA_COSTI SET DATA=@data, ID_TIPO_COSTO=@idTipoCosto, ID_DIPENDENTE=@idDipendente,
                      ID_ARTICOLO=@idArticolo, ORE=@ore, PREZZO=@prezzo, COD_UM=@codUm, NOTE=@note
-              WHERE ID_COSTO=@idCosto AND ID_EVENTO=@idEvento", Args(f, idCosto, idEvento), tx);
+              WHERE ID_COSTO=@id AND ID_EVENTO=@idEvento", Args(f, idCosto, idEvento), tx);
         public virtual int DeleteRow(IDbConnection conn, IDbTransaction? tx, int idEvento, int idCosto)
             => conn.Execute("DELETE FROM EVA_COSTI WHERE ID_COSTO=@idCosto AND ID_EVENTO=@idEvento", new { idCosto, idEvento }, tx);
 
