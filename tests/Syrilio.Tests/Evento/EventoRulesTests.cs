@@ -6,6 +6,7 @@ using Syrilio.Evento.Creation;
 using Syrilio.Evento.Duplica;
 using Syrilio.Evento.Workflow;
 using Syrilio.Printing;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.Evento;
@@ -112,6 +113,14 @@ public class EventoRulesTests
         Assert.Equal(["idAmbito", "idUtenteResp"], EventoCreationValidator.Validate(m, input).Select(e => e.Field));
         Assert.Equal([EventoCreationValidator.ClasseNonDisponibile],
             EventoCreationValidator.Validate(m with { ClasseHidden = true }, input));
+    }
+
+    [Fact]
+    public void A_first_number_taken_meanwhile_by_another_request_is_incremented_not_repeated()
+    {
+        var db = new FakeDb().Then(null, 0, 2);
+        Assert.Equal(2, EvaCounters.Next(db.Create(), null, 3, "A", true, 5, 7, 2026));
+        Assert.Empty(db.Results);
     }
 
     // Wizard: responsible from the resolver or the user's pick among the function members.

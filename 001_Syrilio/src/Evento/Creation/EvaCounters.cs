@@ -42,18 +42,27 @@ public static class EvaCounters
             $"WHERE ID_CLASSE = @idClasse AND {ambitoFilter} AND {tipoFilter}{annoFilter}",
             new { idClasse, idAmbito, idTipologia, anno }, tx);
         // No matching row means this is the first number for the key; the insert below creates it
-        // at 1. Two concurrent first callers can both reach it.
+        // at 1 only if no row exists yet, otherwise the existing row is incremented.
         if (updated.HasValue) return updated.Value;
 
-        conn.Execute(
-            "INSERT INTO EVA_COUNTERS (ID_CLASSE, ID_AMBITO, ID_TIPOLOGIA, COUNTER, ANNO) VALUES (@idClasse, @a, @t, 1, @anno)",
+        var inserted = conn.Execute(
+            $"INSERT INTO EVA_COUNTERS (ID_CLASSE, ID_AMBITO, ID_TIPOLOGIA, COUNTER, ANNO) SELECT @idClasse, @a, @t, 1, @anno " +
+            $"WHERE NOT EXISTS (SELECT 1 FROM EVA_COUNTERS WITH (UPDLOCK, HOLDLOCK) " +
+            $"WHERE ID_CLASSE = @idClasse AND {ambitoFilter} AND {tipoFilter}{annoFilter})",
             new
             {
                 idClasse,
                 a = opzioniCodice == "A" ? idAmbito : null,
                 t = opzioniCodice == "T" ? idTipologia : null,
+                idAmbito,
+                idTipologia,
                 anno
             }, tx);
+        if (inserted == 0)
+            return conn.ExecuteScalar<int>(
+                $"UPDATE EVA_COUNTERS SET COUNTER = COUNTER + 1 OUTPUT inserted.COUNTER " +
+                $"WHERE ID_CLASSE = @idClasse AND {ambitoFilter} AND {tipoFilter}{annoFilter}",
+                new { idClasse, idAmbito, idTipologia, anno }, tx);
         // When the year is not part of the key, ANNO is still stored but never filtered on
         // afterwards.
         return 1;
