@@ -34,9 +34,11 @@ public sealed class SourceRefResolver
             conn.ExecuteScalar<int>(HiddenClass.ModelloIsHiddenSql, new { id = modelloId }) == 1);
         // DISTINCT keeps a kind mapped by several template rows from looking like several choices.
         var mapped = conn.Query<int>(
-            @"select DISTINCT ID_EVA_REFERENCE_TYPES from EVA_TEMPL_REFERENCE
-               WHERE ID_TEMPLATE_EVENTO = @modelloId AND KORD_APP = @sourceKord",
-            new { modelloId, sourceKord }).ToList();
+            @"select DISTINCT ETR.ID_EVA_REFERENCE_TYPES from EVA_TEMPL_REFERENCE ETR
+               INNER JOIN EVA_REFERENCE_TYPES ERT ON ERT.ID_EVA_REFERENCE_TYPES = ETR.ID_EVA_REFERENCE_TYPES
+               WHERE ETR.ID_TEMPLATE_EVENTO = @modelloId
+                 AND ERT.MODULE_KORD_ID = @kordEventi AND ERT.KORD_APP = @sourceKord",
+            new { modelloId, kordEventi = KordEventi, sourceKord }).ToList();
         // No kind mapped for the source module: the same message as for a refused choice.
         if (mapped.Count == 0)
             return SourceRefResolution.Error(SourceRefMessages.NoRefDefined(ModuleName(sourceKord)));
