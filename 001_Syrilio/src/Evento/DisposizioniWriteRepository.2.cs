@@ -131,9 +131,9 @@ public sealed partial class DisposizioniWriteRepository
         // survive; e.g. "<p>a</p><p>b</p>" becomes "a\r\nb".
         string t = System.Text.RegularExpressions.Regex.Replace(html, @"(?i)<br\s*/?>|</p>|</div>|</li>", "\r\n");
         t = System.Text.RegularExpressions.Regex.Replace(t, @"<[^>]+>", "");
-        // &amp; is decoded before &lt; and &gt;, so "&amp;lt;" ends up as "<".
-        t = t.Replace("&nbsp;", " ").Replace("&amp;", "&").Replace("&lt;", "<")
-            .Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&#39;", "'");
+        // &amp; is decoded last, so "&amp;lt;" ends up as "&lt;".
+        t = t.Replace("&nbsp;", " ").Replace("&lt;", "<")
+            .Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&#39;", "'").Replace("&amp;", "&");
         // Collapse runs of spaces/tabs ONLY, not \s+ — \s+ also matches \r\n, flattening
         // separate lines into one.
         t = System.Text.RegularExpressions.Regex.Replace(t, @"[ \t]+", " ");
