@@ -101,6 +101,19 @@ public class EventoRulesTests
     }
 
     [Fact]
+    public void Duplicate_with_identity_keys_points_self_references_at_the_copies()
+    {
+        var db = new FakeDb().Then(
+            FakeDb.Rows("NAME,TYPE_NAME,IS_IDENTITY,IS_COMPUTED,IS_PK", ["ID_STEP", "int", 1, 0, 1], ["ID_NEXT_STEP", "int", 0, 0, 0]),
+            FakeDb.Rows("ID_NEXT_STEP,ID_STEP", [2, 1], [null, 2]), 11, 12, 1);
+        var map = RowCopyEngine.CopyRows(db.Create(), null!, "WKF_STEPS_IDENTITY", null, "ID_TEMPLATE_EVENTO = @id", new { id = 4 },
+            new Dictionary<string, object?>(), new Dictionary<string, IReadOnlyDictionary<int, int>>(), ["ID_NEXT_STEP"]);
+        Assert.Equal(new Dictionary<int, int> { [1] = 11, [2] = 12 }, map);
+        var update = Assert.Single(db.Log, l => l.Sql.StartsWith("UPDATE")).Args;
+        Assert.Equal((12, 11), ((int)update["newRef"]!, (int)update["id"]!));
+    }
+
+    [Fact]
     public void Duplicate_title_names_the_source()
         => Assert.Equal("Audit (Copia dell'Evento Numero: 7 Rif.: A-3)", DuplicaTestataRules.CopyTitle("Audit", 7, "A-3"));
 

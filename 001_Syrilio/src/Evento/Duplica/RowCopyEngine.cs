@@ -14,7 +14,7 @@ public static class RowCopyEngine
 {
     /// <summary>
     /// Cached per table name for the process lifetime, so schema changes after first use are not
-    /// seen; the plain Dictionary has no locking for concurrent callers.
+    /// seen; access to the plain Dictionary is serialised with a lock on the dictionary itself.
     /// </summary>
     private static readonly Dictionary<string, TableMeta> _metaCache =
         new(StringComparer.OrdinalIgnoreCase);
@@ -24,8 +24,9 @@ public static class RowCopyEngine
 
     private static TableMeta Meta(IDbConnection conn, IDbTransaction? tx, string table)
     {
-        if (_metaCache.TryGetValue(table, out var hit))
-            return hit;
+        lock (_metaCache)
+            if (_metaCache.TryGetValue(table, out var hit))
+                return hit;
 
         var cols = conn
             .Query(@"
@@ -63,7 +64,8 @@ public static class RowCopyEngine
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         var meta = new TableMeta(pkCol, isIdentity, insertable, binaryCols);
-        _metaCache[table] = meta;
+        lock (_metaCache)
+            _metaCache[table] = meta;
         return meta;
     }
 
@@ -117,7 +119,7 @@ public static class RowCopyEngine
 
         var fkMaps = new Dictionary<string, IReadOnlyDictionary<int, int>>(fkRemaps, StringComparer.OrdinalIgnoreCase);
         // Self-reference columns override any entry of the same name in fkRemaps; on the identity
-        // path selfMaps stays empty, so those columns get no intra-batch remapping.
+        // path selfMaps stays empty, so those columns are remapped by an update after all inserts.
         foreach (var c in selfRefCols)
             fkMaps[c] = selfMaps;
 
@@ -159,6 +161,14 @@ public static class RowCopyEngine
                 map[oldPk] = selfMaps[oldPk];
             }
         }
+
+        if (isIdentity && selfRefCols.Count > 0)
+            foreach (var sourceRow in rows)
+                foreach (var c in selfRefCols)
+                    if (sourceRow.TryGetValue(c, out var oldRef) && oldRef != null && oldRef is not DBNull
+                        && map.TryGetValue(Convert.ToInt32(oldRef), out var newRef))
+                        conn.Execute($"UPDATE [{table}] SET [{c}] = @newRef WHERE [{meta.PkCol}] = @id",
+                            new { newRef, id = map[Convert.ToInt32(sourceRow[meta.PkCol])] }, tx);
 
         return map;
     }
