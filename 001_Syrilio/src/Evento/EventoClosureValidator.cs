@@ -284,11 +284,6 @@ public static class EventoClosureValidator
         var rows = conn.Query(
             "SELECT NRO_RIGA, ID_TIPO_RIGA, DESCR_RIGA FROM EVA_RIGHE_EVENTO WHERE ID_EVENTO=@id ORDER BY NRO_RIGA",
             new { id = idEvento }, tx).Select(r => DapperExtensions.AsDict((IDictionary<string, object>)r)).ToList();
-        if (rows.Count == 0)
-        {
-            return;
-        }
-
         foreach (var r in rows)
         {
             var rowNumber = Cols.IntOr(r, "NRO_RIGA", 0);

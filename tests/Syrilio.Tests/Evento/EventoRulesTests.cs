@@ -136,6 +136,15 @@ public class EventoRulesTests
         Assert.Empty(db.Results);
     }
 
+    [Fact]
+    public void Closing_needs_the_mandatory_analysis_types_even_without_analysis_rows()
+    {
+        var db = new FakeDb().Then(
+            FakeDb.Rows("TIPOLOGIA,DATA_EVENTO,RESP,STATO,WT,TEMPLATE,CLASSE,COSTO_TOTALE,OBB", [1, new DateTime(2026, 3, 10), 5, 2, "N", 0, 3, 0.0, "N"]),
+            1, null, null, FakeDb.Rows("ID_TIPO_RIGA,DESCR_TIPO_RIGA", [4, "Causa"]), null, null, 0, null);
+        Assert.Equal(["Non è stata inserita nessuna analisi di tipo: Causa"], EventoClosureValidator.Validate(db.Create(), 9));
+    }
+
     // Wizard: responsible from the resolver or the user's pick among the function members.
     [Theory]
     [InlineData("Resolved", 5, null, 5)]
