@@ -196,10 +196,11 @@ public sealed class FunzioneWriteRepository : IFunzioneWriteRepository
         // Propagates the new COLORE to the organizational functions (MSQ_ORG_FUNZIONI) in the same transaction, only if the funzione was updated.
         if (n > 0)
         {
-            // COLORE <> @colore skips rows that already match. Rows whose COLORE is NULL never
-            // satisfy <>, so they stay NULL.
+            // Rows that already match are skipped. A NULL on only one side counts as a difference,
+            // so rows move to or from a NULL colour too.
             conn.Execute(
-                "UPDATE MSQ_ORG_FUNZIONI SET COLORE = @colore WHERE ID_FUNZIONE = @id AND COLORE <> @colore",
+                "UPDATE MSQ_ORG_FUNZIONI SET COLORE = @colore WHERE ID_FUNZIONE = @id AND (COLORE <> @colore " +
+                "OR (COLORE IS NULL AND @colore IS NOT NULL) OR (COLORE IS NOT NULL AND @colore IS NULL))",
                 new { id, colore = f.Colore }, tx);
         }
 
