@@ -419,6 +419,7 @@ namespace Syrilio.Progetti
             {
                 foreach (var fase in plan.Updates)
                 {
+                    if (tree.Find(n => n.IdFase == fase.Id) is { IsDefault: true }) continue;
                     // A phase that no longer loads is skipped here; its missing row is reported
                     // later by UpdateFaseCore as not found.
                     if (_repo.LoadEditable(conn, tx, fase.Id) is not { } row) continue;
