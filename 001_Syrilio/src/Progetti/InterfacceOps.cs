@@ -22,7 +22,7 @@ public static class ProgettoInterfacceRules
 
     /// <summary>Description composed from funzione + dipendente + contatto + ragione sociale.</summary>
     public static string ComposeDescr(string funzione, string dipendente, string contatto, string ragioneSociale)
-        => ((funzione + " " + dipendente).Trim() + (contatto + " " + ragioneSociale).Trim()).Trim();
+        => ((funzione + " " + dipendente).Trim() + " " + (contatto + " " + ragioneSociale).Trim()).Trim();
 
     /// <summary>Clears the FKs the interface type does not use.</summary>
     public static ProgettoInterfacciaForm Normalize(ProgettoInterfacciaForm f, InterfTipoFlags tipo)
