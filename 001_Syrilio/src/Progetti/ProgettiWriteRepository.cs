@@ -174,8 +174,8 @@ public class ProgettiWriteRepository
         p.Add("idTipoProgetto", f.IdTipoProgetto);
         p.Add("idTipoPriorita", f.IdTipoPriorita);
         p.Add("idResponsabile", f.IdResponsabile);
-        p.Add("idConto", f.IdConto);
-        p.Add("idArticolo", f.IdArticolo);
+        p.Add("idConto", f.IdConto.HasValue && f.IdConto > 0 ? f.IdConto : null);
+        p.Add("idArticolo", f.IdArticolo.HasValue && f.IdArticolo > 0 ? f.IdArticolo : null);
         p.Add("dataInizioPrev", f.DataInizioPrev);
         p.Add("dataFinePrev", f.DataFinePrev);
         p.Add("dataInizio", f.DataInizio);

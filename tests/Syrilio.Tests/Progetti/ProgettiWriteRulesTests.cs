@@ -44,6 +44,16 @@ public class ProgettiWriteRulesTests
         Assert.Equal(asks, e is ApiException { Code: ProgettoHeaderRules.ConfirmCloseCode });
     }
 
+    [Fact]
+    public void A_header_saved_with_a_zero_client_and_article_clears_them_as_a_new_project_does()
+    {
+        var db = new Support.FakeDb().Then(1);
+        using var conn = db.Create();
+        new ProgettiWriteRepository(db).UpdateHeader(conn, null, 4, Header(null, false) with { IdConto = 0, IdArticolo = 0 },
+            null, null, new Dictionary<string, object?>());
+        Assert.Equal<(object?, object?)>((null, null), (db.Log[0].Args["idConto"], db.Log[0].Args["idArticolo"]));
+    }
+
     // 1 (responsabile 5) > 2 > 3; 4 is a root led by 9.
     static readonly Node[] Tree = [new(1, null, 5), new(2, 1, 9), new(3, 2, 9), new(4, null, 9)];
 
