@@ -104,7 +104,7 @@ public class RegistrazioniAttivitaMassService
             if (screenMsgs.Count > 0)
             {
                 var sb = new StringBuilder(MsgMaxOreHeader);
-                foreach (var m in screenMsgs) sb.Append(m);
+                foreach (var m in screenMsgs) sb.Append(m).Append("\r\n");
                 throw new ApiException(HttpStatusCode.BadRequest, "VALIDATION", sb.ToString(), "idAttivita");
             }
         }
