@@ -13,12 +13,12 @@ public static class RiesameStatus
         if (totalRows < 0) throw new ArgumentOutOfRangeException(nameof(totalRows), totalRows, "negative row count");
         if (answeredRows < 0 || answeredRows > totalRows) throw new ArgumentOutOfRangeException(nameof(answeredRows), answeredRows, "answered rows must be between 0 and totalRows");
         if (totalRows == 0) return 'N';
-        // With ToEven rounding, 199/200 gives 99.5, which rounds to 100 and returns 'C'. Likewise
-        // 1/201 rounds to 0 and returns 'A', and 101/200 (50.5) rounds to 50 and returns '1'.
+        // 'A' and 'C' are decided from the exact counts, so 199/200 returns '2' and 1/201 returns '1'.
+        // With ToEven rounding, 101/200 (50.5) rounds to 50 and returns '1'.
         var pct = (int)Math.Round((double)answeredRows / totalRows * 100, MidpointRounding.ToEven);
-        if (pct == 0) return 'A';
+        if (answeredRows == 0) return 'A';
         if (pct <= 50) return '1';
-        if (pct < 100) return '2';
+        if (answeredRows < totalRows) return '2';
         return 'C';
     }
 }

@@ -90,6 +90,14 @@ public class ProgettiWriteRulesTests
     public void Automatic_progress_is_the_rounded_share_of_planned_hours(double planned, double done, int progress)
         => Assert.Equal(progress, FaseTreeOperations.AvanzamentoAuto((decimal)planned, (decimal)done));
 
+    [Theory]
+    [InlineData(200, 199, '2')]   // one row still open is never complete
+    [InlineData(201, 1, '1')]     // one answer is no longer untouched
+    [InlineData(200, 200, 'C')]
+    [InlineData(200, 0, 'A')]
+    public void A_review_is_complete_only_when_every_row_is_answered(int total, int answered, char stato)
+        => Assert.Equal(stato, RiesameStatus.Derive(total, answered));
+
     [Fact]
     public void An_interface_reports_every_missing_link_and_a_repeated_employee()
     {
