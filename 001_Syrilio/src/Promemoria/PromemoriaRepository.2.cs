@@ -151,12 +151,12 @@ public sealed class PromemoriaRepository(IDbConnectionFactory db)
         // La WHERE del modulo è sostituita da quella del giorno (data e utente).
         var cut = baseSql.IndexOf(WhereAnchor, StringComparison.Ordinal);
         // Everything from the WHERE anchor onward, including the ORDER BY, is dropped and
-        // rewritten. The date range includes midnight of the following day because it uses <=.
+        // rewritten. The date range excludes midnight of the following day because it uses <.
         // Passing @tutte = 1 disables the user filter.
         return baseSql[..cut] + """
 
         WHERE p.KORD_APP = @kordApp
-          AND (p.DATA_INIZIO_PROMEMORIA >= @data AND p.DATA_INIZIO_PROMEMORIA <= DATEADD(day, 1, @data))
+          AND (p.DATA_INIZIO_PROMEMORIA >= @data AND p.DATA_INIZIO_PROMEMORIA < DATEADD(day, 1, @data))
           AND (ve.ID_UTENTE = @idUtente OR p.ID_UTENTE_INS = @idUtente OR 1 = @tutte)
         ORDER BY p.DATA_INIZIO_PROMEMORIA DESC, p.ORARIO_INIZIO DESC
 """;
