@@ -63,7 +63,7 @@ public sealed class PromemoriaRepository(IDbConnectionFactory db)
     // opzionale (i valori mancanti diventano stringhe vuote).
     private static string InterfacciaLabel(string funz, string dip, string cont, string ana) =>
         $"LTRIM(LTRIM(ISNULL({funz}.DESCR_FUNZIONE,'') + ' ' + ISNULL({dip}.DESCR_DIPENDENTE,''))" +
-        $"\n                 + LTRIM(ISNULL({cont}.COGNOME,'') + ' ' + ISNULL({cont}.NOME,'')) + ' '" +
+        $"\n                 + ' ' + LTRIM(ISNULL({cont}.COGNOME,'') + ' ' + ISNULL({cont}.NOME,'')) + ' '" +
         $"\n                 + ISNULL({ana}.RAGIONE_SOCIALE,''))";
 
     /// <summary>

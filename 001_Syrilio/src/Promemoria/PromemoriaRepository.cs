@@ -54,7 +54,7 @@ public sealed class PromemoriaRepository
     // flat string; missing parts are left empty.
     private static string InterfacciaLabel(string funz, string dip, string cont, string ana) =>
         $"LTRIM(LTRIM(ISNULL({funz}.DESCR_FUNZIONE,'') + ' ' + ISNULL({dip}.DESCR_DIPENDENTE,''))" +
-        $"\n                 + LTRIM(ISNULL({cont}.COGNOME,'') + ' ' + ISNULL({cont}.NOME,'')) + ' '" +
+        $"\n                 + ' ' + LTRIM(ISNULL({cont}.COGNOME,'') + ' ' + ISNULL({cont}.NOME,'')) + ' '" +
         $"\n                 + ISNULL({ana}.RAGIONE_SOCIALE,''))";
 
     /// <summary>
@@ -169,12 +169,12 @@ public sealed class PromemoriaRepository
         // -1 and the range slice would throw.
         var whereIdx = sql.IndexOf(WhereAnchor, StringComparison.Ordinal);
         // Keeps the SELECT and every join, and replaces the original filter and ordering. The day
-        // window is inclusive at both ends, so a start exactly at midnight after @data also
-        // matches. The user filter passes rows where the current user is the executor's user or
+        // window includes @data and excludes the following midnight, so a start exactly at
+        // midnight after @data belongs to the next day. The user filter passes rows where the current user is the executor's user or
         // the author, or every row when @tutte is 1.
         return sql[..whereIdx]
             + "\n        WHERE p.KORD_APP = @kordApp"
-            + "\n          AND (p.DATA_INIZIO_PROMEMORIA >= @data AND p.DATA_INIZIO_PROMEMORIA <= DATEADD(day, 1, @data))"
+            + "\n          AND (p.DATA_INIZIO_PROMEMORIA >= @data AND p.DATA_INIZIO_PROMEMORIA < DATEADD(day, 1, @data))"
             + "\n          AND (ve.ID_UTENTE = @idUtente OR p.ID_UTENTE_INS = @idUtente OR 1 = @tutte)"
             + "\n        ORDER BY p.DATA_INIZIO_PROMEMORIA DESC, p.ORARIO_INIZIO DESC";
     }
