@@ -126,7 +126,7 @@ public class CespiteRuoliRepository
     public virtual List<CespiteRuolo> Ruoli(int id, int idUtente)
     {
         using var conn = _db.Create();
-        return ReadRuoli(conn, null, id, idUtente, false);
+        return ReadRuoli(conn, null, id, idUtente, ScopeVisibilityFlag.Read(conn, null));
     }
 
     public virtual CespiteRuoliEditor Editor(int id, int? padre, int idUtente, bool canPropagaTutti, out string version)

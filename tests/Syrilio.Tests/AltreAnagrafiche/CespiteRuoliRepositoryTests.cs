@@ -21,6 +21,14 @@ public class CespiteRuoliRepositoryTests
     }
 
     [Fact]
+    public void The_roles_list_follows_the_scope_visibility_setting()
+    {
+        var db = new FakeDb().Then("Y", FakeDb.Rows("ID_UTENTE,DESCR_UTENTE,AMBITI", [6, "Bianchi", "Qualità"]));
+        var ruolo = Assert.Single(new CespiteRuoliRepository(db).Ruoli(3, 5));
+        Assert.Equal<(object?, object?)>(("Qualità", 1), (ruolo.Ambiti, db.Log[^1].Args["scope"]));
+    }
+
+    [Fact]
     public void A_template_has_no_roles() =>
         Assert.Null(new CespiteRuoliRepository(new FakeDb().Then(FakeDb.Rows(Cols, [null, "N", 1, 1, 1]))).Access(3, 5, true));
 }
