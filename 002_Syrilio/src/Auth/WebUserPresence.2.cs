@@ -65,9 +65,8 @@ public sealed class WebUserPresence
             // A revoked marker still inside the window is kept but not counted as online. Only
             // entries older than the cutoff are removed.
             if (!entry.Revoked && entry.LastSeen >= cutoff) ids.Add(entry.UserId);
-            else if (entry.LastSeen < cutoff && _sessions.TryGetValue(sessionId, out var current)
-                && current == entry)
-                _sessions.TryRemove(sessionId, out _);
+            else if (entry.LastSeen < cutoff)
+                _sessions.TryRemove(new KeyValuePair<string, PresenceEntry>(sessionId, entry));
         }
         return ids;
     }
