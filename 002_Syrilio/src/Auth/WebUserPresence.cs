@@ -63,7 +63,7 @@ public sealed class WebUserPresence
             if (!entry.Revoked && entry.LastSeen >= cutoff)
                 ids.Add(entry.UserId);
             else if (entry.LastSeen < cutoff && _sessions.TryGetValue(sessionId, out var current) && current == entry)
-                _sessions.TryRemove(sessionId, out _);
+                _sessions.TryRemove(KeyValuePair.Create(sessionId, entry));
         }
         return ids;
     }
