@@ -69,6 +69,7 @@ public class EventoPreviewRepository {
                                                          REFS = STUFF((SELECT ',' + R1.REF_DESCR FROM R R1 WHERE R1.ID_EVENTO = R2.ID_EVENTO
                                                                        FOR XML PATH(''), TYPE).value('.', 'NVARCHAR(MAX)'), 1, 1, '')
                                                   FROM R R2
+                                                  WHERE R2.REF_DESCR IS NOT NULL
                                                   GROUP BY R2.ID_EVENTO
                                               """;
 
