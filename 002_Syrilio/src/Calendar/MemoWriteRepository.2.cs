@@ -58,7 +58,7 @@ public sealed class MemoWriteRepository
             """, new
         {
             id, titolo = f.Titolo, luogo = f.Luogo, note = f.Note, inizio = f.Inizio, fine = f.Fine,
-            options = Options(f), colore = f.Colore, eventType = f.RecurrenceRule != null ? 1 : 0, blob = Blob(f.RecurrenceRule, null), userId
+            options = Options(f), colore = f.Colore, eventType = !string.IsNullOrWhiteSpace(f.RecurrenceRule) ? 1 : 0, blob = Blob(f.RecurrenceRule, null), userId
         }, tx);
         // Recipients are written in the same transaction, so a failed insert leaves neither the
         // memo nor its rows in MEM_RESOURCES.
@@ -94,7 +94,7 @@ public sealed class MemoWriteRepository
             """, new
         {
             id, titolo = f.Titolo, luogo = f.Luogo, note = f.Note, inizio = f.Inizio, fine = f.Fine,
-            options = Options(f), colore = f.Colore, eventType = f.RecurrenceRule != null ? 1 : 0, blob = Blob(f.RecurrenceRule, blobOld), userId
+            options = Options(f), colore = f.Colore, eventType = !string.IsNullOrWhiteSpace(f.RecurrenceRule) ? 1 : 0, blob = Blob(f.RecurrenceRule, blobOld), userId
         }, tx);
         SaveRecipients(conn, tx, id, f.Destinatari);
         tx.Commit();
@@ -110,10 +110,10 @@ public sealed class MemoWriteRepository
         // Only the memo delete is limited to KORD_APP 43; n counts only rows removed from
         // DIS_PROMEMORIA.
         var n = conn.Execute("DELETE FROM DIS_PROMEMORIA WHERE ID_PROMEMORIA = @id AND KORD_APP = 43", new { id = (long)id }, tx);
-        tx.Commit();
-        // Not-found is thrown after the commit, so any MEM_RESOURCES rows already removed for that
-        // id stay removed.
+        // Not-found is thrown before the commit, so the transaction rolls back and no MEM_RESOURCES
+        // rows for that id are removed.
         if (n == 0) throw ApiException.NotFound("Memo inesistente.");
+        tx.Commit();
     }
 
     /// <summary>

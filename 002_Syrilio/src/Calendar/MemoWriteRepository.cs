@@ -215,10 +215,10 @@ public class MemoWriteRepository
         using var tx = conn.BeginTransaction();
         conn.Execute("DELETE FROM MEM_RESOURCES WHERE ID_PROMEMORIA = @id", new { id }, tx);
         // The recipient rows are deleted first, and the count of memo rows decides the result.
-        // NotFound is thrown only after Commit.
+        // NotFound is thrown before Commit, so the recipient delete is rolled back.
         var rows = conn.Execute("DELETE FROM DIS_PROMEMORIA WHERE ID_PROMEMORIA = @id AND KORD_APP = 43", new { id }, tx);
-        tx.Commit();
         if (rows == 0) throw ApiException.NotFound("Memo inesistente.");
+        tx.Commit();
     }
 
     /// <summary>
