@@ -156,7 +156,7 @@ public class MemoWriteRepository
                     2, @blob, 'Y', 0, GETDATE(), @userId, GETDATE(), @userId)
             """,
             new { id, titolo = f.Titolo, luogo = f.Luogo, note = f.Note, inizio = f.Inizio, fine = f.Fine, options = Options(f),
-                colore = f.Colore, eventType = f.RecurrenceRule != null ? 1 : 0,
+                colore = f.Colore, eventType = !string.IsNullOrWhiteSpace(f.RecurrenceRule) ? 1 : 0,
                 blob = Blob(f.RecurrenceRule, null), userId }, tx);
         // If anything throws before Commit, disposing the uncommitted transaction rolls back both
         // the memo row and its recipients.
@@ -200,7 +200,7 @@ public class MemoWriteRepository
              WHERE ID_PROMEMORIA = @id
             """,
             new { id, titolo = f.Titolo, luogo = f.Luogo, note = f.Note, inizio = f.Inizio, fine = f.Fine, options = Options(f),
-                colore = f.Colore, eventType = f.RecurrenceRule != null ? 1 : 0,
+                colore = f.Colore, eventType = !string.IsNullOrWhiteSpace(f.RecurrenceRule) ? 1 : 0,
                 blob = Blob(f.RecurrenceRule, originalBlob), userId }, tx);
         // Recipients are replaced as a whole, not merged, so users left out of the form lose the
         // memo.

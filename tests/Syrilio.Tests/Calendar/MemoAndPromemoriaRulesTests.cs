@@ -1,6 +1,7 @@
 using Syrilio.Calendar;
 using Syrilio.Common;
 using Syrilio.Promemoria;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.Calendar;
@@ -17,6 +18,22 @@ public class MemoAndPromemoriaRulesTests
     {
         var start = new DateTime(2026, 12, 7, 9, 0, 0);   // a Monday
         Assert.Equal(ok ? null : MemoRecurrenceRule.OccurrenceTooLong, MemoRecurrenceRule.Check(start, start.AddDays(days), rrule));
+    }
+
+    static MemoForm Form(string rule)
+    {
+        var start = new DateTime(2026, 12, 7, 9, 0, 0);   // a Monday
+        return new MemoForm("Riunione", null, null, start, start.AddHours(1), false, null, rule, [5], null);
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData(" ")]
+    public void A_memo_with_a_blank_recurrence_rule_is_stored_as_not_recurring(string rule)
+    {
+        var db = new FakeDb { Transactions = true }.Then(40, 1, null, 1);
+        new MemoWriteRepository(db).Create(Form(rule), 5);
+        Assert.Equal((0, null), (db.Log[1].Args["eventType"], db.Log[1].Args["blob"]));
     }
 
     [Fact]
