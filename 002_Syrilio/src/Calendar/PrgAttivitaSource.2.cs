@@ -38,8 +38,8 @@ public sealed class PrgAttivitaSource(CalendarPalette palette) : IImpegnoSource
         // selected.
         if (!page.Show || (!page.Prev && !page.Cons)) return Enumerable.Empty<Impegno>();
         // Both flags set means no filter. Only Prev means scheduled ('Y'). Only Cons means not
-        // scheduled ('N').
-        var tipo = (page.Prev, page.Cons) switch { (true, true) => "", (true, false) => " AND PA.PROGRAMMATA = 'Y'", _ => " AND PA.PROGRAMMATA = 'N'" };
+        // scheduled (anything but 'Y', NULL included).
+        var tipo = (page.Prev, page.Cons) switch { (true, true) => "", (true, false) => " AND PA.PROGRAMMATA = 'Y'", _ => " AND ISNULL(PA.PROGRAMMATA, 'N') <> 'Y'" };
         // The window is half-open, [from, to), so an activity exactly at `to` falls in the next
         // period.
         const string windowed = Base + " AND PA.DATA_ATTIVITA < @to AND PA.DATA_ATTIVITA >= @from";

@@ -98,7 +98,7 @@ public sealed class PrgAttivitaSource : IImpegnoSource
         {
             (true, true) => "",
             (true, false) => " AND PA.PROGRAMMATA = 'Y'",
-            _ => " AND PA.PROGRAMMATA = 'N'",
+            _ => " AND ISNULL(PA.PROGRAMMATA, 'N') <> 'Y'",
         };
         // The range is half-open: from 00:00 on the 1st of a month to 00:00 on the 1st of the next
         // covers the whole last day but not the next month's first midnight.
