@@ -28,7 +28,8 @@ public static class MemoRecurrenceRule
     {
         var parts = rrule.Split(';', StringSplitOptions.RemoveEmptyEntries)
             .Select(p => p.Split('=', 2)).Where(p => p.Length == 2)
-            .ToDictionary(p => p[0].Trim().ToUpperInvariant(), p => p[1].Trim(), StringComparer.Ordinal);
+            .GroupBy(p => p[0].Trim().ToUpperInvariant(), StringComparer.Ordinal).Where(g => g.Count() == 1)
+            .ToDictionary(g => g.Key, g => g.First()[1].Trim(), StringComparer.Ordinal);
         // A missing, unparsable, zero or negative INTERVAL falls back to 1.
         int interval = parts.TryGetValue("INTERVAL", out var iv) && int.TryParse(iv, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) && n > 0
             ? n : 1;

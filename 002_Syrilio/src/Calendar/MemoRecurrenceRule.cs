@@ -30,10 +30,11 @@ public static class MemoRecurrenceRule
     private static double? GapDays(string rrule, DateTime inizio)
     {
         // Keys are trimmed and upper-cased, and parts without '=' are skipped. A repeated key,
-        // such as two FREQ parts, throws ArgumentException.
+        // such as two FREQ parts, is left out, so that the encoder rejects the rule.
         var p = rrule.Split(';', StringSplitOptions.RemoveEmptyEntries)
             .Select(x => x.Split('=', 2)).Where(x => x.Length == 2)
-            .ToDictionary(x => x[0].Trim().ToUpperInvariant(), x => x[1].Trim(), StringComparer.Ordinal);
+            .GroupBy(x => x[0].Trim().ToUpperInvariant(), StringComparer.Ordinal).Where(g => g.Count() == 1)
+            .ToDictionary(g => g.Key, g => g.First()[1].Trim(), StringComparer.Ordinal);
         // A missing, non-numeric or non-positive INTERVAL counts as 1.
         var n = p.TryGetValue("INTERVAL", out var i) && int.TryParse(i, NumberStyles.Integer,
             CultureInfo.InvariantCulture, out var v) && v > 0 ? v : 1;

@@ -127,7 +127,9 @@ public static class RecurrenceBlobEncoder
             var parts = rrule.Split(';', StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => p.Split('=', 2))
                 .Where(kv => kv.Length == 2)
-                .ToDictionary(kv => kv[0].Trim().ToUpperInvariant(), kv => kv[1].Trim(), StringComparer.Ordinal);
+                .GroupBy(kv => kv[0].Trim().ToUpperInvariant(), StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g.Count() == 1 ? g.First()[1].Trim()
+                    : throw new ApiRecurrenceNotSupported("Parte ripetuta nella ricorrenza: «" + g.Key + "»."), StringComparer.Ordinal);
 
             var freq = parts.GetValueOrDefault("FREQ")?.ToUpperInvariant() switch
             {

@@ -36,6 +36,16 @@ public class MemoAndPromemoriaRulesTests
         Assert.Equal((0, null), (db.Log[1].Args["eventType"], db.Log[1].Args["blob"]));
     }
 
+    [Theory]
+    [InlineData("FREQ=DAILY;FREQ=WEEKLY")]
+    [InlineData("FREQ=WEEKLY;BYDAY=MO;BYDAY=TU")]
+    public void A_recurrence_rule_repeating_a_part_is_refused_on_its_field(string rule)
+    {
+        var db = new FakeDb { Transactions = true }.Then(40);
+        var e = Assert.Throws<ApiException>(() => new MemoWriteRepository(db).Create(Form(rule), 5));
+        Assert.Equal("recurrenceRule", e.Field);
+    }
+
     [Fact]
     public void Pasted_memo_keeps_its_duration_at_the_clicked_moment()
         => Assert.Equal((new DateTime(2026, 12, 9, 15, 0, 0), new DateTime(2026, 12, 9, 16, 30, 0)),
