@@ -91,7 +91,7 @@ public sealed class ValutazioniNotificheSource : IImpegnoSource
         {
             TargetKord = 25,
             TargetId = conto,
-            Responsible = null,
+            Responsible = resp,
             Reference = Cols.Str(r, "RAGIONE_SOCIALE"),
             ReferenceNumber = Cols.Str(r, "COD_CONTO"),
             ItemType = Cols.Str(r, "DESCR_TIPOLOGIA"),
