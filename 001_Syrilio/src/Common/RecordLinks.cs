@@ -50,10 +50,10 @@ public static class RecordLinks
     private static string? Cdata(RecordLinkSpec spec, bool hidden)
     {
         if (spec.CdataTypes.Count == 0) return null;
-        // With WithContatti, a value holding the id of any contact of this conto also links the
-        // conto.
+        // With WithContatti, a contact-type (10) field holding the id of any contact of this conto
+        // also links the conto; the other fields must hold the conto's own id.
         string holds = spec.WithContatti
-            ? "(CMV.VALUE=@id OR CMV.VALUE IN (SELECT ID_CONTATTO FROM GCF_CONTATTI WHERE ID_CONTO=@id))"
+            ? "((CF.CDATA_TYPE<>10 AND CMV.VALUE=@id) OR (CF.CDATA_TYPE=10 AND CMV.VALUE IN (SELECT ID_CONTATTO FROM GCF_CONTATTI WHERE ID_CONTO=@id)))"
             : "CMV.VALUE=@id";
         // A stored value whose field or section is no longer active does not count.
         return $"EXISTS (SELECT 1 FROM CDATA_MODULE_VALUES CMV JOIN CDATA_FIELDS CF ON CF.ID_CDATA_FLD=CMV.ID_CDATA_FLD JOIN CDATA_SECTIONS CS ON CS.ID_CDATA_SEC=CF.ID_CDATA_SEC WHERE CS.ATTIVO='Y' AND CF.ATTIVO='Y' AND {holds} AND CF.CDATA_TYPE IN ({string.Join(",", spec.CdataTypes.Select(Int))}){(hidden ? " AND " + Evento.Domain.DeleteBlockMessage.HiddenCdataOwner("CMV", "CS") : "")})";

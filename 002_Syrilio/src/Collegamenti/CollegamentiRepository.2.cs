@@ -183,7 +183,7 @@ public sealed class CollegamentiRepository
         using var conn = _db.Create();
         // Clifor (5): un record può stare come proprio valore (CODICE=cliforId) OPPURE come sotto-Contatto del Clifor.
         string valueMatch = destKord == CliforKord
-            ? "( CMV.VALUE = @destId\n                   OR CMV.VALUE IN (SELECT ID_CONTATTO FROM GCF_CONTATTI WHERE ID_CONTO = @destId) )\n                AND ( CF.CDATA_TYPE = @ctype OR CF.CDATA_TYPE = @contattoType )"
+            ? "( ( CF.CDATA_TYPE = @ctype AND CMV.VALUE = @destId )\n                   OR ( CF.CDATA_TYPE = @contattoType AND CMV.VALUE IN (SELECT ID_CONTATTO FROM GCF_CONTATTI WHERE ID_CONTO = @destId) ) )"
             : "CMV.VALUE = @destId AND CF.CDATA_TYPE = @ctype";
         // DISTINCT collapses several fields of one record pointing at the same target into a
         // single owner.

@@ -208,11 +208,11 @@ public sealed class CollegamentiRepository
             return new CollegamentiView(new List<CollegamentiGruppo>());
 
         using var conn = _db.Create();
-        // For CLIFOR a value matches the account id or any of its contact ids in GCF_CONTATTI, in
-        // a field of either the account type or the contact type; for example, with contact 40
-        // under account 12, a value 40 counts for account 12.
+        // For CLIFOR a value matches the account id in a field of the account type, or any of its
+        // contact ids in GCF_CONTATTI in a field of the contact type; for example, with contact 40
+        // under account 12, a value 40 in a contact field counts for account 12.
         var modSql = destKord == CliforKord
-            ? "( CMV.VALUE = @destId\r\n                   OR CMV.VALUE IN (SELECT ID_CONTATTO FROM GCF_CONTATTI WHERE ID_CONTO = @destId) )\r\n                AND ( CF.CDATA_TYPE = @ctype OR CF.CDATA_TYPE = @contattoType )"
+            ? "( ( CF.CDATA_TYPE = @ctype AND CMV.VALUE = @destId )\r\n                   OR ( CF.CDATA_TYPE = @contattoType AND CMV.VALUE IN (SELECT ID_CONTATTO FROM GCF_CONTATTI WHERE ID_CONTO = @destId) ) )"
             : "CMV.VALUE = @destId AND CF.CDATA_TYPE = @ctype";
         // DISTINCT collapses several matching fields on one owner record into a single hit; only
         // active sections and fields and non-template values count, and ordering by KORD_APP sets
