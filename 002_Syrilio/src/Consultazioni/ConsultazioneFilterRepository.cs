@@ -190,7 +190,7 @@ VALUES (@userId, @kord, @scope, @name, @shared, @json)",
         var scope = StorageScope(kord, subModuleId, pick);
         var scoped = ScopeIsFiltered(kord, pick);
         // Due filtri propri devono avere nome distinto nello stesso scope.
-        var dup = conn.QuerySingleOrDefault<int?>(@"SELECT f.ID_CONSULT_FILTER
+        var dup = conn.QuerySingleOrDefault<int?>(@"SELECT TOP (1) f.ID_CONSULT_FILTER
               FROM QW_CONSULT_FILTERS f
                 INNER JOIN QW_CONSULT_FILTERS me ON me.ID_CONSULT_FILTER = @id
                   AND me.ID_UTENTE = @userId AND me.KORD = @kord
