@@ -219,9 +219,11 @@ public sealed class ConsultazioniController(
     [HttpGet("{module}/riferimenti/{tipoId:int}/cdata")]
     public IReadOnlyList<RefCdataFieldMeta> RefCdata(string module, int tipoId)
     {
-        // Only the module's open right is checked; tipoId is not checked against the module's
-        // registry.
+        // The module's open right is checked, and tipoId must be one of the module's own reference
+        // types (those the metadata lists for it).
         Gate(module);
+        if (meta.TipiRiferimento(DescriptorFor(module).Kord).All(t => t.Id != tipoId))
+            throw ApiException.Validation("tipoId", "Tipo di riferimento non coerente con la ricerca");
         return meta.RefCdataFields(tipoId);
     }
 

@@ -63,4 +63,16 @@ public class ConsultazioneDescriptorTests
         Assert.All(named, n => Assert.True(built.Parameters.ContainsKey(n), "@" + n));
         Assert.Equal(7, built.Parameters["userId"]);
     }
+
+    [Fact]
+    public void Reference_custom_fields_are_given_for_the_module_own_reference_types_only()
+    {
+        // Type 12 belongs to the items registry (it links items to suppliers); type 30 to another one.
+        var types = Support.FakeDb.Rows("ID_EVA_REFERENCE_TYPES,REF_NAME", [12, "Fornitore"]);
+        var db = new Support.FakeDb().Then(types, Support.FakeDb.Rows("ID_EVA_REF_CDATA,EVA_REF_CDATA_NAME,EVA_REF_CDATA_TYPE", [3, "Note", 5]), types);
+        var controller = new ConsultazioniController(null!, new ConsultazioneMetadataRepository(db), null!, Signed.As(4, "E"));
+
+        Assert.Equal("Note", Assert.Single(controller.RefCdata("articoli", 12)).Name);
+        Assert.Equal("tipoId", Signed.Fails(() => controller.RefCdata("articoli", 30)).Field);
+    }
 }
