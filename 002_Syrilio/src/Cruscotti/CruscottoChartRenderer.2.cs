@@ -276,7 +276,7 @@ public static class CruscottoChartRenderer
             // Short labels of up to 6 characters stay horizontal; longer ones are tilted 45° with
             // more than 8 categories and 25° with 7–8.
             plot.Axes.Bottom.TickLabelStyle.Rotation = maxLabel <= 6 ? 0 : cats.Count > 8 ? 45 : cats.Count > 6 ? 25 : 0;
-            plot.Axes.Bottom.TickLabelStyle.Alignment = ScottPlot.Alignment.MiddleRight;
+            plot.Axes.Bottom.TickLabelStyle.Alignment = plot.Axes.Bottom.TickLabelStyle.Rotation == 0 ? ScottPlot.Alignment.UpperCenter : ScottPlot.Alignment.MiddleRight;
             plot.Axes.Bottom.TickLabelStyle.FontSize = cats.Count > 12 ? 9 : 11;
         }
     }

@@ -220,7 +220,7 @@ public static class CruscottoChartRenderer
         // Labels of at most 6 characters never rotate; longer ones tilt 45° above 8 categories,
         // 25° at 7–8, none up to 6.
         plot.Axes.Bottom.TickLabelStyle.Rotation = maxLabel <= 6 ? 0 : (cats.Count > 8 ? 45 : cats.Count > 6 ? 25 : 0);
-        plot.Axes.Bottom.TickLabelStyle.Alignment = Alignment.MiddleRight;
+        plot.Axes.Bottom.TickLabelStyle.Alignment = plot.Axes.Bottom.TickLabelStyle.Rotation == 0 ? Alignment.UpperCenter : Alignment.MiddleRight;
         plot.Axes.Bottom.TickLabelStyle.FontSize = cats.Count > 12 ? 9 : 11;
     }
 
