@@ -82,7 +82,7 @@ public static class CruscottoChartRenderer
                 double[] ys = System.Linq.Enumerable.Range(0, nCat).Select(ci => agg.Values[ci, s]).ToArray();
                 ScottPlot.Plottables.Scatter serie = plot.Add.Scatter(xs, ys);
                 serie.Color = Col(s);
-                serie.LegendText = string.IsNullOrEmpty(agg.Series[s]) ? agg.ValueLabel : agg.Series[s];
+                serie.LegendText = s >= agg.Series.Count || string.IsNullOrEmpty(agg.Series[s]) ? agg.ValueLabel : agg.Series[s];
             }
             CategoryTicks(plot, agg.Categories, horizontal: false);
             if (nSer > 1 && nSer <= MaxLegendItems) plot.ShowLegend(ScottPlot.Edge.Right);

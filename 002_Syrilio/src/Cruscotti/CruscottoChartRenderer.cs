@@ -105,7 +105,7 @@ public static class CruscottoChartRenderer
                 var sc = plot.Add.Scatter(xs, ys);
                 sc.Color = Col(si);
                 // An empty series name falls back to the value label.
-                sc.LegendText = string.IsNullOrEmpty(agg.Series[si]) ? agg.ValueLabel : agg.Series[si];
+                sc.LegendText = si >= agg.Series.Count || string.IsNullOrEmpty(agg.Series[si]) ? agg.ValueLabel : agg.Series[si];
             }
             CategoryTicks(plot, agg.Categories, false);
             if (nSer > 1 && nSer <= MaxLegendItems) plot.ShowLegend(Edge.Right);
