@@ -11,9 +11,10 @@ public static class DxPropertyStore
     {
         var result = new Dictionary<string, DxSection>(StringComparer.Ordinal);
         if (string.IsNullOrEmpty(text)) return result;
-        // Text before the first bracket is skipped, so leading key lines never reach a section.
+        // Lines before the one holding the first bracket are skipped; leading key lines never reach a section.
         var start = text.IndexOf('[');
         if (start < 0) return result;
+        start = text.LastIndexOf('\n', start) + 1;
         string? path = null; string type = "";
         Dictionary<string, string>? keys = null;
         // A section with no key lines is still recorded, with an empty dictionary; a repeated path
