@@ -301,13 +301,17 @@ public sealed class DocOnlyOfficeController : ControllerBase
         }
 
         var url = body.TryGetProperty("url", out var urlProp) ? urlProp.GetString() : null;
-        if (string.IsNullOrWhiteSpace(url))
+        if (string.IsNullOrWhiteSpace(url)
+            || !Uri.TryCreate(url, UriKind.Absolute, out var downloadUri)
+            || !Uri.TryCreate(_oo.DocsApiUrl, UriKind.Absolute, out var docsUri)
+            || (downloadUri.Scheme != Uri.UriSchemeHttp && downloadUri.Scheme != Uri.UriSchemeHttps)
+            || !string.Equals(downloadUri.Host, docsUri.Host, StringComparison.OrdinalIgnoreCase))
             return Ok(new { error = 1 });
 
         try
         {
             using var http = _httpFactory.CreateClient();
-            var bytes = await http.GetByteArrayAsync(url, ct);
+            var bytes = await http.GetByteArrayAsync(downloadUri, ct);
             var affected = _repo.SaveCheckedOutOnlyOfficeFile(tok.IdRevisione, tok.FileId, tok.Extension, bytes, tok.UserId);
             if (affected == 0)
                 _log.LogWarning("OnlyOffice save affected 0 rows for file {FileId}", tok.FileId);
