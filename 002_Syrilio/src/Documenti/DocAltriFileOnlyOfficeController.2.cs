@@ -41,8 +41,9 @@ public sealed class DocAltriFileOnlyOfficeController : ControllerBase
         if (_oo.JwtEnabled)
         {
             string? jwt = body.TryGetProperty("token", out System.Text.Json.JsonElement tk) ? tk.GetString() : null;
-            if (!OnlyOfficeJwt.TryDecode(jwt, _oo.Secret, out _))
+            if (!OnlyOfficeJwt.TryDecode(jwt, _oo.Secret, out System.Text.Json.JsonElement payload))
                 return Ok(new { error = 1 });
+            body = payload;
         }
 
         int status = body.TryGetProperty("status", out System.Text.Json.JsonElement sEl) && sEl.ValueKind == System.Text.Json.JsonValueKind.Number ? sEl.GetInt32() : 0;

@@ -56,9 +56,10 @@ public sealed class DocAltriFileOnlyOfficeController : ControllerBase
         if (_oo.JwtEnabled)
         {
             var raw = body.TryGetProperty("token", out var tk) ? tk.GetString() : null;
-            // The decoded payload is not used; only whether the decode succeeds matters.
-            if (!OnlyOfficeJwt.TryDecode(raw, _oo.Secret, out _))
+            // Status and url are then read from the decoded payload, not from the unsigned body.
+            if (!OnlyOfficeJwt.TryDecode(raw, _oo.Secret, out var payload))
                 return Ok(new { error = 1 });
+            body = payload;
         }
 
         // A missing or non-numeric status counts as 0 and falls into the acknowledge branch.

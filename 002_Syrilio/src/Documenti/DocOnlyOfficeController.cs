@@ -585,12 +585,13 @@ public sealed class DocOnlyOfficeController : ControllerBase
         // Token nel body: decodifica con la stessa chiave
         if (_oo.JwtEnabled)
         {
-            // The body token only has to decode with the secret; its decoded content is discarded.
+            // The body token must decode with the secret; status and url are then read from its decoded content.
             var bodyToken = body.TryGetProperty("token", out var tokenEl) ? tokenEl.GetString() : null;
-            if (!OnlyOfficeJwt.TryDecode(bodyToken, _oo.Secret, out _))
+            if (!OnlyOfficeJwt.TryDecode(bodyToken, _oo.Secret, out var bodyPayload))
             {
                 return Ok(new { error = 1 });
             }
+            body = JsonSerializer.SerializeToElement(bodyPayload);
         }
 
         // A missing or non-numeric status becomes 0 and is acknowledged without saving.
