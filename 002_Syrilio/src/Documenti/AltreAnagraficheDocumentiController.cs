@@ -135,10 +135,19 @@ public sealed class AltreAnagraficheDocumentiController(
             throw Common.ApiException.Forbidden("Solo il creatore del documento (o un amministratore) può estrarlo in modifica");
         // A checkout is acquired only when this user does not already hold it; a false from
         // AcquireCheckout means another user holds it.
-        if (!info.CheckedOutByMe && !repo.AcquireCheckout(fileId, u.Id))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !repo.AcquireCheckout(fileId, u.Id))
             throw Common.ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
-        var result = await oo.PrepareEditAsync(Module, id, fileId, u.Id, ct);
-        return Ok(new { onlyOffice = result });
+        try
+        {
+            var result = await oo.PrepareEditAsync(Module, id, fileId, u.Id, ct);
+            return Ok(new { onlyOffice = result });
+        }
+        catch
+        {
+            if (acquired) repo.ReleaseCheckoutById(fileId, u.Id);
+            throw;
+        }
     }
 
     // Release the archive session. This does not re-save bytes.

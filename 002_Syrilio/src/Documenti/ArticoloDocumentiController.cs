@@ -146,13 +146,22 @@ public sealed class ArticoloDocumentiController : ControllerBase
 
         // Short-circuit: a checkout the user already holds is reused. AcquireCheckout is only
         // attempted otherwise, and false means another user holds it.
-        if (!info.CheckedOutByMe && !_repo.AcquireCheckout(fileId, user.Id))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
 
         // Preparation runs only after the lock is held, so two users never prepare the same file
         // for editing.
-        var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-        return Ok(new { conversione = conv });
+        try
+        {
+            var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
+            return Ok(new { conversione = conv });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
+            throw;
+        }
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

@@ -76,11 +76,20 @@ public sealed class DocumentiController : ControllerBase
             throw ApiException.Forbidden("Solo il creatore del documento (o un amministratore) può estrarlo in modifica");
         // If the caller already holds the checkout, it is not acquired again, which makes repeated
         // opens idempotent. AcquireCheckout returning false means someone else holds it.
-        if (!info.CheckedOutByMe && !_repo.AcquireCheckout(fileId, user.Id))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Editing is prepared only after the exclusive checkout is held by this user.
-        var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-        return Ok(new { result });
+        try
+        {
+            var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
+            return Ok(new { result });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
+            throw;
+        }
     }
     /// <summary>
     /// On CLIFOR only elevated users may manage other users' rows. EVENTI also accepts an extra

@@ -84,13 +84,22 @@ public sealed class DocumentiController : ControllerBase
 
         // A caller who already holds the checkout skips AcquireCheckout, so repeated calls by the
         // same user succeed; otherwise a failed acquisition raises a conflict.
-        if (!info.CheckedOutByMe && !_repo.AcquireCheckout(fileId, user.Id))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
 
         // Edit preparation runs only once this user holds the lock, and its result is returned as
         // conversione.
-        var prep = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-        return Ok(new { conversione = prep });
+        try
+        {
+            var prep = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
+            return Ok(new { conversione = prep });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
+            throw;
+        }
     }
 
     /// <summary>

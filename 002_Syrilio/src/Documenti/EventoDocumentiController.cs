@@ -134,10 +134,19 @@ public sealed class EventoDocumentiController : ControllerBase
             throw ApiException.Forbidden("Solo il creatore del documento (o un responsabile/amministratore) può estrarlo in modifica");
         // The caller's own existing checkout is reused. Only a checkout held by another user
         // yields 409.
-        if (!info.CheckedOutByMe && !_repo.AcquireCheckout(fileId, user.Id))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
-        var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-        return Ok(new { result });
+        try
+        {
+            var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
+            return Ok(new { result });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
+            throw;
+        }
     }
 
     /// <summary>Archivia senza salvare — vedi CLIFOR.</summary>

@@ -155,12 +155,21 @@ public sealed class FunzioneDocumentiController : ControllerBase
             throw ApiException.Forbidden("Solo il creatore del documento (o un amministratore) può estrarlo in modifica");
         // A checkout this user already holds is reused. Otherwise AcquireCheckout must succeed,
         // and if another user holds it the result is 409.
-        if (!info.CheckedOutByMe && !_repo.AcquireCheckout(fileId, user.Id))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Preparation runs only after the checkout is held, so no other user can check in while
         // the file is being converted.
-        var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-        return Ok(new { conversione = conv });
+        try
+        {
+            var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
+            return Ok(new { conversione = conv });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
+            throw;
+        }
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

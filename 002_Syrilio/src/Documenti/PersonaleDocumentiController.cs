@@ -163,12 +163,21 @@ public sealed class PersonaleDocumentiController : ControllerBase
         // A row already checked out by the caller skips acquisition, so repeated clicks are
         // idempotent. Otherwise a failed acquire means another user holds it, and the result is
         // 409.
-        if (!info.CheckedOutByMe && !_repo.AcquireCheckout(fileId, user.Id))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Edit preparation runs only after the checkout is held, so any conversion happens under
         // the caller's lock.
-        var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-        return Ok(new { conversione = conv });
+        try
+        {
+            var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
+            return Ok(new { conversione = conv });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
+            throw;
+        }
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

@@ -142,10 +142,19 @@ public sealed class ProgettoDocumentiController : ControllerBase
         if (info is null) return NotFound();
         // A checkout already held by the caller is reused. Otherwise a failed acquire is reported
         // as 409 Conflict.
-        if (!info.CheckedOutByMe && !_repo.AcquireCheckout(fileId, userId))
+        var acquired = !info.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, userId))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
-        var conv = await _oo.PrepareEditAsync(Module, id, fileId, userId, ct);
-        return Ok(new { conversione = conv });
+        try
+        {
+            var conv = await _oo.PrepareEditAsync(Module, id, fileId, userId, ct);
+            return Ok(new { conversione = conv });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, userId);
+            throw;
+        }
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

@@ -117,11 +117,20 @@ public sealed class PrivatoDocumentiController : ControllerBase
         // A file already checked out by the caller is not acquired again; otherwise
         // AcquireCheckout must take the lock, and a false result means another user holds it,
         // which gives 409.
-        if (!f.CheckedOutByMe && !_repo.AcquireCheckout(fileId, u.Id))
+        var acquired = !f.CheckedOutByMe;
+        if (acquired && !_repo.AcquireCheckout(fileId, u.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Editor preparation runs only once the caller holds the checkout.
-        var conv = await _oo.PrepareEditAsync(Module, id, fileId, u.Id, ct);
-        return Ok(new { conversione = conv });
+        try
+        {
+            var conv = await _oo.PrepareEditAsync(Module, id, fileId, u.Id, ct);
+            return Ok(new { conversione = conv });
+        }
+        catch
+        {
+            if (acquired) _repo.ReleaseCheckoutById(fileId, u.Id);
+            throw;
+        }
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]
