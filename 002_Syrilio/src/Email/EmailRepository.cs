@@ -172,7 +172,7 @@ public sealed class EmailRepository
     /// Each trimmed piece keeps the row's name, source and detail.
     /// </summary>
     static IEnumerable<EmailRecipientSuggestion> ExpandAddresses(EmailRecipientSuggestion row)=>
-        row.Email.Split(';',StringSplitOptions.TrimEntries).Select(email=>row with{Email=email});
+        row.Email.Split(';',StringSplitOptions.TrimEntries|StringSplitOptions.RemoveEmptyEntries).Select(email=>row with{Email=email});
     /// <summary>
     /// Module 5 reads the account, 7 the staff record, 46 the private citizen and 38 the project's
     /// account.

@@ -1,4 +1,5 @@
 using Syrilio.Email;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.Email;
@@ -16,4 +17,12 @@ public class EmailRepositoryTests
     [Fact]
     public void Wildcards_typed_by_the_user_match_literally()
         => Assert.Equal("%50[%][_][[]x%", EmailRepository.ContainsPattern("50%_[x"));
+
+    [Fact]
+    public void A_record_address_ending_in_a_semicolon_suggests_no_blank_recipient()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("Name,Email", ["Rossi Srl", "info@rossi.it;"]), null);
+        var suggestions = new EmailRepository(db).RecordRecipients(5, 7);
+        Assert.Equal(["info@rossi.it"], suggestions.Select(s => s.Email));
+    }
 }
