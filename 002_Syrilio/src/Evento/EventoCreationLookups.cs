@@ -27,7 +27,7 @@ public sealed class EventoCreationLookupsRepository(IDbConnectionFactory db)
           AND EXISTS (SELECT 1
                         FROM EVA_TEMPL_TESTATA Q
                         LEFT JOIN EVA_TIPOLOGIE_EVENTO QT ON QT.ID_TIPOLOGIA = Q.ID_TIPOLOGIA
-                       WHERE Q.ID_CLASSE = EC.ID_CLASSE AND Q.ID_TEMPLATE IS NULL
+                       WHERE Q.ID_CLASSE = EC.ID_CLASSE AND Q.ID_TEMPLATE IS NULL AND Q.ATTIVO = 'Y'
                          AND (QT.ID_RESPONSABILE IS NULL OR EXISTS (
                               SELECT 1 FROM NGT_UTENTI QU WHERE QU.ID_UTENTE = QT.ID_RESPONSABILE))
                          AND (@quickStart = 0 OR Q.ALLOW_QUICK_START = 'Y'))
