@@ -19,6 +19,9 @@ public static class LegacyEventLinkEndpoint {
     // Trailing slashes are trimmed from the prefix and the path base so the joined path has
     // exactly one slash before the query, e.g. "/ext/" and "/app" give "/ext/app/?x=1".
     var forwardedPrefix = request.Headers["X-Forwarded-Prefix"].ToString().TrimEnd('/');
+    if (forwardedPrefix.Length > 0 && (forwardedPrefix[0] != '/' || forwardedPrefix.StartsWith("//") || forwardedPrefix.StartsWith("/\\"))) {
+      forwardedPrefix = string.Empty;
+    }
     var pathBase = request.PathBase.Value?.TrimEnd('/') ?? string.Empty;
     // Both parts are empty without a proxy or a path base, so the redirect goes to "/" plus the
     // query string.
