@@ -18,8 +18,8 @@ public sealed class PublicInfoController : ControllerBase
     /// status either way.
     /// </summary>
     [HttpGet("stato")]
-    public PublicStatoResult Stato([FromQuery] int modello, [FromQuery] string code) =>
-        _svc.Search(modello, code);
+    public PublicStatoResult Stato([FromQuery] int modello, [FromQuery] string? code) =>
+        _svc.Search(modello, code ?? string.Empty);
 
     /// <summary>
     /// Returns the default title when the template does not exist or does not support public info.
