@@ -946,7 +946,7 @@ public partial class InterventiRepository
             new { id = Sequences.NextId(conn, tx, "EVAN_ID_DOMANDA_EVENTO"), interventionId, cespiteId, n, row.Riferimenti, row.Descrizione, row.ResultTypeId, row.Note, row.CdataFieldId, mandatory = row.Mandatory ? "Y" : "N" }, tx);
     private static void SaveMaterialChecklistCore(IDbConnection conn, IDbTransaction? tx, int interventionId, IReadOnlyList<InterventoMaterialCloseRow> rows, bool byTemplate = false)
     {
-        var known = conn.Query<(int Id, int RowId, bool Obbligatorio)>(@"SELECT
+        var known = conn.Query<(int Id, int? RowId, bool Obbligatorio)>(@"SELECT
                 " + (byTemplate ? "I.ID_PRG_CHKLIST" : "ISNULL(I.ID_INT_CHKLIST,I.ID_PRG_CHKLIST)") + @" Id, I.ID_INT_CHKLIST RowId,
                 CASE WHEN M.OBBLIGATORIO='Y' THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END Obbligatorio
             FROM MAN_INT_MATERIALI_CHKLIST I JOIN MAN_PRG_MATERIALI_CHKLIST M ON M.ID_PRG_CHKLIST=I.ID_PRG_CHKLIST
@@ -963,8 +963,9 @@ public partial class InterventiRepository
             throw ApiException.Validation("materialChecklist", "È necessario prendere visione degli elementi obbligatori nella checklist materiali prima di chiudere l'intervento.");
         // Only supplied rows are written. Other rows keep their PRESA_VISIONE.
         foreach (var row in rows)
-            conn.Execute(@"UPDATE MAN_INT_MATERIALI_CHKLIST SET PRESA_VISIONE=@seen WHERE ID_TESTATA_OP=@interventionId AND ID_INT_CHKLIST=@rowId",
-                new { interventionId, rowId = known[row.Id].RowId, seen = row.PresaVisione ? "Y" : "N" }, tx);
+            conn.Execute(@"UPDATE MAN_INT_MATERIALI_CHKLIST SET PRESA_VISIONE=@seen WHERE ID_TESTATA_OP=@interventionId
+                AND ((@rowId IS NOT NULL AND ID_INT_CHKLIST=@rowId) OR (@rowId IS NULL AND ID_INT_CHKLIST IS NULL AND ID_PRG_CHKLIST=@templateId))",
+                new { interventionId, rowId = known[row.Id].RowId, templateId = row.Id, seen = row.PresaVisione ? "Y" : "N" }, tx);
     }
 
     private static void FillLookups(IDbConnection conn, InterventoDetail detail, int typeId, int selectedType, bool extraordinary)

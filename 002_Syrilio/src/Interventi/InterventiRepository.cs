@@ -1438,7 +1438,7 @@ public partial class InterventiRepository
         // In template mode the key is the template id, matching the ids DraftMaterials handed out.
         // Otherwise it is the order's row id with the template id as fallback, as in Materials.
         // ToDictionary throws if two stored rows share a key.
-        var known = conn.Query<(int Id, int RowId, bool Obbligatorio)>(@"SELECT
+        var known = conn.Query<(int Id, int? RowId, bool Obbligatorio)>(@"SELECT
                 " + (byTemplate ? "I.ID_PRG_CHKLIST" : "ISNULL(I.ID_INT_CHKLIST,I.ID_PRG_CHKLIST)") + @" Id, I.ID_INT_CHKLIST RowId,
                 CASE WHEN M.OBBLIGATORIO='Y' THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END Obbligatorio
             FROM MAN_INT_MATERIALI_CHKLIST I JOIN MAN_PRG_MATERIALI_CHKLIST M ON M.ID_PRG_CHKLIST=I.ID_PRG_CHKLIST
@@ -1452,8 +1452,9 @@ public partial class InterventiRepository
             throw ApiException.Validation("materialChecklist",
                 "È necessario prendere visione degli elementi obbligatori nella checklist materiali prima di chiudere l'intervento.");
         foreach (var row in rows)
-            conn.Execute("UPDATE MAN_INT_MATERIALI_CHKLIST SET PRESA_VISIONE=@seen WHERE ID_TESTATA_OP=@interventionId AND ID_INT_CHKLIST=@rowId",
-                new { interventionId, rowId = known[row.Id].RowId, seen = row.PresaVisione ? "Y" : "N" }, tx);
+            conn.Execute(@"UPDATE MAN_INT_MATERIALI_CHKLIST SET PRESA_VISIONE=@seen WHERE ID_TESTATA_OP=@interventionId
+                AND ((@rowId IS NOT NULL AND ID_INT_CHKLIST=@rowId) OR (@rowId IS NULL AND ID_INT_CHKLIST IS NULL AND ID_PRG_CHKLIST=@templateId))",
+                new { interventionId, rowId = known[row.Id].RowId, templateId = row.Id, seen = row.PresaVisione ? "Y" : "N" }, tx);
     }
 
     /// <summary>

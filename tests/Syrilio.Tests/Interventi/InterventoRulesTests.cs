@@ -55,6 +55,23 @@ public class InterventoRulesTests
         Assert.Equal((-3, "Olio", 2), (draft.Checklist.Single().Id, draft.Checklist.Single().Descrizione, draft.Checklist.Single().CdataTipo));
     }
 
+    [Fact]
+    public void Closing_records_the_acknowledgement_of_a_material_row_known_only_by_its_template()
+    {
+        // Head, row lock, checklist, renumbering, checklist re-read, its status, then the material rows.
+        var db = new Support.FakeDb { Transactions = true }.Then(Support.FakeDb.Rows("CespiteId,Stato,ProgramId", [9, "A", null]),
+            1, null, 0, null, 1, Support.FakeDb.Rows("Id,RowId,Obbligatorio", [7, null, true]), 1);
+        var input = new InterventoCloseInput
+        {
+            EsitoId = 1, DataEsecuzione = DateTime.Today.ToString("yyyy-MM-dd"),
+            MaterialChecklist = [new InterventoMaterialCloseRow(7, true)],
+        };
+        // The run stops past the material rows, where nothing more is scripted.
+        Record.Exception(() => new InterventiRepository(db).Close(3, input, 5));
+        var ack = Assert.Single(db.Log, l => l.Sql.Contains("SET PRESA_VISIONE")).Args;
+        Assert.Equal<(object?, object?, object?)>(("Y", null, 7), (ack["seen"], ack["rowId"], ack.GetValueOrDefault("templateId")));
+    }
+
     [Theory]
     [InlineData(0, 3, 2, "2026-12-01", "2026-12-10", "2026-12-24")]   // from the execution day, +2 weeks
     [InlineData(1, 3, 2, "2026-12-01", "2027-01-08", "2027-01-12")]   // from the due day, rolled past the execution
