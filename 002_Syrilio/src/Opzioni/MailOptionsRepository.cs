@@ -194,11 +194,12 @@ public sealed class MailOptionsRepository
         RequireVersion(f.Version, Load(conn, userId, tx).Version);
         //The address lives on the employee record (user = employee).
         conn.Execute(sql: "UPDATE PER_ANAGRAFICA SET E_MAIL=@fromAddress WHERE ID_UTENTE=@userId", param: new { fromAddress = Clean(f.FromAddress), userId }, tx);
-        dynamic? existing = conn.QuerySingleOrDefault<dynamic>(sql: "SELECT SMTP_PASSWORD,IMAP_PASSWORD FROM NGT_USER_SMTP WHERE ID_UTENTE=@userId", param: new { userId }, tx);
+        dynamic? existing = conn.QuerySingleOrDefault<dynamic>(sql: "SELECT HOST,SMTP_PASSWORD,IMAP_HOST,IMAP_PASSWORD FROM NGT_USER_SMTP WHERE ID_UTENTE=@userId", param: new { userId }, tx);
         //When copying company config, carry the company's STORED secrets over verbatim (encrypted at
         //rest either way) instead of re-encrypting them each time, for the same server they belong to.
+        var companyStored = (IDictionary<string, object?>)conn.QuerySingle<dynamic>(sql: "SELECT HOST,SMTP_PASSWORD,IMAP_HOST,IMAP_PASSWORD FROM TAB_PARAMETRI_1", param: null, tx);
         IDictionary<string, object?>? company = f.CopyCompanyPasswords
-            ? (IDictionary<string, object?>)conn.QuerySingle<dynamic>(sql: "SELECT HOST,SMTP_PASSWORD,IMAP_HOST,IMAP_PASSWORD FROM TAB_PARAMETRI_1", param: null, tx)
+            ? companyStored
             : null;
         //Secrets are stored through LegacyMailCrypt, never plaintext.
         string SecretFor(string? fresh, string column, string hostColumn, string host)
@@ -212,10 +213,16 @@ public sealed class MailOptionsRepository
                     && string.Equals(Q(hostColumn, company).Trim(), host, StringComparison.OrdinalIgnoreCase)
                     ? company[column]?.ToString()
                     : null;
-                // Without a matching company secret, the user's existing stored secret is kept.
+                // Without a matching company secret, the user's existing stored secret is kept,
+                // unless it equals the company's stored secret and the host is neither the user's
+                // stored one nor the company's.
                 // With no override row, the encryption of "" is stored.
-                var keep = companySecret
-                    ?? (existing is null ? null : ((IDictionary<string, object?>)existing)[column]?.ToString());
+                var own = existing is null ? null : ((IDictionary<string, object?>)existing)[column]?.ToString();
+                if (own is not null && own == companyStored[column]?.ToString()
+                    && !string.Equals(Q(hostColumn, companyStored).Trim(), host, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(Q(hostColumn, (IDictionary<string, object?>)existing).Trim(), host, StringComparison.OrdinalIgnoreCase))
+                    own = null;
+                var keep = companySecret ?? own;
                 //Blank secrets store the encrypted empty value.
                 return keep ?? LegacyMailCrypt.Encrypt("");
             }

@@ -52,4 +52,18 @@ public class MailOptionsControllerTests
         var write = db.Log[^1].Args;
         Assert.Equal(("C1", "U2", "rossi@ditta.it"), (write["smtpPassword"], write["imapPassword"], db.Log[5].Args["fromAddress"]));
     }
+
+    [Theory]
+    [InlineData("mail.ditta.it", "mail.ditta.it", "altro.it", false)]            // the user moves to another host
+    [InlineData("vecchio.ditta.it", "mail.ditta.it", "vecchio.ditta.it", true)]  // the company moved, the user did not
+    public void A_copied_company_secret_stays_only_with_the_host_it_was_saved_for(string userHost, string companyHost, string host, bool kept)
+    {
+        var own = FakeDb.Rows("ID_UTENTE,HOST,PORT,SMTP_PASSWORD,IMAP_HOST,IMAP_PASSWORD", [7, userHost, 25, "C1", "imap.altro.it", "U2"]);
+        var version = Controller(new FakeDb().Then(own, Employee)).LoadUser(7).Version;
+        var company = FakeDb.Rows("HOST,SMTP_PASSWORD,IMAP_HOST,IMAP_PASSWORD", [companyHost, "C1", "imap.ditta.it", "C2"]);
+        var db = new FakeDb { Transactions = true }.Then(0, 0, 0, own, Employee, 1,
+            FakeDb.Rows("HOST,SMTP_PASSWORD,IMAP_HOST,IMAP_PASSWORD", [userHost, "C1", "imap.altro.it", "U2"]), company, 1);
+        Controller(db).SaveUser(7, Form(host, 587, version));
+        Assert.Equal((kept, "U2"), (Equals(db.Log[^1].Args["smtpPassword"], "C1"), db.Log[^1].Args["imapPassword"]));
+    }
 }
