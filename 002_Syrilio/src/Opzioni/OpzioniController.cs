@@ -763,6 +763,10 @@ public sealed class OpzioniController : ControllerBase
     {
         var (area, section) = Resolve(areaKey, sectionKey, showHidden);
         CurrentUser.Require(_current.PrivsForKordApp(area.KordApp), Perm.Delete);
+        if (area.Key == "eventi" && section.Key == "parametri")
+        {
+            RequireEventParametersAdministrator();
+        }
         if (section.Special)
         {
             throw ApiException.NotFound("Questa sezione usa un editor dedicato");
@@ -826,6 +830,10 @@ public sealed class OpzioniController : ControllerBase
     {
         var (area, section) = Resolve(areaKey, sectionKey);
         CurrentUser.Require(_current.PrivsForKordApp(area.KordApp), Perm.Delete);
+        if (area.Key == "eventi" && section.Key == "parametri")
+        {
+            RequireEventParametersAdministrator();
+        }
         if (section.Special)
         {
             throw ApiException.NotFound("Questa sezione usa un editor dedicato");

@@ -32,6 +32,19 @@ public class OpzioniControllerTests
     public void Load_refuses_unknown_sections_missing_execute_and_reserved_parameters(string area, string section, int tipoUtente, string grants, HttpStatusCode status) =>
         Assert.Equal(status, Signed.Fails(() => Controller(tipoUtente, new() { [39] = grants }).Load(area, section)).Status);
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Event_parameters_are_deleted_by_the_administrator_only(bool all)
+    {
+        var controller = Controller(0, new() { [16] = "ED" });
+        Assert.Equal(HttpStatusCode.Forbidden, Signed.Fails(() =>
+        {
+            if (all) controller.DeleteAll("eventi", "parametri");
+            else controller.Delete("eventi", "parametri", new OpzioniWrite(new Dictionary<string, JsonElement>()), default).GetAwaiter().GetResult();
+        }).Status);
+    }
+
     [Fact]
     public void Renaming_a_user_code_moves_the_login_and_answers_it()
     {
