@@ -152,7 +152,7 @@ public class PostaService {
             if (parte.Blocco is not null) { problemi.Add($"«{parte.Nome}»: {parte.Blocco}."); continue; }
             // Only the Documenti destination requires a title. When the request gives none, the
             // part's own description stands in for it.
-            if (dest.Tipo == "documenti" && string.IsNullOrWhiteSpace(scelta.Titolo ?? parte.Descrizione)) {
+            if (dest.Tipo == "documenti" && string.IsNullOrWhiteSpace(scelta.Titolo) && string.IsNullOrWhiteSpace(parte.Descrizione)) {
                 problemi.Add($"«{parte.Nome}»: il titolo è obbligatorio."); continue;
             }
             planned.Add((scelta, messaggio, parte, Bytes(messaggio, parte)));
