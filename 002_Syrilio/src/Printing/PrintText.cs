@@ -123,9 +123,8 @@ public static class PrintText
                 // the block it ends.
                 if (name is "p" or "div" or "li" or "h1" or "h2" or "h3" or "h4" or "h5" or "h6") spans.Add(current with { Text = "\n" });
                 // A closing tag pops saved styles until it finds its own opener. A closing tag
-                // with no open match unwinds the whole stack, back to the style outside every open
-                // tag.
-                while (styles.Count > 0)
+                // with no open match leaves the stack and the current style as they are.
+                while (styles.Count > 0 && styles.Any(entry => entry.Tag == name))
                 {
                     var restored = styles.Pop();
                     current = restored.Style;
