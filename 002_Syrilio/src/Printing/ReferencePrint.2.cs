@@ -92,10 +92,10 @@ public static class ReferencePrint
             {
                 int fit = 1;
                 while (fit < rest.Length && font.MeasureText(rest[..(fit + 1)]) <= width) fit++;
-                // Searches backwards for a space inside the fitting prefix; a space at index 0 is
+                // Searches backwards for a space inside the fitting prefix or just after it; a space at index 0 is
                 // ignored, so the line falls back to a hard break at fit instead of producing an
                 // empty line.
-                int split = rest.LastIndexOf(' ', fit - 1, fit);
+                int split = rest.LastIndexOf(' ', Math.Min(fit, rest.Length - 1), Math.Min(fit, rest.Length - 1) + 1);
                 int end = split > 0 ? split : fit;
                 result.Add(rest[..end]); rest = rest[end..].TrimStart();
             }

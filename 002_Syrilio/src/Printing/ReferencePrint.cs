@@ -177,10 +177,10 @@ public static class ReferencePrint
                 // single glyph wider than the column still makes progress.
                 int n = 1;
                 while (n < rest.Length && font.MeasureText(rest[..(n + 1)]) <= width) n++;
-                // Searches backward from the last fitting character for a space and breaks there
-                // if it is past the first character. Otherwise the word is cut mid-way, and
-                // leading spaces on the next line are trimmed.
-                int space = rest.LastIndexOf(' ', n - 1, n);
+                // Searches backward from the character just after the fitting prefix for a space and
+                // breaks there if it is past the first character. Otherwise the word is cut mid-way,
+                // and leading spaces on the next line are trimmed.
+                int space = rest.LastIndexOf(' ', Math.Min(n, rest.Length - 1), Math.Min(n, rest.Length - 1) + 1);
                 int take = space > 0 ? space : n;
                 lines.Add(rest[..take]);
                 rest = rest[take..].TrimStart();
