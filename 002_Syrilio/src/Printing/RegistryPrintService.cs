@@ -438,14 +438,14 @@ public sealed class RegistryPrintService(
         // The header block is built directly rather than through Block so it can pass extra flags.
         // Title and description are marked with true. The description is nulled when
         // ShowDefinizione is false. The block image is the first base64 data image found in the
-        // description HTML.
+        // description HTML, and is left out with it.
         var sections = new List<RegistryPrintSection>
         {
             Section("anagrafica", "Evento", new RegistryPrintBlock("", [
                 new RegistryPrintField("Titolo", d.Titolo, true), F("Numero", d.Nro), F("Stato", d.Stato), F("Data evento", PrintValue.Date(d.DataEvento)),
                 F("Data chiusura", PrintValue.Date(d.DataChiusura)), F("Classe", d.DescrClasse), F("Tipologia", d.DescrTipologia), F("Modello", d.Modello), F("Gravità", d.Gravita),
                 F("Ambito", d.DescrAmbito), F("Responsabile", d.Responsabile), F("Proposto da", d.PropostoDa), new RegistryPrintField("Descrizione", d.ShowDefinizione ? d.DescrEventoHtml : null, true)],
-                DataImage(d.DescrEventoHtml), false, false, true)),
+                DataImage(d.ShowDefinizione ? d.DescrEventoHtml : null), false, false, true)),
         };
         if (d.ShowRiferimenti && Sel(o, "riferimenti")) sections.Add(References(references.ForOwner(14, id), o));
         if (d.ShowDatiPersonalizzati && Sel(o, "dati-personalizzati")) sections.Add(Custom(cdata.ForEvento(id, userId, datiP)));

@@ -2,8 +2,10 @@ using System.IO.Compression;
 using System.Text;
 using Syrilio.Checklist;
 using Syrilio.Common;
+using Syrilio.Company;
 using Syrilio.Printing;
 using Syrilio.Riferimenti;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.Printing;
@@ -114,6 +116,22 @@ public class RegistryPrintRendererTests
         using var zip = new ZipArchive(new MemoryStream(docx));
         Assert.NotNull(zip.GetEntry("word/media/image1.png"));
         Assert.NotNull(zip.GetEntry("word/footer1.xml"));   // page numbers asked for
+    }
+
+    [Theory]
+    [InlineData("Y", true)]
+    [InlineData("N", false)]
+    public void The_image_of_an_event_description_prints_only_with_the_description(string showDefinizione, bool printed)
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(40, 20);
+        using var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+        var html = $"<p>Perdita d'acqua</p><img src=\"data:image/png;base64,{Convert.ToBase64String(png.ToArray())}\">";
+        var db = new FakeDb().Then(FakeDb.Rows("ID_EVENTO,DESCR_TITOLO,DESCR_EVENTO_HTML,SHOW_DEFINIZIONE", [9, "Perdita", html, showDefinizione]), null);
+        var service = new RegistryPrintService(null!, null!, new CompanyRepository(db), null!, null!, null!, null!, null!, null!, null!, null!,
+            null!, null!, null!, new Syrilio.Evento.EventiRepository(db), null!, null!, null!, null!, null!, null!);
+        var docx = service.Evento(9, Options("docx", sections: "anagrafica") with { IncludeLogo = false }, 5, false, false).Bytes;
+        using var zip = new ZipArchive(new MemoryStream(docx));
+        Assert.Equal(printed, zip.Entries.Any(e => e.FullName.StartsWith("word/media/", StringComparison.Ordinal)));
     }
 
     [Fact]
