@@ -123,7 +123,7 @@ internal static class RichPrint
                         cell = null;
                     }
                     if (tag == "tr" && tableDepth == 1) row = null;
-                    if (tag == "table") { FlushPara(); if (--tableDepth == 0) table = null; }
+                    if (tag == "table") { FlushPara(); if (--tableDepth == 0) { table = null; row = null; cell = null; } }
                     // Return to the state of the open element - across all inline tags opened
                     // in between.
                     if (stack.Any(s => s.Tag == tag))

@@ -135,6 +135,15 @@ public class RegistryPrintRendererTests
     }
 
     [Fact]
+    public void Text_after_a_table_whose_last_cell_and_row_are_left_open_follows_the_table()
+    {
+        var blocks = RichPrint.Parse("<table><tr><td>a<td>b</table><p>dopo</p>");
+        var row = blocks.OfType<RichPrint.Table>().Single().Rows.Single();
+        Assert.Equal(["a", "b"], row.Select(c => string.Concat(c.Paras.SelectMany(p => p.Spans).Select(s => s.Text))));
+        Assert.Contains(blocks.OfType<RichPrint.Para>(), p => p.Spans.Any(s => s.Text == "dopo"));
+    }
+
+    [Fact]
     public void Invalid_options_are_refused_before_rendering() =>
         Assert.Throws<ApiException>(() => RegistryPrintRenderer.Pdf(Options() with { Style = "neon" },
             new RegistryPrintData("x", null, null, null, [])));
