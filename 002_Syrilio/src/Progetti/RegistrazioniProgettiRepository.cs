@@ -413,7 +413,7 @@ public class RegistrazioniProgettiRepository
         return conn.Execute(
                 @"UPDATE PRG_FASI SET DATA_INIZIO = CAST(GETDATE() AS date)
             WHERE ID_PROGETTO = @idProgetto AND ID_FASE = @idFase
-              AND DATA_INIZIO IS NULL AND ID_RESPONSABILE = @idDipendente",
+              AND DATA_INIZIO IS NULL AND DATA_FINE IS NULL AND ID_RESPONSABILE = @idDipendente",
                 new { idProgetto, idFase, idDipendente }) == 1;
     }
 
