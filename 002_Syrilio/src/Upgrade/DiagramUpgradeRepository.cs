@@ -59,10 +59,10 @@ public sealed class DiagramUpgradeRepository
         // every step and flow gets the defaults below.
         DiagramPositions positions = _migrator.Parse(xml ?? "");
 
-        // ToDictionary throws on a duplicate IdStep or IdFlow, and every Block or Line without a
+        // A duplicate IdStep or IdFlow keeps its first entry, and every Block or Line without a
         // parsable id gets 0.
-        System.Collections.Generic.Dictionary<int, StepPosition> stepMap = positions.Steps.ToDictionary(s => s.IdStep);
-        System.Collections.Generic.Dictionary<int, FlowDirection> flowMap = positions.Flows.ToDictionary(f => f.IdFlow);
+        System.Collections.Generic.Dictionary<int, StepPosition> stepMap = positions.Steps.GroupBy(s => s.IdStep).ToDictionary(g => g.Key, g => g.First());
+        System.Collections.Generic.Dictionary<int, FlowDirection> flowMap = positions.Flows.GroupBy(f => f.IdFlow).ToDictionary(g => g.Key, g => g.First());
 
         System.Collections.Generic.List<int> stepIds = conn.Query<int>(
             "SELECT ID_STEP FROM WKF_STEPS WHERE ID_TEMPLATE_EVENTO=@id", new { id = idTemplate }).ToList();

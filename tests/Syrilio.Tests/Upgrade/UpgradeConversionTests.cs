@@ -26,6 +26,18 @@ public class UpgradeConversionTests
     }
 
     [Fact]
+    public void A_diagram_with_blocks_lacking_an_id_still_migrates()
+    {
+        var db = new Support.FakeDb { Transactions = true }.Then(
+            "<Diagram><Block><Left>75</Left></Block><Block><Left>150</Left></Block>"
+            + "<Block><IdStep>4</IdStep><Left>150</Left><Top>70</Top></Block></Diagram>",
+            Support.FakeDb.Rows("ID_STEP", [4]), null, 1, 1);
+        new DiagramUpgradeRepository(db, new DiagramXmlMigrator()).Migrate(8);
+        Assert.Equal((2d, 1d), ((double)db.Log[3].Args["x"]!, (double)db.Log[3].Args["y"]!));
+        Assert.Contains("CUSTOM_EXPORTED_DIAGRAM_XML=NULL", db.Log[^1].Sql);
+    }
+
+    [Fact]
     public void Batches_skip_failing_rows_and_stop_when_empty()
     {
         var rows = new[] { (1, "a"), (2, "boom"), (3, "c") };
