@@ -105,7 +105,7 @@ public static class CruscottoChartRenderer
                 var sc = plot.Add.Scatter(xs, ys);
                 sc.Color = Col(si);
                 // An empty series name falls back to the value label.
-                sc.LegendText = string.IsNullOrEmpty(agg.Series[si]) ? agg.ValueLabel : agg.Series[si];
+                sc.LegendText = si >= agg.Series.Count || string.IsNullOrEmpty(agg.Series[si]) ? agg.ValueLabel : agg.Series[si];
             }
             CategoryTicks(plot, agg.Categories, false);
             if (nSer > 1 && nSer <= MaxLegendItems) plot.ShowLegend(Edge.Right);
@@ -220,7 +220,7 @@ public static class CruscottoChartRenderer
         // Labels of at most 6 characters never rotate; longer ones tilt 45° above 8 categories,
         // 25° at 7–8, none up to 6.
         plot.Axes.Bottom.TickLabelStyle.Rotation = maxLabel <= 6 ? 0 : (cats.Count > 8 ? 45 : cats.Count > 6 ? 25 : 0);
-        plot.Axes.Bottom.TickLabelStyle.Alignment = Alignment.MiddleRight;
+        plot.Axes.Bottom.TickLabelStyle.Alignment = plot.Axes.Bottom.TickLabelStyle.Rotation == 0 ? Alignment.UpperCenter : Alignment.MiddleRight;
         plot.Axes.Bottom.TickLabelStyle.FontSize = cats.Count > 12 ? 9 : 11;
     }
 

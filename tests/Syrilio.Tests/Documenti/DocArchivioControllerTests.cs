@@ -54,6 +54,15 @@ public class DocArchivioControllerTests
     }
 
     [Fact]
+    public void An_obsolete_document_keeps_a_code_that_an_active_document_also_uses()
+    {
+        var db = new FakeDb { Transactions = true }.Then(FakeDb.Rows("IdCartella,Stato", [3, "O"]), 0, 1);
+        var result = new DocArchivioRepository(db).SaveProprieta(8, new("P-1", "Procedura", null, false, "O", null), 5, true);
+        Assert.Equal(DocProprietaStatus.Success, result.Status);
+        Assert.StartsWith("UPDATE DOC_DOCUMENTI", db.Log[^1].Sql);
+    }
+
+    [Fact]
     public void A_new_document_from_a_template_copies_the_templates_own_file()
     {
         var db = new FakeDb().Then(FakeDb.Rows("IdRevisione,Modello,IdFileAlt", [9, "Y", null]),
@@ -64,11 +73,34 @@ public class DocArchivioControllerTests
     }
 
     [Fact]
+    public void A_plain_revision_of_a_document_whose_type_keeps_no_file_is_created_without_one()
+    {
+        var db = new FakeDb { Transactions = true }.Then(FakeDb.Rows("IdCartella,IdTipo", [3, 2]), 1, null,
+            FakeDb.Rows("IdUbicazione,GestioneFile", [1, "N"]), null, null, 50, 1);
+        var result = new DocArchivioRepository(db).CreateRevision(new(8, DocRevisionOrigine.Normale, null!, null), 5, true);
+        Assert.Equal((DocCreateStatus.Success, (int?)50), (result.Status, result.IdRevisione));
+        Assert.Null(db.Log[^1].Args["idFile"]);
+    }
+
+    [Fact]
     public void Revisions_are_listed_only_with_a_viewing_role_on_the_document()
     {
         var db = new FakeDb().Then(0);
         Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<ApiException>(() => Controller(db).Revisioni(8)).Status);
         Assert.Equal((8, 5, 0), ((int)db.Log[0].Args["idDocumento"]!, (int)db.Log[0].Args["userId"]!, (int)db.Log[0].Args["isAdmin"]!));
+    }
+
+    [Theory]
+    [InlineData(true, new object[] { 1 }, "M")]
+    [InlineData(false, new object[] { 1, 1 }, "E")]
+    public void A_draft_recipient_sent_without_a_mode_is_saved_with_the_default_mode(bool interno, object[] checks, string tipo)
+    {
+        var db = new FakeDb { Transactions = true }.Then([FakeDb.Rows("Distribuita,Conservata,CanSend", ["N", null, true]), .. checks,
+            1, 1, 10, 1, new[] { FakeDb.Rows("NOTE", ["Bozza"]) }]);
+        var input = new DocDistribuzioneCreateInput(null, interno ? [new(7, null!, 1, null)] : [], interno ? [] : [new(9, null, null!, 1, null)]);
+        var result = new DocArchivioRepository(db).UpdateDistribuzioneDraft(6, input, 5, true, new(5, 7, false, false, false, false, false, true, false));
+        Assert.Equal(DocDistribuzioneWriteStatus.Success, result.Status);
+        Assert.Equal(tipo, db.Log[^2].Args["tipo"]);
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using Syrilio.Evento.Creation;
 using Syrilio.Evento.Duplica;
 using Syrilio.Evento.Workflow;
 using Syrilio.Printing;
+using Syrilio.Tests.Support;
 using Xunit;
 
 namespace Syrilio.Tests.Evento;
@@ -100,6 +101,19 @@ public class EventoRulesTests
     }
 
     [Fact]
+    public void Duplicate_with_identity_keys_points_self_references_at_the_copies()
+    {
+        var db = new FakeDb().Then(
+            FakeDb.Rows("NAME,TYPE_NAME,IS_IDENTITY,IS_COMPUTED,IS_PK", ["ID_STEP", "int", 1, 0, 1], ["ID_NEXT_STEP", "int", 0, 0, 0]),
+            FakeDb.Rows("ID_NEXT_STEP,ID_STEP", [2, 1], [null, 2]), 11, 12, 1);
+        var map = RowCopyEngine.CopyRows(db.Create(), null!, "WKF_STEPS_IDENTITY", null, "ID_TEMPLATE_EVENTO = @id", new { id = 4 },
+            new Dictionary<string, object?>(), new Dictionary<string, IReadOnlyDictionary<int, int>>(), ["ID_NEXT_STEP"]);
+        Assert.Equal(new Dictionary<int, int> { [1] = 11, [2] = 12 }, map);
+        var update = Assert.Single(db.Log, l => l.Sql.StartsWith("UPDATE")).Args;
+        Assert.Equal((12, 11), ((int)update["newRef"]!, (int)update["id"]!));
+    }
+
+    [Fact]
     public void Duplicate_title_names_the_source()
         => Assert.Equal("Audit (Copia dell'Evento Numero: 7 Rif.: A-3)", DuplicaTestataRules.CopyTitle("Audit", 7, "A-3"));
 
@@ -112,6 +126,23 @@ public class EventoRulesTests
         Assert.Equal(["idAmbito", "idUtenteResp"], EventoCreationValidator.Validate(m, input).Select(e => e.Field));
         Assert.Equal([EventoCreationValidator.ClasseNonDisponibile],
             EventoCreationValidator.Validate(m with { ClasseHidden = true }, input));
+    }
+
+    [Fact]
+    public void A_first_number_taken_meanwhile_by_another_request_is_incremented_not_repeated()
+    {
+        var db = new FakeDb().Then(null, 0, 2);
+        Assert.Equal(2, EvaCounters.Next(db.Create(), null, 3, "A", true, 5, 7, 2026));
+        Assert.Empty(db.Results);
+    }
+
+    [Fact]
+    public void Closing_needs_the_mandatory_analysis_types_even_without_analysis_rows()
+    {
+        var db = new FakeDb().Then(
+            FakeDb.Rows("TIPOLOGIA,DATA_EVENTO,RESP,STATO,WT,TEMPLATE,CLASSE,COSTO_TOTALE,OBB", [1, new DateTime(2026, 3, 10), 5, 2, "N", 0, 3, 0.0, "N"]),
+            1, null, null, FakeDb.Rows("ID_TIPO_RIGA,DESCR_TIPO_RIGA", [4, "Causa"]), null, null, 0, null);
+        Assert.Equal(["Non è stata inserita nessuna analisi di tipo: Causa"], EventoClosureValidator.Validate(db.Create(), 9));
     }
 
     // Wizard: responsible from the resolver or the user's pick among the function members.

@@ -44,6 +44,16 @@ public class ProgettiWriteRulesTests
         Assert.Equal(asks, e is ApiException { Code: ProgettoHeaderRules.ConfirmCloseCode });
     }
 
+    [Fact]
+    public void A_header_saved_with_a_zero_client_and_article_clears_them_as_a_new_project_does()
+    {
+        var db = new Support.FakeDb().Then(1);
+        using var conn = db.Create();
+        new ProgettiWriteRepository(db).UpdateHeader(conn, null, 4, Header(null, false) with { IdConto = 0, IdArticolo = 0 },
+            null, null, new Dictionary<string, object?>());
+        Assert.Equal<(object?, object?)>((null, null), (db.Log[0].Args["idConto"], db.Log[0].Args["idArticolo"]));
+    }
+
     // 1 (responsabile 5) > 2 > 3; 4 is a root led by 9.
     static readonly Node[] Tree = [new(1, null, 5), new(2, 1, 9), new(3, 2, 9), new(4, null, 9)];
 
@@ -79,6 +89,14 @@ public class ProgettiWriteRulesTests
     [InlineData(8, 1, 13)]      // 12.5 rounds away from zero
     public void Automatic_progress_is_the_rounded_share_of_planned_hours(double planned, double done, int progress)
         => Assert.Equal(progress, FaseTreeOperations.AvanzamentoAuto((decimal)planned, (decimal)done));
+
+    [Theory]
+    [InlineData(200, 199, '2')]   // one row still open is never complete
+    [InlineData(201, 1, '1')]     // one answer is no longer untouched
+    [InlineData(200, 200, 'C')]
+    [InlineData(200, 0, 'A')]
+    public void A_review_is_complete_only_when_every_row_is_answered(int total, int answered, char stato)
+        => Assert.Equal(stato, RiesameStatus.Derive(total, answered));
 
     [Fact]
     public void An_interface_reports_every_missing_link_and_a_repeated_employee()
