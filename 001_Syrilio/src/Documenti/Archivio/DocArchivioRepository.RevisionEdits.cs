@@ -8,7 +8,7 @@ namespace Syrilio.Documenti.Archivio
 {
     public sealed partial class DocArchivioRepository
     {
-// RevisionDeleteRow (the revision context read inside the transaction) stands in DocArchivioRepository.17.cs.
+// RevisionDeleteRow (the revision context read inside the transaction) stands in DocArchivioRepository.Rows.cs.
         private RevisionDeleteRow LoadRevisionForDelete(
             System.Data.IDbConnection conn,
             System.Data.IDbTransaction tx,
