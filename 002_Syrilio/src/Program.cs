@@ -67,14 +67,14 @@ using Syrilio.Preferiti;
 
 public class Program
 {
-    public static void Main(string[] args) => Dst(args);
+    public static void Main(string[] args) => BuildAndRun(args);
 
     /// <summary>
     /// Builds configuration, registers services, then assembles the request pipeline. Pipeline
     /// order below is significant, because each middleware sees only what the ones before it have
     /// set up.
     /// </summary>
-    static void Dst(string[] args)
+    static void BuildAndRun(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
 
