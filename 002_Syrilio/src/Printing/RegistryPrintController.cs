@@ -347,8 +347,8 @@ public sealed class RegistryPrintController(
     {
         // The app id and filter id returned here are the only values forwarded to the qapp
         // service; the module string is not passed on.
-        var (bririnorId, filterId) = EnsureQappAccess(module, id);
-        var launch = await qapps.LaunchConfig(id, commandId, current.RequireUser().Id, bririnorId, filterId, ct);
+        var (kordId, filterId) = EnsureQappAccess(module, id);
+        var launch = await qapps.LaunchConfig(id, commandId, current.RequireUser().Id, kordId, filterId, ct);
         return Ok(launch);
     }
 
@@ -361,27 +361,27 @@ public sealed class RegistryPrintController(
         [FromBody] QappPrintCompletion input,
         CancellationToken ct)
     {
-        var (bririnorId, filterId) = EnsureQappAccess(module, id);
+        var (kordId, filterId) = EnsureQappAccess(module, id);
         // The record id is not passed on at completion; access to it has still been checked above
         // before the download URL is handed over.
         var generated = await qapps.CompleteConfig(
-            commandId, current.RequireUser().Id, bririnorId, filterId, input.DownloadUrl, ct);
+            commandId, current.RequireUser().Id, kordId, filterId, input.DownloadUrl, ct);
         return File(generated.Bytes, generated.ContentType, generated.FileName);
     }
 
-    private OkObjectResult QappCatalog(int bririnorId) => Ok(new
+    private OkObjectResult QappCatalog(int kordId) => Ok(new
     {
-        items = qapps.Catalog(current.RequireUser().Id, bririnorId, 0)
+        items = qapps.Catalog(current.RequireUser().Id, kordId, 0)
     });
 
     private async Task<IActionResult> Qapp(
         int id,
         int commandId,
-        int bririnorId,
+        int kordId,
         int filterId,
         CancellationToken ct)
     {
-        var generated = await qapps.Generate(id, commandId, current.RequireUser().Id, bririnorId, filterId, ct);
+        var generated = await qapps.Generate(id, commandId, current.RequireUser().Id, kordId, filterId, ct);
         return File(generated.Bytes, generated.ContentType, generated.FileName);
     }
 
@@ -400,7 +400,7 @@ public sealed class RegistryPrintController(
     /// Maps a route module name to its app id and filter id after running that module's checks.
     /// Matching ignores case, and any unlisted name is answered with 404 rather than 403.
     /// </summary>
-    private (int BririnorId, int FilterId) EnsureQappAccess(string module, int id)
+    private (int KordId, int FilterId) EnsureQappAccess(string module, int id)
     {
         switch (module.ToLowerInvariant())
         {
