@@ -163,14 +163,14 @@ public class RicaviWriteService
         form = NormalizeDate(form);
         using var conn = _repo.OpenConnection();
         using var tx = conn.BeginTransaction();
-        var (guardarinetta, article) = Wording(idRicavo);
+        var (wording, article) = Wording(idRicavo);
         // Loads and locks the row, then confirms it belongs to idProgetto before any validation
         // runs.
         var prior = ProgettoRowVersion.EnsureOwned(expectedVersion, _repo.LoadEditable(conn, tx, idRicavo), idProgetto, NotFound, article);
         var requiresArticolo = RequiresArticolo(conn, tx, form);
         ProgettoRicaviRules.Validate(form, requiresArticolo, idRicavo);
         EnsureFaseInProject(conn, tx, idProgetto, form);
-        ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, guardarinetta, article);
+        ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, wording, article);
         // A 0 here means the row changed between the version check and the write, so it is
         // reported as a conflict.
         if (_repo.UpdateRow(conn, tx, idRicavo, idUtente, form, prior) == 0)
@@ -193,9 +193,9 @@ public class RicaviWriteService
         using var tx = conn.BeginTransaction();
         if (expectedVersion is not null)
         {
-            var (guardarinetta, article) = Wording(idRicavo);
+            var (wording, article) = Wording(idRicavo);
             var prior = ProgettoRowVersion.EnsureOwned(expectedVersion, _repo.LoadEditable(conn, tx, idRicavo), idProgetto, NotFound, article);
-            ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, guardarinetta, article);
+            ProgettoRowVersion.Ensure(expectedVersion, prior, RicaviWriteRepository.Editable, wording, article);
         }
         if (_repo.DeleteRow(conn, tx, idProgetto, idRicavo) == 0)
             throw ApiException.NotFound(NotFound);
