@@ -289,11 +289,11 @@ public sealed partial class DisposizioniWriteRepository
         var fields = _cdataRead.ForEventoWorkflow(idEvento, resultId, userId, hasDatiP)
             .SelectMany(s => s.Fields).ToList();
         if (fields.Count == 0) return;
-        var inYetype = fields.Select(f => f.Id).ToHashSet();
+        var formFieldIds = fields.Select(f => f.Id).ToHashSet();
         var readOnly = fields.Where(f => f.ReadOnly).Select(f => f.Id).ToHashSet();
         var submitted = new Dictionary<int, string>();
         foreach (var v in values)
-            if (inYetype.Contains(v.FieldId))
+            if (formFieldIds.Contains(v.FieldId))
                 submitted[v.FieldId] = (v.Value ?? "").Trim();
         // A mandatory field counts as missing when it is absent or its trimmed value is empty.
         var missing = fields.Where(f => f.Mandatory
@@ -321,7 +321,7 @@ public sealed partial class DisposizioniWriteRepository
         // Only fields that were sent with a prior value take part in the lost-update check. The
         // others are written unconditionally.
         foreach (var v in values)
-            if (v.Prior is not null && inYetype.Contains(v.FieldId))
+            if (v.Prior is not null && formFieldIds.Contains(v.FieldId))
                 priors[v.FieldId] = v.Prior;
         var live = _cdataRepo.ReadLiveCanonValues(
             idEvento,
