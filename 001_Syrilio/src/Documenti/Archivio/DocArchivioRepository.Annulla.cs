@@ -165,9 +165,9 @@ public sealed partial class DocArchivioRepository
         using var conn = _db.Create();
         // The disapproval ban is read before any transaction so a blocked request returns
         // Forbidden without opening one.
-        var impediscuDis = conn.ExecuteScalar<string?>(
+        var impedisciDisapprovazione = conn.ExecuteScalar<string?>(
             "SELECT TOP 1 IMPEDISCI_DISAPPROVAZIONE FROM DOC_PARAMETRI");
-        if (string.Equals(impediscuDis?.Trim(), "Y", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(impedisciDisapprovazione?.Trim(), "Y", StringComparison.OrdinalIgnoreCase))
             return DocWorkflowStatus.Forbidden;
 
         conn.Open();

@@ -251,20 +251,20 @@ public sealed partial class DocArchivioRepository
             {
                 // At most one row is expected from V_DOC_REVISIONI_VALIDE per document; no row
                 // means there is no valid revision to copy from.
-                var rigth = cn.QueryFirstOrDefault<ModelloRevisionRow>(
+                var validRevision = cn.QueryFirstOrDefault<ModelloRevisionRow>(
                     """
                     SELECT V.ID_REVISIONE AS IdRevisione, V.MODELLO AS Modello, DR.ID_FILE_ALT AS IdFileAlt
                     FROM V_DOC_REVISIONI_VALIDE V
                       INNER JOIN DOC_REVISIONI DR ON DR.ID_REVISIONE = V.ID_REVISIONE
                     WHERE V.ID_DOCUMENTO = @idDocumento
                     """, new { idDocumento });
-                if (rigth == null) return new DocCopySource(DocCopySourceStatus.NessunaRevisioneValida, null);
-                if (!string.Equals(rigth.Modello?.Trim(), "Y", StringComparison.OrdinalIgnoreCase))
+                if (validRevision == null) return new DocCopySource(DocCopySourceStatus.NessunaRevisioneValida, null);
+                if (!string.Equals(validRevision.Modello?.Trim(), "Y", StringComparison.OrdinalIgnoreCase))
                     return new DocCopySource(DocCopySourceStatus.NonModello, null);
                 // An alternate file is already recorded for this revision.
-                if (rigth.IdFileAlt is > 0)
+                if (validRevision.IdFileAlt is > 0)
                     return new DocCopySource(DocCopySourceStatus.FilePubblico, null);
-                idRevisione = rigth.IdRevisione;
+                idRevisione = validRevision.IdRevisione;
                 // Main reads the template's own file (OnlyOfficeEditFileSql in RevisionFileSql).
                 kind = OnlyOfficeFileKind.Main;
             }
