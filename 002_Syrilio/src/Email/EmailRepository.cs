@@ -65,7 +65,7 @@ public sealed class EmailRepository
         for(var i=0;i<words.Count;i++) parameters[WordParameter(i)]=ContainsPattern(words[i]);
         // Every word must match at least one column: for two words and columns A and B this gives
         // (A LIKE @w0 OR B LIKE @w0) AND (A LIKE @w1 OR B LIKE @w1).
-        string nlf(params string[] columns)=>WordsWhere(columns,words.Count);
+        string wordsWhere(params string[] columns)=>WordsWhere(columns,words.Count);
         using var conn=_db.Create();
         var rows=new List<EmailRecipientSuggestion>();
         if(clifor) rows.AddRange(conn.Query<EmailRecipientSuggestion>($"""
@@ -73,7 +73,7 @@ public sealed class EmailRepository
                     LTRIM(RTRIM(A.RAGIONE_SOCIALE)) Name, LTRIM(RTRIM(A.E_MAIL)) Email, 'Cliente/fornitore' Source,
                     LTRIM(RTRIM(A.COD_CONTO)) Detail
                 FROM GCF_ANAGRAFICA A
-                WHERE ISNULL(LTRIM(A.E_MAIL),'')<>'' AND {nlf("A.RAGIONE_SOCIALE","A.E_MAIL")}
+                WHERE ISNULL(LTRIM(A.E_MAIL),'')<>'' AND {wordsWhere("A.RAGIONE_SOCIALE","A.E_MAIL")}
                   {ModuleVisibility.AndWhere(5,"A",ctx)}
                 ORDER BY A.RAGIONE_SOCIALE
                 """,ctx.ParametersWith(parameters)));
@@ -83,7 +83,7 @@ public sealed class EmailRepository
                     LTRIM(RTRIM(ISNULL(C.COGNOME,'')+' '+ISNULL(C.NOME,''))) Name, LTRIM(RTRIM(C.E_MAIL)) Email,
                     'Contatto' Source, LTRIM(RTRIM(A.RAGIONE_SOCIALE)) Detail
                 FROM GCF_CONTATTI C JOIN GCF_ANAGRAFICA A ON A.ID_CONTO=C.ID_CONTO
-                WHERE ISNULL(LTRIM(C.E_MAIL),'')<>'' AND {nlf("C.COGNOME","C.NOME","C.E_MAIL","A.RAGIONE_SOCIALE")}
+                WHERE ISNULL(LTRIM(C.E_MAIL),'')<>'' AND {wordsWhere("C.COGNOME","C.NOME","C.E_MAIL","A.RAGIONE_SOCIALE")}
                   {ModuleVisibility.AndWhere(5,"A",ctx)}
                 ORDER BY C.COGNOME, C.NOME
                 """,ctx.ParametersWith(parameters)));
@@ -94,7 +94,7 @@ public sealed class EmailRepository
                     LTRIM(RTRIM(ISNULL(NULLIF(LTRIM(P.E_MAIL),''),P.EMAIL_SECONDARIA))) Email, 'Personale' Source, CAST(NULL AS nvarchar(1)) Detail
                 FROM PER_ANAGRAFICA P
                 WHERE ISNULL(LTRIM(ISNULL(NULLIF(LTRIM(P.E_MAIL),''),P.EMAIL_SECONDARIA)),'')<>''
-                  AND {nlf("P.COGNOME","P.NOME","P.E_MAIL","P.EMAIL_SECONDARIA")}
+                  AND {wordsWhere("P.COGNOME","P.NOME","P.E_MAIL","P.EMAIL_SECONDARIA")}
                   {ModuleVisibility.AndWhere(7,"P",ctx)}
                 ORDER BY P.COGNOME, P.NOME
                 """,ctx.ParametersWith(parameters)));
@@ -103,7 +103,7 @@ public sealed class EmailRepository
                     LTRIM(RTRIM(ISNULL(C.COGNOME,'')+' '+ISNULL(C.NOME,''))) Name, LTRIM(RTRIM(C.E_MAIL)) Email,
                     'Privato' Source, CAST(NULL AS nvarchar(1)) Detail
                 FROM CIT_ANAGRAFICA C
-                WHERE ISNULL(LTRIM(C.E_MAIL),'')<>'' AND {nlf("C.COGNOME","C.NOME","C.E_MAIL")}
+                WHERE ISNULL(LTRIM(C.E_MAIL),'')<>'' AND {wordsWhere("C.COGNOME","C.NOME","C.E_MAIL")}
                   {ModuleVisibility.AndWhere(46,"C",ctx)}
                 ORDER BY C.COGNOME, C.NOME
                 """,ctx.ParametersWith(parameters)));
