@@ -36,7 +36,7 @@ public static class FaseControllaRules
         // False when projFine is missing or earlier than projInizio. Then all comparisons with
         // project end are skipped. Example: projInizio 10 Mar and projFine 1 Mar give no
         // end-of-project errors.
-        bool projFineGtBalbero = projFine.HasValue && (!projInizio.HasValue || projFine >= projInizio);
+        bool projFineValid = projFine.HasValue && (!projInizio.HasValue || projFine >= projInizio);
 
         if (codFase != CodSottoscorta && !hasTipo)
             errors.Add(("idTipoFase", $"{tmpDescrFase}: non è stato definito il tipo."));
@@ -45,7 +45,7 @@ public static class FaseControllaRules
 
         if (projInizio.HasValue && f.DataInizio != null && f.DataInizio < projInizio)
             errors.Add(("dataInizio", $"{tmpDescrFase}: la data di inizio è minore della data di inizio progetto"));
-        if (projFineGtBalbero
+        if (projFineValid
             && f.DataInizio != null && f.DataInizio > projFine)
             errors.Add(("dataInizio", $"{tmpDescrFase}: la data di inizio effettiva è maggiore della data di fine progetto"));
 
@@ -53,11 +53,11 @@ public static class FaseControllaRules
             errors.Add(("dataFine", $"{tmpDescrFase}: la data di fine effettiva è minore della data di inizio della fase"));
 
         // Unlike the start-date check, this one also needs projInizio to be set.
-        if (projInizio.HasValue && projFineGtBalbero
+        if (projInizio.HasValue && projFineValid
             && f.DataFine != null && f.DataFine > projFine)
             errors.Add(("dataFine", $"{tmpDescrFase}: la data di fine effettiva è maggiore della data di fine progetto"));
 
-        if (projFineGtBalbero
+        if (projFineValid
             && f.DataInizioPrev != null && f.DataInizioPrev > projFine)
             errors.Add(("dataInizioPrev", $"{tmpDescrFase}: la data di inizio prevista è maggiore della data di fine progetto"));
 
