@@ -109,14 +109,14 @@ public sealed class SessionLogin
     {
         // Ogni risposta conta come segno di presenza della sessione.
         _presence.Touch(ctx.Session.Id, u.Id);
-        var (progettiAdminMove, progettiAdminDw) = ProgettiAdminMove(u);
+        var (progettiIsAdmin, progettiCanMove) = ProgettiAdminMove(u);
         var me = Me.Of(
             u,
             Privs(u, 5), Privs(u, 7), Privs(u, 46), Privs(u, 6), Privs(u, 14), Privs(u, 4), Privs(u, 8), Privs(u, 69),
             _privilegi.HasManageForKordApp(u.Id, 69),
             _privilegi.HasPers1ForKordApp(u.Id, 69),
             Privs(u, 38), Privs(u, 22),
-            progettiAdminMove, progettiAdminDw,
+            progettiIsAdmin, progettiCanMove,
             Privs(u, 40), Privs(u, 9), Privs(u, 10), Privs(u, 68), _privilegi.HasPers1OrPers2ForKordApp(u.Id, 5),
             Privs(u, 15),
             _privilegi.ForUserKordApp(u.Id, 28),
@@ -137,8 +137,8 @@ public sealed class SessionLogin
 
     private Privilegi.Privilegi Privs(Utente u, int kordApp) => _privilegi.ForUserKordApp(u.Id, kordApp);
 
-    /// <summary>Progetti: Pers1/Pers2 abilitano lo spostamento; Pers1/Pers2/Pers3 il secondo flag.</summary>
-    private (bool Move, bool Dw) ProgettiAdminMove(Utente u)
+    /// <summary>Progetti: Pers1/Pers2 danno l'amministrazione; Pers1/Pers2/Pers3 lo spostamento.</summary>
+    private (bool IsAdmin, bool CanMove) ProgettiAdminMove(Utente u)
     {
         // Example: only Pers3 set gives (false, true); Pers1 or Pers2 set gives (true, true); no
         // flag set gives (false, false).
