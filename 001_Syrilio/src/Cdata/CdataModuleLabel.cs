@@ -103,7 +103,7 @@ public sealed class CdataModuleLabel
         Map.TryGetValue(typeCode, out var d) ? d : null;
 
     public static int? TypeCodeForTargetKord(int kordApp) =>
-        RecordTypeCodeByKord.TryGetValue(kordApp, out var code) ? code : (int?)null;
+        RecordTypeCodeByKord.TryGetValue(kordApp, out var code) ? code : null;
 
     /// <summary>
     /// Matches on Kind exactly, so the comparison is case-sensitive.

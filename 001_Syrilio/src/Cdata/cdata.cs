@@ -118,7 +118,7 @@ public partial class CdataHistoryRepository
             // A DATA_REVISIONE that is not a DateTime becomes null rather than failing.
             return new CdataRevisionHeader(
                 Cols.IntOr(d, "ID_CDATA_HIST_LIST", 0),
-                d.TryGetValue("DATA_REVISIONE", out var dr) && dr is DateTime dt ? dt : (DateTime?)null,
+                d.TryGetValue("DATA_REVISIONE", out var dr) && dr is DateTime dt ? dt : null,
                 Cols.Str(d, "DESCR_UTENTE"));
         }).ToList();
     }

@@ -10,7 +10,7 @@ public static class PrivatoRules
     {
         // A missing or non-positive type is reported before an unknown one. Both throw at once,
         // not collected.
-        if ((int?)f.IdTipoAnagr is not > 0) throw ApiException.Validation("idTipoAnagr", "La tipologia è obbligatoria");
+        if (f.IdTipoAnagr is not > 0) throw ApiException.Validation("idTipoAnagr", "La tipologia è obbligatoria");
         if (tipo is null) throw ApiException.Validation("idTipoAnagr", "Tipologia inesistente");
         // Errors from here on are collected so the caller gets every field problem in one
         // response.
@@ -26,7 +26,7 @@ public static class PrivatoRules
         ParseDate(f.DataNascita, "dataNascita", errors);
         // The extra details are required only for an active person whose type both allows
         // activation and requires a code.
-        if (stato == "1" && tipo.StatoAttivo && tipo.MatricolaRichiesta) { if(string.IsNullOrWhiteSpace(f.Indirizzo))errors.Add(("indirizzo","L'indirizzo è obbligatorio"));if(string.IsNullOrWhiteSpace(f.Cap))errors.Add(("cap","Il CAP è obbligatorio"));if(string.IsNullOrWhiteSpace(f.Comune))errors.Add(("comune","Il comune è obbligatorio"));if(string.IsNullOrWhiteSpace(f.CodProvincia))errors.Add(("codProvincia","La provincia è obbligatoria"));if(string.IsNullOrWhiteSpace(f.DataNascita))errors.Add(("dataNascita","La data di nascita è obbligatoria"));if(string.IsNullOrWhiteSpace(f.LuogoNascita))errors.Add(("luogoNascita","Il luogo di nascita è obbligatorio"));if(string.IsNullOrWhiteSpace(f.StatoCivile))errors.Add(("statoCivile","Lo stato civile è obbligatorio"));if((int?)f.IdTitoloDiStudio is null)errors.Add(("idTitoloDiStudio","Il titolo di studio è obbligatorio")); }
+        if (stato == "1" && tipo.StatoAttivo && tipo.MatricolaRichiesta) { if(string.IsNullOrWhiteSpace(f.Indirizzo))errors.Add(("indirizzo","L'indirizzo è obbligatorio"));if(string.IsNullOrWhiteSpace(f.Cap))errors.Add(("cap","Il CAP è obbligatorio"));if(string.IsNullOrWhiteSpace(f.Comune))errors.Add(("comune","Il comune è obbligatorio"));if(string.IsNullOrWhiteSpace(f.CodProvincia))errors.Add(("codProvincia","La provincia è obbligatoria"));if(string.IsNullOrWhiteSpace(f.DataNascita))errors.Add(("dataNascita","La data di nascita è obbligatoria"));if(string.IsNullOrWhiteSpace(f.LuogoNascita))errors.Add(("luogoNascita","Il luogo di nascita è obbligatorio"));if(string.IsNullOrWhiteSpace(f.StatoCivile))errors.Add(("statoCivile","Lo stato civile è obbligatorio"));if(f.IdTitoloDiStudio is null)errors.Add(("idTitoloDiStudio","Il titolo di studio è obbligatorio")); }
         if (errors.Count > 0) throw ApiException.ValidationMany(errors);
     }
     static void MaxLength(string? value, string field, int max, List<(string field,string message)> errors) { if (value?.Length > max) errors.Add((field,$"Il campo può contenere al massimo {max} caratteri")); }

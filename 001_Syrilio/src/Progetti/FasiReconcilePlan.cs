@@ -53,7 +53,7 @@ public sealed class FasiReconcilePlan
         // indexer throws.
         int Resolve(int id) => id >= 0 ? id : tempToReal[id];
         return _survivors.Select(s => new FaseTreeOperations.FaseNode(Resolve(s.Id),
-            s.Parent is { } p ? Resolve(p) : (int?)null, s.Sequenza, s.IsDefault)).ToList();
+            s.Parent is { } p ? Resolve(p) : null, s.Sequenza, s.IsDefault)).ToList();
     }
 
     private static ApiException Bad(string field, string message) => ApiException.Validation(field, message);

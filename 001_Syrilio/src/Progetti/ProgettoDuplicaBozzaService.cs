@@ -56,7 +56,7 @@ public class ProgettoDuplicaBozzaService
         // CDATA optional on the wizard.
         var editable = cdata.Count > 0
             ? _cdata.EditableFieldIdsForDraft(38, form.IdTipoProgetto!.Value, userId, datiP)
-            : (IReadOnlySet<int>)new HashSet<int>();
+            : new HashSet<int>();
         // All validation and lookups happen before this, so invalid input never opens a
         // transaction.
         using var conn = _dup.OpenConnection();

@@ -63,7 +63,7 @@ public sealed record ProgettoDuplicationPlan(
         var fasi = src.Fasi.Select(f => new DupNewFase(
             IdFase: nextId("PRGN_ID_FASE"),
             IdFasePadre: f.IdFasePadre,
-            IdResponsabile: clearResponsabileFase ? (int?)null : f.IdResponsabile,
+            IdResponsabile: clearResponsabileFase ? null : f.IdResponsabile,
             Riesame: f.Riesame == "C" ? "A" : f.Riesame,
             Source: f)).ToList();
         // Parents are remapped only after every phase has its new id, so a child listed before its

@@ -104,7 +104,7 @@ public class RiesamiWriteRepository
     /// columns in a row do not alter the version.
     /// </summary>
     public static string VersionOf(IEnumerable<IDictionary<string, object?>> rows) =>
-        DataVersion.Of(rows.Select(r => VersionColumns.ToDictionary(c => c, c => r.TryGetValue(c, out var v) ? v : (object?)null)));
+        DataVersion.Of(rows.Select(r => VersionColumns.ToDictionary(c => c, c => r.TryGetValue(c, out var v) ? v : null)));
 
     /// <summary>Version of the current set of PRG_RIESAMI rows of a phase, for the editor —
     /// the client copies it and the next save echoes it back.</summary>

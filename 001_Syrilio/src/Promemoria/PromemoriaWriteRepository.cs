@@ -57,7 +57,7 @@ public class PromemoriaWriteRepository
     public virtual int Create(IDbConnection conn, IDbTransaction? tx, PromemoriaModuleConfig m, int idItem, PromemoriaForm f, PromemoriaTimes t, int userId)
     {
         // The id comes from the shared sequence, not an identity column, and is narrowed to int.
-        var id = (int)Sequences.NextId(conn, tx, SeqName);
+        var id = Sequences.NextId(conn, tx, SeqName);
         // The insert also stamps ID_UTENTE_ULT_MOD / DATA_ULTIMA_MOD with the creation values.
         conn.Execute(
             @"

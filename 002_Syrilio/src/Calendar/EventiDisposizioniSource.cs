@@ -151,7 +151,7 @@ public sealed partial class EventiDisposizioniSource(CalendarPalette palette) : 
 
     // One item per resource resolved from the executor and the responsible, deduplicated by key.
     private IEnumerable<Impegno> Materialize(IEnumerable<dynamic> rows, IReadOnlyCollection<int> users, bool copiaResp)
-        => rows.Select(r => (Dictionary<string, object?>)DapperExtensions.AsDict((IDictionary<string, object?>)r))
+        => rows.Select(r => DapperExtensions.AsDict((IDictionary<string, object?>)r))
             .SelectMany(r => ExecutorResources.Resolve(
                 Cols.Integer(r, "ID_UTENTE_ESECUTORE"), Cols.Integer(r, "ID_UTENTE_RESP"), copiaResp, users)
                 .Select(resource => Map(r, resource)))

@@ -104,7 +104,7 @@ public sealed partial class EventiNotificheSource(CalendarPalette palette) : IIm
         // Each Dapper row is read as a column dictionary and mapped with no deduplication, so an
         // activity that references two of the users gives two mapped rows.
         return conn.Query(sql, new { from, to, users })
-            .Select(r => Map((Dictionary<string, object?>)DapperExtensions.AsDict((IDictionary<string, object?>)r)));
+            .Select(r => Map(DapperExtensions.AsDict((IDictionary<string, object?>)r)));
     }
 
     // Notifications have no overdue list.

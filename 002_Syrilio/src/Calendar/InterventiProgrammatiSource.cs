@@ -87,7 +87,7 @@ public sealed class InterventiProgrammatiSource : IImpegnoSource
     {
         // SelectMany emits one entry per resource returned by ExecutorResources.Resolve; a row for
         // which it returns nothing is dropped.
-        var list = rows.Select(r => (Dictionary<string, object?>)((IDictionary<string, object?>)r).AsDict()).SelectMany(r =>
+        var list = rows.Select(r => ((IDictionary<string, object?>)r).AsDict()).SelectMany(r =>
             ExecutorResources.Resolve(Cols.Integer(r, "ID_UTENTE_ESECUTORE"), Cols.Integer(r, "ID_UTENTE_RESPONSABILE"), copiaResp, users).Select(resource => Map(r, resource)));
         // DistinctBy keeps the first entry for each key, so rows repeated by the member join that
         // map to the same key appear once.
@@ -105,7 +105,7 @@ public sealed class InterventiProgrammatiSource : IImpegnoSource
             _palette.ColorForKord(22), resource, title)
         {
             TargetKord = 22, TargetId = cespite,
-            Intervento = new CalendarInterventoTarget(cespite, null, checked((int)id))   // prg: id = operazione
+            Intervento = new CalendarInterventoTarget(cespite, null, id)   // prg: id = operazione
             {
                 ActionsEnabled = Cols.IsY(r, "INTERVENTO_AZIONI")
             }

@@ -89,7 +89,7 @@ public sealed partial class InterventiStraordinariSource : IImpegnoSource
         var sql = baseSql + " AND ISNULL(MTO.DATA_PREVISTA, MTO.DATA_EXEC) >= @from AND ISNULL(MTO.DATA_PREVISTA, MTO.DATA_EXEC) < @to"
             + QuadrantFilter(o) + UserFilter(users, o.CopiaResp);
         var rows = conn.Query(sql, new { from, to, users });
-        return rows.Select(r => Map((Dictionary<string, object?>)((IDictionary<string, object?>)r).AsDict()));
+        return rows.Select(r => Map(((IDictionary<string, object?>)r).AsDict()));
     }
 
     public IEnumerable<Impegno> QueryScaduti(IDbConnection conn, DateTime today, IReadOnlyCollection<int> users, CalendarOptions options)
@@ -98,7 +98,7 @@ public sealed partial class InterventiStraordinariSource : IImpegnoSource
         // header that has only DATA_EXEC is never overdue. Quadrant options are not applied here.
         var sql = Scaduti + " AND MTO.DATA_CHIUSURA IS NULL AND MTO.DATA_PREVISTA < @today" + UserFilter(users, options.Inter.CopiaResp);
         var rows = conn.Query(sql, new { today = today.Date, users });
-        return rows.Select(r => Map((Dictionary<string, object?>)((IDictionary<string, object?>)r).AsDict()));
+        return rows.Select(r => Map(((IDictionary<string, object?>)r).AsDict()));
     }
 
     /// <summary>

@@ -83,7 +83,7 @@ public sealed class MemosSource : IImpegnoSource
         // Each dynamic row becomes a dictionary, and the list is materialized because the rows are
         // read twice: once for their ids and once for mapping.
         List<Dictionary<string, object?>> rows = conn.Query(sql, new { from, to, users })
-            .Select(r => (Dictionary<string, object?>)((IDictionary<string, object?>)r).AsDict()).ToList();
+            .Select(r => ((IDictionary<string, object?>)r).AsDict()).ToList();
         // The ids repeat for memos with several recipients. RecipientsOf removes duplicates and
         // non-positive ids, so each memo is looked up once.
         var (recipients, names) = RecipientsOf(conn, rows.Select(r => r.IntOr("ID_PROMEMORIA", 0)));

@@ -233,7 +233,7 @@ public static class CliforPdfRenderer
             var wrapped = Wrap(clean, options.Orientation is "landscape" ? 130 : 82).ToArray();
             // The first line takes 16 points and each further line takes 10. For example, 3
             // wrapped lines need 36 points.
-            int height = (int)(16 + Math.Max(0, wrapped.Length - 1) * 10);
+            int height = 16 + Math.Max(0, wrapped.Length - 1) * 10;
             Need(height + 2);
             canvas!.DrawText(label + ":", Margin + 4, y + 10, SKTextAlign.Left, labelFont, heading);
             float textY = y + 10;
@@ -251,7 +251,7 @@ public static class CliforPdfRenderer
             int maxChars = Math.Max(12, (int)(width / 5.2f));
             var left = Wrap(Plain(leftValue ?? ""), maxChars).ToArray();
             var right = Wrap(Plain(rightValue ?? ""), maxChars).ToArray();
-            int height = (int)(16 + Math.Max(0, Math.Max(left.Length, right.Length) - 1) * 10);
+            int height = 16 + Math.Max(0, Math.Max(left.Length, right.Length) - 1) * 10;
             Need(height + 2);
             void draw(float x, string label, string value, IReadOnlyList<string> lines)
             {

@@ -24,7 +24,7 @@ public static class ContattiVersions
     public static Dictionary<int, ContattoVersion> ReadForUpdate(
         System.Data.IDbConnection conn, System.Data.IDbTransaction tx, int idConto) =>
         conn.Query(Sql(forUpdate: true), new { idConto }, tx)
-            .Select(r => (Dictionary<string, object?>)((IDictionary<string, object?>)r).AsDict())
+            .Select(r => ((IDictionary<string, object?>)r).AsDict())
             .Select(d => new ContattoVersion(
                 Cols.IntOr(d, "ID_CONTATTO"), Cols.Integer(d, "ID_PADRE"), Token(d)))
             .ToDictionary(v => v.Id);

@@ -77,7 +77,7 @@ public static class ModelloRules
     public static string? DeleteBlockReason(bool hasEventi, bool usedByChecklistEsito)
         => hasEventi ? "Non è possibile eliminare questo modello evento in quanto ci sono degli eventi che sono stati generati da esso."
             : usedByChecklistEsito ? "Non è possibile eliminare questo modello evento in quanto è collegato ad un esito di checklist."
-            : (string?)null;
+            : null;
 
     public static void GuardNoDisposizioniOnWorkflow(string? workflowType, int rowCount)
     {

@@ -18,7 +18,7 @@ public sealed record CostoRiga(int Id, int? IdTipoCosto, string DescrTipoCosto,
         // A zero or absent ID_TIPO_COSTO becomes a null IdTipoCosto, so a row with no cost type is
         // never reported as type 0; ORE and PREZZO default to 0 when the column is null.
         return new CostoRiga(Cols.IntOr(r, "ID_COSTO", 0),
-            idTc != 0 ? idTc : (int?)null,
+            idTc != 0 ? idTc : null,
             Cols.Str(r, "DESCR_TIPO_COSTO"),
             (decimal)(Cols.Dbl(r, "ORE") ?? 0.0), (decimal)(Cols.Dbl(r, "PREZZO") ?? 0.0),
             Cols.Str(r, "NOTE"));

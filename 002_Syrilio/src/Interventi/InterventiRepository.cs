@@ -1795,7 +1795,7 @@ public partial class InterventiRepository
     /// missing row.
     /// </summary>
     private static IDictionary<string, object?>? Row(object? x) =>
-        x is null ? null : (Dictionary<string, object?>)DapperExtensions.AsDict((IDictionary<string, object?>)x);
+        x is null ? null : DapperExtensions.AsDict((IDictionary<string, object?>)x);
     private static object? Value(IDictionary<string, object?> r, string k) => r.TryGetValue(k, out var v) ? v : null;
     private static string? Str(IDictionary<string, object?> r, string k) => Cols.Str(r, k);
     private static int Int(IDictionary<string, object?> r, string k) => Cols.IntOr(r, k, 0);

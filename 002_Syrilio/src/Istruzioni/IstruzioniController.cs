@@ -54,7 +54,7 @@ public sealed class IstruzioniRepository
                 FROM EVA_TESTATA_EVENTO E
                 LEFT JOIN EVA_TEMPL_TESTATA ETT ON ETT.ID_TEMPLATE_EVENTO = E.ID_TEMPLATE_EVENTO
                 WHERE E.ID_EVENTO = @eventId", new { eventId })
-            .Select(row => (System.Collections.Generic.Dictionary<string, object?>)((System.Collections.Generic.IDictionary<string, object?>)row).AsDict())
+            .Select(row => ((System.Collections.Generic.IDictionary<string, object?>)row).AsDict())
             .FirstOrDefault();
         // No row means the event id does not exist, distinct from an event with no instructions.
         if (r is null) return null;

@@ -36,7 +36,7 @@ public static class ProgettiCols
 
     /// <summary>Settimana ISO 8601; null se la data è assente.</summary>
     public static int? IsoWeek(DateTime? d)
-        => d == null ? (int?)null : System.Globalization.ISOWeek.GetWeekOfYear(d.Value);
+        => d == null ? null : System.Globalization.ISOWeek.GetWeekOfYear(d.Value);
 
     /// <summary>
     /// In ritardo se <paramref name="dataFine"/> è successiva a <paramref name="dataFinePrev"/>.

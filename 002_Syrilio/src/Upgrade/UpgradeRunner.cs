@@ -93,7 +93,7 @@ public sealed class UpgradeRunner
             // The applicable categories are resolved once, before any step runs. The diagram step
             // always runs last and has no applicability check.
             var steps = ApplicableCategories().Select(c => (c.Label, (System.Action)(() => RunRtfCategory(c))))
-                                               .Append(("Diagrammi Modello Evento", (System.Action)RunDiagrams));
+                                               .Append(("Diagrammi Modello Evento", RunDiagrams));
             // Non si ferma al primo errore: il problema è segnato nella tabella di avanzamento e
             // si passa alla categoria successiva.
             RunEach(steps, (label, ex) =>

@@ -40,7 +40,7 @@ public class CalendarViewsTests
         var f = CalendarGanttFilter.Resolve([], 5, new DateOnly(2026, 12, 10), new DateOnly(2026, 12, 3), " fase ", "  ");
         Assert.Equal([5], f.UserIds);
         Assert.Equal((new DateTime(2026, 12, 3), new DateTime(2026, 12, 10, 23, 59, 59)), (f.From, f.To));
-        Assert.Equal(("%fase%", (string?)null), (f.Testo, f.Tipo));
+        Assert.Equal(("%fase%", null), (f.Testo, f.Tipo));
     }
 
     [Fact]
@@ -53,7 +53,7 @@ public class CalendarViewsTests
             ["DATA_INIZIO_PREV"] = new DateTime(2026, 12, 1), ["PERC_AVANZAMENTO"] = null,
             ["RESPONSABILE"] = " ", ["ID_RESP_PROGETTO"] = 9, ["RESP_PROGETTO"] = "Rossi",
         });
-        Assert.Equal((11, 4, "P04 Sede", 0, (string?)null, 9, "Rossi"),
+        Assert.Equal((11, 4, "P04 Sede", 0, null, 9, "Rossi"),
             (fase.IdFase, fase.IdProgetto, fase.Progetto, fase.PercAvanzamento, fase.Responsabile,
                 fase.IdResponsabileProgetto, fase.ResponsabileProgetto));
         Assert.NotNull(fase.DataInizioPrev);

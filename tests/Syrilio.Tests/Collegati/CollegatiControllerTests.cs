@@ -28,7 +28,7 @@ public class CollegatiControllerTests
         Assert.Equal(HttpStatusCode.Forbidden, Assert.Throws<ApiException>(() => Controller(db, new Privs()).List(5, 1)).Status);
         var rows = Assert.IsType<List<DocCollegatoRow>>(Assert.IsType<OkObjectResult>(Controller(db, new Privs().Grant(5, "EXECUTE")).List(5, 1)).Value);
         var r = Assert.Single(rows);
-        Assert.Equal(("D-9", "A", "pdf", true, (int?)null), (r.Cod, r.Stato, r.Ext, r.RevLocked, r.IdRevisione));
+        Assert.Equal(("D-9", "A", "pdf", true, null), (r.Cod, r.Stato, r.Ext, r.RevLocked, r.IdRevisione));
         Assert.Contains("FROM GCF_DOCUMENTI g", db.Log.Single().Sql);
         Assert.Equal(1, db.Log[0].Args["itemId"]);
     }

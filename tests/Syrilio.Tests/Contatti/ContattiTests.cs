@@ -68,6 +68,6 @@ public class ContattiTests
         var db = new FakeDb { Transactions = true }.Then(Table(NoRows), Table(NoRows), 40, 41, 1, 1);
         Controller(db).SaveAll(10, new ContattiSaveForm([N(-2, -1), N(-1, null)]));
         var inserts = db.Log.Where(l => l.Sql.Contains("INSERT INTO GCF_CONTATTI")).Select(l => (l.Args["id"], l.Args["idPadre"])).ToList();
-        Assert.Equal([(41, (object?)null), (40, 41)], inserts);
+        Assert.Equal([(41, null), (40, 41)], inserts);
     }
 }

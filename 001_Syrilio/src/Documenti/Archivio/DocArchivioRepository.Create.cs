@@ -134,14 +134,14 @@ public sealed partial class DocArchivioRepository
                 rawBytes = src.IsCompressed == "Y" ? DocZip.Unzip(src.Document) : src.Document;
                 estSorg = src.Estensione ?? "";
             }
-            var idFile = (int)Sequences.NextId(conn, tx, "DOCN_ID_FILE");
+            var idFile = Sequences.NextId(conn, tx, "DOCN_ID_FILE");
             var zip = DocZip.Zip(rawBytes, idFile, estSorg);
             conn.Execute("INSERT INTO DOC_FILES (ID_DOC_FILE, DOCUMENT, GUID, FILE_SIZE, IS_COMPRESSED) VALUES (@idFile, @zip, NEWID(), @size, 'Y')",
                 new { idFile, zip, size = rawBytes.Length }, tx);
             idDocFile = idFile; fileData = zip; ext2 = estSorg;
         }
 
-        var idDoc = (int)Sequences.NextId(conn, tx, "DOCN_ID_DOCUMENTO");
+        var idDoc = Sequences.NextId(conn, tx, "DOCN_ID_DOCUMENTO");
         conn.Execute(@"
             INSERT INTO DOC_DOCUMENTI
               (ID_DOCUMENTO, ID_CARTELLA, ID_TIPO_DOCUMENTO, STATO, COD_DOCUMENTO, DESCR_DOCUMENTO, MODELLO, NOTE,
@@ -157,8 +157,8 @@ public sealed partial class DocArchivioRepository
 
         var nroRev = input.NroRevisione < 0 ? 0 : input.NroRevisione;
         var note = input.NoteRevisione?.Replace("<REV>", nroRev.ToString("00"));
-        var idRev = (int)Sequences.NextId(conn, tx, "DOCN_ID_REVISIONE");
-        int? ultMod = idDocFile != null ? userId : (int?)null;
+        var idRev = Sequences.NextId(conn, tx, "DOCN_ID_REVISIONE");
+        int? ultMod = idDocFile != null ? userId : null;
         conn.Execute(@"
             INSERT INTO DOC_REVISIONI
               (ID_REVISIONE, ID_DOCUMENTO, NRO_REVISIONE, ID_UBICAZIONE, MULT_VER, ID_DOC_FILE, ESTENSIONE_FILE,
@@ -178,7 +178,7 @@ public sealed partial class DocArchivioRepository
         // Record di verifica automatica se il caller chiede di verificare o di approvare.
         if (input.Verifica || input.Approva)
         {
-            var idVer = (int)Sequences.NextId(conn, tx, "DOCN_ID_VERIFICA");
+            var idVer = Sequences.NextId(conn, tx, "DOCN_ID_VERIFICA");
             conn.Execute(@"
                 INSERT INTO DOC_VERIFICHE (ID_VERIFICA, ID_REVISIONE, ID_VERIFICATORE, DATA_VERIFICA, NOTE)
                 VALUES (@idVer, @idRev, @userId, GETDATE(), '')",
@@ -209,7 +209,7 @@ public sealed partial class DocArchivioRepository
                         : "È stato inserito un nuovo documento che richiede la tua verifica.")
                     + "\r\n\r\n" + $"Cartella: {percorso}\r\nCodice: {codice}\r\nDescrizione: {descrizione}\r\nRevisione: {revT}";
 
-                var idMsg = (int)Sequences.NextId(conn, tx, "MSGN_ID_MESSAGGIO");
+                var idMsg = Sequences.NextId(conn, tx, "MSGN_ID_MESSAGGIO");
                     conn.Execute(@"
                     INSERT INTO MSG_MESSAGGI (ID_MESSAGGIO, OGGETTO, TESTO, ID_UTENTE, DATA_MESSAGGIO, ELIMINATO,
                                               RICHIEDI_CONFERMA, ID_FILE_DOC, ID_ORIGINE_DOC)
@@ -221,7 +221,7 @@ public sealed partial class DocArchivioRepository
                         VALUES (@idMsg, @uid, 'N', 'N', 'N', 'N')",
                         new { idMsg, uid }, tx);
 
-                var idLink = (int)Sequences.NextId(conn, tx, "MSGN_ID_MSG_LINK");
+                var idLink = Sequences.NextId(conn, tx, "MSGN_ID_MSG_LINK");
                 conn.Execute(@"INSERT INTO MSG_LINK (ID_LINK, ID_MESSAGIO, KORD_APP, ID_ITEM) VALUES (@idLink, @idMsg, 12, @idRev)",
                     new { idLink, idMsg, idRev }, tx);
             }

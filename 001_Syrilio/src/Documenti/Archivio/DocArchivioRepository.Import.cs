@@ -20,7 +20,7 @@ public sealed partial class DocArchivioRepository
     /// <summary>The verification written with a document created already approved, as CreateDocument does.</summary>
     internal static void InsertCreationVerifica(IDbConnection conn, IDbTransaction tx, int idRevisione, int userId)
     {
-        var idVer = (int)Sequences.NextId(conn, tx, "DOCN_ID_VERIFICA");
+        var idVer = Sequences.NextId(conn, tx, "DOCN_ID_VERIFICA");
         conn.Execute(@"
             INSERT INTO DOC_VERIFICHE (ID_VERIFICA, ID_REVISIONE, ID_VERIFICATORE, DATA_VERIFICA, NOTE)
             VALUES (@idVer, @idRevisione, @userId, GETDATE(), '')",

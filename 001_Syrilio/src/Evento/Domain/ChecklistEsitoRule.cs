@@ -63,7 +63,7 @@ public static class ChecklistEsitoRule
         {
             // A question missing from the stored map is treated as having no stored esito, so any
             // positive unavailable choice is refused.
-            var eff = stored.TryGetValue(question, out var s) ? s : (int?)null;
+            var eff = stored.TryGetValue(question, out var s) ? s : null;
             if (Refuses(chosen, eff, unavailable)) refused.Add(position);
             // The position advances for every answer, refused or not, so positions index the
             // submission order.

@@ -345,7 +345,7 @@ public sealed class EventoDuplicaService
             conn.Execute(
                 "UPDATE EVA_ATTIVITA SET " + string.Join(", ", sets) + " WHERE ID_ATTIVITA = @nid",
                 new { dp = d.DataPrevista, ore = d.Ore, resp = d.IdRespAttivita,
-                      isFunc = d.IsFunction is { } f ? (f ? "Y" : "N") : (string?)null,
+                      isFunc = d.IsFunction is { } f ? (f ? "Y" : "N") : null,
                       descr = d.Descr, nid = newAttId }, tx);
         }
 
