@@ -110,8 +110,7 @@ public sealed class EventiWriteRepository : IEventiWriteRepository
             else { sql.Append($" AND ({c} = @{p})"); dp.Add(p, v); }
             i++;
         }
-        var affected = conn.Execute(sql.ToString(), dp);
-        return affected;
+        return conn.Execute(sql.ToString(), dp);
     }
 
     /// <summary>Responsabile dell'evento (-1 se assente); null se l'evento non ha informazioni pubbliche.</summary>

@@ -427,7 +427,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
     public IActionResult Params()
     {
         // The user itself is unused; the lookup only makes anonymous requests fail with 401.
-        var user = CurrentUser.SessionUser(HttpContext)
+        _ = CurrentUser.SessionUser(HttpContext)
             ?? throw new ApiException(HttpStatusCode.Unauthorized, "AUTH", "Non autenticato");
         return Ok(new { startHour = _palette.StartHour, endHour = _palette.EndHour });
     }
@@ -459,7 +459,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
     [HttpGet("qapp-icon")]
     public IActionResult QAppIcon([FromQuery] int app, [FromQuery] string style)
     {
-        var user = CurrentUser.SessionUser(HttpContext)
+        _ = CurrentUser.SessionUser(HttpContext)
             ?? throw new ApiException(HttpStatusCode.Unauthorized, "AUTH", "Non autenticato");
         using var conn = _db.Create();
         var icon = conn.ExecuteScalar<byte[]?>(

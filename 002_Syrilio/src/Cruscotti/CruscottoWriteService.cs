@@ -25,8 +25,7 @@ public class CruscottoWriteService(CruscottiWriteRepository repo)
     public int Create(CruscottoWriteForm f, IReadOnlyCollection<int>? userIds = null)
     {
         // Null userIds becomes an empty list, so the dashboard is created with no enabled users.
-        var id = repo.Insert(Validate(f), userIds ?? Array.Empty<int>());
-        return id;
+        return repo.Insert(Validate(f), userIds ?? Array.Empty<int>());
     }
 
     /// <summary>Duplica il cruscotto <paramref name="sourceId"/> con i dati del form e gli utenti indicati.</summary>

@@ -24,9 +24,8 @@ public static class WorkflowRules
     {
         // Start and Stop always get a fixed label, even when Descr is set; only steps use their
         // trimmed description.
-        var name = n.BlockType == Start ? "Start" : n.BlockType == Stop ? "Stop"
+        return n.BlockType == Start ? "Start" : n.BlockType == Stop ? "Stop"
             : !string.IsNullOrWhiteSpace(n.Descr) ? n.Descr.Trim() : "(step senza nome)";
-        return name;
     }
 
     /// <summary>Un collegamento ha Start come punto di partenza.</summary>

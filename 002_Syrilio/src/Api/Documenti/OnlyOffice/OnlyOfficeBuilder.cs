@@ -78,8 +78,7 @@ public sealed class OnlyOfficeBuilder {
             if (string.IsNullOrEmpty(pickedUrl)) return null;
 
             // The output is fetched with the same client, without the Authorization header.
-            var bytes = await http.GetByteArrayAsync(pickedUrl, ct).ConfigureAwait(false);
-            return bytes;
+            return await http.GetByteArrayAsync(pickedUrl, ct).ConfigureAwait(false);
         } catch (Exception ex) {
             // Any failure, including HTTP errors and cancellation, becomes null.
             _log.LogWarning(ex, "OnlyOffice docbuilder run failed");
