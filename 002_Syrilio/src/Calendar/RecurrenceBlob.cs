@@ -134,7 +134,7 @@ public static class RecurrenceBlob
 
         // Every non-fixed pattern uses dayNumber 1..5 as an ordinal, and day types above 10 have
         // no mapping.
-        if (dayType > LastDayType || dayNumber is < 1 or > 5)
+        if (dayType > LastDayType || dayNumber is < 1 or > LastOrdinal)
             return null;
 
         string ordinal = dayNumber == LastOrdinal ? "-1" : dayNumber.ToString(CultureInfo.InvariantCulture);

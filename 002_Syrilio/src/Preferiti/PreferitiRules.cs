@@ -111,7 +111,7 @@ public static class PreferitiRules
     public static string DefaultName(string moduleCaption, string desc1) => Cut(PrepareFavItem(moduleCaption, desc1));
 
     /// <summary>I Kord del grafico.</summary>
-    public static readonly IReadOnlyList<int> Kords = [4, 5, 6, 7, 8, 14, 22, 23, 38, 46, KordDocumenti];
+    public static readonly IReadOnlyList<int> Kords = [4, 5, 6, 7, 8, KordEventi, KordAltreAnagrafiche, 23, 38, 46, KordDocumenti];
 
     /// <summary>Il nome del modulo per Kord. Il catch-all "Modulo N" per gli altri.</summary>
     public static string ModuleCaption(int kordApp) => kordApp switch
@@ -121,7 +121,7 @@ public static class PreferitiRules
         6 => "Funzioni",
         7 => "Personale",
         8 => "Organigrammi",
-        12 => "Documenti",
+        KordDocumenti => "Documenti",
         KordEventi => "Eventi",
         15 => "Modelli evento",
         KordAltreAnagrafiche => "Altre anagrafiche",

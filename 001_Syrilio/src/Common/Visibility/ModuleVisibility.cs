@@ -16,13 +16,12 @@ public static class ModuleVisibility
     /// Where throw.
     /// </summary>
     public static IReadOnlyList<int> KnownKords { get; } =
-        [4, 5, 6, 7, 8, 12, 14, 22, 38, 46];
+        [KordArticoli, KordClifor, KordFunzioni, KordPersonale, KordOrganigrammi, KordDocumenti, KordEventi, KordCespiti, KordProgetti, KordCittadini];
 
     public static bool IsKnown(int kordApp) => Array.IndexOf((int[])KnownKords, kordApp) >= 0;
 
     /// <summary>
-    /// These values must stay equal to the literals used in RecordOpenRule, RecordLinks and
-    /// KnownKords.
+    /// These values must stay equal to the literals used in RecordLinks.
     /// </summary>
     public const int KordArticoli = 4;
     public const int KordClifor = 5;
@@ -140,7 +139,7 @@ public static class RecordOpenRule
     /// <summary>
     /// Only Clifor (5), Personale (7) and Eventi (14) take this open check.
     /// </summary>
-    public static bool Applies(int kordApp) => kordApp is 5 or 7 or 14;
+    public static bool Applies(int kordApp) => kordApp is KordClifor or KordPersonale or KordEventi;
 
     /// <summary>
     /// The id is spliced in as SQL text, so pass a parameter name or column expression, never a

@@ -109,7 +109,7 @@ public sealed class SourceRefResolver
         [6] = "Funzioni",
         [7] = "Personale",
         [12] = "Documenti",
-        [14] = "Eventi",
+        [KordEventi] = "Eventi",
         [20] = "Addestramenti",
         [22] = "Altre anagrafiche",
         [38] = "Progetti",
