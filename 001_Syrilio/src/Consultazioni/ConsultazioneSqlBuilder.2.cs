@@ -262,7 +262,7 @@ public static class ConsultazioneSqlBuilder
         return new BuiltQuery(rifSel.ToString(), parameters);
     }
 
-    /// <summary>Unified visibility + request parameters shared by the top-level filter (#706).</summary>
+    /// <summary>Unified visibility + request parameters shared by the top-level filter.</summary>
     private static void AddVisibilityParameters(
         IDictionary<string, object?> parameters, VisibilityContext visibility)
     {

@@ -141,7 +141,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
 
     /// <summary>The requested users, clamped to the caller's allowed set
     /// (own + assigned tree, unless MENU_PERS1). `users` is authoritative, not
-    /// merely a preselection (#725).</summary>
+    /// merely a preselection.</summary>
     private int[] AllowedUsers(int userId, int[] requested)
     {
         // Returns before the allowed-set query, since nothing could survive the intersection with
@@ -219,7 +219,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
     {
         var user = CurrentUser.SessionUser(HttpContext)
             ?? throw new ApiException(HttpStatusCode.Unauthorized, "AUTH", "Non autenticato");
-        // Gantt tag picker: the tags (DIS_TAGS_QAPPLICA) of the apps the caller may read (#860).
+        // Gantt tag picker: the tags (DIS_TAGS_QAPPLICA) of the apps the caller may read.
         return Ok(_options.ListQapps(user.Id));
     }
 
@@ -239,8 +239,8 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
     }
 
     // The view's single write path: every toolbar switch and the hide/show of
-    // completed activities lands here, so the selection survives a reload
-    // (#728). Each field stays optional, since the view flips them from
+    // completed activities lands here, so the selection survives a reload.
+    // Each field stays optional, since the view flips them from
     // separate controls.
     [HttpPatch("options/view")]
     public IActionResult PatchViewOptions([FromBody] CalendarViewPatch? patch)
@@ -299,7 +299,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
         var privileges = flags ? InterventoPrivileges() : InterventoActionPrivileges.None;
         // Resolved once, up front, so that a staff member's own interventions
         // are tagged Administrative consistently however the member set
-        // arrives below (#739).
+        // arrives below.
         //
         // MENU_PERS1 overrides only the *hierarchy* under the Project staff
         // selector, so the audience rules it lifts are exactly that hierarchy's.
@@ -316,7 +316,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
             // Clamp the explicit user selection to modules the caller can read —
             // same wall as the controller's provenance update flag below: a
             // crafted ?users= id must not reach another account's events or the
-            // other staff's project activities (#723).
+            // other staff's project activities.
             kordApp => flags && ModuleUpdate(kordApp),
             privileges,
             flags && grants.Pers1,
@@ -324,10 +324,10 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
             modifyAll: flags && grants.Pers2,
             // captionUsers stays the full visibility scope (a filtered user's
             // heading is still a valid reference point); only explicitness
-            // lifts anything, and only the Project hierarchy is lifted (#725).
+            // lifts anything, and only the Project hierarchy is lifted.
             nameableUsers: WithCaller(AllowedUserIds(user.Id, grants.Pers1), user.Id),
             // MENU_PERS1 gives project/deliverable activities project
-            // *visibility* only (#772, #777). It must not widen the user
+            // *visibility* only. It must not widen the user
             // filter that decides merge/doppioni: if it did, a supervisor
             // shift would flip every staff bar into the "undated" split and
             // edits would silently become project-only.
@@ -336,7 +336,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
         ));
     }
 
-    /// <summary>The project-activity navigation (#845) as the API layer
+    /// <summary>The project-activity navigation as the API layer
     /// composes it. It stays here, and not in <see cref="ImpegniService"/>,
     /// deliberately: the service is a calendar query and the access predicate
     /// is shared with the Project module's own controllers.</summary>
@@ -351,7 +351,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
         };
         // Whether the task's customer can be opened at all is a policy the
         // caller already applies, so it is resolved here rather than re-derived
-        // in SQL; the page still deep-links cli_for_rapfor.aspx (#845).
+        // in SQL; the page still deep-links cli_for_rapfor.aspx.
         if (!_current.CliforPrivs().Execute) return navigation;
         // Read outside the lambda so the delegate captures a plain bool and userId and does not
         // consult CurrentUser each time it runs.
@@ -391,7 +391,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
     }
 
     /// <summary>Intervention checklist capabilities for the calendar's read
-    /// model (#673): the item actions ride the activity-events privileges,
+    /// model: the item actions ride the activity-events privileges,
     /// while the structure-cleanup action rides MENU_PERS2 on its own.</summary>
     private CalendarChecklistGrants ChecklistGrants(PersFlags menu)
     {
@@ -402,7 +402,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
             CalendarPers2: menu.Pers2);
     }
 
-    // Provenance gate (#639): a tagged activity may only be edited from its
+    // Provenance gate: a tagged activity may only be edited from its
     // own module when the caller can actually UPDATE that module. The
     // calendar already requires EVENTI EXECUTE to get this far; INSERT on
     // the other module is not enough (MustUpdate in
@@ -412,7 +412,7 @@ public sealed class CalendarController(ImpegniService impegni, CalendarPalette p
         kordApp > 0 && _current.PrivsForKordApp(kordApp).Update;
 
     // Interventi is the one module provenance that grants actions beyond
-    // "open": see InterventoActionPrivileges (#614).
+    // "open": see InterventoActionPrivileges.
     private InterventoActionPrivileges InterventoPrivileges()
     {
         // Only Execute, Insert and Update are passed on, in the order the record's constructor

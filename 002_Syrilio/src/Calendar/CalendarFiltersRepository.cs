@@ -12,7 +12,7 @@ using Syrilio.Config;
 namespace Syrilio.Calendar;
 
 /// <summary>
-/// Calendar view filters (#727): named calendar option sets, one
+/// Calendar view filters: named calendar option sets, one
 /// DIS_OPTIONS_WEB row per filter, owned by (and private to) one EFFECTIVE
 /// account. A child sees only the views of the admin whose account it
 /// browses in under Gestione utenti → Switch user.
@@ -97,7 +97,7 @@ public sealed class CalendarFiltersRepository(IDbConnectionFactory db)
     /// <summary>Deleting the view's row is all it takes: the dirty check
     /// is a comparison against that row itself, so once it is gone no view
     /// can match the live options and the user naturally lands on a
-    /// non-dirty working set (#727). The detachment below is bookkeeping
+    /// non-dirty working set. The detachment below is bookkeeping
     /// only, so a reload never reaches back for the deleted view.</summary>
     public bool Delete(int userId, int id)
     {

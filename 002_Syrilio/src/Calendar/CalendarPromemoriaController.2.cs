@@ -12,7 +12,7 @@ using Syrilio.User;
 namespace Syrilio.Calendar;
 
 /// <summary>
-/// Write «sottili» sui promemoria dal calendario (issue #149). Ogni promemoria punta a un
+/// Write «sottili» sui promemoria dal calendario. Ogni promemoria punta a un
 /// <c>KordApp</c> del dominio sorgente: serve almeno UPDATE su quel modulo e, se il promemoria
 /// ha un esecutore, il permesso di chiusura per quell'esecutore.
 /// </summary>

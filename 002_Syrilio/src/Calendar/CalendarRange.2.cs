@@ -3,7 +3,7 @@ using Syrilio.Common;
 namespace Syrilio.Calendar;
 
 /// <summary>
-/// Estremi della finestra del calendario operativo (issue #149): <c>from</c>/<c>to</c> del client
+/// Estremi della finestra del calendario operativo: <c>from</c>/<c>to</c> del client
 /// diventano la mezzanotte del giorno indicato e la finestra è half-open
 /// (<c>DATA_INIZIO &lt; window.To</c>).
 /// </summary>

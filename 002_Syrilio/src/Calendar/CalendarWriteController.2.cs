@@ -195,7 +195,7 @@ public sealed class CalendarWriteController : ControllerBase
 
     /// <summary>
     /// Ogni destinatario diverso dall'utente corrente deve essere consentito dalla matrice dei
-    /// privilegi (il #181).
+    /// privilegi.
     /// </summary>
     private void RequireRecipientsAllowed(int me, IReadOnlyList<int> recipients)
     {

@@ -74,7 +74,7 @@ public sealed class PersonaleDocumentiController : ControllerBase
         return Ok(new { id = newId, conversione = conv });
     }
 
-    /// <summary>parità DocumentiView.doCreaDaDocumento (bug #63): la comunicazione parte SEMPRE
+    /// <summary>parità DocumentiView.doCreaDaDocumento: la comunicazione parte SEMPRE
     /// dal documento su cui l’utente ha operato, non dal "ultimo documento".</summary>
     [HttpPost("{id:int}/documenti/da-documento")]
     public async Task<IActionResult> CreaDaDocumento(int id,

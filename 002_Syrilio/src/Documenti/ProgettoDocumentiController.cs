@@ -65,7 +65,7 @@ public sealed class ProgettoDocumentiController : ControllerBase
         return Ok(new { id = newId, conversione = conv });
     }
 
-    /// <summary>parità DocumentiView.doCreaDaDocumento (bug #63): la comunicazione parte SEMPRE
+    /// <summary>parità DocumentiView.doCreaDaDocumento: la comunicazione parte SEMPRE
     /// dal documento su cui l’utente ha operato, non dal "ultimo documento".</summary>
     [HttpPost("{id:int}/documenti/da-documento")]
     public async Task<IActionResult> CreaDaDocumento(int id,
@@ -89,8 +89,8 @@ public sealed class ProgettoDocumentiController : ControllerBase
         return Ok(new { id = r.IdFile, conversione = r.Conversione });
     }
 
-    /// <summary>parità mod_documenti/progetti.jsp + DocumentiView.onClickGeneraDocumentoDaModello
-    /// (bug #65): elenco (gruppo, idDocumento) "da documento templato" disponibili in progetti.do.</summary>
+    /// <summary>parità mod_documenti/progetti.jsp + DocumentiView.onClickGeneraDocumentoDaModello:
+    /// elenco (gruppo, idDocumento) "da documento templato" disponibili in progetti.do.</summary>
     [HttpGet("{id:int}/documenti/da-modello/riferimenti")]
     public IActionResult DaModelloRiferimenti(int id,
         [FromServices] ComunicazioneDaModelloService daModello)
@@ -100,8 +100,8 @@ public sealed class ProgettoDocumentiController : ControllerBase
         return Ok(daModello.ChoiceGroups(Module, id, userId));
     }
 
-    /// <summary>parità Convert.jsp + DocumentoRemote.sostituisciCodiceDocumento + modelli.do
-    /// (bug #65): genera il documento dal modello scelto, con i segnaposto documento.* già
+    /// <summary>parità Convert.jsp + DocumentoRemote.sostituisciCodiceDocumento + modelli.do:
+    /// genera il documento dal modello scelto, con i segnaposto documento.* già
     /// sostituiti nel file ed effettivamente presenti.</summary>
     [HttpPost("{id:int}/documenti/da-modello")]
     public async Task<IActionResult> CreaDaModello(int id,

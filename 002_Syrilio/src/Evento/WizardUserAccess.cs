@@ -4,7 +4,7 @@ namespace Syrilio.Evento;
 /// The wizard-data access gate's input: the acting user and whether the tenant's data-P
 /// (UtenteDatiPTbSource) is configured. The caller (wizard-data endpoint) assembles it
 /// from UtenteService.GetUtenteFromCacheById + configuration + the SysModelloRepo /
-/// WorkflowRepo data-P checks (ref:DEVIATION); the check itself stays pure.
+/// WorkflowRepo data-P checks; the check itself stays pure.
 /// </summary>
 /// <param name="UserId">The acting user; 0 = anonymous.</param>
 /// <param name="HasDatiP">IG_LIB_PARAMETRI TAB_DATIP configured for the tenant.</param>

@@ -2,8 +2,7 @@ namespace Syrilio.Opzioni;
 
 /// <summary>
 /// Data access of the options pages (OpzioniController, AppManUserRename). Registered scoped by
-/// Program.cs. Only the members written here exist so far; the controller's loads and saves are
-/// still to be added (see README, Part G).
+/// Program.cs.
 /// </summary>
 public sealed partial class OpzioniRepository(Syrilio.Config.IDbConnectionFactory db)
 {

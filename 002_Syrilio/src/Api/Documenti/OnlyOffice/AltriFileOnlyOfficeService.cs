@@ -56,7 +56,7 @@ public sealed class AltriFileOnlyOfficeService
                 info = _repo.GetOnlyOfficeFile(module, recordId, idFile, user.Id) ?? info;
         }
 
-        // In modifica un'estensione legacy viene convertita in OOXML prima dell'apertura (#287).
+        // In modifica un'estensione legacy viene convertita in OOXML prima dell'apertura.
         var effectiveEdit = wantEdit && canEdit && oo.EditEnabled && info.CheckedOutByMe;
         DocConversionResult? conversione = null;
         // The conversion runs only for an edit session, so viewing a legacy file never rewrites
@@ -68,7 +68,7 @@ public sealed class AltriFileOnlyOfficeService
             // to view mode, which shows up as ReadOnlyFallback.
             if (conversione is { Fallita: true })
             {
-                // senza conversione la modifica è rifiutata e il checkout rilasciato (#299)
+                // senza conversione la modifica è rifiutata e il checkout rilasciato
                 _repo.ReleaseCheckoutById(idFile, user.Id);
                 effectiveEdit = false;
             }
@@ -86,7 +86,7 @@ public sealed class AltriFileOnlyOfficeService
             embedded, effectiveEdit, wantEdit, conversione);
     }
 
-    /// <summary>Config in sola lettura per un file già individuato (#321).
+    /// <summary>Config in sola lettura per un file già individuato.
     /// Se l'estensione non è apribile ritorna un oggetto con <c>Unsupported=true</c>.</summary>
     public object? BuildViewConfigForFile(
         int idDocFile, string ext, string title, long size,
@@ -162,9 +162,9 @@ public sealed class AltriFileOnlyOfficeService
     }
 
     /// <summary>
-    /// Prepara il file di lavoro del doc prima che Document Server lo apra per la modifica (#287).
+    /// Prepara il file di lavoro del doc prima che Document Server lo apra per la modifica.
     /// Ritorna il risultato della conversione (null se nessun upgrade necessario);
-    /// se fallita il checkout viene rilasciato (#299).
+    /// se fallita il checkout viene rilasciato.
     /// </summary>
     public async Task<DocConversionResult?> PrepareEditAsync(
         Syrilio.Documenti.DocumentiModuleConfig module,
