@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Syrilio.Tests;
 
-// Part F's outcomes over the shared Support helpers: a session user with privileges per Kord_App
+// Outcomes over the shared Support helpers: a session user with privileges per Kord_App
 // as letters (E,I,U,D execute/insert/update/delete, 1..5 Pers), and a FakeDb that answers each
 // query with the given rows (a number for a row count).
 static class Signed

@@ -13,8 +13,9 @@ using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Calendar;
 
-// Part D controllers as Program.cs wires them, with the SQL answered by FakeDb.
-public class PartDControllerTests
+// The favourites, reminders, calendar and message-notification controllers as Program.cs wires them,
+// with the SQL answered by FakeDb.
+public class FavouritesRemindersCalendarControllerTests
 {
     static ControllerContext Ctx() => new() { HttpContext = Http.Context(Http.Rossi) };
 

@@ -10,9 +10,9 @@ using static Syrilio.Tests.Signed;
 
 namespace Syrilio.Tests.Progetti;
 
-// Part E controllers as Program.cs wires them: access and edit gates over ProgettiRepository,
-// the SQL answered by FakeDb.
-public class PartEControllerTests
+// Project and organisation-chart controllers as Program.cs wires them: access and edit gates over
+// ProgettiRepository, the SQL answered by FakeDb.
+public class ProgettiAndOrganigrammiControllerTests
 {
     static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 1, 2];
 
