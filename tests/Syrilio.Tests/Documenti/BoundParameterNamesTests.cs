@@ -7,7 +7,7 @@ using Xunit;
 namespace Syrilio.Tests.Documenti;
 
 /// <summary>Statements whose parameters were bound under other names than they read (FakeDb refuses an unbound one, as the server does).</summary>
-public class MendedParameterNamesTests
+public class BoundParameterNamesTests
 {
     [Fact]
     public void The_folder_tree_of_the_common_archive_reads_with_the_source_rights()
