@@ -138,16 +138,8 @@ public sealed class AltreAnagraficheDocumentiController(
         var acquired = !info.CheckedOutByMe;
         if (acquired && !repo.AcquireCheckout(fileId, u.Id))
             throw Common.ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
-        try
-        {
-            var result = await oo.PrepareEditAsync(Module, id, fileId, u.Id, ct);
-            return Ok(new { onlyOffice = result });
-        }
-        catch
-        {
-            if (acquired) repo.ReleaseCheckoutById(fileId, u.Id);
-            throw;
-        }
+        var result = await oo.PrepareEditAsync(Module, id, fileId, u.Id, acquired, ct);
+        return Ok(new { onlyOffice = result });
     }
 
     // Release the archive session. This does not re-save bytes.

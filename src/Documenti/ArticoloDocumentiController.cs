@@ -152,16 +152,8 @@ public sealed class ArticoloDocumentiController : ControllerBase
 
         // Preparation runs only after the lock is held, so two users never prepare the same file
         // for editing.
-        try
-        {
-            var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-            return Ok(new { conversione = conv });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
-            throw;
-        }
+        var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, acquired, ct);
+        return Ok(new { conversione = conv });
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

@@ -80,16 +80,8 @@ public sealed class DocumentiController : ControllerBase
         if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Editing is prepared only after the exclusive checkout is held by this user.
-        try
-        {
-            var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-            return Ok(new { result });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
-            throw;
-        }
+        var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, acquired, ct);
+        return Ok(new { result });
     }
     /// <summary>
     /// On CLIFOR only elevated users may manage other users' rows. EVENTI also accepts an extra

@@ -90,16 +90,8 @@ public sealed class DocumentiController : ControllerBase
 
         // Edit preparation runs only once this user holds the lock, and its result is returned as
         // conversione.
-        try
-        {
-            var prep = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-            return Ok(new { conversione = prep });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
-            throw;
-        }
+        var prep = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, acquired, ct);
+        return Ok(new { conversione = prep });
     }
 
     /// <summary>

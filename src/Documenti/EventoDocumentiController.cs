@@ -137,16 +137,8 @@ public sealed class EventoDocumentiController : ControllerBase
         var acquired = !info.CheckedOutByMe;
         if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
-        try
-        {
-            var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-            return Ok(new { result });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
-            throw;
-        }
+        var result = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, acquired, ct);
+        return Ok(new { result });
     }
 
     /// <summary>Archivia senza salvare — vedi CLIFOR.</summary>

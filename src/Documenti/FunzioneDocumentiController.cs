@@ -160,16 +160,8 @@ public sealed class FunzioneDocumentiController : ControllerBase
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Preparation runs only after the checkout is held, so no other user can check in while
         // the file is being converted.
-        try
-        {
-            var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-            return Ok(new { conversione = conv });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
-            throw;
-        }
+        var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, acquired, ct);
+        return Ok(new { conversione = conv });
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

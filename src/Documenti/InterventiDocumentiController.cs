@@ -141,16 +141,8 @@ public sealed class InterventiDocumentiController : ControllerBase
         var acquired = !info.CheckedOutByMe;
         if (acquired && !_repo.AcquireCheckout(fileId, user.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
-        try
-        {
-            var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-            return Ok(new { conversione = conv });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
-            throw;
-        }
+        var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, acquired, ct);
+        return Ok(new { conversione = conv });
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

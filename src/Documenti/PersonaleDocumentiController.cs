@@ -168,16 +168,8 @@ public sealed class PersonaleDocumentiController : ControllerBase
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Edit preparation runs only after the checkout is held, so any conversion happens under
         // the caller's lock.
-        try
-        {
-            var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, ct);
-            return Ok(new { conversione = conv });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, user.Id);
-            throw;
-        }
+        var conv = await _oo.PrepareEditAsync(Module, id, fileId, user.Id, acquired, ct);
+        return Ok(new { conversione = conv });
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

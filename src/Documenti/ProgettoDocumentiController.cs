@@ -145,16 +145,8 @@ public sealed class ProgettoDocumentiController : ControllerBase
         var acquired = !info.CheckedOutByMe;
         if (acquired && !_repo.AcquireCheckout(fileId, userId))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
-        try
-        {
-            var conv = await _oo.PrepareEditAsync(Module, id, fileId, userId, ct);
-            return Ok(new { conversione = conv });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, userId);
-            throw;
-        }
+        var conv = await _oo.PrepareEditAsync(Module, id, fileId, userId, acquired, ct);
+        return Ok(new { conversione = conv });
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

@@ -121,16 +121,8 @@ public sealed class PrivatoDocumentiController : ControllerBase
         if (acquired && !_repo.AcquireCheckout(fileId, u.Id))
             throw ApiException.Conflict("Il documento è già estratto in modifica da un altro utente");
         // Editor preparation runs only once the caller holds the checkout.
-        try
-        {
-            var conv = await _oo.PrepareEditAsync(Module, id, fileId, u.Id, ct);
-            return Ok(new { conversione = conv });
-        }
-        catch
-        {
-            if (acquired) _repo.ReleaseCheckoutById(fileId, u.Id);
-            throw;
-        }
+        var conv = await _oo.PrepareEditAsync(Module, id, fileId, u.Id, acquired, ct);
+        return Ok(new { conversione = conv });
     }
 
     [HttpPost("{id:int}/documenti/{fileId:int}/archive-onlyoffice")]

@@ -168,11 +168,20 @@ public sealed class AltriFileOnlyOfficeService
     /// </summary>
     public async Task<DocConversionResult?> PrepareEditAsync(
         Syrilio.Documenti.DocumentiModuleConfig module,
-        int recordId, int idFile, int userId, CancellationToken ct)
+        int recordId, int idFile, int userId, bool releaseCheckoutOnError, CancellationToken ct)
     {
-        // Unlike BuildConfigAsync, this path does not take the checkout; it only releases it when
-        // conversion fails.
-        var conversione = await ConvertUploadedIfLegacyAsync(module, recordId, idFile, userId, ct);
+        // Unlike BuildConfigAsync, this path does not take the checkout; it releases it when
+        // conversion fails, and when preparation throws if the caller took it for this request.
+        DocConversionResult? conversione;
+        try
+        {
+            conversione = await ConvertUploadedIfLegacyAsync(module, recordId, idFile, userId, ct);
+        }
+        catch
+        {
+            if (releaseCheckoutOnError) _repo.ReleaseCheckoutById(idFile, userId);
+            throw;
+        }
         if (conversione is { Fallita: true })
             _repo.ReleaseCheckoutById(idFile, userId);
         return conversione;
