@@ -471,9 +471,9 @@ public sealed class ModelloTagDataLoader
                 INNER JOIN CDATA_FIELDS CF ON CMV.ID_CDATA_FLD = CF.ID_CDATA_FLD
                 INNER JOIN CDATA_SECTIONS CS ON CF.ID_CDATA_SEC = CS.ID_CDATA_SEC
               WHERE CS.ATTIVO = 'Y' AND CF.ATTIVO = 'Y' AND CS.KORD_APP = 14 AND CMV.VALUE = @recordId
-                AND CF.CDATA_TYPE = CASE @kord WHEN 4 THEN 8 WHEN 5 THEN 9 WHEN 14 THEN 11 WHEN 22 THEN 12 WHEN 7 THEN 13 WHEN 38 THEN 14 WHEN 6 THEN 15 END
+                AND CF.CDATA_TYPE = @ctype
                 AND {HiddenClass.RowVisible("ETE")}) AS T
-            ORDER BY NRO_EVENTO", new { recordId, kord });
+            ORDER BY NRO_EVENTO", new { recordId, kord, ctype = CdataModuleLabel.TypeCodeForTargetKord(kord) });
 
         // The dataset always has these two columns, even when both lists are empty.
         return new ModelloTagDataset(new[]
