@@ -62,7 +62,7 @@ public sealed class WebUserPresence
             // older than the cutoff is dropped, whether revoked or not.
             if (!entry.Revoked && entry.LastSeen >= cutoff)
                 ids.Add(entry.UserId);
-            else if (entry.LastSeen < cutoff && _sessions.TryGetValue(sessionId, out var current) && current == entry)
+            else if (entry.LastSeen < cutoff)
                 _sessions.TryRemove(KeyValuePair.Create(sessionId, entry));
         }
         return ids;
