@@ -92,13 +92,12 @@ public static class InterventoChecklistCdata
 			CdataWriteRepository.DeleteIn(cespiteId, fieldId, tableValues, conn, tx, false);
 		else
 			CdataWriteRepository.UpsertIn(cespiteId, fieldId, tableValues, stored, conn, tx, false);
-		// History gets a row for every write except a cleared Boolean, which removes the live
-		// value and records no revision entry.
-		if (stored != null || type != CdataType.Boolean)
-			conn.Execute(
-				$"INSERT INTO {tableHist} (ID_CDATA_HIST_LIST,ID_CDATA_FLD,DATA,ID_DOMANDE) " +
-				"VALUES (@histId,@fieldId,@stored,@questionId)",
-				new { histId, fieldId, stored, questionId }, tx);
+		// History gets a row for every write, a cleared value included, so the newest revision
+		// read back by ReadValues is the cleared one.
+		conn.Execute(
+			$"INSERT INTO {tableHist} (ID_CDATA_HIST_LIST,ID_CDATA_FLD,DATA,ID_DOMANDE) " +
+			"VALUES (@histId,@fieldId,@stored,@questionId)",
+			new { histId, fieldId, stored, questionId }, tx);
 	}
 
 	/// <summary>Il piano di una modifica di check list: le scritture validate e le definizioni dei campi

@@ -1,5 +1,6 @@
 using Syrilio.Cdata;
 using Syrilio.Interventi;
+using Syrilio.Tests.Support;
 using Xunit;
 using Change = Syrilio.Interventi.InterventoChecklistCdataRules.Change;
 
@@ -39,5 +40,18 @@ public class InterventoChecklistCdataRulesTests
             Assert.StartsWith("Riga 4: ", refusals.Single().Message);
             Assert.Contains(refusal, refusals.Single().Message);
         }
+    }
+
+    [Fact]
+    public void Clearing_a_yes_no_answer_records_the_empty_value_in_the_history_it_is_read_from()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_CDATA_FLD,CDATA_NAME,CDATA_TYPE", [7, "Conforme", 3]), 50, 1, 1, 1);
+        using var conn = db.Create();
+
+        InterventoChecklistCdata.Prepare(conn, null, 9, [new Change(1, 7, false, "", null)], () => new HashSet<int> { 7 })
+            .Apply(conn, null, 9, 5, _ => 40);
+
+        var history = Assert.Single(db.Log, c => c.Sql.StartsWith("INSERT INTO CDATA_HIST_BOOLEAN_VALUES")).Args;
+        Assert.Equal([50, 7, 40, null], new[] { history["histId"], history["fieldId"], history["questionId"], history["stored"] });
     }
 }
