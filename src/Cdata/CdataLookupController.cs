@@ -35,7 +35,7 @@ public sealed class CdataLookupController(
         // An unknown kind gives 404 before any record is looked up.
         var typeCode = CdataModuleLabel.TypeCodeOfKind(kind)
             ?? throw ApiException.NotFound($"Tipo modulo \"{kind}\" sconosciuto");
-        var label = labels.Label(typeCode, id) ?? throw ApiException.NotFound("Record non trovato");
+        var label = labels.Label(typeCode, id, visibility.Create()) ?? throw ApiException.NotFound("Record non trovato");
         return new CdataLookupItem(id, label);
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using Dapper;
+using Syrilio.Common.Visibility;
 using Syrilio.Config;
 
 namespace Syrilio.Cdata;
@@ -121,7 +122,7 @@ public sealed class CdataModuleLabel
     public static int? TypeCodeOfKind(string kind) =>
         Map.Where(kv => kv.Value.Kind == kind).Select(kv => (int?)kv.Key).FirstOrDefault();
 
-    public static string? DecodeSql(int typeCode)
+    public static string? DecodeSql(int typeCode, VisibilityContext? ctx = null)
     {
         var d = DescriptorFor(typeCode);
         if (d == null)
@@ -134,21 +135,22 @@ public sealed class CdataModuleLabel
             ? Syrilio.Evento.Domain.HiddenClass.MaskedEventoLabel(d.VisAlias, d.LabelExpr)
             : d.LabelExpr;
         // The label column is aliased L because Label reads row.L; FromSql, IdCol and LabelExpr
-        // are spliced in as raw SQL, and only the id is passed as a parameter.
-        return $"SELECT {label} AS L FROM {d.FromSql} WHERE {d.IdCol} = @id";
+        // are spliced in as raw SQL, and the id and the visibility values are passed as parameters.
+        return $"SELECT {label} AS L FROM {d.FromSql} WHERE {d.IdCol} = @id"
+            + (ctx == null ? "" : ModuleVisibility.AndWhere(d.KordApp, d.VisAlias, ctx));
     }
 
-    public string? Label(int typeCode, int id)
+    public string? Label(int typeCode, int id, VisibilityContext? ctx = null)
     {
         // Unknown type codes return null without opening a connection.
-        var sql = DecodeSql(typeCode);
+        var sql = DecodeSql(typeCode, ctx);
         if (sql == null)
         {
             return null;
         }
         using var conn = _db.Create();
         // Any rows after the first are ignored.
-        var rows = conn.Query(sql, new { id }).ToList();
+        var rows = conn.Query(sql, ctx?.ParametersWith(new { id }) ?? (object)new { id }).ToList();
         if (rows.Count == 0)
         {
             return null;

@@ -86,20 +86,39 @@ public class CdataJobsTests
         Assert.Equal(8, db.Log.Count(l => l.Sql.StartsWith("INSERT INTO CDATA_HIST_") && l.Args.GetValueOrDefault("histListId") is 41));
     }
 
+    static System.Data.DataTable[] Visibility => [FakeDb.Rows("F", ["N"]), FakeDb.Rows("ID", [3]), FakeDb.Rows("KORD_APP,PRIV_PERS1,PRIV_PERS2")];
+
     static CdataLookupController Lookup(FakeDb db) =>
         new(new CdataLookupRepository(db), Signed.As(14, "E"), new VisibilityContextFactory(Signed.As(14, "E"), db), new CdataModuleLabel(db));
 
     [Fact]
     public void Lookup_pages_candidates_and_labels_records_of_a_known_kind()
     {
-        var visibility = new[] { FakeDb.Rows("F", ["N"]), FakeDb.Rows("ID", [3]), FakeDb.Rows("KORD_APP,PRIV_PERS1,PRIV_PERS2") };
-        var db = new FakeDb().Then(visibility, new[] { FakeDb.Rows("N", [7L]), FakeDb.Rows("ID,DESCR", [4, "A01 Trapano"]) }, FakeDb.Rows("L", ["  Mario Rossi "]));
+        var db = new FakeDb().Then(Visibility, new[] { FakeDb.Rows("N", [7L]), FakeDb.Rows("ID,DESCR", [4, "A01 Trapano"]) }, Visibility, FakeDb.Rows("L", ["  Mario Rossi "]));
         var page = Lookup(db).Candidates("articolo", " tra ", skip: -5, take: 500);
         Assert.Equal((7, "A01 Trapano"), (page.TotalCount, page.Items.Single().Descr));
         Assert.Equal((0, 100, "%tra%"), ((int)db.Log[1].Args["skip"]!, (int)db.Log[1].Args["take"]!, (string)db.Log[1].Args["like"]!));
         Assert.Equal("Mario Rossi", Lookup(db).Label("personale", 3).Descr);
 
         Assert.Equal(HttpStatusCode.NotFound, Signed.Fails(() => Lookup(new FakeDb()).Label("Articolo", 3)).Status);
-        Assert.Equal(HttpStatusCode.NotFound, Signed.Fails(() => Lookup(new FakeDb().Then(FakeDb.Rows("L"))).Label("clifor", 3)).Status);
+        Assert.Equal(HttpStatusCode.NotFound, Signed.Fails(() => Lookup(new FakeDb().Then(Visibility, FakeDb.Rows("L"))).Label("clifor", 3)).Status);
+    }
+
+    [Theory]
+    [InlineData("clifor", "GTR.ID_TIPI_CLIFOR = GCF_ANAGRAFICA.ID_TIPO_CONTO")]
+    [InlineData("contatto", "GTR.ID_TIPI_CLIFOR = a.ID_TIPO_CONTO")]
+    [InlineData("evento", "ERA.ID_AMBITO = e.ID_AMBITO")]
+    [InlineData("altraAnagrafica", "CP.ID_CESPITE = CES_ANAGRAFICA.ID_CESPITE")]
+    [InlineData("personale", "PTR.ID_TIPO_ANAGR = pa.ID_TIPO_ANAGR")]
+    [InlineData("progetto", "VPI.ID_PROGETTO = PRG_PROGETTI.ID_PROGETTO")]
+    [InlineData("documento", "DP.ID_CARTELLA = D.ID_CARTELLA")]
+    public void A_label_is_read_under_the_user_visibility_whatever_the_record_state(string kind, string rule)
+    {
+        var db = new FakeDb().Then(Visibility, FakeDb.Rows("L"));
+        Assert.Equal(HttpStatusCode.NotFound, Signed.Fails(() => Lookup(db).Label(kind, 3)).Status);
+        var (sql, args) = db.Log[^1];
+        Assert.Contains(rule, sql);
+        Assert.Equal((3, 5), ((int)args["id"]!, (int)args["idUtente"]!));
+        Assert.DoesNotContain(CdataModuleLabel.DescriptorForKind(kind)!.PickWhere!, sql);
     }
 }
