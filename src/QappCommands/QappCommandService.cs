@@ -262,7 +262,7 @@ public class QappCommandService
     public virtual async Task<QappCloseCheckDto> CheckChiudiDisposizione(int userId, QappContext ctx, CancellationToken ct)
     {
         // The hook name is fixed here, whatever hook the request carried.
-        var hook = _hooks.Resolve(ctx with { Hook = "DisplayChiudiDisposizione" });
+        var hook = _hooks.Resolve(ctx with { Hook = "ChiudiDisposizioneConfirmation" });
         var rows = CloseCheckRows(userId, hook);
         var notices = new List<string>();
         // The display check runs first. If it refuses, the close check fails with the display

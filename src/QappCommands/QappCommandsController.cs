@@ -126,7 +126,7 @@ public sealed class QappCommandsController : ControllerBase
             throw ApiException.Validation("kord", "Il controllo di chiusura riguarda le disposizioni di un evento.");
         var ctx = new QappContext(body.Kord, body.RecordId,
             DisposizioneId: body.DisposizioneId,
-            Hook: "DisplayChiudiDisposizione");
+            Hook: "ChiudiDisposizioneConfirmation");
         _gate.EnsureCanOpen(ctx);
         return _service.CheckChiudiDisposizione(_current.RequireUser().Id, ctx, ct);
     }
