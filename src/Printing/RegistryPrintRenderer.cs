@@ -122,10 +122,10 @@ public static class RegistryPrintRenderer
             using var bitmap = SKBitmap.Decode(bytes);
             if (bitmap is null || bitmap.Width == 0 || bitmap.Height == 0) return;
             // Full-width images fill the content width, others fit a 160-point box; both are
-            // capped to the height of an empty page.
+            // capped to the height of an empty page below its repeated section title.
             float width = fullWidth ? contentWidth : Math.Min(160, bitmap.Width);
             float height = bitmap.Height * width / bitmap.Width;
-            float maximum = fullWidth ? bottom - contentTop - 8 : 160;
+            float maximum = fullWidth ? bottom - contentTop - 31 - 8 : 160;
             if (height > maximum) { width *= maximum / height; height = maximum; }
             Need(height + 6);
             canvas!.DrawBitmap(bitmap, new SKRect(Margin, y, Margin + width, y + height));
@@ -269,6 +269,9 @@ public static class RegistryPrintRenderer
             // EMU: 635 per twip; a pixel counts as 0.75 points (15 twips).
             long width = Math.Min(maxTwips, bitmap.Width * 15L) * 635L;
             long height = width * bitmap.Height / bitmap.Width;
+            // Word does not split a picture, so it is capped to the height between the margins.
+            long maximum = (landscape ? 10466 : 15398) * 635L;
+            if (height > maximum) { width = maximum * bitmap.Width / bitmap.Height; height = maximum; }
             body.Append("<w:p><w:r><w:drawing><wp:inline>")
                 .Append($"<wp:extent cx=\"{width}\" cy=\"{height}\"/><wp:docPr id=\"{index}\" name=\"Immagine {index}\"/>")
                 .Append("<a:graphic><a:graphicData uri=\"http://schemas.openxmlformats.org/drawingml/2006/picture\"><pic:pic>")

@@ -94,6 +94,27 @@ public class RegistryPrintRendererTests
         Assert.True(System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type\s*/Page\b").Count >= 3);
     }
 
+    static RegistryPrintData TallImageNote() => new("Scheda", null, null, null,
+        [new RegistryPrintSection("note", "Note", [new RegistryPrintBlock("", [new("Note", PdfPages.NoteWithTallImage())])])]);
+
+    [Theory]
+    [InlineData("portrait", 842)]
+    [InlineData("landscape", 595)]
+    public void A_tall_note_image_ends_above_the_pdf_footer(string orientation, int pageHeight)
+    {
+        var pdf = RegistryPrintRenderer.Pdf(Options("pdf", orientation, "note"), TallImageNote());
+        Assert.InRange(Assert.Single(PdfPages.ImageBottoms(pdf)), pageHeight - 60, pageHeight - 42);
+    }
+
+    [Theory]
+    [InlineData("portrait", 15398)]
+    [InlineData("landscape", 10466)]
+    public void A_tall_note_image_fits_the_word_page_in_proportion(string orientation, long usableTwips)
+    {
+        var xml = DocumentXml(RegistryPrintRenderer.Docx(Options("docx", orientation, "note"), TallImageNote()));
+        Assert.Contains($"<wp:extent cx=\"{usableTwips * 635 / 3}\" cy=\"{usableTwips * 635}\"/>", xml);
+    }
+
     [Fact]
     public void Word_rich_text_keeps_styles_and_line_breaks()
     {
