@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net;
 using System.Text.RegularExpressions;
 using Syrilio.Cdata;
 using Syrilio.Printing;
@@ -115,6 +116,8 @@ public static class CliforPdfRenderer
         // Content stops 42 points above the bottom edge. That keeps it clear of the footer rule at
         // pageHeight - 31. The first call also opens the first page, because canvas is null then.
         void Need(float needed = LineHeight) { if (canvas == null || y + needed > pageHeight - 42) Begin(); }
+        // The height left on a fresh page, below the header and the repeated titles.
+        float Room() => pageHeight - 42 - contentTop - (sectionTitle == null ? 0 : 31) - (subsectionTitle == null ? 0 : 23);
         void Section(string text)
         {
             // The titles are cleared before Need so a page break here does not repeat the previous
@@ -215,7 +218,7 @@ public static class CliforPdfRenderer
                 float width = labelWidth, height = decoded.Height * width / decoded.Width;
                 // Caps image height at the usable page height, with the width shrunk by the same
                 // factor, so Need can always fit the image on a fresh page.
-                float maximum = pageHeight - 50 - 57;
+                float maximum = Room() - 8;
                 if (height > maximum) { float scale = maximum / height; height *= scale; width *= scale; }
                 Need(height + 8);
                 canvas!.DrawBitmap(decoded, new SKRect(Margin + 105, y + 3, Margin + 105 + width, y + 3 + height), null);
@@ -234,6 +237,8 @@ public static class CliforPdfRenderer
             // The first line takes 16 points and each further line takes 10. For example, 3
             // wrapped lines need 36 points.
             int height = 16 + Math.Max(0, wrapped.Length - 1) * 10;
+            // A value taller than a page flows line by line.
+            if (height + 2 > Room()) { RichField(label, WebUtility.HtmlEncode(clean)); return; }
             Need(height + 2);
             canvas!.DrawText(label + ":", Margin + 4, y + 10, SKTextAlign.Left, labelFont, heading);
             float textY = y + 10;
@@ -282,6 +287,8 @@ public static class CliforPdfRenderer
             // value give 40.
             int cellHeight = 10 + Math.Max(leftName.Length + Math.Max(1, leftValue.Length),
                 right is null ? 0 : rightName.Length + Math.Max(1, rightValue.Length)) * 10;
+            // A full-width value taller than a page flows line by line under its name, without a panel.
+            if (right is null && cellHeight + 3 > Room()) { RichField(left.Name ?? "Campo", "\n" + WebUtility.HtmlEncode(Plain(DisplayValue(left) ?? "—"))); return; }
             Need(cellHeight + 3);
             void Field(float x, CdataField field, IReadOnlyList<string> names, IReadOnlyList<string> values)
             {
@@ -304,6 +311,7 @@ public static class CliforPdfRenderer
             var leftLines = Wrap(Plain(left.Value), maxChars).ToArray();
             var rightLines = right is null ? Array.Empty<string>() : Wrap(Plain(right.Value.Value), maxChars).ToArray();
             int cellHeight = 25 + Math.Max(leftLines.Length, rightLines.Length) * 10;
+            if (right is null && cellHeight + 3 > Room()) { RichField(left.Label, "\n" + WebUtility.HtmlEncode(Plain(left.Value))); return; }
             Need(cellHeight + 3);
             void Field(float x, (string Label, string Value) field, IReadOnlyList<string> values)
             {
@@ -554,10 +562,10 @@ public static class CliforPdfRenderer
     /// </summary>
     static string? FormatDate(string? iso) => DateTime.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture) : iso;
     /// <summary>
-    /// For rgb() and rgba(), only the first three numbers are read, so alpha is ignored. Other text
+    /// For rgb() and rgba(), an alpha of 0 gives the fallback and any other is ignored. Other text
     /// goes to SKColor.TryParse, and anything unreadable gives the fallback colour.
     /// </summary>
-    static SKColor ParseColor(string? value, SKColor fallback) => string.IsNullOrWhiteSpace(value) ? fallback : Regex.Match(value, @"rgba?\s*\(\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)", RegexOptions.IgnoreCase) is { Success: true } m ? new(byte.Parse(m.Groups[1].Value), byte.Parse(m.Groups[2].Value), byte.Parse(m.Groups[3].Value)) : SKColor.TryParse(value, out var color) ? color : fallback;
+    static SKColor ParseColor(string? value, SKColor fallback) => string.IsNullOrWhiteSpace(value) ? fallback : Regex.Match(value, @"rgba?\s*\(\s*(\d+)\s*,\s*(\d+)\s*,\s*(\d+)", RegexOptions.IgnoreCase) is { Success: true } ? PrintText.Color(value) ?? fallback : SKColor.TryParse(value, out var color) ? color : fallback;
     static string? DisplayValue(CdataField field)
     {
         // The display label is preferred over the stored value. A boolean shows as "Sì" only when

@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Text;
 using Microsoft.AspNetCore.Http;
+using Syrilio.Cdata;
 using Syrilio.Clifor;
+using Syrilio.Collegamenti;
 using Syrilio.Contatti;
 using Syrilio.Printing;
 using Syrilio.Tests.Support;
@@ -55,5 +57,44 @@ public class CliforPrintTests
     {
         var bytes = CliforPdfRenderer.Render(Options("pdf", style), Data());
         Assert.Equal("%PDF", Encoding.ASCII.GetString(bytes, 0, 4));
+    }
+
+    static CliforPrintData WithNote(string note) => Data() with { Detail = Data().Detail with { NoteBodyHtml = note } };
+
+    [Theory]
+    [InlineData("portrait", 842)]
+    [InlineData("landscape", 595)]
+    public void A_tall_note_image_ends_above_the_footer(string orientation, int pageHeight)
+    {
+        var pdf = CliforPdfRenderer.Render(Options("pdf", "executive") with { Orientation = orientation }, WithNote(PdfPages.NoteWithTallImage()));
+        Assert.InRange(Assert.Single(PdfPages.ImageBottoms(pdf)), pageHeight - 60, pageHeight - 42);
+    }
+
+    [Theory]
+    [InlineData("anagrafica")]
+    [InlineData("dati-personalizzati")]
+    [InlineData("collegamenti")]
+    public void A_text_longer_than_a_page_flows_onto_more_pages(string section)
+    {
+        var text = string.Join("\n", Enumerable.Range(1, 100).Select(i => $"Riga{i}"));
+        var data = WithNote(text) with
+        {
+            CustomData = [new CdataSection(1, "Qualifica", [new CdataField(1, "Storia", "memo", null, null, null, false, false, false, null, text, null, null)])],
+            Links = new CollegamentiView([new CollegamentiGruppo(1, 14, "Eventi", "Reclami",
+                [new("N", "Numero", "string", false), new("T", "Titolo", "string", false), new("D", "Descrizione", "string", false)],
+                [new CollegamentoRow(1, 9, new Dictionary<string, object?> { ["N"] = "9", ["T"] = "Reso", ["D"] = text })])]),
+        };
+        var baselines = PdfPages.TextBaselines(CliforPdfRenderer.Render(Options("pdf", "executive") with { Sections = [section] }, data));
+        Assert.All(baselines, y => Assert.True(y <= 800 || y == 819, $"text at {y}"));   // 819 is the footer
+        Assert.True(baselines.Length > 100);
+    }
+
+    [Theory]
+    [InlineData("rgba(0, 0, 0, 0)", false)]
+    [InlineData("rgb(0, 0, 0)", true)]
+    public void A_transparent_note_background_is_not_painted_black(string background, bool black)
+    {
+        var pdf = CliforPdfRenderer.Render(Options("pdf", "executive"), WithNote($"<span style=\"background-color: {background}\">Nota</span>"));
+        Assert.Equal(black, PdfPages.Content(pdf).Contains("0 0 0 rg"));
     }
 }
