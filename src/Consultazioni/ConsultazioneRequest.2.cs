@@ -10,9 +10,9 @@ namespace Syrilio.Consultazioni;
 /// </summary>
 public sealed record ConsultazioneRequest(
     string TabId,
-    IReadOnlyDictionary<string, JsonElement> Criteria,
-    IReadOnlyList<int> CdataFieldIds,
-    RiferimentiRequest Riferimenti,
+    IReadOnlyDictionary<string, JsonElement>? Criteria,
+    IReadOnlyList<int>? CdataFieldIds,
+    RiferimentiRequest? Riferimenti,
     int? SubModuleId = null,
     int? RefTypeId = null)
 {

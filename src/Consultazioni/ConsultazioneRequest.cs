@@ -7,7 +7,7 @@ public sealed record ConsultazioneRequest(
     string TabId,
     IReadOnlyDictionary<string, JsonElement>? Criteria,
     IReadOnlyList<int>? CdataFieldIds,
-    RiferimentiRequest Riferimenti,
+    RiferimentiRequest? Riferimenti,
     int? SubModuleId = null,
     int? RefTypeId = null)
 {

@@ -1,4 +1,8 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
+using Microsoft.Extensions.DependencyInjection;
 using Syrilio.Common.Visibility;
 using Syrilio.Consultazioni;
 using Xunit;
@@ -74,5 +78,17 @@ public class ConsultazioneDescriptorTests
 
         Assert.Equal("Note", Assert.Single(controller.RefCdata("articoli", 12)).Name);
         Assert.Equal("tipoId", Signed.Fails(() => controller.RefCdata("articoli", 30)).Field);
+    }
+
+    [Fact]
+    public void A_search_naming_only_its_tab_passes_model_validation_and_builds()
+    {
+        var request = JsonSerializer.Deserialize<ConsultazioneRequest>("""{"tabId":"generale"}""", JsonSerializerOptions.Web)!;
+        using var services = new ServiceCollection().AddLogging().AddControllers().Services.BuildServiceProvider();
+        var action = new ActionContext(new DefaultHttpContext { RequestServices = services }, new(), new());
+        services.GetRequiredService<IObjectModelValidator>().Validate(action, null, "", request);
+
+        Assert.Empty(action.ModelState.Keys);
+        Assert.StartsWith("SELECT", ConsultazioneSqlBuilder.Build(DocumentiConsultazione.Descriptor, request, [], [], visibility: Vis).Sql.TrimStart());
     }
 }
