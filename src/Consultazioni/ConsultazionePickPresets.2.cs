@@ -186,6 +186,8 @@ public static class ConsultazionePickPresets
                     Locked(("ancheChiusi", "false")), "", null, null, null, "personale", false),
                 new("responsabileCespite", "generale",
                     Locked(("soloPotenziali", "false")), "PA.STATO <> '3'", null, null, null, "altre-anagrafiche", false),
+                new("dipendenteIntervento", "generale",
+                    Locked(("soloPotenziali", "false")), "PA.STATO <> '3'", null, null, null, "interventi", false),
                 Riferimento(7, "PA", null,
                     ("ancheChiusi", "true"), ("soloPotenziali", "false")),
             },

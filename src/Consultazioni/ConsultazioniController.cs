@@ -49,6 +49,7 @@ public sealed class ConsultazioniController(
         "progetti" => current.ProgettiPrivs(),
         "altre-anagrafiche" => current.AltreAnagrafichePrivs(),
         "documenti" => current.DocArchivioPrivs(),
+        "interventi" => current.InterventiPrivs(),
         _ => throw ApiException.Validation("module", "Modulo non riconosciuto: " + module),
     };
 

@@ -80,6 +80,16 @@ public class ConsultazioneDescriptorTests
         Assert.Equal("tipoId", Signed.Fails(() => controller.RefCdata("articoli", 30)).Field);
     }
 
+    [Theory]
+    [InlineData(23, "sql")]
+    [InlineData(7, "403")]   // the staff right alone does not open it
+    public void The_employee_pick_of_a_work_order_opens_under_the_work_order_right(int kord, string outcome)
+    {
+        var controller = new ConsultazioniController(null!, new ConsultazioneMetadataRepository(new Support.FakeDb()), null!, Signed.As(kord, "E"));
+
+        Signed.Outcome(outcome, () => controller.Metadata("personale", null, "dipendenteIntervento"));
+    }
+
     [Fact]
     public void A_search_naming_only_its_tab_passes_model_validation_and_builds()
     {
