@@ -19,7 +19,7 @@ namespace Syrilio.Calendar;
 public sealed record DisposizioneDettaglio(
     long? IdAttivita, long? IdEvento, string? DescrAttivita, DateTime DataPrevista, DateTime? DataEffettiva,
     int? IdTipoAttivita, string? DescrTipoAttivita, string? OraPrevista, string? OrarioFine,
-    string? DescrTitolo, long? NroEvento, string? Riferimenti, string? Descrizione, bool DescrizioneIsHtml,
+    string? DescrTitolo, string? NroEvento, string? Riferimenti, string? Descrizione, bool DescrizioneIsHtml,
     string? ClasseAmbito, string? DescrTipologia, string? Responsabile, string? Esecutore, string? Stato);
 
 /// <summary>
@@ -44,7 +44,7 @@ public sealed class DisposizioneDettaglioRepository(IDbConnectionFactory db)
             null, Cols.Str(r, "DESCR_TIPO_ATTIVITA"),
             TimeUtil.FractionOfDayToLocalTime(Cols.Dbl(r, "ORA_PREVISTA"))?.ToString("HH:mm"),
             TimeUtil.FractionOfDayToLocalTime(Cols.Dbl(r, "ORARIO_FINE"))?.ToString("HH:mm"),
-            Cols.Str(r, "DESCR_TITOLO"), long.TryParse(Cols.Str(r, "NRO_EVENTO"), out var nro) ? nro : null,
+            Cols.Str(r, "DESCR_TITOLO"), Cols.Str(r, "NRO_EVENTO"),
             Cols.Str(r, "RIFERIMENTI"), Cols.Str(r, "DESCRIZIONE"), Cols.IntOr(r, "DESCRIZIONE_IS_HTML") == 1,
             Cols.Str(r, "CLASSE_AMBITO"), Cols.Str(r, "DESCR_TIPOLOGIA"), Cols.Str(r, "RESPONSABILE"),
             Cols.Str(r, "ESECUTORE"), Cols.Str(r, "STATO"));

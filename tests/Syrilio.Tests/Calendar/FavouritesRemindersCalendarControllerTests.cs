@@ -139,6 +139,15 @@ public class FavouritesRemindersCalendarControllerTests
         Assert.Equal("<p>x</p>", Assert.IsType<CalendarNote>(Assert.IsType<OkObjectResult>(c.Get()).Value).Html);
     }
 
+    // ---- Disposition popup ----
+
+    [Fact]
+    public void Disposition_popup_keeps_the_event_number_as_written()
+    {
+        var db = new FakeDb().Then(FakeDb.Rows("ID_ATTIVITA,NRO_EVENTO", [40, "NC-2026/007"]));
+        Assert.Equal("NC-2026/007", new DisposizioneDettaglioRepository(db).Get(40)!.NroEvento);
+    }
+
     // ---- Calendar moves ----
 
     [Theory]
