@@ -83,15 +83,15 @@ public sealed class ValutazioniNotificheSource : IImpegnoSource
         DateTime? end = Cols.Dt(r, "DATA_NEXT_VAL")?.Date.AddHours(9);
         return new Impegno(
             Key: Impegno.KeyFor(2, sourceId, resp),
-            Id: sourceId, EventType: 2, KindId: 25,
+            SourceId: sourceId, EventType: 2, KordApp: 25,
             Title: title, Start: end, End: end?.AddMinutes(30),
-            AllDay: false, SortOrder: 17, Color: _palette.ColorForKord(25),
-            Responsible: resp,
-            Description: title)
+            AllDay: false, IconIndex: 17, Color: _palette.ColorForKord(25),
+            ResourceId: resp,
+            Descr: title)
         {
             TargetKord = 25,
             TargetId = conto,
-            Responsible = resp,
+            Responsible = null,
             Reference = Cols.Str(r, "RAGIONE_SOCIALE"),
             ReferenceNumber = Cols.Str(r, "COD_CONTO"),
             ItemType = Cols.Str(r, "DESCR_TIPOLOGIA"),
