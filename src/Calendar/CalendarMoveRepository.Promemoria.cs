@@ -19,7 +19,15 @@ public sealed partial class CalendarMoveRepository {
     {
         var a = Row(conn, tx, DisposizioneRowSql, id);
         var owner = Cols.Integer(a, "OWNER");
-        Authorise(owner, 14, mayWrite);
+        // A function's disposition has a card for each holder in the event's company; any of them counts.
+        Authorise(owner, 14, (o, kord) => mayWrite(o, kord) || conn.Query<int>("""
+            SELECT VUD.ID_UTENTE FROM EVA_ATTIVITA EA
+            INNER JOIN EVA_TESTATA_EVENTO ETE ON ETE.ID_EVENTO = EA.ID_EVENTO
+            INNER JOIN MSQ_PERS_FUNZIONI MPF ON MPF.ID_FUNZIONE = EA.ID_RESP_ATTIVITA
+                                            AND (MPF.PROF_ID = ETE.PROF_ID OR ETE.PROF_ID IS NULL)
+            INNER JOIN V_UTENTI_DIPENDENTI VUD ON VUD.ID_DIPENDENTE = MPF.ID_DIPENDENTE
+            WHERE EA.ID_ATTIVITA = @id AND EA.IS_FUNCTION = 'Y' AND VUD.ID_UTENTE IS NOT NULL
+            """, new { id }, tx).Any(holder => mayWrite(holder, kord)));
         RequireEtag(etag, ImpegnoEtags.EventiDisp(
             Cols.Dt(a, "DATA_PREVISTA"), Cols.Dbl(a, "ORA_PREVISTA"),
             Cols.Dbl(a, "ORARIO_FINE"), Cols.Dt(a, "DATA_EFFETTIVA")));

@@ -89,8 +89,11 @@ public sealed partial class CalendarMoveRepository {
             """, id);
         var owner = Cols.Integer(a, "OWNER");
         // The order is permission, then ETag, then rules: a forbidden caller gets 403 even when
-        // its snapshot is stale. The right on all project activities passes any of them.
-        if (!all) Authorise(owner, 38, mayWrite);
+        // its snapshot is stale. The right on all project activities passes any of them, and the
+        // project's responsible counts as an owner.
+        if (!all) Authorise(owner, 38, (o, kord) => mayWrite(o, kord) || (mayWrite(userId, kord)
+            && conn.QueryFirstOrDefault<int?>("SELECT ID_RESPONSABILE FROM PRG_PROGETTI WHERE ID_PROGETTO = @progetto",
+                new { progetto = Cols.Integer(a, "ID_PROGETTO") }, tx) == userId));
         RequireEtag(etag, ImpegnoEtags.PrgAttivita(
             Cols.Dt(a, "DATA_ATTIVITA"), Cols.Dbl(a, "ORA_INIZIO"),
             Cols.Dbl(a, "ORA_FINE"), Cols.Str(a, "PROGRAMMATA")));

@@ -170,6 +170,34 @@ public class FavouritesRemindersCalendarControllerTests
         Assert.StartsWith("UPDATE", db.Log[^1].Sql.Trim());
     }
 
+    // Moves item 40 as Rossi (5), who holds no grant over other users' agendas; the item's OWNER is another user.
+    static void MoveAsRossi(string outcome, string kind, string etag, int kord, string grants, System.Data.DataTable item, System.Data.DataTable others)
+    {
+        var db = new FakeDb { Transactions = true }.Then(item, FakeDb.Rows("ID_ALTRO_UTENTE,VISUALIZZA,CHIUDE"), others, null, null);
+        var current = As(kord, grants);
+        var c = new CalendarWriteController(new CalendarMoveRepository(db), null!,
+            new CalendarWriteAccess(new CalendarPrivilegesRepository(), db, current), current) { ControllerContext = Ctx() };
+        var input = new MoveInput(new DateTime(2026, 12, 10, 9, 0, 0), 60, etag);
+        if (outcome == "403") Outcome(outcome, () => c.Move(kind, 40, input));
+        else Assert.IsType<NoContentResult>(c.Move(kind, 40, input));
+        Assert.Equal(outcome == "204", db.Log.Any(l => l.Sql.Trim().StartsWith("UPDATE")));
+    }
+
+    [Theory]
+    [InlineData(5, "204")]
+    [InlineData(8, "403")]
+    public void Any_holder_of_the_function_moves_its_disposition(int secondHolder, string outcome)
+        => MoveAsRossi(outcome, "eventi-disp", ImpegnoEtags.EventiDisp(null, null, null, null), 14, "U",
+            FakeDb.Rows("ID_EVENTO,OWNER", [3, 7], [3, secondHolder]), FakeDb.Rows("ID_UTENTE", [7], [secondHolder]));
+
+    [Theory]
+    [InlineData(5, "U", "204")]
+    [InlineData(5, "E", "403")]
+    [InlineData(8, "U", "403")]
+    public void The_project_responsible_moves_anothers_activity(int responsible, string grants, string outcome)
+        => MoveAsRossi(outcome, "prg-attivita", ImpegnoEtags.PrgAttivita(null, null, null, "Y"), 38, grants,
+            FakeDb.Rows("ID_PROGETTO,PROGRAMMATA,OWNER", [3, "Y", 7]), FakeDb.Rows("ID_RESPONSABILE", [responsible]));
+
     // ---- Message notifications ----
 
     static MessaggiRepository Messages(FakeDb db) => new(db, null!, null!, null!, null!, null!, null!);
