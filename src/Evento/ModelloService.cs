@@ -13,10 +13,10 @@ public sealed record ModelloForm(int? IdClasse, int? IdAmbito, int? IdTipologia,
 }
 
 /// <summary>
-/// Testata may be null, so a save can carry the workflow graph alone; ReservedId and
+/// Workflow may be null, so a save can carry the header alone; ReservedId and
 /// CopyFoglioFromId default to 0 when not given.
 /// </summary>
-public sealed record ModelloFullForm(ModelloForm? Testata, WorkflowGraphForm Workflow, int ReservedId = 0, int CopyFoglioFromId = 0);
+public sealed record ModelloFullForm(ModelloForm Testata, WorkflowGraphForm? Workflow, int ReservedId = 0, int CopyFoglioFromId = 0);
 /// <summary>
 /// NodeIds and ResultIds map graph keys (strings) to integer ids.
 /// </summary>

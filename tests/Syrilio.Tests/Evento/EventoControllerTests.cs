@@ -1,5 +1,8 @@
 using System.Net;
+using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
+using Microsoft.Extensions.DependencyInjection;
 using Syrilio.Common;
 using Syrilio.Evento;
 using Syrilio.Evento.Workflow;
@@ -116,6 +119,21 @@ public class EventoControllerTests
         var wf = WfDefinitionLoader.Load(new FakeDb().Then(FakeDb.Rows("ID_STEP"), flows, null).Create(), null, 4);
         Assert.Equal(11, wf.StartFlow()?.IdNextStep);
         Assert.True(WorkflowAdvancer.Decide(wf, 11, 20).Stop);
+    }
+
+    private static string[] RefusedFields(string json)
+    {
+        using var services = new ServiceCollection().AddLogging().AddControllers().Services.BuildServiceProvider();
+        var action = new ActionContext(new Microsoft.AspNetCore.Http.DefaultHttpContext { RequestServices = services }, new(), new());
+        services.GetRequiredService<IObjectModelValidator>().Validate(action, null, "", JsonSerializer.Deserialize<ModelloFullForm>(json, JsonSerializerOptions.Web));
+        return action.ModelState.Keys.ToArray();
+    }
+
+    [Fact]
+    public void A_full_save_needs_the_header_and_not_the_graph()
+    {
+        Assert.Empty(RefusedFields("""{"testata":{"descr":"Guasto","workflowType":"N"}}"""));
+        Assert.Equal(["Testata"], RefusedFields("""{"workflow":{"graphVersion":"v","nodes":[],"edges":[]}}"""));
     }
 
     [Fact]
