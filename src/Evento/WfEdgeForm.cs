@@ -9,7 +9,7 @@ public sealed record WfEdgeForm(
     int? Id,
     string FromKey,
     string ToKey,
-    string ResultKey,
+    string? ResultKey,
     string Points,
     int? FromPointIndex,
     int? ToPointIndex,

@@ -94,4 +94,4 @@ public sealed record WorkflowGraph(
     List<string> CurrentStepIds, List<string> MultipleStepIds,
     string? GraphVersion = null);
 
-public sealed record WorkflowGraphForm(string GraphVersion, List<WfNodeForm> Nodes, List<WfEdgeForm> Edges);
+public sealed record WorkflowGraphForm(string? GraphVersion, List<WfNodeForm> Nodes, List<WfEdgeForm> Edges);

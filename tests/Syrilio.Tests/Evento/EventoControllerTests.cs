@@ -137,6 +137,15 @@ public class EventoControllerTests
     }
 
     [Fact]
+    public void A_new_graph_has_no_version_and_its_start_link_no_result()
+    {
+        Assert.Empty(RefusedFields("""
+            {"testata":{"descr":"Guasto","workflowType":"C"},
+             "workflow":{"nodes":[{"key":"s","blockType":"S","description":"","results":[]}],"edges":[{"key":"sa","fromKey":"s","toKey":"a","points":""}]}}
+            """));
+    }
+
+    [Fact]
     public void The_qr_sheet_lists_models_with_a_named_link_and_prints_only_those()
     {
         var slug = UrlTokenInfoContent.Serialize(UrlTokenConfig.Defaults() with { CustomSlug = "guasti" }, 4);
