@@ -40,7 +40,7 @@ public sealed class WorkflowWriteRepository : IWorkflowWriteRepository
         var nodeIds = new Dictionary<string, int>();
         var resultIds = new Dictionary<string, int>();
         foreach (var n in form.Nodes)
-            nodeIds[n.Key] = n.Id is > 0 ? n.Id.Value : Sequences.NextId(conn, tx, "WKFN_ID_STEP");
+            nodeIds[n.Key] = !createMode && n.Id is > 0 ? n.Id.Value : Sequences.NextId(conn, tx, "WKFN_ID_STEP");
         var keepSteps = nodeIds.Values.ToList();
 
         // Flows, step checklists and step activities are rewritten from the posted graph.
@@ -77,7 +77,7 @@ public sealed class WorkflowWriteRepository : IWorkflowWriteRepository
 
             foreach (var r in n.Results ?? new List<WfResultForm>())
             {
-                var rid = r.Id is > 0 ? r.Id.Value : Sequences.NextId(conn, tx, "WKFN_ID_RESULT");
+                var rid = !createMode && r.Id is > 0 ? r.Id.Value : Sequences.NextId(conn, tx, "WKFN_ID_RESULT");
                 resultIds[r.Key] = rid;
                 var rp = new { rid, id, t = templateId, descr = r.Description };
                 if (conn.Execute("UPDATE WKF_RESULTS SET ID_STEP=@id, RESULT_DESCRIPTION=@descr WHERE ID_RESULT=@rid AND ID_TEMPLATE_EVENTO=@t", rp, tx) == 0)

@@ -146,6 +146,18 @@ public class EventoControllerTests
     }
 
     [Fact]
+    public void A_model_created_from_the_graph_of_another_gets_steps_and_results_of_its_own()
+    {
+        WfEdgeForm Edge(string from, string to, string? result = null) => new(from + to, null, from, to, result, "", null, null);
+        var graph = new WorkflowGraphForm("v", [Node("s", "S") with { Id = 71 }, Node("a", "A", [new("r", 81, "Fatto")]) with { Id = 72 }, Node("e", "E") with { Id = 73 }],
+            [Edge("s", "a"), Edge("a", "e", "r")]);
+        var db = new FakeDb { Transactions = true }.Then(false, 1, 1, 10, 11, 12, 0, 0, 0, 0, 0, 0, 1, 0, 1, 20, 0, 1, 0, 1, 40, 1, 41, 1, null, null, null);
+        var created = new ModelloFullWriteService(db, new(db), new(db)).Create(Form("C", null) with { IdClasse = 2 }, graph, reservedId: 5);
+        Assert.Equal((10, 11, 12, 20), (created.NodeIds!["s"], created.NodeIds["a"], created.NodeIds["e"], created.ResultIds!["r"]));
+        Assert.Empty(db.Results);
+    }
+
+    [Fact]
     public void The_qr_sheet_lists_models_with_a_named_link_and_prints_only_those()
     {
         var slug = UrlTokenInfoContent.Serialize(UrlTokenConfig.Defaults() with { CustomSlug = "guasti" }, 4);
