@@ -67,9 +67,9 @@ public sealed class ModelloFullWriteService
         WorkflowSaveResult? saveResult = null;
         if (isWorkflow && workflow != null)
         {
-            // replaceAll: true because a new template has no existing graph to keep. Null means
+            // createMode: true because a new template has no existing graph to keep. Null means
             // the template row is missing.
-            saveResult = _workflow.SaveGraphCore(conn, tx, id, workflow, replaceAll: true);
+            saveResult = _workflow.SaveGraphCore(conn, tx, id, workflow, createMode: true);
             if (saveResult == null) throw ApiException.NotFound($"Modello {id} inesistente");
         }
 
@@ -139,8 +139,8 @@ public sealed class ModelloFullWriteService
         }
         else if (workflow != null)
         {
-            // replaceAll: false keeps graph parts the form does not replace.
-            saveResult = _workflow.SaveGraphCore(conn, tx, id, workflow, replaceAll: false);
+            // createMode: false checks the posted graph version against the stored one.
+            saveResult = _workflow.SaveGraphCore(conn, tx, id, workflow, createMode: false);
             if (saveResult == null) throw ApiException.NotFound($"Modello {id} inesistente");
         }
 
