@@ -30,9 +30,9 @@ public sealed record FunzioneDetail(
         Cod:              Cols.Str(r, "COD_FUNZIONE") ?? "",
         Descr:            Cols.Str(r, "DESCR_FUNZIONE") ?? "",
         Attiva:           Cols.IsY(r, "ATTIVA"),
-        Colore:           Cols.IntOr(r, "COLORE", 0),
+        Colore:           Cols.IntOr(r, "COLORE", 0xFFFFFF),
         Forma:            Cols.IntOr(r, "FORMA", 0),
-        Team:             Cols.IntOr(r, "TEAM", 0),
+        Team:             Cols.IntOr(r, "TEAM", 1),
         VisualizzaMembri: Cols.IsY(r, "VISUALIZZA_MEMBRI"),
         Note:             Cols.Str(r, "NOTE"),
         SnapshotHash:     FunzioneSnapshot.Hash(r.Where(c => c.Key is not ("ID_FUNZIONE" or "ID_TEMPLATE" or "HAS_COLLEGAMENTI"))

@@ -29,6 +29,19 @@ public class FunzioniJobsTests
     }
 
     [Fact]
+    public void A_function_stored_without_colour_and_team_takes_new_ones_over_its_detail()
+    {
+        object?[] stored = ["F1", "Funzione", "Y", null, 0, null, "Y", null];
+        var row = () => FakeDb.Rows(string.Join(",", FunzioneWriteRepository.Editable), stored);
+        var db = new FakeDb { Transactions = true }.Then(row(), row(), 1, 1);
+        var detail = new FunzioneRepository(db).FindById(4)!;
+        var loaded = new FunzioneForm { Cod = detail.Cod, Descr = detail.Descr, Colore = detail.Colore, Team = detail.Team };
+        Funzioni(db).Update(4, loaded with { Colore = 255, Team = 2, Loaded = loaded });
+        var update = db.Log.Single(l => l.Sql.StartsWith("UPDATE MSQ_FUNZIONI")).Args;
+        Assert.Equal((255, 2), ((int)update["colore"]!, (int)update["team"]!));
+    }
+
+    [Fact]
     public void References_answer_both_directions_mapped_from_their_rows()
     {
         var db = new FakeDb().Then(FakeDb.Rows("RC_TYPE,KORD_ID,REF_NAME,REFERENCE_VALUE,CONTATTO_NAME", ["REFERENCE", 5, "Cliente", "Ditta Srl", ""]),
