@@ -3,13 +3,13 @@ using Syrilio.Common;
 namespace Syrilio.Privati;
 
 /// <summary>
-/// Form model for editing a person. Codice and Cognome are declared non-nullable and every other
+/// Form model for editing a person. Cognome is declared non-nullable and every other
 /// field may be null. Loaded is itself a PrivatoForm, so it can nest.
 /// </summary>
 public sealed record PrivatoForm
 {
     public int? IdTipoAnagr { get; init; }
-    public string Codice { get; init; }
+    public string? Codice { get; init; }
     public string Cognome { get; init; }
     public string? Nome { get; init; }
     public string? Indirizzo { get; init; }
