@@ -141,8 +141,11 @@ public class EventoPreviewRepository
                 titoli.GetValueOrDefault(id),
                 refs.TryGetValue(id, out var rr) ? rr.Item1 : null,
                 refs.TryGetValue(id, out var rc) ? rc.Item2 : 0,
-                contacts.GetValueOrDefault(id) ?? Array.Empty<PreviewContact>()));
+                contacts.GetValueOrDefault(id) ?? Array.Empty<PreviewContact>(), NroEvento: null, Classe: null));
     }
+
+    private static string? Str(IDictionary<string, object?> r, string k) => r.Str(k);
+    private static int IntOr(IDictionary<string, object?> r, string k, int def) => r.IntOr(k, def);
 }
 
 /// <summary>Testo del tooltip ("RefVal - Titolo",
