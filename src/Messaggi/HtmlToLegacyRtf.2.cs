@@ -49,7 +49,7 @@ internal static class HtmlToLegacyRtf
                 // Block tags add a paragraph break only when closed, so consecutive blocks leave
                 // no blank line.
                 case "div" or "p" when closing:
-                case "tr" when closing:
+                case "tr" or "ul" or "ol" when closing:
                     output.Append(@"\par ");
                     break;
                 case "br":

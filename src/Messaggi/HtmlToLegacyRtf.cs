@@ -57,7 +57,7 @@ internal static class HtmlToLegacyRtf
                 case "div" or "p": if (close) output.Append("\\par "); break;
                 case "br": output.Append("\\line "); break;
                 case "li": if (!close) output.Append("\\par \\bullet\\tab "); break;
-                case "tr": if (close) output.Append("\\par "); break;
+                case "tr" or "ul" or "ol": if (close) output.Append("\\par "); break;
                 case "td" or "th": if (close) output.Append("\\tab "); break;
                 case "hr": output.Append("\\par ----------------------------------------\\par "); break;
             }

@@ -29,6 +29,15 @@ public class MessaggiRulesTests
     public void Unknown_seed_mode_is_refused()
         => Assert.Equal("mode", Assert.Throws<ApiException>(() => MessaggiRules.ParseSeedMode("print")).Field);
 
+    [Theory]
+    [InlineData("ul")]
+    [InlineData("ol")]
+    public void Text_after_a_list_is_stored_apart_from_the_last_item(string list)
+    {
+        var (_, rtf) = MessaggiRules.StoredBody($"<{list}><li>Aula 1</li></{list}><p>20 posti</p>");
+        Assert.Contains(@"Aula 1\par 20 posti", rtf);
+    }
+
     [Fact]
     public void Attachment_with_bad_content_is_refused()
         => Assert.Equal("allegati", Assert.Throws<ApiException>(() => MessaggiRules.Attachment(new("a.txt", "%%"))).Field);
