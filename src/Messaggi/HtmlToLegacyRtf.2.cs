@@ -8,7 +8,7 @@ internal static class HtmlToLegacyRtf
 {
     public static bool LooksLikeHtml(string? value)
         => !string.IsNullOrWhiteSpace(value)
-            && Regex.IsMatch(value, @"<\/?[a-z][\s\S]*>", RegexOptions.IgnoreCase);
+            && Regex.IsMatch(value, @"<\/?[a-z][a-z0-9]*([\s/][\s\S]*)?>", RegexOptions.IgnoreCase);
 
     public static string Convert(string? html)
     {

@@ -38,6 +38,14 @@ public class MessaggiRulesTests
         Assert.Contains(@"Aula 1\par 20 posti", rtf);
     }
 
+    [Theory]
+    [InlineData("Scrivi a Mario <mario@example.com>", "Scrivi a Mario <mario@example.com>")]
+    [InlineData("Vedi <https://example.com/a>", "Vedi <https://example.com/a>")]
+    [InlineData("uno<br/>due", @"uno\line due")]
+    [InlineData("<p class=\"a\">uno", @"\f0 uno}")]
+    public void Address_in_angle_brackets_is_stored_as_text_and_a_tag_is_not(string testo, string stored)
+        => Assert.Contains(stored, MessaggiRules.StoredBody(testo).Rtf);
+
     [Fact]
     public void Attachment_with_bad_content_is_refused()
         => Assert.Equal("allegati", Assert.Throws<ApiException>(() => MessaggiRules.Attachment(new("a.txt", "%%"))).Field);
