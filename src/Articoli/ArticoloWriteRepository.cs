@@ -192,6 +192,7 @@ public sealed class ArticoloWriteRepository : IArticoloWriteRepository
     public int Update(int id, ArticoloForm f, string? noteHtml, string? noteTxt, IDictionary<string, object?> prior)
     {
         using var conn = _db.Create();
+        noteTxt ??= NoteHtml.PlainOnly(conn, "ART_ANAGRAFICA", "ID_ARTICOLO", id);
         // The SET list comes from UpdateCols, so each entry there needs a matching dp.Add with the
         // same parameter name below.
         var cols = UpdateCols.Select(c => $"{c.Col} = @{c.Param}").ToList();

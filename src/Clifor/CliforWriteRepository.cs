@@ -157,6 +157,7 @@ public sealed class CliforWriteRepository(IDbConnectionFactory db, SyrilioDbCont
         IDictionary<string, object?>? prior, int? cascadeProfId)
     {
         using var c = db.Create();
+        noteTxt ??= NoteHtml.PlainOnly(c, "GCF_ANAGRAFICA", "ID_CONTO", id);
         // The SET list follows the UpdateCols order. Every @name it uses must have a matching
         // p.Add below.
         var set = UpdateCols.Select(x => $"{x.Col} = @{x.Param}").ToList();

@@ -1,5 +1,8 @@
+using System.Data;
 using System.Net;
 using System.Text.RegularExpressions;
+using Dapper;
+using Syrilio.Config;
 
 namespace Syrilio.Common;
 
@@ -32,4 +35,9 @@ public static class NoteHtml
         t = Regex.Replace(t, @"[ \t]+", " ").Trim();
         return t.Length == 0 ? null : t;
     }
+
+    /// <summary>The plain note of a row that has no HTML note: the form does not show it, so a save without a note keeps it.</summary>
+    public static string? PlainOnly(IDbConnection conn, string table, string keyColumn, int id) =>
+        conn.ExecuteScalar<string?>($"SELECT NOTE_TXT FROM {table} WHERE {keyColumn} = @id"
+            + (SchemaColumns.Has(conn, table, "NOTE_HTML") ? " AND NOTE_HTML IS NULL" : ""), new { id });
 }

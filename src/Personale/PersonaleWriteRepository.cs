@@ -236,6 +236,7 @@ public sealed class PersonaleWriteRepository : IPersonaleWriteRepository
     public int Update(int id, PersonaleForm f, string? noteHtml, string? noteTxt, IDictionary<string, object?> prior)
     {
         using var c = _db.Create();
+        noteTxt ??= NoteHtml.PlainOnly(c, "PER_ANAGRAFICA", "ID_DIPENDENTE", id);
         // UpdateCols keeps the legacy e-mail swap: EMAIL_SECONDARIA takes the form's Email and
         // E_MAIL takes EmailSecondaria, matching FormOf and CreateWithNewId.
         var set = UpdateCols.Select(col => $"{col.Col} = @{col.Param}").ToList();

@@ -104,6 +104,7 @@ public sealed class PrivatoWriteRepository : IPrivatoWriteRepository
         IDictionary<string, object> prior)
     {
         using var c = _db.Create();
+        noteTxt ??= NoteHtml.PlainOnly(c, "CIT_ANAGRAFICA", "ID_CITTADINI", id);
 
         // NOTE_HTML e NOTE_TXT come nella Create.
         string hasNote = SchemaColumns.Has(c, "CIT_ANAGRAFICA", "NOTE_HTML", null) ? ",NOTE_HTML=@noteHtml" : "";

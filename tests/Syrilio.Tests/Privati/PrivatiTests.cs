@@ -40,7 +40,7 @@ public class PrivatiTests
     public void Update_is_guarded_by_the_values_read(int updated, System.Net.HttpStatusCode? status)
     {
         var stored = new Dictionary<string, object?> { ["ID_TIPO_ANAGR"] = 2, ["CODICE"] = "P1", ["COGNOME"] = "Bianchi", ["NOME"] = "Anna", ["STATO"] = "3" };
-        var db = new FakeDb().Then(Table([new Dictionary<string, object?> { ["STATO_ATTIVO"] = "Y", ["MATRICOLA"] = "N" }]), Table([stored]), 0, updated);
+        var db = new FakeDb().Then(Table([new Dictionary<string, object?> { ["STATO_ATTIVO"] = "Y", ["MATRICOLA"] = "N" }]), Table([stored]), 0, null, updated);
         var form = Anna with { Telefono = "0212345", SnapshotHash = PrivatoSnapshot.Hash(new Dictionary<string, object?>(stored)) };
         var call = () => new PrivatiController(null!, new PrivatoWriteService(new PrivatoWriteRepository(db)), As(Kord, "EU")).Update(9, form);
         if (status is { } st) { Assert.Equal(st, Fails(() => call()).Status); return; }
