@@ -1,8 +1,4 @@
 using System.Text.Json;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
-using Microsoft.Extensions.DependencyInjection;
 using Syrilio.Common.Visibility;
 using Syrilio.Consultazioni;
 using Xunit;
@@ -94,11 +90,8 @@ public class ConsultazioneDescriptorTests
     public void A_search_naming_only_its_tab_passes_model_validation_and_builds()
     {
         var request = JsonSerializer.Deserialize<ConsultazioneRequest>("""{"tabId":"generale"}""", JsonSerializerOptions.Web)!;
-        using var services = new ServiceCollection().AddLogging().AddControllers().Services.BuildServiceProvider();
-        var action = new ActionContext(new DefaultHttpContext { RequestServices = services }, new(), new());
-        services.GetRequiredService<IObjectModelValidator>().Validate(action, null, "", request);
 
-        Assert.Empty(action.ModelState.Keys);
+        Assert.Empty(Support.Http.RefusedFields(request));
         Assert.StartsWith("SELECT", ConsultazioneSqlBuilder.Build(DocumentiConsultazione.Descriptor, request, [], [], visibility: Vis).Sql.TrimStart());
     }
 }

@@ -1,8 +1,6 @@
 using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
-using Microsoft.Extensions.DependencyInjection;
 using Syrilio.Common;
 using Syrilio.Evento;
 using Syrilio.Evento.Workflow;
@@ -121,13 +119,8 @@ public class EventoControllerTests
         Assert.True(WorkflowAdvancer.Decide(wf, 11, 20).Stop);
     }
 
-    private static string[] RefusedFields(string json)
-    {
-        using var services = new ServiceCollection().AddLogging().AddControllers().Services.BuildServiceProvider();
-        var action = new ActionContext(new Microsoft.AspNetCore.Http.DefaultHttpContext { RequestServices = services }, new(), new());
-        services.GetRequiredService<IObjectModelValidator>().Validate(action, null, "", JsonSerializer.Deserialize<ModelloFullForm>(json, JsonSerializerOptions.Web));
-        return action.ModelState.Keys.ToArray();
-    }
+    private static string[] RefusedFields(string json) =>
+        Http.RefusedFields(JsonSerializer.Deserialize<ModelloFullForm>(json, JsonSerializerOptions.Web)!);
 
     [Fact]
     public void A_full_save_needs_the_header_and_not_the_graph()

@@ -1,7 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
-using Microsoft.Extensions.DependencyInjection;
 using Syrilio.Collegamenti;
 using Syrilio.Common;
 using Syrilio.Privati;
@@ -82,11 +79,8 @@ public class PrivatiTests
     [Fact]
     public void A_person_without_code_passes_the_request_validation_when_the_type_needs_none()
     {
-        using var app = new SyrilioAppFactory();
         var form = Anna with { Codice = null, Loaded = Anna with { Codice = null } };
-        var request = new ActionContext { HttpContext = new DefaultHttpContext { RequestServices = app.Services } };
-        app.Services.GetRequiredService<IObjectModelValidator>().Validate(request, null, "", form);
-        Assert.Empty(request.ModelState.Keys);
+        Assert.Empty(Http.RefusedFields(form));
         Assert.Empty(Errors(form, new PrivatoTipoFlags(StatoAttivo: true, MatricolaRichiesta: false)));
     }
 

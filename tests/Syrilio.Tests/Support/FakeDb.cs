@@ -5,6 +5,8 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
@@ -153,6 +155,15 @@ public static class Http
 
     public static CurrentUser Current(HttpContext ctx, Privs? privs = null) =>
         new(new HttpContextAccessor { HttpContext = ctx }, privs ?? new Privs());
+
+    /// <summary>The fields of a request body that the program's model validation refuses with 400.</summary>
+    public static string[] RefusedFields(object body)
+    {
+        using var app = new SyrilioAppFactory();
+        var action = new ActionContext { HttpContext = new DefaultHttpContext { RequestServices = app.Services } };
+        app.Services.GetRequiredService<IObjectModelValidator>().Validate(action, null, "", body);
+        return action.ModelState.Keys.ToArray();
+    }
 }
 
 /// <summary>A tiny in-memory host with the given services and pipeline.</summary>
