@@ -11,11 +11,11 @@ public static class EventTime
     public static (DateTime? start, DateTime? end) Combine(IDictionary<string, object?> row,
         string dateCol, string startFractionCol, string endFractionCol)
     {
-        var date = Dt(row, dateCol);
+        var date = row.Dt(dateCol);
         // Without a date neither bound is produced, even if the fractions are present.
         if (date is null) return default;
-        var ti = Syrilio.Common.TimeUtil.FractionOfDayToLocalTime(Dbl(row, startFractionCol));
-        var tf = Syrilio.Common.TimeUtil.FractionOfDayToLocalTime(Dbl(row, endFractionCol));
+        var ti = Syrilio.Common.TimeUtil.FractionOfDayToLocalTime(row.Dbl(startFractionCol));
+        var tf = Syrilio.Common.TimeUtil.FractionOfDayToLocalTime(row.Dbl(endFractionCol));
         // A missing start fraction means midnight of that date.
         var start = date.Value.Date + (ti?.ToTimeSpan() ?? TimeSpan.Zero);
         DateTime? end = tf is null ? null : date.Value.Date + tf.Value.ToTimeSpan();
