@@ -2,7 +2,6 @@ using Dapper;
 using Syrilio.Auth;
 using Syrilio.Common;
 using Syrilio.Config;
-using Syrilio.Graph;
 
 namespace Syrilio.Interventi;
 
